@@ -1,0 +1,12 @@
+using System;
+
+namespace DnDMaker.Annotations
+{
+  /// <summary>
+  /// Elements of the marked collection or task result may be null.
+  /// </summary>
+  [AttributeUsage(
+    AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | 
+    AttributeTargets.Field)]
+  public sealed class ItemCanBeNullAttribute : Attribute { }
+}

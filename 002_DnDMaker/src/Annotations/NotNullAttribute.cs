@@ -1,0 +1,12 @@
+using System;
+
+namespace DnDMaker.Annotations
+{
+  /// <summary>
+  /// Marks a member whose value is never null.
+  /// </summary>
+  [AttributeUsage(
+    AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | 
+    AttributeTargets.Field | AttributeTargets.Event)]
+  public sealed class NotNullAttribute : Attribute { }
+}

@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using System.Text;
+using SolbeTec.Core.Utils;
+
+namespace DnDMaker
+{
+   class CSVEntry
+    {
+       public string Name;
+       public string EnglishVersion;
+       public string Translation;
+       public string Restrictions;
+       public string Description; 
+   
+
+        /// <summary>
+        /// Returns false unless the line splits into exactly five fields; the entry is left
+        /// unchanged then.
+        /// </summary>
+        public bool ParseFromString(string line)
+        {
+            var builder = new StringBuilder();
+            IList<string> separate = Language.Separate(line, builder);
+            if (separate.Count != 5)
+            {
+                return false;
+            }
+            Name = separate[0];
+            EnglishVersion = separate[1].Trim('\"');
+            Translation = separate[2].Trim('\"');
+            Restrictions = separate[3].Trim('\"');
+            Description = separate[4].Trim('\"');
+            return true;
+        }
+
+       /// <summary>
+       /// Only the English text and translation are quoted, with inner quotes doubled; the other
+       /// fields are written as they are.
+       /// </summary>
+       public override string ToString()
+       {
+           return string.Format("{0},\"{1}\",\"{2}\",{3},{4}", Name, 
+               EnglishVersion.Replace("\"", "\"\""),
+               Translation.Replace("\"", "\"\""),
+               Restrictions, Description);
+       }
+    }
+
+}

@@ -1,0 +1,7 @@
+using GMSCLibrary;
+using SolbeTec.Inspector;
+using SolbeTec.Events;
+
+namespace SolbeTec.Resources
+{
+}

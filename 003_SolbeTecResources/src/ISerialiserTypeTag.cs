@@ -1,0 +1,11 @@
+namespace SolbeTec.Resources
+{
+	/// <summary>
+	/// Lets the serialiser read a resource's type name through the tagged property.
+	/// </summary>
+	public interface ISerialiserTypeTag
+	{
+		[GMSCLibrary.GMSCTypeTagAttribute]
+		string resourceType { get; }
+	}
+}

@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+
+namespace SolbeTec.Resources
+{
+    /// <summary>
+    /// Groups several commands into one undo step; its Context is taken from the first command, and
+    /// it is null when the group is empty.
+    /// </summary>
+    [DataContract]
+    public class MultiUndoRedoCommand : IUndoRedoCommand
+    {
+        [DataMember]
+    public IList<IUndoRedoCommand> Commands;
+        [DataMember]
+    public string Desc;
+    
+        public ResourceBase Context => Commands.FirstOrDefault()?.Context;
+    
+        public MultiUndoRedoCommand()
+        { }
+    
+        public MultiUndoRedoCommand(IList<IUndoRedoCommand> _commands, string _undoDescription)
+        {
+            Commands = _commands;
+            Desc = _undoDescription;
+        }
+    
+        /// <summary>
+        /// Commands are undone in the same order as redone, not in reverse, so this only fits
+        /// commands that do not depend on each other's order.
+        /// </summary>
+        public object Undo()
+        {
+            foreach (var command in Commands)
+            {
+                command.Undo();
+            }
+            return null;
+        }
+        public object Redo()
+        {
+            foreach (var command in Commands)
+            {
+                command.Redo();
+            }
+            return null;
+        }
+        public string Description => Desc;
+        public ResourceLocator PropertyLocator => null;
+
+        [DataMember]
+        public string resourceType { get => GetType().Name; set { } }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace SolbeTec.Inspector;
+
+/////////////////////////////////////////
+[AttributeUsage(AttributeTargets.Enum)]
+public class InspectorFlagDefaultAttribute : Attribute
+{
+    /////////////////////////////////////////
+    public InspectorFlagDefaultAttribute()
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace SolbeTec.Inspector;
+
+/////////////////////////////////////////
+public enum eInspectorRangeType
+{
+    /// <summary>
+    /// Picks whether InspectableRangeAttribute edits through an integer or a float layout.
+    /// </summary>
+    Int,
+    Float,
+}

@@ -1,0 +1,6 @@
+using GMSCLibrary;
+using GMSCLibrary.Templates;
+
+namespace SolbeTec.Resources.WELREZO
+{
+}

@@ -1,0 +1,10 @@
+namespace SolbeTec.Resources;
+/// <summary>
+/// Implicit zero-based values; YGWrapNoWrap is the default.
+/// </summary>
+public enum eYGWrap
+{
+    YGWrapNoWrap,
+    YGWrapWrap,
+    YGWrapWrapReverse,
+}

@@ -1,0 +1,14 @@
+namespace App.ProjectFiles
+{
+	/// <summary>
+	/// All three fields start at zero until a caller assigns them.
+	/// </summary>
+	internal sealed class FunctionSlot
+	{
+		public int FirstValue;
+
+		public int SecondValue;
+
+		public int ThirdValue;
+	}
+}

@@ -1,0 +1,64 @@
+using App.Ini.Model;
+using App.Json;
+using GMAssetCompiler;
+using Lookup;
+using Platforms.Consoles;
+
+namespace Lookup {
+    /// <summary>
+    /// Only name, description and output kind differ. GXM shaders, 4096 pages and unchanged file
+    /// names come from PsVitaTarget.
+    /// </summary>
+    internal sealed class PsVitaLlvmTarget : PsVitaTarget {
+        public override string Name => "PSVita LLVM";
+        public override string Description => "PSVita - using LLVM";
+        public override OutputKind OutputType => OutputKind.ASM;
+    }
+}
+
+namespace Platforms.Consoles {
+    internal class PsVitaTarget : IPlatformTarget {
+        public virtual string Name => "PSVita";
+
+        public virtual string Description => "Playstation Vita, targeting SCE custom";
+
+        public virtual OutputKind OutputType => OutputKind.Bytecode;
+        public string Extension => ".win";
+
+        public int TPageWidth => 4096;
+
+        public int TPageHeight => 4096;
+
+        public int TPageBorderTop => 0;
+
+        public int TPageBorderBottom => 0;
+
+        public int TPageBorderLeft => 0;
+
+        public int TPageBorderRight => 0;
+        public TextureFormat OpaqueTextureType => TextureFormat.DXT5;
+        public TextureFormat AlphaTextureType => TextureFormat.DXT5;
+        public eShaderType ShaderType => eShaderType.GXM;
+        public bool LowerCaseFileNames => false;
+        public bool RemoveSpacesExternalFilenames => false;
+
+        public bool IsCompatible(string FULLPATH)
+        {
+            return true;
+        }
+
+        public ushort PackRgba4444(int A, int R, int G, int B)
+        {
+            // Keeps the top nibble of each channel, A highest, B lowest. A=0xFF, R=0x80, G=0x40,
+            // B=0x1F gives 0xF841.
+            return (ushort)(((A & 0xF0) << 8) | ((R & 0xF0) << 4) | (G & 0xF0) | ((B & 0xF0) >> 4));
+        }
+
+        public uint PackRgba8888(int A, int R, int G, int B)
+        {
+            // Channels are not masked, so each must be 0..255. A=0xFF, R=0x80, G=0x40, B=0x1F
+            // gives 0xFF80401F.
+            return (uint)((A << 24) | (R << 16) | (G << 8) | B);
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using GMAssetCompiler;
+using Metadata;
+
+namespace Platforms.SwitchLlvm
+{
+    /// <summary>
+    /// Declares PVR shaders and lower-case, space-free file names on top of the WindowsTarget base.
+    /// </summary>
+    sealed class TizenNativeTarget : WindowsTarget
+    {
+        #region WindowsTarget Implementation
+        public override string Name { get { return "Tizen Native"; } }
+
+        public override string Description { get { return "Tizen - Native"; } }
+
+        public eShaderType ShaderType { get { return eShaderType.PVR; } }
+
+        public bool LowerCaseFileNames { get { return true; } }
+
+        public bool RemoveSpacesExternalFilenames { get { return true; } }
+
+        #endregion
+    }
+}

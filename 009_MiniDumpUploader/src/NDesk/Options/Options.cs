@@ -1,0 +1,19 @@
+using System.Security.Permissions;
+
+namespace NDesk.Options
+{
+    /// <summary>
+    /// Callback receiving an option key and its value.
+    /// </summary>
+    public delegate void OptionAction<TKey, TValue>(TKey key, TValue value);
+
+    /// <summary>
+    /// Whether an option takes no value, an optional value, or a required one.
+    /// </summary>
+    public enum OptionValueType
+    {
+        None,
+        Optional,
+        Required,
+    }
+}
