@@ -315,7 +315,7 @@ namespace GMAssetCompiler
                     for (int j = 0; j < visibleHeight; j++)
                     {
                         // copy line by line
-                        CopyMemory(destP, srcP, cols);
+                        Buffer.MemoryCopy(srcP, destP, cols, cols);
                         destP += destStride;
                         srcP += srcStride;
                     }

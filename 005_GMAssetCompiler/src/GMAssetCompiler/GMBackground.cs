@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
 using System.IO;
-using SwfReader;
 using System.Globalization;
 using SolbeTec.Resources;
 
