@@ -19,7 +19,12 @@ namespace Core.CoreOS.FileAPI
         Cancelled       = -7,
         InvalidData     = -8,
         InvalidRequest  = -9,
-        UnknownError    = -10
+        UnknownError    = -10,
+        ZeroBytes = -11, GeneralRead = -12, IO_ERROR = -13, RequestFailed = -14, OPERATION_FAILED = -15,
+        // Other spellings of the values above, as other parts use them.
+        NONE = OK, NO_ERROR = OK, FILEERROR_NONE = OK, Success = OK, FILE_NOT_FOUND = FileNotFound, NotFound = FileNotFound,
+        PATH_NOT_FOUND = DirectoryNotFound, PATH_TOO_LONG = PathTooLong, AccessDenied = Inaccessible, ACCESS_DENIED = Inaccessible,
+        TimedOut = Timeout, INVALID_REQUEST = InvalidRequest, UNKNOWN = UnknownError
     }
 
     public delegate void FileOpCompleteCallback(object _result, object _userData);
