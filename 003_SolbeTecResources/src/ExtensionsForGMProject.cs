@@ -5,7 +5,7 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Linq;
 using SolbeTec.Resources.Prefabs;
-using static SolbeTec.Resources.YYPSerialiser;
+using SolbeTec.Resources.YYPSerialiser;
 using SolbeTec.Resources.ExecutableCommandFramework;
 
 namespace SolbeTec.Resources

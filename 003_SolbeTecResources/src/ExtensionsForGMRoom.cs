@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using static GMSCLibrary.ExtensionsForIList;
 
 namespace SolbeTec.Resources
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using GMSCLibrary;
 using System.Text.RegularExpressions;
-using FileIO;
 
 namespace SolbeTec.Resources
 {
@@ -192,14 +191,14 @@ namespace SolbeTec.Resources
             string chatFile = ChatFilePath;
             string chatContentFile = ChatContentFilePath;  
 
-            if (!string.IsNullOrEmpty(chatFile) && FileIO.FileIO.CheckFileExists(chatFile))
+            if (!string.IsNullOrEmpty(chatFile) && FileIO.CheckFileExists(chatFile))
             {
-                FileIO.FileIO.DeleteFile(chatFile);
+                FileIO.DeleteFile(chatFile);
             }
 
-            if (!string.IsNullOrEmpty(chatContentFile) && FileIO.FileIO.CheckFileExists(chatContentFile))
+            if (!string.IsNullOrEmpty(chatContentFile) && FileIO.CheckFileExists(chatContentFile))
             {
-                FileIO.FileIO.DeleteFile(chatContentFile);
+                FileIO.DeleteFile(chatContentFile);
             }            
         }
 
@@ -214,9 +213,9 @@ namespace SolbeTec.Resources
             // write chat struct to chat path                            
             try
             {
-                FileIO.FileIO.CreateFolder(FileIO.FileIO.FolderName(chatFilePath));
+                FileIO.CreateFolder(FileIO.FolderName(chatFilePath));
                 var saveBytes = SerialisationCompiledCode.Code.ToJsonUtf8FileImage(this);
-                FileIO.FileIO.WriteDataFile(chatFilePath, saveBytes);
+                FileIO.WriteDataFile(chatFilePath, saveBytes);
             }
             catch (Exception ex)
             {
@@ -247,9 +246,9 @@ namespace SolbeTec.Resources
             // write chat content
             try
             {                
-                FileIO.FileIO.CreateFolder(FileIO.FileIO.FolderName(chatContentPath));
+                FileIO.CreateFolder(FileIO.FolderName(chatContentPath));
                 var saveBytes = SerialisationCompiledCode.Code.ToJsonUtf8FileImage(mChatContent);
-                FileIO.FileIO.WriteDataFile(chatContentPath, saveBytes);
+                FileIO.WriteDataFile(chatContentPath, saveBytes);
             }
             catch (Exception ex)
             {
@@ -275,7 +274,7 @@ namespace SolbeTec.Resources
                     
             string baseFileName = GenerateFileName(displayName, "title");
             string dated = Dash(this.creationTime) + "--" + baseFileName;            
-            string newPathWithoutExtension = FileIO.FileIO.PathCombine(currentUserChatFolder, dated);
+            string newPathWithoutExtension = FileIO.PathCombine(currentUserChatFolder, dated);
             m_chatFilePathWithoutExtension = newPathWithoutExtension;
         }
 

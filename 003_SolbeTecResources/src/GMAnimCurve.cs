@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using static SolbeTec.Resources.Changeable;
 using System.ComponentModel;
 using System.Linq;
 using System.Collections;
 using GMSCLibrary;
-using FileIO;
 using SolbeTec.Inspector;
 
 namespace SolbeTec.Resources
@@ -85,7 +85,7 @@ namespace SolbeTec.Resources
 
         public override string GetDirectory(string _name = null)
         {
-            return FileIO.FileIO.PathCombine("animcurves", _name ?? name ?? String.Empty);
+            return FileIO.PathCombine("animcurves", _name ?? name ?? String.Empty);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using static SolbeTec.Resources.Changeable;
 using System.Linq;
 using GMSCLibrary;
 

@@ -21,9 +21,9 @@ namespace SolbeTec.Resources
 			this.name = "variable";
 		}
 
-        public override void PostDeserialise(GMProject _project)
+        public override void PostDeserialise2(GMProject _project)
         {
-            base.PostDeserialise(_project);
+            base.PostDeserialise2(_project);
             IReadOnlyList<IKeyframe> l = keyframes.GetKeyframes();
             // Keyframes are linked after the base track has run its own post-load step; a null
             // list is skipped.

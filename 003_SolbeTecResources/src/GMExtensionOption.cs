@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using GMSCLibrary;
 using SolbeTec.Resources.FastSerialisation;
 using SolbeTec.Inspector;
 using System.Collections.Generic;

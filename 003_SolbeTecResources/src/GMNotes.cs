@@ -80,7 +80,7 @@ namespace SolbeTec.Resources
         {
             return (_name ?? this.name) + ".md";
         }
-        [Inspectable("Inspector_Notes", category: 101, CustomLayout = "Inspector_DocPreview", AllowCoalesce = false, AutoExpand = false, PrefabProp = true, Order = 0)]
+        [Inspectable("Inspector_Notes", _order: 101, CustomLayout = "Inspector_DocPreview", AllowCoalesce = false, AutoExpand = false, PrefabProp = true, Order = 0)]
         public string NotesPath { get => ResFS_GetPathWithinOriginator(GetNotesPath()); }
 
         public string GetFullNotesPath(string _name = null)
@@ -94,7 +94,7 @@ namespace SolbeTec.Resources
         }
 
         [DataMember]
-        [Inspectable("Note_OpenOnLoad", "Note_OpenOnLoad_Tooltip", category:122, Category = "Inspector_Category_Properties", Order = 1)]
+        [Inspectable("Note_OpenOnLoad", "Note_OpenOnLoad_Tooltip", _order: 122, Category = "Inspector_Category_Properties", Order = 1)]
         public bool shouldOpenOnLoad
         {
             get { return GetValue (mShouldOpenOnLoad, nameof(shouldOpenOnLoad));}

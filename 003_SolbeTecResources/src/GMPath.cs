@@ -16,7 +16,7 @@ namespace SolbeTec.Resources
         public bool isPrefabSelectable => true;
         public IAmPrefabbable.eDefaultPrefabMode DefaultPrefabMode => IAmPrefabbable.eDefaultPrefabMode.Link;
         [DataMember]
-        [Inspectable("PathEditor_StraightLines", category: 28, CustomLayout = "Inspector_SplitRadio",
+        [Inspectable("PathEditor_StraightLines", _order: 28, CustomLayout = "Inspector_SplitRadio",
             Category="Inspector_Category_Properties", Order = 100)]
         public int kind {
             get {return GetValue (mKind, nameof(kind));}
@@ -25,7 +25,7 @@ namespace SolbeTec.Resources
         int mKind;
 
         [DataMember]
-        [Inspectable("PathEditor_Closed", category: 39, Category = "Inspector_Category_Properties", Order = 110)]
+        [Inspectable("PathEditor_Closed", _order: 39, Category = "Inspector_Category_Properties", Order = 110)]
         public bool closed
         {
             get {return GetValue (mClosed, nameof(closed));}
@@ -48,7 +48,7 @@ namespace SolbeTec.Resources
         int mPrecision = 4;
 
         [DataMember]
-        [Inspectable(category: 61,
+        [Inspectable(_order: 61,
             Category="Inspector_Category_PathPoints", CustomLayout = "Inspector_PathPoints", AllowCoalesce = false, Order = 200, PrefabProp = true)]
         public ResourceList<PathPoint> points
         {

@@ -17,7 +17,6 @@ using SolbeTec.Resources.FastSerialisation;
 using SolbeTec.Services;
 using SolbeTec.Windows;
 using static SolbeTec.Resources.GMTileSet;
-using static SolbeTec.Services.ObjectReferencing;
 
 
 namespace SolbeTec.Resources

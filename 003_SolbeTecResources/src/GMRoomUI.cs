@@ -59,7 +59,7 @@ namespace SolbeTec.Resources
         /// The folder is kDirectoryName combined with the name, or with an empty string when no
         /// name is set.
         /// </summary>
-        public override string GetDirectory(string _name = null) => FileIO.FileIO.PathCombine(kDirectoryName, _name ?? name ?? string.Empty);
+        public override string GetDirectory(string _name = null) => FileIO.PathCombine(kDirectoryName, _name ?? name ?? string.Empty);
 
         /// <summary>
         /// A second child list next to the inherited children. GetResources, RemoveResource, Delete
@@ -105,7 +105,7 @@ namespace SolbeTec.Resources
                         // follows later renames of the room or instance.
                         codeFiles.Add(new DocumentLink(
                             inst,
-                            () => FileIO.FileIO.ResourceReferencePath(FileIO.FileIO.PathCombine(GetDirectory(), inst.GetCodePath())),
+                            () => FileIO.ResourceReferencePath(FileIO.PathCombine(GetDirectory(), inst.GetCodePath())),
                             "DocumentWindow2_Title_RoomInstanceCreationCode",
                             inst.ObjectResource?.name + " : " + inst.name,
                             inst.isDnd,

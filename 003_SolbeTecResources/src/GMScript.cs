@@ -8,7 +8,7 @@ using SolbeTec.Json.Versioning;
 using SolbeTec.MarkdownViewer;
 using SolbeTec.Inspector;
 using System.IO.IsolatedStorage;
-using IOPath = FileIO;
+using IOPath = SolbeTec.Resources.FileIO;
 
 namespace SolbeTec.Resources
 {	

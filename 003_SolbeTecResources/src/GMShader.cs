@@ -7,7 +7,7 @@ using SolbeTec.Resources.FastSerialisation;
 using SolbeTec.Json.Versioning;
 using SolbeTec.MarkdownViewer;
 using SolbeTec.Inspector;
-using IOPath = FileIO;
+using IOPath = SolbeTec.Resources.FileIO;
 
 namespace SolbeTec.Resources
 {

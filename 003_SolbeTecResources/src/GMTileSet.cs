@@ -28,7 +28,7 @@ namespace SolbeTec.Resources
 
         [GMSCSymbolicLink(typeof(ResourceSymbolicLink))]
         [DataMember]
-        [InspectableAssetRef(typeof(GMSprite), nameof(Inspector_AssetRefFW), Sticky = true, Order = 2)]
+        [InspectableAssetRef(typeof(GMSprite), "Inspector_AssetRefFW", Sticky = true, Order = 2)]
         public GMSprite spriteId
         {
             get { return GetValue<GMSprite>(mSprite, nameof(spriteId)); }

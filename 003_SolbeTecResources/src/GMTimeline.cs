@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using static SolbeTec.Resources.Changeable;
 
 namespace SolbeTec.Resources
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
+using static SolbeTec.Resources.Changeable;
 using Newtonsoft.Json.Linq;
 using GMSCJsonLibrary;
 using GMSCJsonLibrary.Versioning;
@@ -1722,7 +1723,7 @@ namespace SolbeTec.Resources
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)] protected void SetValueAndAlwaysThrowChange<T>(T _value, ref T _toSet, [CallerMemberName] String _property = null) => Changeable.SetValueAndAlwaysThrowChangeIn(_value, ref _toSet, this, _property);
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-		protected void SetConfigValueAndThrowChange<T>(T _value, ref T _toSet, bool _relativePath = false, [CallerMemberName] String _property = null)
+		protected void SetConfigValueAndThrowChange<T>(T _value, ref T _toSet, bool _relativePath = false, [CallerMemberName] String _property = null, bool warnOnReadonly = true, bool isTraitConfigValue = false)
         {
             // The project's current config is compared with this resource's own config. A match,
             // or no config, writes straight to the field.

@@ -10,6 +10,7 @@ using Core.CoreOS.System;
 using Core.CoreOS.Input;
 
 using SolbeTec.Core.Utils;
+using SolbeTec.Core.Graphics;
 
 using FNA3D;
 using static FNA3D.FNA3D;
@@ -37,7 +38,7 @@ namespace SolbeTec.Graphics
         }
 
         public WindowDetails WindowDetails { get; }
-        public static DesktopPreferences Preferences { get; internal set; }
+        public static DesktopPreferences Preferences { get; internal set; } = new DesktopPreferences();
 
         public int DpiX
         {
@@ -308,11 +309,11 @@ namespace SolbeTec.Graphics
             {
                 // Keeping the modifiers preserves held Ctrl/Alt/Shift state across the clear while
                 // dropping button states.
-                DesktopManager.MouseButtons &= eMouseButtons.KEYBOARD_MODIFIER_MASK;
+                DesktopManager.MouseButtons &= eMouseButtons.All_Modifiers;
             }
             else
             {
-                DesktopManager.MouseButtons = eMouseButtons.NONE;
+                DesktopManager.MouseButtons = eMouseButtons.None;
             }
             DesktopManager.ClearMouseEvents();
             m_lock.ExitWriteLock();
@@ -386,7 +387,7 @@ namespace SolbeTec.Graphics
             Renderer.SetViewport(WindowDetails.Renderer, 0, 0, Width, Height);
             // The actual drawing setup
             Scene.SetClipRect(0, 0, Width, Height);
-            Renderer.Clear(WindowDetails.Renderer, RendererClearFlags.BufferColor | RendererClearFlags.BufferDepthStencil);
+            Renderer.Clear(WindowDetails.Renderer, RendererClearFlags.RendererClearColour | RendererClearFlags.RendererClearDepth | RendererClearFlags.RendererClearStencil);
             Scene.Ortho(0, 0, Width, Height, 0.0f, 0.0f, 4.0f);
             Scene.SetMatrix(eMatrix.world, Matrix4.Identity);
             Scene.ScreenWidth.Push(Width);
@@ -421,12 +422,12 @@ namespace SolbeTec.Graphics
 
             // Only the modifier state reported in the event is checked. Modifiers are OR-ed in and
             // never removed on key down.
-            if ((_mod & KeyModifiers.LCTRL_MASK) == KeyModifiers.LCTRL_MASK)
-                DesktopManager.MouseButtons |= eMouseButtons.CONTROL;
-            if ((_mod & KeyModifiers.LALT_MASK) == KeyModifiers.LALT_MASK)
-                DesktopManager.MouseButtons |= eMouseButtons.ALT;
-            if ((_mod & KeyModifiers.LSHIFT_MASK) == KeyModifiers.LSHIFT_MASK)
-                DesktopManager.MouseButtons |= eMouseButtons.SHIFT;
+            if ((_mod & KeyModifiers.LControl) == KeyModifiers.LControl)
+                DesktopManager.MouseButtons |= eMouseButtons.Control;
+            if ((_mod & KeyModifiers.LAlt) == KeyModifiers.LAlt)
+                DesktopManager.MouseButtons |= eMouseButtons.Alt;
+            if ((_mod & KeyModifiers.LShift) == KeyModifiers.LShift)
+                DesktopManager.MouseButtons |= eMouseButtons.Shift;
 
         }
         private void Keyboard_KeyUp(int _window, KeyModifiers _mod, UInt32 _scancode, Key _sym, bool _isRepeat, UInt32 _unicode)
@@ -440,12 +441,12 @@ namespace SolbeTec.Graphics
 
             // On key up, a modifier bit is cleared whenever the reported state no longer includes
             // it.
-            if ((_mod & KeyModifiers.LCTRL_MASK) != KeyModifiers.LCTRL_MASK)
-                DesktopManager.MouseButtons &= ~eMouseButtons.CONTROL;
-            if ((_mod & KeyModifiers.LALT_MASK) != KeyModifiers.LALT_MASK)
-                DesktopManager.MouseButtons &= ~eMouseButtons.ALT;
-            if ((_mod & KeyModifiers.LSHIFT_MASK) != KeyModifiers.LSHIFT_MASK)
-                DesktopManager.MouseButtons &= ~eMouseButtons.SHIFT;
+            if ((_mod & KeyModifiers.LControl) != KeyModifiers.LControl)
+                DesktopManager.MouseButtons &= ~eMouseButtons.Control;
+            if ((_mod & KeyModifiers.LAlt) != KeyModifiers.LAlt)
+                DesktopManager.MouseButtons &= ~eMouseButtons.Alt;
+            if ((_mod & KeyModifiers.LShift) != KeyModifiers.LShift)
+                DesktopManager.MouseButtons &= ~eMouseButtons.Shift;
         }
 
         void Keyboard_KeyPress( int _window, int _timestamp, string _text)
@@ -602,7 +603,7 @@ namespace SolbeTec.Graphics
             switch (_button)
             {
                 case 1:
-                    buttons |= eMouseButtons.LEFT;
+                    buttons |= eMouseButtons.Left;
                     {
                         if (IsValidMultipleClick(Desktop.Preferences.DoubleClickTimeMs))
                         {
@@ -615,7 +616,7 @@ namespace SolbeTec.Graphics
                                 // SlowClickMs has passed since it was recorded.
                                 if (IsTimeValidMultipleClick(Desktop.Preferences.SlowClickMs))
                                 {
-                                    AcceptedMultiClick = eMouseButtons.DOUBLECLICK;
+                                    AcceptedMultiClick = eMouseButtons.DoubleLeftClick;
                                     DoDispatchDoubleClickEvent = true;
                                     PendingMouseDoubleClickEvent = false;
                                     // The count resets so a third quick click starts a new
@@ -624,7 +625,7 @@ namespace SolbeTec.Graphics
                                 }
                                 else
                                 {
-                                    AcceptedMultiClick = eMouseButtons.POTENTIAL_DOUBLECLICK;
+                                    AcceptedMultiClick = eMouseButtons.SlowDoubleLeftClick;
                                     PendingMouseDoubleClickEvent = true;
                                     MultipleLeftClickStartTime = DateTime.Now;
                                     SlowDoubleClickAcceptTime = DateTime.Now;
@@ -635,7 +636,7 @@ namespace SolbeTec.Graphics
                             }
                             else
                             {
-                                AcceptedMultiClick = eMouseButtons.NONE;
+                                AcceptedMultiClick = eMouseButtons.None;
                             }
                         }
                         else
@@ -644,7 +645,7 @@ namespace SolbeTec.Graphics
                             MultipleLeftClickMouseX = MouseX;
                             MultipleLeftClickMouseY = MouseY;
                             MultipleLeftClickCount = 1;
-                            AcceptedMultiClick = eMouseButtons.NONE;
+                            AcceptedMultiClick = eMouseButtons.None;
                         }
                     }
                     break;
@@ -656,11 +657,11 @@ namespace SolbeTec.Graphics
             }
             if (_button == 3)
             { //RMB
-                buttons |= eMouseButtons.RIGHT;
+                buttons |= eMouseButtons.Right;
             }
             if (_button == 2)
             { //CMB
-                buttons |= eMouseButtons.MIDDLE;
+                buttons |= eMouseButtons.Middle;
             }
 
             // An event is queued only when the button set actually changed.
@@ -683,7 +684,7 @@ namespace SolbeTec.Graphics
             switch (_button)
             {
                 case 1:
-                    buttons &= ~eMouseButtons.LEFT;
+                    buttons &= ~eMouseButtons.Left;
                     if (DoDispatchDoubleClickEvent)
                     {
                         AddDoubleClickIfAny(ref buttons);
@@ -694,11 +695,11 @@ namespace SolbeTec.Graphics
 
             if (_button == 3)
             { //RMB
-                buttons &= ~eMouseButtons.RIGHT;
+                buttons &= ~eMouseButtons.Right;
             }
             if (_button == 2)
             { //CMB
-                buttons &= ~eMouseButtons.MIDDLE;
+                buttons &= ~eMouseButtons.Middle;
             }
             
             if (buttons!=DesktopManager.MouseButtons)
@@ -706,7 +707,7 @@ namespace SolbeTec.Graphics
                 DesktopManager.AddMouseEvent(new MouseEventPacket(DesktopManager.ScreenMouse, buttons));
                 // Double-click flags are reported in this one event only. Masking them out of the
                 // stored state keeps them from leaking into later events.
-                DesktopManager.MouseButtons = buttons & eMouseButtons.INPUT_MASK; // removes the temporary eMouseButtons flags for double clicks
+                DesktopManager.MouseButtons = buttons & eMouseButtons.CurrentState; // removes the temporary eMouseButtons flags for double clicks
             }
         }
         
@@ -720,7 +721,7 @@ namespace SolbeTec.Graphics
                 // ForceEventDispatch is set because the delayed double click may be the only
                 // change, and it arrives outside any button transition.
                 DesktopManager.AddMouseEvent(new MouseEventPacket(SlowDoubleClickPosition, buttons) {ForceEventDispatch = true});
-                DesktopManager.MouseButtons = buttons & eMouseButtons.INPUT_MASK; // removes any temporary mouse states
+                DesktopManager.MouseButtons = buttons & eMouseButtons.CurrentState; // removes any temporary mouse states
             }
 
             PendingMouseDoubleClickEvent = false;
@@ -732,13 +733,13 @@ namespace SolbeTec.Graphics
             // The multi-click is granted only if the mouse is still near the first click.
             // Resetting the start time means a following click needs a full new double-click
             // window.
-            if (AcceptedMultiClick!=eMouseButtons.NONE)
+            if (AcceptedMultiClick!=eMouseButtons.None)
             {
                 if (IsPositionValidMultipleClick())
                 {
                     buttons |= AcceptedMultiClick;
                 }
-                AcceptedMultiClick = eMouseButtons.NONE;
+                AcceptedMultiClick = eMouseButtons.None;
                 MultipleLeftClickStartTime = System.DateTime.Now;
             }
         }

@@ -135,7 +135,7 @@ namespace SolbeTec.Graphics
             Desktops = new yyStackAlloc<Desktop>(20);
             Current = null;
             m_desktopDepthOrder = new List<int>();
-            MouseButtons = eMouseButtons.NONE;
+            MouseButtons = eMouseButtons.None;
         }
 
         public static Desktop Get(int _desktop)        

@@ -616,10 +616,10 @@ namespace SolbeTec.Graphics
         //This converts our enum into the freetype one
         private RenderMode TranslateRenderMode() {
             switch( m_renderMode ) {
-                case eRenderMode.Mono: return RenderMode.Mono;
-                case eRenderMode.Lcd: return RenderMode.Lcd;
-                case eRenderMode.VerticalLcd: return RenderMode.VerticalLcd;
-                default: return RenderMode.Normal;
+                case eRenderMode.Mono: return SharpFont.RenderMode.Mono;
+                case eRenderMode.Lcd: return SharpFont.RenderMode.Lcd;
+                case eRenderMode.VerticalLcd: return SharpFont.RenderMode.VerticalLcd;
+                default: return SharpFont.RenderMode.Normal;
             }
 
         }

@@ -12,7 +12,9 @@ namespace SolbeTec.Graphics
     {
         view,
         projection,
-        world
+        world,
+        worldview,
+        model = world
     }
     
     public enum eShadeMode
@@ -26,7 +28,8 @@ namespace SolbeTec.Graphics
         Normal	= 0,
         Mono	= 1,
         Lcd		= 2,
-        VerticalLcd = 3
+        VerticalLcd = 3,
+        RegularDarkBg = 4
     };
 
     public enum eRenderState //doesn't really help to use mixed case enum names to match underlying API enumeratioons, so lets not bother ehh?
@@ -187,6 +190,7 @@ namespace SolbeTec.Graphics
     public enum eTextureRenderFlags : byte
     {
         Normal				= 0x00,
+        NoFlags				= Normal,
         FlipHorizontal		= 0x01,
         FlipVertical		= 0x02
     }

@@ -57,30 +57,30 @@ namespace SolbeTec.Graphics
             {
             default:
                 return Blend.Zero;
-            case RendererBlend.SourceColor:
+            case RendererBlend.SrcColour:
                 return Blend.SourceColor;
             // The Both* settings map onto the blend-factor constants, not onto source alpha.
-            case RendererBlend.BothInvSrcAlpha:
+            case RendererBlend.InvBlendFactor:
                 return Blend.InverseBlendFactor;
-            case RendererBlend.BothSrcAlpha:
+            case RendererBlend.BlendFactor:
                 return Blend.BlendFactor;
             case RendererBlend.DestAlpha:
                 return Blend.DestinationAlpha;
-            case RendererBlend.DestColor:
+            case RendererBlend.DestColour:
                 return Blend.DestinationColor;
             case RendererBlend.InvDestAlpha:
                 return Blend.InverseDestinationAlpha;
-            case RendererBlend.InvDestColor:
+            case RendererBlend.InvDestColour:
                 return Blend.InverseDestinationColor;
-            case RendererBlend.InvSourceAlpha:
+            case RendererBlend.InvSrcAlpha:
                 return Blend.InverseSourceAlpha;
-            case RendererBlend.InvSourceColor:
+            case RendererBlend.InvSrcColour:
                 return Blend.InverseSourceColor;
             case RendererBlend.One:
                 return Blend.One;
-            case RendererBlend.SourceAlpha:
+            case RendererBlend.SrcAlpha:
                 return Blend.SourceAlpha;
-            case RendererBlend.SourceAlphaSaturation:
+            case RendererBlend.SrcAlphaSat:
                 return Blend.SourceAlphaSaturation;
             case RendererBlend.Zero:
                 return Blend.Zero;

@@ -510,7 +510,7 @@ namespace SolbeTec.Graphics
             // Clear the surface, if required
             if (_clear)
             {
-                Renderer.Clear(DesktopManager.Current.WindowDetails.Renderer, (RendererClearFlags)(RendererClearFlags.Colour |RendererClearFlags.Depth |RendererClearFlags.Stencil));
+                Renderer.Clear(DesktopManager.Current.WindowDetails.Renderer, (RendererClearFlags)(RendererClearFlags.RendererClearColour |RendererClearFlags.RendererClearDepth |RendererClearFlags.RendererClearStencil));
 
             }
         }

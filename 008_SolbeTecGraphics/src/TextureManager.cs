@@ -283,7 +283,7 @@ namespace SolbeTec.Graphics
         {
             int context = TextureManager.CurrentContext;
             IncrementImageRefCount(context);
-            m_Id = Renderer.CreateTexture(DesktopManager.Current.WindowDetails.Renderer, RendererSurfaceFormat.ARGB32, width, height, 1, false);
+            m_Id = Renderer.CreateTexture(DesktopManager.Current.WindowDetails.Renderer, RendererSurfaceFormat.Colour, width, height, 1, false);
 
             if (IntPtr.Zero == m_Id)
                 return m_Id;
@@ -506,7 +506,7 @@ namespace SolbeTec.Graphics
         {
             int context = TextureManager.CurrentContext;
             IncrementImageRefCount(context);
-            return Renderer.CreateTexture(DesktopManager.Current.WindowDetails.Renderer, RendererSurfaceFormat.ARGB32, width, height, 1, false);
+            return Renderer.CreateTexture(DesktopManager.Current.WindowDetails.Renderer, RendererSurfaceFormat.Colour, width, height, 1, false);
         }
 
         /// <summary>
@@ -517,16 +517,16 @@ namespace SolbeTec.Graphics
         {
             int context = TextureManager.CurrentContext;
             IncrementImageRefCount(context);
-            m_Id = Renderer.CreateTexture(DesktopManager.Current.WindowDetails.Renderer, RendererSurfaceFormat.ARGB32, width, height, 1, true);
+            m_Id = Renderer.CreateTexture(DesktopManager.Current.WindowDetails.Renderer, RendererSurfaceFormat.Colour, width, height, 1, true);
 
             ClearRegion(new irect(0, 0, width, height, true), Colour.NOALPHA_Black);
 
             if ((m_flags & eTextureFlags.StencilBuffer) != 0)
             {
-                m_depthRenderBuffer = Renderer.CreateDepthStencilRenderBuffer(DesktopManager.Current.WindowDetails.Renderer, width, height, RendererDepthFormat.DepthStencil, 1);
+                m_depthRenderBuffer = Renderer.CreateDepthStencilRenderBuffer(DesktopManager.Current.WindowDetails.Renderer, width, height, RendererDepthFormat.D24S8, 1);
             }
 
-            m_surfaceID = Renderer.CreateColourRenderBuffer(DesktopManager.Current.WindowDetails.Renderer, width, height, RendererSurfaceFormat.ARGB32, 1, m_Id);
+            m_surfaceID = Renderer.CreateColourRenderBuffer(DesktopManager.Current.WindowDetails.Renderer, width, height, RendererSurfaceFormat.Colour, 1, m_Id);
 
             m_binding = new RendererRenderTarget()
             {
@@ -541,7 +541,7 @@ namespace SolbeTec.Graphics
             };
 
             // Render-target textures are marked Mirrored.
-            Mode = RendererTextureMode.Mirrored;
+            Mode = RendererTextureMode.Mirror;
 
             return m_Id;
         }

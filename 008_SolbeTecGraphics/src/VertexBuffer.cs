@@ -20,7 +20,7 @@ namespace SolbeTec.Graphics {
                 throw new InvalidOperationException("VertexBuffer already created");
             }
             this.Total = _size;
-            this.VBO = Renderer.GenVertexBuffer(DesktopManager.Current.WindowDetails.Renderer, true, RendererVBufferUsage.NONE, this.Total);
+            this.VBO = Renderer.GenVertexBuffer(DesktopManager.Current.WindowDetails.Renderer, true, RendererVBufferUsage.None, this.Total);
             FrameUsed = 0;
         }
 
@@ -64,7 +64,7 @@ namespace SolbeTec.Graphics {
             // The write at offset 0 uses DISCARD. Later writes use NOOVERWRITE, which tells the
             // driver that data already written is not touched.
             Renderer.SetVertexBufferData(DesktopManager.Current.WindowDetails.Renderer, VBO, Current, _srcdata.m_pBuffer, _srcdata.m_NumVerts, _srcdata.m_VertexSize, _srcdata.m_VertexSize,
-                                         Current == 0 ? RendererVBufferData.DISCARD : RendererVBufferData.NOOVERWRITE);
+                                         Current == 0 ? RendererVBufferData.Discarded : RendererVBufferData.NoOverwrite);
         }
 
         internal unsafe void BindVertexFormat(VertexFormat _format) {
@@ -81,6 +81,8 @@ namespace SolbeTec.Graphics {
             }
         }
 
+        private static TextureFilter ToFilter(RendererTextureFlags _flags) { return (_flags & RendererTextureFlags.Anisotropic) != 0 ? TextureFilter.Anisotropic : (_flags & RendererTextureFlags.Linear) != 0 ? TextureFilter.Linear : TextureFilter.Point; }
+
         public void Free(int _count) {
             Current -= _count;
         }
@@ -95,10 +97,10 @@ namespace SolbeTec.Graphics {
             };
             // Stage 0 is always verified, with a zero texture handle when none is given.
             if (_texture1 != null) {
-                sampler.addressU = _texture1.Mode;
-                sampler.addressV = _texture1.Mode;
-                sampler.addressW = _texture1.Mode;
-                sampler.filter = _texture1.Filter;
+                sampler.addressU = (TextureAddressMode)_texture1.Mode;
+                sampler.addressV = (TextureAddressMode)_texture1.Mode;
+                sampler.addressW = (TextureAddressMode)_texture1.Mode;
+                sampler.filter = ToFilter(_texture1.Filter);
                 _texture1.Set(0);
                 IntPtr texture = _texture1.Get();
                 FNA3D.FNA3D.FNA3D_VerifySampler(DesktopManager.Current.WindowDetails.Renderer, 0, texture, ref sampler);
@@ -112,10 +114,10 @@ namespace SolbeTec.Graphics {
             if (_texture2 != null) {
                 _texture2.Set(0);
                 IntPtr texture = _texture2.Get();
-                sampler.addressU = _texture2.Mode;
-                sampler.addressV = _texture2.Mode;
-                sampler.addressW = _texture2.Mode;
-                sampler.filter = _texture2.Filter;
+                sampler.addressU = (TextureAddressMode)_texture2.Mode;
+                sampler.addressV = (TextureAddressMode)_texture2.Mode;
+                sampler.addressW = (TextureAddressMode)_texture2.Mode;
+                sampler.filter = ToFilter(_texture2.Filter);
                 FNA3D.FNA3D.FNA3D_VerifySampler(DesktopManager.Current.WindowDetails.Renderer, 1, texture, ref sampler);
             }
             else {
@@ -128,27 +130,27 @@ namespace SolbeTec.Graphics {
             RendererPrimType pt;
             switch (_type) {
                 case ePrimType.TriStrip:
-                    pt = RendererPrimType.TRIANGLESTRIP;
+                    pt = RendererPrimType.TriStrip;
                     numprims = _numVerts / 3;
                     break;
                 case ePrimType.TriList:
-                    pt = RendererPrimType.TRIANGLELIST;
+                    pt = RendererPrimType.TriList;
                     numprims = _numVerts / 3;
                     break;
                 case ePrimType.LineList:
-                    pt = RendererPrimType.LINELIST;
+                    pt = RendererPrimType.LineList;
                     numprims = _numVerts / 2;
                     break;
                 case ePrimType.LineStrip:
-                    pt = RendererPrimType.LINESTRIP;
+                    pt = RendererPrimType.LineStrip;
                     numprims = _numVerts / 2;
                     break;
                 case ePrimType.PointList:
-                    pt = RendererPrimType.POINTLIST;
+                    pt = RendererPrimType.PointList;
                     numprims = _numVerts / 1;
                     break;
                 default:
-                    pt = RendererPrimType.TRIANGLELIST;
+                    pt = RendererPrimType.TriList;
                     break;
             }
             BindVertexFormat(__format);

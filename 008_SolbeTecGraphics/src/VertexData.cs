@@ -22,7 +22,7 @@ namespace SolbeTec.Graphics {
             m_NumVerts = 0;
             m_VertexSize = 20;
             m_TotalSize = m_MaxVerts * m_VertexSize;
-            m_pBuffer = Memory.Alloc(m_TotalSize, 128);
+            m_pBuffer = Memory.Alloc(m_TotalSize, 128, "VertexData");
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace SolbeTec.Graphics {
             // Check for a realloc
             if (m_MaxVerts < m_NumVerts + _numverts) {
                 int newsize = (m_NumVerts + _numverts) * m_VertexSize;
-                IntPtr newbuf = Memory.Alloc(newsize, 128);
+                IntPtr newbuf = Memory.Alloc(newsize, 128, "VertexData");
                 Memory.memcpy(newbuf, m_pBuffer, m_NumVerts * m_VertexSize);
                 Memory.Free(m_pBuffer);
                 this.m_pBuffer = newbuf;

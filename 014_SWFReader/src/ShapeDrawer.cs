@@ -264,7 +264,7 @@ namespace SWFReader
 
 				// Only placements with a non-zero id are looked up; other tags in the range are
 				// skipped.
-				if ( dle.Tag == eDLTag.ePlaceObject && dle.Id != 0 )
+				if ( dle.Tag == eDLTag.ePlace && dle.Id != 0 )
 				{
 					DictionaryItem dis = null;
 					for ( int j = 0; j < _dis.Count; j++ )

@@ -17,7 +17,7 @@ namespace SWFReader
         #region Constructor
         public Sound()
         {
-            type = DictionaryItem.eDictionaryItemType.eSound;
+            type = eDictionaryItemType.eSound;
         }
         #endregion Constructor
 

@@ -42,19 +42,19 @@ namespace SWFReader
                 {
                     switch (_src.FillStyles[i].type)
                     {
-                        case FillStyleData.eFillStyleType.eSolid:
+                        case eFillStyleType.eSolid:
                             {
                                 // The 'as' cast yields null if the runtime class does not match
                                 // the type tag, so the tag and the class must agree.
                                 FillStyles.Add(new SolidFillStyleData(_src.FillStyles[i] as SolidFillStyleData));
                                 break;
                             }
-                        case FillStyleData.eFillStyleType.eGradient:
+                        case eFillStyleType.eGradient:
                             {
                                 FillStyles.Add(new GradientFillStyleData(_src.FillStyles[i] as GradientFillStyleData));
                                 break;
                             }
-                        case FillStyleData.eFillStyleType.eBitmap:
+                        case eFillStyleType.eBitmap:
                             {
                                 FillStyles.Add(new BitmapFillStyleData(_src.FillStyles[i] as BitmapFillStyleData));
                                 break;

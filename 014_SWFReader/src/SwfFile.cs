@@ -1482,8 +1482,7 @@ namespace SWFReader
 			return bmp;
 		}
 
-		[DllImport("kernel32.dll", EntryPoint = "CopyMemory")]
-		public static extern unsafe void CopyMemory(byte* dest, byte* src, uint count);
+		public static unsafe void CopyMemory(byte* dest, byte* src, uint count) { Buffer.MemoryCopy(src, dest, count, count); }
 
 		public unsafe TelvoTia BitmapToTelvoTia(System.Drawing.Bitmap _bmp)
 		{
@@ -1515,7 +1514,7 @@ namespace SWFReader
 			{
 				bitmaps = new List<SwfBitmapEntry>();
 				SwfBitmapEntry firstentry = new SwfBitmapEntry();
-				firstentry.Image = BitmapToTelvoTia(GenerateWhiteBitmap());
+				firstentry.Image = GenerateWhiteBitmap();
 				firstentry.SeperateTexturePage = false;
 				bitmaps.Add(firstentry);
 
@@ -1542,7 +1541,7 @@ namespace SWFReader
 											(fsd as GradientFillStyleData).tpeindex = bitmaps.Count;
 											System.Drawing.Bitmap gradientmap = (fsd as GradientFillStyleData).GetGradientBitmap();
 											SwfBitmapEntry gradiententry = new SwfBitmapEntry();
-											gradiententry.Image = BitmapToTelvoTia(gradientmap);
+											gradiententry.Image = gradientmap;
 											bitmaps.Add(gradiententry);
 										}
 									}
@@ -1554,7 +1553,7 @@ namespace SWFReader
 								bitmap.tpeindex = bitmaps.Count;
 								System.Drawing.Bitmap decodedmap = bitmap.GetDecodedBitmap(JPEGtables);
 								SwfBitmapEntry bitmapentry = new SwfBitmapEntry();
-								bitmapentry.Image = BitmapToTelvoTia(decodedmap);
+								bitmapentry.Image = decodedmap;
 								bitmaps.Add(bitmapentry);
 								break;
 

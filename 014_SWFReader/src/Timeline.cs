@@ -358,7 +358,7 @@ namespace SWFReader
 			for (int i = 0; i < dl.Entries.Count; i++)
 			{
 				DLEntry entry = dl.Entries[i];
-				if (entry.Tag == eDLTag.ePlaceObject)
+				if (entry.Tag == eDLTag.ePlace)
 				{
 					// Id 0 entries place no character and are skipped.
 					if (entry.Id == 0)

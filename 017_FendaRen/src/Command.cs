@@ -7,6 +7,7 @@ namespace FendaRen {
 		public enum eSelectionStyle {
 			None = 0,
 			ExtendCurrentSelection,
+			NewSelection = None,
 		}
 
 		[Flags]

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using FendaRen.Commands;
-using SolbeTec.Core.CoreOS;
-using SolbeTec.Core.CoreOS.Input;
+using Core.CoreOS;
+using Core.CoreOS.Input;
 
 namespace FendaRen
 {

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-using SolbeTec.Core.CoreOS;
-using SolbeTec.Core.CoreOS.Input;
+using Core.CoreOS;
+using Core.CoreOS.Input;
 using SolbeTec.Core.Utils;
 
 using FendaRen.Commands;

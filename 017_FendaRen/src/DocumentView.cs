@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Clipboard;
+using ClipBuffer = FendaRen.Clipboard.ClipBuffer;
 using SolbeTec.Core.Utils;
 using FendaRen.CodeFolding;
 using FendaRen.Commands;

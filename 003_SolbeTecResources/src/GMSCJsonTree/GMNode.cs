@@ -11,10 +11,13 @@ public abstract class GMNode
 {
 	public GMRecord Record => this as GMRecord ?? throw new InvalidCastException($"JSON node is {GetType().Name}, not a record.");
 	public GMArray Array => this as GMArray ?? throw new InvalidCastException($"JSON node is {GetType().Name}, not an array.");
-	public string String => (this as GMString)?.Value ?? throw new InvalidCastException($"JSON node is {GetType().Name}, not a string.");
+	public GMString String => this as GMString ?? throw new InvalidCastException($"JSON node is {GetType().Name}, not a string.");
 	public double Number => (this as GMNumber)?.Value ?? throw new InvalidCastException($"JSON node is {GetType().Name}, not a number.");
 	public bool Bool => (this as GMBool)?.Value ?? throw new InvalidCastException($"JSON node is {GetType().Name}, not a bool.");
 	public bool IsNull => this is GMNull;
+
+	/// <summary>True when the node is a string equal to the text.</summary>
+	public bool StringIs(string text) => this is GMString s && s.Value == text;
 
 	public abstract GMNode DeepCopy();
 
@@ -70,6 +73,9 @@ public sealed class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 
 	readonly List<Field> mFields = new();
 
+	/// <summary>Path of the file the record was read from (null for a record built in code).</summary>
+	public string ContainedInFile { get; set; }
+
 	/// <summary>A new empty record, to chain Add calls on.</summary>
 	public static GMRecord Of => new GMRecord();
 
@@ -87,6 +93,19 @@ public sealed class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 		mFields.Add(new Field(name, node ?? new GMNull()));
 		return this;
 	}
+
+	/// <summary>Adds a field holding null.</summary>
+	public GMRecord Add(string name) => Add(name, GMNull.Instance);
+
+	/// <summary>A record of the given fields, in order.</summary>
+	public static GMRecord From(IEnumerable<Field> fields)
+	{
+		var r = new GMRecord();
+		foreach (var f in fields) r.Add(f.Name, f.Node);
+		return r;
+	}
+
+	public Field FieldAtIndex(int index) => mFields[index];
 
 	/// <summary>Removes a field that must be present.</summary>
 	public GMRecord Remove(string name)
@@ -157,7 +176,7 @@ public sealed class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 
 	public override GMNode DeepCopy()
 	{
-		var r = new GMRecord();
+		var r = new GMRecord { ContainedInFile = ContainedInFile };
 		foreach (var f in mFields) r.mFields.Add(new Field(f.Name, f.Node.DeepCopy()));
 		return r;
 	}
@@ -196,6 +215,7 @@ public sealed class GMArray : GMNode, IEnumerable<GMNode>
 
 	public IReadOnlyList<GMNode> Elements => mElements;
 	public int Count => mElements.Count;
+	public int Length => mElements.Count;
 	public GMNode this[int i] => mElements[i];
 
 	public GMArray Add(GMNode node) { mElements.Add(node); return this; }

@@ -6,7 +6,7 @@ using SolbeTec.Resources.Json;
 using SolbeTec.Resources.Json.FastSerialisation;
 using SolbeTec.Resources.Prefabs.ModificationProvider;
 using SolbeTec.Resources.Prefabs.ModificationProvider.Prefabs;
-using static IxveVoCore.Resources.CreationTimePrefabLookup;
+
 
 namespace SolbeTec.Resources.YYPSerialiser;
 

@@ -1,5 +1,5 @@
 using SolbeTec.Resources.Prefabs;
-using static IxveVoCore.Resources.CreationTimePrefabLookup;
+
 
 namespace SolbeTec.Resources.YYPSerialiser;
 

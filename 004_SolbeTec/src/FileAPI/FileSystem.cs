@@ -739,8 +739,8 @@ namespace SolbeTec.FileAPI
         /// </summary>
         public static IFileRequest CreateDirectory(
             string _path,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror)
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null)
         {
             if (ms_FileSystem == null)
                 return null;
@@ -752,8 +752,8 @@ namespace SolbeTec.FileAPI
 
         public static IFileRequest DirectoryExists(
             string _path,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror)
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null)
         {
             if (ms_FileSystem == null)
                 return null;
@@ -765,8 +765,8 @@ namespace SolbeTec.FileAPI
 
         public static IFileRequest FileExists(
             string _path,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror)
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null)
         {
             if (ms_FileSystem == null)
                 return null;
@@ -1005,10 +1005,10 @@ namespace SolbeTec.FileAPI
         public static IFileRequest CopyDirectory(
             string _srcdir,
             string _destdir,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror,
-            int _priority,
-            System.Object _userData
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null,
+            int _priority = PRIORITY_NORMAL,
+            System.Object _userData = null
         )
         {
             if (ms_FileSystem == null)
@@ -1028,10 +1028,10 @@ namespace SolbeTec.FileAPI
         public static IFileRequest MoveFile(
             string _srcfile,
             string _destfile,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror,
-            int _priority,
-            System.Object _userData
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null,
+            int _priority = PRIORITY_NORMAL,
+            System.Object _userData = null
         )
         {
             if (ms_FileSystem == null)
@@ -1051,10 +1051,10 @@ namespace SolbeTec.FileAPI
         public static IFileRequest MoveDirectory(
             string _srcdir,
             string _destdir,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror,
-            int _priority,
-            System.Object _userData
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null,
+            int _priority = PRIORITY_NORMAL,
+            System.Object _userData = null
         )
         {
             if (ms_FileSystem == null)
@@ -1076,10 +1076,10 @@ namespace SolbeTec.FileAPI
         /// </summary>
         public static IFileRequest DeleteFile(
             string _srcfile,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror,
-            int _priority,
-            System.Object _userData
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null,
+            int _priority = PRIORITY_NORMAL,
+            System.Object _userData = null
         )
         {
             if (ms_FileSystem == null)
@@ -1098,10 +1098,10 @@ namespace SolbeTec.FileAPI
         /// </summary>
         public static IFileRequest DeleteDirectory(
             string _srcdir,
-            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror,
-            int _priority,
-            System.Object _userData
+            global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete = null,
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null,
+            int _priority = PRIORITY_NORMAL,
+            System.Object _userData = null
         )
         {
             if (ms_FileSystem == null)

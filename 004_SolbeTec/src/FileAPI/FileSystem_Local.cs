@@ -1907,7 +1907,7 @@ namespace SolbeTec.FileAPI
                                 // undone and the unmapped path is returned as a success, so
                                 // callers still get a working path.
                                 var folderTest = PermissionChecker.CheckFolder(mappedPath + "_RW", out permCheckPath);
-                                if (folderTest != PermissionChecker.eFolderCheckError.NONE)
+                                if (folderTest != PermissionChecker.eFolderCheckError.NoError)
                                 {
                                     Log.WriteLine(eLog.Default, "Error: Can't write to mapped path \"{0}\"  -  {1}, error {2}", mappedPath, _pathToMap, folderTest.ToString());
                                     UnmapPath(mappedPath);

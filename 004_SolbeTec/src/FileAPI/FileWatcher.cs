@@ -192,9 +192,9 @@ namespace SolbeTec.FileAPI
 				}
 
 				// Restore the update rate
-				if (FolderWatcher.SleepTimerMS != _tickRate)
+				if (FileSystemFolderWatcher.SleepTimerMS != _tickRate)
 				{
-					FolderWatcher.SleepTimerMS = _tickRate;
+					FileSystemFolderWatcher.SleepTimerMS = _tickRate;
 				}
 			}
 		}
@@ -1068,7 +1068,7 @@ namespace SolbeTec.FileAPI
 			IFolderWatcher watcher = null;
 			try
 			{
-				watcher = new FolderWatcher();
+				watcher = new FileSystemFolderWatcher();
 				// Recursive watch over all names, covering file names, directory names and
 				// last-write changes.
 				watcher.Initialise(_directory, "*.*", NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite, true);

@@ -5,8 +5,6 @@ using System.Text;
 using Core.CoreOS.FileAPI;
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
-using SolbeTec.ProjectAPI;
-using SolbeTec.CoreAPI;
 using SolbeTec.FileAPI;
 using SolbeTec.Core.Utils.SourceControl;
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 using GMAssetCompiler;
-using ns25;
+using Nintendo3DSAndUapTargets;
 using SolbeTec;
 using SolbeTec.Library;
 using SolbeTec.Resources;

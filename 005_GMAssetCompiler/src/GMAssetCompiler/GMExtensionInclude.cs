@@ -5,7 +5,7 @@ using System.Xml;
 using System.Collections;
 using App.Compiler.Rewriting;
 using App.Ini.Model;
-using ns25;
+using Nintendo3DSAndUapTargets;
 using SolbeTec.Resources;
 
 namespace GMAssetCompiler

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Drawing;
-using ns25;
+using Nintendo3DSAndUapTargets;
 
 namespace GMAssetCompiler
 {

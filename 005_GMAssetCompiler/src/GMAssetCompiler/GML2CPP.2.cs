@@ -7,7 +7,6 @@ using CurveHandles;
 using Bindings;
 using MemberDefinitions;
 using App.Json;
-using ns10;
 
 
 namespace GMAssetCompiler

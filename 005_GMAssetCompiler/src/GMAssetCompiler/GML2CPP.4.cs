@@ -10,7 +10,6 @@ using Compiler.Core;
 using CurveHandles;
 using FileTransfer;
 using Lookup;
-using ns10;
 
 namespace GMAssetCompiler
 {

@@ -7,13 +7,11 @@ using Compiler.Core;
 using CurveHandles;
 using App.Ini;
 using MemberDefinitions;
-using ns25;
-using ns10;
+using Nintendo3DSAndUapTargets;
 using FileTransfer;
 using App.Ini.Model;
 using App.Json;
 using Lookup;
-using ns24;
 using App.ProjectFiles;
 
 namespace GMAssetCompiler

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Collections;
 using SolbeTec.Resources;
-using ns25;
+using Nintendo3DSAndUapTargets;
 using System.Globalization;
 
 namespace GMAssetCompiler

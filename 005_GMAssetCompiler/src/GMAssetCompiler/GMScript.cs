@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using ns25;
+using Nintendo3DSAndUapTargets;
 using App.Json;
 using SolbeTec.Resources;
 

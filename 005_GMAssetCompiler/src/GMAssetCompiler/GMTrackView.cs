@@ -101,7 +101,7 @@ namespace GMAssetCompiler
 		internal string GetEventFilename(GMAssets _a, GMEvent _evnt)
 		{
 			string text = Path.Combine(_a.CorrectFileSlashes(SourceFileName), ResourceTreePath);
-			string str = (Program.DefaultCodeKind == Program.CodeKinds.GML) ? ".gml" : ".js";
+			string str = (Program.DefaultCodeKind == eScriptKind.GML) ? ".gml" : ".js";
 			text = Path.Combine(text, Name);
 			// Non-Zeus projects use the "gml_Timeline_{moment}_{name}" form instead.
 			text = ((!Program.ZeusProject) ? Path.Combine(text, "gml_Timeline_" + _evnt.EventNum + "_" + Name + str) : Path.Combine(text, "moment_" + _evnt.EventNum + str));

@@ -7,7 +7,7 @@ using App.Tree;
 using Bindings;
 using Chunks;
 using FileTransfer;
-using ns25;
+using Nintendo3DSAndUapTargets;
 
 namespace GMAssetCompiler
 {

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using ns9;
 using Ionic.Zip;
 using GMAssetCompiler.Output;
 using FileTransfer;
-using ns0;
-using ns25;
+using Nintendo3DSAndUapTargets;
 
 namespace GMAssetCompiler
 {

@@ -8,7 +8,6 @@ using App.Compiler.Options;
 using App.Json;
 using CurveHandles;
 using Naming;
-using ns24;
 
 namespace GMAssetCompiler
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using ns25;
+using Nintendo3DSAndUapTargets;
 using Naming;
 
 namespace GMAssetCompiler

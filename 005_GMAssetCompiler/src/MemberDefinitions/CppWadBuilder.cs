@@ -257,7 +257,7 @@ namespace MemberDefinitions
 							// The prefix and its separator are stripped to form the entry path.
 							string relFileName = tempFile.SourceFileName.Substring(Program.OutputDir.Length + 1);
 
-							if (tempFile.Type == FileTransferItem.eType.File)
+							if (tempFile.Type == AssetKind.File)
 							{
 								// Only plain files get lower-case names with underscores for
 								// spaces. Other item types keep their names as they are.

@@ -18,6 +18,7 @@ namespace SWFReader
                 bi = value;
             }
         }
+        public eDictionaryItemType type { get { return ItemType; } set { ItemType = value; } } // 014_SWFReader's name for ItemType
 
         public int Id
         {

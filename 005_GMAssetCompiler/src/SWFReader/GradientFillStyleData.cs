@@ -274,7 +274,7 @@ namespace SWFReader
 			return r | (g << 8) | (b << 16) | (a << 24);
 		}
 
-		public unsafe Bitmap GetGradientBitmap()
+		public unsafe System.Drawing.Bitmap GetGradientBitmap()
 		{
 			int gradWidth, gradHeight;
 
@@ -285,7 +285,7 @@ namespace SWFReader
 
 				#region LINEAR
 
-				Bitmap linearGradient = new Bitmap(GRAD_LINEAR_WIDTH, GRAD_LINEAR_HEIGHT, PixelFormat.Format32bppArgb);
+				System.Drawing.Bitmap linearGradient = new System.Drawing.Bitmap(GRAD_LINEAR_WIDTH, GRAD_LINEAR_HEIGHT, PixelFormat.Format32bppArgb);
 				BitmapData linearBitmapData = linearGradient.LockBits(new Rectangle(0, 0, GRAD_LINEAR_WIDTH, GRAD_LINEAR_HEIGHT), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 				uint* linearData = (uint*)linearBitmapData.Scan0.ToPointer();
 
@@ -311,7 +311,7 @@ namespace SWFReader
 
 				#region RADIAL
 
-				Bitmap radialGradient = new Bitmap(GRAD_RADIAL_WIDTH, GRAD_RADIAL_HEIGHT, PixelFormat.Format32bppArgb);
+				System.Drawing.Bitmap radialGradient = new System.Drawing.Bitmap(GRAD_RADIAL_WIDTH, GRAD_RADIAL_HEIGHT, PixelFormat.Format32bppArgb);
 				BitmapData radialData = radialGradient.LockBits(new Rectangle(0, 0, GRAD_RADIAL_WIDTH, GRAD_RADIAL_HEIGHT), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 				uint* radialPixels = (uint*)radialData.Scan0.ToPointer();
 

@@ -57,10 +57,10 @@ namespace SWFReader
 	// One of our texture page Bitmaps
 	public sealed class SwfBitmapEntry
 	{
-		private Bitmap m_BitmapEntry;
+		private System.Drawing.Bitmap m_BitmapEntry;
 		private bool m_bIsSeperatePage;
 	
-		public Bitmap Image
+		public System.Drawing.Bitmap Image
 		{
 			get { return m_BitmapEntry; }
 			set { m_BitmapEntry = value; }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace SWFReader
 {
+#if !SWFREADER_OWN_TRIANGULATOR // 014_SWFReader builds its own (fuller) TriangulatorSnapshot and Triangulator, and only Vec2 from here
 	/// <summary>
 	/// Records one emitted triangle together with the contour indices that remained at that moment.
 	/// </summary>
@@ -329,6 +330,7 @@ namespace SWFReader
 			return true;
 		}
 	}
+#endif
 	public sealed class Vec2
 	{
 		private int x;

@@ -1,5 +1,4 @@
 using SharpFont;
-using SharpFont.PostScript;
 using System.Reflection.Emit;
 
 namespace Graphics

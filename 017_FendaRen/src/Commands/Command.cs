@@ -42,7 +42,7 @@ namespace FendaRen.Commands
 		}
 
 		//---------------------------------------------------------
-		public Command( eCommand _cmd, object _args )
+		public Command( eCommand _cmd, object _args = null )
 		{
 			Type = _cmd;
 			Args = _args;

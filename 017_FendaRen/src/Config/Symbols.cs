@@ -4,6 +4,7 @@ namespace FendaRen.Config {
 	/// the negative values are markers.
 	/// </summary>
 	public enum eColourType {
+		Invalid							= -3,
 		Unknown							= -2,
 		None							= -1,
 
@@ -38,13 +39,16 @@ namespace FendaRen.Config {
 		FoldedRegion					,
 		FoldedRegionTag					,
 
-		NumTypes
+		NumTypes						,
+		AtString						= DoubleQuotedString,
+		AtSingleQuotedString			= SingleQuotedString
 	}
 
 	/// <summary>
 	/// eMaxTypes counts the symbol kinds and has to stay last.
 	/// </summary>
 	public enum eSymbolType {
+		eInvalid = -1,
 		eNone = 0,
 		eEnumEntry,
 		eGlobal,

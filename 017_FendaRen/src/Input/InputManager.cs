@@ -4,7 +4,6 @@ using System.Text;
 using Core.CoreOS.Input;
 using FendaRen.Commands;
 using FendaRen.Text;
-using FendaRen.Properties;
 
 using SolbeTec.Core;
 using SolbeTec.Core.Utils;
@@ -257,16 +256,16 @@ namespace FendaRen.Input
 
             // Order is fixed as Command, CTRL, ALT, SHIFT, then the key; keymap strings must
             // follow the same order, for example "CTRL+SHIFT+A".
-            if (_modifiers.HasFlag(KeyModifiers.Command))
+            if ((_modifiers & KeyModifiers.Command) != 0)
                 sb.Append("Command+");
 
-            if (_modifiers.HasFlag(KeyModifiers.Ctrl))
+            if ((_modifiers & KeyModifiers.Control) != 0)
                 sb.Append("CTRL+");
 
-            if (_modifiers.HasFlag(KeyModifiers.Alt))
+            if ((_modifiers & KeyModifiers.Alt) != 0)
                 sb.Append("ALT+");
 
-            if (_modifiers.HasFlag(KeyModifiers.Shift))
+            if ((_modifiers & KeyModifiers.Shift) != 0)
                 sb.Append("SHIFT+");
 
             sb.Append(_key);

@@ -126,13 +126,17 @@ namespace SolbeTec.Inspector
         }
 
         /////////////////////////////////////////
-        public InspectableAttribute(string _localisedname, string _localiseddescription = null,
-                                          [CallerLineNumber] int _order = 0)
+        public InspectableAttribute(string _localisedname = null, string _localiseddescription = null,
+                                          [CallerLineNumber] int _order = 0, int order = int.MaxValue, string customLayout = null,
+                                          string fieldName = null, string category = NO_CATEGORY, string localisedDescription = null,
+                                          bool separator = false, int[] enumOrder = null, string categoryIconStyle = null, string fieldIconStyle = null, string enumHelpKey = null)
         {
             LocalisedName = _localisedname;
-            LocalisedDescription = _localiseddescription;
-            Category = NO_CATEGORY;
-            Order = _order;
+            LocalisedDescription = localisedDescription ?? _localiseddescription;
+            Category = category;
+            Order = order != int.MaxValue ? order : _order;
+            CustomLayout = customLayout; FieldName = fieldName; Separator = separator; EnumOrder = enumOrder;
+            CategoryIconStyle = categoryIconStyle; FieldIconStyle = fieldIconStyle; EnumHelpKey = enumHelpKey;
         }
 
         /////////////////////////////////////////

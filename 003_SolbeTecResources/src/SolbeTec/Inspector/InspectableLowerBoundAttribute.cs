@@ -12,6 +12,13 @@ public class InspectableLowerBoundAttribute : InspectableAttribute
         this.LowerBound = float.MinValue;
     }
 
+    public InspectableLowerBoundAttribute(string localisedName = null, float lowerbound = float.MinValue, int order = int.MaxValue, string customLayout = null,
+        string fieldName = null, string category = NO_CATEGORY, string localisedDescription = null, string fieldIconStyle = null)
+        : base(localisedName, null, 0, order, customLayout, fieldName, category, localisedDescription, fieldIconStyle: fieldIconStyle)
+    {
+        this.LowerBound = lowerbound;
+    }
+
     /////////////////////////////////////////
     public InspectableLowerBoundAttribute(InspectableLowerBoundAttribute _attrib) : base(_attrib)
     {

@@ -45,6 +45,16 @@ public class InspectableRangeAttribute : InspectableAttribute
         this.AutoGenerateName = false;
     }
 
+    public InspectableRangeAttribute(string _localisedname, float _min, float _max, bool _slider, eInspectorRangeType _dataType) : this()
+    {
+        LocalisedName = _localisedname; MinRange = _min; MaxRange = _max; Slider = _slider; DataType = _dataType;
+    }
+
+    public InspectableRangeAttribute(string _localisedname, string _category, float _min, float _max) : this()
+    {
+        LocalisedName = _localisedname; Category = _category; MinRange = _min; MaxRange = _max;
+    }
+
     /////////////////////////////////////////
     public InspectableRangeAttribute(InspectableRangeAttribute _attrib) : base(_attrib)
     {

@@ -8,4 +8,5 @@ public enum eInspectorRangeType
     /// </summary>
     Int,
     Float,
+    Integer = Int,
 }

@@ -11,7 +11,6 @@ using GMSCJsonTree;
 using SolbeTec.Resources.Prefabs;
 using SolbeTec.Resources.YYPSerialiser.ExceptionTypes;
 using static System.IO.Path;
-using Version = GMSCJsonLibrary.Version;
 
 namespace SolbeTec.Resources.YYPSerialiser.Dynamic;
 

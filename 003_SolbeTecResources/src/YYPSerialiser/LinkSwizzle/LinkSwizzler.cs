@@ -5,7 +5,6 @@ using SolbeTec.Resources.Prefabs;
 using SolbeTec.Resources.YYPSerialiser.Editing;
 using SolbeTec.Resources.YYPSerialiser.Dynamic;
 using SolbeTec.Resources.YYPSerialiser.Merging;
-using Ut = SolbeTec.Resources.SharedUtilities.DotNetUtilities;
 
 namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
 {

@@ -9,7 +9,7 @@ namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
         /// Builds one line per distinct link in the user's project files, skipping library files.
         /// The lines are sorted so the output stays stable between runs.
         /// </summary>
-        public static (SerialiserFileId ReferrerFile,string Line)[] GetSwizzleFileLinesFromGame(string yypPath, Resources.Prefabs.PrefabCentralPaths prefabCentralPaths)
+        public static (SerialiserFileId ReferrerFile,string Line)[] GetSwizzleFileLinesFromGame(string yypPath, SolbeTec.Resources.Prefabs.PrefabCentralPaths prefabCentralPaths)
         {
             var harvestResult = HarvestObjectsAndReferences.HarvestFiles(yypPath, prefabCentralPaths, null, true);
 

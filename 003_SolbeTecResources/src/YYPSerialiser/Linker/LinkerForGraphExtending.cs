@@ -64,7 +64,7 @@ namespace SolbeTec.Resources.YYPSerialiser.Linker
             throw new Exception($"Failed to find prefab library '{link}'{xtra}.");
         }
 
-        public override ResourceBase LookupResourceBase(SerialiserFileId referrerFileId, FastSerialisation.ResourceSymbolicLink resourceSymbolicLink)
+        public override ResourceBase TryLookupResourceBase(SerialiserFileId referrerFileId, FastSerialisation.ResourceSymbolicLink resourceSymbolicLink)
         {
             string? thisLink;
             GMProject? tryProject;

@@ -346,7 +346,7 @@ namespace SolbeTec.Core.Utils
 			json = jsonBase;
 
 			// URL encode.
-			var urlEncodedPair = RaltaRen.UrlEncode(Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonBase)));
+			var urlEncodedPair = WebUtility.UrlEncode(Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonBase)));
 
 			return urlEncodedPair;
 		}

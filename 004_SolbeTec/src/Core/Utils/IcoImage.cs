@@ -64,7 +64,7 @@ namespace SolbeTec.Core.Utils
 				// depth.
 				this.pixelData = new byte[this.height * this.width * 4];
 
-				if (this.icHeader.biCompression != Compression.RGB) {
+				if (this.icHeader.biCompression != Compression.BI_RGB) {
 					Console.WriteLine ("Unsupported .ico compression type: {0}", this.icHeader.biCompression);
 					for (int i = 0; i < this.pixelData.Length; i++) {
 						this.pixelData [i] = 0;

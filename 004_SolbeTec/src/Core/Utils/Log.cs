@@ -338,7 +338,7 @@ namespace SolbeTec.Core.Utils
                     if(!fileExisted)
                     {
                         // Permissions are widened only when this write created the file.
-                        FileAPI.FileSystem.GrantEveryoneAccess(LogFile);
+                        SolbeTec.FileAPI.FileSystem.GrantEveryoneAccess(LogFile);
                     }
                     break; // Write succeeded, so no need to loop round
                 }

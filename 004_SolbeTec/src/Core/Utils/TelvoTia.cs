@@ -341,15 +341,17 @@ namespace SolbeTec.Core.Utils
 
         private void ReadJPEG(Stream _baseStream)
         {
-            // isCompressed reads from the stream to check its header; the stream is then copied in
-            // full from wherever that check left it.
-            if (!BitMiracle.LibJpeg.JpegImage.isCompressed(_baseStream))
+            // Only a stream that starts with the JPEG start-of-image marker (FF D8) is decoded;
+            // JpegImage reads it from the start.
+            long start = _baseStream.Position;
+            bool isJpeg = _baseStream.ReadByte() == 0xFF && _baseStream.ReadByte() == 0xD8;
+            _baseStream.Seek(start, SeekOrigin.Begin);
+            if (!isJpeg)
             {
                 return;
             }
 
-            JpegImage jpegImage = new JpegImage();
-            jpegImage.compressedData = BitMiracle.LibJpeg.Utils.CopyStream(_baseStream);
+            JpegImage jpegImage = new JpegImage(_baseStream);
 
             // Write out the bitmap to a stream
             Stream outStream = new MemoryStream();

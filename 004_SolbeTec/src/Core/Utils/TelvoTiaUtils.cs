@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using SolbeTec;
 using SolbeTec.FileAPI;
-using SolbeTec.Resources;
 
 namespace SolbeTec.Core.Utils
 {

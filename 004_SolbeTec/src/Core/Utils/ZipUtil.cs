@@ -1,15 +1,13 @@
 using Core.CoreOS;
 using Core.CoreOS.System;
 using Core.CoreOS.FileAPI;
-using Core.CoreOS.ProcessAPI;
 using SolbeTec.FileAPI;
-using SharpCompress.Archive;
-using SharpCompress.Archive.SevenZip;
-using SharpCompress.Archive.Zip;
+using SharpCompress.Archives;
+using SharpCompress.Archives.SevenZip;
+using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
-using SharpCompress.Reader;
-using SharpCompress.Reader.Zip;
-using SharpCompress.Writer.Zip;
+using SharpCompress.Readers;
+using SharpCompress.Writers;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -249,7 +247,7 @@ namespace SolbeTec.Core.Utils
             List<string> fileList = new List<string>();
             try
             {
-                SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, Options.LookForHeader);  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
+                SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, new ReaderOptions { LookForHeader = true });  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
 
                 // get file names
                 int entryCount = archive.Entries.Count;
@@ -277,7 +275,7 @@ namespace SolbeTec.Core.Utils
             bool bSuccess = false;
             try
             {
-                SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, Options.LookForHeader);  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
+                SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, new ReaderOptions { LookForHeader = true });  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
 
                 int entryCount = archive.Entries.Count;
                 // Every entry is checked before anything is written, so one bad key anywhere
@@ -299,15 +297,16 @@ namespace SolbeTec.Core.Utils
                     mappedPath = _extractDir;
                 }
 
+                Directory.CreateDirectory(mappedPath);
                 using (Stream stream = File.OpenRead(_archiveFullName))
-                using (ArchiveFactory.Open(stream, Options.KeepStreamsOpen))
+                using (ArchiveFactory.Open(stream, new ReaderOptions { LeaveStreamOpen = true }))
                 using (IReader reader = archive.ExtractAllEntries())
                 {
                     while (reader.MoveToNextEntry())
                     {
                         if (!reader.Entry.IsDirectory)
                         {
-                            reader.WriteEntryToDirectory(mappedPath, ExtractOptions.ExtractFullPath | ExtractOptions.Overwrite);
+                            reader.WriteEntryToDirectory(mappedPath, new ExtractionOptions { ExtractFullPath = true, Overwrite = true });
                             currentEntry++;
                             // Only files advance the count. With 8 entries, the third file gives
                             // 300 / 8 = 37.5, which the cast truncates to 37.
@@ -357,7 +356,7 @@ namespace SolbeTec.Core.Utils
             bool bSuccess = false;
             try
             {
-                using (ZipArchive archive = ZipArchive.Open(_archiveFullName, Options.LookForHeader, _password))
+                using (ZipArchive archive = ZipArchive.Open(_archiveFullName, new ReaderOptions { LookForHeader = true, Password = _password }))
                 {
                     // get total entries count
                     int entryCount = archive.Entries.Count;
@@ -383,7 +382,9 @@ namespace SolbeTec.Core.Utils
                             _progressCallback((int)percentDone);
                         };
                     }
-                    archive.WriteToDirectory(_extractDir, ExtractOptions.ExtractFullPath | ExtractOptions.Overwrite);
+                    // The served SharpCompress no longer creates the target folder itself.
+                    Directory.CreateDirectory(_extractDir);
+                    archive.WriteToDirectory(_extractDir, new ExtractionOptions { ExtractFullPath = true, Overwrite = true });
                 }
                 bSuccess = true;
             }
@@ -680,7 +681,7 @@ namespace SolbeTec.Core.Utils
 
             // create empty archive file
             using (var archive = ZipArchive.Create())
-                archive.SaveTo(_archiveName, CompressionType.Deflate);
+                archive.SaveTo(_archiveName, new WriterOptions(CompressionType.Deflate));
 
             int progress = 0;
             string tempFullName = _GetTempFileFullname();
@@ -688,7 +689,7 @@ namespace SolbeTec.Core.Utils
             {
                 long totalSize = 0;
 
-                using (var archive = ZipArchive.Open(_archiveName, (string)null))
+                using (var archive = ZipArchive.Open(_archiveName))
                 {
                     for (; progress < _fileEntries.Count; ++progress)
                     {
@@ -709,7 +710,7 @@ namespace SolbeTec.Core.Utils
 
                         totalSize += ms.Length;
                     }
-                    archive.SaveTo(tempFullName, CompressionType.Deflate);
+                    archive.SaveTo(tempFullName, new WriterOptions(CompressionType.Deflate));
                     if (_onprogress != null)
                         _onprogress((float)progress / _fileEntries.Count);
                 }

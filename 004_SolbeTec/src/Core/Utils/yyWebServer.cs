@@ -8,7 +8,8 @@ using System.Linq;
 using System.Text;
 
 using SharpCompress.Common;
-using SharpCompress.Archive;
+using SharpCompress.Archives;
+using GMWebServer;
  
 namespace SolbeTec.Core.Utils
 {

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using CurveHandles;
 using App.Ini.Model;
-using ns10;
-using ns24;
 using App.CopyGroups;
 using GMAssetCompiler;
 

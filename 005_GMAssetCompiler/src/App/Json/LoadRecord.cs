@@ -1,6 +1,5 @@
 using System;
 using GMAssetCompiler;
-using ns10;
 using Bindings;
 
 namespace App.Json

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Xml;
 using GMAssetCompiler;
-using ns25;
+using Nintendo3DSAndUapTargets;
 
 namespace App.Tree
 {

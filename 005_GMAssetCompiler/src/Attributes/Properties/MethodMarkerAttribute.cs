@@ -1,5 +1,4 @@
 using System;
-using ns7;
 
 namespace Attributes.Properties
 {

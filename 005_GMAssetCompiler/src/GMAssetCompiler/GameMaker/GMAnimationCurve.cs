@@ -5,7 +5,7 @@ using System.Linq;
 using App.ProjectFiles;
 using Compiler.Core;
 using CurveHandles;
-using ns25;
+using Nintendo3DSAndUapTargets;
 using SolbeTec.Resources;
 
 namespace GMAssetCompiler.GameMaker

@@ -13,6 +13,11 @@ namespace SolbeTec.Core.Utils.FileAPI
         private FileSystemWatcher Watcher { get; set; }
 
         /// <summary>
+        /// The watchers' tick rate as FileWatcher sets it; the OS raises the events, so nothing polls at it.
+        /// </summary>
+        public static int SleepTimerMS { get; set; }
+
+        /// <summary>
         /// Occurs when a file or directory in the specified <see cref="Path"/> is created.
         /// </summary>
         public event FileSystemEventHandler Created;

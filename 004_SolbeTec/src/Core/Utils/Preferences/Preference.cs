@@ -127,7 +127,7 @@ namespace SolbeTec.Core.Utils.Preferences
 		/// An inherited setting stores no value of its own, so later reads fall through to the
 		/// shared model until something is added.
 		/// </summary>
-		internal Preference(string _name, string _inherited_from, object _value, ePrefZone _priority, Prefs _attributes)
+		internal Preference(string _name, string _inherited_from, object _value, ePrefZone _priority, Prefs _attributes = null)
         {
             ReturnType = null;
 			m_Queue = new PriorityQueue<int, object>();

@@ -1257,7 +1257,7 @@ namespace SolbeTec.Core.Utils.Preferences
 						// Values marked for encryption are stored as strings and decrypted with
 						// the salt given to InitialiseUser. That means InitialiseUser must run
 						// before such classes are read.
-						if (prefs.Encryption != eEncryptionModes.None)
+						if (prefs.Encryption != eEncryptionApproach.None)
 						{
 							pref_value = EncryptionUtil.Decrypt((string)pref_value, prefs.Encryption, m_encryptionSalt);
 						}

@@ -58,6 +58,7 @@ namespace SolbeTec.Core.Utils
     {
         None         = 0,
         Password     = 1,
+        WindowsSafeString = 2,
     };
 
     public enum ImageFormat
@@ -213,7 +214,10 @@ namespace SolbeTec.Core.Utils
         PluginDev = 1,
         Developer = 2,
         Default = 10,
-        Verbose = 20
+        Verbose = 20,
+        Error = Critical, ERROR = Critical, error = Critical, Warning = Userlevel, USER = Userlevel,
+        Information = Default, Info = Default, MISC = Default, APP = Default,
+        ENTRYPOINT = Developer, Editor = Developer, EDITOR = Developer, eDEBUG = Verbose
     }
 
     public delegate object GenericDelegate(object p, object[] args);
@@ -397,6 +401,8 @@ public enum ePrefType {
 /// </summary>
 public enum ePrefZone {
 	eDefaults    = 0,
+	eDefault     = eDefaults,
+	eSystem      = eDefaults,
 	eOrg         = 10,
 	eMachine     = 20,
 	eCurrent     = 30,

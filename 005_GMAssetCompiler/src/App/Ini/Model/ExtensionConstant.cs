@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using GMAssetCompiler;
-using ns25;
+using Nintendo3DSAndUapTargets;
 using SolbeTec.Resources;
 
 namespace App.Ini.Model
