@@ -187,7 +187,7 @@ namespace SolbeTec.FileAPI
         public static IFileRequest ReadText(
             string _path,
             global::Core.CoreOS.FileAPI.FileOpCompleteCallback _oncomplete,
-            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror)
+            global::Core.CoreOS.FileAPI.FileOpErrorCallback _onerror = null)
         {
             return ReadText(_path, _oncomplete, _onerror, PRIORITY_NORMAL, null, null);
         }

@@ -354,6 +354,7 @@ namespace SolbeTec.FileAPI
         //FileMode.Create is equivalent to requesting that if the file does not exist, use CreateNew; otherwise, use Truncate.If the file already
         //exists but is a hidden file, an UnauthorizedAccessException exception is thrown.
         Create = 2,
+        WRITE = Create,
 
         //Specifies that the operating system should open an existing file.
         //Requires System.Security.Permissions.FileIOPermissionAccess.Read or System.Security.Permissions.FileIOPermissionAccess.Write

@@ -118,6 +118,7 @@ namespace SolbeTec.FileAPI
         /// Closes the batch and starts executing it. After this every queuing method throws. With
         /// _block set, the call spins on the in-flight requests until the list is empty.
         /// </summary>
+        public void End() { End(false); }
         public void End(bool _block)
         {
             // Must be set before processing, because Completed only turns true once m_ended is

@@ -21,6 +21,7 @@ namespace SolbeTec.Core.Utils.SourceControl
             Clean = 0,
             Dirty = 1,
             NotReady = 2,
+            Unknown = NotReady, Modified = Dirty, UnModified = Clean,
         };
 
         private static ISourceControl ms_SCM = null;

@@ -44,6 +44,7 @@ namespace SolbeTec.Core.Utils
     {
         None = 0x0,
         Output = 0x1,
+        Information = Output,
         SearchResults = 0x2,
         SourceControl = 0x4,
         AssetCompiler = 0x8
@@ -392,6 +393,7 @@ public enum ePrefType {
 	text_multiline_loc = 70,
 	text_multiline_standalone = 71,
 
+	STRING_PATH = text_path, String = text_string, SourceControlGitMergeToolPath = text_path, MIXED_COMBO_LIST = user_start + 1, SourceControlGitMergeToolOptions = MIXED_COMBO_LIST,
 	// Start for plugin written or maintained user preferences.
 	user_start       = 1000
 };

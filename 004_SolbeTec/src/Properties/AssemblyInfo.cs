@@ -1,0 +1,6 @@
+using System.Runtime.CompilerServices;
+
+// Host-side Initialise/Tick/Quit members are internal; the example host and the tests start the
+// services as the studio host did.
+[assembly: InternalsVisibleTo("SolbeTec.Example")]
+[assembly: InternalsVisibleTo("SolbeTec.Tests")]
