@@ -397,7 +397,8 @@ namespace SolbeTec.Graphics
 
         public void EndFrame() {
             // Swaps the current desktop's buffers, not necessarily this one's, so this desktop
-            // should be current when EndFrame is called.
+            // should be current when EndFrame is called. What is still batched is drawn first.
+            VertexManager.Flush();
             Renderer.SwapBuffers(DesktopManager.Current.WindowDetails.Renderer, DesktopManager.Current.WindowDetails.Window);
             Scene.PopClipRect(1);
             Scene.ScreenWidth.Pop();

@@ -75,6 +75,7 @@ namespace SolbeTec.Graphics
             // texture.
             VertexFormat.Standard2D_2Texture.Add_Texture_Coordinate();
             VertexFormat.Standard2D_2Texture.End();
+            ShaderManager.Initialise();
             
 
             m_GridBuilder = new PrimitiveBuilder(ePrimType.LineList, null, VertexFormat.Standard2D_NoTexture, MAX_GRID_VERTS, "Scene::DrawGrid");
