@@ -219,7 +219,7 @@ namespace SolbeTec.Resources
         /// Lazy: nothing is checked until the result is enumerated. The paths are listed once when
         /// enumeration starts.
         /// </summary>
-        public static IEnumerable<string> GetDefaultFileSystemStatusReport(ResourceBase resource)
+        public static IEnumerable<string> GetDefaultFileSystemStatusReport(this ResourceBase resource)
         {
             var paths = resource.GetAllFilePaths().ToList();
             foreach (var path in paths)

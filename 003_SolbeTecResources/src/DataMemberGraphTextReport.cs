@@ -34,7 +34,7 @@ namespace SolbeTec.Resources
             DataMemberGraphVisitor.ForEachDataMember(rootObj,
                 preOrderVisitFunc,
                 null,
-                considerFields: true, // seems to have the same effects as ignoreFields: false
+                true, // considerFields; seems to have the same effects as ignoreFields: false
                 considerForCyclesFunc,
                 traceFunc);
 

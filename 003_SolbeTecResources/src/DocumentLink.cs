@@ -3,7 +3,7 @@ using GMSCLibrary;
 
 namespace SolbeTec.Resources
 {
-     public sealed record DocumentLink(ResourceBase Resource, Func<string> getPath, string Name, string NameArguments, bool IsDocumentVisualized, string IconPath = null)
+     public sealed record DocumentLink(ResourceBase Resource, Func<string> getPath, string Name, string NameArguments = null, bool IsDocumentVisualized = false, string IconPath = null)
      {
          /// <summary>
          /// getPath is invoked on every read, not cached.

@@ -520,7 +520,8 @@ namespace SolbeTec.Resources
         Diamond = 3,
         PrecisePerFrame = 4,
         RectangleRotation = 5,
-        SpineMesh = 6
+        SpineMesh = 6,
+        NoCollision = 7
     }
 
     /// <summary>
@@ -594,6 +595,7 @@ namespace SolbeTec.Resources
         SWF = 1,
         Spine = 2,
         Vector = 3,
+        Shape = Vector,
     }
     public enum eFixedPointRounding : int
     {
@@ -711,13 +713,15 @@ namespace SolbeTec.Resources
     /// </summary>
     public enum ResourceState
     {
+        Inactive,
         Created,
         Deserialising,
         Serialising,
         Destroyed,
         Active,
         Undoing,
-        Redoing
+        Redoing,
+        Deleted = Destroyed, Normal = Active
     }
 
     /// <summary>
@@ -728,7 +732,7 @@ namespace SolbeTec.Resources
         Unknown,
         Clean,
         Modified,
-        Conflicted
+        Conflicted, NotInRepo
     }
 
     /// <summary>
@@ -789,6 +793,7 @@ namespace SolbeTec.Resources
         /// </summary>
         None     = -1,
         Normal   = 0,
+        Once     = Normal,
         Loop     = 1,
         PingPong = 2
     }
@@ -912,6 +917,7 @@ namespace SolbeTec.Resources
     {
         Default = 0,
         SplitWords = 1,
+        LineBreak = Default,
     }
 
     public enum eGMConversionMode : int

@@ -32,22 +32,22 @@ namespace SolbeTec.Resources
         /// </summary>
         public static System.Collections.Immutable.ImmutableArray<ResourceBase> FindLocalResources(this GMProject project)
         {
-            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, includeSelf: false, ProjectGraphVisitors.TreeOrder.PreOrder);
+            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, whereRemote: false, ProjectGraphVisitors.TreeOrder.PreOrder);
         }
 
         public static System.Collections.Immutable.ImmutableArray<ResourceBase> FindLocalResources(this GMProject project, ProjectGraphVisitors.TreeOrder treeOrder)
         {
-            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, includeSelf: false, treeOrder);
+            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, whereRemote: false, treeOrder);
         }
 
         public static System.Collections.Immutable.ImmutableArray<ResourceBase> FindRemoteResources(this GMProject project)
         {
-            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, includeSelf: true, ProjectGraphVisitors.TreeOrder.PreOrder);
+            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, whereRemote: true, ProjectGraphVisitors.TreeOrder.PreOrder);
         }
 
         public static System.Collections.Immutable.ImmutableArray<ResourceBase> FindRemoteResources(this GMProject project, ProjectGraphVisitors.TreeOrder treeOrder)
         {
-            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, includeSelf: true, treeOrder);
+            return ProjectGraphVisitors.FindProjectResourceUsages(project, null, whereRemote: true, treeOrder);
         }
 
         ///<summary>

@@ -180,18 +180,18 @@ namespace SolbeTec.Resources
                 {
                     // Folders get a name that is unique among the parent's folders, while other
                     // types get a name that is unique per type across the project.
-                    dupeName = resourceParent.MakeUniqueFolderName( resource.name, isDupe: true );
+                    dupeName = resourceParent.MakeUniqueFolderName( resource.name, _isNewResource: false );
                 }
                 else
                 {
                     dupeName = project.MakeUniqueDuplicateResourceName( resource.name, resource.GetType() );
                 }
 
-                ResourceBase resDuped = resource.DuplicateAs( dupeName, changeResourceId: true, project, isUndoing: false );
+                ResourceBase resDuped = resource.DuplicateAs( dupeName, _project: project );
                 // The duplicate is ignored before its files are written by CopyResourceFiles, for
                 // the same reason as the source.
                 project.Watcher.IgnoreResource( resDuped );
-                if( project.AddResourceToProject( resDuped, resourceParent, raiseThrow: true ) )
+                if( project.AddResourceToProject( resDuped, resourceParent, _throwResourceAdded: true ) )
                 {
                     ProjectFolderAndResName src = ProjectFolderAndResName.Of( resource );
                     ProjectFolderAndResName dst = new ProjectFolderAndResName( project.pathToProjectFolder, dupeName );
@@ -226,7 +226,7 @@ namespace SolbeTec.Resources
                 Runner.RunSequence( res.GhostToFullResourceCommandList(), Runner.StandardTraceAction );
                 // Raised after the command sequence; if a command throws, no change notification
                 // is sent.
-                res.Throw_Change( "ghostStatus", null, raiseThrow: true );
+                res.Throw_Change( "ghostStatus", null, true );
             } );
         }
 

@@ -21,6 +21,9 @@ namespace SolbeTec.Resources {
 			}
 		}
 
+		/// <summary>The same with the path first, as some callers write it.</summary>
+		public static string ResFS_GetPathWithinOriginator(this string resRelPath, ResourceBase thisRes) => thisRes.ResFS_GetPathWithinOriginator(resRelPath);
+
 		public static string ResFS_GetPathWithinOriginator(this ResourceBase thisRes, string resRelPath) {
 			return TryOperationAtChainEnd(thisRes, resRelPath, null, absPath => absPath);
 		}
@@ -171,7 +174,7 @@ namespace SolbeTec.Resources {
 		/// name followed by '.' is renamed, so "spr_a.png" with names "spr_a" and "spr_b" becomes
 		/// "spr_b.png" while "spr_ab.png" is left alone.
 		/// </summary>
-		public static string RenameFileToFollowResourceNameIfNeedBe(string itemRelPath, string resourceNameInGame, string resourceNameInOriginator) {
+		public static string RenameFileToFollowResourceNameIfNeedBe(this string itemRelPath, string resourceNameInGame, string resourceNameInOriginator) {
 			if(resourceNameInGame == resourceNameInOriginator) {
 				return itemRelPath;
 			}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace SolbeTec.Resources
 {
@@ -87,6 +88,17 @@ namespace SolbeTec.Resources
 		public static List<string> GetFileNamesFromFolder(string _path) => onGetFileNamesFromFolder(_path);
 		
 		public static void RequestProjectSave() => onRequestProjectSave();
+
+		/// <summary>Asks the host to save, then tells the caller (the request handler runs synchronously).</summary>
+		public static void RequestProjectSave(Action<bool, Exception> _onDone) { onRequestProjectSave(); _onDone?.Invoke(true, null); }
+
+		/// <summary>The lines of a text file (null when it cannot be read).</summary>
+		public static string[] ReadAllLines(string _path) => ReadTextFile(_path)?.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+
+		public static bool WriteAllLines(string _path, IEnumerable<string> _lines) => WriteTextFile(_path, string.Join("\n", _lines));
+
+		/// <summary>Full paths of the folders directly in a folder.</summary>
+		public static List<string> GetFolderNamesFromFolder(string _path) => new List<string>(Directory.GetDirectories(_path));
 		
 		/// <summary>
 		/// Blank or whitespace components are skipped, so ("a", "", "b") gives "a/b". Trailing

@@ -49,7 +49,7 @@ namespace SolbeTec.Resources
                 throw new Exception("AI Chat file must end with .chat extension.");
             }
 
-            YYPSerialiser.SerialiserSettings settings = new YYPSerialiser.SerialiserSettings(suppressExceptions:true);
+            YYPSerialiser.SerialiserSettings settings = new YYPSerialiser.SerialiserSettings(true, false);
             var chat = YYPSerialiser.Service.LoadAIChatFile(_file, false, settings);
             // Removes the ".chat" suffix (5 characters) to get the stem for the .content file.
             chat.m_chatFilePathWithoutExtension = _file.Substring(0, _file.Length - ChatFileExtension.Length);

@@ -13,7 +13,7 @@ namespace SolbeTec.Resources
     {                        
         public static GMAIChatContent CreateFromFile(string _file)
         {
-            YYPSerialiser.SerialiserSettings settings = new YYPSerialiser.SerialiserSettings(suppressExceptions: true);
+            YYPSerialiser.SerialiserSettings settings = new YYPSerialiser.SerialiserSettings(true, false);
             var chatContent = YYPSerialiser.Service.LoadAIChatContentFile(_file, false, settings);
             return chatContent;
         }

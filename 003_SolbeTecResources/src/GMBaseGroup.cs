@@ -21,7 +21,7 @@ namespace SolbeTec.Resources
 			}
 			set
 			{
-				SetConfigValueAndThrowChange(value, ref mTargets, isTraitConfigValue: false, "targets");
+				SetConfigValueAndThrowChange(value, ref mTargets, false, "targets");
 			}
 		}
 
@@ -39,7 +39,7 @@ namespace SolbeTec.Resources
 			base.PostDeserialise2(_project);
 			if (ProjectInfo.IsLoading)
 			{
-				_project?.AddResourceNameLookup(this, _overwrite: false);
+				_project?.AddResourceNameLookup(this);
 			}
 		}
 	}

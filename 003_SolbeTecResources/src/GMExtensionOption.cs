@@ -34,7 +34,7 @@ namespace SolbeTec.Resources
         public string description { get { return GetValue(mDescription); } set { SetValueAndThrowChange(value, ref mDescription); } }
         private string mDefaultValue = "0";
         [DataMember]
-        public string defaultValue { get { return GetValue(mDefaultValue); } set { SetValueAndThrowChange(value, ref mDefaultValue); Throw_Change(nameof(value), allowAsync: true); } }
+        public string defaultValue { get { return GetValue(mDefaultValue); } set { SetValueAndThrowChange(value, ref mDefaultValue); Throw_Change(nameof(value)); } }
         private bool mExportToINI;
         [DataMember]
         public bool exportToINI { get { return GetValue(mExportToINI); } set { SetValueAndThrowChange(value, ref mExportToINI); } }
@@ -117,7 +117,7 @@ namespace SolbeTec.Resources
                     return;
 
                 name = value;
-                Throw_Change(nameof(optName), allowAsync: true);
+                Throw_Change(nameof(optName));
             }
         }
         private GMExtension mExtension;
@@ -192,7 +192,7 @@ namespace SolbeTec.Resources
                 {
                     StoreUndoCommand(PropertyUndoCommand<T>.Create(_toSet, _value, this, _property));
                     _toSet = _value;
-                    Throw_Change(_property, allowAsync: true);
+                    Throw_Change(_property);
                 }
                 return;
             }
@@ -239,7 +239,7 @@ namespace SolbeTec.Resources
             // The entry is written under the current config, not under the parent where the search
             // stopped.
             ExternalConfigValues[project?.config] = config;
-            Throw_Change(_property, allowAsync: true);
+            Throw_Change(_property);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

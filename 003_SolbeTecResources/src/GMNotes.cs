@@ -81,7 +81,7 @@ namespace SolbeTec.Resources
             return (_name ?? this.name) + ".md";
         }
         [Inspectable("Inspector_Notes", _order: 101, CustomLayout = "Inspector_DocPreview", AllowCoalesce = false, AutoExpand = false, PrefabProp = true, Order = 0)]
-        public string NotesPath { get => ResFS_GetPathWithinOriginator(GetNotesPath()); }
+        public string NotesPath { get => this.ResFS_GetPathWithinOriginator(GetNotesPath()); }
 
         public string GetFullNotesPath(string _name = null)
         {

@@ -36,7 +36,7 @@ using SolbeTec.TreeviewExtras;
 namespace SolbeTec.Resources
 {
     [DataContract, DebuggerDisplay(@"{DebugBrowserSummary,nq}")]
-    public class GMProject : ResourceBase, IResourceContainer, IResourceFileSystemCheck
+    public partial class GMProject : ResourceBase, IResourceContainer, IResourceFileSystemCheck
     {
         public const int GMSCVersion = 1;
         public const string PrefabJsonFileName = "prefab.json";
@@ -542,7 +542,7 @@ namespace SolbeTec.Resources
         public static GMProject LoadProjectBasic(string _path, bool _setActive)
         {
             GMProject proj = null;
-            SerialiserSettings serialiserSettings = new SerialiserSettings(readProperties: true, readReferences: false, logger: null);
+            SerialiserSettings serialiserSettings = new SerialiserSettings(true, false, null);
             ProjectInfo.LoadProjectOnTask(_path, _setActive, serialiserSettings, false, (_loadSuccess) =>
             {
                 proj = (GMProject)_loadSuccess.Resource;
@@ -2246,7 +2246,7 @@ namespace SolbeTec.Resources
             return found;
         }
 
-        public static List<string> GetVerifiedOptionsRelPaths(string projectFolderPath, TypeVersionList projectToolTargetVersions)
+        public static List<string> GetVerifiedOptionsRelPaths(string projectFolderPath, TypeVersionList projectToolTargetVersions = null)
         {
             IList<string> optionsRelPaths = OptionsListPathFinder.FindOptionsPathsFor(GetOptionTypeNamesList(projectToolTargetVersions));
             List<string> ret = new List<string>();
@@ -3406,11 +3406,11 @@ namespace SolbeTec.Resources
 
         private void ApplyResourceOrderFileIfPresent()
         {
-            if (FileHandling.FileIO.CheckFileExists(this.pathToResourceOrderFile))
+            if (FileIO.CheckFileExists(this.pathToResourceOrderFile))
             {
                 try
                 {
-                    SerialiserSettings serialiserSettings = new SerialiserSettings(readProperties: true, readReferences: true, logger: null);
+                    SerialiserSettings serialiserSettings = new SerialiserSettings(true, true, null);
 
                     var opct = YYPSerialiser.Service.LoadResourceOrderFile(this.pathToResourceOrderFile, false, serialiserSettings);
 

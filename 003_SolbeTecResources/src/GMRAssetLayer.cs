@@ -64,7 +64,7 @@ namespace SolbeTec.Resources
 
                         if (existing == null)
                         {
-                            IDuplicate idup = item.Duplicate(true, item.project, false);
+                            ResourceBase idup = item.Duplicate(true, item.project, false);
                             GMRItem inheritedItemClone = idup as GMRItem;
                             inheritedItemClone.name = item.name;
                             inheritedItemClone.parent = this;

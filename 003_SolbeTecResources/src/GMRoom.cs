@@ -273,11 +273,11 @@ namespace SolbeTec.Resources
 
                 resultLinks.Add(new DocumentLink
                     (
-                        source: this,
-                        filename: () => FileIO.ResourceReferencePath(FileIO.PathCombine(GetDirectory(), GetCreationCodePath())),
-                        typenameStringId: "DocumentWindow2_Title_RoomCreationCode",
-                        isDND: this.isDnd,
-                        overrideIcon: "[\"asset_type_icon_font\", \"AT_icon_room\"]"
+                        Resource: this,
+                        getPath: () => FileIO.ResourceReferencePath(FileIO.PathCombine(GetDirectory(), GetCreationCodePath())),
+                        Name: "DocumentWindow2_Title_RoomCreationCode",
+                        IsDocumentVisualized: this.isDnd,
+                        IconPath: "[\"asset_type_icon_font\", \"AT_icon_room\"]"
                     ));
 
                 // Check for instance creation code in the instance creation order
@@ -290,12 +290,12 @@ namespace SolbeTec.Resources
                         {
                             resultLinks.Add(new DocumentLink
                             (
-                                source: inst,
-                                filename: () => FileIO.ResourceReferencePath(FileIO.PathCombine(GetDirectory(), inst.GetCodePath())),
-                                typenameStringId: "DocumentWindow2_Title_RoomInstanceCreationCode",
-                                name: inst.ObjectResource?.name + " : " + inst.name,
-                                isDND: inst.isDnd,
-                                overrideIcon: "[\"asset_type_icon_font\", \"AT_icon_objects\"]"
+                                Resource: inst,
+                                getPath: () => FileIO.ResourceReferencePath(FileIO.PathCombine(GetDirectory(), inst.GetCodePath())),
+                                Name: "DocumentWindow2_Title_RoomInstanceCreationCode",
+                                NameArguments: inst.ObjectResource?.name + " : " + inst.name,
+                                IsDocumentVisualized: inst.isDnd,
+                                IconPath: "[\"asset_type_icon_font\", \"AT_icon_objects\"]"
                             ));
                         }
                     }
@@ -449,7 +449,7 @@ namespace SolbeTec.Resources
                 {
                     // A parent layer with no counterpart is deep-copied into this room. The name
                     // is restored afterwards because duplication may rename the copy.
-                    ourLayer = iLayer.Duplicate(deep: true, iLayer.project) as GMRLayer;
+                    ourLayer = iLayer.Duplicate(true, iLayer.project) as GMRLayer;
 
                     // Must set the name, as duplicate will likely modify it to *_copy etc
                     ourLayer.name = iLayer.name;

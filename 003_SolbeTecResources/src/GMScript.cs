@@ -76,7 +76,7 @@ namespace SolbeTec.Resources
 
 		IReadOnlyList<DocumentLink> IProvideText.DocumentLinks => new DocumentLink[]
 		{
-			new DocumentLink(this, () => ScriptPath, "_Argument0", name!, isDnD, iconData: "[\"asset_type_icon_font\", \"AT_icon_scripts\"]")
+			new DocumentLink(this, () => ScriptPath, "_Argument0", name!, isDnD, IconPath: "[\"asset_type_icon_font\", \"AT_icon_scripts\"]")
 		};
 
 		string IProvideText.CreateNewDocumentCommand => null;

@@ -64,8 +64,8 @@ namespace SolbeTec.Resources
 		/// </summary>
 		IReadOnlyList<DocumentLink> IProvideText.DocumentLinks => new DocumentLink[]
 		{
-			new DocumentLink(new GMShader_FilesystemLink() { Type = GMShader_FilesystemLink.ShaderType.Vertex, parent = this, project = project}, ()=>VertexShaderPath, "VertexShader", labelArgs: null, iconData: "[\"icon_te_font\", \"\uE903\"]"),
-			new DocumentLink(new GMShader_FilesystemLink() { Type = GMShader_FilesystemLink.ShaderType.Fragment, parent = this, project = project }, () => FragmentShaderPath, "FragmentShader", labelArgs: null, iconData: "[\"icon_te_font\", \"\uE901\"]")
+			new DocumentLink(new GMShader_FilesystemLink() { Type = GMShader_FilesystemLink.ShaderType.Vertex, parent = this, project = project}, ()=>VertexShaderPath, "VertexShader", NameArguments: null, IconPath: "[\"icon_te_font\", \"\uE903\"]"),
+			new DocumentLink(new GMShader_FilesystemLink() { Type = GMShader_FilesystemLink.ShaderType.Fragment, parent = this, project = project }, () => FragmentShaderPath, "FragmentShader", NameArguments: null, IconPath: "[\"icon_te_font\", \"\uE901\"]")
 		};
 		string IProvideText.CreateNewDocumentCommand => null;
 		string IProvideText.DeleteDocumentCommand => null;

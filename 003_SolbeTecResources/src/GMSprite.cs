@@ -747,7 +747,7 @@ namespace SolbeTec.Resources
 			{
 				var layerImg = newFrame.GetLayerImage((GMImageLayer)flattenedLayers[j]);
 				if (type != eGMSpriteType.Vector)
-					(layerImg as GMSpriteBitmap).Update(width, height, new uint[width * height]);
+					(layerImg as GMSpriteBitmap).Update(width, height, new uint[width * height], null);
 				else
 					(layerImg as GMSpriteVector).CreatePreviewTexture(width, height);
 			}

@@ -44,6 +44,10 @@ namespace SolbeTec.Resources
             }
         }
 
+        public string name => ToString();
+        public Type type => resource?.GetType();
+        public T adapter<T>() where T : ResourceAdapter => resource?.adapter<T>();
+
         public bool isLoaded()
         {
             return null != this.resource;
@@ -78,6 +82,7 @@ namespace SolbeTec.Resources
             this.mResource       = null;
         }
 
+        public static explicit operator IdReference(ResourceBase _res) => _res?.id;
         public static bool operator ==(IdReference lhs, IdReference rhs)
         {
             if ((object)lhs == (object)rhs)

@@ -94,10 +94,10 @@ namespace SolbeTec.Resources
 		public void LinkExports()
 		{
 			// Only the header is loaded, which is all FindExports needs.
-			SerialiserSettings settings = new SerialiserSettings(loadHeaderOnly: true, addToPrefabs: true, existingProject: null, doBackup: false);
+			SerialiserSettings settings = new SerialiserSettings(true, false);
 			Service.AddPrefabProject(ProjectInfo.Current, PackageIdAndVersion, ProjectInfo.PrefabCentralPaths, settings,
-				@interrupted: false,
-				success: _prefab =>
+				readOnlyFileSystem: false,
+				onSuccess: _prefab =>
 				{
 					// The parent is set before the exports are resolved. On failure nothing
 					// happens, and Project keeps its previous value.
@@ -107,7 +107,7 @@ namespace SolbeTec.Resources
 
 					FindExports(_prefab.LoadedObject);
 				},
-				failure: _failure =>
+				onFailure: _failure =>
 				{
 				});
 		}

@@ -166,7 +166,7 @@ public class ProjectFileWatcher
         // project file.
         AddResource( Project );
 
-        var resources = _project.GetProjectResources();
+        var resources = _project.GetProjectResources(_res => _res, true);
         foreach ( var res in resources )
         {
             AddResource( res );

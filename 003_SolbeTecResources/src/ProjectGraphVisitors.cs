@@ -61,13 +61,13 @@ namespace SolbeTec.Resources
 				}
                 return true;
 			}
-			, postOrderVisitFunc: null
-			, isCyclic: false
-			, considerForCycleFunc: (Type t) =>
+			, postOrderVisitNode: null
+			, includeMultiReferencePoints: false
+			, considerForCyclesFunc: (Type t) =>
 			{
 				return t.IsAssignableTo(sm_typeOf_resourceBase);
 			}
-			, traceFunc: traceFunc);
+			, trace: traceFunc);
 
 			return found.ToImmutableArray();
 		}
@@ -113,13 +113,13 @@ namespace SolbeTec.Resources
 				}
                 return true;
 			}
-			, postOrderVisitFunc: null
-			, isCyclic: false
-			, considerForCycleFunc: (Type t) =>
+			, postOrderVisitNode: null
+			, includeMultiReferencePoints: false
+			, considerForCyclesFunc: (Type t) =>
 			{
 				return t.IsAssignableTo(sm_typeOf_resourceBase);
 			}
-			, traceFunc: traceFunc);
+			, trace: traceFunc);
 
 			return found.ToImmutableArray();
 		}
@@ -172,12 +172,12 @@ namespace SolbeTec.Resources
                     found.Add(res);
                 }
             },
-			isCyclic: false,
-			considerForCycleFunc: (Type t) =>
+			includeMultiReferencePoints: false,
+			considerForCyclesFunc: (Type t) =>
 			{
 				return t.IsAssignableTo(sm_typeOf_resourceBase);
 			}
-			, traceFunc: traceFunc);
+			, trace: traceFunc);
 
 			return found.ToImmutableArray();
 		}
@@ -241,13 +241,13 @@ namespace SolbeTec.Resources
 				}
 				return true;
 			}
-			, postOrderVisitFunc: null
-			, isCyclic: true
-			, considerForCycleFunc: (Type t) =>
+			, postOrderVisitNode: null
+			, includeMultiReferencePoints: true
+			, considerForCyclesFunc: (Type t) =>
 			{
 				return true;
 			}
-			, traceFunc: null);
+			, trace: null);
 
 			// Only resources listed in the resources of a project seen during the walk count as
 			// declared; anything else is dropped from the result.
@@ -331,12 +331,12 @@ namespace SolbeTec.Resources
             }
 
 
-            DataMemberGraphVisitor.ForEachDataMember(project, preOrderVisit, postOrderVisitFunc : nullOrForward(treeOrder), isCyclic : false
-			, considerForCycleFunc : (Type t) => 
+            DataMemberGraphVisitor.ForEachDataMember(project, preOrderVisit, postOrderVisitNode : nullOrForward(treeOrder), includeMultiReferencePoints : false
+			, considerForCyclesFunc : (Type t) => 
 			{
                 return t.IsAssignableTo(sm_typeOf_resourceBase);
 			} 
-			, traceFunc : traceFunc);
+			, trace : traceFunc);
 
 			return list.ToImmutableArray();
 		}
@@ -385,13 +385,13 @@ namespace SolbeTec.Resources
 
 				return true;
 			}
-			, postOrderVisitFunc: null
-			, isCyclic: false
-			, considerForCycleFunc: (Type t) =>
+			, postOrderVisitNode: null
+			, includeMultiReferencePoints: false
+			, considerForCyclesFunc: (Type t) =>
 			{
 				return t.IsAssignableTo(sm_typeOf_resourceBase);
 			}
-			, traceFunc: null);
+			, trace: null);
 
 			return found.ToImmutableArray();
 		}

@@ -26,6 +26,9 @@ public static class ProjectInfo
     /// </summary>
     public static GMProject UserProject => Current ?? Projects._dict.FirstOrDefault( x => !x.Key.IsPrefabProject() ).Key;
 
+    /// <summary>A resource of the current project by name and path (null when there is no current project).</summary>
+    public static ResourceBase FindResource( string _name, string _path ) => Current?.FindResource( _name, _path );
+
     public static bool SerialiserDeveloperLeniencyMode = false;
 
     public static bool IsIDE = false;

@@ -139,7 +139,7 @@ namespace SolbeTec.Resources
             // Matching is by exact path string, with no normalisation of case or separators.
             var resourcesToExclude = relpathsToExclude.ToHashSet();
 
-            var matcher = new GMNodePatternMatching(false);
+            var matcher = new YYPSerialiser.Dynamic.GMNodePatternMatching(false);
             var resourcesArray = tree.Record.ValueOf("resources").Array;
             var newResourcesArrayInner = new List<GMNode>();
             foreach (var item in resourcesArray)

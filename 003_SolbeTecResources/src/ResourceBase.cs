@@ -35,6 +35,7 @@ namespace SolbeTec.Resources
         /// The status of the resource in the Source Control System; this may only be set once, on SCM Load.
         /// </summary>
         public ResourceSCMState SCMState;
+        public IdReference id => new IdReference(this);
         
         // Serialiser implementation
         public const int StartOrder = 3;
@@ -1680,7 +1681,7 @@ namespace SolbeTec.Resources
         #region ResourceValueChange
         [MethodImpl(MethodImplOptions.AggressiveInlining)] protected bool SetValueAndThrowChange<T>(T _value, ref T _toSet, [CallerMemberName] String _property = null) => Changeable.SetValueAndThrowChangeIn(_value, ref _toSet, this, _property);
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)] protected void SetValueAndThrowChangeNoDirty<T>(T _value, ref T _toSet, [CallerMemberName] String _property = null) => Changeable.SetValueAndThrowChangeIn(_value, ref _toSet, this, _property, setDirty: false);
+        [MethodImpl(MethodImplOptions.AggressiveInlining)] protected void SetValueAndThrowChangeNoDirty<T>(T _value, ref T _toSet, [CallerMemberName] String _property = null) => Changeable.SetValueAndThrowChangeIn(_value, ref _toSet, this, _property, _setDirty: false);
 
         protected void SetReferencedResourceListener(ResourceBase oldRes, ResourceBase newRes, ChangedEventCallback _callback, string _watchedProp = null)
         {

@@ -49,9 +49,11 @@ namespace SolbeTec.Resources
             createResource = () => { return ResourceActivator.CreateInstance(_type, null) as ResourceBase; };
         }
 
-        public static ResourceMetaData Create(bool _isPrimary, Type _type, string _iconPath, string _localisedName)
+        public static ResourceMetaData Create(bool _isPrimary, Type _type, string _iconPath, string _localisedName, ValidateResourceName nameValidator = null)
         {
-            return new ResourceMetaData(_type, _isPrimary, _type.Name, _iconPath, _localisedName);
+            var metaData = new ResourceMetaData(_type, _isPrimary, _type.Name, _iconPath, _localisedName);
+            if (nameValidator != null) metaData.nameValidator = nameValidator;
+            return metaData;
         }
 
         public void SetAdapterType(Type _type)

@@ -16,7 +16,7 @@ public static class FileWatcherCommands
 	/// <param name = "resources">Array of resources for which the rule will apply.</param>
 	public static IExecutableCommand DisableWatchingOf(
         GMProject project,
-        ResourceBase[] resources)
+        params ResourceBase[] resources)
 	{
         // Ignoring is applied resource by resource. If a call throws partway, no unwinder is
         // returned, so the earlier resources stay ignored.
@@ -41,7 +41,7 @@ public static class FileWatcherCommands
     /// behaviour change</summary>
 	public static IExecutableCommand EnableWatchingOf(
         GMProject project,
-        ResourceBase[] resources)
+        params ResourceBase[] resources)
 	{
         // The exact inverse of DisableWatchingOf: apply unignores and unwind ignores again.
         return UnwindableCommand.Of(

@@ -19,8 +19,6 @@ public abstract class GMNode
 	/// <summary>True when the node is a string equal to the text.</summary>
 	public bool StringIs(string text) => this is GMString s && s.Value == text;
 
-	public abstract GMNode DeepCopy();
-
 	internal abstract void Write(StringBuilder sb, int indent);
 
 	/// <summary>
@@ -81,8 +79,6 @@ public sealed class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 
 	public int Count => mFields.Count;
 
-	public IEnumerable<string> FieldNames => mFields.Select(f => f.Name);
-
 	int IndexOf(string name) => mFields.FindIndex(f => f.Name == name);
 
 	/// <summary>Adds a field; a field of the same name already present is an error.</summary>
@@ -105,7 +101,8 @@ public sealed class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 		return r;
 	}
 
-	public Field FieldAtIndex(int index) => mFields[index];
+	/// <summary>The field at a place in the record; null past the end.</summary>
+	public Field? FieldAtIndex(int index) => index >= 0 && index < mFields.Count ? mFields[index] : null;
 
 	/// <summary>Removes a field that must be present.</summary>
 	public GMRecord Remove(string name)
@@ -174,12 +171,6 @@ public sealed class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 	public IEnumerator<Field> GetEnumerator() => mFields.GetEnumerator();
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
-	public override GMNode DeepCopy()
-	{
-		var r = new GMRecord { ContainedInFile = ContainedInFile };
-		foreach (var f in mFields) r.mFields.Add(new Field(f.Name, f.Node.DeepCopy()));
-		return r;
-	}
 
 	internal override void Write(StringBuilder sb, int indent)
 	{
@@ -220,12 +211,10 @@ public sealed class GMArray : GMNode, IEnumerable<GMNode>
 
 	public GMArray Add(GMNode node) { mElements.Add(node); return this; }
 	public GMArray ReplaceAt(int index, GMNode node) { mElements[index] = node; return this; }
-	public GMArray RemoveAt(int index) { mElements.RemoveAt(index); return this; }
 
 	public IEnumerator<GMNode> GetEnumerator() => mElements.GetEnumerator();
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
-	public override GMNode DeepCopy() => From(mElements.Select(e => e.DeepCopy()));
 
 	internal override void Write(StringBuilder sb, int indent)
 	{
@@ -257,7 +246,6 @@ public sealed class GMString : GMNode
 	public GMString(string value) { Value = value ?? string.Empty; }
 	public static GMString Of(string value) => new GMString(value);
 	public static implicit operator string(GMString s) => s?.Value;
-	public override GMNode DeepCopy() => this;
 	internal override void Write(StringBuilder sb, int indent) => WriteString(sb, Value);
 	public override string ToString() => Value;
 }
@@ -275,7 +263,6 @@ public sealed class GMNumber : GMNode
 	public static GMNumber Of(double value) => new GMNumber(value);
 	public static GMNumber Of(float value) => new GMNumber(value, FormatNumber(value));
 	public static GMNumber Of(int value) => new GMNumber(value);
-	public static GMNumber Of(long value) => new GMNumber(value);
 
 	public static string FormatNumber(double value)
 	{
@@ -288,7 +275,6 @@ public sealed class GMNumber : GMNode
 		return value.ToString("R", CultureInfo.InvariantCulture);
 	}
 
-	public override GMNode DeepCopy() => this;
 	internal override void Write(StringBuilder sb, int indent) => sb.Append(Text);
 	public override string ToString() => Text;
 }
@@ -300,7 +286,6 @@ public sealed class GMBool : GMNode
 	public static readonly GMBool True = new GMBool(true);
 	public static readonly GMBool False = new GMBool(false);
 	public static GMBool Of(bool value) => value ? True : False;
-	public override GMNode DeepCopy() => this;
 	internal override void Write(StringBuilder sb, int indent) => sb.Append(Value ? "true" : "false");
 	public override string ToString() => Value ? "true" : "false";
 }
@@ -308,7 +293,6 @@ public sealed class GMBool : GMNode
 public sealed class GMNull : GMNode
 {
 	public static readonly GMNull Instance = new GMNull();
-	public override GMNode DeepCopy() => this;
 	internal override void Write(StringBuilder sb, int indent) => sb.Append("null");
 	public override string ToString() => "null";
 }

@@ -30,6 +30,11 @@ public class GMSCFileParseResult<T> where T : class
 		UserNotes = userNotes;
 		OutwardLinkingActions = outwardLinkingActions;
 	}
+
+	public int LinkingActionsCount => OutwardLinkingActions.Count;
+
+	/// <summary>The file cannot be used on its own: it holds links still to be resolved.</summary>
+	public bool RequiresFixes => LinkingActionsCount > 0;
 }
 
 /// <summary>The head of a record being read: its "$Type" tag and version, and where it starts.</summary>

@@ -38,7 +38,7 @@ public class PrefabLocatorException : Exception, IExceptionHeading
     /// <summary>
     /// The message is built from the unfiltered array, and null entries are dropped there too.
     /// </summary>
-    public PrefabLocatorException(FailureReason reason, string prefabId, string[] searchedLocations)
+    public PrefabLocatorException(FailureReason reason, string prefabId, params string[] searchedLocations)
         : base(MessageFor(reason, prefabId, searchedLocations))
     {
         PrefabId = prefabId;

@@ -15,5 +15,6 @@ namespace SolbeTec.Resources.WELREZO
         Inst, // Failed to decode an instance.
         Val, // Failed to decode a Value Element.
         Done, // The WELREZO is at the end.
+        OK, // Success.
     }
 }

@@ -3,6 +3,7 @@ namespace YYPSerialiser
     using System.Linq;
     using GMSCLibrary;
     using SolbeTec.Resources;
+    using SolbeTec.Resources.YYPSerialiser.NoteTaking;
 
     public static class ResourceFinder
     {

@@ -64,6 +64,10 @@ namespace SolbeTec.Resources.YYPSerialiser
             return FileIORedirect.ReadDataFile(pathStr);
         }
 
+        /// <summary>Version changes touch the disk only when the file system is writable.</summary>
+        public GMSCJsonLibrary.Versioning.VersionChangeApplyMode ApplyModeFor(SerialiserFileId fileId) =>
+            ReadOnlyFileSystem ? GMSCJsonLibrary.Versioning.VersionChangeApplyMode.InMemoryOnly : GMSCJsonLibrary.Versioning.VersionChangeApplyMode.ToFile;
+
         public void saveFileFunction(SerialiserFileId fileId, byte[] fileImage, bool saveBecauseOfVersionChange)
         {
             // The flag stays true once any save was caused by a version change.

@@ -18,6 +18,9 @@ public class SerialiserSettings
     // Function pointers to avoid a dependecy on YyResource
     public ChooseExceptionOverNullDelegate ChooseExceptionOverNull;
 
+    /// <summary>A prefab collection that cannot be found is skipped (its links then go through ChooseExceptionOverNull).</summary>
+    public bool TolerateMissingPrefabCollections;
+
     /// <summary>
     /// chooseExceptionOverNull defaults to null, so callers that omit it leave the delegate unset.
     /// </summary>

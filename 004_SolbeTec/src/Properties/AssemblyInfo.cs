@@ -4,3 +4,4 @@ using System.Runtime.CompilerServices;
 // services as the studio host did.
 [assembly: InternalsVisibleTo("SolbeTec.Example")]
 [assembly: InternalsVisibleTo("SolbeTec.Tests")]
+[assembly: InternalsVisibleTo("StudioHost")]

@@ -25,7 +25,7 @@ namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
 			// rewrite handles every matching link in the file.
 			HashSet<string> filesToModify = new HashSet<string>();
 
-			foreach ((var fileId, var harvestedFilesInFile) in harvest.AllFiles.OrderBy(tuple => tuple.fileId))
+			foreach ((var fileId, var harvestedFilesInFile) in harvest.AllFiles.OrderBy(tuple => tuple.FileId))
 			{
 				if (!fileId.IsUsersProject)
 					continue;
@@ -151,7 +151,7 @@ namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
 
 			GMNode initialJsonTree = GMSCJsonLibrary.GMSCJsonReader.ParseToDynamicTree(readFileImage, filePath);
 
-			var linkRecords = LinksParser.LinksFromTree(initialJsonTree, updatePathsRelativeToFile: true);
+			var linkRecords = LinksParser.LinksFromTree(initialJsonTree, true);
 
 			int numChangesMade = 0;
 

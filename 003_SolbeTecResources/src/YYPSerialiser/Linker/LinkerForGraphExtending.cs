@@ -17,7 +17,7 @@ namespace SolbeTec.Resources.YYPSerialiser.Linker
         private readonly GMProject userProject;
         private SerialiserFilePathProvider prefabLookup;
 
-        public LinkerForGraphExtending(GMProject userProject, SerialiserFilePathProvider prefabLookup)
+        public LinkerForGraphExtending(GMProject userProject, SerialiserFilePathProvider prefabLookup) : base(null, prefabLookup)
         {
             this.newResource = null;
             this.newResourceRelPath = null;
@@ -29,7 +29,7 @@ namespace SolbeTec.Resources.YYPSerialiser.Linker
             this.prefabLookup = prefabLookup;
         }
 
-        public LinkerForGraphExtending(ResourceBase newResource, String newResourceRelPath, GMProject userProject, SerialiserFilePathProvider prefabLookup)
+        public LinkerForGraphExtending(ResourceBase newResource, String newResourceRelPath, GMProject userProject, SerialiserFilePathProvider prefabLookup) : base(null, prefabLookup)
         {
             this.newResource = newResource;
             this.newResourceRelPath = newResourceRelPath;

@@ -18,6 +18,8 @@ namespace SolbeTec.Resources.YYPSerialiser.Linker
 	{
 		private readonly ChooseExceptionOverNullDelegate m_chooseExceptionOverNull;
 		protected readonly SerialiserFilePathProvider FilePathProvider;
+		/// <summary>Referrer files in which a link that could not be resolved was set to null.</summary>
+		public readonly System.Collections.Concurrent.ConcurrentBag<SerialiserFileId> FilesWithNulledLinks = new();
 
 		protected LinkerBase(ChooseExceptionOverNullDelegate chooseExceptionOverNull, SerialiserFilePathProvider serialiserFilePathProvider)
 		{
@@ -41,7 +43,10 @@ namespace SolbeTec.Resources.YYPSerialiser.Linker
 					// Only an explicit false from the delegate yields null; true, or no delegate
 					// at all, falls through to the throw.
 					if (m_chooseExceptionOverNull(decision) == false)
+					{
+						FilesWithNulledLinks.Add(referrerFileId);
 						return result;
+					}
 				}
 				throw new YYPLinkerException($"Cannot resolve link '{resourceSymbolicLink.UIString}' in {referrerFileId.PackageIdAndVersionLinkMessage}.");
 			}

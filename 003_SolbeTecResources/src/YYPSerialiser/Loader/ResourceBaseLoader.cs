@@ -357,7 +357,7 @@ public static class ResourceBaseLoader
                                 // A refusal to add is treated as an invariant break and aborts the
                                 // rest of the loop.
                                 if (!projectContext.AddResourceToStorage(
-                                        resource, ofTypeOnly: false, fillUpFolderStructure: true))
+                                        resource, _isRandom: false, _throwResourceAdded: true))
                                         throw new ShouldNeverHappenException(
                                                 $"Failed to add resource '{fileId.ResourceRelPath}' to storage on {fileId.PackageIdAndVersionLinkMessage}.");
                         }

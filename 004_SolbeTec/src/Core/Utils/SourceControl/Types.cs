@@ -162,7 +162,9 @@ namespace SolbeTec.Core.Utils
         CurrentState_MASK = ~0x3F,
         DoubleLeftClick = 0x40,
         SlowDoubleLeftClick = 0x80,
-        Wheel = 0x100
+        Wheel = 0x100,
+        LeftButton = Left, RightButton = Right, MiddleButton = Middle, ShiftDown = Shift, CtrlDown = Control,
+        CircleButton = All_Buttons
     };
 }
 
@@ -394,6 +396,7 @@ public enum ePrefType {
 	text_multiline_standalone = 71,
 
 	STRING_PATH = text_path, String = text_string, SourceControlGitMergeToolPath = text_path, MIXED_COMBO_LIST = user_start + 1, SourceControlGitMergeToolOptions = MIXED_COMBO_LIST,
+	Boolean = boolean, Integer = text_int, Object = children,
 	// Start for plugin written or maintained user preferences.
 	user_start       = 1000
 };

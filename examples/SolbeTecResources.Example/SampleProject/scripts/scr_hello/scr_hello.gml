@@ -1,0 +1,3 @@
+function scr_hello() {
+	show_debug_message("hello");
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Immutable;
+using System.Linq;
+using System.Text;
+using GMSCJsonLibrary;
+using GMSCJsonLibrary.Versioning;
+using GMSCJsonLibrary.Versioning.Converting;
+using GMSCJsonTree;
+using SolbeTec.Resources;
+using Xunit;
+
+namespace SolbeTecResources.Tests
+{
+	public class RuleTests
+	{
+		static byte[] Utf8(string s) => Encoding.UTF8.GetBytes(s);
+
+		[Fact]
+		public void Reader_ReadsEscapesUnicodeAndTrailingCommas()
+		{
+			var tree = GMSCJsonReader.ParseToDynamicTree(Utf8("\uFEFF{\"a\":\"x\\\"\\n\\u00e9é\",\"b\":[1,-2.5e1,true,null,],}"), "t").Record;
+
+			Assert.Equal("x\"\néé", tree.ValueOf("a").String.Value);
+			Assert.Equal(new[] { 1.0, -25.0 }, tree.ValueOf("b").Array.Take(2).Select(n => n.Number));
+			Assert.True(tree.ValueOf("b").Array[3].IsNull);
+		}
+
+		[Theory]
+		[InlineData("{\"a\":1 \"b\":2}", "(1,8): ',' or '}' expected")]
+		[InlineData("{\"a\":1,\"a\":2}", "(1,8): Field 'a' appears twice")]
+		[InlineData("[1,\n  tru]", "(2,3): 'true' expected")]
+		[InlineData("{\"a\":1}x", "(1,8): Unexpected text")]
+		public void Reader_ReportsWhereTheInputIsWrong(string json, string expected)
+		{
+			var ex = Assert.Throws<GMSCJsonReaderException>(() => GMSCJsonReader.ParseToDynamicTree(Utf8(json), "f.yy"));
+			Assert.Contains("f.yy" + expected, ex.Message);
+		}
+
+		[Fact]
+		public void Tidier_SortsKeysAndWritesOneFieldALine()
+		{
+			byte[] tidied = GMSCJsonTidier.Format(Utf8("{\"b\":[1,2],\"$T\":\"v1\",\"a\":{\"y\":true,\"x\":[]}}"), "t", true);
+
+			Assert.Equal("{\n  \"$T\":\"v1\",\n  \"a\":{\n    \"x\":[],\n    \"y\":true,\n  },\n  \"b\":[1,2,],\n}\n", Encoding.UTF8.GetString(tidied));
+		}
+
+		[Fact]
+		public void VersionStep_UpThenDown()
+		{
+			var functions = FileConversionFunctionDictionary.FromTypes(new[] { typeof(GMMainOptions) });
+			byte[] v4 = Utf8("{\"$GMMainOptions\":\"v4\",\"name\":\"Main\"}");
+			var v5List = new TypeVersionList(ImmutableList.Create(new TypeAndVersion("GMMainOptions", 5)));
+			var v4List = new TypeVersionList(ImmutableList.Create(new TypeAndVersion("GMMainOptions", 4)));
+
+			var (_, upChanged, up) = DynamicFileConversion.ConvertFileImageWithVersioningHelper(v4, "t", v5List, functions, null, VersionChangeApplyMode.InMemoryOnly);
+			var upTree = GMSCJsonReader.ParseToDynamicTree(up, "t").Record;
+			var (_, downChanged, down) = DynamicFileConversion.ConvertFileImageWithVersioningHelper(up, "t", v4List, functions, null, VersionChangeApplyMode.InMemoryOnly);
+			var downTree = GMSCJsonReader.ParseToDynamicTree(down, "t").Record;
+
+			Assert.True(upChanged && downChanged);
+			Assert.Equal("v5", upTree.ValueOf("$GMMainOptions").String.Value);
+			Assert.True(upTree.ValueOf("option_legacy_primitive_drawing").Bool);
+			Assert.Equal("v4", downTree.ValueOf("$GMMainOptions").String.Value);
+			Assert.False(downTree.ContainsFieldName("option_legacy_primitive_drawing"));
+		}
+	}
+}
