@@ -24,13 +24,14 @@ namespace SolbeTec.Resources
             return originalPath;
         }
 
-        public void Load(string _path, OnLoadSaveSuccess _onSuccess, OnLoadSaveUpdate _onUpdate, OnLoadSaveFailed _onFailed)
+        public override void Load(string _path, OnLoadSaveSuccess _onSuccess, OnLoadSaveUpdate _onUpdate, OnLoadSaveFailed _onFailed)
         {
             originalPath                    = _path;
 
             // Don't know why we need this. GetTypeMetaData will return the currently loaded resource (after _existing is set to dummy) if we don't
             loadedVersion                   = version;
 
+            base.Load(_path, _onSuccess, _onUpdate, _onFailed);
         }
     }
 }

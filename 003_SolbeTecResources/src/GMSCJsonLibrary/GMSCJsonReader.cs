@@ -102,6 +102,13 @@ public class GMSCJsonReader
 	{
 		SkipWhiteSpace();
 		long start = Position;
+		var node = ParseValueAt();
+		if (node is GMRecord or GMArray) node.SourcePosition = start;
+		return node;
+	}
+
+	GMNode ParseValueAt()
+	{
 		switch (Peek())
 		{
 			case -1: throw Error("Unexpected end of file, a value expected.");

@@ -16,6 +16,9 @@ public abstract class GMNode
 	public bool Bool => (this as GMBool)?.Value ?? throw new InvalidCastException($"JSON node is {GetType().Name}, not a bool.");
 	public bool IsNull => this is GMNull;
 
+	/// <summary>Byte offset of the node in the file it was read from (-1 for a node built in code).</summary>
+	public long SourcePosition { get; internal set; } = -1;
+
 	/// <summary>True when the node is a string equal to the text.</summary>
 	public bool StringIs(string text) => this is GMString s && s.Value == text;
 
@@ -171,7 +174,6 @@ public sealed class GMRecord : GMNode, IEnumerable<GMRecord.Field>
 	public IEnumerator<Field> GetEnumerator() => mFields.GetEnumerator();
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
-
 	internal override void Write(StringBuilder sb, int indent)
 	{
 		if (mFields.Count == 0) { sb.Append("{}"); return; }
@@ -214,7 +216,6 @@ public sealed class GMArray : GMNode, IEnumerable<GMNode>
 
 	public IEnumerator<GMNode> GetEnumerator() => mElements.GetEnumerator();
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-
 
 	internal override void Write(StringBuilder sb, int indent)
 	{

@@ -38,12 +38,12 @@ namespace SolbeTec.Resources
 		Snow,
 	}
 
-	/// <summary>Target platforms as bit flags.</summary>
+	/// <summary>Target platforms as bit flags (read and written as a long by GMBaseGroup).</summary>
 	[Flags]
-	public enum eTargetPlatforms : ulong
+	public enum eTargetPlatforms : long
 	{
 		None = 0,
-		AllPlatforms = ulong.MaxValue,
+		AllPlatforms = -1,
 	}
 
 	/// <summary>The kinds of built-in sequence track (TrackNames maps each to its label and name).</summary>

@@ -19,7 +19,7 @@ namespace SolbeTec.Resources
 		uint[,] mTiles;
 		int[] mLoadedCompressedData;
 
-		/// <summary>Raised by the editor side when tiles change (the owner layer listens).</summary>
+		/// <summary>The owner layer or tile set listens here for changes to the tiles.</summary>
 		public event TileMapChanged OnChange;
 
 		public IChangeable Owner { get; set; }

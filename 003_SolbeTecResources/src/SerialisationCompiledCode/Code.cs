@@ -55,16 +55,16 @@ public static class Code
 
 			if (type == typeof(string)) return node.String.Value;
 			if (type == typeof(bool)) return node.Bool;
-			if (type.IsEnum) return node is GMString es ? Enum.Parse(type, es.Value) : Enum.ToObject(type, (long)node.Number);
-			if (type.IsPrimitive || type == typeof(decimal)) return Convert.ChangeType(node.Number, type, System.Globalization.CultureInfo.InvariantCulture);
+			if (type.IsEnum) return node is GMString es ? Enum.Parse(type, es.Value) : Enum.ToObject(type, Number(node, Enum.GetUnderlyingType(type)));
+			if (type.IsPrimitive || type == typeof(decimal)) return Number(node, type);
 			if (type == typeof(Guid)) return Guid.Parse(node.String.Value);
-			if (type == typeof(object)) return node.ToString();
+			if (type == typeof(object)) return node switch { GMString str => str.Value, GMNumber num => num.Value, GMBool b => b.Value, _ => node.ToString() };
 
 			var translator = FindTranslator(type);
 			if (translator != null)
 			{
 				object t = Read(node, translator);
-				return translator.GetMethod("GetTranslation").Invoke(t, null);
+				return Invoke(translator.GetMethod("GetTranslation"), t, null);
 			}
 
 			if (type.IsArray)
@@ -106,18 +106,38 @@ public static class Code
 			return ReadRecord(node.Record, type);
 		}
 
+		/// <summary>A number as the type wants it; whole-number types are read from the text, so large values stay exact.</summary>
+		static object Number(GMNode node, Type type)
+		{
+			var invariant = System.Globalization.CultureInfo.InvariantCulture;
+			if (type == typeof(double) || type == typeof(float) || node is not GMNumber n)
+				return Convert.ChangeType(node.Number, type, invariant);
+			return Convert.ChangeType(decimal.Parse(n.Text, System.Globalization.NumberStyles.Float, invariant), type, invariant);
+		}
+
 		object ReadRecord(GMRecord record, Type declared)
 		{
 			var type = ConcreteType(record, declared);
-			var instance = Create(type);
 
+			int fileVersion = 0;
 			if (record.IsClassAndVersionTagPresent(out string cls, out string ver))
 			{
-				int fileVersion = TypeAndVersion.ParseVersionString(ver);
+				fileVersion = TypeAndVersion.ParseVersionString(ver);
 				int codeVersion = TypeAndVersion.VersionOfType(type);
 				if (fileVersion != codeVersion)
 					throw new GMSCFastReaderRecordVersionMismatchException(cls.Substring(1), fileVersion, codeVersion, mReader.FilePath);
 			}
+
+			// Records of runtime-parsed types are offered first to the registered body parsers,
+			// which read the record from the reader set at its start.
+			if (type.IsDefined(typeof(GMSCRuntimeParserAttribute), true) && ExtensionsForReader.ExtendedParserFunctions.Count > 0)
+			{
+				mReader.Position = record.SourcePosition;
+				var parsed = ExtensionsForReader.ExtendedParseBodyFields(Context, new RecordHeader(type.Name, fileVersion, record.SourcePosition), mReader, declared);
+				if (parsed != null) return parsed;
+			}
+
+			var instance = Create(type);
 
 			bool isParent = type.IsDefined(typeof(GMSCParentNodeAttribute), true);
 			if (isParent) mParentage.Add(instance);
@@ -127,8 +147,17 @@ public static class Code
 				{
 					if (!record.TryFindValueOf(FieldName(member), out var value)) continue;
 					var link = member.GetCustomAttribute<GMSCSymbolicLinkAttribute>(true);
-					if (link != null) ReadLink(instance, member, link.LinkType, value);
-					else if (CanWrite(member)) SetValue(member, instance, Read(value, MemberType(member)));
+					try
+					{
+						if (link != null) ReadLink(instance, member, link.LinkType, value);
+						else if (CanWrite(member)) SetValue(member, instance, Read(value, MemberType(member)));
+					}
+					catch (Exception ex) when (ex is InvalidCastException or FormatException or OverflowException or KeyNotFoundException or ArgumentException)
+					{
+						// A value of the wrong kind is reported at the place of the record holding it.
+						throw new GMSCJsonReaderException(mReader.FilePath, mReader.FileImage, Math.Max(0, value.SourcePosition >= 0 ? value.SourcePosition : record.SourcePosition),
+							$"Field '{FieldName(member)}' of {type.Name}: {ex.Message}");
+					}
 				}
 			}
 			finally
@@ -149,12 +178,12 @@ public static class Code
 			var args = new object[] { Context, instance, new List<object>(mParentage) };
 			var method = typeof(ExtensionsForReader).GetMethods()
 				.FirstOrDefault(m => m.Name == "NotifyCreated" && m.GetParameters()[1].ParameterType.IsInstanceOfType(instance));
-			return method?.Invoke(null, args);
+			return method == null ? null : Invoke(method, null, args);
 		}
 
 		void ReadLink(object instance, MemberInfo member, Type linkType, GMNode value)
 		{
-			long position = mReader.Position;
+			long position = value.SourcePosition >= 0 ? value.SourcePosition : mReader.Position;
 			if (value is GMNull)
 			{
 				SetValue(member, instance, null);
@@ -189,7 +218,7 @@ public static class Code
 		{
 			var method = typeof(ExtensionsForReader).GetMethods()
 				.First(m => m.Name == "Resolve" && m.GetParameters()[1].ParameterType == link.GetType());
-			return method.Invoke(null, new[] { Context, link, referrer, linker });
+			return Invoke(method, null, new[] { Context, link, referrer, linker });
 		}
 	}
 
@@ -206,7 +235,9 @@ public static class Code
 			case null: return GMNull.Instance;
 			case string s: return GMString.Of(s);
 			case bool b: return GMBool.Of(b);
-			case Enum e: return new GMNumber(Convert.ToInt64(e), Convert.ToInt64(e).ToString(System.Globalization.CultureInfo.InvariantCulture));
+			case Enum e:
+				object number = Convert.ChangeType(e, Enum.GetUnderlyingType(e.GetType()));
+				return new GMNumber(Convert.ToDouble(number), Convert.ToString(number, System.Globalization.CultureInfo.InvariantCulture));
 			case char c: return GMString.Of(c.ToString());
 			case float f: return GMNumber.Of(f);
 			case double d: return GMNumber.Of(d);
@@ -256,16 +287,16 @@ public static class Code
 		var method = typeof(ExtensionsForWriter).GetMethods()
 			.First(m => m.Name == "GetSymbolicLink" && !m.IsGenericMethod && m.GetParameters()[2].ParameterType.GetElementType() == linkType);
 		var args = new object[] { fileRoot, target, null };
-		method.Invoke(null, args);
+		Invoke(method, null, args);
 		return ToTree(args[2], fileRoot);
 	}
 
 	static bool ShouldSerialize(Type type, MemberInfo member, object value)
 	{
 		var method = type.GetMethod("ShouldSerialize" + member.Name, InstanceMembers, Type.EmptyTypes);
-		if (method != null && method.ReturnType == typeof(bool)) return (bool)method.Invoke(value, null);
+		if (method != null && method.ReturnType == typeof(bool)) return (bool)Invoke(method, value, null);
 		var property = type.GetProperty("ShouldSerialize" + member.Name, InstanceMembers);
-		if (property != null && property.PropertyType == typeof(bool)) return (bool)property.GetValue(value);
+		if (property != null && property.PropertyType == typeof(bool)) return (bool)Invoke(property.GetMethod, value, null);
 		return true;
 	}
 
@@ -313,15 +344,29 @@ public static class Code
 	static string FieldName(MemberInfo m) => m.GetCustomAttribute<DataMemberAttribute>(true)?.Name ?? m.Name;
 
 	static Type MemberType(MemberInfo m) => m is FieldInfo f ? f.FieldType : ((PropertyInfo)m).PropertyType;
-	static object GetValue(MemberInfo m, object o) => m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o);
-	static bool CanWrite(MemberInfo m) => m is FieldInfo f ? !f.IsInitOnly || true : ((PropertyInfo)m).CanWrite;
+	static object GetValue(MemberInfo m, object o) => m is FieldInfo f ? f.GetValue(o) : Invoke(((PropertyInfo)m).GetMethod, o, null);
+	static bool CanWrite(MemberInfo m) => m is FieldInfo || ((PropertyInfo)m).CanWrite;
 	static void SetValue(MemberInfo m, object o, object v)
 	{
 		if (m is FieldInfo f) f.SetValue(o, v);
-		else ((PropertyInfo)m).SetValue(o, v);
+		else Invoke(((PropertyInfo)m).SetMethod, o, new[] { v });
 	}
 
 	static object Create(Type type) => Activator.CreateInstance(type, nonPublic: true);
+
+	/// <summary>Calls a method by reflection, letting its own exception through (not the reflection wrapper).</summary>
+	static object Invoke(MethodInfo method, object target, object[] args)
+	{
+		try
+		{
+			return method.Invoke(target, args);
+		}
+		catch (TargetInvocationException ex) when (ex.InnerException != null)
+		{
+			System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+			throw;
+		}
+	}
 
 	static bool IsStepThrough(Type type) => type.IsDefined(typeof(GMSCStepThroughAttribute), true) && !type.IsDefined(typeof(GMSCTypeTranslatorAttribute), false);
 
