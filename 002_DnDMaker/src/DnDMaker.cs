@@ -11,7 +11,7 @@ namespace DnDMaker
 	/// <summary>
 	/// This is the main class for the plugin.
 	/// </summary>
-  public sealed class DnDMaker : IPlugin
+  public sealed class DnDMakerPlugin : IPlugin
   {
   	internal const string PluginCommand = "start_dnd_maker";
 

@@ -682,7 +682,7 @@ namespace DnDMaker
                 FileSystem.CreateDirectory(library_folder, delegate (object s, object x) { }, delegate (FileError s, string x, object y) { }).wait();
                 FileSystem.CreateDirectory("${dndmaker_current_layouts_folder}", delegate (object s, object x) { }, delegate (FileError s, string x, object y) { }).wait();
 
-                FileSystem.WriteXML(layout_filename, LayoutDocument).wait();
+                FileSystem.WriteXML(layout_filename, LayoutDocument, null, null).wait();
 
                 DnD.DnDLibrary library = m_libraryView.Build();
                 DnDActionLibrary actionlibrary = new DnDActionLibrary(library.LibraryName);
@@ -821,7 +821,7 @@ namespace DnDMaker
                     // is written asynchronously and reports through the callbacks.
                     FileSystem.CreateDirectory(directory).wait();
                     FileSystem.CreateDirectory(path).wait();
-                    FileSystem.WriteXML(filename, LayoutDocument).wait();
+                    FileSystem.WriteXML(filename, LayoutDocument, null, null).wait();
 
                     DnDActionLibrary actionlibrary = new DnDActionLibrary(library.LibraryName);
                     string libraryname = library.LibraryName;

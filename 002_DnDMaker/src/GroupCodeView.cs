@@ -1,6 +1,7 @@
 #region
 
 using SolbeTec.DnD;
+using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.TextEditor;
 using FendaRen;

@@ -57,7 +57,7 @@ namespace DnDMaker
 		private void MouseDoubleClick(float _mousex, float _mousey, eMouseButtons _buttons)
 		{
 			if (m_treeView.SelectedNode != null)
-				Plugins.Command.execute("dndmaker_editnode");
+				SolbeTec.Plugins.Command.execute("dndmaker_editnode");
 		}
 
 		public DnDLibrary Build()

@@ -263,6 +263,8 @@ public class ProjectFileWatcher
     ///     Tell this watcher to ignore any changes that may arise from the specified resource
     /// </summary>
     /// <param name="_res"></param>
+    public void IgnoreResource( IdReference _id ) => IgnoreResource( _id?.resource );
+    public void UnignoreResource( IdReference _id ) => UnignoreResource( _id?.resource );
     public void IgnoreResource( ResourceBase _res )
     {
         lock ( IgnoredResources )

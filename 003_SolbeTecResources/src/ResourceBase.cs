@@ -36,6 +36,7 @@ namespace SolbeTec.Resources
         /// </summary>
         public ResourceSCMState SCMState;
         public IdReference id => new IdReference(this);
+        public ResourceBase resource => this;
         
         // Serialiser implementation
         public const int StartOrder = 3;

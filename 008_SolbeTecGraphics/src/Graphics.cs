@@ -115,6 +115,7 @@ namespace SolbeTec.Graphics
         None		= 0,	/* Used internally. No drawing of this type */
         PointList	= 1,
         LineList	= 2,
+        LINELIST	= LineList,
         LineStrip	= 3,
         TriList		= 4,
         TriStrip	= 5,
@@ -176,6 +177,8 @@ namespace SolbeTec.Graphics
         hAlignLeft			= 0x08,
         hAlignRight			= 0x10,
         hAlignCentre		= 0x20,
+        LEFT				= hAlignLeft,
+        TOP					= vAlignTop,
     }
     
     [Flags]

@@ -59,6 +59,7 @@ namespace SolbeTec.Plugins.SourceControlStatus
             };
         }
 
+        public void OnResourceAdded( ResourceBase _res ) { OnResourceAdded( _res.id ); }
         public void OnResourceAdded( IdReference _id )
         {
             // Resources added while the project is still loading are held back until
@@ -106,7 +107,7 @@ namespace SolbeTec.Plugins.SourceControlStatus
         {
             // Rebuilds from scratch so folders of resources no longer in the project are dropped.
             ResourceFolders.Clear();
-            foreach( IdReference res in ProjectInfo.Current.GetProjectResources( ContainerSorting.None ) )
+            foreach( IdReference res in ProjectInfo.Current.GetProjectResources( ContainerSorting.None, true ) )
             {
                 AddResource( res );
             }
@@ -157,7 +158,7 @@ namespace SolbeTec.Plugins.SourceControlStatus
         {
             // More than likely the project location has changed with the name, meaning we need to
             // register all our icons against the new source control... just reset them all to unknown status
-            foreach( IdReference res in ProjectInfo.Current.GetProjectResources( ContainerSorting.None ) )
+            foreach( IdReference res in ProjectInfo.Current.GetProjectResources( ContainerSorting.None, true ) )
             {
                 res.resource.SCMState = ResourceSCMState.Unknown;
             }

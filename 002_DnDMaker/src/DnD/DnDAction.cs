@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using DnDMaker.Annotations;
-using DnDMaker.Classes.OS;
 using SolbeTec.DnD.Definitions;
 
 namespace DnDMaker.DnD

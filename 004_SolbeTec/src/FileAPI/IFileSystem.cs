@@ -355,6 +355,7 @@ namespace SolbeTec.FileAPI
         //exists but is a hidden file, an UnauthorizedAccessException exception is thrown.
         Create = 2,
         WRITE = Create,
+        COMPUTER = Create,
 
         //Specifies that the operating system should open an existing file.
         //Requires System.Security.Permissions.FileIOPermissionAccess.Read or System.Security.Permissions.FileIOPermissionAccess.Write

@@ -66,6 +66,21 @@ namespace SolbeTec.Core.Utils
             LoadDone(true);
         }
 
+        /// <summary>
+        /// Reads the pixels from the (macro-expanded) file again; a missing or unreadable file
+        /// leaves the image with IsLoaded false.
+        /// </summary>
+        public void Load(string _filename)
+        {
+            TelvoTia tia = null;
+            try { tia = TelvoTia.FromFilename(MacroExpansion.Expand(_filename)); }
+            catch (Exception e) { Log.WriteLine(eLog.Developer, "ImageRef: could not load '{0}': {1}", _filename, e.Message); }
+            if (tia != null)
+                SetPixels(tia.Width, tia.Height, tia.GetPixelsUint());
+            else
+                LoadDone(false);
+        }
+
         internal void LoadDone(bool _success)
         {
             IsLoaded = _success;

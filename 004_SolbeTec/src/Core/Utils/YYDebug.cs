@@ -64,6 +64,7 @@ namespace SolbeTec.Core.Utils
       YYDebug.BreakDebugger("MissingLayout - " + _layoutName);
       Log.WriteLine(eLog.Critical, "Missing Layout: {0} [{1}, {2}, {3}]", _layoutName, _caller, _filepath, _line);
     }
+    public static void MissingLayout(string _layoutName, int _line) { MissingLayout(_layoutName, null, null, _line); }
     //------------------------------------------
     public static void PrintException(
       string _message,

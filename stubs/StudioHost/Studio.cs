@@ -1,0 +1,107 @@
+// Stand-in for the studio host program's start-up, frame loop and project handling (the host is
+// not in the tree). Start brings up 004's services and 003's file, message and licence set-up as
+// the studio does before loading plug-ins; a frame dispatches finished file and source-control
+// requests, raises ide_tick and runs the window manager's layout and render passes; a project is
+// loaded, saved and closed through 003 and announced to the plug-ins.
+using System;
+using System.IO;
+using System.Threading;
+using SolbeTec.Core.Utils;
+using SolbeTec.Core.Utils.Preferences;
+using SolbeTec.Core.Utils.SourceControl;
+using SolbeTec.FileAPI;
+using SolbeTec.GUI;
+using SolbeTec.Resources;
+using SolbeTec.Resources.YYPSerialiser;
+
+namespace SolbeTec.Plugins
+{
+    public static class Studio
+    {
+        private static bool ms_started;
+
+        /// <summary>Starts the services; system and user settings live under the folder.</summary>
+        public static void Start(string _folder)
+        {
+            if (ms_started)
+                return;
+            ms_started = true;
+            string system = Path.Combine(_folder, "system");
+            Directory.CreateDirectory(system);
+
+            MacroExpansion.Initialise();
+            DefaultMacros.RegisterDefaultMacros();
+            MacroExpansion.Add("system_directory", system);
+            Language.Initialise();
+            Log.Initialise();
+            FileSystem.Initialise(new FileSystem_Local(new AsyncQueue(FileSystem_Local.MAX_CONCURRENT_REQUESTS), new global::Core.CoreOS.FileAPI.NativeFileAPI_Linux()));
+            SourceControl.Initialise();
+            PreferencesManager.Initialise(system);
+            PreferencesManager.InitialiseUser(Path.Combine(_folder, "user"), "studio-host");
+
+            FileIO.SetDefaultFileFunctions();
+            MessageIO.SetDefaultMessageFunctions();
+            GMProject.LicenseModules = new LicenseModules.NoLicenseModules();
+            ResourceInfo.FindAllResources();
+        }
+
+        public static void Frame()
+        {
+            FileSystem.Tick(false);
+            SourceControl.Tick();
+            PluginManager.Execute("ide_tick");
+            WindowManager.Main.Frame(TimeSpan.FromMilliseconds(16));
+        }
+
+        /// <summary>
+        /// Loads the project (.yyp) through 003, makes it current, names its folder
+        /// ${project_dir} and tells the plug-ins it is loaded; a failed load is thrown.
+        /// </summary>
+        public static GMProject OpenProject(string _yyp)
+        {
+            if (ProjectInfo.Current != null)
+                CloseProject();
+            GMProject project = null;
+            Exception failure = null;
+            Service.LoadNewProject(_yyp, null, new SerialiserSettings(true, false), false,
+                _success => project = _success.LoadedObject,
+                _failure => failure = _failure.Exception);
+            if (failure != null)
+                throw failure;
+            ProjectInfo.SetProjectAsCurrent(project);
+
+            if (MacroExpansion.IsDefined("project_dir"))
+                MacroExpansion.Remove("project_dir");
+            MacroExpansion.Add("project_dir", project.pathToProjectFolder);
+            IDE.ProjectLoaded();
+            return project;
+        }
+
+        /// <summary>Saves the current project (the user's save) and runs the save command.</summary>
+        public static void SaveProject()
+        {
+            GMProject project = ProjectInfo.Current;
+            Exception failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                project.SaveProject(new ResourceBase.SaveParameters(_ => done.Set(), null, (_, _error) => { failure = _error; done.Set(); }));
+                done.Wait();
+            }
+            if (failure != null)
+                throw failure;
+            Command.execute("menu_save_project_incremental");
+        }
+
+        /// <summary>Tells the plug-ins the project is closing, then drops it.</summary>
+        public static void CloseProject()
+        {
+            GMProject project = ProjectInfo.Current;
+            IDE.ProjectClosed();
+            if (project != null)
+                ProjectInfo.CloseProject(project);
+            ProjectInfo.Current = null;
+            if (MacroExpansion.IsDefined("project_dir"))
+                MacroExpansion.Remove("project_dir");
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SolbeTec.Core.Utils.SourceControl;
+using SolbeTec.Plugins;
+using SolbeTec.Resources;
+using StudioHost.Example;
+using Xunit;
+
+namespace SourceControlGit.Tests
+{
+    public class StudioFixture
+    {
+        public StudioFixture()
+        {
+            Host.Verbose = false;
+            Program.Start(null);
+        }
+    }
+
+    [CollectionDefinition("Studio")]
+    public class StudioCollection : ICollectionFixture<StudioFixture>
+    {
+    }
+
+    /// <summary>The plug-ins' jobs, played by the host example on repositories made at run time.</summary>
+    [Collection("Studio")]
+    public class JobTests
+    {
+        public JobTests(StudioFixture _studio)
+        {
+        }
+
+        [Fact]
+        public void Status_module_marks_resources_after_save_and_import() => Program.StatusJob();
+
+        [Fact]
+        public void Commit_window_stages_unstages_reverts_and_commits() => Program.CommitJob();
+
+        [Fact]
+        public void Log_window_pages_commits_and_reverts_a_file_to_a_revision() => Program.LogJob();
+
+        [Fact]
+        public void Conflicts_window_resolves_with_theirs_mine_and_the_merge_tool() => Program.ConflictsJob();
+
+        [Fact]
+        public void Empty_git_path_or_no_repository_ends_in_the_error_path() => Program.ErrorJob();
+
+        /// <summary>
+        /// 013 maps a file to the resource whose folder holds it: separators are normalised and
+        /// only the first two parts name the folder; a path outside any resource changes nothing.
+        /// </summary>
+        [Fact]
+        public void Status_update_maps_file_paths_to_their_resource()
+        {
+            int done = PluginManager.Executed.Count(e => e.Key == "source_control_status_complete");
+            GMProject project = Host.OpenProject(Program.MakeRepository("mapping"));
+            Host.FramesUntil(() => PluginManager.Executed.Count(e => e.Key == "source_control_status_complete") > done, "the status at load");
+            ResourceBase player = project.FindResourceByName("obj_player"), sprite = project.FindResourceByName("spr_player");
+
+            Command.execute("update_source_control_status", SourceControl.FileStatus.Modified, new List<string> { "objects\\obj_player\\Create_0.gml/" });
+            Command.execute("update_source_control_status", SourceControl.FileStatus.Unknown, new List<string> { "/sprites/spr_player/spr_player.yy", "datafiles/readme.txt" });
+            Assert.Equal(ResourceSCMState.Modified, player.SCMState);
+            Assert.Equal(ResourceSCMState.NotInRepo, sprite.SCMState);
+
+            Command.execute("update_source_control_status", SourceControl.FileStatus.UnModified, new List<string> { "objects/obj_player/obj_player.yy" });
+            Assert.Equal(ResourceSCMState.Unknown, player.SCMState);
+            Assert.Equal(ResourceSCMState.NotInRepo, sprite.SCMState);
+        }
+    }
+}
