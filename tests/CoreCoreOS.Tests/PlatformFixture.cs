@@ -23,18 +23,23 @@ namespace CoreCoreOS.Tests
         }
 
         /// <summary>
-        /// After _ms, answers _response to every open GTK dialog, from inside gtk_dialog_run.
+        /// After _ms, answers _response to every open GTK dialog, from inside gtk_dialog_run; checks again every
+        /// _ms until a dialog has been answered (on a busy machine the timer can fire before the dialog opens).
         /// </summary>
         public static void AnswerDialogsAfter(uint _ms, int _response)
         {
             answer = _ => {
+                bool answered = false;
                 for (IntPtr l = gtk_window_list_toplevels(); l != IntPtr.Zero; l = Marshal.ReadIntPtr(l, IntPtr.Size))
                 {
                     IntPtr window = Marshal.ReadIntPtr(l);
                     if (g_type_check_instance_is_a(window, gtk_dialog_get_type()))
+                    {
                         gtk_dialog_response(window, _response);
+                        answered = true;
+                    }
                 }
-                return false;
+                return !answered;
             };
             g_timeout_add(_ms, answer, IntPtr.Zero);
         }

@@ -28,7 +28,7 @@ namespace Gallanex.Modules.Sequence
         private Dictionary<int, GUIBase> m_gadgets = new Dictionary<int, GUIBase>();
         private const string MultiSelect = "EventsWindow_MultiSelect";
         private List<GUIBase> m_selected = new List<GUIBase>();
-        private SolbeTec.GUI.Gadgets.ConfirmDialog m_dialog;
+        private ConfirmDialog m_dialog;
         private bool m_confirmDialogOpen = false;
         private IWindowInterface WindowInterface
         {
@@ -481,7 +481,7 @@ namespace Gallanex.Modules.Sequence
             // The script file is only written after the next project save succeeds, because the
             // new resource needs to exist on disk before its path can be filled; the handler
             // removes itself after one call whether or not the save succeeded.
-            SolbeTec.IDE.OnProjectSaved += delegate (bool _success)
+            SolbeTec.Plugins.IDE.OnProjectSaved += delegate (bool _success)
             {
                 if (_success)
                 {
@@ -507,14 +507,14 @@ namespace Gallanex.Modules.Sequence
                    SolbeTec.Resources.ResourcesHelper.OpenResourceEditor(scriptResource.id);
 
                     // Set the reference
-                    m_sequenceEditor.SequenceResource.eventStubScript = scriptResource.id;
+                    m_sequenceEditor.SequenceResource.eventStubScript = scriptResource as GMScript;
 
                     DocumentHelper.UpdateDocument(scriptPath, _fileContents);
                 }
 
                 // Removing the handler here keeps it from running again on later saves and
                 // creating the file twice.
-                SolbeTec.IDE.OnProjectSaved.RemoveThis();
+                SolbeTec.Plugins.IDE.OnProjectSaved.RemoveThis();
             };
         }
 

@@ -1244,7 +1244,7 @@ namespace Gallanex.Modules.Sequence
 
       // Undo covers the moved tracks, their old parents, and the sequence. Root-level tracks have
       // a null parent, which is filtered out.
-      var undoResources         = Enumerable.Concat(selectedTracks.Concat(selectedTracks.Select(t => t.adapter<GMTrackAdapter>().parentTrack)).Where(t => t != null), new GMSequence[] { SequenceResource });
+      var undoResources         = Enumerable.Concat<ResourceBase>(selectedTracks.Concat(selectedTracks.Select(t => t.adapter<GMTrackAdapter>().parentTrack)).Where(t => t != null), new GMSequence[] { SequenceResource });
       UndoManager.DoUndoableAction("Group selected", undoResources, () =>
       {
         var group               = SequenceExtensionManager.CreateGroup();
@@ -3412,7 +3412,7 @@ namespace Gallanex.Modules.Sequence
       this.CloseThisModule(); 
     }
 
-    private SolbeTec.GUI.Gadgets.ConfirmDialog m_dialog = null;
+    private ConfirmDialog m_dialog = null;
     private bool m_disposed = false;
     /// <summary>
     /// Closing runs in two passes. The first pass closes the window or tab; that destroys the focus

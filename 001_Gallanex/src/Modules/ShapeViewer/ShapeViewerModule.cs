@@ -301,7 +301,7 @@ namespace Gallanex.Modules.ShapeViewer
             System.Action onCompleteRestore = null;
             onCompleteRestore = () =>
             {
-                SolbeTec.IDE.OnCompleteLayoutRestore.RemoveThis();
+                IDE.OnCompleteLayoutRestore.RemoveThis();
                 if (Sprite != null)
                     CreateEditor(workspace, chainInfo);
                 else
@@ -313,15 +313,15 @@ namespace Gallanex.Modules.ShapeViewer
                 // unhook.
                 onCompleteRestore = null;
             };
-            SolbeTec.IDE.OnCompleteLayoutRestore += onCompleteRestore;
+            IDE.OnCompleteLayoutRestore += onCompleteRestore;
             // If the project closes before the restore completes, the pending restore handler is
             // detached so it never fires.
-            SolbeTec.IDE.OnProjectClosed += () =>
+            IDE.OnProjectClosed += () =>
             {
-                SolbeTec.IDE.OnProjectClosed.RemoveThis();
+                IDE.OnProjectClosed.RemoveThis();
                 if (onCompleteRestore == null)
                     return;
-                SolbeTec.IDE.OnCompleteLayoutRestore -= onCompleteRestore;
+                IDE.OnCompleteLayoutRestore -= onCompleteRestore;
                 onCompleteRestore = null;
             };
         }
