@@ -1,4 +1,5 @@
 using System;
+using Nintendo3DSAndUapTargets;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows.Forms;
 using System.Xml;
 using GMAssetCompiler;
 using Nintendo3DSAndUapTargets;
 using SolbeTec;
-using SolbeTec.Library;
 using SolbeTec.Resources;
 
 namespace GMAssetCompiler

@@ -1,4 +1,5 @@
 using System;
+using Nintendo3DSAndUapTargets;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -337,7 +338,7 @@ namespace GMAssetCompiler
 		{
 			this.Id = _id;
 			this.IdRef = _instance.id;
-			this.ObjectId = _instance.objectId;
+			this.ObjectId = GMAssets.RefOf(_instance.objectId);
 			this.RoomOwner = _room;
 			this.Index = GMAssets.smethod_3(_instance.objectId, _a.ObjectsByIdRef);
 			this.X = (int)_instance.x;
@@ -350,7 +351,7 @@ namespace GMAssetCompiler
 			// four. Example: 0xFF112233 becomes 0xFF332211.
 			this.Colour = ((_instance.colour & 4278255360u) | ((_instance.colour & 16711680u) >> 16) | ((_instance.colour & 255u) << 16));
 			this.Name = _instance.name;
-			this.ParentId = _instance.inheritedItemId;
+			this.ParentId = GMAssets.RefOf(_instance.inheritedItemId);
 			this.InheritCode = _instance.inheritCode;
 			this.Ignore = _instance.ignore;
 			this.ImageSpeed = _instance.imageSpeed;

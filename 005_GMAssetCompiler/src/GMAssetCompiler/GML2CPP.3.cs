@@ -628,8 +628,8 @@ namespace GMAssetCompiler
 				{
 					// Anonymous functions get a name made from the parent script, the token index
 					// and a running counter, so repeated declarations stay distinct.
-					functionName = string.Format("anon_{0}_{1}{2}", this.Code.ParentScriptName, token.Index, this.resetCount);
-					this.resetCount++;
+					functionName = string.Format("anon_{0}_{1}{2}", this.Code.ParentScriptName, token.Index, resetCount);
+					resetCount++;
 				}
 				if (string.IsNullOrEmpty(this.Code.ParentScriptName))
 				{
@@ -649,7 +649,7 @@ namespace GMAssetCompiler
 				long bufferPosition = this.VMB.Buffer.Position;
 				Dictionary<string, string> argumentNames = this.ArgumentNames;
 				Dictionary<string, string> localNames = this.LocalNames;
-				Dictionary<string, int> localVars = this.Code.LocalVars;
+				Dictionary<string, string> localVars = this.Code.LocalVars;
 				Dictionary<string, CPPLocalVar> cppvars = this.CPPVars;
 				Stack<VarTracker> varTracking = this.VarTracking;
 				Dictionary<string, int> dynamicNameIds = CompiledScript.dynamicNameIds;
@@ -664,7 +664,7 @@ namespace GMAssetCompiler
 				this.IsStatic = false;
 				bool usesConcat = this.UsesConcat;
 				int maxNumConcats = this.MaxNumConcats;
-				int numberReturnValues = this.NumberReturnValues;
+				int numberReturnValues = NumberReturnValues;
 				bool generateArgumentCount = this.GenerateArgumentCount;
 				bool returnLabelUsed = this.ReturnLabelUsed;
 				bool isScript = this.IsScript;
@@ -702,7 +702,7 @@ namespace GMAssetCompiler
 				this.MaxNumConcats = 0;
 				this.MaxNumExactFPNeeded = 0;
 				this.NumExactFPNeeded = 0;
-				this.NumberReturnValues = 0;
+				NumberReturnValues = 0;
 				this.GenerateArgumentCount = false;
 				this.ReturnLabelUsed = false;
 				this.IsScript = true;
@@ -801,7 +801,7 @@ namespace GMAssetCompiler
 				this.RewriteToken(token.Children[childIndex]);
 				GMLCompile.smethod_114(token.Children[childIndex]);
 				GMLTypeChecker.CheckScript(token);
-				new CodeEmitter(this.Code).vmethod_38(token);
+				this.Code.CollectNames(token);
 
 				StringBuilder body = this.method_89(token.Children[childIndex]);
 				StringBuilder functionBody = new StringBuilder();
@@ -851,7 +851,7 @@ namespace GMAssetCompiler
 						functionBody.AppendLine();
 					}
 				}
-				for (int n = 1; n <= this.NumberReturnValues; n++)
+				for (int n = 1; n <= NumberReturnValues; n++)
 				{
 					functionBody.AppendFormat("YYRValue __ret{0}__(0);", n);
 					functionBody.AppendLine();
@@ -924,7 +924,7 @@ namespace GMAssetCompiler
 				this.CPPVars = cppvars;
 				this.UsesConcat = usesConcat;
 				this.MaxNumConcats = maxNumConcats;
-				this.NumberReturnValues = numberReturnValues;
+				NumberReturnValues = numberReturnValues;
 				this.GenerateArgumentCount = generateArgumentCount;
 				this.ReturnLabelUsed = returnLabelUsed;
 				this.ReturnValueUsed = returnValueUsed;
@@ -963,7 +963,7 @@ namespace GMAssetCompiler
 						Kind = eScriptKind.const_0,
 						Code = null
 					};
-					this.gameAssets.Scripts.Add(new KeyValuePair<string, GMScript>(decoratedName, gmscript));
+					gameAssets.Scripts.Add(new KeyValuePair<string, GMScript>(decoratedName, gmscript));
 				}
 				result = new StringBuilder();
 				StringBuilder target = null;

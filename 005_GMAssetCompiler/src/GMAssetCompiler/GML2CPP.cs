@@ -914,11 +914,9 @@ namespace GMAssetCompiler
             // they push.
             VarTracker localVariableTracking = VarTracking.Peek();
             // A name counts as undeclared only if no scope on the whole stack declares it; in that
-            // case it is noted in the innermost scope. Dictionary.Add throws if the name is
-            // already in that scope's UnDeclaredVars, so a second lookup of the same undeclared
-            // name in the same scope fails here.
+            // case it is noted (once) in the innermost scope.
             if(!VarTracking.Any(vt => vt.DeclaredVars.ContainsKey(cppLocalVar.Name)))
-                localVariableTracking.UnDeclaredVars.Add(cppLocalVar.Name, cppLocalVar);
+                localVariableTracking.UnDeclaredVars[cppLocalVar.Name] = cppLocalVar;
 
             // Every lookup clears Loaded, so the variable is treated as not yet loaded after any
             // reference to it.

@@ -921,7 +921,7 @@ namespace GMAssetCompiler
             SolbeTec.Resources.GMObject go = _id.resource as SolbeTec.Resources.GMObject;
             Name = (go.name);
 
-            ParentId = (go.parentObjectId);
+            ParentId = GMAssets.RefOf(go.parentObjectId);
 
             Events = new List<IList<SubTypeAndEvent>>(15);
             for (int i = 0; i <= 14; i++)
@@ -1219,7 +1219,7 @@ namespace GMAssetCompiler
 			// grab code from external gml files, if present
 			GMEvent currentEvent = _ev;
             string cfile = Path.Combine(_a.ReplacePath(this.SourceFileName), this.ResourceTreePath);
-            string ext = (Program.DefaultCodeKind == CodeKind.GML) ? ".gml" : ".js";
+            string ext = (Program.DefaultCodeKind == eScriptKind.GML) ? ".gml" : ".js";
             cfile = Path.Combine(cfile, this.Name);
 
             string otherObjectName = currentEvent.EventCollisionIdRef?.name;
@@ -1273,7 +1273,7 @@ namespace GMAssetCompiler
                     GMEvent currentEvent = ste.Event;
 
                     string cfile = Path.Combine(_a.ReplacePath(this.SourceFileName), this.ResourceTreePath);
-                    string ext = (Program.DefaultCodeKind == CodeKind.GML) ? ".gml" : ".js";
+                    string ext = (Program.DefaultCodeKind == eScriptKind.GML) ? ".gml" : ".js";
                     cfile = Path.Combine(cfile, this.Name);
 
                     string otherObjectName = currentEvent.EventCollisionIdRef?.name;

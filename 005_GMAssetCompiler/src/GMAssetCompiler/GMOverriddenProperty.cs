@@ -43,7 +43,7 @@ namespace GMAssetCompiler
         {
             SolbeTec.Resources.GMOverriddenProperty p = _id.resource as SolbeTec.Resources.GMOverriddenProperty;
             // A resource of another type makes p null and throws here.
-            propertyIdRef = p.propertyId;
+            propertyIdRef = GMAssets.RefOf(p.propertyId);
 
             this.value = p.value;
         }

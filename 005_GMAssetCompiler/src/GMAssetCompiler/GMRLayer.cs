@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using SolbeTec.Resources;
 using SolbeTec;
-using Layers;
 
 namespace GMAssetCompiler
 {
@@ -292,7 +291,7 @@ namespace GMAssetCompiler
                         // default, Real.
                         switch (objectValue.type)
                         {
-                            case eEffectPropType.Float:
+                            case eEffectPropType.Real:
                                 prop.type = EffectPropType.Real;
                                 break;
                             case eEffectPropType.Colour:
@@ -323,7 +322,7 @@ namespace GMAssetCompiler
                 EffectProp prop = new EffectProp();
                 switch (objectValue.type)
                 {
-                    case eEffectPropType.Float:
+                    case eEffectPropType.Real:
                         prop.type = EffectPropType.Real;
                         break;
                     case eEffectPropType.Colour:

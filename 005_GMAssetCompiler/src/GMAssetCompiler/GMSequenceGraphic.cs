@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using GMAssetCompiler.GameMaker;
-using Layers;
+using GMSequence = GMAssetCompiler.GameMaker.GMSequence;
 using SolbeTec.Resources;
 
 namespace GMAssetCompiler

@@ -371,9 +371,9 @@ namespace GMAssetCompiler
         {
             switch (_shader.type)
             {
-                case SolbeTec.Resources.eShaderType.GLSL_ES: return eShaderType.GLSLES;
+                case SolbeTec.Resources.eShaderType.GLSLES: return eShaderType.GLSLES;
                 case SolbeTec.Resources.eShaderType.GLSL: return eShaderType.GLSL;
-                case SolbeTec.Resources.eShaderType.HLSL: return eShaderType.HLSL11;
+                case SolbeTec.Resources.eShaderType.HLSL11: return eShaderType.HLSL11;
                 case SolbeTec.Resources.eShaderType.PSSL: return eShaderType.PSSL;
             }
             // Any resource type not matched above is treated as GLSL.

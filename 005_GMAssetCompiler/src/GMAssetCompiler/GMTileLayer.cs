@@ -1,4 +1,3 @@
-using Layers;
 using System;
 using System.Collections.Generic;
 using SolbeTec.Resources;

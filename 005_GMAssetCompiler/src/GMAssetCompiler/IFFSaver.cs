@@ -233,7 +233,7 @@ namespace GMAssetCompiler
 							// Assumes each source file lies under OutputDir; the +1 drops the path
 							// separator.
 							string relativeName = item.SourceFileName.Substring(Program.OutputDir.Length + 1);
-							if (item.Type == FileType.const_0)
+							if (item.Type == AssetKind.const_0)
 							{
 								// Files of type const_0 have their entry names lower-cased with
 								// spaces replaced by underscores. Their permissions lookup below
@@ -258,7 +258,7 @@ namespace GMAssetCompiler
 							{
 								zipEntry.Attributes = (FileAttributes)attributes[item.SourceFileName];
 							}
-							zipEntry.ProvisionalAlternateEncoding = Encoding.UTF8;
+							zipEntry.AlternateEncoding = Encoding.UTF8;
 							byte[] fileBytes = File.ReadAllBytes(item.SourceFileName);
 							if (fileBytes.Length != 0)
 							{

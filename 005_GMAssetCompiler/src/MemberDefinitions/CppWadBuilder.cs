@@ -9,6 +9,7 @@ using Bindings;
 using FileTransfer;
 using Naming;
 using App.Tree;
+using Platforms.LlvmTargets;
 using Ionic.Zip;
 
 namespace MemberDefinitions

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace Nintendo3DSAndUapTargets
 {
-    internal static class BinaryIO
+    internal static partial class BinaryIO
     {
         /// <summary>
         /// Every multi-byte integer here follows Program.BigEndian, which is read on each call.

@@ -53,7 +53,7 @@ namespace App.Json
 
 		private List<string> fileDependencies;
 
-		private List<GMLToken> tokenSubFunctions;
+		private List<GMLToken> tokenSubFunctions = new List<GMLToken>();
 
 		private string parentScriptName;
 
@@ -494,10 +494,10 @@ namespace App.Json
 				GMLCompile.LocalVariableNames = null;
 				GMLCompile.DeclaredNames = null;
 				GMLCompile.pendingTokens = null;
-				CodeEmitter emitter = new CodeEmitter(this);
+
 				if (Token != null)
 				{
-					emitter.vmethod_38(Token);
+					CollectNames(Token);
 				}
 				NumArguments = GMLCompile.HighestBitUsed;
 				ArgumentMask = GMLCompile.UsedBitMask;

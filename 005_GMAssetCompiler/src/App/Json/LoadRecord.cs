@@ -66,6 +66,10 @@ namespace App.Json
 			}
 		}
 
+		public LoadKind Type => this.Kind;
+		public CPPVarRef Ref => this.Load;
+		public AssignmentInfo RefVariable => this.Assignment;
+
 		public LoadRecord(LoadKind loadKind, AssignmentInfo assignmentInfo, CPPVarRef varRef)
 		{
 			this.Kind = loadKind;

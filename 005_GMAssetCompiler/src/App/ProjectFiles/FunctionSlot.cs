@@ -3,7 +3,7 @@ namespace App.ProjectFiles
 	/// <summary>
 	/// All three fields start at zero until a caller assigns them.
 	/// </summary>
-	internal sealed class FunctionSlot
+	internal sealed partial class FunctionSlot
 	{
 		public int FirstValue;
 

@@ -186,9 +186,8 @@ namespace GMAssetCompiler.GameMaker
         public void InitFromResource(GMAssets assets, SolbeTec.Resources.GMAnimCurveChannel channel)
         {
             this.Name = channel.name;
-            // Only Sine and Linear are mapped by name; every other editor curve type, including
-            // any added later, falls through to Constant.
-            this.function = channel.function == eAnimCurveType.AC_Sine ? CurveFunction.Sine : channel.function == eAnimCurveType.AC_Linear ? CurveFunction.Linear : CurveFunction.Constant;
+            // The project's curve type numbers are the compiler's CurveFunction numbers.
+            this.function = (CurveFunction)(int)channel.function;
             // Project channels always use 16 smoothing iterations; only JSON input can set another
             // count.
             this.iterations = 16;

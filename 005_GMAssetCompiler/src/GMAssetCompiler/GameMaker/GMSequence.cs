@@ -1,7 +1,8 @@
 using App.Compiler.Options;
 using CurveHandles;
-using GMAssetCompiler.GameMaker.Keyframes;
-using GMAssetCompiler.GameMaker.Tracks;
+using SolbeTec.Resources;
+using PlaybackMode = SolbeTec.Resources.eSequencePlayback;
+using eGMAnimSpeedType = SolbeTec.Resources.eAnimSpeedType;
 using Nintendo3DSAndUapTargets;
 using System;
 using System.Collections.Generic;
@@ -112,7 +113,7 @@ namespace GMAssetCompiler.GameMaker
       // them afterwards.
       this.playbackSpeed = 30;
 
-      this.playback = PlaybackMode.Oneshot;
+      this.playback = PlaybackMode.Once;
 
       this.Tracks = new List<GMBaseTrack>();
 
@@ -140,7 +141,7 @@ namespace GMAssetCompiler.GameMaker
 
       this.playbackSpeed = 30;
 
-      this.playback = PlaybackMode.Oneshot;
+      this.playback = PlaybackMode.Once;
 
       this.Tracks = new List<GMBaseTrack>();
 
@@ -182,7 +183,7 @@ namespace GMAssetCompiler.GameMaker
         // resource.
         this.moments = GMBaseTrack.ConvertKeyframes<SolbeTec.Resources.MomentsEventKeyframe, MomentsEventKeyframe>(sequence.moments, momentsKeyframe => new MomentsEventKeyframe()
         {
-          Events = momentsKeyframe.Events.ToList()
+          Events = momentsKeyframe.Events.ToResourceList()
         });
       }
 

@@ -306,7 +306,7 @@ namespace GMAssetCompiler.Output {
                     break;
                 }
                 default: {
-                    str = GML2VM.Strings[scopeId];
+                    str = scopeId >= 0 ? GML2VM.Strings[scopeId] : "";
                     break;
                 }
             }

@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace Naming
+{
+	/// <summary>
+	/// A decorated and an undecorated name as two indexes into a string list, as the native
+	/// compiler hands them back.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct NameIndexPair
+	{
+		public int int_0;
+		public int int_1;
+	}
+}
