@@ -39,12 +39,7 @@ namespace GMAssetCompiler
             return -1;
         }
 
-        public static int smethod_2<T>(IdReference id, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(id, list);
-        public static int smethod_3(IdReference id, IList<KeyValuePair<IdReference, GMObject>> list) => FindIndexByIdRef(id, list);
-        public static int FindIndexByRef<T>(IdReference id, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(id, list);
         public static int GetByIdRef<T>(IdReference id, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(id, list);
-        public static int GetItemIndex<T>(IdReference id, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(id, list);
-        public static int IDGetIndexFromList<T>(IdReference id, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(id, list);
 
         /// <summary>Position of the entry built from this resource, or -1 (also for null).</summary>
         public static int FindIndexByIdRef<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list)
@@ -62,7 +57,6 @@ namespace GMAssetCompiler
         public static int smethod_2<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
         public static int smethod_3(ResourceBase resource, IList<KeyValuePair<IdReference, GMObject>> list) => FindIndexByIdRef(resource, list);
         public static int FindIndexByRef<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
-        public static int GetByIdRef<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
         public static int GetItemIndex<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
         public static int IDGetIndexFromList<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
 

@@ -21,19 +21,8 @@ namespace App.Ini.Model
     public interface IPlatformTarget
     {
         string Name { get; }
-        string Description { get; }
         OutputKind OutputType { get; }
         string Extension { get; }
-        int TPageWidth { get; }
-        int TPageHeight { get; }
-        int TPageBorderTop { get; }
-        int TPageBorderBottom { get; }
-        int TPageBorderLeft { get; }
-        int TPageBorderRight { get; }
-        TextureFormat OpaqueTextureType { get; }
-        TextureFormat AlphaTextureType { get; }
         eShaderType ShaderType { get; }
-        bool LowerCaseFileNames { get; }
-        bool RemoveSpacesExternalFilenames { get; }
     }
 }
