@@ -448,9 +448,9 @@ namespace SolbeTec.Plugins.SourceControlGit
 
             foreach (var header in m_unstaged.GadgetSelections)
             {
-                // Tags are relative to the project, so each one is expanded against ${project_dir}
+                // Tags are relative to the repository, so each one is expanded against its folder
                 // and made platform-safe before deletion.
-                paths.Add(FileSystem.PlatformSafePath(MacroExpansion.Expand("${project_dir}/" + header.Tag)));
+                paths.Add(FileSystem.PlatformSafePath(MacroExpansion.Expand(SourceControlGit.RepoPath + "/" + header.Tag)));
             }
 
             SourceControlAction deleteAction = new SourceControlAction("SourceControlAction:OnDeleteClick", null);

@@ -53,6 +53,8 @@ namespace DnDMaker.Tests
                 JObject jump = (JObject)JObject.Parse(File.ReadAllText(json))["sections"]["Movement"]["actions"]["Jump"];
                 Assert.Equal("y -= $(height);", (string)jump["codes"]["gml"]["entry"]);
                 Assert.Contains("TagName=\"height\"", File.ReadAllText(Path.Combine(Maker.LibraryFolder("Job2"), "Layouts", "layout.xml")));
+                Maker.Load(json); // saved with no language yet
+                Assert.Null(Maker.PopUp());
 
                 string source = Path.Combine(Studio.Root, "job2.csv");
                 File.WriteAllText(source, "DnD_Jump_Story,\"Jump by %1\",\"\",,story\n");

@@ -96,7 +96,7 @@ public class MiniDumpUploaderTests : IDisposable
     }
 
     [Fact]
-    public void RefusedAuthFailsTheUploadAndKeepsTheDump()
+    public void RefusedOrUnreachableAuthFailsTheUploadAndKeepsTheDump()
     {
         string dump = NewDump();
         var (code, output) = Run("-md=" + dump, "-q=" + Queue, "-mu=1", StartServer("ANOTHER_KEY"));
@@ -105,6 +105,12 @@ public class MiniDumpUploaderTests : IDisposable
         Assert.Contains("Failed to get minidump upload request URL.", output);
         Assert.True(File.Exists(dump));
         Assert.Empty(Directory.GetFiles(Store));
+        Assert.Equal(new[] { "[D]", "[F]", dump }, File.ReadAllLines(Queue));
+
+        // An unreachable auth endpoint fails the upload the same way.
+        (code, output) = Run("-q=" + Queue, "-mu=1", "-au=http://127.0.0.1:1/auth");
+        Assert.Equal(1, code);
+        Assert.Contains("Failed to get minidump upload request URL.", output);
         Assert.Equal(new[] { "[D]", "[F]", dump }, File.ReadAllLines(Queue));
     }
 }

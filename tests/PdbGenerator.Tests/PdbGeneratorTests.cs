@@ -46,10 +46,14 @@ public class PdbGeneratorTests
     }
 
     [Fact]
-    public void ExitCodesForNoNativeImageAndNoArgument()
+    public void ExitCodesForNoNativeImageFailedCreationAndNoArgument()
     {
         string work = Directory.CreateTempSubdirectory("pdb").FullName;
         Assert.Equal(1, Run(work, Path.Combine(work, "missing.dll")).code);
+        // A plain file where the symbols folder goes: ngen can't write the PDB.
+        File.WriteAllText(Path.Combine(work, @"C:\RennoRenStudioSymbols"), "in the way");
+        File.WriteAllText(Path.Combine(work, "Game.dll"), "assembly");
+        Assert.Equal(1, Run(work, Path.Combine(work, "Game.dll")).code);
         var (code, output) = Run(work);
         Assert.Equal(2, code);
         Assert.Contains("No arguments provided!", output);

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SolbeTec.Core.Utils.SourceControl;
+using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using StudioHost.Example;
@@ -45,6 +47,30 @@ namespace SourceControlGit.Tests
 
         [Fact]
         public void Empty_git_path_or_no_repository_ends_in_the_error_path() => Program.ErrorJob();
+
+        /// <summary>The project in a subfolder of the repository: Delete removes the untracked file listed.</summary>
+        [Fact]
+        public void Commit_window_deletes_an_untracked_file_with_the_project_in_a_repository_subfolder()
+        {
+            string game = Program.MakeRepository(Path.Combine("repo", "game")), repo = Path.GetDirectoryName(game);
+            Directory.Move(Path.Combine(game, ".git"), Path.Combine(repo, ".git"));
+            Host.Git(repo, "add", "-A");
+            Host.Git(repo, "commit", "-q", "-m", "Project in game/");
+            string scratch = Path.Combine(game, "notes", "scratch.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(scratch));
+            File.WriteAllText(scratch, "scratch\n");
+            Host.OpenProject(game);
+
+            Host.Command("source_control_commit");
+            Window window = Host.FindWindow("SourceControlGitCommit");
+            TableListBox unstaged = window.FindGadget<TableListBox>("unstaged_files");
+            Host.FramesUntil(() => Host.Rows(unstaged).Contains("[+] game/notes/scratch.txt"), "the untracked file listed");
+            unstaged.Select(Host.Rows(unstaged).IndexOf("[+] game/notes/scratch.txt"));
+            ContextMenu.Of(unstaged.Rows[0]).RetrieveEntry("menu_delete").Click();
+            Host.FramesUntil(() => !File.Exists(scratch), "the file to be deleted");
+            window.Close();
+            Host.Frames(2);
+        }
 
         /// <summary>
         /// 013 maps a file to the resource whose folder holds it: separators are normalised and

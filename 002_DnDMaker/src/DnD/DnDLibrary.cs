@@ -64,9 +64,9 @@ namespace DnDMaker.DnD
 
             // Reads every *.csv in the current library folder's Languages/Source. The file name
             // without extension is the language key, and a later file with the same name replaces
-            // the earlier one.
+            // the earlier one. A library saved with no language has no such folder.
             var translationsPath = FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${dndmaker_current_library_folder}", "Languages", "Source")));
-            string[] translationFiles = Directory.GetFiles(translationsPath, "*.csv");
+            string[] translationFiles = Directory.Exists(translationsPath) ? Directory.GetFiles(translationsPath, "*.csv") : new string[0];
             foreach (var transFile in translationFiles)
             {
                 var name = RalvoVel.GetFileNameWithoutExtension(transFile);

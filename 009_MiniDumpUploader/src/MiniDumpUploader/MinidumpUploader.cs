@@ -197,12 +197,13 @@ namespace MiniDumpUploader
             using (var httpClient = new HttpClient())
             {
                 var httpContent = new StringContent(requestBuilder.ToString(), Encoding.UTF8, "application/json");
-                var response = await httpClient.PostAsync(m_apiUrl, httpContent);
-
-                // Parse response
-                var strResult = await response.Content.ReadAsStringAsync();
+                var strResult = string.Empty;
                 try
                 { 
+                    var response = await httpClient.PostAsync(m_apiUrl, httpContent);
+
+                    // Parse response
+                    strResult = await response.Content.ReadAsStringAsync();
                     var requestResult = JsonConvert.DeserializeObject<MinidumpUploaderUrlRequestResult>(strResult);
                     // The body is parsed before the status check so a failed request still logs
                     // the raw response text.
