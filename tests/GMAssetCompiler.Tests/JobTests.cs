@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace GMAssetCompiler.Tests
@@ -40,14 +43,43 @@ namespace GMAssetCompiler.Tests
         [Fact]
         public void BytecodeJobWritesTheDataFileWithItsCodeChunks()
         {
-            var (exitCode, output, outDir) = Run(null);
+            var (exitCode, output, outDir) = Run(null, "--compile-verbose");
             Assert.Equal(0, exitCode);
             byte[] data = File.ReadAllBytes(Path.Combine(outDir, "Sample.win"));
-            string text = Encoding.ASCII.GetString(data);
-            Assert.StartsWith("FORM", text);
+            Assert.Equal("FORM", Encoding.ASCII.GetString(data, 0, 4));
+            Dictionary<string, int> chunks = new Dictionary<string, int>();
+            for (int at = 8; at < 8 + BitConverter.ToInt32(data, 4); at += 8 + BitConverter.ToInt32(data, at + 4))
+                chunks[Encoding.ASCII.GetString(data, at, 4)] = at + 8;
             foreach (string chunk in new[] { "GEN8", "SCPT", "CODE", "VARI", "FUNC", "STRG" })
-                Assert.Contains(chunk, text);
-            Assert.Contains("gml_Script_count_to", text);
+                Assert.Contains(chunk, chunks.Keys);
+            // A list chunk: its count, then a slot per item holding the item's position.
+            List<int> Items(string chunk) => Enumerable.Range(0, BitConverter.ToInt32(data, chunks[chunk])).Select(i => BitConverter.ToInt32(data, chunks[chunk] + 4 + 4 * i)).ToList();
+            // A string reference points at the text, its length stands before it.
+            string Text(int site)
+            {
+                int text = BitConverter.ToInt32(data, site);
+                return Encoding.UTF8.GetString(data, text, BitConverter.ToInt32(data, text - 4));
+            }
+            List<string> strings = Items("STRG").Select(Text).ToList();
+            int Operand(string hex) => BitConverter.ToInt32(Convert.FromHexString(hex));
+
+            MatchCollection pushes = Regex.Matches(output, "^[0-9a-f]{8} : [0-9a-f]{8}([0-9a-f]{8}) +push\\.s +\"(.*)\"$", RegexOptions.Multiline);
+            Assert.Contains(pushes, m => m.Groups[2].Value == "Quokka Emporium");
+            foreach (Match push in pushes)
+                Assert.Equal(push.Groups[2].Value, strings[Operand(push.Groups[1].Value)]);
+
+            // Each CODE slot leads to its entry's record, whose first field names the entry.
+            List<string> entries = Regex.Matches(output, "^[0-9A-F]{8} - (\\S+)$", RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(entries, Items("CODE").Select(Text).ToList());
+            Assert.Contains("gml_Script_count_to", entries);
+
+            Assert.Contains("call.i    $@@NewGMLArray@@$", output);
+            Assert.Contains("setowner", output);
+            Assert.Contains("pop.v.v   $alarm$", output);
+            // new Crate(5): the constructor and its one argument go to @@NewGMLObject@@ (2 arguments).
+            Match construct = Regex.Match(output, "push\\.i +(\\d+)\n.*conv\\.i\\.v *\n.* : 020002d9[0-9a-f]{8} +call\\.i +\\$@@NewGMLObject@@\\$");
+            Assert.True(construct.Success, output);
+            Assert.Equal("gml_Script_Crate", strings[int.Parse(construct.Groups[1].Value)]);
             Assert.True(File.Exists(Path.Combine(outDir, "Sample.yydebug")));
         }
 

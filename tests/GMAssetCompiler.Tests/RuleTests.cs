@@ -101,6 +101,12 @@ namespace GMAssetCompiler.Tests
             Assert.Equal(1, exitCode);
         }
 
+        [Fact]
+        public void UnknownOptionIsABadCommandLine()
+        {
+            Assert.Equal(2, Program.Main(new[] { "--no-such-option", "proj.yyp" }));
+        }
+
         private static int CountBackwardBranches(string listing)
         {
             int count = 0;

@@ -775,6 +775,14 @@ namespace GMAssetCompiler
 		}
 		private void CompileNew(GMLToken gmltoken_0)
 		{
+			// The parser puts the call under the eNew node: its arguments, then its name. Here the
+			// name comes first, then the arguments.
+			GMLToken call = gmltoken_0.Children[0];
+			if (call.Token == eToken.eFunction)
+			{
+				gmltoken_0.Children = new List<GMLToken> { call.Children[call.Children.Count - 1] };
+				gmltoken_0.Children.AddRange(call.Children);
+			}
 			GMLToken gmltoken = gmltoken_0.Children[0];
 			int id = (gmltoken.Token == eToken.eVariableSimple) ? (int)gmltoken.Value.ValueI : gmltoken.Id;
 			string s = gmltoken.Text;

@@ -60,16 +60,15 @@ namespace GMAssetCompiler
         #region Built-ins
         /// <summary>
         /// The built-ins this compiler itself names: the functions with a type signature
-        /// (GMLTypeChecker), the accessor functions the array rewrite calls, the extension stubs,
-        /// the scope constants and colours, and the argument variables.
+        /// (GMLTypeChecker), the accessor functions the array rewrite calls, the calls array and
+        /// struct literals become, the extension stubs, the scope constants and colours, and the
+        /// argument variables.
         /// </summary>
         private static void RegisterBuiltins()
         {
             FunctionIdBase = 0;
             foreach (KeyValuePair<string, FileTransfer.FunctionSignature> signature in GMLTypeChecker.GMLFunctions)
             {
-                if (signature.Key.StartsWith("@@"))
-                    continue;
                 int count = CountSignatureArguments(signature.Value);
                 RegisterFunction(signature.Key, count, count, false);
             }
@@ -87,6 +86,8 @@ namespace GMAssetCompiler
                     RegisterFunction(name, -1, -1, false);
             }
             RegisterFunction("array_create", -1, -1, false);
+            RegisterFunction("@@NewGMLArray@@", -1, -1, false);
+            RegisterFunction("@@NewGMLObject@@", -1, -1, false);
             RegisterFunction("gml_pragma", -1, -1, false);
             RegisterFunction("extension_stubfunc_real", -1, -1, false);
             RegisterFunction("extension_stubfunc_string", -1, -1, false);

@@ -461,6 +461,7 @@ namespace GMAssetCompiler
 				}
 			}
 			long rawStart = -1L;
+			long table = stream.Position + 4L;
 			// The first entry callback writes every code buffer in one block, then pads to a
 			// 4-byte boundary. Offsets recorded in the earlier loop are relative to the start of
 			// that block.
@@ -487,6 +488,11 @@ namespace GMAssetCompiler
 							existing.Code.OutputBase = existing.Code.OutputBase + rawStart;
 						}
 					}
+					// Entry 0's record follows the block, so its table slot is set again here.
+					long record = stream.Position;
+					stream.Seek(table, SeekOrigin.Begin);
+					stream.WriteInt32((int)record);
+					stream.Seek(record, SeekOrigin.Begin);
 				}
 				stream.Align(alignment);
 				if (Program.CompileVerbose)
@@ -847,6 +853,12 @@ namespace GMAssetCompiler
 					output.WriteInt32(value);
 				}
 			});
+		}
+
+		/// <summary>The strings of the bytecode (push.s operands are indexes into them).</summary>
+		protected override IList<string> CodeStrings()
+		{
+			return GML2VM.Strings;
 		}
 
 		public override void WriteStrings(IList<string> strings, Stream stream, IFF iff)

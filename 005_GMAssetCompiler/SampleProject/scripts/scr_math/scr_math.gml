@@ -20,3 +20,7 @@ function count_to(n) {
 	try { total = add(total, 1); } catch (e) { total = 0; } finally { k = 1; }
 	return total;
 }
+
+function Crate(n) constructor {
+	size = n;
+}

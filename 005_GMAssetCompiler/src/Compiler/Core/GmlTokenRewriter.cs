@@ -100,7 +100,19 @@ namespace Compiler.Core
 
         public void CompileCode(GMAssets assets, CompiledScript script)
         {
-            Initialize(assets, script);
+            // The tokens a back end makes from the tree take their script from the stacks, as
+            // the front end's do while it reads the script.
+            GMLToken.scriptStack.Push(script.Code);
+            GMLToken.scriptNameStack.Push(script.Name);
+            try
+            {
+                Initialize(assets, script);
+            }
+            finally
+            {
+                GMLToken.scriptStack.Pop();
+                GMLToken.scriptNameStack.Pop();
+            }
         }
 
         public void CompileJavaScript(GMAssets assets, CompiledScript script)

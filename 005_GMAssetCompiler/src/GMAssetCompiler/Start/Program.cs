@@ -169,6 +169,12 @@ namespace GMAssetCompiler
                 options.WriteOptionDescriptions(Out);
                 return 0;
             }
+            string unknown = rest.FirstOrDefault(a => a.Length > 1 && a.StartsWith("-"));
+            if (unknown != null)
+            {
+                Error.WriteLine("GMAssetCompiler: unknown option '{0}'. Try 'GMAssetCompiler --help'.", unknown);
+                return 2;
+            }
             if (ProjectFile == null && rest.Count > 0)
                 ProjectFile = rest[0];
             if (string.IsNullOrEmpty(ProjectFile))
