@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace GMAssetCompiler.Tests
@@ -81,14 +83,38 @@ namespace GMAssetCompiler.Tests
         [Fact]
         public void CppJobWritesTheSourcesAndTheDataFileForALinuxTarget()
         {
-            var (exitCode, _, outDir) = Run(null, "-t", "Linux LLVM");
+            var (exitCode, _, outDir) = Run(project =>
+            {
+                File.AppendAllText(Path.Combine(project, "scripts", "scr_math", "scr_math.gml"), "\nfunction shop_total(first, count) {\n\treturn first * count;\n}\n");
+                File.AppendAllText(Path.Combine(project, "objects", "obj_player", "Create_0.gml"), "stock = 7;\nother.weight = 2;\nscore = shop_total(lives, 2);\n");
+                File.WriteAllText(Path.Combine(project, "rooms", "rm_start", "RoomCreationCode.gml"), "global.level = 12;\n");
+            }, "-t", "Linux LLVM");
             Assert.Equal(0, exitCode);
             string cpp = Path.Combine(outDir, "cache", "Scripts", "Linux LLVM");
             string step = File.ReadAllText(Path.Combine(cpp, "gml_Object_obj_player_Step_0.gml.cpp"));
             Assert.Contains("void gml_Object_obj_player_Step_0( CInstance* pSelf, CInstance* pOther )", step);
             Assert.Contains("gml_Script_count_to(", step);
-            Assert.Contains("#define kVARID_self_lives", File.ReadAllText(Path.Combine(cpp, "gmlids.h")));
             Assert.True(File.Exists(Path.Combine(outDir, "Sample.unx")));
+            // Each slot and global a file uses is bound in that file; each script call fills its arguments.
+            foreach (string file in Directory.GetFiles(cpp, "*.gml.cpp"))
+            {
+                string code = File.ReadAllText(file);
+                foreach (Match use in Regex.Matches(code, @"\(\*(\w*self_\w+)\)"))
+                    Assert.Contains(use.Groups[1].Value + " = &((CInstanceBase*)", code);
+                foreach (Match use in Regex.Matches(code, @"\((global_\w+)\)"))
+                    Assert.Contains("GetYYVarRef(kVARID_" + use.Groups[1].Value + ")", code);
+                foreach (Match call in Regex.Matches(code, @"gml_Script_\w+\(pSelf,pOther,__ret\d+__,(\d+),&__pArgs__\[(\d+)\]\)"))
+                    for (int i = 0; i < int.Parse(call.Groups[1].Value); i++)
+                        Assert.Contains("__pArgs__[" + (int.Parse(call.Groups[2].Value) + i) + "] = ", code);
+            }
+            string room = File.ReadAllText(Path.Combine(cpp, "gml_Room_rm_start_Create.gml.cpp"));
+            Assert.Contains("GetYYVarRef(kVARID_global_level) = global_level;", room);
+            Assert.Contains("__pArgs__[1] = (YYRValue*)&gs_constArg", File.ReadAllText(Path.Combine(cpp, "gml_Object_obj_player_Create_0.gml.cpp")));
+            // Each name in gmlids.h has its own id.
+            MatchCollection ids = Regex.Matches(File.ReadAllText(Path.Combine(cpp, "gmlids.h")), @"#define kVARID_(\w+) (\d+)");
+            Assert.Contains(ids, id => id.Groups[1].Value == "global_level");
+            Assert.Contains(ids, id => id.Groups[1].Value == "self_stock");
+            Assert.Equal(ids.Count, ids.Select(id => id.Groups[2].Value).Distinct().Count());
         }
 
         [Fact]

@@ -81,12 +81,10 @@ namespace GMAssetCompiler
                     }
                     break;
                 case -5:
-                    // The self_ entry is recorded as an instance variable, and only then is str
-                    // replaced with the global_ name that is returned.
-                    str = string.Format("self_{0}", name, vref.ObjRefExpr != null ? vref.ObjRefExpr.Crc : 0);
-                    if (!InstanceVariables.ContainsKey(str))
-                        InstanceVariables.Add(str, name);
+                    // The global_ name is recorded as a global variable and returned.
                     str = string.Format("global_{0}", name, vref.ObjRefExpr != null ? vref.ObjRefExpr.Crc : 0);
+                    if (!GlobalVariables.ContainsKey(str))
+                        GlobalVariables.Add(str, name);
                     break;
                 default:
                     if (!(GMLCompile.AccessorPropertyTable.TryGetValue(name, out BuiltinVariable gmv5) || GMLCompile.ImplicitVariables.TryGetValue(name, out gmv5)))

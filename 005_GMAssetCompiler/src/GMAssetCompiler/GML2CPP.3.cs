@@ -842,6 +842,8 @@ namespace GMAssetCompiler
 						functionBody.AppendFormat("{0} {1};", smethod_3(value.Type), smethod_6(value));
 						functionBody.AppendLine();
 					}
+					else
+						functionBody.AppendFormat("YYRValue* {0} = NULL;", smethod_6(value)).AppendLine();
 				}
 				if (this.UsesConcat)
 				{

@@ -665,7 +665,7 @@ namespace GMAssetCompiler
                         // Values that are not already addresses are copied into an __Args__ slot
                         // first, so __pArgs__ always holds pointers. ArgsCount only grows, so
                         // slots from different calls never overlap.
-                        if (!localVarRef.StartsWith("&"))
+                        if (!localVarRef.StartsWith("&") && !localVarRef.StartsWith("(YYRValue*)&"))
                         {
                             AssignmentInfo vrf = new AssignmentInfo();
                             vrf.Name = string.Format("__Args__[{0}]", ArgsCount);

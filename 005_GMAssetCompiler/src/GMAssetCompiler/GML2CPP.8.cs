@@ -308,13 +308,15 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 			foreach (KeyValuePair<string, CPPLocalVar> cPPVar in CPPVars)
 			{
 				CPPLocalVar localVar = cPPVar.Value;
-				// Locals bound to self or other are not declared here, since they live on the
-				// instance.
+				// Variables of self or other live on the instance: only the pointer to their slot
+				// is declared here.
 				if (!localVar.VarRef.SelfOrOther)
 				{
 					stringBuilder.AppendFormat("{0} {1};", smethod_3(localVar.Type), smethod_6(localVar));
 					stringBuilder.AppendLine();
 				}
+				else
+					stringBuilder.AppendFormat("YYRValue* {0} = NULL;", smethod_6(localVar)).AppendLine();
 			}
 			if (UsesConcat)
 			{

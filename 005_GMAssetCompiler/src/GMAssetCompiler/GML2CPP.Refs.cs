@@ -11,31 +11,48 @@ namespace GMAssetCompiler
     /// <summary>
     /// The variable tracking output of the C++ back end. A statement's tracked instance
     /// variables are bound, before the statement, to the instance's slot (a YYRValue pointer the
-    /// generated code reads and writes through); a store needs no copy back, since it went
-    /// through the bound slot. The split files call these under several names.
+    /// generated code reads and writes through, declared at the top of the function); a global is
+    /// a function-local copy, read from the global instance before the statement and written back
+    /// after it. The split files call these under several names.
     /// </summary>
     internal sealed partial class GML2CPP
     {
-        /// <summary>Pointer names already declared in the function being generated.</summary>
-        private HashSet<string> boundSlots = new HashSet<string>();
-
-        /// <summary>Binds each loaded variable of the statement to its slot; clear empties the list.</summary>
+        /// <summary>
+        /// Writes the statement's load records in order (slot bindings, global reads, argument
+        /// assignments, prepared blocks), then binds the slots its stores write through; clear
+        /// empties the load list.
+        /// </summary>
         void EmitLoadRefs(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker)
         {
+            HashSet<string> bound = new HashSet<string>();
             foreach (LoadRecord load in loads)
             {
-                CPPVarRef vref = load.Load;
-                if (load.Kind != LoadKind.Variable || vref == null || vref.Local || vref.BuiltIn || string.IsNullOrEmpty(vref.IndexName))
-                    continue;
-                string owner = vref.ObjRefExpr != null ? vref.ObjRefExpr.Name : GetInstanceExpression(vref.ObjInd);
-                if (boundSlots.Add(vref.Name))
-                    sb.AppendFormat("YYRValue* {0} = &((CInstanceBase*){1})->GetYYVarRef(kVARID_{2});", vref.Name, owner, vref.IndexName);
-                else
-                    sb.AppendFormat("{0} = &((CInstanceBase*){1})->GetYYVarRef(kVARID_{2});", vref.Name, owner, vref.IndexName);
-                sb.AppendLine();
+                if (load.Kind == LoadKind.Constant && load.Assignment != null)
+                    sb.AppendFormat("{0} = {1};", load.Assignment.Name, load.Assignment.Expression).AppendLine();
+                else if (load.Kind == LoadKind.const_2)
+                    sb.Append(load.String).AppendLine();
+                else if (load.Kind == LoadKind.Variable)
+                    EmitSlotRef(sb, load.Load, bound, true);
             }
+            foreach (CPPVarRef store in tracker.StoreRefs)
+                if (store.SelfOrOther)
+                    EmitSlotRef(sb, store, bound, false);
             if (clear)
                 loads.Clear();
+        }
+
+        /// <summary>Binds an instance variable's slot pointer, or (read) copies a global in.</summary>
+        void EmitSlotRef(StringBuilder sb, CPPVarRef vref, HashSet<string> bound, bool read)
+        {
+            if (vref == null || vref.Local || vref.BuiltIn || !bound.Add(vref.Name))
+                return;
+            if (vref.SelfOrOther && !string.IsNullOrEmpty(vref.IndexName))
+            {
+                string owner = vref.ObjRefExpr != null && !string.IsNullOrEmpty(vref.ObjRefExpr.Name) ? vref.ObjRefExpr.Name : GetInstanceExpression(vref.ObjInd);
+                sb.AppendFormat("{0} = &((CInstanceBase*){1})->GetYYVarRef(kVARID_{2});", vref.Name, owner, vref.IndexName).AppendLine();
+            }
+            else if (vref.ObjInd == -5 && read)
+                sb.AppendFormat("{0} = ((CInstanceBase*)g_pGlobal)->GetYYVarRef(kVARID_{0});", vref.Name).AppendLine();
         }
 
         void AppendLoadRefs(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker) => EmitLoadRefs(sb, loads, clear, tracker);
@@ -44,11 +61,14 @@ namespace GMAssetCompiler
         void method_87(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker) => EmitLoadRefs(sb, loads, clear, tracker);
 
         /// <summary>
-        /// Ends the statement's stores: the values already went through the bound slots, so only
-        /// the list is emptied (when clear).
+        /// Ends the statement's stores: a global's copy is written back to the global instance
+        /// (instance variables went through their bound slots); clear empties the list.
         /// </summary>
         void EmitStoreRefs(StringBuilder sb, List<CPPVarRef> stores, bool clear)
         {
+            foreach (CPPVarRef store in stores)
+                if (store.ObjInd == -5 && !store.BuiltIn)
+                    sb.AppendFormat("((CInstanceBase*)g_pGlobal)->GetYYVarRef(kVARID_{0}) = {0};", store.Name).AppendLine();
             if (clear)
                 stores.Clear();
         }
@@ -76,7 +96,6 @@ namespace GMAssetCompiler
             CPPVars = new Dictionary<string, CPPLocalVar>();
             VarTracking = new Stack<VarTracker>();
             VarTracking.Push(new VarTracker());
-            boundSlots = new HashSet<string>();
             ReturnValueUsed = new List<int>();
             ReturnStack = new Stack<int>();
         }
@@ -92,7 +111,8 @@ namespace GMAssetCompiler
 
         /// <summary>
         /// Writes gmlids.h: a kVARID_ number for every global and instance variable the scripts
-        /// use (the id the compile gave the name), then the force-inlined sources.
+        /// use (the id the compile gave the name, dynamic ids numbered after the fixed ones),
+        /// then the force-inlined sources.
         /// </summary>
         public static void WriteIdsHeader(string fileName, List<string> inlineFiles)
         {
@@ -105,8 +125,8 @@ namespace GMAssetCompiler
                 if (!written.Add(variable.Key))
                     continue;
                 int id;
-                if (!CompiledScript.fixedNameIds.TryGetValue(variable.Value, out id) && !CompiledScript.dynamicNameIds.TryGetValue(variable.Value, out id))
-                    id = 100000 + next;
+                if (!CompiledScript.fixedNameIds.TryGetValue(variable.Value, out id))
+                    id = CompiledScript.dynamicNameIds.TryGetValue(variable.Value, out id) ? CompiledScript.nextFixedNameId + id : 100000 + next;
                 next++;
                 sb.AppendFormat("#define kVARID_{0} {1}", variable.Key, id);
                 sb.AppendLine();

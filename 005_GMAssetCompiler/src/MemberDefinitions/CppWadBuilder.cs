@@ -329,7 +329,7 @@ namespace MemberDefinitions
 			int nInstanceVariables = 0;
 			foreach (var kvp in GML2CPP.InstanceVariables)
 			{
-				if (GML2CPP.GlobalVariables.ContainsKey(kvp.Value))
+				if (GML2CPP.GlobalVariables.ContainsValue(kvp.Value))
 					continue;
 				sb.AppendFormat("&g_VAR_{0},\n", kvp.Value);
 				nInstanceVariables++;
