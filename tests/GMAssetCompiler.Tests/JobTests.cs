@@ -70,12 +70,25 @@ namespace GMAssetCompiler.Tests
         [Fact]
         public void Html5JobWritesTheGameAsJavaScript()
         {
-            var (exitCode, _, outDir) = Run(null, "--html5");
+            // The sample's functions, exit and try/catch, and a method call on a struct held in a variable.
+            var (exitCode, _, outDir) = Run(project => File.AppendAllText(Path.Combine(project, "objects", "obj_player", "Step_0.gml"), "caption = crate.describe(lives);\n"), "--html5");
             Assert.Equal(0, exitCode);
-            string js = File.ReadAllText(Path.Combine(outDir, "Sample.js"));
+            string file = Path.Combine(outDir, "Sample.js");
+            string js = File.ReadAllText(file);
             Assert.Contains("var JSON_game", js);
             Assert.Contains("function gml_Object_obj_player_Create_0", js);
             Assert.Contains("show_debug_message(", js);
+            Assert.Contains("function gml_Script_add( _inst ) { gml_Script_add: {", js);
+            Assert.Contains("return (argument0 + argument1);", js);
+            Assert.Contains("_inst.gmlscore = gml_Script_count_to(_inst.gmllives);", js);
+            Assert.Contains("_inst.gmlcaption = _inst.gmlcrate.gmldescribe(_inst.gmllives);", js);
+            ProcessStartInfo start = new ProcessStartInfo("node") { RedirectStandardError = true };
+            start.ArgumentList.Add("--check");
+            start.ArgumentList.Add(file);
+            using Process node = Process.Start(start);
+            string error = node.StandardError.ReadToEnd();
+            node.WaitForExit();
+            Assert.True(node.ExitCode == 0, error);
         }
 
         [Fact]

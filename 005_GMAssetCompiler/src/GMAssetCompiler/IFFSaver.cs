@@ -129,7 +129,13 @@ namespace GMAssetCompiler
 			}
 			foreach (GML2VM gml2VM in CompiledCodes)
 			{
-				new VM2JS().Decompile(gml2VM.Code, gml2VM.VMB, stringBuilder);
+				new VM2JS().Decompile(gml2VM.Code.Name, this.Html5Code(gml2VM, 0L, gml2VM.VMB.Buffer.Position), stringBuilder);
+				// Each function declared in the code is a function of its own, as in the CODE table.
+				foreach (KeyValuePair<string, SubFunctionInfo> subFunction in gml2VM.Code.SubFunctions)
+				{
+					if (subFunction.Key != gml2VM.Code.Name)
+						new VM2JS().Decompile(subFunction.Key, this.Html5Code(gml2VM, subFunction.Value.Offset, subFunction.Value.EndOffset), stringBuilder);
+				}
 			}
 			if (File.Exists(Program.HTMLRunner))
 			{
@@ -139,6 +145,26 @@ namespace GMAssetCompiler
 				stringBuilder.AppendLine();
 			}
 			File.WriteAllText(fileName, stringBuilder.ToString(), Encoding.UTF8);
+		}
+
+		/// <summary>
+		/// The code from start to end as a buffer of its own, with the bodies of the functions
+		/// declared inside it zeroed (opcode 0, which VM2JS skips), and a spare zero word past the
+		/// end for VM2JS's last block.
+		/// </summary>
+		private App.ProjectFiles.ByteBuffer Html5Code(GML2VM gml2VM, long start, long end)
+		{
+			byte[] bytes = new byte[end - start + 4];
+			Array.Copy(gml2VM.VMB.Buffer.GetBuffer(), start, bytes, 0L, end - start);
+			foreach (KeyValuePair<string, SubFunctionInfo> subFunction in gml2VM.Code.SubFunctions)
+			{
+				if (subFunction.Value.Offset > start && subFunction.Value.EndOffset <= end)
+					Array.Clear(bytes, (int)(subFunction.Value.Offset - start), (int)(subFunction.Value.EndOffset - subFunction.Value.Offset));
+			}
+			App.ProjectFiles.ByteBuffer buffer = new App.ProjectFiles.ByteBuffer();
+			buffer.Buffer.Write(bytes, 0, bytes.Length);
+			buffer.Buffer.SetLength(end - start);
+			return buffer;
 		}
 
 		public void SaveIffFile(GMAssets assets, string fileName)

@@ -147,13 +147,16 @@ namespace GMAssetCompiler.Output {
                         case "": {
                             break;
                         }
+                        case "stacktop":
                         case "pSelf": {
+                            // A stacktop scope takes the instance from the stack, under the index.
+                            var instance = scope == "pSelf" ? "_inst" : this.VMStack.Pop();
                             if (index == string.Empty) {
-                                stringBuilder.AppendFormat("_inst.gml{0}", (object)GML2VM.Strings[slot]);
+                                stringBuilder.AppendFormat("{1}.gml{0}", (object)GML2VM.Strings[slot], (object)instance);
                             }
                             else {
-                                stringBuilder.AppendFormat("_inst.gml{0}[{1}]", (object)GML2VM.Strings[slot],
-                                    (object)index);
+                                stringBuilder.AppendFormat("{2}.gml{0}[{1}]", (object)GML2VM.Strings[slot],
+                                    (object)index, (object)instance);
                             }
                         
                             break;
@@ -305,6 +308,10 @@ namespace GMAssetCompiler.Output {
                     str = "pSelf";
                     break;
                 }
+                case ReservedScope.const_7: {
+                    str = "stacktop";
+                    break;
+                }
                 default: {
                     str = scopeId >= 0 ? GML2VM.Strings[scopeId] : "";
                     break;
@@ -346,6 +353,8 @@ namespace GMAssetCompiler.Output {
                         slot &= 134217727;
                     }
 
+                    // A stacktop scope's instance lies under the index and scope, over the value.
+                    var instance = scope == "stacktop" ? this.VMStack.Pop() : "_inst";
                     // Type value 5 takes its source type from bits 20 to 23. Undefined gives the
                     // literal undefined without popping, and any unlisted source type leaves the
                     // value empty.
@@ -357,7 +366,10 @@ namespace GMAssetCompiler.Output {
                             case eVM_Type.eVMT_Bool:
                             case eVM_Type.eVMT_Variable:
                             case eVM_Type.eVMT_String: {
-                                value = this.VMStack.Pop();
+                                // A catch's variable takes the exception the runner pushes, which
+                                // is not on this stack; a missing value prints EMPTY_STACK, as in
+                                // EmitCall.
+                                value = this.VMStack.Count > 0 ? this.VMStack.Pop() : "EMPTY_STACK";
                                 break;
                             }
                             case eVM_Type.eVMT_Undefined: {
@@ -410,14 +422,15 @@ namespace GMAssetCompiler.Output {
 
                             break;
                         }
+                        case "stacktop":
                         case "pSelf": {
                             var memberName = GML2VM.Strings[slot];
                             BuiltinVariable builtinVariable;
                             // Accessor or implicit variables with a setter become a setter call;
                             // others are assigned by bare name. Either way the index, if any, is
                             // dropped.
-                            if (GMLCompile.AccessorPropertyTable.TryGetValue(memberName, out builtinVariable) ||
-                                GMLCompile.ImplicitVariables.TryGetValue(memberName, out builtinVariable)) {
+                            if (scope == "pSelf" && (GMLCompile.AccessorPropertyTable.TryGetValue(memberName, out builtinVariable) ||
+                                GMLCompile.ImplicitVariables.TryGetValue(memberName, out builtinVariable))) {
                                 if (builtinVariable.Set) {
                                     output.AppendFormat("{0}({1});", (object)builtinVariable.setFunction,
                                         (object)value);
@@ -431,15 +444,15 @@ namespace GMAssetCompiler.Output {
 
                             switch (index) {
                                 case "": {
-                                    output.AppendFormat("_inst.gml{0} = {1};",
+                                    output.AppendFormat("{2}.gml{0} = {1};",
                                         (object)memberName,
-                                        (object)value);
+                                        (object)value, (object)instance);
                                     break;
                                 }
                                 default: {
-                                    output.AppendFormat("_inst.gml{0}[{1}] = {2};",
+                                    output.AppendFormat("{3}.gml{0}[{1}] = {2};",
                                         (object)memberName, (object)index,
-                                        (object)value);
+                                        (object)value, (object)instance);
                                     break;
                                 }
                             }
@@ -470,8 +483,21 @@ namespace GMAssetCompiler.Output {
         private void EmitDuplicate(
             ByteBuffer buffer,
             int opcode,
+            int instruction,
             int operandType,
             StringBuilder output) {
+            // The swap form (bit 15) moves the top (bits 0 to 10) entries under the (bits 11 to
+            // 14) entries below them, as for a method call's arguments under its instance.
+            if ((instruction & 32768) != 0) {
+                var moved = new List<string>();
+                for (var n = (instruction & 2047) + (instruction >> 11 & 15); n > 0; --n)
+                    moved.Add(VMStack.Pop());
+                for (var n = (instruction & 2047) - 1; n >= 0; --n)
+                    VMStack.Push(moved[n]);
+                for (var n = moved.Count - 1; n >= (instruction & 2047); --n)
+                    VMStack.Push(moved[n]);
+                return;
+            }
             // A duplicate of an empty stack does nothing instead of throwing.
             if (VMStack.Count <= 0)
                 return;
@@ -768,7 +794,8 @@ namespace GMAssetCompiler.Output {
             if (functionIndex >= 100000)
                 return;
             var stringBuilder = new StringBuilder();
-            var calledName = GML2VM.Strings[functionIndex];
+            // "@" in the compiler's own functions (@@try_hook@@...) becomes "_", as in GML2CPP.
+            var calledName = GML2VM.Strings[functionIndex].Replace("@", "_");
             stringBuilder.AppendFormat("{0}(", (object)calledName);
             for (var argument = 0; argument < argumentCount; ++argument) {
                 if (argument > 0) {
@@ -785,18 +812,28 @@ namespace GMAssetCompiler.Output {
             this.VMStack.Push(stringBuilder.ToString());
         }
 
-        private void IgnoreControlInstruction(
+        private void EmitReturn(
             ByteBuffer buffer,
             int opcode,
             int operandType,
             StringBuilder output) {
+            output.AppendLine(VMStack.Count > 0 ? "return " + VMStack.Pop() + ";" : "return;");
         }
 
-        private void IgnoreEnvironmentInstruction(
+        private void EmitCallVariable(
             ByteBuffer buffer,
             int opcode,
+            int instruction,
             int operandType,
             StringBuilder output) {
+            // The function value is on top, the instance it runs on under it, then the low 16
+            // bits' count of arguments, first on top.
+            var function = VMStack.Pop();
+            VMStack.Pop();
+            var arguments = new List<string>();
+            for (var argument = instruction & (int)ushort.MaxValue; argument > 0; --argument)
+                arguments.Add(VMStack.Pop());
+            VMStack.Push(string.Format("{0}({1})", function, string.Join(", ", arguments)));
         }
 
         private void IgnoreScopeInstruction(
@@ -838,8 +875,13 @@ namespace GMAssetCompiler.Output {
         private void IgnoreTrailingInstruction(
             ByteBuffer buffer,
             int opcode,
+            int instruction,
             int operandType,
             StringBuilder output) {
+            // isstaticok (65530) pushes whether the statics are set up; the runner's
+            // __isstaticok__() tells, as the compiler's other own functions do.
+            if ((instruction & 65535) == 65530)
+                VMStack.Push("__isstaticok__()");
         }
 
         /// <summary>
@@ -897,7 +939,7 @@ namespace GMAssetCompiler.Output {
                     break;
                 }
                 case AssignOperator.const_19: {
-                    EmitDuplicate(VMB, opcode, operandType, output);
+                    EmitDuplicate(VMB, opcode, instruction, operandType, output);
                     break;
                 }
                 case AssignOperator.const_20: {
@@ -977,11 +1019,11 @@ namespace GMAssetCompiler.Output {
                     break;
                 }
                 case AssignOperator.const_39: {
-                    IgnoreControlInstruction(VMB, opcode, operandType, output);
+                    EmitReturn(VMB, opcode, operandType, output);
                     break;
                 }
                 case AssignOperator.const_40: {
-                    IgnoreEnvironmentInstruction(VMB, opcode, operandType, output);
+                    EmitCallVariable(VMB, opcode, instruction, operandType, output);
                     break;
                 }
                 case AssignOperator.const_41: {
@@ -1001,7 +1043,7 @@ namespace GMAssetCompiler.Output {
                     break;
                 }
                 case AssignOperator.const_45: {
-                    IgnoreTrailingInstruction(VMB, opcode, operandType, output);
+                    IgnoreTrailingInstruction(VMB, opcode, instruction, operandType, output);
                     break;
                 }
             }
@@ -1080,10 +1122,10 @@ namespace GMAssetCompiler.Output {
         /// into structures and emitted under the script's name.
         /// </summary>
         public void Decompile(
-            CompiledScript script,
+            string name,
             ByteBuffer buffer,
             StringBuilder output) {
-            FunctionName = script.Name;
+            FunctionName = name;
             if (buffer.Buffer.Length == 0L) {
                 output.AppendFormat("function {0}( _inst ) {{ }}", (object)FunctionName);
             }
@@ -1100,11 +1142,12 @@ namespace GMAssetCompiler.Output {
                     instructionOffsets.Add(offset);
                 // Block boundaries always include offset 0. Each jump adds its own offset, the
                 // instruction after it, the jump target and the instruction before the target, so
-                // every branch ends a block and every target starts one.
+                // every branch ends a block and every target starts one. Starts and ends are kept
+                // apart, so a block of one instruction has its offset in both.
                 var offsetList = new List<long> { 0L };
+                var endList = new HashSet<long>();
                 foreach (var instruction in instructions) {
-                    if (!offsetList.Contains(instruction.InstructionOffset))
-                        offsetList.Add(instruction.InstructionOffset);
+                    endList.Add(instruction.InstructionOffset);
 
                     var sourceIndex = instructionOffsets.IndexOf(instruction.InstructionOffset);
                     // A jump that is the last instruction has no successor, which is why the index
@@ -1117,8 +1160,8 @@ namespace GMAssetCompiler.Output {
                         var targetIndex = instructionOffsets.IndexOf(instruction.TargetOffset);
                         // A target at index 0 has no predecessor, so only targets with index > 0
                         // add the preceding instruction.
-                        if (targetIndex > 0 && !offsetList.Contains(instructionOffsets[targetIndex - 1])) {
-                            offsetList.Add(instructionOffsets[targetIndex - 1]);
+                        if (targetIndex > 0) {
+                            endList.Add(instructionOffsets[targetIndex - 1]);
                         }
 
                         if (!offsetList.Contains(instruction.TargetOffset))
@@ -1126,14 +1169,15 @@ namespace GMAssetCompiler.Output {
                     }
                     else {
                         // A target at or past the buffer end is clamped to the last instruction
-                        // start. Unlike the other adds, this one is not checked for duplicates.
-                        offsetList.Add(instructionOffsets[instructionOffsets.Count - 1]);
+                        // start.
+                        endList.Add(instructionOffsets[instructionOffsets.Count - 1]);
                     }
                 }
 
                 // The buffer length closes the final range, so the last pair of boundaries has an
                 // end.
-                offsetList.Add(buffer.Buffer.Length);
+                endList.Add(buffer.Buffer.Length);
+                offsetList.AddRange(endList);
                 // The comparer casts a long difference to int. Offsets inside one script's buffer
                 // are assumed small enough that this never overflows.
                 offsetList.Sort((left, right) => (int)(left - right));
@@ -1141,11 +1185,10 @@ namespace GMAssetCompiler.Output {
                 VMCodeBlock childCodeBlock = null;
                 var offsetIndex = 0;
                 // Sorted boundaries are consumed in pairs, giving [start, end] blocks. For
-                // example, boundaries 0, 12, 16, 40 give blocks 0..12 and 16..40. A boundary
-                // sitting on an unconditional branch, or the last leftover one, becomes a
-                // zero-length block on its own, so the pairing shifts by one after it.
+                // example, boundaries 0, 12, 16, 40 give blocks 0..12 and 16..40. The last
+                // leftover boundary becomes a zero-length block on its own.
                 while (offsetIndex < offsetList.Count) {
-                    if (!IsUnconditionalBranch(buffer, offsetList[offsetIndex]) && offsetIndex < offsetList.Count - 1) {
+                    if (offsetIndex < offsetList.Count - 1) {
                         childCodeBlock = new VMCodeBlock(offsetList[offsetIndex], offsetList[offsetIndex + 1]);
                         offsetIndex += 2;
                     }

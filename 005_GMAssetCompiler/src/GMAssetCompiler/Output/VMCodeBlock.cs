@@ -521,11 +521,12 @@ namespace GMAssetCompiler.Output
 
 		public void EmitFunction(string functionName, VM2JS vm2JS, StringBuilder sb)
 		{
-			sb.AppendFormat("function {0}( _inst ) {{", functionName);
+			// The body is a block labelled with the function's name, which exit breaks out of.
+			sb.AppendFormat("function {0}( _inst ) {{ {0}: {{", functionName);
 			sb.AppendLine();
 			this.EmitBlock(vm2JS, sb);
 			sb.AppendLine();
-			sb.AppendLine("}");
+			sb.AppendLine("} }");
 		}
 
 		/// <summary>
