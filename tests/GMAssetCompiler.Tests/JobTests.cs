@@ -125,12 +125,13 @@ namespace GMAssetCompiler.Tests
             Assert.Contains("void gml_Object_obj_player_Step_0( CInstance* pSelf, CInstance* pOther )", step);
             Assert.Contains("gml_Script_count_to(", step);
             Assert.True(File.Exists(Path.Combine(outDir, "Sample.unx")));
-            // Each slot and global a file uses is bound in that file; each script call fills its arguments.
+            // Each slot a file uses is bound in that file before its first use, each global is bound
+            // in that file; each script call fills its arguments.
             foreach (string file in Directory.GetFiles(cpp, "*.gml.cpp"))
             {
                 string code = File.ReadAllText(file);
                 foreach (Match use in Regex.Matches(code, @"\(\*(\w*self_\w+)\)"))
-                    Assert.Contains(use.Groups[1].Value + " = &((CInstanceBase*)", code);
+                    Assert.InRange(code.IndexOf(use.Groups[1].Value + " = &((CInstanceBase*)"), 0, use.Index);
                 foreach (Match use in Regex.Matches(code, @"\((global_\w+)\)"))
                     Assert.Contains("GetYYVarRef(kVARID_" + use.Groups[1].Value + ")", code);
                 foreach (Match call in Regex.Matches(code, @"gml_Script_\w+\(pSelf,pOther,__ret\d+__,(\d+),&__pArgs__\[(\d+)\]\)"))

@@ -347,9 +347,9 @@ namespace GMAssetCompiler
 
         void AddStoreRef(CPPVarRef vref)
         {
-            // Only the first store in a given context is recorded. Later stores with the same
-            // ContextID are skipped.
-            if (!VarTracking.Peek().StoreRefs.Any(lr => lr.ContextID == vref.ContextID))
+            // Only the first store of a name in a given context is recorded. Later stores of that
+            // name with the same ContextID are skipped.
+            if (!VarTracking.Peek().StoreRefs.Any(lr => lr.ContextID == vref.ContextID && lr.Name == vref.Name))
             {
                 VarTracking.Peek().StoreRefs.Add(vref);
             }

@@ -19,8 +19,8 @@ namespace GMAssetCompiler
     {
         /// <summary>
         /// Writes the statement's load records in order (slot bindings, global reads, argument
-        /// assignments, prepared blocks), then binds the slots its stores write through; clear
-        /// empties the load list.
+        /// assignments, prepared blocks), then binds the slots its stores write through (a slot an
+        /// argument assignment writes through is bound just before it); clear empties the load list.
         /// </summary>
         void EmitLoadRefs(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker)
         {
@@ -28,7 +28,12 @@ namespace GMAssetCompiler
             foreach (LoadRecord load in loads)
             {
                 if (load.Kind == LoadKind.Constant && load.Assignment != null)
+                {
+                    foreach (CPPVarRef store in tracker.StoreRefs)
+                        if (store.SelfOrOther && load.Assignment.Expression.Contains("(*" + store.Name + ")"))
+                            EmitSlotRef(sb, store, bound, false);
                     sb.AppendFormat("{0} = {1};", load.Assignment.Name, load.Assignment.Expression).AppendLine();
+                }
                 else if (load.Kind == LoadKind.const_2)
                     sb.Append(load.String).AppendLine();
                 else if (load.Kind == LoadKind.Variable)
