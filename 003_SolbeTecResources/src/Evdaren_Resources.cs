@@ -713,7 +713,6 @@ namespace SolbeTec.Resources
     /// </summary>
     public enum ResourceState
     {
-        Inactive,
         Created,
         Deserialising,
         Serialising,
@@ -721,7 +720,7 @@ namespace SolbeTec.Resources
         Active,
         Undoing,
         Redoing,
-        Deleted = Destroyed, Normal = Active
+        Deleted = Destroyed, Normal = Active, Inactive = Created
     }
 
     /// <summary>

@@ -491,8 +491,8 @@ namespace SolbeTec.Resources
                     if (string.IsNullOrEmpty(config))
                         config = mProject.configs.name;
 
-                    // Only Inactive is promoted. Created, Destroyed, Undoing and Redoing are left
-                    // as they are.
+                    // Only Inactive (Created: not yet added) is promoted. Destroyed, Undoing and
+                    // Redoing are left as they are.
                     if (State == ResourceState.Inactive)
                     {
                         State = ResourceState.Active;

@@ -158,62 +158,17 @@ namespace FendaRen.Example
 
     /// <summary>
     /// The host's language: a few keywords, "#region"/"#endregion" among them, with regions
-    /// parsed from the text.
+    /// parsed from the text, and built-in functions that code completion offers.
     /// </summary>
     public class ExampleCodeDef : CodeDefinition
     {
         public ExampleCodeDef()
         {
             AddKeywords("#region\n#endregion\nif\nelse\nvar\nreturn\nfunction");
+            AddSymbols("angle(x, y)\nlength(x, y)\nlerp(a, b, t)");
+            BuildSymbolLists();
         }
 
         public override bool ManualRegionParse() { return true; }
-    }
-
-    /// <summary>Completion for plain text documents: the words the host knows.</summary>
-    public class ExampleCompletionProvider : ICodeCompletionProvider
-    {
-        public readonly List<string> Words = new List<string> { "alpha", "alphabet", "beta" };
-        public DocumentView View;
-        int m_wordStart, m_wordEnd;
-
-        public void RequestCodeCompletion(string _candidate, CompletionResultsCB _result)
-        {
-            var items = new List<CodeCompItem>();
-            foreach (string w in Words)
-            {
-                if (w.StartsWith(_candidate, StringComparison.Ordinal))
-                {
-                    items.Add(new CodeCompItem(eSymbolType.eNone, w, null, "word"));
-                }
-            }
-            _result(items);
-        }
-
-        public string GetCandidateWord(DocumentView _view, ref int _startPos, ref int _endPos, ref string context)
-        {
-            string line = _view.GetDocument().GetTextForLine(_view.CursorPos.Line);
-            int end = Math.Min(_view.CursorPos.Column, line.Length);
-            int start = end;
-            while (start > 0 && char.IsLetter(line[start - 1]))
-            {
-                start--;
-            }
-            _startPos = m_wordStart = start;
-            _endPos = m_wordEnd = end;
-            context = line.Substring(0, start);
-            return line.Substring(start, end - start);
-        }
-
-        public int MinCandidateLength { get { return 2; } }
-        public int PresentationDelay { get { return 0; } }
-
-        /// <summary>Replaces the candidate word found last with the chosen item.</summary>
-        public void InsertCodeCompletion(CodeCompItem _selected)
-        {
-            View.SelectSearchResult(View.CursorPos.Line, m_wordStart, m_wordEnd - m_wordStart);
-            View.ReplaceSearchString(_selected.Name, true);
-            View.CancelSelection();
-        }
     }
 }

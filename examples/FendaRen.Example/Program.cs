@@ -48,6 +48,8 @@ namespace FendaRen.Example
             // collapsed to ${project_dir}.
             MacroExpansion.Initialise();
             MacroExpansion.Add("project_dir", "/projects/demo");
+            // Completion names its items' kinds through 004's Language, which the host starts.
+            Language.Initialise();
             // Only critical log lines, and no log file.
             Log.Level = Log.FileLevel = eLog.Critical;
 
@@ -175,10 +177,19 @@ namespace FendaRen.Example
             d.Print("Ctrl+Shift+K (uncomment)");
             Check("uncomment", "function move() {\n    return speed;", doc.GetTextForLine(6) + "\n" + doc.GetTextForLine(7));
 
-            var completion = new ExampleCompletionProvider();
+            // Completion in the script: the code definition's symbols, inserted by the editor.
+            d.Mouse(16, 7);
+            d.Type(" + le");
+            d.Key(Key.Space, KeyModifiers.LControl);
+            d.Print("click before the ';' of line 7, typed \" + le\", Ctrl+Space (completion offered)");
+            d.Key(Key.Down);
+            d.Key(Key.Enter);
+            d.Print("Down, Enter (second completion chosen)");
+            Check("completion", "    return speed + lerp;", doc.GetTextForLine(7));
+            doc.SetText(Source);
+            doc.ParseRegions();
+
             DocumentView notes = editor.CreateDocumentAndView("notes.txt", "Notes\nlocked line\n", new ExampleSettings(), viewer);
-            notes.GetDocument().CodeCompProvider = completion;
-            completion.View = notes;
             d.View = notes;
             Console.WriteLine("plain text document, code definition " + notes.GetDocument().CodeDef.GetType().Name);
             CodeEditor.Config.LoadSnippets(new[] { "L - loop:for (var |i| = 0; i < n; i++)${$}" });
@@ -190,12 +201,6 @@ namespace FendaRen.Example
             d.Print("snippet \"loop\" chosen from the menu");
             Check("snippet", "for (var i = 0; i < n; i++)", notes.GetDocument().GetTextForLine(2));
             Check("snippet selects its placeholder", "i", d.Selected);
-            d.Type("al");
-            d.Print("typed \"al\" over the placeholder (completion offered)");
-            d.Key(Key.Down);
-            d.Key(Key.Enter);
-            d.Print("Down, Enter (second completion chosen)");
-            Check("completion", "for (var alphabet = 0; i < n; i++)", notes.GetDocument().GetTextForLine(2));
             notes.GetDocument().SetReadOnlyLines(new List<int> { 1 });
             notes.SetCursorToPosition(6, 1);
             d.Type("X");

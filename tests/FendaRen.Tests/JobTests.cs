@@ -19,6 +19,7 @@ public class JobTests
     internal static Driver Open(string _text, string _file = "scripts/a.gml", CodeDefinition _def = null)
     {
         MacroExpansion.Initialise();
+        Language.Initialise();
         Log.Level = Log.FileLevel = eLog.Critical;
         var client = new ExampleClient();
         var editor = new CodeEditor(client);
@@ -98,20 +99,22 @@ public class JobTests
         d.Key(Key.K, KeyModifiers.LControl | KeyModifiers.LShift);
         Assert.Equal("a\n  b", d.Text.Replace("\r", ""));
 
-        var provider = new ExampleCompletionProvider();
+        d.Mouse(3, 1);
+        d.Type(" + le");
+        d.Key(Key.Space, KeyModifiers.LControl);
+        Assert.Equal(new[] { "length", "lerp", "angle" }, d.Render().CodeCompletions.Items.Select(i => i.Name));
+        d.Key(Key.Down);
+        d.Key(Key.Enter);
+        Assert.Equal("  b + lerp", Line(d, 1));
+
         d.View = d.Editor.CreateDocumentAndView("n.txt", "x\n", new ExampleSettings(), new ExampleViewer());
-        Assert.IsNotType<ExampleCodeDef>(d.View.GetDocument().CodeDef);
-        d.View.GetDocument().CodeCompProvider = provider;
-        provider.View = d.View;
         CodeEditor.Config.LoadSnippets(new[] { "W - wrap:(|v|)" });
         d.View.SetCursorToPosition(0, 1);
         d.Key(Key.J, KeyModifiers.LControl);
         d.Editor.SelectContextMenuItem(d.LastMenu.MenuEntries.Single());
-        d.Type("be");
-        Assert.Equal("(be)", Line(d, 1));
-        Assert.Equal(new[] { "beta" }, d.Render().CodeCompletions.Items.Select(i => i.Name));
-        d.Key(Key.Enter);
-        Assert.Equal("(beta)", Line(d, 1));
+        d.Idle();
+        Assert.Equal("(v)", Line(d, 1));
+        Assert.Equal("v", d.Selected);
         d.View.GetDocument().SetReadOnlyLines(new List<int> { 0 });
         d.View.SetCursorToPosition(1, 0);
         d.Type("q");

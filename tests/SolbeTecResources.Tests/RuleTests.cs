@@ -7,10 +7,12 @@ using GMSCJsonLibrary.Versioning;
 using GMSCJsonLibrary.Versioning.Converting;
 using GMSCJsonTree;
 using SolbeTec.Resources;
+using SolbeTecResources.Example;
 using Xunit;
 
 namespace SolbeTecResources.Tests
 {
+	[Collection("003")]
 	public class RuleTests
 	{
 		static byte[] Utf8(string s) => Encoding.UTF8.GetBytes(s);
@@ -62,6 +64,29 @@ namespace SolbeTecResources.Tests
 			Assert.True(upTree.ValueOf("option_legacy_primitive_drawing").Bool);
 			Assert.Equal("v4", downTree.ValueOf("$GMMainOptions").String.Value);
 			Assert.False(downTree.ContainsFieldName("option_legacy_primitive_drawing"));
+
+			// An integer written by a step stays an integer, and the step back reads it.
+			functions = FileConversionFunctionDictionary.FromTypes(new[] { typeof(GMSound) });
+			byte[] sound = Utf8("{\"$GMSound\":\"v1\",\"type\":0,\"bitRate\":192}");
+			var (_, _, soundUp) = DynamicFileConversion.ConvertFileImageWithVersioningHelper(sound, "t", new TypeVersionList(ImmutableList.Create(new TypeAndVersion("GMSound", 2))), functions, null, VersionChangeApplyMode.InMemoryOnly);
+			var (_, _, soundDown) = DynamicFileConversion.ConvertFileImageWithVersioningHelper(soundUp, "t", new TypeVersionList(ImmutableList.Create(new TypeAndVersion("GMSound", 1))), functions, null, VersionChangeApplyMode.InMemoryOnly);
+			Assert.Contains("\"compressionQuality\":6,", Encoding.UTF8.GetString(soundUp));
+			Assert.Contains("\"bitRate\":192,", Encoding.UTF8.GetString(soundDown));
+		}
+
+		[Fact]
+		public void FreshResource_IsCreatedWithEventsSuppressedUntilItJoinsAProject()
+		{
+			Host.SetUp();
+			var script = new GMScript();
+			Assert.Equal(ResourceState.Created, default(ResourceState));
+			Assert.Equal(ResourceState.Created, script.State);
+			Assert.True(script.EventsSuppressed);
+
+			script.project = new GMProject();
+
+			Assert.True(script.IsActive);
+			Assert.False(script.EventsSuppressed);
 		}
 	}
 }

@@ -4,19 +4,13 @@ namespace GMSCJsonLibrary;
 
 /// <summary>
 /// Builds the record of one object while it is written; custom body writers
-/// (ExtensionsForWriter.ExtendedWriterFunctions) add their fields through it.
+/// (ExtensionsForWriter.ExtendedWriterFunctions) add their fields to its Record.
 /// </summary>
 public class GMSCJsonWriter
 {
 	public readonly GMRecord Record;
 
 	public GMSCJsonWriter(GMRecord record) { Record = record; }
-
-	public GMSCJsonWriter WriteField(string name, GMNode value)
-	{
-		Record.Add(name, value);
-		return this;
-	}
 }
 
 /// <summary>Rewrites a JSON file image in the writer's layout.</summary>

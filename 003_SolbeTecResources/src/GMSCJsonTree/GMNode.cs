@@ -263,7 +263,7 @@ public sealed class GMNumber : GMNode
 	}
 	public static GMNumber Of(double value) => new GMNumber(value);
 	public static GMNumber Of(float value) => new GMNumber(value, FormatNumber(value));
-	public static GMNumber Of(int value) => new GMNumber(value);
+	public static GMNumber Of(int value) => new GMNumber(value, value.ToString(CultureInfo.InvariantCulture));
 
 	public static string FormatNumber(double value)
 	{

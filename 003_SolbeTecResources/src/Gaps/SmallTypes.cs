@@ -17,13 +17,6 @@ namespace SolbeTec.Inspector
 
 namespace SolbeTec.Resources
 {
-	public delegate void OnLoadSaveSuccess(ResourceBase _resource);
-	public delegate void OnLoadSaveUpdate(ResourceBase _resource, float _progress);
-	public delegate void OnLoadSaveFailed(ResourceBase _resource, Exception _error);
-}
-
-namespace SolbeTec.Resources
-{
 	public static class YieldExtension
 	{
 		/// <summary>A sequence of the one item.</summary>

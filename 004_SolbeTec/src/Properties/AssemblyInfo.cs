@@ -5,3 +5,5 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("SolbeTec.Example")]
 [assembly: InternalsVisibleTo("SolbeTec.Tests")]
 [assembly: InternalsVisibleTo("StudioHost")]
+[assembly: InternalsVisibleTo("FendaRen.Example")]
+[assembly: InternalsVisibleTo("FendaRen.Tests")]

@@ -25,15 +25,12 @@ namespace Core.CoreOS.System
     {
         public const int MSWin = GMS2_OS_TYPE.Windows;
         public const int Mac = GMS2_OS_TYPE.MacOSX;
-        public const int Linux = GMS2_OS_TYPE.Unix;
         public const int iOS = GMS2_OS_TYPE.iOS;
     }
 
     public static class ePlatformOSTypes
     {
         public const int k_Windows = GMS2_OS_TYPE.Windows;
-        public const int k_MacOSX = GMS2_OS_TYPE.MacOSX;
-        public const int k_Linux = GMS2_OS_TYPE.Unix;
     }
 }
 
@@ -49,15 +46,11 @@ namespace Core.CoreOS
     public static class eOS
     {
         public const int Windows = System.GMS2_OS_TYPE.Windows;
-        public const int MacOS = System.GMS2_OS_TYPE.MacOSX;
-        public const int Linux = System.GMS2_OS_TYPE.Unix;
     }
 
     public static class eOS_Type
     {
         public const int OS_WINDOWS = System.GMS2_OS_TYPE.Windows;
-        public const int OS_MACOSX = System.GMS2_OS_TYPE.MacOSX;
-        public const int OS_LINUX = System.GMS2_OS_TYPE.Unix;
     }
 }
 
@@ -66,14 +59,11 @@ namespace Core
     public static class eOSType
     {
         public const int Windows = CoreOS.System.GMS2_OS_TYPE.Windows;
-        public const int MacOSX = CoreOS.System.GMS2_OS_TYPE.MacOSX;
-        public const int Linux = CoreOS.System.GMS2_OS_TYPE.Unix;
     }
 
     public static class OperatingSystem
     {
         public const int Windows = CoreOS.System.GMS2_OS_TYPE.Windows;
         public const int Mac = CoreOS.System.GMS2_OS_TYPE.MacOSX;
-        public const int Linux = CoreOS.System.GMS2_OS_TYPE.Unix;
     }
 }

@@ -5,6 +5,8 @@ namespace System.Runtime.CompilerServices
                     System.AttributeTargets.Property | System.AttributeTargets.ReturnValue, Inherited = false)]
     internal sealed partial class NullableAttribute : System.Attribute
     {
+        public readonly byte[] NullableFlags;
+
         /// <summary>
         /// One flag is applied to every element of the annotated type.
         /// </summary>
@@ -26,6 +28,8 @@ namespace System.Runtime.CompilerServices
                     AttributeTargets.Interface  | AttributeTargets.Method, Inherited = false)]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
+
         /// <summary>
         /// Sets the default nullability flag for members in the annotated scope.
         /// </summary>
