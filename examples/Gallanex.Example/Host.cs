@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using SolbeTec.GUI;
+using SolbeTec.GUI.Gadgets.Sequences.Canvas;
+using SolbeTec.Inspector;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
 
@@ -18,6 +20,7 @@ namespace Gallanex.Example
     public static class Host
     {
         private static bool ms_started;
+        private static Assembly ms_plugin;
 
         public static void Start(string _root)
         {
@@ -29,12 +32,13 @@ namespace Gallanex.Example
             SolbeTec.Core.Utils.Memory.Initialise();
             SolbeTec.Graphics.Scene.Initialise();
             ResourceInfo.FindAllResourceAdapters();
+            FendaRen.CodeEditor.Config.AddCodeLanguageDef("gml", new SolbeTec.TextEditor.GmlCodeDefinition());
         }
 
         /// <summary>Loads the plug-in assembly and registers its IPlugin classes.</summary>
         public static List<PluginConfig> LoadPlugin(string _assemblyFile)
         {
-            Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(_assemblyFile));
+            Assembly assembly = ms_plugin = Assembly.LoadFrom(Path.GetFullPath(_assemblyFile));
             return assembly.GetTypes().Where(t => typeof(IPlugin).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => PluginManager.Register((IPlugin)Activator.CreateInstance(t))).ToList();
         }
@@ -43,6 +47,16 @@ namespace Gallanex.Example
         {
             for (int i = 0; i < _count; ++i)
                 Studio.Frame();
+        }
+
+        /// <summary>Runs frames until the condition holds (at most about 5 seconds).</summary>
+        public static void FramesUntil(Func<bool> _done)
+        {
+            for (int i = 0; i < 500 && !_done(); ++i)
+            {
+                Studio.Frame();
+                Thread.Sleep(10);
+            }
         }
 
         /// <summary>
@@ -87,7 +101,7 @@ namespace Gallanex.Example
             return yyp;
         }
 
-        /// <summary>The studio saves the whole project through 003 and waits for it.</summary>
+        /// <summary>The studio saves the whole project through 003, waits for it and tells the plug-ins.</summary>
         public static void Save(GMProject _project)
         {
             Exception failure = null;
@@ -98,6 +112,18 @@ namespace Gallanex.Example
             }
             if (failure != null)
                 throw failure;
+            IDE.OnProjectSaved?.Throw(true);
+        }
+
+        /// <summary>
+        /// The asset inspector shows a resource: it asks the plug-in's inspector extension for the
+        /// resource's type for its preview gadget (null when there is none).
+        /// </summary>
+        public static IInspectorPreviewGadget InspectorPreview(ResourceBase _resource)
+        {
+            InspectorResourceExt ext = ms_plugin.GetTypes().Where(t => typeof(InspectorResourceExt).IsAssignableFrom(t) && !t.IsAbstract)
+                .Select(t => (InspectorResourceExt)Activator.CreateInstance(t, true)).FirstOrDefault(e => e.SupportedType == _resource.GetType());
+            return ext != null && ext.HasPreviewGadget ? ext.GetPreviewGadget(_resource, null) : null;
         }
 
         public static T Resource<T>(string _name) where T : ResourceBase

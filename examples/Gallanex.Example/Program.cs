@@ -55,47 +55,151 @@ namespace Gallanex.Example
         static void Sequence()
         {
             GMSequence sequence = Host.Resource<GMSequence>("seq_intro");
-            GMSprite player = Host.Resource<GMSprite>("spr_player");
             Command("open_sequence_editor", new List<IdReference> { sequence.id });
             SequenceEditorModule module = PluginManager.FindModule<SequenceEditorModule>();
             Check(module != null && module.SequenceResource == sequence, "open_sequence_editor opened the sequence editor on seq_intro");
             TabItem tab = SolbeTec.GUI.Panels.DesktopTabs.Tabs.Last();
             SequenceCanvas canvas = tab.FindGadget<SequenceCanvas>("sequence_canvas");
             SequenceDopeSheet dopesheet = tab.FindGadget<SequenceDopeSheet>("dopesheet");
-            int tracksBefore = sequence.tracks.Count;
+            GMBaseTrack first = sequence.tracks.Single();
 
             // Add a track: the user drags spr_player from the asset browser onto the canvas.
-            canvas.DropGadgets(new List<GUIBase> { new Label("spr_player") { Tag = player.id } }, 10f, 20f);
-            GMBaseTrack track = sequence.tracks.First();
-            GMBaseTrack position = track.tracks.First(t => t.name == "position");
-            Check(sequence.tracks.Count == tracksBefore + 1 && track is GMGraphicTrack, "dropping spr_player added a sprite track (" + sequence.tracks.Count + " tracks)");
+            Drop(canvas);
+            GMBaseTrack dropped = sequence.tracks[0];
+            Check(sequence.tracks.Count == 2 && dropped is GMGraphicTrack && dropped.name == "spr_player" && sequence.tracks[1] == first, "dropping spr_player with no track selected put a track named spr_player at the top of the sequence");
 
-            // Add a key: select the position track, play head to frame 10, F9.
-            dopesheet.ClickTrack(position);
+            // Group both tracks (the dope sheet's menu command).
+            dopesheet.ClickTrack(dropped);
+            dopesheet.ClickTrack(first, true);
+            PluginManager.Execute("sequence_editor_group_selected");
+            GMBaseTrack group = sequence.tracks.Single();
+            Check(group is GMGroupTrack && group.tracks.SequenceEqual(new[] { dropped, first }), "sequence_editor_group_selected put both tracks into a group (" + group.name + ")");
+
+            // Drop again with a track of the group selected: the new track goes into the group, above it; undo takes it out.
+            dopesheet.ClickTrack(first);
+            Drop(canvas);
+            Check(group.tracks.Count == 3 && group.tracks[1].name == "spr_player" && group.tracks[2] == first, "dropping with a track of the group selected put the new track into the group above it (" + group.tracks.Count + " tracks)");
+            UndoManager.Undo();
+            Check(group.tracks.SequenceEqual(new[] { dropped, first }), "undo took the dropped track out of the group again");
+
+            // Keys: select the track, play head to frame 10, F9; click the key, CTRL+Right moves it on.
+            dopesheet.ClickTrack(first);
             sequence.headPosition = 10f;
             Keyboard.Press("F9");
-            Check(Keys(position).SequenceEqual(new[] { 0f, 10f }), "F9 added a key at frame 10 (keys " + Show(Keys(position)) + ")");
-
-            // Move it: click the key, CTRL+Right moves it a frame on.
-            dopesheet.ClickKey(position, 10f);
+            Check(Keys(first).SequenceEqual(new[] { 0f, 10f }), "F9 added a key at the play head, frame 10 (keys " + Show(Keys(first)) + ")");
+            dopesheet.ClickKey(first, 10f);
             Keyboard.Press("CTRL+Right");
-            Check(Keys(position).SequenceEqual(new[] { 0f, 11f }), "CTRL+Right moved the key to frame 11 (keys " + Show(Keys(position)) + ")");
+            Check(Keys(first).SequenceEqual(new[] { 0f, 11f }), "CTRL+Right moved the key to frame 11 (keys " + Show(Keys(first)) + ")");
 
-            // Copy it and paste it at frame 20.
+            // Copy it and paste it at frame 20; undo the paste.
             Keyboard.Press("CTRL+C");
             sequence.headPosition = 20f;
             Keyboard.Press("CTRL+V");
-            Check(Keys(position).SequenceEqual(new[] { 0f, 11f, 20f }), "CTRL+C, CTRL+V pasted it at frame 20 (keys " + Show(Keys(position)) + ")");
-
-            // Undo the paste.
+            Check(Keys(first).SequenceEqual(new[] { 0f, 11f, 20f }), "CTRL+C, CTRL+V pasted it at the play head, frame 20 (keys " + Show(Keys(first)) + ")");
             UndoManager.Undo();
-            Check(Keys(position).SequenceEqual(new[] { 0f, 11f }), "undo took the pasted key away (keys " + Show(Keys(position)) + ")");
+            Check(Keys(first).SequenceEqual(new[] { 0f, 11f }), "undo took the pasted key away (keys " + Show(Keys(first)) + ")");
 
-            // A default key reaches its function: G toggles the canvas grid.
-            bool grid = canvas.GridSettings.DisplayGrid;
-            List<string> ran = Keyboard.Press("G");
-            Check(ran.Contains("toggle_grid") && canvas.GridSettings.DisplayGrid != grid, "the G key ran toggle_grid ([InputDefault] to [Function]): grid " + canvas.GridSettings.DisplayGrid);
+            // Delete with a key clicked removes the key; with a track clicked, the track.
+            dopesheet.ClickKey(first, 11f);
+            Keyboard.Press("Delete");
+            Check(Keys(first).SequenceEqual(new[] { 0f }), "Delete with the key at 11 clicked removed the key (keys " + Show(Keys(first)) + ")");
+            dopesheet.ClickTrack(dropped);
+            Keyboard.Press("Delete");
+            Check(group.tracks.SequenceEqual(new[] { first }), "Delete with a track clicked removed the track (the group holds " + group.tracks.Count + ")");
+
+            Shortcuts(sequence, canvas, dopesheet, tab, group, first);
+            EventsAndMoments(sequence, tab);
+            IInspectorPreviewGadget preview = Host.InspectorPreview(sequence);
+            Check(preview is SequencePreviewGadget gadget && gadget.Source == sequence, "the asset inspector got a preview gadget of seq_intro from the plug-in's inspector extension");
             Check(sequence.isDirty, "seq_intro is changed (unsaved)");
+        }
+
+        /// <summary>The sequence editor's other default keys: each reaches its [Function].</summary>
+        static void Shortcuts(GMSequence _sequence, SequenceCanvas _canvas, SequenceDopeSheet _dopesheet, TabItem _tab, GMBaseTrack _group, GMBaseTrack _track)
+        {
+            foreach (var tool in new[] { ("T", eTransformGizmo.Translate), ("S", eTransformGizmo.Scale), ("R", eTransformGizmo.Rotate), ("Y", eTransformGizmo.Origin) })
+            {
+                Keyboard.Press(tool.Item1);
+                Check(_canvas.TransformGizmoList.All(g => g.CurrentMode == tool.Item2), "the " + tool.Item1 + " key set the canvas tool to " + tool.Item2);
+            }
+            Keyboard.Press("G");
+            Check(_canvas.GridSettings.DisplayGrid && _canvas.ZoomWidget.GridToggleButton.Pressed, "G (toggle_grid) showed the grid and pressed its button");
+            Keyboard.Press("CTRL+G");
+            Check(_canvas.GridSettings.SnapToGrid && _canvas.ZoomWidget.GridSettingsGadget.SnapToGrid.Checked, "CTRL+G (toggle_grid_snap) turned grid snapping on and ticked its box");
+            Keyboard.Press("CTRL+Equals");
+            float zoomed = _canvas.Zoom;
+            Keyboard.Press("CTRL+Minus");
+            float unzoomed = _canvas.Zoom;
+            Keyboard.Press("CTRL+Equals");
+            Keyboard.Press("CTRL+Enter");
+            Check(zoomed > 1f && unzoomed == 1f && _canvas.Zoom == 1f, "CTRL+= zoomed the canvas in (" + zoomed + "), CTRL+- out (" + unzoomed + "), CTRL+Enter reset it");
+            bool rulers = SequenceEditorModule.Preferences.SmartGuidePrefs.EnableRulers;
+            Keyboard.Press("CTRL+R");
+            Check(PreferencesManager.Get<bool>("machine.Sequences.Smart Guides.EnableRulers") == !rulers, "CTRL+R (toggle_canvas_rulers) set the rulers preference to " + !rulers);
+
+            _dopesheet.DeselectAll();
+            Keyboard.Press("F2");
+            Check(_tab.EditingTitle, "F2 with nothing selected started renaming the sequence's tab");
+
+            // F7 splits the key under the play head (the key at 0 stretched to 2 frames first).
+            _dopesheet.ClickKey(_track, 0f);
+            Keyboard.Press("SHIFT+BracketRight");
+            _sequence.headPosition = 1f;
+            Keyboard.Press("F7");
+            Check(Keys(_track).SequenceEqual(new[] { 0f, 1f }), "SHIFT+] stretched the key at 0 and F7 split it at the play head (keys " + Show(Keys(_track)) + ")");
+
+            bool autoKey = _sequence.autoRecord;
+            Keyboard.Press("F10");
+            Check(_sequence.autoRecord == !autoKey, "F10 (sequence_toggle_autokey) switched the sequence's auto key " + (autoKey ? "off" : "on"));
+
+            // Space at the end of a sequence played once starts it from the start.
+            SequenceEditorModule module = PluginManager.FindModule<SequenceEditorModule>();
+            _sequence.headPosition = _sequence.length;
+            Keyboard.Press("Space");
+            Check(module.IsSequencePlaying && _sequence.headPosition == 0f, "Space at the end of seq_intro (played once) rewound it to 0 and played it");
+            Host.Frames(1);
+            float head = _sequence.headPosition;
+            Keyboard.Press("Space");
+            Check(head > 0f && !module.IsSequencePlaying, "a frame on the head is at " + head + "; Space stopped it");
+
+            // Cut the group with its track and paste it back; duplicate it. (A paste takes copied
+            // keys before copied tracks: CTRL+C on the group first lets go of the key copied above.)
+            _dopesheet.ClickTrack(_group);
+            Keyboard.Press("CTRL+C");
+            Keyboard.Press("CTRL+X");
+            Check(_sequence.tracks.Count == 0, "CTRL+X cut the group out of the sequence");
+            Keyboard.Press("CTRL+V");
+            GMBaseTrack pasted = _sequence.tracks.Single();
+            Check(pasted is GMGroupTrack && pasted.tracks.Single().name == _track.name, "CTRL+V pasted the group back with its track");
+            _dopesheet.ClickTrack(pasted);
+            Keyboard.Press("CTRL+D");
+            Check(_sequence.tracks.Count == 2, "CTRL+D duplicated the group (" + _sequence.tracks.Count + " tracks)");
+        }
+
+        /// <summary>The events button: the events window lists the sequence's events and creates a function for each; the moment button adds a moment.</summary>
+        static void EventsAndMoments(GMSequence _sequence, TabItem _tab)
+        {
+            _tab.FindGadget<Button>("btn_events").Click();
+            EventsWindow events = WindowManager.Main.Find<EventsWindow>();
+            Check(events != null && events.FindGadget<ListBox>("list_box").Items.Count == 7, "the events button opened the events window with the 7 events of a sequence");
+            events.FindGadget<Button>("create_button").Click();
+            Check(_sequence.eventToFunction[SequenceEventConstants.create] == "seq_intro_event_create" && Host.Resource<GMScript>("seq_intro_Events") != null,
+                "Create named a function for each event (create: " + _sequence.eventToFunction[SequenceEventConstants.create] + ") and added the script seq_intro_Events");
+
+            _sequence.headPosition = 30f;
+            Button moment = _tab.FindGadget<Button>("moments_button");
+            moment.Click();
+            moment.Click();
+            Check(_sequence.moments.GetKeyframes().Select(k => k.Key).SequenceEqual(new[] { 30f }), "the moment button added one moment at the play head, frame 30 (pressed twice)");
+            UndoManager.Undo();
+            Check(_sequence.moments.GetKeyframes().Count == 0, "undo took the moment away");
+            moment.Click();
+        }
+
+        /// <summary>The user drags spr_player from the asset browser onto the canvas.</summary>
+        static void Drop(SequenceCanvas _canvas)
+        {
+            _canvas.DropGadgets(new List<GUIBase> { new Label("spr_player") { Tag = Host.Resource<GMSprite>("spr_player").id } }, 10f, 20f);
         }
 
         static void Curve()
@@ -103,10 +207,12 @@ namespace Gallanex.Example
             GMAnimCurve curve = Host.Resource<GMAnimCurve>("crv_fade");
             Command("open_curve_editor", new List<IdReference> { curve.id });
             Window window = Host.FindWindow("AnimCurveEditor");
-            Check(PluginManager.FindModule<AnimationCurveModule>() != null && window != null, "open_curve_editor opened the curve editor on crv_fade");
-            int before = curve.GetChannel(0).points.Count;
-            window.FindGadget<AnimCurveGadget>("curve_view").AddPoint(0, 0.5f, 0.25f);
-            Check(curve.GetChannel(0).points.Count == before + 1 && curve.GetChannel(0).points[1].x == 0.5f, "a point (0.5, 0.25) was added to channel alpha (" + curve.GetChannel(0).points.Count + " points)");
+            Check(PluginManager.FindModule<AnimationCurveModule>() != null && window.Model == curve && window.LocaliseArgs[0] == "crv_fade", "open_curve_editor opened the curve editor on crv_fade");
+            window.FindGadget<TextBox>("name").EnterValue("crv_alpha");
+            Check(window.LocaliseArgs[0] == "crv_alpha", "renamed to crv_alpha, the curve editor's title followed");
+            window.Close();
+            Host.Frames(1);
+            Check(PluginManager.FindModule<AnimationCurveModule>() == null && !curve.isDirty, "closing the curve editor saved crv_alpha and closed the module");
         }
 
         static void Emitter()
@@ -130,12 +236,17 @@ namespace Gallanex.Example
         /// <summary>The studio saves the project; 003 loads it again with the editors' changes.</summary>
         static void Reload(string _yyp)
         {
+            string script = Host.Resource<GMScript>("seq_intro_Events").adapter<GMScriptAdapter>().GetScriptPath();
             Host.Save(ProjectInfo.Current);
+            // The plug-in writes the event functions' script when told the project is saved; the studio runs on until it is written.
+            Host.FramesUntil(() => File.Exists(script) && File.ReadAllText(script).Contains("function seq_intro_event_create()"));
+            Check(File.ReadAllText(script).Contains("function seq_intro_event_step()"), "the save wrote the event function stubs to " + script);
             Studio.OpenProject(_yyp);
             GMSequence sequence = Host.Resource<GMSequence>("seq_intro");
-            GMBaseTrack position = sequence.tracks.First().tracks.First(t => t.name == "position");
-            Check(sequence.tracks.Count == 2 && Keys(position).SequenceEqual(new[] { 0f, 11f }), "saved and loaded again: seq_intro has the new track, its position keys " + Show(Keys(position)));
-            Check(Host.Resource<GMAnimCurve>("crv_fade").GetChannel(0).points.Count == 3, "saved and loaded again: crv_fade has 3 points");
+            GMBaseTrack track = sequence.tracks.First().tracks.Single();
+            Check(sequence.tracks.Count == 2 && Keys(track).SequenceEqual(new[] { 0f, 1f }), "saved and loaded again: seq_intro has its two groups, the track's keys " + Show(Keys(track)));
+            Check(!sequence.autoRecord && sequence.moments.GetKeyframes().Single().Key == 30f && sequence.eventToFunction[SequenceEventConstants.step] == "seq_intro_event_step", "saved and loaded again: auto key off, the moment at 30, the event functions");
+            Check(Host.Resource<GMAnimCurve>("crv_alpha") != null, "saved and loaded again: the curve is crv_alpha");
             Check(Host.Resource<GMAudioEmitter>("emt_ambient") != null, "saved and loaded again: the emitter is emt_ambient");
         }
 

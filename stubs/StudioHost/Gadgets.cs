@@ -343,12 +343,6 @@ namespace SolbeTec.GUI.Gadgets
             OnGadgetSelected?.Throw(row, _index);
             row.MouseDown();
         }
-
-        public void ClearSelection()
-        {
-            GadgetSelections.Clear();
-            OnSelectionCleared?.Throw();
-        }
     }
 
     /// <summary>A pop-up menu of buttons attached to gadgets.</summary>

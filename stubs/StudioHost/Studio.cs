@@ -20,24 +20,27 @@ namespace SolbeTec.Plugins
     {
         private static bool ms_started;
 
-        /// <summary>Starts the services; system and user settings live under the folder.</summary>
+        /// <summary>Starts the services; system and user settings (${system_directory}, ${user_directory}) live under the folder.</summary>
         public static void Start(string _folder)
         {
             if (ms_started)
                 return;
             ms_started = true;
             string system = Path.Combine(_folder, "system");
+            string user = Path.Combine(_folder, "user");
             Directory.CreateDirectory(system);
+            Directory.CreateDirectory(user);
 
             MacroExpansion.Initialise();
             DefaultMacros.RegisterDefaultMacros();
             MacroExpansion.Add("system_directory", system);
+            MacroExpansion.Add("user_directory", user);
             Language.Initialise();
             Log.Initialise();
             FileSystem.Initialise(new FileSystem_Local(new AsyncQueue(FileSystem_Local.MAX_CONCURRENT_REQUESTS), new global::Core.CoreOS.FileAPI.NativeFileAPI_Linux()));
             SourceControl.Initialise();
             PreferencesManager.Initialise(system);
-            PreferencesManager.InitialiseUser(Path.Combine(_folder, "user"), "studio-host");
+            PreferencesManager.InitialiseUser(user, "studio-host");
 
             FileIO.SetDefaultFileFunctions();
             MessageIO.SetDefaultMessageFunctions();

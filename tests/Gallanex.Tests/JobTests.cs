@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Gallanex.Example;
 using Gallanex.Modules.AnimCurve;
@@ -8,6 +9,7 @@ using Gallanex.Modules.ShapeViewer;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
+using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.GUI.Input;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
@@ -23,37 +25,153 @@ namespace Gallanex.Tests
         public JobTests(StudioFixture _studio) { m_studio = _studio; }
 
         [Fact]
-        public void SequenceEditor_AddTrackAndKey_MoveCopyPasteUndo_ChangesTheSequence()
+        public void SequenceEditor_DroppedSprites_GoWhereTheSelectionSays_AndAreGrouped()
         {
-            var (sequence, _, dopesheet) = m_studio.OpenNewSequence("seq_job");
+            var (sequence, tab, dopesheet) = m_studio.OpenNewSequence("seq_tracks");
             try
             {
                 Assert.NotNull(PluginManager.Modules.OfType<SequenceEditorModule>().FirstOrDefault(m => m.SequenceResource == sequence));
-                GMBaseTrack position = sequence.tracks.Single().tracks.Single(t => t.name == "position");
-                dopesheet.ClickTrack(position);
-                sequence.headPosition = 10f;
-                Keyboard.Press("F9");
-                dopesheet.ClickKey(position, 10f);
-                Keyboard.Press("CTRL+Right");
-                Keyboard.Press("CTRL+C");
-                sequence.headPosition = 20f;
-                Keyboard.Press("CTRL+V");
-                Assert.Equal(new[] { 0f, 11f, 20f }, StudioFixture.Keys(position));
+                StudioFixture.DropSprite(tab);
+                StudioFixture.DropSprite(tab);
+                GMBaseTrack a = sequence.tracks[0], b = sequence.tracks[1];
+                Assert.All(sequence.tracks, t => Assert.Equal("spr_player", t.name));
+                dopesheet.ClickTrack(a);
+                dopesheet.ClickTrack(b, true);
+                PluginManager.Execute("sequence_editor_group_selected");
+                GMBaseTrack group = Assert.IsType<GMGroupTrack>(sequence.tracks.Single());
+                Assert.Equal(new[] { a, b }, group.tracks);
+
+                dopesheet.ClickTrack(b);
+                StudioFixture.DropSprite(tab);
+                Assert.Equal(3, group.tracks.Count);
+                Assert.Same(b, group.tracks[2]);
                 UndoManager.Undo();
-                Assert.Equal(new[] { 0f, 11f }, StudioFixture.Keys(position));
+                Assert.Equal(new[] { a, b }, group.tracks);
             }
             finally { m_studio.CloseSequenceEditors(); }
         }
 
         [Fact]
-        public void CurveEditor_AddsAPointToAChannel()
+        public void SequenceEditor_KeyShortcuts_AddMoveCopyPaste_UndoAndDelete()
+        {
+            var (sequence, tab, dopesheet) = m_studio.OpenNewSequence("seq_keys");
+            try
+            {
+                StudioFixture.DropSprite(tab);
+                GMBaseTrack track = sequence.tracks.Single();
+                dopesheet.ClickTrack(track);
+                sequence.headPosition = 10f;
+                Keyboard.Press("F9");
+                dopesheet.ClickKey(track, 10f);
+                Keyboard.Press("CTRL+Right");
+                Keyboard.Press("CTRL+C");
+                sequence.headPosition = 20f;
+                Keyboard.Press("CTRL+V");
+                Assert.Equal(new[] { 0f, 11f, 20f }, StudioFixture.Keys(track));
+                UndoManager.Undo();
+                Assert.Equal(new[] { 0f, 11f }, StudioFixture.Keys(track));
+
+                dopesheet.ClickKey(track, 11f);
+                Keyboard.Press("Delete");
+                Assert.Equal(new[] { 0f }, StudioFixture.Keys(track));
+                dopesheet.ClickTrack(track);
+                Keyboard.Press("Delete");
+                Assert.Empty(sequence.tracks);
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
+        public void SequenceEditor_DefaultKeys_ReachTheirFunctions()
+        {
+            var (sequence, tab, dopesheet) = m_studio.OpenNewSequence("seq_functions");
+            try
+            {
+                StudioFixture.DropSprite(tab);
+                SequenceCanvas canvas = tab.FindGadget<SequenceCanvas>("sequence_canvas");
+                Keyboard.Press("R");
+                Assert.All(canvas.TransformGizmoList, g => Assert.Equal(eTransformGizmo.Rotate, g.CurrentMode));
+                bool grid = canvas.GridSettings.DisplayGrid;
+                Assert.Contains("toggle_grid", Keyboard.Press("G"));
+                Assert.NotEqual(grid, canvas.GridSettings.DisplayGrid);
+                Keyboard.Press("CTRL+G");
+                Assert.True(canvas.GridSettings.SnapToGrid);
+                Keyboard.Press("F2");
+                Assert.True(tab.EditingTitle);
+                bool autoKey = sequence.autoRecord;
+                Keyboard.Press("F10");
+                Assert.NotEqual(autoKey, sequence.autoRecord);
+
+                sequence.headPosition = sequence.length;
+                Keyboard.Press("Space");
+                Assert.Equal(0f, sequence.headPosition);
+                Host.Frames(1);
+                Assert.True(sequence.headPosition > 0f);
+                Keyboard.Press("Space");
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
+        public void SequenceEditor_EventsButton_NamesAFunctionPerEvent_AndTheSaveWritesThem()
+        {
+            var (sequence, tab, _) = m_studio.OpenNewSequence("seq_events");
+            try
+            {
+                tab.FindGadget<Button>("btn_events").Click();
+                EventsWindow events = WindowManager.Main.Find<EventsWindow>();
+                Assert.Equal(7, events.FindGadget<ListBox>("list_box").Items.Count);
+                events.FindGadget<Button>("create_button").Click();
+                Assert.Equal("seq_events_event_step", sequence.eventToFunction[SequenceEventConstants.step]);
+                string script = Host.Resource<GMScript>("seq_events_Events").adapter<GMScriptAdapter>().GetScriptPath();
+                Host.Save(ProjectInfo.Current);
+                Host.FramesUntil(() => File.Exists(script) && File.ReadAllText(script).Contains("function seq_events_event_create()"));
+                Assert.Contains("function seq_events_event_create()", File.ReadAllText(script));
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
+        public void SequenceEditor_MomentButton_AddsOneMomentAtTheHead_Undoably()
+        {
+            var (sequence, tab, _) = m_studio.OpenNewSequence("seq_moments");
+            try
+            {
+                StudioFixture.DropSprite(tab);
+                sequence.headPosition = 30f;
+                Button moment = tab.FindGadget<Button>("moments_button");
+                moment.Click();
+                moment.Click();
+                Assert.Equal(30f, sequence.moments.GetKeyframes().Single().Key);
+                UndoManager.Undo();
+                Assert.Empty(sequence.moments.GetKeyframes());
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
+        public void InspectorExtension_GivesASequenceItsPreview()
+        {
+            GMSequence sequence = Host.Resource<GMSequence>("seq_intro");
+            SequencePreviewGadget preview = Assert.IsType<SequencePreviewGadget>(Host.InspectorPreview(sequence));
+            Assert.Same(sequence, preview.Source);
+            Assert.Null(Host.InspectorPreview(Host.Resource<GMSprite>("spr_player")));
+        }
+
+        [Fact]
+        public void CurveEditor_OpensOnTheCurve_TitleFollowsItsName_ClosingSavesIt()
         {
             GMAnimCurve curve = Host.Resource<GMAnimCurve>("crv_fade");
             Command.execute("open_curve_editor", new List<IdReference> { curve.id });
             Assert.NotNull(PluginManager.FindModule<AnimationCurveModule>());
-            int before = curve.GetChannel(0).points.Count;
-            Host.FindWindow("AnimCurveEditor").FindGadget<AnimCurveGadget>("curve_view").AddPoint(0, 0.75f, 0.5f);
-            Assert.Equal(before + 1, curve.GetChannel(0).points.Count);
+            Window window = Host.FindWindow("AnimCurveEditor");
+            Assert.Same(curve, window.Model);
+            window.FindGadget<TextBox>("name").EnterValue("crv_test");
+            Assert.Equal("crv_test", window.LocaliseArgs[0]);
+            window.Close();
+            Host.Frames(1);
+            Assert.Null(PluginManager.FindModule<AnimationCurveModule>());
+            Assert.False(curve.isDirty);
         }
 
         [Fact]
@@ -82,19 +200,6 @@ namespace Gallanex.Tests
             Assert.True(PreferencesManager.Get<bool>("cloud.Sequences.Stop Playback Canvas Click"));
             Assert.Equal(1000, PreferencesManager.Get<int>("cloud.Sequences.Overlap Selection Delay"));
             Assert.Equal(6, SequenceEditorModule.Preferences.TranslationPathInsertionMargin);
-        }
-
-        [Fact]
-        public void DefaultKey_ReachesItsFunction()
-        {
-            var (_, canvas, _) = m_studio.OpenNewSequence("seq_keys");
-            try
-            {
-                bool before = canvas.GridSettings.DisplayGrid;
-                Assert.Contains("toggle_grid", Keyboard.Press("G"));
-                Assert.NotEqual(before, canvas.GridSettings.DisplayGrid);
-            }
-            finally { m_studio.CloseSequenceEditors(); }
         }
     }
 }

@@ -35,19 +35,22 @@ namespace Gallanex.Tests
             try { Directory.Delete(m_root, true); } catch (IOException) { }
         }
 
-        /// <summary>A new sequence (length 60) with one spr_player track, open in the sequence editor.</summary>
-        public (GMSequence Sequence, SequenceCanvas Canvas, SequenceDopeSheet DopeSheet) OpenNewSequence(string _name)
+        /// <summary>A new sequence (length 60) open in the sequence editor, in the tab returned.</summary>
+        public (GMSequence Sequence, TabItem Tab, SequenceDopeSheet DopeSheet) OpenNewSequence(string _name)
         {
             GMProject project = ProjectInfo.Current;
-            GMSequence sequence = new GMSequence { name = _name, length = 60f };
+            GMSequence sequence = new GMSequence { name = _name, length = 60f, playbackSpeed = 60f };
             project.AddResourceToProject(sequence, project);
             Command.execute("open_sequence_editor", new List<IdReference> { sequence.id });
             Host.Frames(1);
             TabItem tab = SolbeTec.GUI.Panels.DesktopTabs.Tabs.Last();
-            var canvas = tab.FindGadget<SequenceCanvas>("sequence_canvas");
-            var dopesheet = tab.FindGadget<SequenceDopeSheet>("dopesheet");
-            canvas.DropGadgets(new List<GUIBase> { new Label("spr_player") { Tag = Host.Resource<GMSprite>("spr_player").id } }, 0f, 0f);
-            return (sequence, canvas, dopesheet);
+            return (sequence, tab, tab.FindGadget<SequenceDopeSheet>("dopesheet"));
+        }
+
+        /// <summary>The user drags spr_player from the asset browser onto the sequence canvas of the tab.</summary>
+        public static void DropSprite(TabItem _tab)
+        {
+            _tab.FindGadget<SequenceCanvas>("sequence_canvas").DropGadgets(new List<GUIBase> { new Label("spr_player") { Tag = Host.Resource<GMSprite>("spr_player").id } }, 0f, 0f);
         }
 
         /// <summary>Closes every sequence editor, so the next key press reaches only the next one.</summary>

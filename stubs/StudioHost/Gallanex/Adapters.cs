@@ -1,15 +1,14 @@
 // Stand-in for the studio host's resource adapters and document services used by the Gallanex
 // plug-in (001) (the host program is not in the tree). The adapters are what the host attaches to
 // 003's resources (ResourceInfo.FindAllResourceAdapters finds them through ResourceAdapterProvider
-// below): they do the real work on the resource — track hierarchy, keyframe stores, new tracks for
-// dropped resources, script and event code paths.
+// below): they reach into the resource — track hierarchy, keyframe stores, a new track for a
+// dropped resource, script and event code paths.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using SolbeTec.Core.Utils;
-using SolbeTec.GUI;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Resources
@@ -78,46 +77,10 @@ namespace SolbeTec.Resources
             if (Track.tracks == null)
                 Track.tracks = new ResourceList<GMBaseTrack>();
             foreach (GMBaseTrack t in _tracks)
+            {
+                t.parent = Track;
                 Track.tracks.Add(t);
-        }
-
-        /// <summary>Keeps the keys in key order after keys were moved.</summary>
-        public void sortKeys()
-        {
-            object store = Track.GetType().GetProperty("keyframes")?.GetValue(Track);
-            if (store == null)
-                return;
-            dynamic keys = store.GetType().GetProperty("Keyframes").GetValue(store);
-            var sorted = ((IEnumerable<IKeyframe>)keys).OrderBy(k => k.Key).ToList();
-            keys.Clear();
-            foreach (dynamic k in sorted)
-                keys.Add(k);
-        }
-
-        /// <summary>Adds a key at the position holding the value of the key before it (or the track's default).</summary>
-        public IKeyframe addKey(float _key)
-        {
-            IKeyframeStore store = getKeyframeStore();
-            if (store == null)
-                return null;
-            IKeyframe previous = store.GetThisOrPrevious(_key) ?? store.GetThisOrNext(_key);
-            ChannelValueCollection<IKeyframeData> channels = new ChannelValueCollection<IKeyframeData>();
-            if (previous != null)
-            {
-                foreach (KeyValuePair<int, IKeyframeData> c in previous.GetChannelCollection())
-                    channels[c.Key] = c.Value.Clone();
             }
-            else
-            {
-                Type dataType = store.GetType().GetGenericArguments()[0];
-                IKeyframeData data = (IKeyframeData)Activator.CreateInstance(dataType);
-                if (data is AssetKeyframe asset)
-                    asset.Id = Track.getDefaultResource();
-                channels[0] = data;
-            }
-            IKeyframe created = store.Add(_key, channels, false, 1f);
-            sortKeys();
-            return created;
         }
 
         /// <summary>Sets a channel of a parameter track (a child track named _parameter) at the key.</summary>
@@ -148,7 +111,11 @@ namespace SolbeTec.Resources
             {
                 copy.tracks = new ResourceList<GMBaseTrack>();
                 foreach (GMBaseTrack child in _track.tracks)
-                    copy.tracks.Add(CopyTrack(child));
+                {
+                    GMBaseTrack childCopy = CopyTrack(child);
+                    childCopy.parent = copy;
+                    copy.tracks.Add(childCopy);
+                }
             }
             return copy;
         }
@@ -195,31 +162,14 @@ namespace SolbeTec.Resources
             return resource != null && resource != Resource && ms_trackTypes.ContainsKey(resource.GetType());
         }
 
-        /// <summary>
-        /// A track for the resource: one key showing the resource from the key position to the end
-        /// of the sequence, and a position parameter track (x and y channels, 0 at the key position).
-        /// </summary>
+        /// <summary>A track of the resource's kind with one key at the key position holding the resource.</summary>
         public GMBaseTrack createResourceTrack(IdReference _id, float _key)
         {
-            if (!canAddResource(_id))
-                return null;
             GMBaseTrack track = (GMBaseTrack)Activator.CreateInstance(ms_trackTypes[_id.resource.GetType()]);
-            IKeyframeStore store = track.adapter<GMTrackAdapter>()?.getKeyframeStore();
-            if (store != null)
-            {
-                Type dataType = store.GetType().GetGenericArguments()[0];
-                IKeyframeData data = (IKeyframeData)Activator.CreateInstance(dataType);
-                if (data is AssetKeyframe asset)
-                    asset.Id = _id.resource;
-                float length = Math.Max(1f, ((GMSequence)Resource).length - _key);
-                store.Add(_key, 0, data, false, length);
-            }
-            GMRealTrack position = new GMRealTrack { name = "position", builtinName = eBuiltinTrack.Position };
-            ChannelValueCollection<IKeyframeData> xy = new ChannelValueCollection<IKeyframeData>();
-            xy[0] = new RealKeyframe(0f);
-            xy[1] = new RealKeyframe(0f);
-            position.keyframes.Add(_key, xy, false, 1f);
-            track.tracks = new ResourceList<GMBaseTrack> { position };
+            IKeyframeStore store = track.adapter<GMTrackAdapter>().getKeyframeStore();
+            AssetKeyframe data = (AssetKeyframe)Activator.CreateInstance(store.GetType().GetGenericArguments()[0]);
+            data.Id = _id.resource;
+            store.Add(_key, 0, data, false);
             return track;
         }
 

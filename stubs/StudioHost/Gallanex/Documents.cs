@@ -67,8 +67,6 @@ namespace SolbeTec.GUI.Gadgets.Documents
             lock (ms_open)
                 return ms_open.FirstOrDefault(t => t.DocumentType == _type && t.DocumentId == _document && !t.Destroyed);
         }
-
-        internal static IReadOnlyList<DocumentTabItem> Open { get { lock (ms_open) return ms_open.ToList(); } }
     }
 
     /// <summary>A window of document tabs.</summary>
@@ -130,6 +128,15 @@ namespace SolbeTec.GUI.Gadgets.Documents
 
 namespace SolbeTec.TextEditor
 {
+    /// <summary>
+    /// The studio's GML language definition (registered for "gml" at start-up); the studio's
+    /// lists of built-in names are not in the tree, so it holds only the user's functions.
+    /// </summary>
+    public class GmlCodeDefinition : FendaRen.Config.CodeDefinition
+    {
+        public GmlCodeDefinition() { BuildSymbolLists(); }
+    }
+
     public static partial class TextEditorManager
     {
         /// <summary>The code definition of the project's language (GML).</summary>
@@ -176,15 +183,6 @@ namespace SolbeTec.GUI.Gadgets
         public void SetCodeLanguage(string _language) { CodeLanguage = _language; }
         public void SetTextCursorToEnd() { CursorPosition = Text?.Length ?? 0; }
         public void ShowResourceHelp(string _name) { HelpShown = _name; }
-
-        /// <summary>The user types a name and leaves the box: invalid characters are dropped.</summary>
-        public void TypeAndComplete(string _text)
-        {
-            string text = new string((_text ?? string.Empty).Where(c => InvalidChars.IndexOf(c) < 0).ToArray());
-            Text = text;
-            OnTextChanged?.Throw(text);
-            OnInputComplete?.Throw(text);
-        }
 
         /// <summary>A function name: a letter or underscore, then letters, digits or underscores (empty is allowed: no function).</summary>
         public static bool IsValidFunctionName(FunctionTextBox _textBox, string _value)

@@ -137,7 +137,19 @@ namespace SolbeTec.GUI
 
     public partial class Window
     {
+        private GUIBase m_clientPanel;
+
         public string[] LocaliseArgs { get; set; }
+        /// <summary>The window's client area, which holds its content.</summary>
+        public GUIBase ClientPanel
+        {
+            get
+            {
+                if (m_clientPanel == null)
+                    AddChildGadget(m_clientPanel = new GUIBase { Name = "client_panel" });
+                return m_clientPanel;
+            }
+        }
         public eWindowFlags WindowFlags { get; set; }
         public WeakEvent<EmptyCallback> OnRestoreWindow;
         /// <summary>Raised by a window that built its gadgets from a layout itself.</summary>
@@ -234,12 +246,6 @@ namespace SolbeTec.GUI
             if (width != null)
                 Width = float.Parse(width, CultureInfo.InvariantCulture);
         }
-    }
-
-    public static class ClientPanel
-    {
-        public static GUIBase Root { get; } = new GUIBase { Name = "client_panel" };
-        public static void AddChildGadget(GUIBase _gadget) { Root.AddChildGadget(_gadget); }
     }
 
     [Flags]

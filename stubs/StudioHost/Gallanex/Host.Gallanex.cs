@@ -1,12 +1,10 @@
 // Stand-in for the studio host's IDE services the Gallanex plug-in (001) calls (the host program is
 // not in the tree): IDE events and saving, the undo manager, project layout registration, the
 // current project, resource helpers, bookmarks and search results, the keyboard-shortcut state and
-// the resource adapters the sequence editor reaches resources through. The undo manager does real
-// work: it records the tracks and keyframes of the resources an action touches and puts them back
-// on undo (and forward again on redo).
+// the resource adapters the sequence editor reaches resources through. The undo manager records
+// the tracks and keyframes of the resources an action names and puts them back on undo.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml;
@@ -24,27 +22,15 @@ namespace SolbeTec.Plugins
         /// <summary>Seconds since the last frame.</summary>
         public static float DeltaTime { get; set; } = 1f / 60f;
         public static WeakEvent<Action> OnCompleteLayoutRestore = new WeakEvent<Action>();
+        /// <summary>Raised by the host when it has saved the project.</summary>
         public static WeakEvent<ProjectSavedCallback> OnProjectSaved = new WeakEvent<ProjectSavedCallback>();
-        /// <summary>Resources saved through SaveSelectedResources, in order.</summary>
-        public static readonly List<ResourceBase> SavedResources = new List<ResourceBase>();
 
         /// <summary>Saves the resources (each through 003's ResourceBase.Save).</summary>
         public static void SaveSelectedResources(List<ResourceBase> _resources, Action _onComplete = null)
         {
             foreach (ResourceBase resource in _resources)
-            {
                 resource.Save();
-                lock (SavedResources)
-                    SavedResources.Add(resource);
-            }
-            OnProjectSaved?.Throw(true);
             _onComplete?.Invoke();
-        }
-
-        /// <summary>The host finished restoring a project layout.</summary>
-        public static void CompleteLayoutRestore()
-        {
-            OnCompleteLayoutRestore?.Throw();
         }
     }
 }
@@ -72,111 +58,44 @@ namespace SolbeTec.Plugins.Attributes
 
 namespace SolbeTec.GUI
 {
-    /// <summary>Which named actions (e.g. "Global"/"MultiSelect") are held down at the moment.</summary>
+    /// <summary>Whether a named action (e.g. "Global"/"MultiSelect") is held down: the headless host holds no keys.</summary>
     public static class KeyboardShortcutManager
     {
-        private static readonly HashSet<string> ms_down = new HashSet<string>();
-
-        public static bool IsActionDown(string _context, string _action) { lock (ms_down) return ms_down.Contains(_context + "/" + _action); }
-
-        /// <summary>The user holds (or lets go of) the keys of the action.</summary>
-        public static void SetActionDown(string _context, string _action, bool _down)
-        {
-            lock (ms_down)
-            {
-                if (_down) ms_down.Add(_context + "/" + _action);
-                else ms_down.Remove(_context + "/" + _action);
-            }
-        }
+        public static bool IsActionDown(string _context, string _action) { return false; }
     }
 
     public delegate void SaveLayoutCallback(XmlDocument _document, XmlElement _layoutNode);
 
-    /// <summary>
-    /// The project layout: gadgets registered for saving write themselves (through their module's
-    /// callback) into the layout document; restoring runs each saved node's open command again.
-    /// </summary>
+    /// <summary>The project layout: the gadgets registered for saving, with their module, save callback and open command.</summary>
     public static class ProjectLayout
     {
-        private class Entry
-        {
-            public GUIBase Gadget;
-            public object Owner;
-            public SaveLayoutCallback Save;
-            public string Command;
-        }
-
-        private static readonly List<Entry> ms_entries = new List<Entry>();
+        private static readonly List<Tuple<GUIBase, object, SaveLayoutCallback, string>> ms_registered = new List<Tuple<GUIBase, object, SaveLayoutCallback, string>>();
 
         public static void RegisterForSave(GUIBase _gadget, object _owner, SaveLayoutCallback _save, string _command)
         {
-            lock (ms_entries)
-                ms_entries.Add(new Entry { Gadget = _gadget, Owner = _owner, Save = _save, Command = _command });
-        }
-
-        /// <summary>Writes the layout of every registered gadget that still exists.</summary>
-        public static XmlDocument Save()
-        {
-            XmlDocument doc = new XmlDocument();
-            XmlElement root = doc.CreateElement("ProjectLayout");
-            doc.AppendChild(root);
-            lock (ms_entries)
-            {
-                ms_entries.RemoveAll(e => e.Gadget.Destroyed);
-                foreach (Entry entry in ms_entries)
-                {
-                    XmlElement node = doc.CreateElement("Module");
-                    node.SetAttribute("command", entry.Command);
-                    root.AppendChild(node);
-                    entry.Save(doc, node);
-                }
-            }
-            return doc;
-        }
-
-        /// <summary>Runs each saved module's command with its node, then completes the restore.</summary>
-        public static void Restore(XmlDocument _layout)
-        {
-            foreach (XmlElement node in _layout.DocumentElement.ChildNodes.OfType<XmlElement>())
-            {
-                if (node.FirstChild != null)
-                    Command.execute(node.GetAttribute("command"), node.FirstChild);
-            }
-            Plugins.IDE.CompleteLayoutRestore();
+            lock (ms_registered)
+                ms_registered.Add(Tuple.Create(_gadget, _owner, _save, _command));
         }
     }
 
-    public delegate void UndoableAction();
-
     /// <summary>
-    /// Undo and redo of actions on resources. Before an action runs, the tracks and keyframes of the
-    /// resources it names (and of their tracks) are recorded; Undo puts that state back, Redo the
-    /// state the action left.
+    /// Undo of actions on resources. Before an action runs, the tracks and keyframes (of a sequence
+    /// also its events and moments) of the resources it names and of their tracks are recorded;
+    /// Undo puts that state back.
     /// </summary>
     public static class UndoManager
     {
-        private class Step
-        {
-            public string Name;
-            public List<RecordedState> Before;
-            public List<RecordedState> After;
-        }
-
         private class RecordedState
         {
             public ResourceBase Resource;
             public List<GMBaseTrack> Tracks;
             public object Keyframes;
-            public Dictionary<string, object> Values = new Dictionary<string, object>();
+            public IKeyframeStore Events;
+            public IKeyframeStore Moments;
         }
 
-        private static readonly List<Step> ms_undo = new List<Step>();
-        private static readonly List<Step> ms_redo = new List<Step>();
+        private static readonly List<List<RecordedState>> ms_undo = new List<List<RecordedState>>();
         private static int ms_depth;
-
-        public static IReadOnlyList<string> UndoNames { get { lock (ms_undo) return ms_undo.Select(s => s.Name).ToList(); } }
-        public static bool CanUndo { get { lock (ms_undo) return ms_undo.Count > 0; } }
-        public static bool CanRedo { get { lock (ms_undo) return ms_redo.Count > 0; } }
 
         public static void DoUndoableAction(string _name, ResourceBase _resource, Action _action, object _owner = null)
         {
@@ -191,8 +110,7 @@ namespace SolbeTec.GUI
                 _action();
                 return;
             }
-            List<ResourceBase> resources = _resources.Where(r => r != null).Distinct().ToList();
-            Step step = new Step { Name = _name, Before = Record(resources) };
+            List<RecordedState> before = Record(_resources.Where(r => r != null).Distinct().ToList());
             ++ms_depth;
             try
             {
@@ -203,53 +121,22 @@ namespace SolbeTec.GUI
                 --ms_depth;
             }
             lock (ms_undo)
-            {
-                ms_undo.Add(step);
-                ms_redo.Clear();
-            }
+                ms_undo.Add(before);
         }
 
         public static bool Undo()
         {
-            Step step;
+            List<RecordedState> before;
             lock (ms_undo)
             {
                 if (ms_undo.Count == 0)
                     return false;
-                step = ms_undo[ms_undo.Count - 1];
+                before = ms_undo[ms_undo.Count - 1];
                 ms_undo.RemoveAt(ms_undo.Count - 1);
-                ms_redo.Add(step);
             }
-            step.After = Record(step.Before.Select(s => s.Resource).ToList());
-            Apply(step.Before);
+            Apply(before);
             return true;
         }
-
-        public static bool Redo()
-        {
-            Step step;
-            lock (ms_undo)
-            {
-                if (ms_redo.Count == 0)
-                    return false;
-                step = ms_redo[ms_redo.Count - 1];
-                ms_redo.RemoveAt(ms_redo.Count - 1);
-                ms_undo.Add(step);
-            }
-            Apply(step.After);
-            return true;
-        }
-
-        public static void Clear()
-        {
-            lock (ms_undo)
-            {
-                ms_undo.Clear();
-                ms_redo.Clear();
-            }
-        }
-
-        private static readonly string[] ms_sequenceValues = { "length", "headPosition", "playback", "xorigin", "yorigin" };
 
         private static List<RecordedState> Record(List<ResourceBase> _resources)
         {
@@ -275,10 +162,8 @@ namespace SolbeTec.GUI
                     state.Keyframes = store.GetType().GetMethod("CloneForUndoable").Invoke(store, new object[] { resource as GMBaseTrack });
                 if (resource is GMSequence sequence)
                 {
-                    foreach (string name in ms_sequenceValues)
-                        state.Values[name] = typeof(GMSequence).GetProperty(name).GetValue(sequence);
-                    state.Values["events"] = sequence.events?.CloneForUndoable(null);
-                    state.Values["moments"] = sequence.moments?.CloneForUndoable(null);
+                    state.Events = sequence.events?.CloneForUndoable(null);
+                    state.Moments = sequence.moments?.CloneForUndoable(null);
                 }
                 states.Add(state);
             }
@@ -300,13 +185,12 @@ namespace SolbeTec.GUI
                         ((GMBaseTrack)state.Resource).tracks = list;
                 }
                 if (state.Keyframes != null)
+                    state.Resource.GetType().GetProperty("keyframes").SetValue(state.Resource, state.Keyframes);
+                if (state.Resource is GMSequence seq)
                 {
-                    // A fresh copy goes in, so the recorded state stays as it was for a later undo.
-                    object copy = state.Keyframes.GetType().GetMethod("CloneForUndoable").Invoke(state.Keyframes, new object[] { state.Resource as GMBaseTrack });
-                    state.Resource.GetType().GetProperty("keyframes").SetValue(state.Resource, copy);
+                    seq.events = (KeyframeStore<MessageEventKeyframe>)state.Events;
+                    seq.moments = (KeyframeStore<MomentsEventKeyframe>)state.Moments;
                 }
-                foreach (KeyValuePair<string, object> value in state.Values)
-                    typeof(GMSequence).GetProperty(value.Key).SetValue(state.Resource, value.Value);
             }
         }
     }

@@ -2,7 +2,7 @@
 // of a sequence at its play head that the Gallanex sequence editor (001) places in its layout.
 // Headless: it keeps one item per track of the bound GMSequence, their selection, the grid and
 // zoom settings, and raises the events the editor listens to when a user's action (a method call)
-// changes them. Removing tracks is real: they leave the sequence as one undoable action.
+// changes them. Removing tracks takes them out of their lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,8 +34,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
     /// <summary>A tool of the canvas that may take a key press before the editor.</summary>
     public class CanvasToolbox
     {
-        public Func<string, bool> Consumes;
-        public bool ConsumeKeyboardShortcut(string _shortcut) { return Consumes?.Invoke(_shortcut) ?? false; }
+        public bool ConsumeKeyboardShortcut(string _shortcut) { return false; }
     }
 
     public class TransformGizmo
@@ -207,13 +206,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 OnCanvasItemDeselected?.Throw(item, false);
         }
 
-        /// <summary>The user clicks an item on the canvas.</summary>
-        public void ClickItem(CanvasItem _item, bool _additive = false)
-        {
-            WindowManager?.SetFocus(this);
-            SelectCanvasItem(_item.Track, true, _additive);
-        }
-
         public void ClearSelectedItems(bool _raiseEvent)
         {
             foreach (CanvasItem item in m_items)
@@ -230,19 +222,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
                 item.Selected = _selectedTracks.Contains(item.Track);
         }
 
-        /// <summary>Removes the items' tracks from their lists, as one undoable action.</summary>
+        /// <summary>Removes the items' tracks from their lists.</summary>
         public void RemoveTracks(CanvasItem[] _items)
         {
-            if (_items == null || _items.Length == 0)
-                return;
-            GMSequence sequence = Sequence;
-            var owners = _items.Select(i => (ResourceBase)i.Track.parentTrack ?? sequence).Distinct().ToList();
             OnBeforeModifySequence?.Throw();
-            UndoManager.DoUndoableAction("Remove tracks", owners, () =>
-            {
-                foreach (CanvasItem item in _items)
-                    item.Track.adapter<GMTrackAdapter>()?.removeFromParent(false);
-            });
+            foreach (CanvasItem item in _items)
+                item.Track.adapter<GMTrackAdapter>().removeFromParent(false);
             OnAfterModifySequence?.Throw();
             DisplaySequence(DisplayedKey);
         }
@@ -261,8 +246,7 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 
         public void DoUndoableRecord(bool _autoCreateKeyframe, Action _record)
         {
-            GMSequence sequence = Sequence;
-            UndoManager.DoUndoableAction("Record", sequence, () => _record());
+            UndoManager.DoUndoableAction("Record", Sequence, _record);
         }
 
         public void TrackParameterDeltasUpdated(GMBaseTrack _track, string _paramName, int _channel, object _value) { RequireRender = true; }

@@ -1,17 +1,16 @@
 // Stand-in for the studio host's sequence dope sheet (the host program is not in the tree): the
 // track list and key timeline the Gallanex sequence editor (001) places in its layout. Headless:
-// the user's clicks are method calls (ClickTrack, ClickKey, ClickTracksArea...). The key work is
-// real and goes into the keyframe stores of the bound GMSequence's tracks (003): add, remove,
-// split and trim keys at the play head, move selected keys (snapped to whole frames and kept
-// inside the sequence; a move onto another key of the same track is refused), copy/cut and paste
-// keys at the play head, delete, duplicate and paste tracks; each change is one undoable action.
+// the user's clicks are method calls (ClickTrack, ClickKey). Each member does what its name says
+// in the plainest way on the bound GMSequence's tracks and their keyframe stores (003): a key is
+// added at the position it is handed, a move adds the frames, a paste puts copies of the copied
+// keys at the position; each change is made between OnBeforeModifySequence and
+// OnAfterModifySequence.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Sequences;
 using SolbeTec.GUI.Gadgets.Sequences.Canvas;
-using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
 using SolbeTec.Utils;
@@ -56,18 +55,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         public DopeSheetTracksPanel() { Name = "tracks"; }
     }
 
-    /// <summary>Keys copied or cut: each with its track and its distance from the first copied key.</summary>
-    public class KeyClipboard
+    /// <summary>Keys copied or cut.</summary>
+    public class KeyClipboard : List<SequenceDopeSheetKey>
     {
-        public class Entry
-        {
-            public GMBaseTrack Track;
-            public IKeyframe Keyframe;
-            public float Offset;
-        }
-
-        public List<Entry> Entries { get; } = new List<Entry>();
-        public bool IsEmpty() { return Entries.Count == 0; }
+        public bool IsEmpty() { return Count == 0; }
     }
 
     public class SequenceDopeSheet : GUIBase
@@ -161,18 +152,15 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         /// <summary>Shows the sequence's tracks again (unless changes are being ignored).</summary>
         public void UpdateTracks(GMSequence _sequence)
         {
-            if (IgnoreChange)
-                return;
-            List<GMBaseTrack> all = AllTracks();
-            m_selectedTracks.RemoveAll(m => !all.Contains(m.Track));
-            Tracks.SelectedKeys.RemoveAll(k => !all.Contains(k.Track) || !KeysOf(k.Track).Contains(k.Keyframe));
-            OnTracksUpdated?.Throw(all.Select(t => (IDopeSheetModel)GetSequenceTrackModel(t.id)).ToList());
+            if (!IgnoreChange)
+                OnTracksUpdated?.Throw(AllTracks().Select(t => (IDopeSheetModel)GetSequenceTrackModel(t.id)).ToList());
         }
 
-        private void Modified(Action _change, string _name, IEnumerable<ResourceBase> _resources)
+        /// <summary>A change of the sequence, between the dope sheet's before and after events.</summary>
+        private void Modified(Action _change)
         {
             OnBeforeModifySequence?.Throw();
-            UndoManager.DoUndoableAction(_name, _resources.ToList(), _change);
+            _change();
             OnAfterModifySequence?.Throw();
             UpdateTracks(Sequence);
         }
@@ -219,48 +207,35 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         public void SelectAdjacentTrack(int _direction, bool _additive)
         {
             List<GMBaseTrack> all = AllTracks();
-            if (all.Count == 0)
-                return;
             int index = m_selectedTracks.Count > 0 ? all.IndexOf(m_selectedTracks.Last().Track) + _direction : 0;
-            index = Math.Max(0, Math.Min(all.Count - 1, index));
-            SelectTrack(all[index].id, !_additive, true);
+            if (index >= 0 && index < all.Count)
+                SelectTrack(all[index].id, !_additive, true);
         }
 
         public void DeleteSelectedTracks()
         {
-            List<GMBaseTrack> tracks = m_selectedTracks.Select(m => m.Track).FilterOutChildren(t => t).ToList();
-            if (tracks.Count == 0)
-                return;
-            Modified(() =>
-            {
-                foreach (GMBaseTrack t in tracks)
-                    t.adapter<GMTrackAdapter>().removeFromParent(false);
-            }, "Delete tracks", tracks.Select(t => (ResourceBase)t.parentTrack ?? Sequence));
+            List<GMBaseTrack> tracks = m_selectedTracks.Select(m => m.Track).ToList();
+            Modified(() => tracks.ForEach(t => t.adapter<GMTrackAdapter>().removeFromParent(false)));
             m_selectedTracks.Clear();
         }
 
         public void DuplicateSelectedTracks()
         {
-            List<GMBaseTrack> tracks = m_selectedTracks.Select(m => m.Track).FilterOutChildren(t => t).ToList();
-            if (tracks.Count > 0)
-                PasteTracks(tracks, tracks);
+            List<GMBaseTrack> tracks = m_selectedTracks.Select(m => m.Track).ToList();
+            PasteTracks(tracks, tracks);
         }
 
-        /// <summary>Copies of the tracks go above the first target track (or at the top of the sequence).</summary>
+        /// <summary>Copies of the tracks go into the list of the first target track (the sequence's without one).</summary>
         public void PasteTracks(List<GMBaseTrack> _tracks, List<GMBaseTrack> _targets)
         {
-            GMSequence sequence = Sequence;
             GMBaseTrack target = _targets?.FirstOrDefault();
-            ResourceBase owner = (ResourceBase)target?.parentTrack ?? sequence;
-            Modified(() =>
+            ResourceList<GMBaseTrack> list = target?.adapter<GMTrackAdapter>().ownerList() ?? Sequence.tracks;
+            Modified(() => _tracks.ForEach(t =>
             {
-                ResourceList<GMBaseTrack> list = target?.parentTrack?.tracks ?? sequence.tracks;
-                if (list == null)
-                    sequence.tracks = list = new ResourceList<GMBaseTrack>();
-                int index = target != null ? Math.Max(0, list.IndexOf(target)) : 0;
-                foreach (GMBaseTrack track in _tracks)
-                    list.Insert(index++, GMTrackAdapter.CopyTrack(track));
-            }, "Paste tracks", new[] { owner });
+                GMBaseTrack copy = GMTrackAdapter.CopyTrack(t);
+                copy.parent = target?.parent ?? Sequence;
+                list.Add(copy);
+            }));
         }
 
         public GMBaseTrack CreateNewGroupTrack() { return AddNewTrack(new GMGroupTrack()); }
@@ -268,7 +243,11 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
         private GMBaseTrack AddNewTrack(GMBaseTrack _track)
         {
-            Modified(() => SequenceHelper.AddTrackNearUppermostItem(m_selectedTracks.Select(m => m.Track).ToList(), _track, Sequence, false), "New track", new[] { Sequence });
+            Modified(() =>
+            {
+                _track.parent = Sequence;
+                Sequence.tracks.Add(_track);
+            });
             return _track;
         }
 
@@ -287,81 +266,51 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         #endregion
 
         #region Keys
-        private static IReadOnlyList<IKeyframe> KeysOf(GMBaseTrack _track)
+        private static IKeyframeStore StoreOf(GMBaseTrack _track)
         {
-            return _track.adapter<GMTrackAdapter>()?.getKeyframeStore()?.GetKeyframes() ?? new IKeyframe[0];
+            return _track.adapter<GMTrackAdapter>()?.getKeyframeStore();
         }
 
-        /// <summary>Selected tracks that hold keys (all keyed tracks when none is selected and _allWhenNone).</summary>
+        /// <summary>The selected tracks that hold keys (every such track when none is selected and _allWhenNone).</summary>
         private List<SequenceTrackModel> KeyedTargets(bool _allWhenNone)
         {
             IEnumerable<GMBaseTrack> tracks = m_selectedTracks.Count > 0 || !_allWhenNone ? m_selectedTracks.Select(m => m.Track) : AllTracks();
-            return tracks.Where(t => t.adapter<GMTrackAdapter>()?.getKeyframeStore() != null).Select(t => GetSequenceTrackModel(t.id)).ToList();
+            return tracks.Where(t => StoreOf(t) != null).Select(t => GetSequenceTrackModel(t.id)).ToList();
         }
 
-        public List<SequenceTrackModel> GetTargetTracksForAddKey(float _key, bool _allWhenNone)
-        {
-            return KeyedTargets(_allWhenNone).Where(m => m.Track.adapter<GMTrackAdapter>().getKeyframeStore().GetThisOrNull(_key) == null).ToList();
-        }
+        public List<SequenceTrackModel> GetTargetTracksForAddKey(float _key, bool _allWhenNone) { return KeyedTargets(_allWhenNone); }
+        public List<SequenceTrackModel> GetTargetTracksForRemoveKey(float _key) { return KeyedTargets(true); }
+        public List<SequenceTrackModel> GetTargetTracksForSplitKey(float _key, bool _allWhenNone, bool _duplicate) { return KeyedTargets(_allWhenNone); }
 
-        public List<SequenceTrackModel> GetTargetTracksForRemoveKey(float _key)
-        {
-            return KeyedTargets(true).Where(m => m.Track.adapter<GMTrackAdapter>().getKeyframeStore().GetThisOrNull(_key) != null).ToList();
-        }
-
-        public List<SequenceTrackModel> GetTargetTracksForSplitKey(float _key, bool _allWhenNone, bool _duplicate)
-        {
-            return KeyedTargets(_allWhenNone).Where(m =>
-            {
-                IKeyframe k = m.Track.adapter<GMTrackAdapter>().getKeyframeStore().GetThisOrNull(_key);
-                return k != null && k.Key < _key;
-            }).ToList();
-        }
-
-        /// <summary>The selected keyed tracks, else the tracks the copied keys came from.</summary>
+        /// <summary>The selected tracks that hold keys, else the tracks the copied keys came from.</summary>
         public List<SequenceTrackModel> GetTargetTracksForKeyPasting()
         {
             if (m_selectedTracks.Count > 0)
                 return KeyedTargets(false);
-            return ClipboardKeys.Entries.Select(e => e.Track).Distinct().Where(t => AllTracks().Contains(t)).Select(t => GetSequenceTrackModel(t.id)).ToList();
+            return ClipboardKeys.Select(k => k.Track).Distinct().Select(t => GetSequenceTrackModel(t.id)).ToList();
         }
 
-        /// <summary>Adds a key at the key position to each target track (a copy of the value before it).</summary>
+        /// <summary>Adds a key (a new value of the track's kind) at the key position to each target track.</summary>
         public void AddKey(float _key, List<SequenceTrackModel> _targets, bool _allWhenNone)
         {
             List<SequenceTrackModel> targets = _targets ?? GetTargetTracksForAddKey(_key, _allWhenNone);
-            if (targets.Count == 0)
-                return;
-            float key = Snap(_key);
-            Modified(() =>
+            Modified(() => targets.ForEach(m =>
             {
-                foreach (SequenceTrackModel m in targets)
-                    m.Track.adapter<GMTrackAdapter>().addKey(key);
-            }, "Add key", targets.Select(m => (ResourceBase)m.Track));
+                IKeyframeStore store = StoreOf(m.Track);
+                store.Add(_key, 0, (IKeyframeData)Activator.CreateInstance(store.GetType().GetGenericArguments()[0]), false);
+            }));
         }
 
         public void RemoveKey(float _key)
         {
             List<SequenceTrackModel> targets = GetTargetTracksForRemoveKey(_key);
-            if (targets.Count == 0)
-                return;
-            Modified(() =>
-            {
-                foreach (SequenceTrackModel m in targets)
-                    m.Track.adapter<GMTrackAdapter>().getKeyframeStore().Remove(_key, false);
-            }, "Remove key", targets.Select(m => (ResourceBase)m.Track));
+            Modified(() => targets.ForEach(m => StoreOf(m.Track).Remove(_key, false)));
         }
 
         public void SplitKey(float _key, List<SequenceTrackModel> _targets, bool _allWhenNone)
         {
             List<SequenceTrackModel> targets = _targets ?? GetTargetTracksForSplitKey(_key, _allWhenNone, false);
-            if (targets.Count == 0)
-                return;
-            Modified(() =>
-            {
-                foreach (SequenceTrackModel m in targets)
-                    m.Track.adapter<GMTrackAdapter>().getKeyframeStore().Split(_key);
-            }, "Split key", targets.Select(m => (ResourceBase)m.Track));
+            Modified(() => targets.ForEach(m => StoreOf(m.Track).Split(_key)));
         }
 
         public void SplitDuplicateKey(float _key, List<SequenceTrackModel> _targets, bool _allWhenNone)
@@ -372,41 +321,26 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         public void TrimKey(float _key, bool _removeAfter)
         {
             List<SequenceTrackModel> targets = GetTargetTracksForRemoveKey(_key);
-            if (targets.Count == 0)
-                return;
-            float length = Sequence.length;
-            Modified(() =>
-            {
-                foreach (SequenceTrackModel m in targets)
-                    m.Track.adapter<GMTrackAdapter>().getKeyframeStore().Trim(_key, _removeAfter, length);
-            }, "Trim key", targets.Select(m => (ResourceBase)m.Track));
+            Modified(() => targets.ForEach(m => StoreOf(m.Track).Trim(_key, _removeAfter, Sequence.length)));
         }
 
         /// <summary>The user clicks a key in the timeline: it is selected (added to the selection with _add).</summary>
         public void ClickKey(GMBaseTrack _track, float _key, bool _add = false)
         {
             WindowManager.Main.SetFocus(Tracks);
-            IKeyframe keyframe = KeysOf(_track).GetThisOrNull(_key);
+            IKeyframe keyframe = StoreOf(_track).GetKeyframes().GetThisOrNull(_key);
             if (keyframe != null)
                 SelectKey(_track.id, keyframe.id, _add);
-        }
-
-        /// <summary>The user clicks an empty spot of the timeline: the keyboard works on the keys there.</summary>
-        public void ClickTracksArea()
-        {
-            WindowManager.Main.SetFocus(Tracks);
         }
 
         public void SelectKey(IdReference _trackId, Guid _keyId, bool isMult)
         {
             GMBaseTrack track = _trackId?.resource as GMBaseTrack;
-            IKeyframe keyframe = track == null ? null : KeysOf(track).FirstOrDefault(k => k.id == _keyId);
+            IKeyframe keyframe = track == null ? null : StoreOf(track)?.GetKeyframes().FirstOrDefault(k => k.id == _keyId);
             if (keyframe == null)
                 return;
             if (!isMult)
                 Tracks.SelectedKeys.Clear();
-            if (Tracks.SelectedKeys.Any(k => k.Keyframe == keyframe))
-                return;
             SequenceDopeSheetKey key = new SequenceDopeSheetKey(track, keyframe);
             Tracks.SelectedKeys.Add(key);
             OnKeySelected?.Throw(key);
@@ -419,69 +353,23 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 OnKeyDeselected?.Throw(key);
         }
 
-        /// <summary>A key position in whole frames (sequences count in frames), never below 0.</summary>
-        public static float Snap(float _key)
-        {
-            return Math.Max(0f, (float)Math.Round(_key, MidpointRounding.AwayFromZero));
-        }
-
-        /// <summary>
-        /// Moves the selected keys by the frames: each lands on a whole frame inside the sequence. A
-        /// track whose keys would land on another key of its own keeps its keys where they are.
-        /// </summary>
+        /// <summary>Adds the frames to each selected key's position.</summary>
         public void MoveSelectedKeys(float _frames)
         {
-            List<SequenceDopeSheetKey> keys = Tracks.SelectedKeys.ToList();
-            if (keys.Count == 0)
-                return;
-            float length = Sequence?.length ?? float.MaxValue;
-            var moves = new List<KeyValuePair<IKeyframe, float>>();
-            foreach (IGrouping<GMBaseTrack, SequenceDopeSheetKey> track in keys.GroupBy(k => k.Track))
-            {
-                var moving = new HashSet<IKeyframe>(track.Select(k => k.Keyframe));
-                var trackMoves = moving.Select(k => new KeyValuePair<IKeyframe, float>(k, Math.Min(Snap(k.Key + _frames), Math.Max(0f, Snap(length - k.Length))))).ToList();
-                IEnumerable<float> others = KeysOf(track.Key).Where(k => !moving.Contains(k)).Select(k => k.Key);
-                if (trackMoves.Any(m => others.Contains(m.Value)))
-                    continue;
-                moves.AddRange(trackMoves);
-            }
-            if (moves.Count == 0)
-                return;
-            Modified(() =>
-            {
-                foreach (KeyValuePair<IKeyframe, float> move in moves)
-                    move.Key.Key = move.Value;
-                foreach (GMBaseTrack track in keys.Select(k => k.Track).Distinct())
-                    track.adapter<GMTrackAdapter>().sortKeys();
-            }, "Move keys", keys.Select(k => (ResourceBase)k.Track).Distinct());
+            Modified(() => Tracks.SelectedKeys.ForEach(k => k.Keyframe.Key += _frames));
         }
 
         public void StretchSelectedKeys(bool _longer)
         {
-            List<SequenceDopeSheetKey> keys = Tracks.SelectedKeys.ToList();
-            if (keys.Count == 0)
-                return;
-            Modified(() =>
-            {
-                foreach (SequenceDopeSheetKey k in keys)
-                    k.Keyframe.Length = Math.Max(1f, k.Keyframe.Length + (_longer ? 1f : -1f));
-            }, "Stretch keys", keys.Select(k => (ResourceBase)k.Track).Distinct());
+            Modified(() => Tracks.SelectedKeys.ForEach(k => k.Keyframe.Length += _longer ? 1f : -1f));
         }
 
         public void ClearKeyClipboard() { ClipboardKeys = new KeyClipboard(); }
 
-        /// <summary>Copies the selected keys (their values and distances from the first of them).</summary>
         public void CopySelectedKeys()
         {
-            List<SequenceDopeSheetKey> keys = Tracks.SelectedKeys.ToList();
-            KeyClipboard clipboard = new KeyClipboard();
-            if (keys.Count > 0)
-            {
-                float first = keys.Min(k => k.Keyframe.Key);
-                foreach (SequenceDopeSheetKey k in keys.OrderBy(k => k.Keyframe.Key))
-                    clipboard.Entries.Add(new KeyClipboard.Entry { Track = k.Track, Keyframe = k.Keyframe.Clone(), Offset = k.Keyframe.Key - first });
-            }
-            ClipboardKeys = clipboard;
+            ClipboardKeys = new KeyClipboard();
+            ClipboardKeys.AddRange(Tracks.SelectedKeys.Select(k => new SequenceDopeSheetKey(k.Track, k.Keyframe.Clone())));
         }
 
         public void CutSelectedKeys()
@@ -492,76 +380,40 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
         public void DeleteSelectedKeys()
         {
-            List<SequenceDopeSheetKey> keys = Tracks.SelectedKeys.ToList();
-            if (keys.Count == 0)
-                return;
-            Modified(() =>
-            {
-                foreach (SequenceDopeSheetKey k in keys)
-                    k.Track.adapter<GMTrackAdapter>().getKeyframeStore().Remove(k.Keyframe.Key, false);
-            }, "Delete keys", keys.Select(k => (ResourceBase)k.Track).Distinct());
+            Modified(() => Tracks.SelectedKeys.ForEach(k => StoreOf(k.Track).Remove(k.Keyframe.Key, false)));
             Tracks.SelectedKeys.Clear();
         }
 
-        /// <summary>
-        /// Pastes the copied keys from the key on: onto the tracks they came from when
-        /// _toOwnTracks (no track selected), else the keys of the first copied track go to each
-        /// target track. A key already at a pasted position is replaced.
-        /// </summary>
+        /// <summary>A copy of each copied key goes at the key position on each target track (with _toOwnTracks only the keys copied from it).</summary>
         public void PasteKeys(float _key, List<SequenceTrackModel> _targets, bool _toOwnTracks)
         {
-            if (ClipboardKeys.IsEmpty() || _targets == null || _targets.Count == 0)
-                return;
-            float at = Snap(_key);
-            var pasted = new List<KeyValuePair<GMBaseTrack, IKeyframe>>();
-            OnBeforeModifySequence?.Throw();
-            foreach (SequenceTrackModel target in _targets)
+            Modified(() => _targets.ForEach(m =>
             {
-                IEnumerable<KeyClipboard.Entry> entries = _toOwnTracks
-                    ? ClipboardKeys.Entries.Where(e => e.Track == target.Track)
-                    : ClipboardKeys.Entries.Where(e => e.Track == ClipboardKeys.Entries[0].Track);
-                IKeyframeStore store = target.Track.adapter<GMTrackAdapter>()?.getKeyframeStore();
-                if (store == null)
-                    continue;
-                foreach (KeyClipboard.Entry entry in entries)
+                foreach (SequenceDopeSheetKey copied in ClipboardKeys.Where(k => !_toOwnTracks || k.Track == m.Track))
                 {
-                    if (entry.Keyframe.GetValueType() != store.GetType().GetGenericArguments()[0])
-                        continue;
-                    float key = at + entry.Offset;
-                    if (store.GetThisOrNull(key) is IKeyframe existing && existing.Key == key)
-                        store.Remove(key, false);
-                    IKeyframe copy = entry.Keyframe.Clone();
-                    copy.Key = key;
+                    IKeyframe copy = copied.Keyframe.Clone();
+                    copy.Key = _key;
                     copy.RefreshId();
-                    pasted.Add(new KeyValuePair<GMBaseTrack, IKeyframe>(target.Track, store.Add(copy)));
+                    StoreOf(m.Track).Add(copy);
                 }
-                target.Track.adapter<GMTrackAdapter>().sortKeys();
-            }
-            OnAfterModifySequence?.Throw();
-            UpdateTracks(Sequence);
-            Tracks.SelectedKeys.Clear();
-            foreach (KeyValuePair<GMBaseTrack, IKeyframe> p in pasted.Where(p => p.Value != null))
-                Tracks.SelectedKeys.Add(new SequenceDopeSheetKey(p.Key, p.Value));
+            }));
         }
         #endregion
 
         #region Play head and events
+        /// <summary>Adds the frames to the play head.</summary>
         public void MovePlayhead(float _frames)
         {
-            if (Sequence == null)
-                return;
             OnRequestStopPlayback?.Throw();
-            Sequence.headPosition = Math.Max(0f, Math.Min(Sequence.length, Snap(Sequence.headPosition + _frames)));
+            Sequence.headPosition += _frames;
         }
 
         /// <summary>To the start (or end) of the sequence, or of the selected keys.</summary>
         public void PlayheadGoto(bool _end, bool _selection)
         {
-            if (Sequence == null)
-                return;
-            List<SequenceDopeSheetKey> keys = Tracks.SelectedKeys;
+            List<float> keys = Tracks.SelectedKeys.Select(k => k.Keyframe.Key).ToList();
             if (_selection && keys.Count > 0)
-                Sequence.headPosition = _end ? keys.Max(k => k.Keyframe.Key + k.Keyframe.Length) : keys.Min(k => k.Keyframe.Key);
+                Sequence.headPosition = _end ? keys.Max() : keys.Min();
             else
                 Sequence.headPosition = _end ? Sequence.length : 0f;
         }
@@ -569,21 +421,18 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         /// <summary>To the next (1) or previous (-1) key of the selected (or all) tracks; with _select it is selected.</summary>
         public void NavigateToNextKeyframe(float _key, int _direction, bool _select)
         {
-            var candidates = new List<KeyValuePair<GMBaseTrack, IKeyframe>>();
-            foreach (SequenceTrackModel m in KeyedTargets(true))
-                foreach (IKeyframe k in KeysOf(m.Track))
-                    candidates.Add(new KeyValuePair<GMBaseTrack, IKeyframe>(m.Track, k));
-            var next = (_direction > 0 ? candidates.Where(c => c.Value.Key > _key).OrderBy(c => c.Value.Key) : candidates.Where(c => c.Value.Key < _key).OrderByDescending(c => c.Value.Key)).FirstOrDefault();
-            if (next.Value == null)
+            var keys = KeyedTargets(true).SelectMany(m => StoreOf(m.Track).GetKeyframes().Select(k => (m.Track, k)));
+            var next = (_direction > 0 ? keys.Where(c => c.k.Key > _key).OrderBy(c => c.k.Key) : keys.Where(c => c.k.Key < _key).OrderByDescending(c => c.k.Key)).FirstOrDefault();
+            if (next.k == null)
                 return;
-            Sequence.headPosition = next.Value.Key;
+            Sequence.headPosition = next.k.Key;
             if (_select)
-                SelectKey(next.Key.id, next.Value.id, false);
+                SelectKey(next.Track.id, next.k.id, false);
         }
 
         public void NavigateToNextEvent(float _key, int _direction)
         {
-            IEnumerable<float> keys = (Sequence?.events?.GetKeyframes() ?? new IKeyframe[0]).Concat(Sequence?.moments?.GetKeyframes() ?? new IKeyframe[0]).Select(k => k.Key);
+            IEnumerable<float> keys = (Sequence.events?.GetKeyframes() ?? new IKeyframe[0]).Concat(Sequence.moments?.GetKeyframes() ?? new IKeyframe[0]).Select(k => k.Key);
             float? next = _direction > 0 ? keys.Where(k => k > _key).OrderBy(k => k).Cast<float?>().FirstOrDefault() : keys.Where(k => k < _key).OrderByDescending(k => k).Cast<float?>().FirstOrDefault();
             if (next.HasValue)
                 Sequence.headPosition = next.Value;

@@ -1,17 +1,12 @@
 // Stand-in for the studio host's sequence editing gadgets (the host program is not in the tree):
 // the sequence canvas and the dope sheet the Gallanex plug-in (001) builds its sequence editor
 // from, their models, playback and helpers. Headless: nothing is drawn; what a user does in them
-// is a method call. The editing work is real and goes to the GMSequence of 003 through the
-// resource adapters: keys are added, moved (snapped to whole frames, clamped to the sequence),
-// copied and pasted in the tracks' keyframe stores, tracks are added, removed and pasted in the
-// sequence's track lists, each change as one undoable action of the UndoManager.
+// is a method call, and what they do goes to the GMSequence of 003 through the resource adapters.
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml;
 using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets.Sequences;
-using SolbeTec.Plugins;
 using SolbeTec.Resources;
 using SolbeTec.Sequences;
 
@@ -26,7 +21,6 @@ namespace SolbeTec.Sequences
         public bool EnableSnapping { get; set; } = true;
         public bool Enabled { get; set; } = true;
         public bool RulersLocked { get; set; }
-        public int SnapDistance { get; set; } = 8;
 
         public void ToggleEnabled() { Enabled = !Enabled; }
         public void ToggleRulerLock() { RulersLocked = !RulersLocked; }
@@ -41,34 +35,12 @@ namespace SolbeTec.Sequences
         public static WeakEvent<SequencePlaybackCallback> OnRewind = new WeakEvent<SequencePlaybackCallback>();
         public static WeakEvent<SequencePlaybackCallback> OnStop = new WeakEvent<SequencePlaybackCallback>();
 
-        /// <summary>
-        /// Moves the head by the elapsed time (in frames at the sequence's speed); at the end a
-        /// sequence played once stops, a looping one rewinds, a ping-pong one turns back.
-        /// A mode below zero means the sequence's own playback mode.
-        /// </summary>
+        /// <summary>Adds the elapsed time (in frames at the sequence's speed) to the head (unset below 0: the sequence's head).</summary>
         public static void Tick(GMSequence _sequence, float _deltaTime, ref float _head, eSequencePlayback _mode)
         {
-            if (_sequence == null)
-                return;
-            eSequencePlayback mode = (int)_mode < 0 ? _sequence.playback : _mode;
             if (_head < 0)
                 _head = _sequence.headPosition;
-            float length = _sequence.length;
             _head += _deltaTime * _sequence.playbackSpeed;
-            if (_head >= length)
-            {
-                if (mode == eSequencePlayback.Loop)
-                {
-                    _head = length > 0 ? _head % length : 0;
-                    OnRewind?.Throw(_sequence);
-                }
-                else
-                {
-                    _head = Math.Max(0, length - 0.0001f);
-                    if (mode == eSequencePlayback.Once)
-                        OnStop?.Throw(_sequence);
-                }
-            }
             _sequence.headPosition = _head;
         }
     }
@@ -99,6 +71,7 @@ namespace SolbeTec.Sequences
             if (list == null)
                 _sequence.tracks = list = new ResourceList<GMBaseTrack>();
             int index = upper != null ? Math.Max(0, list.IndexOf(upper)) : 0;
+            _track.parent = upper?.parent ?? _sequence;
             list.Insert(_below ? index + 1 : index, _track);
         }
     }
