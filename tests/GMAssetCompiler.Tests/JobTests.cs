@@ -114,6 +114,10 @@ namespace GMAssetCompiler.Tests
             Assert.Contains("return (argument0 + argument1);", js);
             Assert.Contains("_inst.gmlscore = gml_Script_count_to(_inst.gmllives);", js);
             Assert.Contains("_inst.gmlcaption = _inst.gmlcrate.gmldescribe(_inst.gmllives);", js);
+            // count_to's while keeps its break and its do-until stays a loop (read without the listing's comment lines).
+            string code = string.Join(" ", js.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0 && !line.StartsWith("//")));
+            Assert.Contains("while( (k < argument0) ) { k = (k + 1); if((k > 3)) { break; }", code);
+            Assert.Contains("do { k = (k - 1); } while( !(k <= 0) );", code);
             ProcessStartInfo start = new ProcessStartInfo("node") { RedirectStandardError = true };
             start.ArgumentList.Add("--check");
             start.ArgumentList.Add(file);

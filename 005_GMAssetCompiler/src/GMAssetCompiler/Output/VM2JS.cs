@@ -47,6 +47,9 @@ namespace GMAssetCompiler.Output {
             set => this.type = value;
         }
 
+        /// <summary>The block the innermost while loop being written exits to; a branch there is a break.</summary>
+        public VMCodeBlock LoopEnd { get; set; }
+
         public VM2JS() {
             this.VMStack = new Stack<string>();
             this.Locals = new Dictionary<string, string>();

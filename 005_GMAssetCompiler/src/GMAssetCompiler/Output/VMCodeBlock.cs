@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using App.ProjectFiles;
+using FileTransfer;
 
 
 namespace GMAssetCompiler.Output
@@ -359,6 +360,22 @@ namespace GMAssetCompiler.Output
 								}
 								break;
 							}
+						case eVMCodeBlockType.eVMCBT_DoWhileBlock:
+							{
+								// A do-until of one block branches false back to its own start; it is
+								// wrapped as the do-while above is. A repeat's body branches true, and
+								// the repeat is its loop.
+								if (this.Type != eVMCodeBlockType.eVMCBT_DoWhileBlock && (AssignOperator)ByteBuffer.ExtractHighByte(VMB.ReadInt32((int)cb.OffsetEnd)) == AssignOperator.BranchFalse)
+								{
+									VMCodeBlock doWhileBlock = new VMCodeBlock(cb.OffsetStart, cb.OffsetEnd);
+									doWhileBlock.InhibitDisasm = true;
+									doWhileBlock.Type = eVMCodeBlockType.eVMCBT_DoWhileBlock;
+									doWhileBlock.Children.Add(cb);
+									Children[i] = doWhileBlock;
+									changed = true;
+								}
+								break;
+							}
 					}
 				}
 				i++;
@@ -400,6 +417,10 @@ namespace GMAssetCompiler.Output
 				{
 					j = VMJS.DecodeInstruction(j, sb);
 				}
+				if (this.Type == eVMCodeBlockType.eVMCBT_ForwardBlock && this.TargetCodeBlock == VMJS.LoopEnd)
+				{
+					sb.AppendLine("break;");
+				}
 			}
 			if (this.Children.Count > 0)
 			{
@@ -424,12 +445,15 @@ namespace GMAssetCompiler.Output
 					case eVMCodeBlockType.eVMCBT_WhileBlock:
 						sb.AppendFormat("while( {0} ) {{", VMJS.VMStack.Pop());
 						sb.AppendLine();
+						VMCodeBlock loopEnd = VMJS.LoopEnd;
+						VMJS.LoopEnd = this.TargetCodeBlock;
 						IEnumerator<VMCodeBlock> enumerator2;
 						enumerator2 = this.Children.GetEnumerator();
 						while (enumerator2.MoveNext())
 						{
 							enumerator2.Current.EmitBlock(VMJS, stringBuilder);
 						}
+						VMJS.LoopEnd = loopEnd;
 						VMCodeBlock.AppendIndented(sb, stringBuilder);
 						sb.AppendLine("}");
 						return;
