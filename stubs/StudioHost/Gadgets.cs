@@ -40,13 +40,11 @@ namespace SolbeTec.GUI
     {
         public float Size { get; private set; }
         public eGridLayoutMode Mode { get; private set; }
-        public bool Scaled { get; private set; }
 
         public GridLayout(float _size, eGridLayoutMode _mode, bool _scaled = true)
         {
             Size = _size;
             Mode = _mode;
-            Scaled = _scaled;
         }
     }
 
@@ -113,12 +111,6 @@ namespace SolbeTec.GUI
             OnMouseDown?.Throw(0f, 0f, _buttons);
         }
 
-        /// <summary>The user double-clicks the gadget with the left button.</summary>
-        public void DoubleClick()
-        {
-            OnMouseLeftDoubleClick?.Throw(0f, 0f, eMouseButtons.Left | eMouseButtons.DoubleLeftClick);
-        }
-
         internal void RaiseDestroyed()
         {
             OnDestroyed?.Throw(this);
@@ -141,7 +133,6 @@ namespace SolbeTec.GUI
     {
         public bool Closing { get; private set; }
         public bool Closed { get; private set; }
-        public eWindowCloseReason CloseReason { get; private set; }
         public WeakEvent<EmptyCallback> OnCloseComplete;
 
         /// <summary>Starts closing; the window goes at the end of the next frame.</summary>
@@ -151,7 +142,6 @@ namespace SolbeTec.GUI
                 return;
             Closing = true;
             OnCloseBegin?.Throw();
-            CloseReason = _reason;
             WindowManager.Main.QueueClose(this);
         }
 
@@ -300,7 +290,6 @@ namespace SolbeTec.GUI.Gadgets
         public List<GUIBase> GadgetSelections { get; } = new List<GUIBase>();
         public WeakEvent<GadgetSelectedCallback> OnGadgetSelected;
         public WeakEvent<EmptyCallback> OnSelectionCleared;
-        public bool LayoutDirty { get; private set; }
 
         public IReadOnlyList<TableRow> Rows { get { return Children.OfType<TableRow>().ToList(); } }
 
@@ -318,11 +307,6 @@ namespace SolbeTec.GUI.Gadgets
             foreach (TableRow row in Rows)
                 RemoveChild(row);
             GadgetSelections.Clear();
-        }
-
-        public void DirtyLayout()
-        {
-            LayoutDirty = true;
         }
 
         public void UpdateRowColouring()
@@ -350,8 +334,6 @@ namespace SolbeTec.GUI.Gadgets
     {
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<GUIBase, ContextMenu> ms_attached = new System.Runtime.CompilerServices.ConditionalWeakTable<GUIBase, ContextMenu>();
 
-        public List<GUIBase> AttachedTo { get; } = new List<GUIBase>();
-
         /// <summary>The menu a right-click on the gadget opens (null when none).</summary>
         public static ContextMenu Of(GUIBase _gadget)
         {
@@ -366,7 +348,6 @@ namespace SolbeTec.GUI.Gadgets
 
         public void AttachToGadget(GUIBase _gadget, bool _rightClick = true)
         {
-            AttachedTo.Add(_gadget);
             ms_attached.AddOrUpdate(_gadget, this);
         }
     }

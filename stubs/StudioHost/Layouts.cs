@@ -49,8 +49,8 @@ namespace SolbeTec.GUI.Layout
     {
         private static List<LayoutDefinition> ms_layouts;
 
-        /// <summary>Folder the layout files are read from (default: Layouts next to this assembly).</summary>
-        public static string LayoutFolder { get; set; } = Path.Combine(Path.GetDirectoryName(typeof(LayoutManager).Assembly.Location), "Layouts");
+        /// <summary>Folder the layout files are read from: Layouts next to this assembly.</summary>
+        public static string LayoutFolder { get; } = Path.Combine(Path.GetDirectoryName(typeof(LayoutManager).Assembly.Location), "Layouts");
 
         private static List<LayoutDefinition> Layouts
         {

@@ -37,26 +37,21 @@ namespace SolbeTec.Plugins
         {
             public string Name;
             public string TriggerEvent;
-            public string Description;
             public string Action;
             public Type Module;
         }
 
         public string Name { get; private set; }
-        public string Description { get; private set; }
-        public bool UserSelectable { get; private set; }
         public List<CommandEntry> Commands { get; } = new List<CommandEntry>();
 
         public PluginConfig(string _name, string _description, bool _userSelectable = true)
         {
             Name = _name;
-            Description = _description;
-            UserSelectable = _userSelectable;
         }
 
         public void AddCommand(string _command, string _triggerEvent, string _description, string _action, Type _module)
         {
-            Commands.Add(new CommandEntry { Name = _command, TriggerEvent = _triggerEvent, Description = _description, Action = _action, Module = _module });
+            Commands.Add(new CommandEntry { Name = _command, TriggerEvent = _triggerEvent, Action = _action, Module = _module });
         }
     }
 
@@ -67,8 +62,6 @@ namespace SolbeTec.Plugins
 
         /// <summary>Commands and events executed, in order (name and arguments).</summary>
         public static readonly List<KeyValuePair<string, object[]>> Executed = new List<KeyValuePair<string, object[]>>();
-        /// <summary>Commands the host itself answers (e.g. open_prefs_tree), by name.</summary>
-        public static readonly Dictionary<string, Action<object[]>> HostCommands = new Dictionary<string, Action<object[]>>();
 
         public static IReadOnlyList<PluginConfig> Plugins { get { return ms_plugins; } }
         public static IReadOnlyList<IModule> Modules { get { lock (ms_modules) return ms_modules.ToList(); } }
@@ -105,10 +98,6 @@ namespace SolbeTec.Plugins
                     Executed.Add(new KeyValuePair<string, object[]>(_name, _args));
 
             IReadOnlyList<IModule> alive = Modules;
-
-            Action<object[]> hostCommand;
-            if (HostCommands.TryGetValue(_name, out hostCommand))
-                hostCommand(_args);
 
             foreach (PluginConfig config in ms_plugins.ToList())
             {
@@ -184,14 +173,12 @@ namespace SolbeTec.Plugins.Attributes
     {
         public string Name { get; private set; }
         public string Event { get; private set; }
-        public string Description { get; private set; }
         public string Type { get; private set; }
 
         public FunctionAttribute(string _name, string _event, string _description, string _type = "command")
         {
             Name = _name;
             Event = _event;
-            Description = _description;
             Type = _type;
         }
     }
@@ -200,12 +187,10 @@ namespace SolbeTec.Plugins.Attributes
     public class ModuleNameAttribute : Attribute
     {
         public string Name { get; private set; }
-        public string Description { get; private set; }
 
         public ModuleNameAttribute(string _name, string _description)
         {
             Name = _name;
-            Description = _description;
         }
     }
 }

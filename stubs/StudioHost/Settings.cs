@@ -24,12 +24,10 @@ namespace SolbeTec.GUI.Gadgets.Settings
     public class SettingsGadgetAttribute : Attribute
     {
         public ePrefType PrefType { get; private set; }
-        public Type SettingType { get; private set; }
 
         public SettingsGadgetAttribute(ePrefType _prefType, Type _settingType)
         {
             PrefType = _prefType;
-            SettingType = _settingType;
         }
     }
 

@@ -168,21 +168,12 @@ namespace SolbeTec.GUI.Gadgets
         public CodeCompletionWindow CodeCompletionWin { get; } = new CodeCompletionWindow();
         public string InvalidChars { get; set; } = string.Empty;
         public Colour TextColour { get; set; } = new Colour(eColour.White);
-        public string CodeLanguage { get; private set; }
-        public ICodeCompletionProvider CompletionProvider { get; private set; }
-        public string HelpShown { get; private set; }
-        public int CursorPosition { get; private set; }
         public WeakEvent<InputValueChanged> OnInputComplete;
 
-        public void EnableCodeCompletion(bool _enable, string _language, ICodeCompletionProvider _provider, string _style)
-        {
-            CompletionProvider = _enable ? _provider : null;
-            CodeLanguage = _language;
-        }
-
-        public void SetCodeLanguage(string _language) { CodeLanguage = _language; }
-        public void SetTextCursorToEnd() { CursorPosition = Text?.Length ?? 0; }
-        public void ShowResourceHelp(string _name) { HelpShown = _name; }
+        public void EnableCodeCompletion(bool _enable, string _language, ICodeCompletionProvider _provider, string _style) { }
+        public void SetCodeLanguage(string _language) { }
+        public void SetTextCursorToEnd() { }
+        public void ShowResourceHelp(string _name) { }
 
         /// <summary>A function name: a letter or underscore, then letters, digits or underscores (empty is allowed: no function).</summary>
         public static bool IsValidFunctionName(FunctionTextBox _textBox, string _value)

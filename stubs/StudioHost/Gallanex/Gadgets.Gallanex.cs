@@ -171,8 +171,6 @@ namespace SolbeTec.GUI
         public GUIBase ActiveGadget { get; private set; }
         public GUIBase ActiveWindow => Focus;
         public TabItem CurrentWorkspace { get; set; } = new TabItem { Name = "workspace" };
-        public GUIBase Toolbar { get; private set; }
-        public GUIBase MouseCapture { get; private set; }
         private readonly List<WorkspaceChain> m_chains = new List<WorkspaceChain>();
 
         /// <summary>Keyboard focus moves to the gadget (and to its window).</summary>
@@ -209,9 +207,9 @@ namespace SolbeTec.GUI
             return tab;
         }
 
-        public void RegisterToolbar(GUIBase _toolbar) { Toolbar = _toolbar; }
-        public void RemoveToolbar() { Toolbar = null; }
-        public void TransferGadgetMouseEvents(GUIBase _gadget) { MouseCapture = _gadget; }
+        public void RegisterToolbar(GUIBase _toolbar) { }
+        public void RemoveToolbar() { }
+        public void TransferGadgetMouseEvents(GUIBase _gadget) { }
     }
 
     /// <summary>Windows docked together in a workspace.</summary>
@@ -353,7 +351,6 @@ namespace SolbeTec.GUI.Gadgets
     /// <summary>A text box for numbers.</summary>
     public class NumericTextBox : TextBox
     {
-        public double Value => double.Parse(Text, CultureInfo.InvariantCulture);
     }
 
     public partial class ListBox

@@ -41,17 +41,8 @@ namespace SolbeTec.Plugins.Attributes
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
     public class FrameBasedInputDefaultAttribute : Attribute
     {
-        public string Key { get; private set; }
-        public string Action { get; private set; }
-        public string Context { get; private set; }
-        public string Name { get; private set; }
-
         public FrameBasedInputDefaultAttribute(string _key, string _action, string _context, string _name)
         {
-            Key = _key;
-            Action = _action;
-            Context = _context;
-            Name = _name;
         }
     }
 }
