@@ -41,7 +41,7 @@ namespace DnDMaker.Example
             string layout = Path.Combine(folder, "Layouts", "layout.xml");
             Check("saved " + json, () => File.Exists(json) && File.Exists(layout));
             JObject action = (JObject)JObject.Parse(File.ReadAllText(json))["sections"]["Movement"]["actions"]["Jump"];
-            Console.WriteLine("       Jump: namespace " + action["namespace"] + ", layout " + action["layoutName"] + ", code " + action["codes"]["gml"]["entry"]);
+            Console.WriteLine("       Jump: display name " + action["displayName"] + " (a new action's, from the language file), namespace " + action["namespace"] + ", layout " + action["layoutName"] + ", code " + action["codes"]["gml"]["entry"]);
             Check("layout.xml holds the Jump layout with its argument",
                 () => File.ReadAllText(layout).Contains((string)action["layoutName"]) && File.ReadAllText(layout).Contains("TagName=\"height\""));
 

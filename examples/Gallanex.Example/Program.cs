@@ -73,7 +73,8 @@ namespace Gallanex.Example
             dopesheet.ClickTrack(first, true);
             PluginManager.Execute("sequence_editor_group_selected");
             GMBaseTrack group = sequence.tracks.Single();
-            Check(group is GMGroupTrack && group.tracks.SequenceEqual(new[] { dropped, first }), "sequence_editor_group_selected put both tracks into a group (" + group.name + ")");
+            Check(group is GMGroupTrack && group.tracks.SequenceEqual(new[] { dropped, first }) && SolbeTec.Core.Utils.Language.HasString("SequenceTrackGroupName") && group.name == SolbeTec.Core.Utils.Language.GetString("SequenceTrackGroupName"),
+                "sequence_editor_group_selected put both tracks into a group named from the language file (" + group.name + ")");
 
             // Drop again with a track of the group selected: the new track goes into the group, above it; undo takes it out.
             dopesheet.ClickTrack(first);

@@ -37,6 +37,9 @@ namespace SolbeTec.Plugins
             MacroExpansion.Add("user_directory", user);
             Language.Initialise();
             Log.Initialise();
+            // The studio's language files (Languages next to this assembly); English is selected.
+            Language.DiscoverLanguages(Path.Combine(Path.GetDirectoryName(typeof(Studio).Assembly.Location), "Languages"));
+            Language.LoadAndSelectLanguage("en");
             FileSystem.Initialise(new FileSystem_Local(new AsyncQueue(FileSystem_Local.MAX_CONCURRENT_REQUESTS), new global::Core.CoreOS.FileAPI.NativeFileAPI_Linux()));
             SourceControl.Initialise();
             PreferencesManager.Initialise(system);

@@ -40,6 +40,7 @@ namespace Gallanex.Tests
                 PluginManager.Execute("sequence_editor_group_selected");
                 GMBaseTrack group = Assert.IsType<GMGroupTrack>(sequence.tracks.Single());
                 Assert.Equal(new[] { a, b }, group.tracks);
+                Assert.Equal("Group", group.name); // SequenceTrackGroupName in the studio's english.csv
 
                 dopesheet.ClickTrack(b);
                 StudioFixture.DropSprite(tab);
