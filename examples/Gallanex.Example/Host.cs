@@ -62,7 +62,7 @@ namespace Gallanex.Example
         /// <summary>
         /// Copies 003's sample project to the folder and adds what the editors work on: a sequence
         /// (length 60) with one sprite track keyed at 0, an animation curve with one channel of two
-        /// points, an audio emitter and a vector sprite of one frame and layer; 003 saves it all (FullSave).
+        /// points, an audio emitter and a vector sprite of one frame and layer; the studio saves it through 003.
         /// Returns the .yyp path.
         /// </summary>
         public static string MakeProject(string _folder)
@@ -96,23 +96,9 @@ namespace Gallanex.Example
             track.name = player.name;
             sequence.tracks = new ResourceList<GMBaseTrack> { track };
 
-            Save(project);
+            Studio.SaveProject();
             Studio.CloseProject();
             return yyp;
-        }
-
-        /// <summary>The studio saves the whole project through 003, waits for it and tells the plug-ins.</summary>
-        public static void Save(GMProject _project)
-        {
-            Exception failure = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                _project.FullSave(new ResourceBase.SaveParameters(_ => done.Set(), null, (_, _error) => { failure = _error; done.Set(); }));
-                done.Wait();
-            }
-            if (failure != null)
-                throw failure;
-            IDE.OnProjectSaved?.Throw(true);
         }
 
         /// <summary>

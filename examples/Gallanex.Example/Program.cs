@@ -48,6 +48,7 @@ namespace Gallanex.Example
             Emitter();
             ShapeViewer();
             Reload(yyp);
+            Restored();
             Console.WriteLine("all jobs done");
             return 0;
         }
@@ -233,14 +234,20 @@ namespace Gallanex.Example
             Check(PluginManager.FindModule<ShapeViewerModule>() != null && window != null && window.LocaliseArgs[0] == "spr_shape", "yy_open_shape_viewer opened the shape viewer on spr_shape");
         }
 
-        /// <summary>The studio saves the project; 003 loads it again with the editors' changes.</summary>
+        /// <summary>
+        /// The user opens the curve editor again and saves (the studio writes the project and its
+        /// layout), closes the project and opens it: 003 loads the editors' changes again.
+        /// </summary>
         static void Reload(string _yyp)
         {
+            Command("open_curve_editor", new List<IdReference> { Host.Resource<GMAnimCurve>("crv_alpha").id });
             string script = Host.Resource<GMScript>("seq_intro_Events").adapter<GMScriptAdapter>().GetScriptPath();
-            Host.Save(ProjectInfo.Current);
+            Studio.SaveProject();
             // The plug-in writes the event functions' script when told the project is saved; the studio runs on until it is written.
             Host.FramesUntil(() => File.Exists(script) && File.ReadAllText(script).Contains("function seq_intro_event_create()"));
             Check(File.ReadAllText(script).Contains("function seq_intro_event_step()"), "the save wrote the event function stubs to " + script);
+            Studio.CloseProject();
+            Check(PluginManager.Modules.Count == 0 && EditorWindows().Count == 0, "closing the project closed the four editors");
             Studio.OpenProject(_yyp);
             GMSequence sequence = Host.Resource<GMSequence>("seq_intro");
             GMBaseTrack track = sequence.tracks.First().tracks.Single();
@@ -248,6 +255,26 @@ namespace Gallanex.Example
             Check(!sequence.autoRecord && sequence.moments.GetKeyframes().Single().Key == 30f && sequence.eventToFunction[SequenceEventConstants.step] == "seq_intro_event_step", "saved and loaded again: auto key off, the moment at 30, the event functions");
             Check(Host.Resource<GMAnimCurve>("crv_alpha") != null, "saved and loaded again: the curve is crv_alpha");
             Check(Host.Resource<GMAudioEmitter>("emt_ambient") != null, "saved and loaded again: the emitter is emt_ambient");
+        }
+
+        /// <summary>What the studio restored from the saved layout when the project opened: 001's editors, each on its resource of the reopened project.</summary>
+        static void Restored()
+        {
+            SequenceEditorModule module = PluginManager.FindModule<SequenceEditorModule>();
+            TabItem tab = SolbeTec.GUI.Panels.DesktopTabs.Tabs.Last();
+            Check(module?.SequenceResource == Host.Resource<GMSequence>("seq_intro") && tab.Label == "seq_intro" && tab.FindGadget<SequenceCanvas>("sequence_canvas").GridSettings.DisplayGrid,
+                "the layout reopened the sequence editor on seq_intro in its tab " + tab.Label + ", its canvas showing the grid as saved");
+            foreach (var editor in new[] { ("AnimCurveEditor", "crv_alpha", typeof(AnimationCurveModule)), ("AudioEmitterEditor", "emt_ambient", typeof(AudioEmitterModule)), ("ShapeViewerEditor", "spr_shape", typeof(ShapeViewerModule)) })
+            {
+                Window window = Host.FindWindow(editor.Item1);
+                Check(PluginManager.Modules.Any(m => m.GetType() == editor.Item3) && window?.Model == Host.Resource<ResourceBase>(editor.Item2) && window.LocaliseArgs[0] == editor.Item2,
+                    "the layout reopened " + editor.Item3.Name + " in window " + editor.Item1 + " on " + (window?.Model as ResourceBase)?.name);
+            }
+        }
+
+        static List<Window> EditorWindows()
+        {
+            return WindowManager.Main.Windows.Where(w => w.Name != null && w.Name.EndsWith("Editor")).ToList();
         }
 
         static void Command(string _name, params object[] _args)

@@ -1,6 +1,6 @@
 // Stand-in for the studio host's plug-in core (the host program is not in the tree). It keeps the
 // commands each plug-in's PluginConfig adds, creates a module when its command or trigger event is
-// executed, runs the modules' [Function] methods on their events and drops deactivated modules.
+// executed, runs the modules' [Function] methods on their events and drops (disposes) deactivated modules.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,10 +81,12 @@ namespace SolbeTec.Plugins
             return config;
         }
 
+        /// <summary>Drops the module and disposes it.</summary>
         public static void DeactivatePlugin(Type _type, IModule _module)
         {
             lock (ms_modules)
                 ms_modules.Remove(_module);
+            (_module as IDisposable)?.Dispose();
         }
 
         public static T FindModule<T>() where T : class

@@ -2,7 +2,8 @@
 // not in the tree). Start brings up 004's services and 003's file, message and licence set-up as
 // the studio does before loading plug-ins; a frame dispatches finished file and source-control
 // requests, raises ide_tick and runs the window manager's layout and render passes; a project is
-// loaded, saved and closed through 003 and announced to the plug-ins.
+// loaded, saved and closed through 003 and announced to the plug-ins, and its layout (the editors
+// open on it) is saved beside the .yyp and restored when it is opened.
 using System;
 using System.IO;
 using System.Threading;
@@ -58,7 +59,8 @@ namespace SolbeTec.Plugins
 
         /// <summary>
         /// Loads the project (.yyp) through 003, makes it current, names its folder
-        /// ${project_dir} and tells the plug-ins it is loaded; a failed load is thrown.
+        /// ${project_dir}, tells the plug-ins it is loaded and restores its saved layout; a failed
+        /// load is thrown.
         /// </summary>
         public static GMProject OpenProject(string _yyp)
         {
@@ -77,34 +79,56 @@ namespace SolbeTec.Plugins
                 MacroExpansion.Remove("project_dir");
             MacroExpansion.Add("project_dir", project.pathToProjectFolder);
             IDE.ProjectLoaded();
+            ProjectLayout.Restore(LayoutFile(project));
             return project;
         }
 
-        /// <summary>Saves the current project (the user's save) and runs the save command.</summary>
+        /// <summary>
+        /// Saves the current project (the user's save) and its layout, tells the plug-ins (a failed
+        /// save is then thrown) and runs the save command.
+        /// </summary>
         public static void SaveProject()
         {
             GMProject project = ProjectInfo.Current;
-            Exception failure = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                project.SaveProject(new ResourceBase.SaveParameters(_ => done.Set(), null, (_, _error) => { failure = _error; done.Set(); }));
-                done.Wait();
-            }
+            Exception failure = Write(project);
+            if (failure == null)
+                ProjectLayout.Save(LayoutFile(project));
+            IDE.OnProjectSaved.Throw(failure == null);
             if (failure != null)
                 throw failure;
             Command.execute("menu_save_project_incremental");
         }
 
-        /// <summary>Tells the plug-ins the project is closing, then drops it.</summary>
+        /// <summary>003 writes the project's changed resources and files; returns the failure (null: saved).</summary>
+        internal static Exception Write(GMProject _project)
+        {
+            Exception failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                _project.SaveProject(new ResourceBase.SaveParameters(_ => done.Set(), null, (_, _error) => { failure = _error; done.Set(); }));
+                done.Wait();
+            }
+            return failure;
+        }
+
+        /// <summary>Tells the plug-ins the project is closing, closes its layout's windows (a frame), then drops it.</summary>
         public static void CloseProject()
         {
             GMProject project = ProjectInfo.Current;
             IDE.ProjectClosed();
+            ProjectLayout.Close();
+            Frame();
             if (project != null)
                 ProjectInfo.CloseProject(project);
             ProjectInfo.Current = null;
             if (MacroExpansion.IsDefined("project_dir"))
                 MacroExpansion.Remove("project_dir");
+        }
+
+        /// <summary>The project's layout file, beside its .yyp.</summary>
+        private static string LayoutFile(GMProject _project)
+        {
+            return Path.ChangeExtension(_project.pathToYYP, "layout");
         }
     }
 }

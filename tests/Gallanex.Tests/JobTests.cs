@@ -124,7 +124,7 @@ namespace Gallanex.Tests
                 events.FindGadget<Button>("create_button").Click();
                 Assert.Equal("seq_events_event_step", sequence.eventToFunction[SequenceEventConstants.step]);
                 string script = Host.Resource<GMScript>("seq_events_Events").adapter<GMScriptAdapter>().GetScriptPath();
-                Host.Save(ProjectInfo.Current);
+                Studio.SaveProject();
                 Host.FramesUntil(() => File.Exists(script) && File.ReadAllText(script).Contains("function seq_events_event_create()"));
                 Assert.Contains("function seq_events_event_create()", File.ReadAllText(script));
             }
@@ -145,6 +145,25 @@ namespace Gallanex.Tests
                 Assert.Equal(30f, sequence.moments.GetKeyframes().Single().Key);
                 UndoManager.Undo();
                 Assert.Empty(sequence.moments.GetKeyframes());
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
+        public void ProjectLayout_SavedWithEditorsOpen_IsRestoredWhenTheProjectOpensAgain()
+        {
+            m_studio.OpenNewSequence("seq_layout");
+            GMProject project = ProjectInfo.Current;
+            project.AddResourceToProject(new GMAnimCurve { name = "crv_layout" }, project);
+            try
+            {
+                Command.execute("open_curve_editor", new List<IdReference> { Host.Resource<GMAnimCurve>("crv_layout").id });
+                Studio.SaveProject();
+                Studio.CloseProject();
+                Studio.OpenProject(m_studio.Yyp);
+                Assert.Same(Host.Resource<GMSequence>("seq_layout"), PluginManager.FindModule<SequenceEditorModule>().SequenceResource);
+                Assert.Equal("seq_layout", SolbeTec.GUI.Panels.DesktopTabs.Tabs.Last().Label);
+                Assert.Same(Host.Resource<GMAnimCurve>("crv_layout"), Host.FindWindow("AnimCurveEditor").Model);
             }
             finally { m_studio.CloseSequenceEditors(); }
         }

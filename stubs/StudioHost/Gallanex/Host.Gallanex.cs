@@ -1,8 +1,9 @@
 // Stand-in for the studio host's IDE services the Gallanex plug-in (001) calls (the host program is
-// not in the tree): IDE events and saving, the undo manager, project layout registration, the
-// current project, resource helpers, bookmarks and search results, the keyboard-shortcut state and
-// the resource adapters the sequence editor reaches resources through. The undo manager records
-// the tracks and keyframes of the resources an action names and puts them back on undo.
+// not in the tree): IDE events and saving, the undo manager, the project layout (its editors saved
+// and restored), the current project, resource helpers, bookmarks and search results, the
+// keyboard-shortcut state and the resource adapters the sequence editor reaches resources
+// through. The undo manager records the tracks and keyframes of the resources an action names and
+// puts them back on undo.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,11 +26,12 @@ namespace SolbeTec.Plugins
         /// <summary>Raised by the host when it has saved the project.</summary>
         public static WeakEvent<ProjectSavedCallback> OnProjectSaved = new WeakEvent<ProjectSavedCallback>();
 
-        /// <summary>Saves the resources (each through 003's ResourceBase.Save).</summary>
+        /// <summary>Saves the resources: 003 writes a project's changed resources together, these among them (a failure is thrown).</summary>
         public static void SaveSelectedResources(List<ResourceBase> _resources, Action _onComplete = null)
         {
-            foreach (ResourceBase resource in _resources)
-                resource.Save();
+            Exception failure = Studio.Write(ProjectInfo.Current);
+            if (failure != null)
+                throw failure;
             _onComplete?.Invoke();
         }
     }
@@ -66,15 +68,67 @@ namespace SolbeTec.GUI
 
     public delegate void SaveLayoutCallback(XmlDocument _document, XmlElement _layoutNode);
 
-    /// <summary>The project layout: the gadgets registered for saving, with their module, save callback and open command.</summary>
+    /// <summary>
+    /// The project layout: the gadgets registered for saving, with their module, save callback and
+    /// open command. A registration goes when its gadget is destroyed (its editor closed). An
+    /// editor registered on a desktop tab (a workspace) gets its tab back when restored.
+    /// </summary>
     public static class ProjectLayout
     {
         private static readonly List<Tuple<GUIBase, object, SaveLayoutCallback, string>> ms_registered = new List<Tuple<GUIBase, object, SaveLayoutCallback, string>>();
 
         public static void RegisterForSave(GUIBase _gadget, object _owner, SaveLayoutCallback _save, string _command)
         {
+            var registration = Tuple.Create(_gadget, _owner, _save, _command);
             lock (ms_registered)
-                ms_registered.Add(Tuple.Create(_gadget, _owner, _save, _command));
+                ms_registered.Add(registration);
+            _gadget.OnDestroyed += _ => { lock (ms_registered) ms_registered.Remove(registration); };
+        }
+
+        private static List<Tuple<GUIBase, object, SaveLayoutCallback, string>> Registered { get { lock (ms_registered) return ms_registered.ToList(); } }
+
+        /// <summary>Writes each registered layout, a Layout element with its command around what the save callback adds, to the file.</summary>
+        public static void Save(string _file)
+        {
+            XmlDocument document = new XmlDocument();
+            XmlElement root = document.CreateElement("ProjectLayout");
+            document.AppendChild(root);
+            foreach (var registration in Registered)
+            {
+                XmlElement layout = document.CreateElement("Layout");
+                layout.SetAttribute("command", registration.Item4);
+                if (registration.Item1 is Gadgets.TabItem tab)
+                    layout.SetAttribute("tab", tab.Name);
+                registration.Item3(document, layout);
+                if (layout.FirstChild is XmlElement)
+                    root.AppendChild(layout);
+            }
+            document.Save(_file);
+        }
+
+        /// <summary>Runs each saved layout's command with its layout node as Params[0] (its tab the current workspace), then raises OnCompleteLayoutRestore.</summary>
+        public static void Restore(string _file)
+        {
+            if (!System.IO.File.Exists(_file))
+                return;
+            XmlDocument document = new XmlDocument();
+            document.Load(_file);
+            foreach (XmlElement layout in document.DocumentElement.ChildNodes)
+            {
+                Gadgets.TabItem workspace = WindowManager.Main.CurrentWorkspace;
+                if (layout.HasAttribute("tab"))
+                    WindowManager.Main.CurrentWorkspace = WindowManager.Main.OpenDesktopTab(layout.GetAttribute("tab"));
+                Command.execute(layout.GetAttribute("command"), layout.FirstChild);
+                WindowManager.Main.CurrentWorkspace = workspace;
+            }
+            SolbeTec.Plugins.IDE.OnCompleteLayoutRestore.Throw();
+        }
+
+        /// <summary>Closes the registered windows (the project is closing).</summary>
+        public static void Close()
+        {
+            foreach (var registration in Registered)
+                (registration.Item1 as Window)?.Close(eWindowCloseReason.PROJECT_CLOSED);
         }
     }
 

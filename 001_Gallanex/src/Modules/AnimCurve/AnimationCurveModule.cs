@@ -356,6 +356,7 @@ namespace Gallanex.Modules.AnimCurve
             onCompleteRestore = delegate
             {
                 IDE.OnCompleteLayoutRestore.RemoveThis();
+                this.AnimCurve = ProjectInfo.Current?.FindResourceByName(attr?.Value, typeof(GMAnimCurve)) as GMAnimCurve;
 
                 if (this.AnimCurve != null)
                     CreateEditor(workspace, false, null, chainInfo);

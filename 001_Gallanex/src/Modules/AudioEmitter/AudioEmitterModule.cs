@@ -303,6 +303,7 @@ namespace Gallanex.Modules.AudioEmitter
                 // Runs once after the whole layout is restored: the handler removes itself first,
                 // and then the editor is created or the module deactivated.
                 IDE.OnCompleteLayoutRestore.RemoveThis();
+                AudioEmitter = ProjectInfo.Current?.FindResourceByName(xmlAttribute?.Value, typeof(GMAudioEmitter)) as GMAudioEmitter;
                 if (AudioEmitter != null)
                 {
                     CreateEditor(workspace, chainInfo);

@@ -302,6 +302,7 @@ namespace Gallanex.Modules.ShapeViewer
             onCompleteRestore = () =>
             {
                 IDE.OnCompleteLayoutRestore.RemoveThis();
+                if (ProjectInfo.Current?.FindResourceByName(attribute?.Value, typeof(GMSprite)) is GMSprite sprite) Sprite = sprite;
                 if (Sprite != null)
                     CreateEditor(workspace, chainInfo);
                 else
