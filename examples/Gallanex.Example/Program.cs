@@ -82,18 +82,18 @@ namespace Gallanex.Example
             UndoManager.Undo();
             Check(group.tracks.SequenceEqual(new[] { dropped, first }), "undo took the dropped track out of the group again");
 
-            // Keys: select the track, play head to frame 10, F9; click the key, CTRL+Right moves it on.
+            // Keys: select the track, click the dope sheet's header at frame 10 (001 moves the play head there), F9; click the key, CTRL+Right moves it on.
             dopesheet.ClickTrack(first);
-            sequence.headPosition = 10f;
+            dopesheet.ClickHeader(10f);
             Keyboard.Press("F9");
-            Check(Keys(first).SequenceEqual(new[] { 0f, 10f }), "F9 added a key at the play head, frame 10 (keys " + Show(Keys(first)) + ")");
+            Check(Keys(first).SequenceEqual(new[] { 0f, 10f }), "a click on the header at frame 10 put the play head there (" + sequence.headPosition + "); F9 added a key at it (keys " + Show(Keys(first)) + ")");
             dopesheet.ClickKey(first, 10f);
             Keyboard.Press("CTRL+Right");
             Check(Keys(first).SequenceEqual(new[] { 0f, 11f }), "CTRL+Right moved the key to frame 11 (keys " + Show(Keys(first)) + ")");
 
             // Copy it and paste it at frame 20; undo the paste.
             Keyboard.Press("CTRL+C");
-            sequence.headPosition = 20f;
+            dopesheet.ClickHeader(20f);
             Keyboard.Press("CTRL+V");
             Check(Keys(first).SequenceEqual(new[] { 0f, 11f, 20f }), "CTRL+C, CTRL+V pasted it at the play head, frame 20 (keys " + Show(Keys(first)) + ")");
             UndoManager.Undo();
@@ -107,11 +107,30 @@ namespace Gallanex.Example
             Keyboard.Press("Delete");
             Check(group.tracks.SequenceEqual(new[] { first }), "Delete with a track clicked removed the track (the group holds " + group.tracks.Count + ")");
 
+            Selection(canvas, dopesheet, group, first);
             Shortcuts(sequence, canvas, dopesheet, tab, group, first);
+            Playback(sequence, canvas, dopesheet, tab);
             EventsAndMoments(sequence, tab);
             IInspectorPreviewGadget preview = Host.InspectorPreview(sequence);
             Check(preview is SequencePreviewGadget gadget && gadget.Source == sequence, "the asset inspector got a preview gadget of seq_intro from the plug-in's inspector extension");
             Check(sequence.isDirty, "seq_intro is changed (unsaved)");
+        }
+
+        /// <summary>What the user selects in one view, 001 selects in the other.</summary>
+        static void Selection(SequenceCanvas _canvas, SequenceDopeSheet _dopesheet, GMBaseTrack _group, GMBaseTrack _track)
+        {
+            _canvas.ClickItem(_track);
+            Check(_dopesheet.Tracks.SelectedKeys.Single().Track == _track, "clicking spr_player on the canvas selected its key at " + _dopesheet.Tracks.SelectedKeys.Single().Keyframe.Key + " in the dope sheet");
+            _canvas.ClickItem(_group);
+            Check(_dopesheet.SelectedTracks.Single().Track == _group && _dopesheet.Tracks.SelectedKeys.Count == 0, "clicking the group on the canvas selected its track in the dope sheet and let go of the key");
+            _canvas.ClickItem(_group, true);
+            Check(_dopesheet.SelectedTracks.Count == 0, "CTRL+clicking the group on the canvas deselected its track in the dope sheet");
+            _dopesheet.ClickKey(_track, 0f);
+            Check(_canvas.SelectedItems.Single().Track == _track, "clicking spr_player's key in the dope sheet selected spr_player on the canvas");
+            _dopesheet.ClickTrack(_group);
+            Check(_canvas.SelectedItems.Single().Track == _group, "clicking the group's track in the dope sheet selected the group on the canvas, and only it");
+            _canvas.ClickItem(null);
+            Check(_dopesheet.SelectedTracks.Count == 0 && _dopesheet.Tracks.SelectedKeys.Count == 0, "a click on empty canvas cleared the dope sheet's selection");
         }
 
         /// <summary>The sequence editor's other default keys: each reaches its [Function].</summary>
@@ -144,7 +163,7 @@ namespace Gallanex.Example
             // F7 splits the key under the play head (the key at 0 stretched to 2 frames first).
             _dopesheet.ClickKey(_track, 0f);
             Keyboard.Press("SHIFT+BracketRight");
-            _sequence.headPosition = 1f;
+            _dopesheet.ClickHeader(1f);
             Keyboard.Press("F7");
             Check(Keys(_track).SequenceEqual(new[] { 0f, 1f }), "SHIFT+] stretched the key at 0 and F7 split it at the play head (keys " + Show(Keys(_track)) + ")");
 
@@ -154,7 +173,7 @@ namespace Gallanex.Example
 
             // Space at the end of a sequence played once starts it from the start.
             SequenceEditorModule module = PluginManager.FindModule<SequenceEditorModule>();
-            _sequence.headPosition = _sequence.length;
+            _dopesheet.ClickHeader(_sequence.length);
             Keyboard.Press("Space");
             Check(module.IsSequencePlaying && _sequence.headPosition == 0f, "Space at the end of seq_intro (played once) rewound it to 0 and played it");
             Host.Frames(1);
@@ -176,6 +195,24 @@ namespace Gallanex.Example
             Check(_sequence.tracks.Count == 2, "CTRL+D duplicated the group (" + _sequence.tracks.Count + " tracks)");
         }
 
+        /// <summary>At the end, the playback stops a sequence played once and takes a looped one back to the start; a click on the header stops it.</summary>
+        static void Playback(GMSequence _sequence, SequenceCanvas _canvas, SequenceDopeSheet _dopesheet, TabItem _tab)
+        {
+            SequenceEditorModule module = PluginManager.FindModule<SequenceEditorModule>();
+            _dopesheet.ClickHeader(_sequence.length - 0.5f);
+            Keyboard.Press("Space");
+            Host.Frames(1);
+            Check(!module.IsSequencePlaying && _sequence.headPosition == _sequence.length, "played once from frame 59.5, the playback stopped at the end (frame " + _sequence.headPosition + ") and the editor stopped playing");
+            _tab.FindGadget<ToggleButton>("btn_playbacktype").ClickButton();
+            float shown = _canvas.DisplayedKey;
+            Keyboard.Press("Space");
+            Host.Frames(1);
+            Check(module.IsSequencePlaying && _sequence.headPosition == 0f && _canvas.DisplayedKey == 0f, "played looped (" + _sequence.playback + ") from the end, the playback went back to frame 0 and the editor's canvas shows frame " + _canvas.DisplayedKey + " (before: " + shown + ")");
+            Host.Frames(1);
+            _dopesheet.ClickHeader(_sequence.length + 20f);
+            Check(!module.IsSequencePlaying && _sequence.headPosition == _sequence.length, "a click on the header past the end stopped the play and put the head at the end (frame " + _sequence.headPosition + ")");
+        }
+
         /// <summary>The events button: the events window lists the sequence's events and creates a function for each; the moment button adds a moment.</summary>
         static void EventsAndMoments(GMSequence _sequence, TabItem _tab)
         {
@@ -186,7 +223,19 @@ namespace Gallanex.Example
             Check(_sequence.eventToFunction[SequenceEventConstants.create] == "seq_intro_event_create" && Host.Resource<GMScript>("seq_intro_Events") != null,
                 "Create named a function for each event (create: " + _sequence.eventToFunction[SequenceEventConstants.create] + ") and added the script seq_intro_Events");
 
-            _sequence.headPosition = 30f;
+            // The create event's box: a function a script of the project declares is taken, a name no script declares is refused, the cross clears it.
+            GUIBase create = events.FindGadget<ListBox>("list_box").Items[0];
+            FunctionTextBox box = create.FindGadget<FunctionTextBox>("function_name_textbox");
+            box.TypeAndEnter("scr_hello");
+            Check(_sequence.eventToFunction[SequenceEventConstants.create] == "scr_hello", "typing scr_hello (the script scr_hello's function) into the create event's box made it the create event's function");
+            box.TypeAndEnter("scr_goodbye");
+            Check(_sequence.eventToFunction[SequenceEventConstants.create] == "scr_hello" && box.TextColour == SolbeTec.Core.Utils.Colour.Red && create.FindGadget<Image>("red_error_indicator").AllowRender,
+                "typing scr_goodbye (no script declares it) was refused: the box turned red, its error mark shows, the create event's function stayed " + _sequence.eventToFunction[SequenceEventConstants.create]);
+            box.FindGadget<Button>("function_delete").Click();
+            Check(_sequence.eventToFunction[SequenceEventConstants.create] == "" && box.TextColour != SolbeTec.Core.Utils.Colour.Red && !create.FindGadget<Image>("red_error_indicator").AllowRender,
+                "the box's cross emptied it and cleared the create event's function (now \"" + _sequence.eventToFunction[SequenceEventConstants.create] + "\") and the error mark");
+
+            _tab.FindGadget<SequenceDopeSheet>("dopesheet").ClickHeader(30f);
             Button moment = _tab.FindGadget<Button>("moments_button");
             moment.Click();
             moment.Click();

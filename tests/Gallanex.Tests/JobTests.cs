@@ -132,6 +132,55 @@ namespace Gallanex.Tests
         }
 
         [Fact]
+        public void SequenceEditor_HeaderClickMovesTheHead_PlaybackStopsAtTheEnd_SelectionsSyncTheViews()
+        {
+            var (sequence, tab, dopesheet) = m_studio.OpenNewSequence("seq_sync");
+            try
+            {
+                StudioFixture.DropSprite(tab);
+                GMBaseTrack track = sequence.tracks.Single();
+                SequenceCanvas canvas = tab.FindGadget<SequenceCanvas>("sequence_canvas");
+                SequenceEditorModule module = PluginManager.Modules.OfType<SequenceEditorModule>().Single(m => m.SequenceResource == sequence);
+                dopesheet.ClickTrack(track);
+                dopesheet.ClickHeader(10f);
+                Keyboard.Press("F9");
+                Assert.Equal(new[] { 0f, 10f }, StudioFixture.Keys(track));
+                dopesheet.ClickKey(track, 10f);
+                Assert.Same(track, canvas.SelectedItems.Single().Track);
+                canvas.ClickItem(null);
+                Assert.Empty(dopesheet.Tracks.SelectedKeys);
+                canvas.ClickItem(track);
+                Assert.Same(track, dopesheet.Tracks.SelectedKeys.Single().Track);
+
+                dopesheet.ClickHeader(59.5f);
+                Keyboard.Press("Space");
+                Host.Frames(1);
+                Assert.Equal(60f, sequence.headPosition);
+                Assert.False(module.IsSequencePlaying);
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
+        public void EventsWindow_TakesAFunctionOfTheScripts_RefusesAnUnknownName_TheCrossClearsIt()
+        {
+            var (sequence, tab, _) = m_studio.OpenNewSequence("seq_function_box");
+            try
+            {
+                tab.FindGadget<Button>("btn_events").Click();
+                GUIBase create = WindowManager.Main.Find<EventsWindow>().FindGadget<ListBox>("list_box").Items[0];
+                FunctionTextBox box = create.FindGadget<FunctionTextBox>("function_name_textbox");
+                box.TypeAndEnter("scr_hello");
+                box.TypeAndEnter("scr_goodbye");
+                Assert.Equal("scr_hello", sequence.eventToFunction[SequenceEventConstants.create]);
+                Assert.True(create.FindGadget<Image>("red_error_indicator").AllowRender);
+                create.FindGadget<Button>("function_delete").Click();
+                Assert.Equal("", sequence.eventToFunction[SequenceEventConstants.create]);
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
         public void SequenceEditor_MomentButton_AddsOneMomentAtTheHead_Undoably()
         {
             var (sequence, tab, _) = m_studio.OpenNewSequence("seq_moments");

@@ -130,11 +130,28 @@ namespace SolbeTec.TextEditor
 {
     /// <summary>
     /// The studio's GML language definition (registered for "gml" at start-up); the studio's
-    /// lists of built-in names are not in the tree, so it holds only the user's functions.
+    /// lists of built-in names are not in the tree, so it holds only the user's functions: those
+    /// the project's script files declare, read again each time the functions are asked for.
     /// </summary>
     public class GmlCodeDefinition : FendaRen.Config.CodeDefinition
     {
+        private static readonly Regex ms_function = new Regex(@"\bfunction\s+(\w+)\s*\(([^)]*)\)");
+
         public GmlCodeDefinition() { BuildSymbolLists(); }
+
+        public override List<CodeCompItem> GetFunctionsCodeCompletionList(string _candidate, bool _userFunctionsOnly)
+        {
+            m_functionsUser.Clear();
+            foreach (GMScript script in ProjectInfo.Current?.GetProjectResources(_r => _r, true).OfType<GMScript>() ?? Enumerable.Empty<GMScript>())
+            {
+                string path = script.adapter<GMScriptAdapter>().GetScriptPath();
+                FunctionSet functions = m_functionsUser[script.name] = new FunctionSet();
+                if (File.Exists(path))
+                    foreach (Match m in ms_function.Matches(File.ReadAllText(path)))
+                        functions.Add(m.Groups[1].Value, m.Groups[2].Value);
+            }
+            return base.GetFunctionsCodeCompletionList(_candidate, _userFunctionsOnly);
+        }
     }
 
     public static partial class TextEditorManager
@@ -188,6 +205,13 @@ namespace SolbeTec.GUI.Gadgets
         public static bool IsValidFunctionName(FunctionTextBox _textBox, string _value)
         {
             return string.IsNullOrEmpty(_value) || ms_identifier.IsMatch(_value);
+        }
+
+        /// <summary>The user types the text and presses Enter: OnInputComplete gets it.</summary>
+        public void TypeAndEnter(string _text)
+        {
+            TypeText(_text);
+            OnInputComplete?.Throw(_text);
         }
     }
 }

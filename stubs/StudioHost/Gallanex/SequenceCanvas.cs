@@ -2,7 +2,7 @@
 // of a sequence at its play head that the Gallanex sequence editor (001) places in its layout.
 // Headless: it keeps one item per track of the bound GMSequence, their selection, the grid and
 // zoom settings, and raises the events the editor listens to when a user's action (a method call)
-// changes them. Removing tracks takes them out of their lists.
+// changes them (ClickItem). Removing tracks takes them out of their lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -106,7 +106,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
         public List<TransformGizmo> TransformGizmoList { get; } = new List<TransformGizmo> { new TransformGizmo() };
         public eTransformGizmo TransformGizmoMode { get; set; }
         public List<CanvasItem> SelectedItems => m_items.Where(i => i.Selected).ToList();
-        public IReadOnlyList<CanvasItem> Items => m_items;
 
         public WeakEvent<CanvasItemSelectedCallback> OnCanvasItemSelected;
         public WeakEvent<CanvasItemSelectedCallback> OnCanvasItemDeselected;
@@ -190,12 +189,22 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Canvas
 
         public bool AnyItemUnderCursor(float _x, float _y) { return false; }
 
-        /// <summary>Selects (or deselects) the item of the track; raises the item's event.</summary>
+        /// <summary>The user clicks the track's item (with _add, CTRL held: it goes into or out of the selection); null: empty canvas, clearing the selection.</summary>
+        public void ClickItem(GMBaseTrack _track, bool _add = false)
+        {
+            WindowManager.SetFocus(this);
+            if (_track == null)
+                ClearSelectedItems(true);
+            else
+                SelectCanvasItem(_track, !(_add && FindCanvasItem(_track.id).Selected), _add);
+        }
+
+        /// <summary>Selects (or deselects) the item of the track (deselecting the others unless additive); raises the items' events.</summary>
         public void SelectCanvasItem(GMBaseTrack _track, bool _select, bool _additive)
         {
             if (_select && !_additive)
-                foreach (CanvasItem other in m_items.Where(i => i.Selected && i.Track != _track))
-                    other.Selected = false;
+                foreach (CanvasItem other in m_items.Where(i => i.Selected && i.Track != _track).ToList())
+                    SelectCanvasItem(other.Track, false, true);
             CanvasItem item = m_items.FirstOrDefault(i => i.Track == _track);
             if (item == null || item.Selected == _select)
                 return;

@@ -1,9 +1,9 @@
 // Stand-in for the studio host's sequence dope sheet (the host program is not in the tree): the
 // track list and key timeline the Gallanex sequence editor (001) places in its layout. Headless:
-// the user's clicks are method calls (ClickTrack, ClickKey). Each member does what its name says
-// in the plainest way on the bound GMSequence's tracks and their keyframe stores (003): a key is
-// added at the position it is handed, a move adds the frames, a paste puts copies of the copied
-// keys at the position; each change is made between OnBeforeModifySequence and
+// the user's clicks are method calls (ClickTrack, ClickKey, ClickHeader). Each member does what
+// its name says in the plainest way on the bound GMSequence's tracks and their keyframe stores
+// (003): a key is added at the position it is handed, a move adds the frames, a paste puts copies
+// of the copied keys at the position; each change is made between OnBeforeModifySequence and
 // OnAfterModifySequence.
 using System;
 using System.Collections.Generic;
@@ -38,14 +38,12 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
     public class DopeSheetHierarchy : GUIBase
     {
         private readonly SequenceDopeSheet m_owner;
-        public IdReference Shown { get; private set; }
-        public bool AllExpanded { get; private set; } = true;
 
         public DopeSheetHierarchy(SequenceDopeSheet _owner) { m_owner = _owner; Name = "hierarchy"; }
 
         public void ClearSelectedNodes() { m_owner.DeselectAll(); }
-        public void ShowItemInHierarchy(IdReference _id) { Shown = _id; }
-        public void ToggleExpandCollapseAll() { AllExpanded = !AllExpanded; }
+        public void ShowItemInHierarchy(IdReference _id) { }
+        public void ToggleExpandCollapseAll() { }
     }
 
     /// <summary>The key timeline side of the dope sheet.</summary>
@@ -66,7 +64,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         private readonly List<SequenceTrackModel> m_selectedTracks = new List<SequenceTrackModel>();
         private readonly Dictionary<GMBaseTrack, SequenceTrackModel> m_models = new Dictionary<GMBaseTrack, SequenceTrackModel>();
 
-        public IResourceEditor Editor { get; private set; }
         public DopeSheetHierarchy Hierarchy { get; }
         public DopeSheetTracksPanel Tracks { get; }
         public GUIBase HierarchyContainer { get; } = new GUIBase { Name = "hierarchy_container" };
@@ -77,9 +74,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         public bool AutoRecord { get; set; }
         public HSVColourRandomizer TrackColourRandomizer { get; set; }
         public List<SequenceTrackModel> SelectedTracks => m_selectedTracks;
-        public float? EditingEvent { get; private set; }
-        public float? EditingMoment { get; private set; }
-        public IdReference Renaming { get; private set; }
 
         public WeakEvent<TracksUpdatedCallback> OnTracksUpdated;
         public WeakEvent<PropertyCallback> OnAnimationCurveUpdated;
@@ -100,7 +94,6 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
 
         public SequenceDopeSheet(IResourceEditor _editor)
         {
-            Editor = _editor;
             Name = "dopesheet";
             Hierarchy = new DopeSheetHierarchy(this);
             Tracks = new DopeSheetTracksPanel();
@@ -251,13 +244,9 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
             return _track;
         }
 
-        public void Rename(IdReference _trackId) { Renaming = _trackId; }
+        public void Rename(IdReference _trackId) { }
         /// <summary>Starts renaming the last selected track; false when no track is selected.</summary>
-        public bool RenameSelected()
-        {
-            Renaming = m_selectedTracks.LastOrDefault()?.Id;
-            return Renaming != null;
-        }
+        public bool RenameSelected() { return m_selectedTracks.Count > 0; }
         public void ToggleExpandCollapseSelected() { }
         public void ResetTrackDeltas(GMBaseTrack _track) { }
         public void CanvasItemParameterDeltasUpdated(GMBaseTrack _track, string _paramName, int _channel, object _value) { OnTrackDeltaUpdated?.Throw(_track, _paramName, _channel, _value); }
@@ -401,6 +390,13 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
         #endregion
 
         #region Play head and events
+        /// <summary>The user presses the mouse on the time header at the frame; a frame outside the sequence is clamped to it.</summary>
+        public void ClickHeader(float _key)
+        {
+            float key = Math.Clamp(_key, 0f, Sequence.length);
+            OnHeaderMouseDown?.Throw(key, key != _key);
+        }
+
         /// <summary>Adds the frames to the play head.</summary>
         public void MovePlayhead(float _frames)
         {
@@ -438,8 +434,8 @@ namespace SolbeTec.GUI.Gadgets.Sequences.Dope_Sheet
                 Sequence.headPosition = next.Value;
         }
 
-        public void BeginEditEvent(float _key) { EditingEvent = _key; }
-        public void BeginEditMoment(float _key) { EditingMoment = _key; }
+        public void BeginEditEvent(float _key) { }
+        public void BeginEditMoment(float _key) { }
         #endregion
     }
 }

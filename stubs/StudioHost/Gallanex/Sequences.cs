@@ -35,13 +35,28 @@ namespace SolbeTec.Sequences
         public static WeakEvent<SequencePlaybackCallback> OnRewind = new WeakEvent<SequencePlaybackCallback>();
         public static WeakEvent<SequencePlaybackCallback> OnStop = new WeakEvent<SequencePlaybackCallback>();
 
-        /// <summary>Adds the elapsed time (in frames at the sequence's speed) to the head (unset below 0: the sequence's head).</summary>
+        /// <summary>
+        /// Adds the elapsed time (in frames at the sequence's speed) to the head (unset below 0: the
+        /// sequence's head). At the end of the visible range a sequence played once stops there
+        /// (OnStop), a looped one goes back to the start (OnRewind).
+        /// </summary>
         public static void Tick(GMSequence _sequence, float _deltaTime, ref float _head, eSequencePlayback _mode)
         {
             if (_head < 0)
                 _head = _sequence.headPosition;
             _head += _deltaTime * _sequence.playbackSpeed;
+            eSequencePlayback mode = _mode == eSequencePlayback.None ? _sequence.playback : _mode;
+            float end = _sequence.visibleRange?.y ?? _sequence.length;
+            bool stop = _head >= end && mode == eSequencePlayback.Once, rewind = _head >= end && mode == eSequencePlayback.Loop;
+            if (stop)
+                _head = end;
+            if (rewind)
+                _head = _sequence.visibleRange?.x ?? 0f;
             _sequence.headPosition = _head;
+            if (stop)
+                OnStop.Throw(_sequence);
+            if (rewind)
+                OnRewind.Throw(_sequence);
         }
     }
 
@@ -128,11 +143,10 @@ namespace SolbeTec.GUI.Gadgets.Sequences
     {
         public GMBaseTrack Track { get; private set; }
         public IdReference Id => Track.id;
-        public bool PropertiesShown { get; private set; }
 
         public SequenceTrackModel(GMBaseTrack _track) { Track = _track; }
 
-        public void ShowProperties() { PropertiesShown = true; }
+        public void ShowProperties() { }
     }
 
     /// <summary>A row of the dope sheet.</summary>
