@@ -461,7 +461,9 @@ namespace Gallanex.Modules.Sequence
                 // Every event is overwritten with its generated name, which is why a confirmation
                 // is asked first when any name is already set.
                 textBox.Text = functionName;
-                m_sequenceEditor.SequenceResource.eventToFunction[gadget.Key] = stub.GetFunctionName();
+                var eventToFunction = m_sequenceEditor.SequenceResource.eventToFunction;
+                eventToFunction[gadget.Key] = stub.GetFunctionName();
+                m_sequenceEditor.SequenceResource.eventToFunction = eventToFunction;
 
                 _stubAdded = true;
             }
