@@ -258,7 +258,11 @@ namespace Gallanex.Modules.ShapeViewer
                 if (m_background != null)
                     m_background.Dispose();
                 if (Sprite != null)
+                {
                     m_openEditors.Remove(Sprite.id);
+                    m_sprite.resource.StopWatchingForChange(Sprite_OnChange, null);
+                    m_sprite.resource.OnDeleted -= Sprite_OnDelete;
+                }
                 m_disposed = true;
             }
         }
