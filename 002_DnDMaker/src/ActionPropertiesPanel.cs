@@ -200,8 +200,7 @@ namespace DnDMaker
         }
 
         /// <summary>
-        /// Tears down both editors; only the action handler and reference are cleared here, while
-        /// m_section keeps its handler and value.
+        /// Tears down both editors and clears the action and section handlers and references.
         /// </summary>
         public void Deselect()
         {
@@ -209,6 +208,13 @@ namespace DnDMaker
             {
                 m_sectionPanel.RemoveFromParent();
                 m_sectionPanel.Destroy();
+                m_sectionPanel = null;
+            }
+
+            if (m_section != null)
+            {
+                m_section.PropertyChanged -= SectionPropertyChanged;
+                m_section = null;
             }
 
             if (m_currentStackPanel != null)
