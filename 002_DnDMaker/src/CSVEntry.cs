@@ -34,15 +34,20 @@ namespace DnDMaker
         }
 
        /// <summary>
-       /// Only the English text and translation are quoted, with inner quotes doubled; the other
-       /// fields are written as they are.
+       /// The English text and translation are quoted, with inner quotes doubled; the other
+       /// fields are quoted only when they hold a comma or a quote.
        /// </summary>
        public override string ToString()
        {
            return string.Format("{0},\"{1}\",\"{2}\",{3},{4}", Name, 
                EnglishVersion.Replace("\"", "\"\""),
                Translation.Replace("\"", "\"\""),
-               Restrictions, Description);
+               Quote(Restrictions), Quote(Description));
+       }
+
+       private static string Quote(string _field)
+       {
+           return _field != null && (_field.Contains(",") || _field.Contains("\"")) ? "\"" + _field.Replace("\"", "\"\"") + "\"" : _field;
        }
     }
 
