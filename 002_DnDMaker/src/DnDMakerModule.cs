@@ -454,14 +454,15 @@ namespace DnDMaker
             if (m_isMakingLibrary)
                 return;
 
-            // With a library open, the user is asked first. Yes saves and then re-enters. No
-            // clears m_isLibrary so that re-entry gets past this check and goes on to the open
+            // With a library open, the user is asked first. Yes saves first. Both answers clear
+            // m_isLibrary so that re-entry gets past this check and goes on to the open
             // dialog.
             if (m_isLibrary)
             {
                 ShowQuestion("DnDMaker_UnsavedLibrary", delegate()
                 {
                     SaveLibrary();
+                    m_isLibrary = false;
                     LoadLibrary();
                 }, delegate()
                 {
@@ -530,9 +531,9 @@ namespace DnDMaker
                     }
 
                     // This query is lazy, so it is evaluated again for every Contains call below.
-                    // It reads only the actions of the sections returned directly by
-                    // m_library.GetSections().
-                    IEnumerable<string> sectionAndActionNames = m_library.GetSections().SelectMany(_l => _l.GetActions()).Select(_a => _a.LayoutName);
+                    // It reads the actions of every section in m_library, including nested
+                    // subsections.
+                    IEnumerable<string> sectionAndActionNames = CollectActions(m_library).Select(_a => _a.LayoutName);
                                                 
                     // The loop runs over a ToList snapshot because entries are removed from the
                     // dictionary inside it. Layouts whose name matches no action's LayoutName are
@@ -564,6 +565,18 @@ namespace DnDMaker
             {
                 ShowPopUp("DnDMaker_OpenFailed");
             });
+        }
+
+        private static IEnumerable<DnD.DnDAction> CollectActions(DnD.ISectionOwner _owner)
+        {
+            foreach (DnD.DnDSection section in _owner.GetSections())
+            {
+                foreach (DnD.DnDAction action in section.GetActions())
+                    yield return action;
+
+                foreach (DnD.DnDAction action in CollectActions(section))
+                    yield return action;
+            }
         }
 
         private void EditLanguage(CSVFile file, bool isdefault)
@@ -749,11 +762,17 @@ namespace DnDMaker
             // outer callback is the input file for the expansion.
             sn.ShowDialog((object _result, object _data) =>
             {
+                if (string.IsNullOrEmpty(_result as string))
+                    return;
+
                 ISaveFileDialog next = FileSystem.SaveFileDialog();
                 next.Filters.Add(new Tuple<string, string>(Language.GetString("FileFilter_Localisation"), "*.csv"));
 
                 next.ShowDialog((object _saveresult, object _savedata) =>
                 {
+                    if (string.IsNullOrEmpty(_saveresult as string))
+                        return;
+
                     DnDLanguage.ExpandLanguageFile(_result as string, _saveresult as string);
                 }, delegate (FileError _saveresult, string _savemessage, object _savedata)
                 {
@@ -813,7 +832,7 @@ namespace DnDMaker
                     m_saveDialog.InitialDirectory = directory;
 
                     DnD.DnDLibrary library = m_libraryView.Build();
-                    string path = RalvoVel.Combine(directory, "Layout");
+                    string path = RalvoVel.Combine(directory, "Layouts");
                     string filename = RalvoVel.Combine(path, "layout.xml");
                     string fileToWrite = RalvoVel.Combine(directory, library.LibraryName + ".json");
 

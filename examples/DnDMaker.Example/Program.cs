@@ -62,7 +62,7 @@ namespace DnDMaker.Example
             string export = Path.Combine(root, "export");
             Maker.Export(export);
             Check("exported: " + string.Join(", ", Directory.GetFiles(export, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(export, f))),
-                () => File.Exists(Path.Combine(export, "Platformer.json")) && File.Exists(Path.Combine(export, "Layout", "layout.xml")));
+                () => File.Exists(Path.Combine(export, "Platformer.json")) && File.Exists(Path.Combine(export, "Layouts", "layout.xml")));
 
             Maker.LibraryTree.Click(Maker.LibraryTree.Nodes[0].Nodes[0].Nodes[0]);
             Keyboard.Press("Enter");

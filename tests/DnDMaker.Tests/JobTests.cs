@@ -69,7 +69,7 @@ namespace DnDMaker.Tests
                 string export = Path.Combine(Studio.Root, "job2-export");
                 Maker.Export(export);
                 Assert.True(File.Exists(Path.Combine(export, "Job2.json")));
-                Assert.True(File.Exists(Path.Combine(export, "Layout", "layout.xml")));
+                Assert.True(File.Exists(Path.Combine(export, "Layouts", "layout.xml")));
             }
             finally
             {
