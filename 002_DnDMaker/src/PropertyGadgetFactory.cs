@@ -84,8 +84,8 @@ namespace DnDMaker
 					gadgetInfo = inputInfo.DefaultGadget;
 				}
 
-				_inputGadget = gadgetInfo.GadgetConstructor();
-				style = gadgetInfo.GadgetStyle;
+				_inputGadget = gadgetInfo != null ? gadgetInfo.GadgetConstructor() : null;
+				style = gadgetInfo != null ? gadgetInfo.GadgetStyle : null;
 			}
 
 			var gadget = _inputGadget as GUIBase;
@@ -118,6 +118,8 @@ namespace DnDMaker
 			_inputGadget.OnValueChanged += delegate(string _value)
 							  {
 								  object value;
+								  try
+								  {
 								  if (_propInfo.PropertyType.IsEnum)
 								  {
 									  // The typed text is turned back into the property type;
@@ -132,6 +134,23 @@ namespace DnDMaker
 								  else
 								  {
 									  value = Convert.ChangeType(_value, _propInfo.PropertyType);
+								  }
+								  }
+								  catch (FormatException)
+								  {
+									  return;
+								  }
+								  catch (ArgumentException)
+								  {
+									  return;
+								  }
+								  catch (OverflowException)
+								  {
+									  return;
+								  }
+								  catch (InvalidCastException)
+								  {
+									  return;
 								  }
 
 								  _propInfo.SetValue(_object, value);
@@ -184,17 +203,17 @@ namespace DnDMaker
 				if (type == null)
 					continue;
 
+				// Load the input class info for this property.
+				var info = Properties_LoadInfo(propNode, assemblies);
+				if (info == null)
+					continue;
+
 				TypeInputInfo inputInfo;
 				if (!PropertyTypeMap.TryGetValue(type, out inputInfo))
 				{
 					inputInfo = new TypeInputInfo();
 					PropertyTypeMap.Add(type, inputInfo);
 				}
-
-				// Load the input class info for this property.
-				var info = Properties_LoadInfo(propNode, assemblies);
-				if (info == null)
-					continue;
 
 				// Check if this is the default editor for this entity.
 				var specialName = propNode.GetAttribute("property_name");
