@@ -75,15 +75,15 @@ public class AnimCurveKeyframe : IKeyframeData, YYPSerialiser.ISerialiserTypeTag
     }
 
     /// <summary>
-    /// Whichever curve is active gets duplicated into the embedded slot, so the clone of a
-    /// referencing keyframe holds an id together with its own copy, and no parent is set.
+    /// Only an embedded curve gets duplicated into the embedded slot, so the clone of a
+    /// referencing keyframe keeps following the same id, and no parent is set.
     /// </summary>
     public virtual IKeyframeData Clone() { return new AnimCurveKeyframe(AnimCurveId, CloneEmbeddedCurve()); }
     protected GMAnimCurve CloneEmbeddedCurve()
     {
-        if (AnimCurve == null)
+        if (EmbeddedAnimCurve == null)
             return null;
-        return AnimCurve.DuplicateSimple() as GMAnimCurve;
+        return EmbeddedAnimCurve.DuplicateSimple() as GMAnimCurve;
     }
 
     /// <summary>
