@@ -78,7 +78,7 @@ public class DictionaryAddUndoCommand<T, U> : IUndoRedoCommand
 			var instance = data.Item1;
 			var instanceInfo = data.Item2;
 
-			IDictionary<T, U> dict = instanceInfo.GetValue(thing) as IDictionary<T, U>;
+			IDictionary<T, U> dict = instanceInfo.GetValue(instance) as IDictionary<T, U>;
 
 			if (dict != null)
 			{
@@ -369,9 +369,23 @@ public class DictionaryClearUndoCommand<T, U> : IUndoRedoCommand
 			var instance = data.Item1;
 			var instanceInfo = data.Item2;
 
-			// Undo assigns the stored dictionary object itself to the property rather than copying
-			// entries into the current one.
-			instanceInfo.SetValue(instance, Datum);
+			// Undo copies the stored entries into the current dictionary, so that a later redo
+			// clearing it in place leaves Datum intact.
+			IDictionary<T, U> dict = instanceInfo.GetValue(instance) as IDictionary<T, U>;
+			if (dict != null && Datum != null && !ReferenceEquals(dict, Datum))
+			{
+				dict.Clear();
+				foreach (KeyValuePair<T, U> pair in Datum)
+				{
+					dict[pair.Key] = pair.Value;
+				}
+
+				instanceInfo.SetValue(instance, dict);
+			}
+			else
+			{
+				instanceInfo.SetValue(instance, Datum);
+			}
 		}
 
 		thing.PostUndo();
