@@ -177,6 +177,7 @@ namespace SolbeTec.Resources
                                         genericChildren.Add(types[i]);
                                     }
 
+                                    i--;
                                     realArgsList.Add(genType.MakeGenericType(genericChildren.ToArray()));
                                 }
                                 else
