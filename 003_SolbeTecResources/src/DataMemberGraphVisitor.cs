@@ -98,7 +98,7 @@ namespace SolbeTec.Resources
 
 				bool firstTimeSeen = true;
 
-				if (jitDataContract.VisitInstancesOfTypeOnceOnly)
+				if (t.IsClass && considerForCyclesFunc(t))
 				{
 					if (visitedNodesDict.Contains(o))
 					{
