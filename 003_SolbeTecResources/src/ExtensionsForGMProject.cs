@@ -207,6 +207,7 @@ namespace SolbeTec.Resources
             var prefabsNeeded = project.PrefabsDirectlyNeeded();
 
             var inUse = prefabsNeeded.Select(prj => prj.PackageIdAndVersion)
+                                     .Where(pav => pav != null)
                                      .ToList();
 
             var preferredOfCandidates = candidateAvs.Where(cav => inUse.Any(existing=>existing.PackageID == cav.PackageID  // in case I've prematurely optimised and I don't have to worry about precedence
