@@ -135,7 +135,7 @@ namespace SolbeTec.Resources
             get
             {
                 // Returns DateTime.MinValue when the stored string does not parse.
-                DateTime.TryParse(this.lastModified, out DateTime lastModified);
+                DateTime.TryParse(this.lastModified, System.Globalization.DateTimeFormatInfo.InvariantInfo, System.Globalization.DateTimeStyles.None, out DateTime lastModified);
                 return lastModified;
             }
         }
