@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 
 namespace SolbeTec.Resources
@@ -31,7 +32,7 @@ namespace SolbeTec.Resources
             get
             {
                 // Returns DateTime.MinValue if the timestamp is null or does not parse.
-                DateTime.TryParse(this.timestamp, out DateTime foo);
+                DateTime.TryParse(this.timestamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime foo);
                 return foo;
             }
         }
