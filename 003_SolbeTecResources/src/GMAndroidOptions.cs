@@ -1175,17 +1175,17 @@ public class GMAndroidOptions : GMOptionsBase
         // The checks run from xxxhdpi down to ldpi, and the list order follows that sequence. A
         // missing file is skipped silently and adds nothing.
         if (FileIO.CheckFileExists(option_android_icon_adaptivebg_xxxhdpi.Replace("${base_options_dir}", "${options_dir}")))
-            filePathInfo.Add(FileIO.PathCombine("adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_xxxhdpi)));
+            filePathInfo.Add(FileIO.PathCombine("icons_adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_xxxhdpi)));
         if (FileIO.CheckFileExists(option_android_icon_adaptivebg_xxhdpi.Replace("${base_options_dir}", "${options_dir}")))
-            filePathInfo.Add(FileIO.PathCombine("adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_xxhdpi)));
+            filePathInfo.Add(FileIO.PathCombine("icons_adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_xxhdpi)));
         if (FileIO.CheckFileExists(option_android_icon_adaptivebg_xhdpi.Replace("${base_options_dir}", "${options_dir}")))
-            filePathInfo.Add(FileIO.PathCombine("adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_xhdpi)));
+            filePathInfo.Add(FileIO.PathCombine("icons_adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_xhdpi)));
         if (FileIO.CheckFileExists(option_android_icon_adaptivebg_hdpi.Replace("${base_options_dir}", "${options_dir}")))
-            filePathInfo.Add(FileIO.PathCombine("adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_hdpi)));
+            filePathInfo.Add(FileIO.PathCombine("icons_adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_hdpi)));
         if (FileIO.CheckFileExists(option_android_icon_adaptivebg_mdpi.Replace("${base_options_dir}", "${options_dir}")))
-            filePathInfo.Add(FileIO.PathCombine("adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_mdpi)));
+            filePathInfo.Add(FileIO.PathCombine("icons_adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_mdpi)));
         if (FileIO.CheckFileExists(option_android_icon_adaptivebg_ldpi.Replace("${base_options_dir}", "${options_dir}")))
-            filePathInfo.Add(FileIO.PathCombine("adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_ldpi)));
+            filePathInfo.Add(FileIO.PathCombine("icons_adaptivebg", FileIO.GetFileName(option_android_icon_adaptivebg_ldpi)));
 
         // Adaptive foreground icons are listed under the icons_adaptive subfolder name.
         if (FileIO.CheckFileExists(option_android_icon_adaptive_xxxhdpi.Replace("${base_options_dir}", "${options_dir}")))
