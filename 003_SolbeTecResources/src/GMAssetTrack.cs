@@ -27,7 +27,7 @@ namespace SolbeTec.Resources
             IReadOnlyList<IKeyframe> l = keyframes.GetKeyframes();
             // Keyframes are linked after the base track has run its own post-load step; a null
             // list is skipped.
-            if (l != null) foreach (IKeyframe kf in l) kf.PostDeserialise(_project, parent);
+            if (l != null) foreach (IKeyframe kf in l) kf.PostDeserialise(_project, this);
         }
 
 		protected override void SetIChangeableOwners()
