@@ -269,9 +269,9 @@ public class GMBaseTrack : ResourceBase, IResourceContainer
 
     public bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
     {
-        // The test is the reverse of the one in the sequence: a path equal to this track's hosted
+        // The test matches the one in the sequence: a path other than this track's hosted
         // file ends the search.
-        if (!string.IsNullOrWhiteSpace(_resourcePath) && _resourcePath == GetHostedFilePath())
+        if (!string.IsNullOrWhiteSpace(_resourcePath) && _resourcePath != GetHostedFilePath())
         {
             _res = null;
             return false;
