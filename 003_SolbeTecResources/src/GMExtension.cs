@@ -1030,10 +1030,13 @@ namespace SolbeTec.Resources
 
                 // Determine if we are saving a prefab project's builtin config, or a normal project's.
                 string userdir = Path.GetDirectoryName(project.pathToYYP);
-                // Any user project other than this one takes the options file.
+                // Any user project other than this one takes the options file, unless it is a runtime cache project.
                 if (ProjectInfo.UserProject != null && ProjectInfo.UserProject != project)
                 {
-                    userdir = Path.GetDirectoryName(ProjectInfo.UserProject.pathToYYP);
+                    if (!FileIO.ResourceReferencePath(ProjectInfo.UserProject.pathToYYP).Contains(@"Cache/runtimes/runtime-"))
+                    {
+                        userdir = Path.GetDirectoryName(ProjectInfo.UserProject.pathToYYP);
+                    }
                 }
 
                 // Establish existance of user options folder & file based on this extension, creating folders & files as necessary.
