@@ -233,7 +233,7 @@ namespace SolbeTec.Resources
             if (string.IsNullOrWhiteSpace(newvalue))
                 newvalue = JsonConvert.SerializeObject(_value).Trim('"');
 
-            StoreUndoCommand(PropertyUndoCommand<T>.Create(_toSet, _value, this, _property));
+            StoreUndoCommand(PropertyUndoCommand<T>.Create(GetExternalConfigValue(_toSet, _property), _value, this, _property));
 
             config[_property] = newvalue;
             // The entry is written under the current config, not under the parent where the search
