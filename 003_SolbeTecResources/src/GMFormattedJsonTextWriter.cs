@@ -16,6 +16,10 @@ namespace SolbeTec.Resources
         /// </summary>
         private Stack<Formatting> formatStack = new Stack<Formatting>();
         /// <summary>
+        /// Path reported right after each open array started, before any element was written.
+        /// </summary>
+        private Stack<string> arrayStartPathStack = new Stack<string>();
+        /// <summary>
         /// Set on each object start and cleared by any property name.
         /// </summary>
         private bool emptyObject = true;
@@ -30,6 +34,7 @@ namespace SolbeTec.Resources
         {
             base.WriteStartArray();
             formatStack.Push(Formatting);
+            arrayStartPathStack.Push(Path);
 
             Formatting = Formatting.Indented;
         }
@@ -48,9 +53,9 @@ namespace SolbeTec.Resources
 
         public override void WriteEndArray()
         {
-            // When the path ends with an index, at least one element was written, so a delimiter
-            // follows the last one; an empty array gets none.
-            if (Path.EndsWith("]"))
+            // When the path differs from the one at the array's start, at least one element was
+            // written, so a delimiter follows the last one; an empty array gets none.
+            if (Path != arrayStartPathStack.Pop())
             {
                 WriteValueDelimiter();
             }
