@@ -91,7 +91,7 @@ namespace SolbeTec.Resources
                           else if(eObjectPropertyType.Real == mVarType)
                           {
                               double realValue;
-                              if(double.TryParse(this.value, out realValue))
+                              if(double.TryParse(this.value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out realValue))
                                 this.value = ((int)realValue).ToString();
                           }
                           else if(eObjectPropertyType.Expression != mVarType)
