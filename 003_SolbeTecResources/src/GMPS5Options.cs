@@ -317,6 +317,10 @@ namespace SolbeTec.Resources
             {
                 paths.Add(FileIO.PathCombine("sce_sys", FileIO.GetFileName(option_ps5_splash_screen)));
             }
+            if (FileIO.CheckFileExists(option_ps5_foreground_screen.Replace("${base_options_dir}", "${options_dir}")))
+            {
+                paths.Add(FileIO.PathCombine("sce_sys", FileIO.GetFileName(option_ps5_foreground_screen)));
+            }
 
             return paths;
         }
