@@ -516,9 +516,10 @@ namespace SolbeTec.Resources
             {
                 if (linkedEmitter != null)
                 {
-                    // Unlike most linked setters, this one forwards to the linked emitter even
-                    // when this emitter is not active.
-                    linkedEmitter.spriteAnimate = value;
+                    // Like the other linked setters, this one forwards to the linked emitter only
+                    // when this emitter is active.
+                    if(IsActive)
+                        linkedEmitter.spriteAnimate = value;
                     return;
                 }
                 SetValueAndThrowChange(value, ref mSpriteAnimate); 
@@ -569,8 +570,9 @@ namespace SolbeTec.Resources
             {
                 if (linkedEmitter != null)
                 {
-                    // This setter also forwards without checking IsActive.
-                    linkedEmitter.spriteRandom = value;
+                    // This setter also forwards only when this emitter is active.
+                    if(IsActive)
+                        linkedEmitter.spriteRandom = value;
                     return;
                 }
                 SetValueAndThrowChange(value, ref mSpriteRandom); 
@@ -621,8 +623,9 @@ namespace SolbeTec.Resources
             {
                 if (linkedEmitter != null)
                 {
-                    // This setter also forwards without checking IsActive.
-                    linkedEmitter.midColour = value;
+                    // This setter also forwards only when this emitter is active.
+                    if(IsActive)
+                        linkedEmitter.midColour = value;
                     return;
                 }
                 SetValueAndThrowChange(value, ref mMidColour); 
