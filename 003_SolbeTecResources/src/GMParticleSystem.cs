@@ -137,6 +137,7 @@ namespace SolbeTec.Resources
 
 			foreach (GMPSEmitter e in mEmitters)
             {
+                if (e == null) continue;
                 e.parent = this;
 				e.PostDeserialise(_project);
 			}
