@@ -2509,6 +2509,7 @@ namespace SolbeTec.Resources
             List<GMIncludedFile> includedFilesToRepath = _listToDuplicate.Select(item => item.OriginalResource).OfType<GMIncludedFile>().ToList();
             if (!itemsToDuplicate.Any() && !includedFilesToRepath.Any())
             {
+                ProjectInfo.Importing = false;
                 return new List<ResourceBase>();
             }
 
@@ -2905,6 +2906,7 @@ namespace SolbeTec.Resources
                 {
                     if (target.AddResource(res) || res.parent == target)
                     {
+                        res.project = this;
                         if (res is IResourceContainer container && container.ContainsSubResources())
                         {
                             foreach (ResourceBase subResource in container.GetResources(ContainerSorting.None, true))
