@@ -101,9 +101,9 @@ namespace SolbeTec.Resources
 
                         // Wipe any overridden properties
                         newInstance.properties = new ResourceList<GMOverriddenProperty>();
-                        // Only the link to the parent item is cleared here, so the new copy does
-                        // not inherit through the duplicated source's link.
-                        newInstance.inheritedItemId = null;
+                        // The duplicated source's link is cleared and the new copy is linked to
+                        // the parent instance itself, so it inherits from that instance.
+                        newInstance.inheritedItemId = instance;
 
                         // Need to do this here as PostDeserialise won't be called.
                         newInstance.PostDeserialise(project);
