@@ -54,11 +54,10 @@ namespace SolbeTec.Resources
         {
             get
             {
-                // The inherited branch reads the parent's field directly rather than its property,
-                // so it goes only one level up the chain.
+                // The inherited branch reads the parent's property, so it follows the whole chain.
                 if (!inheritItemSettings || inheritedPS == null)
                     return this.GetValue(mParticleSystem);
-                return this.GetValue(inheritedPS.mParticleSystem);
+                return inheritedPS.particleSystemId;
             }
             set 
             {
