@@ -61,9 +61,9 @@ namespace SolbeTec.Resources
 					return this.GetValue(mSprite);
 				}
 
-				// Reads the parent's field directly, so only one level of inheritance is followed
-				// here, unlike the other getters, which recurse through the parent's property.
-				return this.GetValue(inheritedSprite.mSprite);
+				// Reads the parent's property, so inheritance is followed through every level,
+				// like the other getters.
+				return inheritedSprite.spriteId;
 			}
 			set {
 				if (inheritedSprite != null) {
