@@ -34,10 +34,10 @@ namespace SolbeTec.Resources
 				.Where((weight) => (weight.order != 0))
 				.Select((weight) => new NamePathAndOrder() { name = weight.id.name, path = weight.id.path, order = weight.order }).ToList();
 
-			// Filters on sortOrder but writes order; a folder whose order is set while sortOrder
-			// is zero is dropped.
+			// Folders with order zero are skipped, so only folders given an explicit order are
+			// written to the file.
 			var folderSortOrderList = folders
-				.Where((folder) => (folder.sortOrder != 0))
+				.Where((folder) => (folder.order != 0))
 				.Select((folder) => new NamePathAndOrder() { name = folder.name, path = folder.path, order = folder.order }).ToList();
 
 			GMResourceOrderFile newOrderFile = new GMResourceOrderFile() 
