@@ -480,6 +480,7 @@ namespace SolbeTec.Resources
             {
                 var oitem = ourLayers[i];
                 oitem.inheritLayerSettings = false;
+                oitem.TraverseLayers(_layer => { _layer.inheritedLayer = null; return true; });
                 newLayers.Insert(0, oitem); // For some reason the list can't take an index, so going down the list instead
             }
 
@@ -584,8 +585,8 @@ namespace SolbeTec.Resources
             if (inheritCode && parentRoom != null)
                 return parentRoom.GetFullCreationCodePath(_projectDir, _name);
 
-            // The file name is always the default one here, even when scriptSource is set.
-            return FileIO.PathCombine(_projectDir, GetDirectory(_name), "RoomCreationCode.gml");
+            // The file name follows GetCreationCodePath, so a set scriptSource is used.
+            return FileIO.PathCombine(_projectDir, GetDirectory(_name), GetCreationCodePath(_name));
         }
 
         /// <summary>
