@@ -184,10 +184,9 @@ namespace SolbeTec.Resources
 			String oldScriptPathLocal = IOPath.PathCombine(projectDir, GetDirectory(), GetScriptPath(_from.name));
 			String newScriptPathLocal = IOPath.PathCombine(projectDir, GetDirectory(), GetScriptPath(null));
 
-			IOPath.DeleteFile(newScriptPathLocal);
-
-			if (IOPath.CheckFileExists(oldScriptPathLocal))
+			if (!string.Equals(oldScriptPathLocal, newScriptPathLocal, StringComparison.OrdinalIgnoreCase) && IOPath.CheckFileExists(oldScriptPathLocal))
 			{
+				IOPath.DeleteFile(newScriptPathLocal);
 				IOPath.MoveFile(oldScriptPathLocal, newScriptPathLocal);
 			}
 		}
