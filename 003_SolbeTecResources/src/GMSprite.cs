@@ -718,16 +718,19 @@ namespace SolbeTec.Resources
 			var flattenedLayers = m_flattenedLayers ?? new List<GMImageLayer>();
 			var sourceFlattenedLayers = source.GetFlatLayerList(false);
 			int l = flattenedLayers.Count;
-			// The target gets new layers until it has at least as many as the source. AddLayer
-			// also rebuilds the flattened list through UpdateLayerInfo in the setter path, so the
-			// local reference is read again below.
+			// The target gets new layers until it has at least as many as the source. The
+			// flattened list is then rebuilt through UpdateLayerInfo, so the local reference is
+			// read again below.
 			for (; l < sourceFlattenedLayers.Count; ++l)
 			{
 				var temp = AddLayer();
 				temp.name = sourceFlattenedLayers[l].name;
 			}
 			if (l > flattenedLayers.Count)
+			{
+				UpdateLayerInfo();
 				flattenedLayers = m_flattenedLayers;
+			}
 
 			// Layers are matched by position in the flattened order, not by name.
 			for (int i = 0; i < Math.Min(flattenedLayers.Count, sourceFlattenedLayers.Count); ++i)
