@@ -129,8 +129,8 @@ namespace SolbeTec.Resources
         }
         public bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
         {
-            // Resources can only be located through the project itself, not through a path
-            if (string.IsNullOrWhiteSpace(_resourcePath) == false && _resourcePath == GetHostedFilePath())
+            // A path that is given must be this timeline's own hosted file path
+            if (string.IsNullOrWhiteSpace(_resourcePath) == false && _resourcePath != GetHostedFilePath())
             {
                 _res = null;
                 return false;
