@@ -345,9 +345,9 @@ namespace SolbeTec.Resources
             if (FileIO.CheckFileExists(option_windows_icon.Replace("${base_options_dir}", "${options_dir}")))
             {
                 // Only the file name is kept, so a custom icon stored elsewhere is still listed as
-                // "icon\<name>". If the subfolder names here change, the paths handed back stop
+                // "icons\<name>". If the subfolder names here change, the paths handed back stop
                 // matching the folders the defaults point at.
-                files.Add(FileIO.PathCombine("icon", FileIO.GetFileName(option_windows_icon)));
+                files.Add(FileIO.PathCombine("icons", FileIO.GetFileName(option_windows_icon)));
             }
 
             if (FileIO.CheckFileExists(option_windows_splash_screen.Replace("${base_options_dir}", "${options_dir}")))
