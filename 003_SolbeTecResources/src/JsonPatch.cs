@@ -158,7 +158,7 @@ namespace SolbeTec.Resources
                             var lValue = left[ i ];
                             if( i >= rCount )
                             {
-                                yield return new JsonPatch( "remove", AddToPath( _path, i.ToString() ), null );
+                                yield return new JsonPatch( "remove", AddToPath( _path, rCount.ToString() ), null );
                             }
                             else
                             {
