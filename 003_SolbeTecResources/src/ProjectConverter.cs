@@ -35,6 +35,8 @@ namespace SolbeTec.Resources
                 {
                     Debugger.Break();
                     Console.WriteLine("Deserialisation error: " + e.Message);
+                    _serializer.Context = prev;
+                    throw;
                 }
             }
             else
