@@ -166,6 +166,11 @@ public static class ProjectInfo
             LoadingQueue.Enqueue( new QueuedProject( _path, _setActive, serialiserSettings, readOnlyFileSystem, _onSuccess, _onUpdate, _onFailed ) );
             // The increment is undone so a queued request does not keep IsLoading true by itself.
             Interlocked.Decrement(ref s_countOfLoadsInProgress);
+            // If the running load finished before the enqueue above, nothing else drains the queue.
+            if( Volatile.Read(ref s_countOfLoadsInProgress) == 0 && LoadingQueue.TryDequeue( out QueuedProject queuedProject ) )
+            {
+                LoadProjectInternal( queuedProject.path, queuedProject.setActive, queuedProject.serialiserSettings, queuedProject.readOnlyFileSystem, queuedProject.onSuccess, queuedProject.onUpdate, queuedProject.onFailed );
+            }
             return;
         }
         
