@@ -25,8 +25,7 @@ namespace SolbeTec.Resources
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var resBase     = value as ResourceBase;
-            // Written paths go through FileIO.ResourceReferencePath, but the list converter below
-            // writes the raw hosted path.
+            // Written paths go through FileIO.ResourceReferencePath, as in the list converter below.
             var resLink     = new ResourceLinkTarget { name = resBase.name, path = FileIO.ResourceReferencePath(resBase.GetHostedFilePath())};
             serializer.Serialize(writer, resLink);
         }
@@ -82,7 +81,7 @@ namespace SolbeTec.Resources
             if ( value as IList is IList list )
             {
                 var resLinks = list.OfType<ResourceBase>().Select(
-                    res => new ResourceLinkTarget { name = res.name, path = res.GetHostedFilePath()}
+                    res => new ResourceLinkTarget { name = res.name, path = FileIO.ResourceReferencePath(res.GetHostedFilePath())}
                 ).ToList();
                 serializer.Serialize(writer, resLinks);
             }
@@ -99,7 +98,7 @@ namespace SolbeTec.Resources
             // replacing it.
             var colItemRefs                 = existingValue as IList<T>;
             int idx                         = 0;
-            foreach (var item in items)
+            foreach (var item in items ?? new List<ResourceLinkTarget>())
             {
                 if (null != item)
                 {
