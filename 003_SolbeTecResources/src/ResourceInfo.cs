@@ -29,7 +29,8 @@ public class ResourceInfo : SerialiseInfo
             {
                 // Breaks only when a debugger is attached; otherwise the failure is logged and
                 // scanning continues.
-                System.Diagnostics.Debugger.Break();
+                if ( System.Diagnostics.Debugger.IsAttached )
+                    System.Diagnostics.Debugger.Break();
                 Console.WriteLine( "FindAllResources: {0}", ex );
             }
         }
@@ -66,7 +67,8 @@ public class ResourceInfo : SerialiseInfo
             }
             catch ( Exception ex )
             {
-                System.Diagnostics.Debugger.Break();
+                if ( System.Diagnostics.Debugger.IsAttached )
+                    System.Diagnostics.Debugger.Break();
                 Console.WriteLine( "FindAllResourceAdapters: {0}", ex );
             }
         }
