@@ -230,6 +230,7 @@ namespace SolbeTec.Resources
 
             IChangeable parent = _object != null ? _object.Owner : null;
             this.Object = _object;
+            object current = _object;
             this.Breadcrumbs = _property;
             string property = _property;
             while (parent != null)
@@ -244,7 +245,7 @@ namespace SolbeTec.Resources
                     foreach (PropertyInfo pInfo in properties)
                     {
                         object pObject = pInfo.GetValue(parent);
-                        if (pObject == Object)
+                        if (pObject == current)
                         {
                             property = pInfo.Name + (!string.IsNullOrWhiteSpace(property) ? SEPARATOR.ToString() + property : "");
                             Breadcrumbs = property;
@@ -261,7 +262,7 @@ namespace SolbeTec.Resources
                     int idx = 0;
                     while (enu.MoveNext())
                     {
-                        if (Object == enu.Current)
+                        if (current == enu.Current)
                         {
                             property = idx.ToString() + (!string.IsNullOrWhiteSpace(property) ? SEPARATOR.ToString() + property : "");
                             break;
@@ -274,7 +275,7 @@ namespace SolbeTec.Resources
                     // For any other owner, the crumb is its type name.
                     property = parent.GetType().Name + (!string.IsNullOrWhiteSpace(property) ? SEPARATOR.ToString() + property : "");
                 }
-                Object = parent;
+                current = parent;
                 parent = parent.Owner;
             }
         }
@@ -362,11 +363,11 @@ namespace SolbeTec.Resources
                             int idx = 0;
                             while (enu?.MoveNext() == true)
                             {
-                                // Null elements are skipped before idx is incremented, so later
-                                // indices no longer match enumeration positions the way GetObject
-                                // counts them.
+                                // Null elements are skipped but still counted in idx, so indices
+                                // match enumeration positions the way GetObject counts them.
                                 if (enu.Current == null) // reuse of idx
                                 {
+                                    ++idx;
                                     continue;
                                 }
 
