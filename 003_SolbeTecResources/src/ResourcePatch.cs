@@ -45,9 +45,8 @@ namespace SolbeTec.Resources
 
 			UpdateChecksum();
 			
-			// Deserialized with the default settings so the concrete resource type can be rebuilt
-			// from the parent's JSON.
-			var ret = JsonConvert.DeserializeObject<ResourceBase>(parentContent, JSONSerialiseInfo.DefaultSettings);
+			// Deserialized as the parent's own type, since the JSON carries no type information.
+			var ret = (ResourceBase)JsonConvert.DeserializeObject(parentContent, parent.GetType(), JSONSerialiseInfo.DefaultSettings);
 			if (_setConfig)
 				ret.config = config;
 			return ret;
