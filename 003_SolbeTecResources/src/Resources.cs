@@ -84,11 +84,11 @@ namespace SolbeTec.Resources
 		}
 
 		/// <summary>
-		/// Mode is not passed on to the clone, so it is Single again.
+		/// Mode is passed on to the clone.
 		/// </summary>
 		public override IKeyframeData Clone()
 		{
-			return new AudioKeyframe( this.Id as GMSound );
+			return new AudioKeyframe( this.Id as GMSound ) { Mode = this.Mode };
 		}
 	}
 
