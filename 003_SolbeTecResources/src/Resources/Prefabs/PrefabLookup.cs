@@ -62,8 +62,8 @@ public class PrefabLookup
     }
 
     /// <summary>
-    /// Returns true when a folder named after link exists under packagesFolderPath; throws if that
-    /// folder holds more than one project file.
+    /// Returns true when a folder named after link under packagesFolderPath holds a project file;
+    /// throws if that folder holds more than one.
     /// </summary>
     bool TryFolder(string packagesFolderPath, string link, out StringAndHash yypPath)
     {
@@ -97,8 +97,14 @@ public class PrefabLookup
             foundPrefabPath = file;
         }
 
-        // A folder without any project file still counts as found, with a null path, and the
-        // result is cached.
+        // A folder without any project file does not count as found.
+        if (!foundPrefab)
+        {
+            yypPath = null;
+            return false;
+        }
+
+        // The found project file is cached.
         var result = new StringAndHash(foundPrefabPath);
         QuickLookup = QuickLookup.Add(link, result);
 
