@@ -228,9 +228,16 @@ namespace SolbeTec.Inspector
         /////////////////////////////////////////
         public void SetValue(object _value, object _invocationTarget)
         {
-            // Types must match exactly; a subclass or a boxed value of another numeric type throws
-            // rather than being converted. Null skips the check.
-            if (_value != null && _value.GetType() != this.GetTargetType())
+            // Types must match exactly, except that a nullable target accepts its underlying type
+            // and an interface or object target accepts any assignable value; otherwise a subclass
+            // or a boxed value of another numeric type throws rather than being converted. Null
+            // skips the check.
+            Type targetType = this.GetTargetType();
+            if (_value != null && _value.GetType() != targetType
+                && !(targetType != null
+                     && (_value.GetType() == Nullable.GetUnderlyingType(targetType)
+                         || ((targetType.IsInterface || targetType == typeof(object))
+                             && targetType.IsAssignableFrom(_value.GetType())))))
             {
                 throw new InvalidOperationException("InspectableAttribute SetValue(_value) type of " +
                                                     "_value mismatch from GetTargetType, fix " +
