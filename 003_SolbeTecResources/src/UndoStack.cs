@@ -247,7 +247,7 @@ namespace SolbeTec.Resources
 		private void ProcessStackCommand(IUndoStackCommand _cmd, ResourceBase _context)
 		{
 			UndoStackContext context;
-			if (!contexts.TryGetValue(_context, out context))
+			if (_context == null || !contexts.TryGetValue(_context, out context))
 				return;
 			_cmd.Perform(context);
 		}
