@@ -40,10 +40,15 @@ namespace SolbeTec.Resources
             Tuple<object, PropertyInfo> property = Locator.GetProperty();
             if (property != null)
             {
-                // Undo removes by value, not by index, so if the list holds an equal item earlier,
-                // that one is removed instead of the one added here.
+                // Undo removes at the recorded index; an appended item is the last equal item.
                 if (property.Item2.GetValue(property.Item1) is IList<T> iList)
-                    iList.Remove(Datum);
+                {
+                    if (-1 != Index)
+                        iList.RemoveAt(Index);
+                    else
+                        for (int i = iList.Count - 1; i >= 0; i--)
+                            if (EqualityComparer<T>.Default.Equals(iList[i], Datum)) { iList.RemoveAt(i); break; }
+                }
                 (property.Item1 as IChangeable)?.Throw_Change(Locator.GetPropertyName(), null, true);
             }
 
@@ -203,9 +208,13 @@ namespace SolbeTec.Resources
             if (property != null)
             {
                 // Redo clears whatever list the property holds now; after an undo that is the
-                // saved Datum instance, so the saved contents are emptied too.
+                // saved Datum instance, so the saved contents are copied first.
                 if (property.Item2.GetValue(property.Item1) is IList<T> iList)
+                {
+                    if (ReferenceEquals(iList, Datum))
+                        Datum = new List<T>(iList);
                     iList.Clear();
+                }
                 (property.Item1 as IChangeable)?.Throw_Change(Locator.GetPropertyName(), null, true);
             }
 
