@@ -10,7 +10,7 @@ namespace SolbeTec.Resources.WELREZO
         /// <summary>
         /// Also logs or throws through Check, so calling it has side effects beyond the comparison.
         /// </summary>
-        internal static bool Failed(eResult res) => Check(res) != eResult.OK;
+        internal static bool Failed(eResult res) => Check(res) is var r && r != eResult.OK && r != eResult.Done;
 
         /// <summary>
         /// Done and OK both count as success and return before any native error message is read.
