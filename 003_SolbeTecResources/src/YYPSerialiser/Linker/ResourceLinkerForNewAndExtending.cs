@@ -92,9 +92,8 @@ namespace SolbeTec.Resources.YYPSerialiser.Linker
 					return prefab;
 				}
 			}
-			// Throws instead of returning null, so TryLookupResourceBase throws too when the
-			// library is not among the prefabs.
-			throw new Exception($"Failed to find prefab library '{link}'.");
+			// Returns null when the library is not among the prefabs.
+			return null;
 		}
 
 		public override ResourceBase TryLookupResourceBase(SerialiserFileId referrerFileId, ResourceSymbolicLink resourceSymbolicLink)
