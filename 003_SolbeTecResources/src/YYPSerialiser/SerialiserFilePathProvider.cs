@@ -169,10 +169,9 @@ namespace SolbeTec.Resources.YYPSerialiser
 
             var justFilename = FileIORedirect.GetFileName(yypPath);
             var result = new PathToFolderAndYYP(packageFolderPath, yypPath, justFilename);
-            // Add throws on a duplicate key, so two threads resolving the same uncached link at
-            // once can make the second one fail.
-            ImmutableInterlocked.Update(ref QuickLookup, current => current.Add(link, result));
-            pathToFolderAndYYP = result;
+            // GetOrAdd keeps the first entry for a link, so two threads resolving the same
+            // uncached link at once both get the same cached object.
+            pathToFolderAndYYP = ImmutableInterlocked.GetOrAdd(ref QuickLookup, link, result);
             return true;
         }
     }
