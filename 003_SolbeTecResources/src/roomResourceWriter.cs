@@ -20,6 +20,10 @@ namespace SolbeTec.Resources
         /// written.
         /// </summary>
         private int mTileSerialiseDataIndex = -1;
+        /// <summary>
+        /// Formatting in use before a tile data array was started.
+        /// </summary>
+        private Formatting mPreviousFormatting = Formatting.None;
 
         public RoomResourceWriter(ResourceBase _resource, TextWriter _textWriter) 
             : base(_resource, _textWriter)
@@ -73,6 +77,7 @@ namespace SolbeTec.Resources
                     mTileSerialiseDataWidth = tileLayer.tiles.Width;
                     // Turned off so the values are not written one per line; rows are broken
                     // explicitly in WriteValueDelimiter.
+                    mPreviousFormatting = Formatting;
                     Formatting = Formatting.None;
                     this.WriteRaw(Environment.NewLine);
                 }
@@ -99,6 +104,8 @@ namespace SolbeTec.Resources
         public override void WriteEndArray()
         {
             base.WriteEndArray();
+            if ( -1 != mTileSerialiseDataIndex )
+                Formatting = mPreviousFormatting;
             // Clearing the counter stops later arrays from getting row breaks.
             mTileSerialiseDataIndex = -1;
         }
