@@ -190,7 +190,8 @@ namespace SolbeTec.Core.Utils
 				HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false);;
 
 				string resultString = string.Empty;
-				using (Stream responseStream = request.GetResponse().GetResponseStream())
+				using (response)
+				using (Stream responseStream = response.GetResponseStream())
 				{
 					using (StreamReader reader = new StreamReader(responseStream))
 					{
@@ -321,7 +322,7 @@ namespace SolbeTec.Core.Utils
 					stringBuilder.AppendFormat(",");
 					// Seconds since the Unix epoch in UTC, fraction included; 2.5 seconds after
 					// the epoch gives "2.5".
-					stringBuilder.AppendFormat("\"time\" : \"{0}\"", (DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds);
+					stringBuilder.AppendFormat(CultureInfo.InvariantCulture, "\"time\" : \"{0}\"", (DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds);
 				}
 				if (_paramsKeyValue != null && _paramsKeyValue.Length > 0)
 				{
@@ -484,7 +485,7 @@ namespace SolbeTec.Core.Utils
 		void DoSendProfile(string _json)
 		{
 			byte[] byteArray = Encoding.UTF8.GetBytes(_json);
-			string base64 = Convert.ToBase64String(byteArray);
+			string base64 = WebUtility.UrlEncode(Convert.ToBase64String(byteArray));
 			string uri = "https://api.mixpanel.com/engage";
 
 			if (string.IsNullOrEmpty(DistinctID))
