@@ -394,16 +394,19 @@ namespace SolbeTec.Core.Utils
                     case 64:        //BITMAPCOREHEADER2
                         BITMAPCOREHEADER2 bmpCore2 = new BITMAPCOREHEADER2(reader);
                         success = GeneratePlaceholderImage(bmpCore2.Width, bmpCore2.Height);
+                        mHeader = bmpCore2;
                         Log.WriteLine(eLog.Userlevel, "BMP with header type BITMAPCOREHEADER2 not yet implemented");                        
                         break;
                     case 52:        //BITMAPV2INFOHEADER
                         BITMAPV2INFOHEADER bmpBase2 = new BITMAPV2INFOHEADER(reader);
                         success = GeneratePlaceholderImage(bmpBase2.Width, bmpBase2.Height);
+                        mHeader = bmpBase2;
                         Log.WriteLine(eLog.Userlevel, "BMP with header type BITMAPV2INFOHEADER not yet implemented");
                         break;
                     case 56:        //BITMAPV3INFOHEADER
                         BITMAPV3INFOHEADER bmpBase3 = new BITMAPV3INFOHEADER(reader);
                         success = GeneratePlaceholderImage(bmpBase3.Width, bmpBase3.Height);
+                        mHeader = bmpBase3;
                         Log.WriteLine(eLog.Userlevel, "BMP with header type BITMAPV3INFOHEADER not yet implemented");
                         break;
                     default:
@@ -475,7 +478,7 @@ namespace SolbeTec.Core.Utils
                         if(infoHeader.m_compressionMethod == Compression.BI_BITFIELDS)
                         {                            
                             BITMAPV4HEADER h4 = _header as BITMAPV4HEADER;
-                            if(h4 == null || !h4.HasNoAlphaMask())
+                            if(h4 == null)
                             {
                                 infoHeader.ReadMasks(_reader);
                             }
