@@ -132,7 +132,7 @@ namespace SolbeTec.Core.Utils
 		[DefaultValue(-1)]
 		public UInt32 Value;
 
-        public static Colour Red = new Colour(eColour.Red);
+        public static Colour Red { get { return new Colour(eColour.Red); } }
         public static Colour Green
         {
             get { return new Colour(eColour.Green); }
@@ -215,7 +215,7 @@ namespace SolbeTec.Core.Utils
         }
         public static Colour NOALPHA_Blue
         {
-            get { return new Colour(eColour.NOALPHA_Red); }
+            get { return new Colour(eColour.NOALPHA_Blue); }
         }
         public static Colour NOALPHA_Cyan
         {
