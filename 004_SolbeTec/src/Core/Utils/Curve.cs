@@ -262,7 +262,7 @@ namespace SolbeTec.Core.Utils
                     m_reuseComputeList?.Clear();
                 }
 
-                _outList = m_reuseComputeList ?? new List<point>(m_ControlPoints.Count * _iterations);
+                _outList = (ReuseComputeList ? m_reuseComputeList : null) ?? new List<point>(m_ControlPoints.Count * _iterations);
             }
             else
                 _outList = new List<point>(m_ControlPoints.Count * _iterations);
@@ -271,16 +271,20 @@ namespace SolbeTec.Core.Utils
             {
                 case CurveType.Linear:
                     _outList.AddRange(m_ControlPoints);
-                    if (m_ClosedPath)
+                    if (m_ClosedPath && m_ControlPoints.Count > 0)
                         _outList.Add(m_ControlPoints[0]);
                     break;
                 case CurveType.Spline:
                     _outList.AddRange(m_ControlPoints);
+                    if (m_ControlPoints.Count == 0)
+                        break;
                     // The first and last points are doubled so the four-point groups also reach
                     // the first and last control points.
                     _outList.Insert(0, m_ControlPoints[0]);
                     _outList.Add(m_ControlPoints[m_ControlPoints.Count - 1]);
-                    ComputeCubicSpline(_outList, ref _outList, _iterations);
+                    var splineInput = new List<point>(_outList);
+                    _outList.Clear();
+                    ComputeCubicSpline(splineInput, ref _outList, _iterations);
                     break;
                 case CurveType.Bezier:
                     ComputeBezierCurve(m_ControlPoints,
