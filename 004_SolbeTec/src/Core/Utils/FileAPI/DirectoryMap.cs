@@ -402,7 +402,7 @@ namespace SolbeTec.Core.Utils.FileAPI
                         changedEvents.Add(new FileSystemEventArgs(WatcherChangeTypes.Changed, DirectoryPath, previousFsInfo.Name));
                         DirectoryEntries[path] = fsInfo;
                     }
-                    unfoundLastEntries.Remove(previousFsInfo.FullName);
+                    unfoundLastEntries.Remove(path);
                 }
                 else
                 {
@@ -436,13 +436,13 @@ namespace SolbeTec.Core.Utils.FileAPI
             var deletedEntries =
                 from kvp in DirectoryEntries
                 where _currentDirectoryEntries.FirstOrDefault(e => e.FullName == kvp.Key) == null
-                select kvp.Value;
+                select kvp;
 
             var deletedEntriesClone = deletedEntries.ToList();
             foreach (var deletion in deletedEntriesClone)
             {
-                deletionEvents.Add(new FileEventExArgs(WatcherChangeTypes.Deleted, DirectoryPath, deletion.Name, _timestamp));
-                DirectoryEntries.Remove(deletion.FullName);
+                deletionEvents.Add(new FileEventExArgs(WatcherChangeTypes.Deleted, DirectoryPath, deletion.Value.Name, _timestamp));
+                DirectoryEntries.Remove(deletion.Key);
             }
             return deletionEvents;
         }
