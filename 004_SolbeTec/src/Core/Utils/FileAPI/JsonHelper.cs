@@ -286,9 +286,9 @@ namespace SolbeTec.Core.Utils.FileAPI
             string result = JsonConvert.SerializeObject(_data);
             if (_bFormat)
             {
-                // FormatJson runs with escaping on, so single backslashes in the serialized text
-                // are doubled.
-                result = FormatJson(result);
+                // FormatJson runs with escaping off, so backslashes in the serialized text are
+                // kept as they are.
+                result = FormatJson(result, false);
             }
             return result;
         }
