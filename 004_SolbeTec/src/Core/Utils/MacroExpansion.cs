@@ -214,7 +214,7 @@ namespace SolbeTec.Core.Utils
                                                     c += char.ToLower(m_nextCh) - 'a' + 0xA;
                                                 _getNextCh();
                                             }
-                                            sb.Append(c);
+                                            sb.Append((char)c);
                                         }
                                         break;
 
@@ -231,9 +231,9 @@ namespace SolbeTec.Core.Utils
                                                 _getNextCh();
                                                 buf[count] = m_currCh;
                                             }
-                                            // At most two hex digits; the trailing '\0' in the
-                                            // buffer is passed to the parse too.
-                                            sb.Append(System.Convert.ToInt32(new string(buf), 16));
+                                            // At most two hex digits; only the digits read are
+                                            // passed to the parse.
+                                            sb.Append((char)System.Convert.ToInt32(new string(buf, 0, count), 16));
                                         }
                                         break;
 
@@ -249,7 +249,7 @@ namespace SolbeTec.Core.Utils
                                                 _getNextCh();
                                                 buf[count] = m_currCh;
                                             }
-                                            sb.Append(System.Convert.ToInt32(new string(buf), 8));
+                                            sb.Append((char)System.Convert.ToInt32(new string(buf, 0, count), 8));
                                         }
                                         else
                                         {
@@ -366,8 +366,9 @@ namespace SolbeTec.Core.Utils
 
         public string expand(string _text, bool _keepCustomMacros = false)
         {
-            // Re-lexes until no "${" remains or a pass changes nothing, so macros producing macros
-            // are expanded and a self-referencing one cannot loop forever.
+            // Re-lexes until no "${" remains, a pass changes nothing or it has made one pass more
+            // than there are macros, so macros producing macros are expanded and a self-referencing
+            // one cannot loop forever.
             if (String.IsNullOrEmpty(_text)) return _text;
 
             string _result = _text;
@@ -376,6 +377,7 @@ namespace SolbeTec.Core.Utils
             {
                 // Build a string which will be our string with the macros expanded
                 StringBuilder sbExpanded = new StringBuilder();
+                int passes = 0;
                 // Start with the text as the source of the macro text
                 do
                 {
@@ -409,7 +411,7 @@ namespace SolbeTec.Core.Utils
                     // on the altered string, looking to see if it creates anything new
                     text = sbExpanded.ToString();
                 }
-                while (text.Contains(@"${") && (text != _result));
+                while (text.Contains(@"${") && (text != _result) && ++passes <= Lookups.Count);
             }
             return text;
         }
@@ -564,7 +566,7 @@ namespace SolbeTec.Core.Utils
                     case "ifcontains":
                         if ((values.Count >= 3) && (CheckContains(values[0], values[1])))
                             replacement = values[2];
-                        else if (values.Count == 4 && !values[0].Contains(values[1]))
+                        else if (values.Count == 4 && !CheckContains(values[0], values[1]))
                             replacement = values[3];
                         break;
 
