@@ -183,7 +183,7 @@ namespace SolbeTec.Core.Utils.Preferences
 				// A new entry is pushed only when its zone is at or above the current head's zone
 				// and the value differs by type or reference; entries from lower zones are ignored
 				// while a higher one is set.
-				if (m_Queue.priority <= (int)_priority && (m_Queue.item == null || m_Queue.item.GetType() != _value.GetType() || m_Queue.item != _value))
+				if (m_Queue.priority <= (int)_priority && (m_Queue.item == null || _value == null || m_Queue.item.GetType() != _value.GetType() || m_Queue.item != _value))
 				{
 					m_Queue.add((int)_priority, _value);
 					UpdateReturnType();
