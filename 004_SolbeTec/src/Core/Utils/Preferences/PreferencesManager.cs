@@ -612,7 +612,9 @@ namespace SolbeTec.Core.Utils.Preferences
 
 						// The type is checked first so that the dynamic == only compares values of
 						// the same type, for example 1 (int) against 1.0 (double).
-						if(current_value.GetType() != new_value.GetType() || current_value != new_value)
+						if((object)current_value == null || (object)new_value == null
+							? (object)current_value != (object)new_value
+							: (current_value.GetType() != new_value.GetType() || current_value != new_value))
 						{
 							string setting = _basename + name;
 							m_ChangedList.Add(setting);
