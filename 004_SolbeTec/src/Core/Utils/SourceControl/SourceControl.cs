@@ -331,9 +331,15 @@ namespace SolbeTec.Core.Utils.SourceControl
             {
                 await Task.Run(() =>
                 {
-                    // Unlike the other operations, cloning checks neither IsAvailable nor
-                    // IsActive, so it runs while paused, and with no backend set ms_SCM is null
-                    // and the call throws instead of reporting a result.
+                    // Like creating and destroying, cloning checks IsAvailable but not IsActive,
+                    // so it runs while paused.
+                    if ( !IsAvailable() )
+                    {
+                        request.Result = FileError.AccessDenied;
+                        request.OnResult = new RequestResult(() => { request.Complete(request, _userData); });
+                        return;
+                    }
+
                     if (ms_SCM.clone(_url, _path))
                     {
                         request.Result = FileError.OK;
