@@ -365,8 +365,7 @@ namespace SolbeTec.Core.Utils.SystemFonts {
 							m_hdc,
 							nativestr,
 							del,
-							IntPtr.Zero,
-							0
+							IntPtr.Zero
 					);
 				}
 				catch {
@@ -523,7 +522,7 @@ namespace SolbeTec.Core.Utils.SystemFonts {
 		);
 
 		[DllImport("gdi32.dll", CharSet = CharSet.Auto)]
-		internal static extern int EnumFontFamilies(IntPtr hdc, [In] IntPtr lpLogfont, EnumFontDelegate _lpEnumFontFamProc, IntPtr lParam, uint dwFlags);
+		internal static extern int EnumFontFamilies(IntPtr hdc, [In] IntPtr lpLogfont, EnumFontDelegate _lpEnumFontFamProc, IntPtr lParam);
 
 		[DllImport("gdi32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr CreateFontIndirect(
@@ -546,6 +545,12 @@ namespace SolbeTec.Core.Utils.SystemFonts {
 
 		[DllImport("/System/Library/Frameworks/CoreText.framework/CoreText", EntryPoint = "CTFontCollectionCreateFromAvailableFonts")]
 		extern static IntPtr CTFontCollectionCreateFromAvailableFonts(IntPtr _options);
+
+		[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFNumberCreate")]
+		extern static IntPtr CFNumberCreate(IntPtr _allocator, IntPtr _theType, ref int _value);
+
+		[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFDictionaryCreate")]
+		extern static IntPtr CFDictionaryCreate(IntPtr _allocator, IntPtr[] _keys, IntPtr[] _values, IntPtr _numValues, IntPtr _keyCallBacks, IntPtr _valueCallBacks);
 
 		[DllImport("/System/Library/Frameworks/CoreText.framework/CoreText", EntryPoint = "CTFontCollectionCreateMatchingFontDescriptors")]
 		extern static IntPtr CTFontCollectionCreateMatchingFontDescriptors(IntPtr _options);
@@ -682,7 +687,14 @@ namespace SolbeTec.Core.Utils.SystemFonts {
 
 			IDictionary<string, ISystemFontFamily> fontMap = new Dictionary<string, ISystemFontFamily>();
 
-			IntPtr system = CTFontCollectionCreateFromAvailableFonts(noDuplicatesAttribute);
+			int removeDuplicates = 1;
+			IntPtr dupValue = CFNumberCreate(IntPtr.Zero, (IntPtr)(int)CFNumberType.kCFNumberIntType, ref removeDuplicates);
+			IntPtr options = CFDictionaryCreate(IntPtr.Zero, new[] { noDuplicatesAttribute }, new[] { dupValue }, (IntPtr)1, IntPtr.Zero, IntPtr.Zero);
+			IntPtr system = CTFontCollectionCreateFromAvailableFonts(options);
+			if (options != IntPtr.Zero)
+				Cocoa.CFRelease(options);
+			if (dupValue != IntPtr.Zero)
+				Cocoa.CFRelease(dupValue);
 			IntPtr fontDescriptors = CTFontCollectionCreateMatchingFontDescriptors(system);
 			int count = Cocoa.CFArrayGetCount(fontDescriptors);
 
@@ -844,8 +856,7 @@ namespace SolbeTec.Core.Utils.SystemFonts {
 						m_hdc,
 						IntPtr.Zero,
 						callBack,
-						IntPtr.Zero,
-						0
+						IntPtr.Zero
 				);
 			}
 			catch {
