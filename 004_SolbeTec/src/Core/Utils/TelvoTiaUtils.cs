@@ -74,9 +74,9 @@ namespace SolbeTec.Core.Utils
       BOut = (1.0f - BOut) * 255.0f + 0.5f;
 
       return new byte[]{
-        (byte)(ROut * 255.0f),
-        (byte)(GOut * 255.0f),
-        (byte)(BOut * 255.0f)};
+        (byte)ROut,
+        (byte)GOut,
+        (byte)BOut};
     }
     
     //------------------------------------------
@@ -129,10 +129,14 @@ namespace SolbeTec.Core.Utils
       if(x >= 0)
       {
         // It's a sprite strip add stuff
-        if (int.TryParse(s.Substring(x + 6), out frameCount))
+        if (int.TryParse(s.Substring(x + 6), out frameCount) && frameCount > 0)
         {
           // Check image width
           if ((_imageWidth % frameCount) != 0) return FrameCountResult.InvalidImageSize;
+        }
+        else
+        {
+          frameCount = 1;
         }
       }
 
@@ -194,7 +198,7 @@ namespace SolbeTec.Core.Utils
       int frameH = _srcImage.Height;
 
       // find right sqrt for this since we don't know what the original texture size was
-      int imgPerRow = (int)Math.Round(Math.Sqrt(frameCount * frameH / frameW));
+      int imgPerRow = Math.Max(1, (int)Math.Round(Math.Sqrt(frameCount * frameH / frameW)));
       int imgPerCol = (int)Math.Ceiling((float)frameCount / imgPerRow);
 
       int strip_w = imgPerRow * frameW;
