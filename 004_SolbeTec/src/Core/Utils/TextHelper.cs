@@ -148,10 +148,10 @@ namespace SolbeTec.Core.Utils
             }
             // The isolate controls are added explicitly after parsing.
             BidiData = newData;
-            BidiData.Add(0x2066, eBidirectionalData.LRI);
-            BidiData.Add(0x2067, eBidirectionalData.RLI);
-            BidiData.Add(0x2068, eBidirectionalData.FSI);
-            BidiData.Add(0x2069, eBidirectionalData.PDI);
+            BidiData[0x2066] = eBidirectionalData.LRI;
+            BidiData[0x2067] = eBidirectionalData.RLI;
+            BidiData[0x2068] = eBidirectionalData.FSI;
+            BidiData[0x2069] = eBidirectionalData.PDI;
             return true;
         }
 
@@ -639,6 +639,7 @@ namespace SolbeTec.Core.Utils
                                 stackTop = directionalStatusStack.Peek();
                                 validIsolateCount--;
                             }
+                            charInfo.EmbeddingLevel = stackTop.EmbeddingLevel;
                             continue;
                         case eBidirectionalData.PDF:
                             // X7
@@ -826,9 +827,13 @@ namespace SolbeTec.Core.Utils
                     for (int j = (int)i; j >= 0; --j)
                     {
                         CharacterInformation testCharInfo = _sequence.CharacterInfos[j];
-                        if (DirectionIsStrong(testCharInfo.DirectionalData) && testCharInfo.DirectionalData == eBidirectionalData.AL)
+                        if (DirectionIsStrong(testCharInfo.DirectionalData))
                         {
-                            charInfo.DirectionalData = eBidirectionalData.AN;
+                            if (testCharInfo.DirectionalData == eBidirectionalData.AL)
+                            {
+                                charInfo.DirectionalData = eBidirectionalData.AN;
+                            }
+                            break;
                         }
                     }
                 }
@@ -1017,7 +1022,7 @@ namespace SolbeTec.Core.Utils
             {
                 int start = pair.Key;   // The opening index
                 int end = pair.Value;     // The closing index
-                for (int checkA = start + 1; checkA < end - 1; ++checkA)
+                for (int checkA = start + 1; checkA < end; ++checkA)
                 {
                     CharacterInformation checkCharInfo = _seq.CharacterInfos[checkA];
                     if (DirectionIsStrong(checkCharInfo.DirectionalData))
@@ -1196,6 +1201,7 @@ namespace SolbeTec.Core.Utils
                                         charInfo.EmbeddingLevel = ParagraphEmbeddingLevel;
                                         continue;
                                     default:
+                                        checkIndex = 0;
                                         break;
                                 }
                             }
@@ -1274,7 +1280,7 @@ namespace SolbeTec.Core.Utils
                     {
                         int start = i;
                         int end = i + 1;
-                        int levelToCompare = charInfo.EmbeddingLevel;
+                        int levelToCompare = embeddingLevel;
                         ++i;
                         while (i < finalSequenceCount)
                         {
