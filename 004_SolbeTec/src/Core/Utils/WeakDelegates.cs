@@ -37,6 +37,7 @@ namespace SolbeTec.Core.Utils
 			Reference = _toclone.Reference;
 			Method = _toclone.Method;
 			SolidObjectReference = _toclone.SolidObjectReference;
+			m_delegate = _toclone.m_delegate;
 		}
 
 		public WeakDelegate(T _delegate)
@@ -50,6 +51,7 @@ namespace SolbeTec.Core.Utils
 			else
 				uniqueness = ((ulong)(uint)del.Target.GetType().GetHashCode() << 32) | (uint)del.Method.GetHashCode();
 
+			lock (cache)
 			if (!cache.TryGetValue(uniqueness, out m_delegate))
 			{
 				// convert the delegate's method to a DynamicMethod with object signature
@@ -347,12 +349,14 @@ namespace SolbeTec.Core.Utils
 				RemoveCurrentCallback = false;
 
 				bool doingInterrupt = _interrupt != null;
+				// Callbacks may add or remove entries, so this pass walks a copy of the list.
+				var snapshot = Delegates.ToArray();
 
 				for (int i = 0; i < count; ++i)
 				{
-					var wdel = Delegates[i];
-					// Entries queued for removal in an earlier callback are skipped, not invoked.
-					if (wdel.IsAlive && (m_DeleteList == null || !m_DeleteList.Contains(wdel)))
+					var wdel = snapshot[i];
+					// Entries removed or queued for removal in an earlier callback are skipped, not invoked.
+					if (wdel.IsAlive && Delegates.Contains(wdel) && (m_DeleteList == null || !m_DeleteList.Contains(wdel)))
 					{
 						ret = wdel.Invoke(_args);
 					}
@@ -364,11 +368,8 @@ namespace SolbeTec.Core.Utils
 					if (RemoveCurrentCallback)
 					{
 						RemoveCurrentCallback = false;
-						// Dead entries and entries removed with RemoveThis are dropped in place.
-						// Decrementing i keeps the next entry from being skipped.
-						Delegates.RemoveAt(i);
-						--count;
-						--i;
+						// Dead entries and entries removed with RemoveThis are dropped from the live list.
+						Delegates.Remove(wdel);
 					}
                     
 					if (doingInterrupt && _interrupt(ret))
@@ -378,7 +379,7 @@ namespace SolbeTec.Core.Utils
 				LockCount--;
 
 				// clean up the delegates we're meant to be deleting
-				if (m_DeleteList != null && m_DeleteList.Count > 0)
+				if (LockCount == 0 && m_DeleteList != null && m_DeleteList.Count > 0)
 				{
 					foreach (var wdel in m_DeleteList)
 					{
