@@ -559,9 +559,12 @@ namespace SolbeTec.Core.Utils
                 {
                     proc.BeginOutputReadLine();
                     proc.WaitForExit();
+                    if (proc.ExitCode == 0)
+                        return true;
+                    _outErrorMsg = "zip exited with code " + proc.ExitCode;
                 }
 
-                return true;
+                return false;
             }
             catch (Exception e)
             {
