@@ -226,7 +226,7 @@ namespace SolbeTec.Core.Utils
             if (vertices == null && other.vertices == null) return true;
             if ((vertices == null) != (other.vertices == null)) return false;
             if (vertices == other.vertices) return true;
-            return Object.Equals(vertices, other.vertices);
+            return vertices.Length == other.vertices.Length && vertices.Zip(other.vertices, (p, q) => p == q).All(b => b);
         }
     }
 }
