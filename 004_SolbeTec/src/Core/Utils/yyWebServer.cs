@@ -713,7 +713,7 @@ namespace SolbeTec.Core.Utils
                 }
                 foreach (string archive in Params.WebZipFiles)
                 {
-                    var zipArchive = ArchiveFactory.Open(archive);
+                    using (var zipArchive = ArchiveFactory.Open(archive))
                     foreach (var entry in zipArchive.Entries)
                     {
                         if (entry.Key == path2)
