@@ -1313,7 +1313,7 @@ namespace SolbeTec.FileAPI
 
                 // Using this instance to add an access rule for the SecurityIdentifier object.
                 sec.AddAccessRule(new FileSystemAccessRule(everyoneSID,
-                    FileSystemRights.FullControl, InheritanceFlags.ContainerInherit |
+                    FileSystemRights.Modify, InheritanceFlags.ContainerInherit |
                     InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit,
                     AccessControlType.Allow));
 
