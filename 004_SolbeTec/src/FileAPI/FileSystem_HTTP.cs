@@ -63,7 +63,7 @@ namespace SolbeTec.FileAPI
 					return FileError.TimedOut;
 			}
 
-			return FileError.Success;
+			return FileError.GeneralRead;
 		}
 		#endregion
 
@@ -246,8 +246,14 @@ namespace SolbeTec.FileAPI
 
 					await data.ConfigureAwait(false);
 
-					Stream stream = data.Result;
-					await stream.WriteAsync(encodedText, 0, encodedText.Length).ConfigureAwait(false);
+					using (Stream stream = data.Result)
+					{
+						await stream.WriteAsync(encodedText, 0, encodedText.Length).ConfigureAwait(false);
+					}
+
+					using (WebResponse webResponse = await webRequest.GetResponseAsync().ConfigureAwait(false))
+					{
+					}
 
 					request.OnResult = delegate
 					{
