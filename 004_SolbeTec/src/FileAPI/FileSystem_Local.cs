@@ -698,7 +698,19 @@ namespace SolbeTec.FileAPI
                 {
                     // write to file
 
-                    using (var fs = File.Open(bakPath, TranslateFileMode(_fileMode), FileAccess.Write, FileShare.None)) 
+                    // The mode's rules on existence apply to the real file. The staging file is
+                    // always written fresh, so no bytes from an earlier attempt remain in it.
+                    FileMode writeMode = TranslateFileMode(_fileMode);
+                    if (bWriteBak)
+                    {
+                        if (writeMode == FileMode.CreateNew && File.Exists(_path))
+                            throw new IOException("File already exists");
+                        if ((writeMode == FileMode.Open || writeMode == FileMode.Truncate) && !File.Exists(_path))
+                            throw new FileNotFoundException("file not found", _path);
+                        writeMode = FileMode.Create;
+                    }
+
+                    using (var fs = File.Open(bakPath, writeMode, FileAccess.Write, FileShare.None)) 
                     {
                         Stopwatch timer = new Stopwatch();
                         timer.Start();
