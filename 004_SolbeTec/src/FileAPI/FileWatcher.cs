@@ -998,7 +998,8 @@ namespace SolbeTec.FileAPI
 			if (!m_ignoredSubDirectories.Contains(subDir))
 			{
 				m_ignoredSubDirectories.Add(subDir);
-				watcherInfo.Watcher.IgnoreDirectory(subDir, false);
+				if (watcherInfo != null && watcherInfo.Watcher != null)
+					watcherInfo.Watcher.IgnoreDirectory(subDir, false);
 			}
 			else
 			{
@@ -1015,7 +1016,8 @@ namespace SolbeTec.FileAPI
 			if (m_ignoredSubDirectories.Contains(subDir))
 			{
 				m_ignoredSubDirectories.Remove(subDir);
-				watcherInfo.Watcher.IgnoreDirectory(subDir, true);
+				if (watcherInfo != null && watcherInfo.Watcher != null)
+					watcherInfo.Watcher.IgnoreDirectory(subDir, true);
 			}
 			else
 			{
@@ -1034,7 +1036,8 @@ namespace SolbeTec.FileAPI
 				if (!m_ignoredFiles.Contains(subFile))
 				{
 					m_ignoredFiles.Add(subFile);
-					watcherInfo.Watcher.IgnoreFile(subFile, false);
+					if (watcherInfo != null && watcherInfo.Watcher != null)
+						watcherInfo.Watcher.IgnoreFile(subFile, false);
 				}
 				else
 				{
@@ -1054,7 +1057,8 @@ namespace SolbeTec.FileAPI
 				if (m_ignoredFiles.Contains(subFile))
 				{
 					m_ignoredFiles.Remove(subFile);
-					watcherInfo.Watcher.IgnoreFile(subFile, true);
+					if (watcherInfo != null && watcherInfo.Watcher != null)
+						watcherInfo.Watcher.IgnoreFile(subFile, true);
 				}
 				else
 				{
