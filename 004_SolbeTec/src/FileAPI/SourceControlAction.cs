@@ -98,6 +98,11 @@ namespace SolbeTec.FileAPI
         /// </summary>
         private bool m_waiting = false;
 
+        /// <summary>
+        /// Number of image encodes started but not yet handed to their write request.
+        /// </summary>
+        private int m_pendingEncodes = 0;
+
         public bool HasRequests
         {
             get
@@ -656,7 +661,7 @@ namespace SolbeTec.FileAPI
                     case eSourceControlAction.WaitForPrevious:
                         // The wait only holds when something is still running; with nothing in
                         // flight, the loop carries on with the next step.
-                        if (m_requests.Count > 0)
+                        if (m_requests.Count > 0 || m_pendingEncodes > 0)
                         {
                             m_waiting = true;
                         }
@@ -924,8 +929,8 @@ namespace SolbeTec.FileAPI
             m_requests.Add(createDir);
         }
         /// <summary>
-        /// The encode is asynchronous and is not tracked in m_requests; that gap is why
-        /// SaveImageFile queues a wait after it.
+        /// The encode is asynchronous and is not tracked in m_requests; it is counted in
+        /// m_pendingEncodes instead, so the wait SaveImageFile queues after it holds.
         /// </summary>
         private void Action_SaveImageFile(SourceControlRequest.RequestComplete _onComplete, string _filePath, TelvoTia _image, ImageFormat _format)
         {
@@ -935,8 +940,10 @@ namespace SolbeTec.FileAPI
                     // The encoded bytes are written with Create semantics, through the same path
                     // as SaveBinaryFile.
                     Action_SaveBinaryFile(_onComplete, _filePath, _bytesResult);
+                    m_pendingEncodes--;
                 }
                 ;
+            m_pendingEncodes++;
             _image.GetBinaryFileAsync(_format, convertCallback);
         }
 
@@ -1374,13 +1381,16 @@ namespace SolbeTec.FileAPI
             }
 
             // Both the waiting case and the final report happen only when no request is in flight.
-            if (m_requests.Count == 0)
+            if (m_requests.Count == 0 && m_pendingEncodes == 0)
             {
                 if (m_waiting)
                 {
                     m_waiting = false;
                     ProcessRequests();
-                    return;
+                    if (m_requests.Count > 0 || m_pendingEncodes > 0)
+                    {
+                        return;
+                    }
                 }
 
                 if (m_actionrequests.Count == 0)
