@@ -149,6 +149,7 @@ namespace App.Compiler.Rewriting
             Id = BinaryIO.Read(_s);
             Args = new List<int>();
             int acount = BinaryIO.Read(_s);
+            ArgCount = acount;
             // Always reads 17 slots (0 through 16) whatever acount is, so the stream stays
             // aligned. Only the first acount slots are kept; e.g. acount 3 keeps slots 0 to 2 and
             // discards 14.
