@@ -195,7 +195,10 @@ namespace App.GmlRewriting
             // A function body starts with an empty unwind stack and no enclosing loop. Finally
             // blocks and loops of the outer code must not leak into it.
             Stack<GMLToken> temp1 = tstack;
-
+            bool tscope = InStackScope;
+            int twrap = WrapDepth;
+            InStackScope = false;
+            WrapDepth = 0;
             
             tstack = new Stack<GMLToken>();
             int tlevel = LoopDepth;
@@ -205,6 +208,8 @@ namespace App.GmlRewriting
 
             LoopDepth = tlevel;
             tstack = temp1;
+            WrapDepth = twrap;
+            InStackScope = tscope;
 
             return token;
         }
@@ -213,7 +218,9 @@ namespace App.GmlRewriting
         {
             int temp1 = ControlDepth;
             ControlDepth = 0;
+            LoopDepth++;
             token = base.RewriteWhile(token);
+            LoopDepth--;
             ControlDepth = temp1;
             return token;
         }
@@ -280,7 +287,7 @@ namespace App.GmlRewriting
 
             CompileOptions c = token.Object as CompileOptions;
             bool beep = InStackScope;
-            InStackScope = c.Flag4;
+            InStackScope = beep || c.Flag4;
             if (c.Flag4)
                 tstack.Push(token.Children[2].Children[0]);
             if (c.Flag1 || (c.Flag4 && c.Flag6 && !c.Flag5))
