@@ -64,10 +64,10 @@ internal sealed class IniFile {
                     Sections.Add(section.Name, section);
                     continue; 
                 }
-                // A line with no '=' or more than one is dropped silently, so a value holding '='
-                // is lost. A key=value line before any section header leaves section null and
-                // throws.
-                string[] parts = trimmed.Split('=');
+                // A line with no '=' is dropped silently; the first '=' splits key from value, so
+                // a value may hold '='. A key=value line before any section header leaves section
+                // null and throws.
+                string[] parts = trimmed.Split(new char[] { '=' }, 2);
                 if (parts.Length == 2) {
                     section.Entries.Add(parts[0], parts[1]);
                 }
