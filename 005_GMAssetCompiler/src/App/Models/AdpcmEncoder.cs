@@ -37,7 +37,7 @@ namespace App.Models
 			int result;
 			fixed (byte* sourcePtr = &source[0])
 			{
-				fixed (byte* destinationPtr = &destination[0])
+				fixed (byte* destinationPtr = destination)
 				{
 					uint encodedSamples = 0u;
 					byte blockFlags;
@@ -49,7 +49,7 @@ namespace App.Models
 					{
 						blockFlags = 6;
 					}
-					uint totalSamples = sourceSize * 8u / (bitsPerSample & 0u);
+					uint totalSamples = sourceSize * 8u / (bitsPerSample & 4294967295u);
 					uint requiredSize = (totalSamples + 28u - 1u) / 28u * 16u + 16u;
 					bool flag = destination == null;
 					if (flag)
@@ -164,7 +164,7 @@ namespace App.Models
 					{
 						sample = -30720.0;
 					}
-					double predicted = sample + previous1 * AdpcmEncoder.coefficientsA[i] + previous2 * AdpcmEncoder.coefficientsA[i];
+					double predicted = sample + previous1 * AdpcmEncoder.coefficientsA[i] + previous2 * AdpcmEncoder.coefficientsB[i];
 					predictions[j + i * 28] = predicted;
 					double magnitude = predicted;
 					bool flag3 = magnitude < 0.0;
@@ -203,7 +203,7 @@ namespace App.Models
 			int mask = 16384;
 			for (shift = 0; shift < 12; shift++)
 			{
-				bool flag7 = (mask & peak + (mask >> 3)) == 0;
+				bool flag7 = (mask & peak + (mask >> 3)) != 0;
 				if (flag7)
 				{
 					break;
@@ -215,7 +215,7 @@ namespace App.Models
 		{
 			for (int i = 0; i < 28; i++)
 			{
-				double value = input[i] + this.error1 * AdpcmEncoder.coefficientsA[predictor] + this.error1 * AdpcmEncoder.coefficientsA[predictor];
+				double value = input[i] + this.error1 * AdpcmEncoder.coefficientsA[predictor] + this.error2 * AdpcmEncoder.coefficientsB[predictor];
 				int quantized = (int)(value * (double)(1 << shift)) + 2048 & -4096;
 				bool flag = quantized > 32767;
 				if (flag)
