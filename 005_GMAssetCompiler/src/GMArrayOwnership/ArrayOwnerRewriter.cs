@@ -111,6 +111,8 @@ namespace GMArrayOwnership {
                 token = base.RewriteAssign(token);
             else {
                 var ownerCall = CreateOwnerCall(token.Children[0]);
+                if (!CreatesArray(token.Children[2]))
+                    token.Children[2] = RewriteExpression(token.Children[2]);
                 // When no owner call was made, CreateOwnerCall hands back the target itself, so
                 // reference equality is what tells the two cases apart.
                 if (!ReferenceEquals(ownerCall, token.Children[0])) {
@@ -282,8 +284,8 @@ namespace GMArrayOwnership {
             var savedOwner = currentOwner;
             token.Children[1] = RewriteStatement(token.Children[1]);
             var thenOwner = currentOwner;
+            currentOwner = savedOwner;
             if (token.Children.Count > 2) {
-                currentOwner = savedOwner;
                 token.Children[2] = RewriteStatement(token.Children[2]);
             }
             if (thenOwner != currentOwner)
@@ -293,12 +295,14 @@ namespace GMArrayOwnership {
 
         protected override GMLToken RewriteConditional(GMLToken token) {
             token.Children[0] = RewriteExpression(token.Children[0]);
-            token.Children[1] = RewriteExpression(token.Children[1]);
-            // Only the false arm is compared against the state left by the true arm; a change
-            // there makes the owner unknown afterwards.
+            // Both arms start from the owner that held before them; if they end with different
+            // owners, the owner is unknown afterwards.
             var savedOwner = currentOwner;
+            token.Children[1] = RewriteExpression(token.Children[1]);
+            var trueOwner = currentOwner;
+            currentOwner = savedOwner;
             token.Children[2] = RewriteExpression(token.Children[2]);
-            if (savedOwner != currentOwner)
+            if (trueOwner != currentOwner)
                 currentOwner = -1L;
             return token;
         }
@@ -334,6 +338,7 @@ namespace GMArrayOwnership {
                         token.Children[i] = RewriteStatement(token.Children[i]);
                         break;
                 }
+            changed = changed || currentOwner != savedOwner;
             if (changed)
                 currentOwner = -1L;
             jumpCount = savedJumpCount;
