@@ -16,7 +16,7 @@ namespace GMAssetCompiler
             TelvoTia telvoTia = null;
             try
             {
-                using (FileStream fileStream = new FileStream(_filename, FileMode.Open))
+                using (FileStream fileStream = new FileStream(_filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     telvoTia = new TelvoTia(fileStream);
                 }
@@ -86,7 +86,8 @@ namespace GMAssetCompiler
                 TelvoTia image = new TelvoTia(Width, Height);
                 // Data must hold at least Width * Height * 4 bytes, or be null, for this copy to
                 // fit.
-                Array.Copy(Data, image.Pixels, Data.Length);
+                if (Data != null)
+                    Array.Copy(Data, image.Pixels, Data.Length);
                 return image;
             }
         }
