@@ -228,9 +228,8 @@ namespace GMAssetCompiler
                 foreach (Dictionary<String, object> pf in proxies)
                 {
                     var proxyName = pf["proxyName"] as string;
-                    // This uses the raw TargetMask value, not the shifted 1L << value stored in
-                    // ProxyFiles above. The two can give different results for the same entry.
-                    var targetMask = Convert.ToInt64(pf["TargetMask"]);
+                    // This uses the same shifted 1L << value stored in ProxyFiles above.
+                    var targetMask = 1L << (int)Convert.ToInt64(pf["TargetMask"]);
 
                     if ((targetMask & Program.TargetMask) != 0 && !string.IsNullOrEmpty(proxyName)) Filename = proxyName;
                 }
