@@ -576,11 +576,19 @@ namespace GMAssetCompiler
 			return false;
 		}
 
+		private static List<GMOverriddenProperty> SnapshotOverrides(List<GMOverriddenProperty> overrides)
+		{
+			lock (overrides)
+			{
+				return new List<GMOverriddenProperty>(overrides);
+			}
+		}
+
 		public static void ResolveAllOverrides(GMAssets assets)
 		{
-			// Both passes run in parallel and may read a parent's PropertyOverrides while another
-			// iteration is appending to that same list, and InheritCreationCode may write a
-			// parent's Code from several threads.
+			// Both passes run in parallel; a parent's PropertyOverrides is copied under a lock
+			// before it is read, and InheritCreationCode may write a parent's Code from several
+			// threads.
 			Parallel.ForEach<GMInstance>(GMInstance.instancesByGuid.Values, delegate(GMInstance instance, ParallelLoopState loopState)
 			{
 				GMInstance.InheritCreationCode(instance);
@@ -601,7 +609,7 @@ namespace GMAssetCompiler
 						{
 							instance.PropertyOverrides = new List<GMOverriddenProperty>();
 						}
-						using (List<GMOverriddenProperty>.Enumerator enumerator = parent.PropertyOverrides.GetEnumerator())
+						using (List<GMOverriddenProperty>.Enumerator enumerator = GMInstance.SnapshotOverrides(parent.PropertyOverrides).GetEnumerator())
 						{
 							while (enumerator.MoveNext())
 							{
@@ -613,7 +621,10 @@ namespace GMAssetCompiler
 								{
 									// The parent's override object itself is added, not a copy, so
 									// instance and parent share it.
-									instance.PropertyOverrides.Add(overriddenProperty);
+									lock (instance.PropertyOverrides)
+									{
+										instance.PropertyOverrides.Add(overriddenProperty);
+									}
 								}
 							}
 						}
@@ -639,7 +650,7 @@ namespace GMAssetCompiler
 						{
 							instance.PropertyOverrides = new List<GMOverriddenProperty>();
 						}
-						using (List<GMOverriddenProperty>.Enumerator enumerator = parent.PropertyOverrides.GetEnumerator())
+						using (List<GMOverriddenProperty>.Enumerator enumerator = GMInstance.SnapshotOverrides(parent.PropertyOverrides).GetEnumerator())
 						{
 							while (enumerator.MoveNext())
 							{
@@ -648,7 +659,10 @@ namespace GMAssetCompiler
 								// when inheriting; that check is left to BuildPreCreateCode.
 								if (instance.PropertyOverrides.All((GMOverriddenProperty other) => other.propertyIdRef != overriddenProperty.propertyIdRef))
 								{
-									instance.PropertyOverrides.Add(overriddenProperty);
+									lock (instance.PropertyOverrides)
+									{
+										instance.PropertyOverrides.Add(overriddenProperty);
+									}
 								}
 							}
 						}
