@@ -34,7 +34,7 @@ namespace GMAssetCompiler
             {
                 case -9:
                 case -8:
-                    str = string.Format("o{1}{3}{2:X8}_{0}", name, vref.ObjRefExpr.Name, vref.ObjRefExpr != null ? vref.ObjRefExpr.Crc : 0, vref.ObjRefExpr != null ? vref.ObjRefExpr.StoreCount : 0);
+                    str = string.Format("o{1}{3}{2:X8}_{0}", name, vref.ObjRefExpr?.Name, vref.ObjRefExpr != null ? vref.ObjRefExpr.Crc : 0, vref.ObjRefExpr != null ? vref.ObjRefExpr.StoreCount : 0);
                     var tmpSelfObj = string.Format("self_{0}", name);
                     vref.Var = new BuiltinVariable();
                     BuiltinVariable gmvar;
@@ -195,7 +195,7 @@ namespace GMAssetCompiler
             if (
                 ((localVar.VarRef != null && !localVar.VarRef.Volatile && (localVar.VarRef.ContextID == VarTracking.Peek().ID
                       && ListsEqual(localVar.VarRef.ArrInd, vref.ArrInd) && localVar.VarRef.ObjInd == vref.ObjInd && localVar.VarRef.VarInd == vref.VarInd && IsAssignable(localVar.VarRef.Kind, vref.Kind))))
-                    && (localVar.VarRef.ObjRefExpr == null || vref.ObjRefExpr == null || (localVar.VarRef.ObjRefExpr.Name != vref.ObjRefExpr.Name || localVar.VarRef.ObjRefExpr.Crc == vref.ObjRefExpr.Crc))
+                    && (localVar.VarRef.ObjRefExpr == null || vref.ObjRefExpr == null || (localVar.VarRef.ObjRefExpr.Name == vref.ObjRefExpr.Name && localVar.VarRef.ObjRefExpr.Crc == vref.ObjRefExpr.Crc))
                     && (localVar.VarRef.ObjRefExpr != null || vref.ObjRefExpr == null)
                     && (!(localVar.VarRef.ObjRefExpr != null && vref.ObjRefExpr == null))
                     )
@@ -731,6 +731,7 @@ namespace GMAssetCompiler
             for (int i = 0; i < cnt; i++)
             {
                 DiscardVarScope();
+                ReturnStack.Pop();
                 ret.Append(" } ");
                 FlushContextStack(ret, false);
                 ret.Append(";");
