@@ -195,7 +195,7 @@ namespace GMAssetCompiler
                     foreach (var iitr in itr.Includes)
                     {
                         // Skip extensions which are not included for this target. (If dictionary is null, we have to assume it's included.)
-                        if (iitr.ConfigOptions != null && (iitr.ConfigOptions[Program.Config] & Program.TargetMask) == 0)
+                        if (iitr.ConfigOptions != null && iitr.ConfigOptions.ContainsKey(Program.Config) && (iitr.ConfigOptions[Program.Config] & Program.TargetMask) == 0)
                         {
                             continue;
                         }
