@@ -624,6 +624,7 @@ namespace GMAssetCompiler
 							ReturnStack.Push(ReturnValueUsed.Count);
 						
 						StringBuilder indexBuilder = BuildExpression(indexToken);
+						TypeStack.Pop();
 						stringBuilderList.Add(indexBuilder);
 						
 						if (j != 0)
