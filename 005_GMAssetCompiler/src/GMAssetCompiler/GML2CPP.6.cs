@@ -158,7 +158,7 @@ namespace GMAssetCompiler
                     return;
                 case eVM_Type.eVMT_String:
                     // A string result is wrapped in YYRValue first so BOOL_RValue can take it.
-                    sb.AppendFormat("BOOL_RValue( YYRValue({0}) )", expression);
+                    sb.AppendFormat("(BOOL_RValue( YYRValue({0}) ))", expression);
                     return;
                 case eVM_Type.eVMT_Int:
                 case eVM_Type.eVMT_Long:
@@ -436,9 +436,8 @@ namespace GMAssetCompiler
                     }
                 }
             }
-            // Format slot {0} (the running ConstantCount) is unused; only {1}, UniqueNumber, is
-            // printed as eight hex digits. Every new name from this prefix therefore has the same
-            // suffix, and Dictionary.Add throws on a second distinct value with the same prefix.
+            // The prefix holds format slot {0}, the running ConstantCount, and {1}, UniqueNumber,
+            // is printed as eight hex digits, so every new name from this prefix is distinct.
             string text = prefix + "_{1:X8}";
             int num = ConstantCount;
             ConstantCount = num + 1;
@@ -463,8 +462,8 @@ namespace GMAssetCompiler
                     }
                 }
             }
-            // Same naming as the double table: ConstantCount is advanced but not printed, so the
-            // name depends only on prefix and UniqueNumber.
+            // Same naming as the double table: ConstantCount fills the prefix's slot {0}, so each
+            // name is distinct across both tables.
             string text = string.Format(prefix + "_{1:X8}", ConstantCount++, UniqueNumber);
             ConstantLongDefs.Add(text, value);
             return text;
@@ -483,8 +482,8 @@ namespace GMAssetCompiler
         }
         /// <summary>
         /// Claims the lowest free slot at or above the current used count, records it, and keeps
-        /// NumberReturnValues as the high-water mark of simultaneous slots. The formatted number is
-        /// the used count after adding, not the slot index claimed.
+        /// NumberReturnValues at least the highest number issued. The formatted number is the
+        /// slot index claimed plus one.
         /// </summary>
         private string NewReturnValueName(string format)
         {
@@ -494,11 +493,11 @@ namespace GMAssetCompiler
                 num++;
             }
             ReturnValueUsed.Add(num);
-            if (ReturnValueUsed.Count > NumberReturnValues)
+            if (num + 1 > NumberReturnValues)
             {
-                NumberReturnValues = ReturnValueUsed.Count;
+                NumberReturnValues = num + 1;
             }
-            return string.Format(format, ReturnValueUsed.Count);
+            return string.Format(format, num + 1);
         }
         /// <summary>
         /// Emits "while(true)" with the condition tested at the top of each pass, so load and store
