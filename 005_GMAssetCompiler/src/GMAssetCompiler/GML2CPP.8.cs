@@ -282,8 +282,8 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 				// declared and 1 passed gives 3.
 				stringBuilder.AppendFormat("int argSpace = ({0} > _count) ? {0} : _count;", Code.NumArguments);
 				stringBuilder.AppendLine();
-				stringBuilder.AppendLine("YYRValue* pLocal_arguments = (YYRValue*)alloca( _count * sizeof(YYRValue) );");
-				stringBuilder.AppendLine("YYRValue** ppLocal_args = (YYRValue**)alloca( _count * sizeof(YYRValue**) );");
+				stringBuilder.AppendLine("YYRValue* pLocal_arguments = (YYRValue*)alloca( argSpace * sizeof(YYRValue) );");
+				stringBuilder.AppendLine("YYRValue** ppLocal_args = (YYRValue**)alloca( argSpace * sizeof(YYRValue**) );");
 				stringBuilder.AppendFormat("YYLocalArgs yylocal_args( _count, {0}, _args, pLocal_arguments, ppLocal_args );", Code.NumArguments);
 				stringBuilder.AppendLine();
 				// Later code reads _count and _args, so they are redirected to the local copies
