@@ -3698,8 +3698,12 @@ namespace GMAssetCompiler
 							// Strings from the native compiler are appended only when they are
 							// new. Their positions in Strings can therefore differ from the
 							// indices in names, which the function patch check below compares.
-							if (name != null && !Strings.Contains(name))
-								Strings.Add(name);
+							if (name != null)
+								AddString(name);
+						}
+						else
+						{
+							names.Add(null);
 						}
 					}
 					for (int z = 0; z < result.VariablePatchCount; z++)
