@@ -295,8 +295,9 @@ namespace GMAssetCompiler
             }
 
             ++function_to_compile.Count;
-            // This line assumes CurrentAssets is set whenever a builtin is found.
-            CurrentAssets.FunctionClassifications |= (long)function_to_compile.Classification;
+            // Classifications are recorded only when an asset set is loaded.
+            if (CurrentAssets != null)
+                CurrentAssets.FunctionClassifications |= (long)function_to_compile.Classification;
             return function_to_compile.Id;
         }
 
