@@ -155,7 +155,7 @@ namespace GMAssetCompiler {
             }
             // The trailing variable is added only after all argument expressions, so it is always
             // the call's last child. The nested-literal branch above relies on that position.
-            var structVariable = new GMLToken(tokens[start])
+            var structVariable = new GMLToken(structName)
             {
                 Token = eToken.eVariable
             };
