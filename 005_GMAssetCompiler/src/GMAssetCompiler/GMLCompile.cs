@@ -647,9 +647,9 @@ namespace GMAssetCompiler
 
                                 if (digitsStart != pos)
                                 {
-                                    // The 0x10FFFF limit is checked only outside export and
-                                    // publish modes.
-                                    if (codePoint > 0x10FFFFL && !Program.IsExportMode() && !Program.IsPublishMode)
+                                    // Values above 0x10FFFF or in the surrogate range cannot be
+                                    // converted and are reported in every mode.
+                                    if (codePoint > 0x10FFFFL || (codePoint >= 0xD800L && codePoint <= 0xDFFFL))
                                     {
                                         GMLToken errorToken = new GMLToken(eToken.eString, start, builder.ToString());
                                         ReportError("Error parsing \\u value. Unicode value too large. 0x10FFFF max.", errorToken);
