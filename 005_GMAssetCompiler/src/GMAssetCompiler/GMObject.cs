@@ -282,11 +282,11 @@ namespace GMAssetCompiler
                     List<string> propNames = new List<string>();
                     int parent = obj.Parent;
                     // Walks the Parent chain until a negative index (-1, -2 or -100). A parent
-                    // with null Properties would throw here, and a parent cycle would never end.
+                    // with null Properties is skipped, and a parent cycle would never end.
                     while (parent >= 0)
                     {
                         GMObject parentObj = _a.Objects[parent].Value;
-                        foreach (GMObjectProperty p in parentObj.Properties)
+                        foreach (GMObjectProperty p in parentObj.Properties ?? new List<GMObjectProperty>())
                         {
                             GMObject.FormatVariableValue(p.type, p.multiselect, p.value, obj.Name, p, null);
                             propNames.Add(p.name);
@@ -818,9 +818,11 @@ namespace GMAssetCompiler
                             }
                         }
                         else
+                        {
+                            EventList = new List<GMEvent>();
                             _a.BuildIListFromArray((e.Value as Dictionary<string, object>), (IList)EventList, this);
-                        // If neither branch created EventList, it is still null here and this loop
-                        // throws.
+                        }
+                        // Both branches create EventList before this loop.
                         foreach (GMEvent listedEvent in EventList)
                         {
                             if (listedEvent == null)
