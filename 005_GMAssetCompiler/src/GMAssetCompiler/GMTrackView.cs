@@ -94,13 +94,13 @@ namespace GMAssetCompiler
 		}
 	
 		/// <summary>
-		/// Builds the script path for one moment under the source file, the "trackviews" folder and
-		/// the view name, e.g. moment 3 of "intro" in a Zeus GML project gives
+		/// Builds the script path for one moment under the source file's folder, the "trackviews"
+		/// folder and the view name, e.g. moment 3 of "intro" in a Zeus GML project gives
 		/// ".../trackviews/intro/moment_3.gml".
 		/// </summary>
 		internal string GetEventFilename(GMAssets _a, GMEvent _evnt)
 		{
-			string text = Path.Combine(_a.CorrectFileSlashes(SourceFileName), ResourceTreePath);
+			string text = Path.Combine(_a.CorrectFileSlashes(Path.GetDirectoryName(SourceFileName)), ResourceTreePath);
 			string str = (Program.DefaultCodeKind == eScriptKind.GML) ? ".gml" : ".js";
 			text = Path.Combine(text, Name);
 			// Non-Zeus projects use the "gml_Timeline_{moment}_{name}" form instead.
