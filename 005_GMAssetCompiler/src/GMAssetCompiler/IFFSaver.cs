@@ -462,6 +462,7 @@ namespace GMAssetCompiler
 				{
 					entry.Flags = 0;
 				}
+				int entryIndex = this.CodeEntries.Count;
 				this.CodeEntries.Add(entry);
 				gml2VM.OutputBase = outputBase;
 				foreach (KeyValuePair<string, SubFunctionInfo> keyValuePair in gml2VM.Code.SubFunctions)
@@ -469,6 +470,7 @@ namespace GMAssetCompiler
 					if (keyValuePair.Key == gml2VM.Code.Name)
 					{
 						entry.NumLocals = keyValuePair.Value.Locals.Count;
+						this.CodeEntries[entryIndex] = entry;
 					}
 					else
 					{
