@@ -364,6 +364,7 @@ namespace GMAssetCompiler.Output {
                     if ((instruction >> 16 & 15) == 5) {
                         switch ((eVM_Type)(instruction >> 20 & 15)) {
                             case eVM_Type.eVMT_Double:
+                            case eVM_Type.eVMT_Float:
                             case eVM_Type.eVMT_Int:
                             case eVM_Type.eVMT_Long:
                             case eVM_Type.eVMT_Bool:
@@ -543,7 +544,7 @@ namespace GMAssetCompiler.Output {
             var right = VMStack.Pop();
             var left = VMStack.Pop();
             var stringBuilder = new StringBuilder();
-            stringBuilder.AppendFormat("({0} / {1})", (object)left, (object)right);
+            stringBuilder.AppendFormat("(~~({0} / {1}))", (object)left, (object)right);
             VMStack.Push(stringBuilder.ToString());
         }
 
