@@ -241,7 +241,7 @@ namespace GMAssetCompiler.Output
 											{
 												andBlock.Children.Add(current3);
 												Children.Remove(current3);
-												this.Type = eVMCodeBlockType.eVMCBT_Normal;
+												current3.Type = eVMCodeBlockType.eVMCBT_Normal;
 											}
 										}
 										andBlock.Children.Add(bodyTargets[0]);
