@@ -54,7 +54,7 @@ namespace GMAssetCompiler
 			List<yyRect> result;
 			if (x < Right && x + width > X && y < Bottom && y + height > Y)
 			{
-				bool flag2 = Right > x && X < x + width && Y > y && Bottom < y + Height;
+				bool flag2 = X >= x && Right <= x + width && Y >= y && Bottom <= y + height;
 				if (flag2)
 				{
 					covered = true;
