@@ -274,12 +274,14 @@ namespace MemberDefinitions
 								stream.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
 							// A name that is already in the archive does not get a second entry.
 							if (stream.ContainsEntry(entryFilename) == false)
+							{
 								stream.PutNextEntry(entryFilename);
+								byte[] buffer = File.ReadAllBytes(tempFile.SourceFileName);
+								if (buffer.Length > 0)
+									stream.Write(buffer, 0, buffer.Length);
+							}
 							else
 								Program.Out.WriteLine("Warning :: trying to output duplicate resource in WAD file {0}", relFileName);
-							byte[] buffer = File.ReadAllBytes(tempFile.SourceFileName);
-							if (buffer.Length > 0)
-								stream.Write(buffer, 0, buffer.Length);
 						}
 					}
 					stream.Close();
