@@ -108,7 +108,7 @@ internal class WindowsTarget : IPlatformTarget {
         // is not a PE image.
         bool noPeSignature = binaryReader.ReadUInt32() != 17744U;
         if (noPeSignature) {
-            throw new Exception("Can't find PE header");
+            throw new IOException("Can't find PE header");
         }
         // The Machine field directly follows the four-byte signature.
         MachineType result = (MachineType)binaryReader.ReadUInt16();
