@@ -59,8 +59,8 @@ namespace Nintendo3DSAndUapTargets
         /// </summary>
         public static long ReadInt64(this Stream stream_0)
         {
-            long num = (long)stream_0.ReadInt32();
-            long num2 = (long)stream_0.ReadInt32();
+            long num = (long)(uint)stream_0.ReadInt32();
+            long num2 = (long)(uint)stream_0.ReadInt32();
             bool bigEndian = Program.BigEndian;
             long result;
             if (bigEndian)
