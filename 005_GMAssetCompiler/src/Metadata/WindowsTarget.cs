@@ -38,8 +38,8 @@ internal class WindowsTarget : IPlatformTarget {
         }
     }
 
-    public bool LowerCaseFileNames => false;
-    public bool RemoveSpacesExternalFilenames => false;
+    public virtual bool LowerCaseFileNames => false;
+    public virtual bool RemoveSpacesExternalFilenames => false;
 
     /// <summary>
     /// Compatible only when the executable's bitness matches Program.Is64BitGame.

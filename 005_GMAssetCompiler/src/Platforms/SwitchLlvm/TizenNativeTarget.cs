@@ -13,11 +13,11 @@ namespace Platforms.SwitchLlvm
 
         public override string Description { get { return "Tizen - Native"; } }
 
-        public eShaderType ShaderType { get { return eShaderType.PVR; } }
+        public override eShaderType ShaderType { get { return eShaderType.PVR; } }
 
-        public bool LowerCaseFileNames { get { return true; } }
+        public override bool LowerCaseFileNames { get { return true; } }
 
-        public bool RemoveSpacesExternalFilenames { get { return true; } }
+        public override bool RemoveSpacesExternalFilenames { get { return true; } }
 
         #endregion
     }
