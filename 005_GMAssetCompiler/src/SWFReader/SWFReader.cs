@@ -627,7 +627,7 @@ namespace SWFReader
 
             if (BitmapFormat == 3)  // palette
             {
-                byte numentries = (byte)(_br.ReadByte() + 1);
+                int numentries = _br.ReadByte() + 1;
                 int datastart = (int)_br.BaseStream.Position;
 
                 int datasize = (int)this.Size - (datastart - headerstart);
