@@ -746,7 +746,7 @@ public sealed class ShapeData {
                         } else {
                             Vec2 a = new Vec2(prev.X - newpoints[newpoints.Count-1].X, prev.Y - newpoints[newpoints.Count-1].Y);
                             Vec2 b = new Vec2(curr.X - prev.X, curr.Y - prev.Y);
-                            if (a.X * b.X + a.Y * b.Y > 0) {
+                            if (a.X * b.X + a.Y * b.Y < 0) {
                                 newpoints.Add(prev);
                             }
                         }
