@@ -762,6 +762,12 @@ namespace SWFReader
                 Lines[num - 1 - j].X = count - 1 - Lines[num - 1 - j].X;
                 Lines[num - 1 - j].Y = count - 1 - Lines[num - 1 - j].Y;
             }
+            if ((num & 1) != 0)
+            {
+                int mid = num >> 1;
+                Lines[mid].X = count - 1 - Lines[mid].X;
+                Lines[mid].Y = count - 1 - Lines[mid].Y;
+            }
             return;
         }
     }
