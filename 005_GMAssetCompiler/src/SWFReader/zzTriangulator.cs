@@ -84,7 +84,7 @@ namespace SWFReader
 			int j = 0;
 			while (j < count)
 			{
-				area += (long)(contour[i].X * contour[j].Y - contour[j].X * contour[i].Y);
+				area += (long)contour[i].X * contour[j].Y - (long)contour[j].X * contour[i].Y;
 				i = j++;
 			}
 			return area;
@@ -120,15 +120,15 @@ namespace SWFReader
 		{
 			Vec2 start = _start1;
 			Vec2 end = _end1;
-			int dx = _start2.X - start.X;
-			int dy = _start2.Y - start.Y;
-			int ex = end.X - start.X;
-			int ey = end.Y - start.Y;
+			long dx = _start2.X - start.X;
+			long dy = _start2.Y - start.Y;
+			long ex = end.X - start.X;
+			long ey = end.Y - start.Y;
 			long side1 = (long)(dx * ey - dy * ex);
 			dx = _end2.X - start.X;
 			dy = _end2.Y - start.Y;
 			long side2 = (long)(dx * ey - dy * ex);
-			if (side1 * side2 >= 0L)
+			if (Math.Sign(side1) * Math.Sign(side2) >= 0)
 			{
 				return false;
 			}
@@ -140,7 +140,7 @@ namespace SWFReader
 			dx = end.X - _start2.X;
 			dy = end.Y - _start2.Y;
 			side2 = (long)(dx * ey - dy * ex);
-			return side3 * side2 < 0L;
+			return Math.Sign(side3) * Math.Sign(side2) < 0;
 		}
 		/// <summary>
 		/// Tests whether the corner u, v, w is a clippable ear. It fails if the corner is reflex or
