@@ -145,6 +145,7 @@ namespace GMSProxy
         public void LoadProxySettings()
         {
             Log.WriteLine(eLog.ENTRYPOINT, "Loading proxy settings");
+            bool load_failed = false;
 
             try
             {
@@ -213,6 +214,7 @@ namespace GMSProxy
                 password = null;
                 domain = null;
                 bypass = null;
+                load_failed = true;
 
                 Log.WriteLine(eLog.ERROR, "Proxy settings error: "+e.Message.ToString());
                 if (e.InnerException != null)
@@ -230,9 +232,10 @@ namespace GMSProxy
             else
                 Log.WriteLine(eLog.ENTRYPOINT, "Proxy set: {0}", proxy.ToString());
 
-            // Saving right after loading rewrites the file in normalised form. Empty values become
+            // Saving right after a successful load rewrites the file in normalised form. Empty values become
             // "", the password is re-encrypted, and the bypass list is rejoined with commas.
-            SaveProxySettings();
+            if (!load_failed)
+                SaveProxySettings();
         }
 
         /// <summary>
@@ -246,13 +249,13 @@ namespace GMSProxy
             sb.Append("\"proxy\" : \"");
             if (proxy_text != null && proxy_text != "")
             {
-                sb.Append(proxy_text); 
+                sb.Append(JsonEscape(proxy_text)); 
             }
             sb.Append("\"," + Environment.NewLine + "\t");
             sb.Append("\"username\" : \"");
             if (username != null && username != "")
             {
-                sb.Append(username);
+                sb.Append(JsonEscape(username));
             }
             sb.Append("\"," + Environment.NewLine + "\t");
             sb.Append("\"password\" : \"");
@@ -265,7 +268,7 @@ namespace GMSProxy
             sb.Append("\"domain\" : \"");
             if (domain != null && domain != "")
             {
-                sb.Append(domain);
+                sb.Append(JsonEscape(domain));
             }
             sb.Append("\"," + Environment.NewLine + "\t");
             sb.Append("\"bypass\" : \"");
@@ -283,11 +286,26 @@ namespace GMSProxy
                     
                     bypass_list += b;
                 }
-                sb.Append(bypass_list);
+                sb.Append(JsonEscape(bypass_list));
             }
             sb.Append("\"" + Environment.NewLine + "}");
 
             File.WriteAllText(FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${system_directory}", proxy_filename))), sb.ToString());
+        }
+
+        private static string JsonEscape(string s)
+        {
+            StringBuilder r = new StringBuilder(s.Length);
+            foreach (char c in s)
+            {
+                if (c == '\\' || c == '"')
+                    r.Append('\\').Append(c);
+                else if (c < ' ')
+                    r.Append("\\u").Append(((int)c).ToString("x4"));
+                else
+                    r.Append(c);
+            }
+            return r.ToString();
         }
 
     }
