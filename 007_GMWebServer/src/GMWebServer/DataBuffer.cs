@@ -39,6 +39,15 @@ namespace GMWebServer
             Tell = 0;
         }
 
+        ~DataBuffer()
+        {
+            if (Raw != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(Raw);
+                Raw = IntPtr.Zero;
+            }
+        }
+
         public void Resize(int _size)
         {
             if (_size > BufferSize)
@@ -52,6 +61,10 @@ namespace GMWebServer
             }
             BufferSize = _size;
             StorageBuffer = new byte[BufferSize];
+            if (Raw != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(Raw);
+            }
             Raw = Marshal.AllocHGlobal(BufferSize);
         }
         public byte[] CopyStructure(object _struct)
@@ -77,7 +90,7 @@ namespace GMWebServer
         public object GetStructure(byte[] _buff,Type _type)
         {
             int _size = Marshal.SizeOf(_type);
-            Marshal.Copy(StorageBuffer, 0, Raw, _size);
+            Marshal.Copy(_buff, 0, Raw, _size);
             return Marshal.PtrToStructure(Raw, _type);
         }
         public object GetStructure(Type _type)
