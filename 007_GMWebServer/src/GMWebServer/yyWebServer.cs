@@ -262,8 +262,9 @@ namespace GMWebServer
                 }
                 CIDRList = _new;
             }
-            catch ( Exception )
+            catch ( Exception ex )
             {
+                Console.WriteLine(ex.ToString());
             }
             mutex.ReleaseWriterLock();
         }
