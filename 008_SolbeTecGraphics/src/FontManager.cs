@@ -228,9 +228,9 @@ namespace SolbeTec.Graphics
             SystemFontCollection.UnregisterAll();
             SystemFontCollection.RegisterAll();
 
-            // This requires at least one earlier ValidateFontFolder call; otherwise
-            // m_fontDirectories is null here.
-            var old_dirs = m_fontDirectories.ToArray();
+            // m_fontDirectories is null when no ValidateFontFolder call has succeeded yet, and
+            // then there is no folder to rescan.
+            var old_dirs = m_fontDirectories?.ToArray() ?? new string[0];
             // gather the old replacements
             var old_repls = m_replacementfont.ToList();
 
@@ -738,6 +738,10 @@ namespace SolbeTec.Graphics
                 // Each distinct combination of size, render mode, descriptor and DPI gets its own
                 // FontTTF, and it stays cached under the face until the face is reloaded.
                 FontTTF _font = new FontTTF(_typeface, _size, _descriptor, _aa, _allocateStandardArray, _dpioverride);
+                if (_requestedChars != null && _requestedChars.Any())
+                {
+                    _font.RequestCharacters(_requestedChars);
+                }
                 // _existing is still null when the TryGetValue above missed, so this is the first
                 // instance for this face.
                 if (_existing == null)
@@ -861,8 +865,8 @@ namespace SolbeTec.Graphics
                     }
                     else
                     {
-                        // Faces opened here stay outside every cache and are not disposed by this
-                        // manager. This path therefore repeats on each call for the same name.
+                        // Matching faces opened here are cached under the requested name, and the
+                        // others are disposed straight away.
                         for (int i = 1; i < _protoFamily.FaceCount; ++i)
                         {
                             var _testface = new Face(m_library, firstpath, i);
@@ -870,7 +874,15 @@ namespace SolbeTec.Graphics
                             {
                                 _fontfamily.Add(_testface);
                             }
+                            else
+                            {
+                                _testface.Dispose();
+                            }
                         }
+                    }
+                    if (0 < _fontfamily.Count)
+                    {
+                        m_fontfamilies[_font] = _fontfamily;
                     }
                     return (0 < _fontfamily.Count);
                 }
@@ -1055,6 +1067,10 @@ namespace SolbeTec.Graphics
                 if (m_loadedFontFiles.TryGetValue(_path, out _result))
                 {
                     disposeOnFailure = false;
+                    if (_index != 0)
+                    {
+                        _result = m_fontfamilies.Values.SelectMany(_f => _f).FirstOrDefault(_f => _f.FilePath == _path && _f.FaceIndex == _index);
+                    }
                 }
                 else
                 {
