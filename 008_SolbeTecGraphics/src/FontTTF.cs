@@ -372,7 +372,7 @@ namespace SolbeTec.Graphics
                 {
                     var newGlyphSlot = new GlyphTextureSlot
                     {
-                        TexturePage = m_texturePages[p],
+                        TexturePage = m_texturePages[m_texturePages.Count - 1],
                         regionWidth = MaxGlyphWidth,
                         regionHeight = MaxGlyphHeight,
                         loc = new ipoint( x, y )
@@ -440,8 +440,11 @@ namespace SolbeTec.Graphics
                         poisoned = true;
                     }
 
-                    typeFaceToUse = FontManager.GetReplacementFont( this, ch ).TypeFace;
-                    typeFaceToUse.LoadChar( ch, LoadFlags, LoadTarget );
+                    var replacementFont = FontManager.GetReplacementFont( this, ch );
+                    if( replacementFont != null ) {
+                        typeFaceToUse = replacementFont.TypeFace;
+                        typeFaceToUse.LoadChar( ch, LoadFlags, LoadTarget );
+                    }
                 }
 
                 var bitmap = typeFaceToUse.Glyph.Bitmap;
@@ -723,7 +726,7 @@ namespace SolbeTec.Graphics
                 var replacementFont = FontManager.GetReplacementFont( this, _chr );
                 // If the replacement was null we're probably building the default replacement font, which will be missing "?".
                 if( replacementFont == null ) {
-                    res = GetGlyph( '?', false, true );
+                    res = GetGlyph( '?', false, false );
                 }
                 else {
                     res = replacementFont.GetGlyph( _chr, _updateTextureSlotCache, _allowReplacements );
@@ -732,7 +735,9 @@ namespace SolbeTec.Graphics
                 // The replacement glyph is stored under this font's key so later lookups skip the
                 // fallback search; its font field still points at the replacement font, which
                 // CacheGlyphImage relies on.
-                GlyphCache[_chr] = res;
+                if( res != null ) {
+                    GlyphCache[_chr] = res;
+                }
             }
 
             PopFreetypeConfiguration();
