@@ -790,8 +790,8 @@ namespace SolbeTec.Graphics
         {
             // Both ends are raised by half the width, so the quad drawn from start is centred on
             // the line.
-            point start = new point(Math.Min(_x1, _x2), Math.Min(_y1, _y2) - (_width * 0.5f) );
-            point finish = new point(Math.Max(_x1, _x2), Math.Max(_y1, _y2) - (_width * 0.5f) );
+            point start = new point(_x1, _y1 - (_width * 0.5f) );
+            point finish = new point(_x2, _y2 - (_width * 0.5f) );
 
             //calculate the angle of rotation
             float direction = (float)start.Direction(finish);
