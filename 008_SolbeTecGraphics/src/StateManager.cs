@@ -241,7 +241,7 @@ namespace SolbeTec.Graphics
         {
             ChangeFlags = 511998;
             for (int i = 0; i < MAX_TEXTURES; ++i)
-                ChangeSamplerFlags |= 11uL << i;
+                ChangeSamplerFlags |= 15uL << (i * 4);
 
             Flush();
         }
