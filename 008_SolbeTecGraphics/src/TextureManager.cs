@@ -354,7 +354,7 @@ namespace SolbeTec.Graphics
                 _region.h = height - _region.y;
             }
 
-            if ((_region.w * _region.h) == 0)
+            if ((_region.w <= 0) || (_region.h <= 0))
             {
                 return false;
             }
@@ -634,14 +634,17 @@ namespace SolbeTec.Graphics
 
         private static int Alloc()
         {
-            if (ms_FreeList.Count == 0)
+            lock (ms_FreeList)
             {
-                int index = ms_Textures.Count;
-                ms_Textures.Add(null);
-                return index;
-            }
+                if (ms_FreeList.Count == 0)
+                {
+                    int index = ms_Textures.Count;
+                    ms_Textures.Add(null);
+                    return index;
+                }
 
-            return ms_FreeList.Pop();
+                return ms_FreeList.Pop();
+            }
         }
 
         static ImageRef WhiteImage;
@@ -744,8 +747,11 @@ namespace SolbeTec.Graphics
                 }
             }
 
-            ms_Textures[_texture.ID] = null;
-            ms_FreeList.Push(_texture.ID);
+            lock (ms_FreeList)
+            {
+                ms_Textures[_texture.ID] = null;
+                ms_FreeList.Push(_texture.ID);
+            }
 
             lock (ms_ReleaseList)
             {
