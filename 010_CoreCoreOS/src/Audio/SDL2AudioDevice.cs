@@ -85,6 +85,8 @@ namespace Core.CoreOS.Audio
             lock (padLock)
             {
                 AquireDeviceIfRequired();
+                if (deviceId == 0)
+                    return false;
                 streams.Add(stream);
             }
             return true;
@@ -128,8 +130,8 @@ namespace Core.CoreOS.Audio
             lock (padLock)
             {
                 streams.Clear();
-                ReleaseDevice();
             }
+            ReleaseDevice();
         }
 
         #endregion
@@ -181,16 +183,21 @@ namespace Core.CoreOS.Audio
         /// <summary>
         /// Fill audio buffer
         /// </summary>
-        private async void DeviceAudioCallback(IntPtr userData, IntPtr outStream, int length)
+        private void DeviceAudioCallback(IntPtr userData, IntPtr outStream, int length)
         {
             // Starts as zeros, which is silence for signed 16-bit, so with no streams the device
             // plays silence.
             var outBuffer = new byte[length];
-            foreach (var inStream in new List<IAudioStream>(streams))
+            List<IAudioStream> currentStreams;
+            lock (padLock)
+            {
+                currentStreams = new List<IAudioStream>(streams);
+            }
+            foreach (var inStream in currentStreams)
             {
                 if (inStream.IsStreaming)
                 {
-                    var inBuffer = await inStream.FillAudioBuffer();
+                    var inBuffer = inStream.FillAudioBuffer().GetAwaiter().GetResult();
 
                     if (inBuffer != null)
                     {
