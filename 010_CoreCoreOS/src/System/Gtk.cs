@@ -312,11 +312,18 @@ namespace Core.CoreOS.System
 								// of deadlocking.
 								foreach (var callback in pendingCallbacks)
 								{
-									callback();
+									try
+									{
+										callback();
+									}
+									catch (Exception ex)
+									{
+										Console.WriteLine("GTK Callback Exception: {0}", ex);
+									}
 								}
 
-								// Cleared after the loop, so if a callback throws, the catch below
-								// ends the thread and the remaining callbacks stay queued.
+								// Cleared after the loop; a callback that throws is logged and the
+								// remaining callbacks still run.
 								pendingCallbacks.Clear();
 							}
 						}
