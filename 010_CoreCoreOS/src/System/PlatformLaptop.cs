@@ -73,8 +73,7 @@ namespace Core.CoreOS.System
     public static class WindowsLaptop
     {
         /// <summary>
-        /// Only updated by CheckPowerStatus, so it stays false until IsRunningOnBattery has been
-        /// read once.
+        /// Only updated by CheckPowerStatus, which both properties call before reading it.
         /// </summary>
         private static bool _isLaptop = false;
         
@@ -82,6 +81,7 @@ namespace Core.CoreOS.System
         {
             get
             {
+                CheckPowerStatus();
                 return _isLaptop;
             }
         }
@@ -209,8 +209,7 @@ namespace Core.CoreOS.System
     public static class MacOSLaptop
     {
         /// <summary>
-        /// Only CheckLaptopMode sets this, and nothing here calls it, so it stays false and
-        /// IsRunningOnBattery always returns false.
+        /// Only CheckLaptopMode sets this; both properties run it before reading the flag.
         /// </summary>
         private static bool _isLaptop = false;
         
@@ -218,6 +217,7 @@ namespace Core.CoreOS.System
         {
             get
             {
+                CheckLaptopMode();
                 return _isLaptop;
             }
         }
@@ -251,6 +251,7 @@ namespace Core.CoreOS.System
         
         private static bool CheckBatteryCharging()
         {
+            CheckLaptopMode();
             if (!_isLaptop)
             {
                 return true;
