@@ -9,8 +9,8 @@ namespace Core.CoreOS.System
     public static class SystemErrorSound
     {
         /// <summary>
-        /// Two-byte ANSI alias name without a terminating zero; PlaySound relies on the bytes after
-        /// the array to end the string.
+        /// The two characters of a predefined alias id, high byte first; they are combined into the
+        /// id (0x2153 here) that PlaySound takes with SND_ALIAS_ID.
         /// </summary>
         static byte[] SND_ALIAS_SYSTEMEXCLAMATION = new byte[] {0x21, 0x53}; // !S
         static byte[] SND_ALIAS_SYSTEMASTERISK = new byte[] {0x2A, 0x53}; // *S
@@ -43,7 +43,7 @@ namespace Core.CoreOS.System
         }
 
         [DllImport("winmm.dll", SetLastError = true)]
-        private static extern bool PlaySound(byte[] pszSound, IntPtr hmod, SoundFlags fdwSound);
+        private static extern bool PlaySound(IntPtr pszSound, IntPtr hmod, SoundFlags fdwSound);
 
         public static void Play()
         {
@@ -78,7 +78,7 @@ namespace Core.CoreOS.System
         {
             // Async so the caller is not blocked; the result is ignored, so a missing sound device
             // fails silently.
-            PlaySound(SND_ALIAS_SYSTEMEXCLAMATION, IntPtr.Zero, SoundFlags.SND_ALIAS | SoundFlags.SND_ASYNC);
+            PlaySound(new IntPtr((SND_ALIAS_SYSTEMEXCLAMATION[0] << 8) | SND_ALIAS_SYSTEMEXCLAMATION[1]), IntPtr.Zero, SoundFlags.SND_ALIAS_ID | SoundFlags.SND_ASYNC);
         }
     }
 }
