@@ -82,7 +82,7 @@ namespace SWFReader
         public float ReadFixed32()
         {
             Align();
-            uint ret = ReadUInt32();
+            int ret = ReadInt32();
 
             float divisor = (1 << 16);
             return (float)ret / divisor;
