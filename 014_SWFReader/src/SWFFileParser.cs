@@ -69,6 +69,7 @@ namespace SWFReader
 
 			// Close!
 			//
+			fileStream.Close();
 			reader = null;
 		}
 
