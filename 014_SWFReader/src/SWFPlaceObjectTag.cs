@@ -97,6 +97,8 @@ namespace SWFReader {
         public SWFFilterList SurfaceFilterList;
         public byte BlendMode;
         public byte BitmapCache;
+        public byte Visible;
+        public uint BackgroundColour;
 
         public SWFPlaceObject3Tag() {
         }
@@ -113,8 +115,10 @@ namespace SWFReader {
             this.HasCharacter = _br.ReadBooleanBit();
             this.FlagMove = _br.ReadBooleanBit();
 
-            // Three reserved bits skipped so the five flags after them line up.
-            uint tmpReservedByte1 = _br.ReadUInt(3);
+            // One reserved bit skipped so the seven flags after it line up.
+            uint tmpReservedByte1 = _br.ReadUInt(1);
+            this.FlagOpaqueBackground = _br.ReadBooleanBit();
+            this.HasVisible = _br.ReadBooleanBit();
 
             this.HasImage = _br.ReadBooleanBit();
             this.HasClassName = _br.ReadBooleanBit();
@@ -159,6 +163,12 @@ namespace SWFReader {
             }
             if (this.HasCacheAsBitmap) {
                 this.BitmapCache = _br.ReadByte();
+            }
+            if (this.HasVisible) {
+                this.Visible = _br.ReadByte();
+            }
+            if (this.FlagOpaqueBackground) {
+                this.BackgroundColour = _br.ReadUInt(32);
             }
             if (this.HasClipActions) {
                 int len = pos + 2 + (int) this.Size;
