@@ -108,7 +108,7 @@ namespace SWFReader
             if (BitmapFormat == 3)
             {
                 // Byte-8 palette, plus data
-                byte colourtablesize = (byte)(_br.ReadByte() + 1);
+                int colourtablesize = _br.ReadByte() + 1;
 
                 int stepbytes = 3;
                 if (this is SWFDefineBitsLossless2Tag)
