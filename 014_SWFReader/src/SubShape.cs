@@ -457,6 +457,12 @@ namespace SWFReader
                 Lines[numLines - 1 - i].X = numPoints - 1 - Lines[numLines - 1 - i].X;
                 Lines[numLines - 1 - i].Y = numPoints - 1 - Lines[numLines - 1 - i].Y;
             }
+            if (numLines % 2 == 1)
+            {
+                int mid = numLines / 2;
+                Lines[mid].X = numPoints - 1 - Lines[mid].X;
+                Lines[mid].Y = numPoints - 1 - Lines[mid].Y;
+            }
         }
     }
 }
