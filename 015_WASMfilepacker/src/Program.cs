@@ -39,6 +39,8 @@ namespace WASMfilepacker
                 }
 
                 String[] fileList = Directory.GetFiles(rootFolder, "*", SearchOption.AllDirectories);
+                String fullOutputPath = Path.GetFullPath(outputPath);
+                String fullMetadataPath = Path.GetFullPath(outputPath + ".metadata");
 
                 List<FileInfo> filesToWrite = new List<FileInfo>();
 
@@ -47,6 +49,12 @@ namespace WASMfilepacker
 
                 for (var fileIdx = 0; fileIdx < fileList.Length; ++fileIdx)
                 {
+                    String fullFilePath = Path.GetFullPath(fileList[fileIdx]);
+                    if (String.Equals(fullFilePath, fullOutputPath, StringComparison.Ordinal) || String.Equals(fullFilePath, fullMetadataPath, StringComparison.Ordinal))
+                    {
+                        continue;
+                    }
+
                     Byte[] fileInMemory = File.ReadAllBytes(fileList[fileIdx]);
 
                     FileInfo fileInfo = new FileInfo();
