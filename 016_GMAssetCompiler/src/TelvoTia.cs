@@ -13,7 +13,7 @@ namespace GMAssetCompiler
 
         public static readonly byte[] PNG_ID_SIGNATURE = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern unsafe void CopyMemory(byte* dest, byte* src, uint count);
 
         public int Width { get { return mImageInfo != null ? mImageInfo.Cols : 0; } }
@@ -175,9 +175,9 @@ namespace GMAssetCompiler
                         {
                             int y = h - 1 + row;
                             double col1 = getpixel(w, y, channel);
-                            double col0 = getpixel(w, y - 1, channel) - col1;
-                            double col2 = getpixel(w, y + 1, channel) - col1;
-                            double col3 = getpixel(w, y + 2, channel) - col1;
+                            double col0 = getpixel(w - 1, y, channel) - col1;
+                            double col2 = getpixel(w + 1, y, channel) - col1;
+                            double col3 = getpixel(w + 2, y, channel) - col1;
 
                             double a = -Math.Pow(3, -1) * col0 + col2 - Math.Pow(6, -1) * col3;
                             double b = col0 / 2 + col2 / 2;
@@ -333,6 +333,10 @@ namespace GMAssetCompiler
                 using (FileStream fs = new FileStream(_sourceFile, FileMode.Open))
                 {
                     pBitmap = new TelvoTia(fs);
+                    if (pBitmap.Pixels == null)
+                    {
+                        throw new InvalidDataException("UnknownFileFormat");
+                    }
                 }
             }
             catch (Exception ex)
