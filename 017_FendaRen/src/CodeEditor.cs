@@ -144,17 +144,19 @@ namespace FendaRen
 
 
         /// <summary>
-        /// Removes the document from both maps and destroys it; returns false when no document was
-        /// stored under its file name, though the id entry is still removed and the document still
+        /// Removes the document from both maps and destroys it; returns false when this document was
+        /// not stored under its file name, though its id entry is still removed and the document still
         /// destroyed.
         /// </summary>
         internal bool _RemoveDocument(Document _doc)
         {
             Log.WriteLine(SolbeTec.Core.Utils.eLog.eDEBUG, "Discarding document {0}", _doc.SourceFile);
 
-            bool bRemoved = m_Documents.Remove(_doc.SourceFile);
+            Document stored;
+            bool bRemoved = m_Documents.TryGetValue(_doc.SourceFile, out stored) && ReferenceEquals(stored, _doc)
+                && m_Documents.Remove(_doc.SourceFile);
 
-            if (_doc.Id != null)
+            if (_doc.Id != null && m_documentIdMap.TryGetValue(_doc.Id, out stored) && ReferenceEquals(stored, _doc))
             {
                 m_documentIdMap.Remove(_doc.Id);
             }
