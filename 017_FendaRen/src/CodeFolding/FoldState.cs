@@ -95,6 +95,7 @@ namespace FendaRen.CodeFolding {
 				m_foldedRegions.Remove(_regionId);
 			} else {
 				m_foldedRegions.Add(_regionId);
+				UpdateCursor();
 			}
 
 			RaiseFoldChangeEvent();
