@@ -776,7 +776,7 @@ namespace FendaRen
 		public void ReplaceText(string _text, string _replace, int _line, int _charNum)
 		{
 			TextEditInfo teInfo = new TextEditInfo();
-			if(_line >= 0 && _line < GetLineCount())
+			if(_line >= 0 && _line < GetLineCount() && (TextValidator == null || TextValidator(_replace)))
 			{
 				// Start is the end of the old text and end is its start, giving the edit its
 				// selection for undo.
@@ -817,6 +817,10 @@ namespace FendaRen
 				_line = MathHelper.Clamp(_line, 0, GetLineCount() - 1);
 				ITextSnapshotLine snapshotLine = m_textBuffer.CurrentSnapshot.GetLine(_line);
 				LineData ld = snapshotLine.UserData as LineData;
+				if (ld == null)
+				{                       //could happen during initialization
+					return 0;
+				}
 				string lineText = GetTextForLineWithObscurity(_line);
 				// Metrics are computed lazily and cached in the line data until Invalidate or
 				// recolouring replaces them.
