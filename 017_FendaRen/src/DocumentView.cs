@@ -1332,7 +1332,7 @@ namespace FendaRen
             m_cursorPos.SetColumn((insertPos == -1) ? endColumn : insertPos);
             // Records where the segment now begins so the next update or commit can delete exactly
             // this text.
-            imeSegment.Start = endColumn - _text.Length;
+            imeSegment.Start = m_selection.IsMultiColumnEdit() ? endColumn - _start : endColumn - _text.Length;
             EndEdit(editInfo2);
             m_Document.TextBuffer.SetPaused(false);
         }
@@ -2341,7 +2341,7 @@ namespace FendaRen
                             _indentPosition = indent.Length;
                             m_Document.Insert(m_cursorPos.Line + 1, 0, lastLine);
                             // No display pos here means that cursor never position on last line (line break behaviour)
-                            newCursorPos = GetLineLength(m_cursorPos.Line + 1);
+                            newCursorPos = lastLine.Length;
 
                             List<string> intermediateLines = new List<string>(textLines.Count - 2);
                             for (int i = 1; i < textLines.Count - 1; i++)
