@@ -502,7 +502,7 @@ namespace FendaRen
 								}
 							}
 						}
-						else
+						else if (cfold != null)
 						{
 							//add end line for this fold region if it is not collapsed...
 							tl.RegionEndLine = cfold.EndLine;
@@ -564,7 +564,7 @@ namespace FendaRen
 					var currentSelection = DocView.CurrentSelection;
 
 					//don't highlight the current selection if/as it matches...
-					if (currentSelection.IsValid() && currentSelection.SelectionSpans.Count == 1)
+					if (currentSelection != null && currentSelection.IsValid() && currentSelection.SelectionSpans.Count == 1)
 					{
 						var ls = currentSelection.SelectionSpans[0];
 						// A match starting where the single selection starts is not highlighted,
