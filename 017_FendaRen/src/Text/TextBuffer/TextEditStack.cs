@@ -27,8 +27,8 @@ namespace FendaRen.Text.TextBuffer
 
         public bool UndoneToStart()
         {
-            // Once the oldest groups have been dropped, the saved state can no longer be reached
-            // by undo.
+            // Once the saved state has been dropped with the oldest groups, it can no longer be
+            // reached by undo.
             return Enabled && ( !m_bUndoStackTruncated ) && ( m_undoHead == m_undoOriginalState );
         }
 
@@ -50,6 +50,7 @@ namespace FendaRen.Text.TextBuffer
         // (modifying a line that has been edited, etc)
         public void MarkCurrentStateAsOriginal()
         {
+            m_bUndoStackTruncated = false;
             if( m_activeGroup == null )
             {
                 m_undoOriginalState = m_undoHead;
@@ -102,12 +103,18 @@ namespace FendaRen.Text.TextBuffer
                 {
                     m_activeGroup.EditOps = m_opList.ToArray();
                     m_opList.Clear();
-                    // When the limit is reached the oldest group is dropped, which marks the stack
-                    // as truncated.
+                    if( m_undoStackLimit == 0 )
+                    {
+                        m_activeGroup = null;
+                        return;
+                    }
+                    // When the limit is reached the oldest group is dropped; if the saved state
+                    // is dropped with it, the stack is marked as truncated.
                     if( m_undoStackLimit != -1 && m_editList.Count >= m_undoStackLimit )
                     {
                         m_editList.RemoveAt( 0 );
-                        m_bUndoStackTruncated = true;
+                        if( --m_undoOriginalState < 0 )
+                            m_bUndoStackTruncated = true;
                     }
                     m_editList.Add( m_activeGroup );
                     m_undoHead = m_editList.Count;
