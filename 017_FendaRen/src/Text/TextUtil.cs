@@ -226,6 +226,11 @@ namespace FendaRen.Text
                 _pos = _text.Length;
             }
 
+            if( _pos == 0 )
+            {
+                return 0;
+            }
+
             // Starts at the character before the cursor, because the cursor sits between
             // characters.
             int tokenType = GetCharacterCategory( _text[ _pos - 1] );
