@@ -468,10 +468,10 @@ public class GMPSEmitter : ResourceBase, IAmPrefabbable
         }
         set
         {
-            // Unlike most linked setters, this one forwards to the preset without checking
-            // IsActive.
             if (this.linkedEmitter != null)
             {
+                if (!this.IsActive)
+                    return;
                 this.linkedEmitter.spriteAnimate = value;
             }
             else
@@ -514,9 +514,10 @@ public class GMPSEmitter : ResourceBase, IAmPrefabbable
         }
         set
         {
-            // Forwards to the preset without checking IsActive, like spriteAnimate and midColour.
             if (this.linkedEmitter != null)
             {
+                if (!this.IsActive)
+                    return;
                 this.linkedEmitter.spriteRandom = value;
             }
             else
@@ -559,10 +560,10 @@ public class GMPSEmitter : ResourceBase, IAmPrefabbable
         }
         set
         {
-            // Forwards to the preset without checking IsActive, like spriteAnimate and
-            // spriteRandom.
             if (this.linkedEmitter != null)
             {
+                if (!this.IsActive)
+                    return;
                 this.linkedEmitter.midColour = value;
             }
             else
