@@ -236,15 +236,15 @@ namespace SolbeTec.Resources
 		#endregion
 
 		/// <summary>
-		/// Duplicates the curve so edits to the clone's curve don't reach the source; the curve id
-		/// is kept as is.
+		/// Duplicates only an embedded curve so edits to the clone's curve don't reach the source;
+		/// the curve id is kept as is.
 		/// </summary>
 		public override IKeyframeData Clone()
 		{
-			var curve = AnimCurve;
-			if ( AnimCurve != null )
+			var curve = EmbeddedAnimCurve;
+			if ( EmbeddedAnimCurve != null )
 			{
-				curve = AnimCurve.DuplicateSimple() as GMAnimCurve;
+				curve = EmbeddedAnimCurve.DuplicateSimple() as GMAnimCurve;
 			}
 
 			var ret = new AudioEffectKeyframe( this.AnimCurveId, curve );
@@ -449,15 +449,15 @@ namespace SolbeTec.Resources
 		#endregion
 
 		/// <summary>
-		/// Same clone pattern as AudioEffectKeyframe: duplicate the curve, keep the id, copy the
-		/// colour.
+		/// Same clone pattern as AudioEffectKeyframe: duplicate only an embedded curve, keep the
+		/// id, copy the colour.
 		/// </summary>
 		public override IKeyframeData Clone()
 		{
-			var curve = AnimCurve;
-			if ( AnimCurve != null )
+			var curve = EmbeddedAnimCurve;
+			if ( EmbeddedAnimCurve != null )
 			{
-				curve = AnimCurve.DuplicateSimple() as GMAnimCurve;
+				curve = EmbeddedAnimCurve.DuplicateSimple() as GMAnimCurve;
 			}
 
 			var ret = new ColourKeyframe( this.AnimCurveId, curve );
