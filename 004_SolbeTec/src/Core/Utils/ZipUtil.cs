@@ -247,7 +247,7 @@ namespace SolbeTec.Core.Utils
             List<string> fileList = new List<string>();
             try
             {
-                SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, new ReaderOptions { LookForHeader = true });  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
+                using SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, new ReaderOptions { LookForHeader = true });  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
 
                 // get file names
                 int entryCount = archive.Entries.Count;
@@ -275,7 +275,7 @@ namespace SolbeTec.Core.Utils
             bool bSuccess = false;
             try
             {
-                SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, new ReaderOptions { LookForHeader = true });  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
+                using SevenZipArchive archive = SevenZipArchive.Open(_archiveFullName, new ReaderOptions { LookForHeader = true });  // https://github.com/adamhathcock/sharpcompress/blob/master/SevenZip.Extract/Program.cs
 
                 int entryCount = archive.Entries.Count;
                 // Every entry is checked before anything is written, so one bad key anywhere
