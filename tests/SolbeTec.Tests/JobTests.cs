@@ -52,6 +52,15 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void FileApi_WriteInOpenModeReplacesExistingFile()
+        {
+            string a = Path.Combine(NewDir("open"), "a.txt");
+            File.WriteAllText(a, "old longer text");
+            Assert.Equal(FileError.OK, Host.Complete(FileSystem.WriteText(a, "new", eFileMode.Open)));
+            Assert.Equal("new", File.ReadAllText(a));
+        }
+
+        [Fact]
         public void Macros_ExpandDefaultsAndCollapse()
         {
             Assert.Equal("GameMakerStudio2", MacroExpansion.Expand("${program_name}"));
