@@ -61,6 +61,12 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void Macros_QuotedArgumentEscapesDecode()
+        {
+            Assert.Equal("yes", MacroExpansion.Expand("${ifeq(\"\\x41\\u0042\\103\",ABC,yes,no)}"));
+        }
+
+        [Fact]
         public void Macros_ExpandDefaultsAndCollapse()
         {
             Assert.Equal("GameMakerStudio2", MacroExpansion.Expand("${program_name}"));
