@@ -102,6 +102,13 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void Json_FormattedTextKeepsEscapes()
+        {
+            string json = SolbeTec.Core.Utils.FileAPI.JsonHelper.SerializeObject(new Dictionary<string, object> { { "s", "a\nb\t\"c\"\\" } });
+            Assert.Equal("a\nb\t\"c\"\\", Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(json)["s"]);
+        }
+
+        [Fact]
         public void Zip_EntryOutsideTargetFolderIsRefused()
         {
             string archive = Path.Combine(m_host.Root, "evil-" + Guid.NewGuid().ToString("N") + ".zip");
