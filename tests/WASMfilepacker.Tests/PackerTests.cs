@@ -48,4 +48,15 @@ public class PackerTests
         Assert.Equal("abc", File.ReadAllText(Path.Combine(root, "output.data")));
         Assert.Contains("\"/assets/a.txt\"", File.ReadAllText(Path.Combine(root, "output.data.metadata")));
     }
+
+    [Fact]
+    public void ASecondRunWithTheDefaultOutputLeavesTheLastOutputOut()
+    {
+        string root = Directory.CreateTempSubdirectory("pack").FullName;
+        File.WriteAllText(Path.Combine(root, "a.txt"), "abc");
+        RunMain(root);
+        RunMain(root);
+        Assert.Equal("abc", File.ReadAllText(Path.Combine(root, "output.data")));
+        Assert.DoesNotContain("output.data", File.ReadAllText(Path.Combine(root, "output.data.metadata")));
+    }
 }
