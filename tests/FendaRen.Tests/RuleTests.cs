@@ -85,4 +85,38 @@ public class RuleTests
     {
         Assert.Equal(_combo, new KeyPressEvent(Key.Z, _mods).KeyCombo);
     }
+
+    [Theory]
+    [InlineData(0, "ba", "ba")]
+    [InlineData(2, "edcba", "dcba")]
+    public void AnUndoLimitDropsTheOldestStepsAndTheSavedStateStaysReachable(int _limit, string _edited, string _undone)
+    {
+        var buffer = new TextBuffer("", _limit);
+        buffer.SetPaused(false); // as an IME composition ends
+        void Edit(string _text)
+        {
+            buffer.BeginEdit(new TextEditInfo());
+            buffer.Insert(new TextPos(0, 0), _text);
+        }
+        Edit("a");
+        Edit("b");
+        if (_limit > 0)
+        {
+            Edit("c");
+            Edit("d");
+            buffer.MarkCurrentStateAsOriginal();
+            Edit("e");
+        }
+        Assert.Equal(_edited, buffer.CurrentSnapshot.GetText());
+        buffer.Undo();
+        Assert.Equal(_undone, buffer.CurrentSnapshot.GetText());
+        Assert.Equal(_limit == 0, buffer.Modified);
+    }
+
+    [Fact]
+    public void PreviousTokenOnAnEmptyLineIsTheLineStart()
+    {
+        Assert.Equal(0, TextUtil.PreviousTokenIndex("", 3));
+        Assert.Equal(4, TextUtil.PreviousTokenIndex("var speed", 9));
+    }
 }
