@@ -30,4 +30,14 @@ public class TelvoTiaTests
         Assert.Equal((16, 16), (image.Width, image.Height));
         Assert.All(image.Pixels, b => Assert.Equal(0, b));
     }
+
+    [Fact]
+    public void AFileThatIsNoPngGivesTheBlankReplacement()
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, "GIF89a, not a PNG");
+        var image = TelvoTia.LoadBitmap(path);
+        Assert.Equal((16, 16), (image.Width, image.Height));
+        Assert.Equal(16 * 16 * 4, image.Pixels.Length);
+    }
 }
