@@ -126,5 +126,39 @@ namespace DnDMaker.Tests
 
             Assert.Equal("Other,\"o\",\"\",,\r\nA_Story,\"a\",\"\",,\r\nB_Story,\"b\",\"\",,\r\n".Replace("\r\n", System.Environment.NewLine), file.ToString());
         }
+
+        [Fact]
+        public void CsvEntry_DescriptionWithACommaReadsBack()
+        {
+            var entry = new CSVEntry { Name = "DnD_Say", EnglishVersion = "Say", Translation = "", Restrictions = "", Description = "speech, then wait" };
+            var back = new CSVEntry();
+            Assert.True(back.ParseFromString(entry.ToString()));
+            Assert.Equal("speech, then wait", back.Description);
+        }
+
+        [Fact]
+        public void Load_AnsweringYesSavesAndOpensTheLibrary()
+        {
+            Maker.StartDirectly();
+            try
+            {
+                Maker.MakeLibrary("Reopen", "Move", "Walk");
+                Maker.Save();
+
+                SolbeTec.FileAPI.FileDialogs.Answer(Path.Combine(Maker.LibraryFolder("Reopen"), "Reopen.json"));
+                Keyboard.Press("CTRL+O");
+                Maker.Answer(ConfirmDialog.eResult.ACCEPT);
+                bool askedAgain = WindowManager.Main.Windows.OfType<ConfirmDialog>().Any(d => !d.Closing && !d.Closed);
+                if (askedAgain)
+                    Maker.Answer(ConfirmDialog.eResult.CANCEL);
+                Maker.Frames(2);
+                Assert.False(askedAgain);
+                Assert.Equal(new[] { "Reopen", "Reopen/Move", "Reopen/Move/Walk" }, Maker.TreePaths());
+            }
+            finally
+            {
+                Maker.Close();
+            }
+        }
     }
 }
