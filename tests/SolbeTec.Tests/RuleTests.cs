@@ -109,6 +109,21 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void NetworkProxy_BackslashLoginReadsBack_AndABrokenFileIsKept()
+        {
+            string file = Path.Combine(Host.SystemDir, "proxy_settings.json");
+            File.WriteAllText(file, "{ \"proxy\": \"http://127.0.0.1:8888/\" }");
+            var writer = new GMSProxy.NetworkProxy();
+            writer.username = "CORP\\ann";
+            writer.SaveProxySettings();
+            Assert.Equal("CORP\\ann", new GMSProxy.NetworkProxy().username);
+
+            File.WriteAllText(file, "{ broken");
+            new GMSProxy.NetworkProxy();
+            Assert.Equal("{ broken", File.ReadAllText(file));
+        }
+
+        [Fact]
         public void Zip_EntryOutsideTargetFolderIsRefused()
         {
             string archive = Path.Combine(m_host.Root, "evil-" + Guid.NewGuid().ToString("N") + ".zip");
