@@ -33,9 +33,7 @@ namespace SWFReader
 						
 			for(int p=n-1, q=0; q<n; p=q++)
 			{
-				// Vec2 coordinates are integers, so each product is computed in int before
-				// widening to long and can overflow for very large coordinates.
-				A+= contour[p].X * contour[q].Y - contour[q].X * contour[p].Y;
+				A+= (long)contour[p].X * contour[q].Y - (long)contour[q].X * contour[p].Y;
 			}
 
 			return A;
@@ -71,20 +69,20 @@ namespace SWFReader
 		/// </summary>
 		private bool LinesIntersect( Vec2 _start1, Vec2 _end1, Vec2 _start2, Vec2 _end2 )
 		{
-			int		dx,dy;
+			long	dx,dy;
 		    long	d;
 			
 			dx = _start2.X - _start1.X;  dy = _start2.Y - _start1.Y;
-			int		destx = _end1.X - _start1.X;
-			int		desty = _end1.Y - _start1.Y;
+			long	destx = _end1.X - _start1.X;
+			long	desty = _end1.Y - _start1.Y;
 			
 			long	d0 = dx * desty - dy * destx;
 			
 			dx = _end2.X - _start1.X;  dy = _end2.Y - _start1.Y;
 			d = dx * desty - dy * destx;
-			// Product is zero or positive when both ends are on one side or one end lies on the
+			// The signs' product is zero or positive when both ends are on one side or one end lies on the
 			// line.
-			if( d0 * d >= 0 )
+			if( Math.Sign( d0 ) * Math.Sign( d ) >= 0 )
 			{
 				return false;
 			}
@@ -94,7 +92,7 @@ namespace SWFReader
 			d0 = dx * desty - dy * destx;
 			dx = _end1.X - _start2.X;  dy = _end1.Y - _start2.Y;
 			d = dx * desty - dy * destx;
-			if( d0 * d >= 0 )
+			if( Math.Sign( d0 ) * Math.Sign( d ) >= 0 )
 			{
 				return false;
 			}
