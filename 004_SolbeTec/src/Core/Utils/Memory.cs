@@ -29,7 +29,7 @@ namespace SolbeTec.Core.Utils {
 	/// Free can release the original base pointer.
 	/// </summary>
 	public static class Memory {
-		[DllImport( "kernel32.dll" )]
+		[DllImport( "kernel32.dll", EntryPoint = "RtlMoveMemory" )]
 		public static extern void CopyMemory( IntPtr dest, IntPtr src, uint count );
 
 		private static Dictionary<IntPtr, MemBlock> AlignedMemoryBlocks { get; set; }
