@@ -138,7 +138,7 @@ namespace SolbeTec.Resources
 		public bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
 		{
 			_res = null;
-			if (!string.IsNullOrWhiteSpace(_resourcePath) && _resourcePath == GetHostedFilePath()) return false;
+			if (!string.IsNullOrWhiteSpace(_resourcePath) && _resourcePath != GetHostedFilePath()) return false;
 			if (_resourceName == name) { _res = this; return true; }
 			_res = eventList.Cast<ResourceBase>().Concat(properties).Concat(overriddenProperties).FirstOrDefault(r => r.name == _resourceName);
 			return _res != null;
