@@ -367,8 +367,9 @@ namespace SolbeTec.Core.Utils
                 }
                 CIDRList = newList;
             }
-            catch
-            {                
+            catch (System.Exception exception)
+            {
+                Console.WriteLine(exception.ToString());
             }
             mutex.ReleaseWriterLock();
         }
