@@ -52,6 +52,21 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void FileApi_WriteInOpenModeReplacesExistingFile()
+        {
+            string a = Path.Combine(NewDir("open"), "a.txt");
+            File.WriteAllText(a, "old longer text");
+            Assert.Equal(FileError.OK, Host.Complete(FileSystem.WriteText(a, "new", eFileMode.Open)));
+            Assert.Equal("new", File.ReadAllText(a));
+        }
+
+        [Fact]
+        public void Macros_QuotedArgumentEscapesDecode()
+        {
+            Assert.Equal("yes", MacroExpansion.Expand("${ifeq(\"\\x41\\u0042\\103\",ABC,yes,no)}"));
+        }
+
+        [Fact]
         public void Macros_ExpandDefaultsAndCollapse()
         {
             Assert.Equal("GameMakerStudio2", MacroExpansion.Expand("${program_name}"));

@@ -367,8 +367,9 @@ namespace SolbeTec.Core.Utils
                 }
                 CIDRList = newList;
             }
-            catch
-            {                
+            catch (System.Exception exception)
+            {
+                Console.WriteLine(exception.ToString());
             }
             mutex.ReleaseWriterLock();
         }
@@ -713,7 +714,7 @@ namespace SolbeTec.Core.Utils
                 }
                 foreach (string archive in Params.WebZipFiles)
                 {
-                    var zipArchive = ArchiveFactory.Open(archive);
+                    using (var zipArchive = ArchiveFactory.Open(archive))
                     foreach (var entry in zipArchive.Entries)
                     {
                         if (entry.Key == path2)
