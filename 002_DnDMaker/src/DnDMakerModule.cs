@@ -300,10 +300,10 @@ namespace DnDMaker
         {
             // Each macro is defined in terms of the one before. For library "Foo" the layouts
             // folder is <cache>/Libraries/Foo/Layouts.
-            MacroExpansion.Add("dndmaker_library_directory", RalvoVel.Combine("${dndmaker_cache_directory}", "Libraries"));
-            MacroExpansion.Add("dndmaker_current_library_folder", RalvoVel.Combine("${dndmaker_library_directory}", _libraryName));
-            MacroExpansion.Add("dndmaker_current_layouts_folder", RalvoVel.Combine("${dndmaker_current_library_folder}", "Layouts"));
-            MacroExpansion.Add("dndmaker_current_wizard_directory", RalvoVel.Combine("${dndmaker_current_library_folder}", "Wizard"));
+            MacroExpansion.Add("dndmaker_library_directory", MacroPath.Combine("${dndmaker_cache_directory}", "Libraries"));
+            MacroExpansion.Add("dndmaker_current_library_folder", MacroPath.Combine("${dndmaker_library_directory}", _libraryName));
+            MacroExpansion.Add("dndmaker_current_layouts_folder", MacroPath.Combine("${dndmaker_current_library_folder}", "Layouts"));
+            MacroExpansion.Add("dndmaker_current_wizard_directory", MacroPath.Combine("${dndmaker_current_library_folder}", "Wizard"));
 
             m_designerTitle.LocalisationArguments = new string[] { Language.GetString("DnDMaker_NoAction") };
 
@@ -489,7 +489,7 @@ namespace DnDMaker
                     if (string.IsNullOrEmpty(filename))
                         return;
 
-                    m_openDialog.InitialDirectory = SolbeTec.Core.Utils.RalvoVel.GetDirectoryName(filename);
+                    m_openDialog.InitialDirectory = SolbeTec.Core.Utils.MacroPath.GetDirectoryName(filename);
 
                     DnDActionLibrary library = DnDActionLibrary.Load(filename);
 
@@ -500,13 +500,13 @@ namespace DnDMaker
                     // in terms of this one.
                     MacroExpansion.Add("dndmaker_current_library_folder", m_openDialog.InitialDirectory);
 
-                    string layoutfile = RalvoVel.Combine(RalvoVel.GetDirectoryName(filename), "Layouts", "layout.xml");
+                    string layoutfile = MacroPath.Combine(MacroPath.GetDirectoryName(filename), "Layouts", "layout.xml");
                     ConcurrentDictionary<LayoutID, XmlElement> layouts = new ConcurrentDictionary<LayoutID, XmlElement>();
 
                     // layout.xml is read into the local dictionary for filtering below. The whole
                     // Layouts folder is loaded into the layout manager.
                     LayoutManager.LoadLayout(layoutfile, layouts, null, true);
-                    LayoutManager.LoadLayoutFolder(RalvoVel.Combine(RalvoVel.GetDirectoryName(filename), "Layouts"));
+                    LayoutManager.LoadLayoutFolder(MacroPath.Combine(MacroPath.GetDirectoryName(filename), "Layouts"));
 
                     m_library = new DnD.DnDLibrary(library);
                     m_libraryView.SetLibrary(m_library);
@@ -582,7 +582,7 @@ namespace DnDMaker
         private void EditLanguage(CSVFile file, bool isdefault)
         {
             Window window = new Window(eWindowFlags.TITLE | eWindowFlags.RESIZE | eWindowFlags.CAPTION | eWindowFlags.CLOSE | eWindowFlags.DRAGGABLE);
-            window.Title = "Translation: " + SolbeTec.Core.Utils.RalvoVel.GetFileNameWithoutExtension(file.Filename);
+            window.Title = "Translation: " + SolbeTec.Core.Utils.MacroPath.GetFileNameWithoutExtension(file.Filename);
 
             Grid grid = new Grid(1, 2, "grid_container");
             grid.GridResizeMode = eGridResizeMode.BOTH;
@@ -688,7 +688,7 @@ namespace DnDMaker
             try
             {
                 string library_folder = "${dndmaker_current_library_folder}";
-                string layout_filename = RalvoVel.Combine("${dndmaker_current_layouts_folder}", "layout.xml");
+                string layout_filename = MacroPath.Combine("${dndmaker_current_layouts_folder}", "layout.xml");
 
                 // Both folders are created and waited on before any file is written into them.
                 // Empty callbacks mean a failure here is not reported separately.
@@ -702,7 +702,7 @@ namespace DnDMaker
 
                 string libraryname = library.LibraryName;
                 BuildDefinition(actionlibrary, null, library, libraryname);
-                string libraryToWrite = RalvoVel.Combine(library_folder, library.LibraryName + ".json");
+                string libraryToWrite = MacroPath.Combine(library_folder, library.LibraryName + ".json");
 
                 // Save the language CSV files first 
                 int csvcount = 0;
@@ -716,7 +716,7 @@ namespace DnDMaker
                         Ide.WindowManager.UpdateProgressBar("ProgressBar_dndmakerloc", 0, new string[] { });
 
                     string filename = file.Key;
-                    string fileToWrite = RalvoVel.Combine(library_folder, "Languages", "Source", filename + ".csv");
+                    string fileToWrite = MacroPath.Combine(library_folder, "Languages", "Source", filename + ".csv");
                     string fileContents = file.Value.ToString();
 
                     FileSystem.WriteText(fileToWrite, fileContents, delegate (object s, object x)
@@ -832,9 +832,9 @@ namespace DnDMaker
                     m_saveDialog.InitialDirectory = directory;
 
                     DnD.DnDLibrary library = m_libraryView.Build();
-                    string path = RalvoVel.Combine(directory, "Layouts");
-                    string filename = RalvoVel.Combine(path, "layout.xml");
-                    string fileToWrite = RalvoVel.Combine(directory, library.LibraryName + ".json");
+                    string path = MacroPath.Combine(directory, "Layouts");
+                    string filename = MacroPath.Combine(path, "layout.xml");
+                    string fileToWrite = MacroPath.Combine(directory, library.LibraryName + ".json");
 
                     // The folders and layout.xml are written and waited on before the JSON, which
                     // is written asynchronously and reports through the callbacks.

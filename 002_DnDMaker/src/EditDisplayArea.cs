@@ -403,7 +403,7 @@ namespace DnDMaker
             // Each preview gets its own cache file and layout name, so repeated previews never
             // read an earlier temp layout. The file is deleted once the preview window exists.
             string layoutName = string.Format("{0}{1}", "dnd-preview-temp-", Guid.NewGuid());
-            string filename = RalvoVel.Combine(EDITOR_CACHE_DIR, layoutName + ".xml");
+            string filename = MacroPath.Combine(EDITOR_CACHE_DIR, layoutName + ".xml");
             XmlDocument doc = LayoutManager.CreateLayoutDocument();
 
             SaveLayoutToDocument(layoutName, doc, true);

@@ -305,7 +305,7 @@ namespace DnDMaker
 		{
 			// Removes each forbidden character in turn; for example "a/b" becomes "ab" when '/' is
 			// forbidden.
-			return RalvoVel.GetInvalidFileNameChars().Aggregate(_path, (_current, _forbidden) => _current.Replace(_forbidden.ToString(), ""));
+			return MacroPath.GetInvalidFileNameChars().Aggregate(_path, (_current, _forbidden) => _current.Replace(_forbidden.ToString(), ""));
 		}
 
 		public void AddAction(DnDAction _action, bool _expand)

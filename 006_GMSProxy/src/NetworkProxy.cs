@@ -149,7 +149,7 @@ namespace GMSProxy
 
             try
             {
-                string path = FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${system_directory}", proxy_filename)));
+                string path = FileSystem.PlatformSafePath(MacroExpansion.Expand(MacroPath.Combine("${system_directory}", proxy_filename)));
                 // Returning here skips the fallback, the log lines and the save below. With no
                 // settings file, nothing is written, and proxy stays null. GetProxy still falls
                 // back to DefaultProxy on its own.
@@ -290,7 +290,7 @@ namespace GMSProxy
             }
             sb.Append("\"" + Environment.NewLine + "}");
 
-            File.WriteAllText(FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${system_directory}", proxy_filename))), sb.ToString());
+            File.WriteAllText(FileSystem.PlatformSafePath(MacroExpansion.Expand(MacroPath.Combine("${system_directory}", proxy_filename))), sb.ToString());
         }
 
         private static string JsonEscape(string s)

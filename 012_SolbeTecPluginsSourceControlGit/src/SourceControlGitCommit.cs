@@ -458,7 +458,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             {
                  // A path without an extension is deleted as a directory, and anything else as a
                  // file.
-                 if (string.Empty == RalvoVel.GetExtension(path))
+                 if (string.Empty == MacroPath.GetExtension(path))
                  {
                      deleteAction.DeleteDirectory(path);
                  }

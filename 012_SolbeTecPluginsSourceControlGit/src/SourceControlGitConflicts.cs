@@ -369,9 +369,9 @@ namespace SolbeTec.Plugins.SourceControlGit
         private void SetFiles(SourceControlGit.Conflict conflict)
         {
             string RepoPathTemp = FileSystem.PlatformSafePath(MacroExpansion.Expand(SourceControlGit.RepoPath));
-            string baseFileName = RalvoVel.Combine(RepoPathTemp, string.Format("{0}.base", conflict.Filename));
-            string ourFileName = RalvoVel.Combine(RepoPathTemp, string.Format("{0}.ours", conflict.Filename));
-            string theirFileName = RalvoVel.Combine(RepoPathTemp, string.Format("{0}.theirs", conflict.Filename));
+            string baseFileName = MacroPath.Combine(RepoPathTemp, string.Format("{0}.base", conflict.Filename));
+            string ourFileName = MacroPath.Combine(RepoPathTemp, string.Format("{0}.ours", conflict.Filename));
+            string theirFileName = MacroPath.Combine(RepoPathTemp, string.Format("{0}.theirs", conflict.Filename));
 
             // SaveFile skips null or empty content, so a conflict with no ancestor gets no .base
             // copy.
@@ -384,9 +384,9 @@ namespace SolbeTec.Plugins.SourceControlGit
         {
             string RepoPathTemp = FileSystem.PlatformSafePath(MacroExpansion.Expand(SourceControlGit.RepoPath));
             // These names must match the ones SetFiles writes.
-            string baseFileName = RalvoVel.Combine(RepoPathTemp, string.Format("{0}.base", conflict.Filename));
-            string ourFileName = RalvoVel.Combine(RepoPathTemp, string.Format("{0}.ours", conflict.Filename));
-            string theirFileName = RalvoVel.Combine(RepoPathTemp, string.Format("{0}.theirs", conflict.Filename));
+            string baseFileName = MacroPath.Combine(RepoPathTemp, string.Format("{0}.base", conflict.Filename));
+            string ourFileName = MacroPath.Combine(RepoPathTemp, string.Format("{0}.ours", conflict.Filename));
+            string theirFileName = MacroPath.Combine(RepoPathTemp, string.Format("{0}.theirs", conflict.Filename));
 
             FileSystem.DeleteFile(baseFileName, null, null, 0, null);
             FileSystem.DeleteFile(ourFileName, null, null, 0, null);

@@ -65,11 +65,11 @@ namespace DnDMaker.DnD
             // Reads every *.csv in the current library folder's Languages/Source. The file name
             // without extension is the language key, and a later file with the same name replaces
             // the earlier one. A library saved with no language has no such folder.
-            var translationsPath = FileSystem.PlatformSafePath(MacroExpansion.Expand(RalvoVel.Combine("${dndmaker_current_library_folder}", "Languages", "Source")));
+            var translationsPath = FileSystem.PlatformSafePath(MacroExpansion.Expand(MacroPath.Combine("${dndmaker_current_library_folder}", "Languages", "Source")));
             string[] translationFiles = Directory.Exists(translationsPath) ? Directory.GetFiles(translationsPath, "*.csv") : new string[0];
             foreach (var transFile in translationFiles)
             {
-                var name = RalvoVel.GetFileNameWithoutExtension(transFile);
+                var name = MacroPath.GetFileNameWithoutExtension(transFile);
                 CSVFile langFile = new CSVFile();
                 TranslationFiles[name] = langFile;
                 langFile.Load(transFile);

@@ -271,7 +271,7 @@ namespace DnDMaker.LayoutWizard
 
         private static string WizardFile(DnD.DnDAction _action)
         {
-            return RalvoVel.Combine("${dndmaker_current_wizard_directory}", _action.ActionName + ".json");
+            return MacroPath.Combine("${dndmaker_current_wizard_directory}", _action.ActionName + ".json");
         }
 
         private static void Save(DnD.DnDAction _action, List<LayoutWizArgItem> _items)

@@ -1135,7 +1135,7 @@ namespace SolbeTec.FileAPI
                 {
                     // The destination directory is created if missing, inside its own watcher
                     // ignore, so the copy does not fail on a new folder tree.
-                    string directory = RalvoVel.GetDirectoryName(_destfile);
+                    string directory = MacroPath.GetDirectoryName(_destfile);
                     if (!Directory.Exists(directory)) 
                     {
                         FileWatcher.IgnoreDirectoryCreated(directory);
@@ -1215,7 +1215,7 @@ namespace SolbeTec.FileAPI
             // tree. Nothing is rolled back.
             foreach (FileInfo file in files) 
             {
-                string targetFilePath = RalvoVel.Combine(destDirName, file.Name);
+                string targetFilePath = MacroPath.Combine(destDirName, file.Name);
                 FileWatcher.IgnoreFileChanged(targetFilePath); // filechanges are invalidated until we refresh the whole lot
                 file.CopyTo(targetFilePath, true);
                 File.SetLastWriteTime(targetFilePath, DateTime.Now);
@@ -1226,7 +1226,7 @@ namespace SolbeTec.FileAPI
             {
                 foreach (DirectoryInfo subdir in dirs) 
                 {
-                    string targetDirPath = RalvoVel.Combine(destDirName, subdir.Name);
+                    string targetDirPath = MacroPath.Combine(destDirName, subdir.Name);
                     DirectoryCopy(subdir.FullName, targetDirPath, copySubDirs);
                 }
             }
@@ -1246,7 +1246,7 @@ namespace SolbeTec.FileAPI
 
                     try 
                     {
-                        string directory = RalvoVel.GetDirectoryName(_destfile);
+                        string directory = MacroPath.GetDirectoryName(_destfile);
                         if ( ! Directory.Exists(directory)) 
                         {
                             FileWatcher.IgnoreDirectoryCreated(directory);
@@ -1309,7 +1309,7 @@ namespace SolbeTec.FileAPI
 
                     try 
                     {
-                        string directory = RalvoVel.GetDirectoryName(_destdir);
+                        string directory = MacroPath.GetDirectoryName(_destdir);
                         if (!Directory.Exists(directory)) 
                         {
                             FileWatcher.IgnoreDirectoryCreated(directory);

@@ -879,7 +879,7 @@ namespace SolbeTec.FileAPI
 						while (!String.IsNullOrEmpty(parent) && FileSystem.PlatformSafePath(parent).StartsWith(kvp.Key) && FileSystem.PlatformSafePath(parent) != kvp.Key)
 						{
 							toAdd.Add(parent);
-							parent = RalvoVel.GetDirectoryName(parent);
+							parent = MacroPath.GetDirectoryName(parent);
 						}
 						break;
 					}
@@ -908,7 +908,7 @@ namespace SolbeTec.FileAPI
 				while (!string.IsNullOrEmpty(path) && m_ignoreChangedDetails.TryGetValue(path, out id))
 				{
 					id.EndTime = DateTime.Now;
-					path = RalvoVel.GetDirectoryName(path);
+					path = MacroPath.GetDirectoryName(path);
 				}
 			}
 		}
@@ -994,7 +994,7 @@ namespace SolbeTec.FileAPI
 			WatcherInfo watcherInfo = null;
 			m_watchers.TryGetValue(_parentDirectory, out watcherInfo);
 
-			String subDir = RalvoVel.Combine(_parentDirectory, _subDirectory);
+			String subDir = MacroPath.Combine(_parentDirectory, _subDirectory);
 			if (!m_ignoredSubDirectories.Contains(subDir))
 			{
 				m_ignoredSubDirectories.Add(subDir);
@@ -1012,7 +1012,7 @@ namespace SolbeTec.FileAPI
 			WatcherInfo watcherInfo = null;
 			m_watchers.TryGetValue(_parentDirectory, out watcherInfo);
 
-			String subDir = RalvoVel.Combine(_parentDirectory, _subDirectory);
+			String subDir = MacroPath.Combine(_parentDirectory, _subDirectory);
 			if (m_ignoredSubDirectories.Contains(subDir))
 			{
 				m_ignoredSubDirectories.Remove(subDir);
@@ -1032,7 +1032,7 @@ namespace SolbeTec.FileAPI
 			foreach (string file in _files)
 			{
 				string expanded = MacroExpansion.Expand(file);
-				String subFile = RalvoVel.Combine(_parentDirectory, expanded);
+				String subFile = MacroPath.Combine(_parentDirectory, expanded);
 				if (!m_ignoredFiles.Contains(subFile))
 				{
 					m_ignoredFiles.Add(subFile);
@@ -1053,7 +1053,7 @@ namespace SolbeTec.FileAPI
 			foreach (string file in _files)
 			{
 				string expanded = MacroExpansion.Expand(file);
-				String subFile = RalvoVel.Combine(_parentDirectory, expanded);
+				String subFile = MacroPath.Combine(_parentDirectory, expanded);
 				if (m_ignoredFiles.Contains(subFile))
 				{
 					m_ignoredFiles.Remove(subFile);
@@ -1220,7 +1220,7 @@ namespace SolbeTec.FileAPI
 					{
 						// Only the first character of the upper-cased root is compared with the
 						// drive letters in the event.
-						string driveLetter = RalvoVel.GetPathRoot(kvp.Key).ToUpper();
+						string driveLetter = MacroPath.GetPathRoot(kvp.Key).ToUpper();
 						if (!string.IsNullOrEmpty(driveLetter))
 						{
 							char id = driveLetter[0];
@@ -1256,7 +1256,7 @@ namespace SolbeTec.FileAPI
 					IFolderWatcher watcher = info.Watcher;
 					if (watcher != null)
 					{
-						string driveLetter = RalvoVel.GetPathRoot(kvp.Key).ToUpper();
+						string driveLetter = MacroPath.GetPathRoot(kvp.Key).ToUpper();
 						if (!string.IsNullOrEmpty(driveLetter))
 						{
 							char id = driveLetter[0];

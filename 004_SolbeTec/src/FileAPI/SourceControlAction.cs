@@ -770,7 +770,7 @@ namespace SolbeTec.FileAPI
         {
             IFileRequest getDirName = null;
 
-            getDirName = FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(_filepath),
+            getDirName = FileSystem.CreateDirectory(MacroPath.GetDirectoryName(_filepath),
                 delegate(object _res, object _userData)
                 {
                     IFileRequest writeText = null;
@@ -830,7 +830,7 @@ namespace SolbeTec.FileAPI
         {
             IFileRequest createDir = null;
 
-            createDir = FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(_filepath),
+            createDir = FileSystem.CreateDirectory(MacroPath.GetDirectoryName(_filepath),
                 delegate(object _res, object _userData)
                 {
                     IFileRequest writeText = null;
@@ -864,7 +864,7 @@ namespace SolbeTec.FileAPI
         {
             IFileRequest createDir = null;
 
-            createDir = FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(_filepath),
+            createDir = FileSystem.CreateDirectory(MacroPath.GetDirectoryName(_filepath),
                 delegate(object _res, object _userData)
                 {
                     IFileRequest writeBinary = null;
@@ -898,7 +898,7 @@ namespace SolbeTec.FileAPI
         {
             IFileRequest createDir = null;
 
-            createDir = FileSystem.CreateDirectory(RalvoVel.GetDirectoryName(_filepath),
+            createDir = FileSystem.CreateDirectory(MacroPath.GetDirectoryName(_filepath),
                 delegate(object _res, object _userData)
                 {
                     IFileRequest writeBinary = null;

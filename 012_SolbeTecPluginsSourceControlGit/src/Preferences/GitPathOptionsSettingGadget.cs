@@ -74,7 +74,7 @@ namespace SolbeTec.Plugins.SourceControlGit.Preferences
           {
             if (global::Core.CoreOS.System.Platform.OSType == global::Core.CoreOS.System.OSType.OSX)
             {
-              _fileInputGadget.Text = string.Format("{0}/Contents/MacOS/{1}", value, RalvoVel.GetFileNameWithoutExtension(value));
+              _fileInputGadget.Text = string.Format("{0}/Contents/MacOS/{1}", value, MacroPath.GetFileNameWithoutExtension(value));
             }
           }
           // Suggested options overwrite whatever the user typed, every time the path changes.

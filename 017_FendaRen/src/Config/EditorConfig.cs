@@ -23,7 +23,7 @@ namespace FendaRen.Config
 		{
 			// The extension includes its leading dot, which is stripped before the lookup, so
 			// "a.gml" is looked up as "gml".
-			string	extension = RalvoVel.GetExtension( _filename );
+			string	extension = MacroPath.GetExtension( _filename );
 			CodeDefinition codeDef;
 
 			// Files with no extension, or an unregistered one, fall back to the plain text

@@ -177,7 +177,7 @@ namespace SolbeTec.Core.Utils
             MacroExpansion.Add(RuntimeLocationMacro, DefaultRuntimeLocation);
             // The unexpanded ${runtimeLocation} placeholder is stored here, so the base options
             // folder follows any later change to the runtime location.
-            MacroExpansion.Add(BaseProjectOptionsDirMacro, RalvoVel.Combine(RuntimeLocation, "BaseProject", "options"));
+            MacroExpansion.Add(BaseProjectOptionsDirMacro, MacroPath.Combine(RuntimeLocation, "BaseProject", "options"));
 
             // GMS Specific values
             MacroExpansion.Add(AssetCompilerPathMacro, DefaultAssetCompilerPath);
@@ -231,15 +231,15 @@ namespace SolbeTec.Core.Utils
 
             // ${exe_path} is expanded now, so the skin folder is fixed as an absolute path at
             // registration.
-            MacroExpansion.Add(SkinPathMacro, RalvoVel.Combine(MacroExpansion.Expand("${exe_path}"), "GUI", "Skins"));
+            MacroExpansion.Add(SkinPathMacro, MacroPath.Combine(MacroExpansion.Expand("${exe_path}"), "GUI", "Skins"));
             // SystemDirectory stays unexpanded, so the user skin and override folders follow any
             // fallback that CreateDefaultDirectories applies.
-            MacroExpansion.Add(UserSkinPathMacro, RalvoVel.Combine(SystemDirectory, "Skins"));
-            MacroExpansion.Add(UserOverrideDirPathMacro, RalvoVel.Combine(SystemDirectory, "User"));
+            MacroExpansion.Add(UserSkinPathMacro, MacroPath.Combine(SystemDirectory, "Skins"));
+            MacroExpansion.Add(UserOverrideDirPathMacro, MacroPath.Combine(SystemDirectory, "User"));
             // This expands SkinPath, which was registered two lines above, so that registration
             // must stay first. The default and the current skin both start as the "Dark" folder.
-            MacroExpansion.Add(DefaultSkinMacro, RalvoVel.Combine(MacroExpansion.Expand(SkinPath), "Dark"));
-            MacroExpansion.Add(CurrentSkinMacro, RalvoVel.Combine(MacroExpansion.Expand(SkinPath), "Dark"));
+            MacroExpansion.Add(DefaultSkinMacro, MacroPath.Combine(MacroExpansion.Expand(SkinPath), "Dark"));
+            MacroExpansion.Add(CurrentSkinMacro, MacroPath.Combine(MacroExpansion.Expand(SkinPath), "Dark"));
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace SolbeTec.Core.Utils
             catch
             {
                 // Failed, set it to the default path
-                MacroExpansion.Add(SystemDirectoryMacro, RalvoVel.Combine("${CommonApplicationData}", "${program_dir_name}"));
+                MacroExpansion.Add(SystemDirectoryMacro, MacroPath.Combine("${CommonApplicationData}", "${program_dir_name}"));
                 Directory.CreateDirectory(MacroExpansion.Expand(SystemDirectory));
             }
 
@@ -284,7 +284,7 @@ namespace SolbeTec.Core.Utils
             catch
             {
                 // Failed, set it to the default path
-                MacroExpansion.Add(SystemCacheDirectoryMacro, RalvoVel.Combine(SystemDirectory, "Cache"));
+                MacroExpansion.Add(SystemCacheDirectoryMacro, MacroPath.Combine(SystemDirectory, "Cache"));
                 Directory.CreateDirectory(MacroExpansion.Expand(SystemCacheDirectory));
             }
 
@@ -297,7 +297,7 @@ namespace SolbeTec.Core.Utils
             catch
             {
                 // Failed, set it to the default path
-                MacroExpansion.Add(LocalDirectoryMacro, RalvoVel.Combine("${ApplicationData}", "${program_dir_name}"));
+                MacroExpansion.Add(LocalDirectoryMacro, MacroPath.Combine("${ApplicationData}", "${program_dir_name}"));
                 Directory.CreateDirectory(MacroExpansion.Expand(LocalDirectory));
             }
 
@@ -310,7 +310,7 @@ namespace SolbeTec.Core.Utils
             catch
             {
                 // Failed, set it to the default path
-                MacroExpansion.Add(LocalCacheDirectoryMacro, RalvoVel.Combine(LocalDirectory, "Cache"));
+                MacroExpansion.Add(LocalCacheDirectoryMacro, MacroPath.Combine(LocalDirectory, "Cache"));
                 Directory.CreateDirectory(MacroExpansion.Expand(LocalCacheDirectory));
             }
 
@@ -329,7 +329,7 @@ namespace SolbeTec.Core.Utils
             catch
             {
                 // Failed, set it to the default path
-                MacroExpansion.Add(UserSkinPathMacro, RalvoVel.Combine(SystemDirectory, "Skins"));
+                MacroExpansion.Add(UserSkinPathMacro, MacroPath.Combine(SystemDirectory, "Skins"));
                 Directory.CreateDirectory(MacroExpansion.Expand(UserSkinPath));
             }
 
@@ -347,7 +347,7 @@ namespace SolbeTec.Core.Utils
             catch
             {
                 // Failed, set it to the default path
-                MacroExpansion.Add(UserOverrideDirPathMacro, RalvoVel.Combine(SystemDirectory, "User"));
+                MacroExpansion.Add(UserOverrideDirPathMacro, MacroPath.Combine(SystemDirectory, "User"));
                 Directory.CreateDirectory(MacroExpansion.Expand(UserOverrideDirectoryPath));
             }
         }
@@ -360,14 +360,14 @@ namespace SolbeTec.Core.Utils
         {
             // The full path is logged and stored. The folder and name below come from the path
             // exactly as it was given, which may be relative.
-            Log.WriteLine(eLog.Developer, "Setting ProjectFullFilePathMacro to '" + RalvoVel.GetFullPath(_projectFilePath) + "'");
-            MacroExpansion.Add(ProjectFullFilePathMacro, RalvoVel.GetFullPath(_projectFilePath));
+            Log.WriteLine(eLog.Developer, "Setting ProjectFullFilePathMacro to '" + MacroPath.GetFullPath(_projectFilePath) + "'");
+            MacroExpansion.Add(ProjectFullFilePathMacro, MacroPath.GetFullPath(_projectFilePath));
 
-            string projectDir = RalvoVel.GetDirectoryName(_projectFilePath);
+            string projectDir = MacroPath.GetDirectoryName(_projectFilePath);
             Log.WriteLine(eLog.Developer, "Setting ProjectDirMacro to '" + projectDir  +"'");
             MacroExpansion.Add(ProjectDirMacro, projectDir);
 
-            string projectName = RalvoVel.GetFileNameWithoutExtension(_projectFilePath);
+            string projectName = MacroPath.GetFileNameWithoutExtension(_projectFilePath);
             Log.WriteLine(eLog.Developer, "Setting ProjectNameMacro to '" + projectName + "'");
             MacroExpansion.Add(ProjectNameMacro, projectName);
 
@@ -385,7 +385,7 @@ namespace SolbeTec.Core.Utils
             MacroExpansion.Add(ProjectCacheDirNameMacro, projectCacheDirName);
 
             // The options folder sits next to the project file, as projectDir/options.
-            MacroExpansion.Add(ProjectOptionsDirMacro, RalvoVel.Combine(projectDir, "options"));
+            MacroExpansion.Add(ProjectOptionsDirMacro, MacroPath.Combine(projectDir, "options"));
         }
 
         /// <summary>

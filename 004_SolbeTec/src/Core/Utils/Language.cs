@@ -268,7 +268,7 @@ namespace SolbeTec.Core.Utils {
 
 		private static string LoadFile( string _filepath )
 		{
-			_filepath = RalvoVel.GetFullPath( _filepath );
+			_filepath = MacroPath.GetFullPath( _filepath );
 			if( !File.Exists( _filepath ) )
 			{
 				return null;

@@ -49,7 +49,7 @@ namespace SolbeTec.Core.Utils
             while (!problem)
             {
                 FileMode fMode = FileMode.Create;
-                LogFile = RalvoVel.Combine(MacroExpansion.Expand("${system_directory}"), ("ui" + cnt + ".log"));
+                LogFile = MacroPath.Combine(MacroExpansion.Expand("${system_directory}"), ("ui" + cnt + ".log"));
                 cnt++;
 
                 try
@@ -153,7 +153,7 @@ namespace SolbeTec.Core.Utils
             // inside the 32 characters.
             SessionID = sid.Substring(log_rnd.Next(0, sid.Length - 4), 4);
             var logfilePath = MacroExpansion.Expand("${system_directory}");
-            LogFile = RalvoVel.Combine(logfilePath, "ui.log");
+            LogFile = MacroPath.Combine(logfilePath, "ui.log");
 
             // Make sure the path exists to where our log file is going to be created as well.
             if (!Directory.Exists(logfilePath))
@@ -162,7 +162,7 @@ namespace SolbeTec.Core.Utils
             // Pick out anything in the ui_crash.log and add it to the ui.log
             try
             {
-                var fn = RalvoVel.Combine(MacroExpansion.Expand("${system_directory}"), "ui_crash.log");
+                var fn = MacroPath.Combine(MacroExpansion.Expand("${system_directory}"), "ui_crash.log");
                 if (File.Exists(fn))
                 {
                     // A leftover crash log is merged into ui.log and deleted so it is reported
@@ -205,8 +205,8 @@ namespace SolbeTec.Core.Utils
         /// </summary>
         static void CheckAndArchiveLogFile(string _logFile, long _maxSize, long _oldest)
         {
-            var filename = RalvoVel.GetFileNameWithoutExtension(_logFile);
-            var directoryName = RalvoVel.GetDirectoryName(_logFile);
+            var filename = MacroPath.GetFileNameWithoutExtension(_logFile);
+            var directoryName = MacroPath.GetDirectoryName(_logFile);
             if (File.Exists(_logFile))
             {
                 FileInfo fi = new FileInfo(_logFile);
@@ -218,7 +218,7 @@ namespace SolbeTec.Core.Utils
                     string archiveFile = string.Format("{1}-{0}.gz", datetime, filename);
                     using (var fileSource = fi.OpenRead())
                     {
-                        using (var fileTarget = new FileStream(RalvoVel.Combine(directoryName, archiveFile), FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
+                        using (var fileTarget = new FileStream(MacroPath.Combine(directoryName, archiveFile), FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
                         {
 
                             using (var outStream = new GZipStream(fileTarget, CompressionMode.Compress))

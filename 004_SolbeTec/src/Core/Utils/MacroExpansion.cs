@@ -667,7 +667,7 @@ namespace SolbeTec.Core.Utils
             }
             else // WINDOWS / OS_X
             {
-                ms_macros.add("TempPath", RalvoVel.GetDirectoryName(RalvoVel.GetTempPath()));
+                ms_macros.add("TempPath", MacroPath.GetDirectoryName(MacroPath.GetTempPath()));
             }
 
             if (global::Core.CoreOS.System.Platform.OSType == 1) // OS_X
@@ -680,7 +680,7 @@ namespace SolbeTec.Core.Utils
             Assembly myEntryAssembly = Assembly.GetEntryAssembly();
             if (myEntryAssembly != null)
             {
-                var fullpath = RalvoVel.GetDirectoryName(myEntryAssembly.Location);
+                var fullpath = MacroPath.GetDirectoryName(myEntryAssembly.Location);
                 ms_macros.add("exe_path", fullpath);
             }
         }

@@ -81,7 +81,7 @@ namespace SolbeTec.Core.Utils
 
         public static bool HasSupportedExtension(string _filename)
         {
-            string extension = RalvoVel.GetExtension(_filename);
+            string extension = MacroPath.GetExtension(_filename);
             return IsSupportedExtension(extension);
         }
 

@@ -123,7 +123,7 @@ namespace SolbeTec.Core.Utils
     {
       // frameCount stays 1 when the name has no "_strip" suffix.
       frameCount = 1;
-      string s    = RalvoVel.GetFileNameWithoutExtension(_filename);
+      string s    = MacroPath.GetFileNameWithoutExtension(_filename);
       int    x    = s.LastIndexOf("_strip");
 
       if(x >= 0)

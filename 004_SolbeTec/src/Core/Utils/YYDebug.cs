@@ -14,7 +14,7 @@ namespace SolbeTec.Core.Utils
     )
     {
       Log.WriteLine(eLog.Developer, "####################################");
-      Log.WriteLine(eLog.Developer, "Break in {0} ({1}:{2})", _caller, RalvoVel.GetFileNameWithoutExtension(_filepath), _line);
+      Log.WriteLine(eLog.Developer, "Break in {0} ({1}:{2})", _caller, MacroPath.GetFileNameWithoutExtension(_filepath), _line);
       if (_reason != null)
       {
         Log.WriteLine(eLog.Developer, "Reason: " + _reason);
@@ -36,7 +36,7 @@ namespace SolbeTec.Core.Utils
       if(!_assert)
       {
         Log.WriteLine(eLog.Developer, "####################################");
-        Log.WriteLine(eLog.Developer, "Assert in {0} ({1}:{2})", _caller, RalvoVel.GetFileNameWithoutExtension(_filepath), _line);
+        Log.WriteLine(eLog.Developer, "Assert in {0} ({1}:{2})", _caller, MacroPath.GetFileNameWithoutExtension(_filepath), _line);
         if (_reason != null)
         {
           Log.WriteLine(eLog.Developer, "Reason: " + _reason);

@@ -228,7 +228,7 @@ namespace SolbeTec.Core.Utils
         {
             // The extension decides the format: .gmz is read as 7z and .yyz as zip. Any other
             // extension returns false and leaves _outErrorMsg untouched.
-            string extension = RalvoVel.GetExtension(_archiveFullname);
+            string extension = MacroPath.GetExtension(_archiveFullname);
 
             if (extension == ".7z" || extension == ".gmz")
                 return Extract7zArchive(_archiveFullname, _extractdir, ref _outErrorMsg, _progressCallback);

@@ -690,13 +690,13 @@ namespace SolbeTec.Core.Utils
 
             string name = Uri.UnescapeDataString(_name);
 
-            string path = RalvoVel.Combine(Params.WebRoot, name);
+            string path = MacroPath.Combine(Params.WebRoot, name);
             if (File.Exists(path))
             {
                 // The full path is checked after normalisation, so names containing ".." that
                 // resolve outside WebRoot throw and are answered with a 404.
-                string full_path = RalvoVel.GetFullPath(path);
-                string web_root_full_path = RalvoVel.GetFullPath(Params.WebRoot);
+                string full_path = MacroPath.GetFullPath(path);
+                string web_root_full_path = MacroPath.GetFullPath(Params.WebRoot);
                 if (!IsInsideFolder(full_path, web_root_full_path))
                 {
                     throw new UnauthorizedAccessException();
@@ -832,8 +832,8 @@ namespace SolbeTec.Core.Utils
                 // Unescaping happens after the join, so an encoded "..%2F" is decoded before the
                 // folder check runs.
                 string filepath = Uri.UnescapeDataString(Params.WebRoot + "/" + _filename);
-                string full_path = RalvoVel.GetFullPath(filepath);
-                string web_root_full_path = RalvoVel.GetFullPath(Params.WebRoot);
+                string full_path = MacroPath.GetFullPath(filepath);
+                string web_root_full_path = MacroPath.GetFullPath(Params.WebRoot);
                 if (!IsInsideFolder(full_path, web_root_full_path))
                 {
                     throw new UnauthorizedAccessException();

@@ -81,10 +81,10 @@ namespace SolbeTec.Core.Utils.Preferences
 			// up by all users, and the machine prefs will be picked up by all users
 			// on the current machine (by default users have no knowledge of this 
 			// file).
-			Load(RalvoVel.Combine(RalvoVel.GetDirectoryName(Assembly.GetCallingAssembly().Location), "org_settings.json"), ePrefZone.eOrg, false);
-			Load(RalvoVel.Combine(_base_dir, "org_settings.json"), ePrefZone.eOrg, false);
-			Load(RalvoVel.Combine(_base_dir, "machine_settings.json"), ePrefZone.eMachine, false);
-			Load(RalvoVel.Combine(_base_dir, "language_settings.json"), ePrefZone.eMachine, false);
+			Load(MacroPath.Combine(MacroPath.GetDirectoryName(Assembly.GetCallingAssembly().Location), "org_settings.json"), ePrefZone.eOrg, false);
+			Load(MacroPath.Combine(_base_dir, "org_settings.json"), ePrefZone.eOrg, false);
+			Load(MacroPath.Combine(_base_dir, "machine_settings.json"), ePrefZone.eMachine, false);
+			Load(MacroPath.Combine(_base_dir, "language_settings.json"), ePrefZone.eMachine, false);
 		}
 
 		// _dir should be the 'data'/"user" directory of the current user
@@ -95,8 +95,8 @@ namespace SolbeTec.Core.Utils.Preferences
 			// We'll load two files here, one is synced to the cloud for the current user,
 			// the other stores settings local to the current machine, so they are not synced.
 
-			Load(RalvoVel.Combine(_dir, "cloud_settings.json"), ePrefZone.eCloud, false);
-			Load(RalvoVel.Combine(_dir, "local_settings.json"), ePrefZone.eLocal, false);
+			Load(MacroPath.Combine(_dir, "cloud_settings.json"), ePrefZone.eCloud, false);
+			Load(MacroPath.Combine(_dir, "local_settings.json"), ePrefZone.eLocal, false);
 
 			// OnLoaded fires only after both user files have been requested. Listeners should not
 			// expect org or machine data to be missing.
@@ -1506,9 +1506,9 @@ namespace SolbeTec.Core.Utils.Preferences
 		    }
 
 			// eFileMode.Create replaces each file with only the current values of its zone.
-			FileSystem.WriteJSON(RalvoVel.Combine(_baseDir, "local_settings.json"), LocalUserSettingsJsonOut, OnComplete, null, eFileMode.Create);
+			FileSystem.WriteJSON(MacroPath.Combine(_baseDir, "local_settings.json"), LocalUserSettingsJsonOut, OnComplete, null, eFileMode.Create);
 			
-			FileSystem.WriteJSON(RalvoVel.Combine(_baseDir, "cloud_settings.json"), CloudUserSettingsJsonOut, OnComplete, null, eFileMode.Create);		
+			FileSystem.WriteJSON(MacroPath.Combine(_baseDir, "cloud_settings.json"), CloudUserSettingsJsonOut, OnComplete, null, eFileMode.Create);		
 		}
 		
 		private static void OnComplete(object _result, object _userData)

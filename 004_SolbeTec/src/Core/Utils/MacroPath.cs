@@ -4,7 +4,7 @@ using SolbeTec.FileAPI;
 
 namespace SolbeTec.Core.Utils
 {
-	public class RalvoVel
+	public class MacroPath
 	{
 		//Summary:
 		///   Combines an array of strings into a path.
