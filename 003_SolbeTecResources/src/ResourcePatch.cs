@@ -81,12 +81,12 @@ namespace SolbeTec.Resources
 		
 		private string GetParentChecksum()
 		{
-			// The hash is SHA-512, despite the variable name; it yields 128 uppercase hex
+			// The hash is SHA-512; it yields 128 uppercase hex
 			// characters once the dashes are removed.
-			using (var md5 = SHA512.Create())
+			using (var sha512 = SHA512.Create())
 			{
 				var content = JsonConvert.SerializeObject(parent);
-				return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(content))).Replace("-", "");
+				return BitConverter.ToString(sha512.ComputeHash(Encoding.UTF8.GetBytes(content))).Replace("-", "");
 			}
 		}
 	}
