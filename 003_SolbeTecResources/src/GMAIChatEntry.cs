@@ -32,8 +32,8 @@ namespace SolbeTec.Resources
             get
             {
                 // Returns DateTime.MinValue if the timestamp is null or does not parse.
-                DateTime.TryParse(this.timestamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime foo);
-                return foo;
+                DateTime.TryParse(this.timestamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed);
+                return parsed;
             }
         }
 
