@@ -294,10 +294,10 @@ public class GMBaseTrack : ResourceBase, IResourceContainer
             
         }
         // Events are searched only at this level and only after every track has been searched.
-        var evenMatch = events.Find(x => x.name == _resourceName);
-        if (evenMatch is not null)
+        var eventMatch = events.Find(x => x.name == _resourceName);
+        if (eventMatch is not null)
         {
-            _res = evenMatch;
+            _res = eventMatch;
             return true;
         }
         _res = null;
