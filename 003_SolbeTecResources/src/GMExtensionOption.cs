@@ -59,7 +59,7 @@ namespace SolbeTec.Resources
                         defaultValue = bool.TryParse(defaultValue, out bool result) ? defaultValue : "False";
                         break;
                     case eExtensionOptionType.Number:
-                        defaultValue = float.TryParse(defaultValue, out float result0) ? defaultValue : "0";
+                        defaultValue = float.TryParse(defaultValue, out float parsedNumber) ? defaultValue : "0";
                         break;
                 }
                 SetValueAndThrowChange(value, ref mOptType);
