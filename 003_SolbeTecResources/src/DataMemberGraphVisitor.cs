@@ -64,7 +64,7 @@ namespace SolbeTec.Resources
 		{
 			// Keyed by HashSet default equality, so a type that overrides Equals makes distinct
 			// but equal instances count as one visit, not only identical references.
-			HashSet<Object> visitedNodesDict = new HashSet<Object>(); // handles our reference graph cycles
+			HashSet<Object> visitedNodes = new HashSet<Object>(); // handles our reference graph cycles
 
 			// Snapshot of the shared cache; this walk adds new types to a private builder and
 			// publishes once at the end, so readers never see a half-built store.
@@ -100,7 +100,7 @@ namespace SolbeTec.Resources
 
 				if (t.IsClass && considerForCyclesFunc(t))
 				{
-					if (visitedNodesDict.Contains(o))
+					if (visitedNodes.Contains(o))
 					{
 						if (!includeMultiReferencePoints)
 						{
@@ -111,7 +111,7 @@ namespace SolbeTec.Resources
 					}
 					else
 					{
-						visitedNodesDict.Add(o);
+						visitedNodes.Add(o);
 						addedToFirstTimeSeenContainer++;
 					}
 				}
