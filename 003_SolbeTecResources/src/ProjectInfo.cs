@@ -177,7 +177,7 @@ public static class ProjectInfo
         System.Diagnostics.Trace.WriteLine( $"==== LOAD PROJECT: {_path}   Set active: {_setActive}" );
 
         DateTime startTime = DateTime.Now;
-        void test( string messageTitle )
+        void logElapsedTime( string messageTitle )
         {
             DateTime timeNow = DateTime.Now;
             Console.WriteLine( $"+++ {messageTitle}: {timeNow.Subtract(startTime).TotalMilliseconds}ms" );    
@@ -189,7 +189,7 @@ public static class ProjectInfo
                 {
                     GMProject newProject = ( GMProject )loadedProjectInfo.LoadedObject;
 
-                    test( "GMSC serialisation:  SUCCESSFUL LOAD AND LINK TIME" );
+                    logElapsedTime( "GMSC serialisation:  SUCCESSFUL LOAD AND LINK TIME" );
 
                     _onUpdate?.Invoke( 0.7f );
 
