@@ -522,7 +522,7 @@ namespace SolbeTec.Resources
 		// Don't ask, just give
 		public GMSpriteFramesTrack getFramesTrack()
 		{
-			// Issue 2510 - I don't know why this is happening, but probably something is 
+			// I don't know why this is happening, but probably something is 
 			// null previously that we don't want to happen.  Hence, arguably the real bug
 			// lies somewhere else, but only leak this call we don't do any further damge or bork.
 			return (GMSpriteFramesTrack)sequence?.getRootTrackByName("frames");
@@ -834,26 +834,26 @@ namespace SolbeTec.Resources
 			if (_parent == null)
 				return AddLayer();
 
-			var _newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
+			var newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
 
-			var __newLayer = new GMImageLayer();
-			__newLayer.parent = this;
-			_newLayers.Add(__newLayer);
+			var newLayer = new GMImageLayer();
+			newLayer.parent = this;
+			newLayers.Add(newLayer);
 
 			// this add the image to ALL frames of this sprite
 			if (frames != null)
 			{
 				foreach (var frame in frames)
 				{
-					frame.AddLayerImage(__newLayer, true);
+					frame.AddLayerImage(newLayer, true);
 				}
 			}
 
 			// Assigning to the folder rather than to the sprite raises the change on the list that
 			// holds the layer.
-			_parent.layers = _newLayers;			//Doing this will update the history and active file (setting the owner)
+			_parent.layers = newLayers;			//Doing this will update the history and active file (setting the owner)
 
-			return __newLayer;
+			return newLayer;
 		}
 
 		public GMImageLayer AddLayer(GMImageFolderLayer _parent, int _index)
@@ -861,60 +861,60 @@ namespace SolbeTec.Resources
 			if (_parent == null)
 				return AddLayer(_index);
 
-			var _newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
+			var newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
 
-			var __newLayer = new GMImageLayer();
-			__newLayer.parent = this;
+			var newLayer = new GMImageLayer();
+			newLayer.parent = this;
 			if (_index == -1)
-				_index = _newLayers.Count;
+				_index = newLayers.Count;
 
-			_newLayers.Insert(_index, __newLayer);
+			newLayers.Insert(_index, newLayer);
 
 			// this add the image to ALL frames of this sprite
 			if (frames != null)
 			{
 				foreach (var frame in frames)
 				{
-					frame.AddLayerImage(__newLayer, true);
+					frame.AddLayerImage(newLayer, true);
 				}
 			}
 
-			_parent.layers = _newLayers;			//Doing this will update the history and active file (setting the owner)
+			_parent.layers = newLayers;			//Doing this will update the history and active file (setting the owner)
 
-			return __newLayer;
+			return newLayer;
 		}
 
 		public GMImageFolderLayer AddLayerFolder()
 		{
-			var _newLayers = layers ?? new ResourceList<GMImageLayer>();
+			var newLayers = layers ?? new ResourceList<GMImageLayer>();
 
 			var _newFolder = new GMImageFolderLayer();
 			_newFolder.parent = this;
-			_newLayers.Add(_newFolder);
+			newLayers.Add(_newFolder);
 
 			// NOTE: folders containt no actual image data, they contain layers
 			//       so, no frames are affected here
 
-			layers = _newLayers;			//Doing this will update the history and active file (setting the owner)
+			layers = newLayers;			//Doing this will update the history and active file (setting the owner)
 
 			return _newFolder;
 		}
 
 		public GMImageFolderLayer AddLayerFolder(int _index)
 		{
-			var _newLayers = layers ?? new ResourceList<GMImageLayer>();
+			var newLayers = layers ?? new ResourceList<GMImageLayer>();
 
 			var _newFolder = new GMImageFolderLayer();
 			_newFolder.parent = this;
 			if (_index == -1)
-				_index = _newLayers.Count;
+				_index = newLayers.Count;
 
-			_newLayers.Insert(_index, _newFolder);
+			newLayers.Insert(_index, _newFolder);
 
 			// NOTE: folders containt no actual image data, they contain layers
 			//       so, no frames are affected here
 
-			layers = _newLayers;			//Doing this will update the history and active file (setting the owner)
+			layers = newLayers;			//Doing this will update the history and active file (setting the owner)
 
 			return _newFolder;
 		}
@@ -925,16 +925,16 @@ namespace SolbeTec.Resources
 			if (_parent == null)
 				return AddLayerFolder();
 
-			var _newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
+			var newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
 
 			var _newFolder = new GMImageFolderLayer();
 			_newFolder.parent = this;
-			_newLayers.Add(_newFolder);
+			newLayers.Add(_newFolder);
 
 			// NOTE: folders containt no actual image data, they contain layers
 			//       so, no frames are affected here
 
-			_parent.layers = _newLayers;			//Doing this will update the history and active file (setting the owner)
+			_parent.layers = newLayers;			//Doing this will update the history and active file (setting the owner)
 
 			return _newFolder;
 		}
@@ -944,19 +944,19 @@ namespace SolbeTec.Resources
 			if (_parent == null)
 				return AddLayerFolder(_index);
 
-			var _newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
+			var newLayers = _parent.layers ?? new ResourceList<GMImageLayer>();
 
 			var _newFolder = new GMImageFolderLayer();
 			_newFolder.parent = this;
 			if (_index == -1)
-				_index = _newLayers.Count;
+				_index = newLayers.Count;
 
-			_newLayers.Insert(_index, _newFolder);
+			newLayers.Insert(_index, _newFolder);
 
 			// NOTE: folders containt no actual image data, they contain layers
 			//       so, no frames are affected here
 
-			_parent.layers = _newLayers;			//Doing this will update the history and active file (setting the owner)
+			_parent.layers = newLayers;			//Doing this will update the history and active file (setting the owner)
 
 			return _newFolder;
 		}
@@ -1022,11 +1022,11 @@ namespace SolbeTec.Resources
 
 		public void RemoveLayer(GMImageLayer _layer)
 		{
-			ResourceBase __parent = null;
+			ResourceBase layerParent = null;
 			// A layer is removed only from the list that holds it directly, either the sprite or
 			// the first folder found that contains it; a layer found in neither is ignored.
 			if (layers.Contains(_layer))
-				__parent = this;
+				layerParent = this;
 			else
 			{
 				var parentFolders = GetFlatLayerList(true).Select(_l => _l as GMImageFolderLayer).Where(_folder => _folder != null).ToList();
@@ -1034,13 +1034,13 @@ namespace SolbeTec.Resources
 				{
 					if (parent.layers.Contains(_layer))
 					{
-						__parent = parent;
+						layerParent = parent;
 						break;
 					}
 				}
 			}
 
-			if (__parent == null) return;
+			if (layerParent == null) return;
 
 			// NOTE: you can only remove layers from the parent object
 			//       that parent can either be the GMSprite or a GMImageFolderLayer
@@ -1072,9 +1072,9 @@ namespace SolbeTec.Resources
 			}
 
 			// remove the layer
-			if (__parent is GMImageFolderLayer)
+			if (layerParent is GMImageFolderLayer)
 			{
-				var _folder = (GMImageFolderLayer)__parent;
+				var _folder = (GMImageFolderLayer)layerParent;
 				_folder.layers.Remove(_layer);
 				// Assigning the list back to itself raises the change through the always-throw
 				// setter.
