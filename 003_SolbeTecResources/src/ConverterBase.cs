@@ -203,51 +203,51 @@ namespace SolbeTec.Resources
                     }
                 }
             }
-            IJSONSerialise iser         = _existing as IJSONSerialise;
-            if (null != iser)
+            IJSONSerialise serialisable = _existing as IJSONSerialise;
+            if (null != serialisable)
             {
-                iser.loadedVersion          = GetVersionFromObject(_object);
+                serialisable.loadedVersion  = GetVersionFromObject(_object);
                 var prev                    = _serializer.Context;
-                _serializer.Context         = new StreamingContext(StreamingContextStates.Other, iser);
+                _serializer.Context         = new StreamingContext(StreamingContextStates.Other, serialisable);
 
                 // Equal versions populate directly; any mismatch, including a missing version,
                 // goes through Upgrade first.
-                if (iser.loadedVersion == iser.resourceVersion)
+                if (serialisable.loadedVersion == serialisable.resourceVersion)
                 {
-                    _serializer.Populate(_object.CreateReader(), iser);
+                    _serializer.Populate(_object.CreateReader(), serialisable);
                 }
                 else
                 {
                     // Newer-than-supported data is still tried through Upgrade; on failure it
                     // becomes a DummyResource tagged with the instance's resourceType.
-                    if (iser.loadedVersion > iser.resourceVersion)
+                    if (serialisable.loadedVersion > serialisable.resourceVersion)
                     {
-                        MessageIO.ShowInfo(iser.resourceType + " Resource version is newer than supported version in CoreResources: " + iser.loadedVersion.ToString() + " > " + iser.resourceVersion.ToString() );
+                        MessageIO.ShowInfo(serialisable.resourceType + " Resource version is newer than supported version in CoreResources: " + serialisable.loadedVersion.ToString() + " > " + serialisable.resourceVersion.ToString() );
 
                         // Post-upgrade failsafe
 
                         try
                         {
-                            UpgradeObject(iser, _object, _serializer);
+                            UpgradeObject(serialisable, _object, _serializer);
                         }
                         catch (Exception e)
                         {
                             MessageIO.onShowError(e.Message);
                             _existing = new DummyResource();
                             _serializer.Populate(_object.CreateReader(), _existing);
-                            (_existing as DummyResource).originalType = iser.resourceType;
+                            (_existing as DummyResource).originalType = serialisable.resourceType;
                         }
 
                         _serializer.Context = prev;
                         return _existing as IJSONSerialise;
                     }
 
-                    UpgradeObject(iser, _object, _serializer);
+                    UpgradeObject(serialisable, _object, _serializer);
                 }
                 _serializer.Context = prev;
             }
 
-            return iser;
+            return serialisable;
         }
 
         /// <summary>
