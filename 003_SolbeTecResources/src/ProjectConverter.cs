@@ -23,7 +23,7 @@ namespace SolbeTec.Resources
             project.loadedVersion               = GetVersionFromObject(_object);
             var prev                            = _serializer.Context;
             _serializer.Context                 = new StreamingContext(StreamingContextStates.Other, project);
-            Dictionary<string,int> resourced    = new Dictionary<string, int>();
+            Dictionary<string,int> pathOrders   = new Dictionary<string, int>();
 
             if(project.loadedVersion == project.resourceVersion)
             {
@@ -76,7 +76,7 @@ namespace SolbeTec.Resources
                 {
                     // A missing "order" counts as 0; a duplicate path keeps the last order seen.
                     int order               = (null != resOrder) ? resOrder.Value<int>() : 0;
-                    resourced[path]         = order;
+                    pathOrders[path]        = order;
                 }
             }
 
@@ -96,7 +96,7 @@ namespace SolbeTec.Resources
                     {
                         // We don't need to know the saved order of Library Emitters as they are just saved as Path YYPs
                         // There's no resource hierarchy to de-serialise from.
-                        resourced[path] = 0;
+                        pathOrders[path] = 0;
                     }
                 }
                 _object.Remove("LibraryEmitters");
@@ -124,7 +124,7 @@ namespace SolbeTec.Resources
 
             // This runs after the null groups are pruned; resource paths are queued here for a
             // later load pass.
-            project.ResourcePathsToLoad.AddRange(resourced);
+            project.ResourcePathsToLoad.AddRange(pathOrders);
 
             // Every project needs at least a "Default" texture page.
             if (0 == project.TextureGroups.Count)
