@@ -478,10 +478,10 @@ namespace SolbeTec.Resources
             // Add the leftover layers at incremental position 0: basically these are newly created layers and thus at the front.
             for (int i = ourLayers.Count - 1; i >= 0; i--)
             {
-                var oitem = ourLayers[i];
-                oitem.inheritLayerSettings = false;
-                oitem.TraverseLayers(_layer => { _layer.inheritedLayer = null; return true; });
-                newLayers.Insert(0, oitem); // For some reason the list can't take an index, so going down the list instead
+                var leftoverLayer = ourLayers[i];
+                leftoverLayer.inheritLayerSettings = false;
+                leftoverLayer.TraverseLayers(_layer => { _layer.inheritedLayer = null; return true; });
+                newLayers.Insert(0, leftoverLayer); // For some reason the list can't take an index, so going down the list instead
             }
 
             // Set up the layer list. Property only updates if different.
