@@ -42,10 +42,10 @@ public class DictionaryAddUndoCommand<T, U> : IUndoRedoCommand
 
 	public object Undo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
+		IChangeable owner = Locator.GetObject() as IChangeable;
 		// Each step runs PreUndo, then changes the collection, then PostUndo on the located
 		// object.
-		thing.PreUndo();
+		owner.PreUndo();
 
 		var data = Locator.GetProperty();
 		if (data != null)
@@ -62,15 +62,15 @@ public class DictionaryAddUndoCommand<T, U> : IUndoRedoCommand
 			instanceInfo.SetValue(instance, dict);
 		}
 
-		thing.PostUndo();
+		owner.PostUndo();
 
-		return thing;
+		return owner;
 	}
 
 	public object Redo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreRedo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreRedo();
 
 		var data = Locator.GetProperty();
 		if (data != null)
@@ -90,9 +90,9 @@ public class DictionaryAddUndoCommand<T, U> : IUndoRedoCommand
 			instanceInfo.SetValue(instance, dict);
 		}
 
-		thing.PostRedo();
+		owner.PostRedo();
 
-		return thing;
+		return owner;
 	}
 
 	public string Description
@@ -152,8 +152,8 @@ public class DictionaryRemoveUndoCommand<T, U> : IUndoRedoCommand
 
 	public object Undo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreUndo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreUndo();
 
 		var data = Locator.GetProperty();
 		if (data != null)
@@ -172,15 +172,15 @@ public class DictionaryRemoveUndoCommand<T, U> : IUndoRedoCommand
             instanceInfo.SetValue(instance, dict);
 		}
 
-		thing.PostUndo();
+		owner.PostUndo();
 
-		return thing;
+		return owner;
 	}
 
 	public object Redo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreRedo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreRedo();
 
 		var data = Locator.GetProperty();
 		if (data != null)
@@ -196,9 +196,9 @@ public class DictionaryRemoveUndoCommand<T, U> : IUndoRedoCommand
 			instanceInfo.SetValue(instance, dict);
 		}
 
-		thing.PostRedo();
+		owner.PostRedo();
 
-		return thing;
+		return owner;
 	}
 
 	public string Description
@@ -260,8 +260,8 @@ public class DictionarySetUndoCommand<T, U> : IUndoRedoCommand
 
 	public object Undo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreUndo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreUndo();
 
 		var data = Locator.GetProperty();
 		if (data != null)
@@ -279,15 +279,15 @@ public class DictionarySetUndoCommand<T, U> : IUndoRedoCommand
             instanceInfo.SetValue(instance, dict);
 		}
 
-		thing.PostUndo();
+		owner.PostUndo();
 
-		return thing;
+		return owner;
 	}
 
 	public object Redo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreRedo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreRedo();
 
 		var data = Locator.GetProperty();
 		if (data != null)
@@ -305,9 +305,9 @@ public class DictionarySetUndoCommand<T, U> : IUndoRedoCommand
             instanceInfo.SetValue(instance, dict);
 		}
 
-		thing.PostRedo();
+		owner.PostRedo();
 
-		return thing;
+		return owner;
 	}
 
 	public string Description
@@ -360,8 +360,8 @@ public class DictionaryClearUndoCommand<T, U> : IUndoRedoCommand
 
 	public object Undo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreUndo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreUndo();
 
 		Tuple<object, PropertyInfo> data = Locator.GetProperty();
 		if (data != null)
@@ -388,15 +388,15 @@ public class DictionaryClearUndoCommand<T, U> : IUndoRedoCommand
 			}
 		}
 
-		thing.PostUndo();
+		owner.PostUndo();
 
-		return thing;
+		return owner;
 	}
 
 	public object Redo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreRedo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreRedo();
 
 		Tuple<object, PropertyInfo> data = Locator.GetProperty();
 		if (data != null)
@@ -412,9 +412,9 @@ public class DictionaryClearUndoCommand<T, U> : IUndoRedoCommand
 			instanceInfo.SetValue(instance, dict);
 		}
 
-		thing.PostRedo();
+		owner.PostRedo();
 
-		return thing;
+		return owner;
 	}
 
 	public string Description
@@ -472,8 +472,8 @@ public class ListRemoveUndoCommand<T> : IUndoRedoCommand
 
 	public object Undo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreUndo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreUndo();
 
 		Tuple<object, PropertyInfo> data = Locator.GetProperty();
 		if (data != null)
@@ -490,15 +490,15 @@ public class ListRemoveUndoCommand<T> : IUndoRedoCommand
 			(instance as IChangeable)?.Throw_Change(Locator.GetPropertyName());
 		}
 
-		thing.PostUndo();
+		owner.PostUndo();
 
-		return thing;
+		return owner;
 	}
 
 	public object Redo()
 	{
-		IChangeable thing = Locator.GetObject() as IChangeable;
-		thing.PreRedo();
+		IChangeable owner = Locator.GetObject() as IChangeable;
+		owner.PreRedo();
 
 		var data = Locator.GetProperty();
 		if (data != null)
@@ -515,9 +515,9 @@ public class ListRemoveUndoCommand<T> : IUndoRedoCommand
 			(instance as IChangeable)?.Throw_Change(Locator.GetPropertyName());
 		}
 
-		thing.PostRedo();
+		owner.PostRedo();
 
-		return thing;
+		return owner;
 	}
 
 	public string Description
