@@ -698,11 +698,11 @@ namespace SolbeTec.Resources
 
             foreach (var _export in _assets)
             {
-                PrefabExportMetadata test = makeExportMetadata(_export.Key, false);
+                PrefabExportMetadata exportMetadata = makeExportMetadata(_export.Key, false);
 
-                if (test != null)
+                if (exportMetadata != null)
                 {
-                    test.Dependencies = _export.Value.Select(x => x.name).ToList();
+                    exportMetadata.Dependencies = _export.Value.Select(x => x.name).ToList();
                 }
             }
 
