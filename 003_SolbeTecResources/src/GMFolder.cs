@@ -54,7 +54,7 @@ namespace SolbeTec.Resources
         /// </summary>
         protected override bool Rename(string _newName)
         {
-            string text = mName;
+            string oldName = mName;
             if (IsActive && mName != null)
             {
                 ValidateResourceName nameValidator =
@@ -80,7 +80,7 @@ namespace SolbeTec.Resources
                 FileIO.RequestProjectSave();
             }
 
-            mName = text;
+            mName = oldName;
             return true;
         }
 
@@ -95,9 +95,9 @@ namespace SolbeTec.Resources
                 reference.isDirty = true;
                 if (reference is GMFolder)
                 {
-                    GMFolder gMFolder = reference as GMFolder;
-                    gMFolder.folderPath = gMFolder.MakeFolderPath();
-                    gMFolder.UpdateChildPaths();
+                    GMFolder childFolder = reference as GMFolder;
+                    childFolder.folderPath = childFolder.MakeFolderPath();
+                    childFolder.UpdateChildPaths();
                 }
             }
         }
@@ -126,14 +126,14 @@ namespace SolbeTec.Resources
                 return resourceBase;
             }
 
-            string[] array = GetPath().Split('/');
-            string text = "";
-            if (array.Length > 2)
+            string[] parts = GetPath().Split('/');
+            string prefix = "";
+            if (parts.Length > 2)
             {
-                foreach (string text2 in array)
+                foreach (string part in parts)
                 {
-                    text += text2;
-                    if (text == GetPath())
+                    prefix += part;
+                    if (prefix == GetPath())
                     {
                         return resourceBase;
                     }
@@ -141,7 +141,7 @@ namespace SolbeTec.Resources
                     if (resourceBase != null)
                     {
                         ResourceBase _res = null;
-                        (resourceBase as IResourceContainer)?.GetResource(text2, text,
+                        (resourceBase as IResourceContainer)?.GetResource(part, prefix,
                             false, out _res);
                         if (_res != null)
                         {
@@ -149,17 +149,17 @@ namespace SolbeTec.Resources
                         }
                         else
                         {
-                            GMFolder gMFolder = new GMFolder();
-                            gMFolder.SetName(text2);
-                            if (project.AddResourceToStorage(gMFolder, true, true))
+                            GMFolder newFolder = new GMFolder();
+                            newFolder.SetName(part);
+                            if (project.AddResourceToStorage(newFolder, true, true))
                             {
                                 (resourceBase as
-                                    IResourceContainer)?.AddResource(gMFolder);
-                                project.Folders.Add(gMFolder);
+                                    IResourceContainer)?.AddResource(newFolder);
+                                project.Folders.Add(newFolder);
                                 project.Folders.Sort((GMFolder a,
                                         GMFolder b) =>
                                     a.GetPath().CompareTo(b.GetPath()));
-                                resourceBase = gMFolder;
+                                resourceBase = newFolder;
                             }
                             else
                             {
@@ -175,10 +175,10 @@ namespace SolbeTec.Resources
                     else
                     {
                         MessageIO.ShowDebugInfo(
-                            "GMFolder:FindMyParent has fallen through: " + text);
+                            "GMFolder:FindMyParent has fallen through: " + prefix);
                     }
 
-                    text += "/";
+                    prefix += "/";
                 }
             }
 
@@ -227,17 +227,17 @@ namespace SolbeTec.Resources
 
             // The path is built from the names of the parents up to the project, e.g. folder "B"
             // inside "A" gives "folders/A/B.yy".
-            string text = name + ".yy";
+            string relativePath = name + ".yy";
             for (ResourceBase resourceBase = parent;
                  resourceBase != null && !(resourceBase is GMProject);
                  resourceBase = resourceBase.parent)
             {
-                text = resourceBase.name + "/" + text;
+                relativePath = resourceBase.name + "/" + relativePath;
             }
 
             folderPath =
                 FileIO.ResourceReferencePath(
-                    FileIO.PathCombine("folders", text));
+                    FileIO.PathCombine("folders", relativePath));
             return folderPath;
         }
 
@@ -281,43 +281,43 @@ namespace SolbeTec.Resources
             if (ProjectInfo.IsLoading)
             {
                 _res.parent?.RemoveReference(_res);
-                bool num = AddReference(_res);
-                if (num)
+                bool added = AddReference(_res);
+                if (added)
                 {
                     _res.parent = this;
                 }
 
-                return num;
+                return added;
             }
 
-            bool flag = true;
+            bool canAdd = true;
             if (_res is GMFolder)
             {
                 // A folder is checked against the folder's naming rule, while other resources need
                 // a unique name only if their type asks for one.
-                flag = CoreValidation.CheckValidFolderName(this, _res.name);
+                canAdd = CoreValidation.CheckValidFolderName(this, _res.name);
             }
             else if (_res.NameMustBeUnique())
             {
                 ResourceBase resourceBase =
                     project?.FindResourceByName(_res.name, _res.GetType());
-                flag = resourceBase == null;
+                canAdd = resourceBase == null;
             }
 
-            if (flag)
+            if (canAdd)
             {
                 if (_res.parent != null)
                 {
                     _res.parent.RemoveReference(_res);
                 }
 
-                bool num = AddReference(_res);
-                if (num)
+                bool added = AddReference(_res);
+                if (added)
                 {
                     _res.parent = this;
                 }
 
-                return num;
+                return added;
             }
 
             return false;
