@@ -88,31 +88,31 @@ namespace SolbeTec.Resources
         {
             get
             {
-                string item;
-                string item2;
-                string item3;
+                string caption;
+                string captionArguments;
+                string iconPath;
                 if (parent is GMObject)
                 {
-                    item = EventNames.GetShortName(this, out _, out item2);
-                    item3 = EventNames.GetEventIconPath(eventType, eventNum);
+                    caption = EventNames.GetShortName(this, out _, out captionArguments);
+                    iconPath = EventNames.GetEventIconPath(eventType, eventNum);
                 }
                 else if (parent is GMMoment)
                 {
-                    item = "TimelineEditorModule_Moment";
-                    item2 = eventNum.ToString("G");
-                    item3 =
+                    caption = "TimelineEditorModule_Moment";
+                    captionArguments = eventNum.ToString("G");
+                    iconPath =
                         "[\"dope_sheet_icon_font\", \"ds_trackpanel_event\"]";
                 }
                 else
                 {
-                    item = "_Argument0";
-                    item2 = "<Unknown>";
-                    item3 = null;
+                    caption = "_Argument0";
+                    captionArguments = "<Unknown>";
+                    iconPath = null;
                 }
 
                 return new DocumentLink(this,
                     () => this.ResFS_GetPathWithinOriginator(GetCodePath()),
-                    item, item2, isDnD, item3);
+                    caption, captionArguments, isDnD, iconPath);
             }
         }
 
