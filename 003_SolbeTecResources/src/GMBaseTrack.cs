@@ -250,21 +250,21 @@ public class GMBaseTrack : ResourceBase, IResourceContainer
             return false;
         if (_res.parent != (ResourceBase)this)
             return false;
-        bool flag = false;
+        bool removed = false;
         // Unlike the sequence, removal here does not call Delete on the removed item.
         if (_res is GMBaseTrack track)
         {
-            flag = tracks.Remove(track);
-            if (flag)
+            removed = tracks.Remove(track);
+            if (removed)
                 Throw_Change(nameof(tracks));
         }
         else if (_res is GMEvent evt)
         {
-            flag = events.Remove(evt);
-            if (flag)
+            removed = events.Remove(evt);
+            if (removed)
                 Throw_Change(nameof(events));
         }
-        return flag;
+        return removed;
     }
 
     public bool GetResource(string _resourceName, string _resourcePath, bool _recursive, out ResourceBase _res)
