@@ -54,11 +54,11 @@ namespace SolbeTec.Resources
         // assignment still detaches the item from its parent.
         if (inheritedTextItem != null)
           BreakInheritance();
-        float value1 = mScaleX;
+        float oldScaleX = mScaleX;
         // Raises an extra "flipX" change only when the value really changed and its sign differs,
         // e.g. 2 to -1. A change from 2 to 3 raises just the normal change, and so does 1 to 0,
         // because Math.Sign(0) is 0 and differs from 1.
-        if (!SetValueAndThrowChange<float>(value, ref mScaleX) || Math.Sign(value1) == Math.Sign(mScaleX))
+        if (!SetValueAndThrowChange<float>(value, ref mScaleX) || Math.Sign(oldScaleX) == Math.Sign(mScaleX))
           return;
         Throw_Change("flipX");
       }
@@ -80,9 +80,9 @@ namespace SolbeTec.Resources
       {
         if (inheritedTextItem != null)
           BreakInheritance();
-        float value1 = mScaleY;
+        float oldScaleY = mScaleY;
         // Same rule as scaleX: "flipY" is raised only when the value changed and its sign differs.
-        if (!SetValueAndThrowChange<float>(value, ref mScaleY) || Math.Sign(value1) == Math.Sign(mScaleY))
+        if (!SetValueAndThrowChange<float>(value, ref mScaleY) || Math.Sign(oldScaleY) == Math.Sign(mScaleY))
           return;
         Throw_Change("flipY");
       }
