@@ -80,12 +80,12 @@ namespace SolbeTec.Resources
             }
             else
             {
-                int num = help.IndexOf('(');
-                if (num > -1)
+                int openParen = help.IndexOf('(');
+                if (openParen > -1)
                 {
-                    int num1 = help.IndexOf(')');
-                    if (num1 > num)
-                        str += help.Substring(num + 1, num1 - num - 1);
+                    int closeParen = help.IndexOf(')');
+                    if (closeParen > openParen)
+                        str += help.Substring(openParen + 1, closeParen - openParen - 1);
                 }
                 else
                     str += help.Replace(" ", string.Empty);
