@@ -16,8 +16,7 @@ namespace SolbeTec.Resources
 		{
 			get
 			{
-				long num = GetConfigValue((long)mTargets, "targets");
-				return (eTargetPlatforms)num;
+				return (eTargetPlatforms)GetConfigValue((long)mTargets, "targets");
 			}
 			set
 			{
