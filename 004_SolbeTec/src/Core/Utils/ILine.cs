@@ -78,10 +78,10 @@ namespace SolbeTec.Core.Utils
 
 			// Cross product of the line direction with the point, in int arithmetic; large
 			// coordinates can overflow before the float division.
-			int num = System.Math.Abs((p1.y - p0.y) * _point.x - (p1.x - p0.x) * _point.y + p1.x * p0.y - p1.y * p0.x);
+			int crossProduct = System.Math.Abs((p1.y - p0.y) * _point.x - (p1.x - p0.x) * _point.y + p1.x * p0.y - p1.y * p0.x);
 			// Divided by the segment length gives perpendicular distance, e.g. line (0,0)-(10,0)
 			// and point (5,3) gives 30/10 = 3. A zero-length line divides by zero.
-			_distance = num / (float)Math.Sqrt((p1.y - p0.y)* (p1.y - p0.y) + (p1.x - p0.x) * (p1.x - p0.x));
+			_distance = crossProduct / (float)Math.Sqrt((p1.y - p0.y)* (p1.y - p0.y) + (p1.x - p0.x) * (p1.x - p0.x));
 			return _distance < _allowedOffset;
 		}
 		#endregion
