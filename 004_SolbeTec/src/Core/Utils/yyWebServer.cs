@@ -777,22 +777,22 @@ namespace SolbeTec.Core.Utils
                 _stream.Flush();
                 // The body is written in PacketSize chunks; a 25000-byte file goes out as 10000,
                 // 10000 and 5000.
-                int num = PacketSize;
+                int chunkSize = PacketSize;
                 int bytesSent = 0;
                 double progress = 0;
                 double oldProgress = -1;
                 while (bytesSent < file_len)
                 {
-                    num = PacketSize;
+                    chunkSize = PacketSize;
                     // Each chunk adds PacketSize/file_len to progress, counted as a fraction of
                     // the whole, so the log line fires only after more than one file's worth has
                     // built up.
                     double delta = (double)PacketSize / (double)file_len;
-                    if ((file_len - bytesSent) < num)
+                    if ((file_len - bytesSent) < chunkSize)
                     {
-                        num = (file_len - bytesSent);
+                        chunkSize = (file_len - bytesSent);
                     }
-                    _stream.Write(data, bytesSent, num);
+                    _stream.Write(data, bytesSent, chunkSize);
                     _stream.Flush();
                     progress += delta;
                     if ((progress - oldProgress) > 1)
@@ -800,7 +800,7 @@ namespace SolbeTec.Core.Utils
                         oldProgress = progress;
                         Log.WriteLine(eLog.Userlevel, "Help Web Server: {0} : {1} {2}%", _ip, _filename, progress);
                     }
-                    bytesSent += num;
+                    bytesSent += chunkSize;
                 }
                 Log.WriteLine(eLog.Userlevel, "Help Web Server: {0} : {1} finished", _ip, _filename);
             }
