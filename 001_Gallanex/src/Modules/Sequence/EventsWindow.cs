@@ -446,11 +446,11 @@ namespace Gallanex.Modules.Sequence
                     // becomes 000000FF.
                     expansions.add("hash", string.Format("{0:X8}", m_rand.Next()));
 
-                    var dndJunk = Language.GetString("GMScript_DnDFuncDecl");
+                    var dndFuncDecl = Language.GetString("GMScript_DnDFuncDecl");
 
-                    var test = expansions.expand(dndJunk, false);
+                    var dndStub = expansions.expand(dndFuncDecl, false);
 
-                    stubContents += test;
+                    stubContents += dndStub;
                 }
                 else
                 {
