@@ -94,7 +94,7 @@ namespace DnDMaker
         private LayoutGroupsTree m_layoutGroups;
         private Library m_libraryView;
         private EditDisplayArea m_editArea;
-        private ActionPropertiesPanel m_actionPropertes;
+        private ActionPropertiesPanel m_actionProperties;
         private GroupCodeView m_codeView;
         private LayoutWizard.LayoutWizard m_layoutWizard;
 
@@ -131,7 +131,7 @@ namespace DnDMaker
                 m_layoutGroups = new LayoutGroupsTree(this, m_makerWindow);
                 m_libraryView = new Library(this, m_makerWindow);
                 m_editArea = new EditDisplayArea(this, m_makerWindow);
-                m_actionPropertes = new ActionPropertiesPanel(this, m_makerWindow);
+                m_actionProperties = new ActionPropertiesPanel(this, m_makerWindow);
                 m_codeView = new GroupCodeView(m_makerWindow);
                 m_layoutWizard = new LayoutWizard.LayoutWizard(this);
 
@@ -236,7 +236,7 @@ namespace DnDMaker
             m_propertiesPanel.Deselect();
             m_layoutPanel.Deselect();
             m_layoutGroups.Deselect();
-            m_actionPropertes.Deselect();
+            m_actionProperties.Deselect();
 
             CurrentAction = null;
         }
@@ -258,7 +258,7 @@ namespace DnDMaker
             m_libraryView.AddAction(_action, true);
             m_libraryView.Select(_action);
             m_layoutGroups.SetAction(_action);
-            m_actionPropertes.Select(_action);
+            m_actionProperties.Select(_action);
 
             m_propertiesPanel.Deselect();
             m_layoutPanel.Deselect();
@@ -907,7 +907,7 @@ namespace DnDMaker
             m_layoutGroups.SetAction(action);
             m_editArea.Set(action);
             m_codeView.Set(action);
-            m_actionPropertes.Select(action);
+            m_actionProperties.Select(action);
             EditSection();
 
             m_designerTitle.LocalisationArguments = new string[] { action.ActionName };
@@ -919,7 +919,7 @@ namespace DnDMaker
 
             if (section != null)
             {
-                m_actionPropertes.SetSection(section);
+                m_actionProperties.SetSection(section);
             }
         }
 
