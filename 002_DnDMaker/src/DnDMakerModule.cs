@@ -755,12 +755,12 @@ namespace DnDMaker
         [InputDefault("CTRL+SHIFT+L")]
         public void ExpandLocalisation()
         {
-            IOpenFileDialog sn = FileSystem.OpenFileDialog();
-            sn.Filters.Add(new Tuple<string, string>(Language.GetString("FileFilter_Localisation"), "*.csv"));
+            IOpenFileDialog open = FileSystem.OpenFileDialog();
+            open.Filters.Add(new Tuple<string, string>(Language.GetString("FileFilter_Localisation"), "*.csv"));
 
             // The save dialog opens only after a source file has been chosen. _result from the
             // outer callback is the input file for the expansion.
-            sn.ShowDialog((object _result, object _data) =>
+            open.ShowDialog((object _result, object _data) =>
             {
                 if (string.IsNullOrEmpty(_result as string))
                     return;
