@@ -241,20 +241,20 @@ namespace GMWebServer
 
         public void GenerateCIDRList(string _CIDR_List, bool allowDNS)
         {
-            string[] ciders = _CIDR_List.Split(',', ';', '\n');
-            for (int i = 0; i < ciders.Length; i++)
+            string[] cidrs = _CIDR_List.Split(',', ';', '\n');
+            for (int i = 0; i < cidrs.Length; i++)
             {
-                ciders[i] = ciders[i].Trim();
+                cidrs[i] = cidrs[i].Trim();
             }
             mutex.AcquireWriterLock(-1);
             try
             {
                 List<KeyValuePair<uint, uint>> _new = new List<KeyValuePair<uint, uint>>();
-                for (int i = 0; i < ciders.Length; i++)
+                for (int i = 0; i < cidrs.Length; i++)
                 {
-                    if (ciders[i] != "")
+                    if (cidrs[i] != "")
                     {
-                        DecodeCIDR(ciders[i], allowDNS, out uint ip, out uint mask);
+                        DecodeCIDR(cidrs[i], allowDNS, out uint ip, out uint mask);
                         ip &= mask;
                         KeyValuePair<uint, uint> add = new KeyValuePair<uint, uint>(ip, mask);
                         _new.Add(add);
