@@ -19,7 +19,7 @@ namespace GMSProxy
         /// This holds the most recently constructed instance, and it is assigned under the lock.
         /// </summary>
         public static NetworkProxy ProxyClass = null;
-        private static object ms_o = new object();
+        private static object ms_lock = new object();
 
 
         public string domain = null;
@@ -64,7 +64,7 @@ namespace GMSProxy
        
         public NetworkProxy()
         {
-            lock(ms_o)
+            lock(ms_lock)
             {
                 ProxyClass = this;
 
