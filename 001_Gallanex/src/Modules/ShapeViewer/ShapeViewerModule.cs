@@ -26,7 +26,7 @@ namespace Gallanex.Modules.ShapeViewer
         private IdReference m_sprite;
         private Window m_window;
         private GUIBase m_view;
-        const string LAYOUT_CURVE_ID = "spriteId";
+        const string LAYOUT_SPRITE_ID = "spriteId";
         private int m_frameIndex = -1;
         private TextureRef m_background;
         private bool m_disposed;
@@ -274,7 +274,7 @@ namespace Gallanex.Modules.ShapeViewer
             XmlElement child = _xmlDoc.CreateElement("ShapeViewerModule");
             _layoutNode.AppendChild(child);
             // LoadProjectLayout reads this same attribute.
-            child.SetAttribute(LAYOUT_CURVE_ID, Sprite.id.ToString());
+            child.SetAttribute(LAYOUT_SPRITE_ID, Sprite.id.ToString());
             WorkspaceChain windowChain = m_ide.WindowManager.FindParentChain(m_window);
             if (windowChain != null)
                 new WorkspaceChainInfo(windowChain, "WorkspaceChain").SaveLayout(_xmlDoc, child);
@@ -285,7 +285,7 @@ namespace Gallanex.Modules.ShapeViewer
             XmlNode xmlNode;
             if ((xmlNode = _xmlNode).Attributes == null)
                 return;
-            XmlAttribute attribute = xmlNode.Attributes[LAYOUT_CURVE_ID];
+            XmlAttribute attribute = xmlNode.Attributes[LAYOUT_SPRITE_ID];
             Guid guid;
             // If parsing fails, TryParse leaves guid as Guid.Empty.
             if (attribute != null)
