@@ -17,13 +17,13 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
             CharacterID = _br.ReadUInt16();
 
             // The character ID is part of the tag data, so subtract its 2 bytes
             JPEGData = _br.ReadBytes(BoundedLength(_br, (long)Size - 2));
 
-            return ehh;
+            return ok;
         }
 
         private static int BoundedLength(BitwiseBinaryReader _br, long _length)
@@ -55,7 +55,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
             CharacterID = _br.ReadUInt16();
 
             long alphadataoffset = _br.ReadUInt32();
@@ -65,7 +65,7 @@ namespace SWFReader
 
             BitmapAlphaData = _br.ReadBytes(BoundedLength(_br, (long)Size - alphadataoffset - 6));
 
-            return ehh;
+            return ok;
         }
 
         private static int BoundedLength(BitwiseBinaryReader _br, long _length)
@@ -97,7 +97,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
             long datastart = _br.BaseStream.Position;
 
             CharacterID = _br.ReadUInt16();
@@ -221,7 +221,7 @@ namespace SWFReader
                 }
             }
 
-            return ehh;
+            return ok;
         }
 
         private static int BoundedLength(BitwiseBinaryReader _br, long _length)
@@ -305,7 +305,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
             CharacterID = _br.ReadUInt16();
 
             Bounds = new SWFRect();
@@ -367,7 +367,7 @@ namespace SWFReader
                 InitialText = _br.ReadUTF8String();
             }
 
-            return ehh;
+            return ok;
         }
     }
 
@@ -384,7 +384,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
 
             FontID = _br.ReadUInt16();
 
@@ -406,7 +406,7 @@ namespace SWFReader
                 GlyphShapeTable.Add(glyph);
             }
 
-            return ehh;
+            return ok;
         }
 
         protected bool ParseHeader(BitwiseBinaryReader _br)
@@ -448,7 +448,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = ParseHeader(_br);
+            bool ok = ParseHeader(_br);
 
             FontID = _br.ReadUInt16();
 
@@ -532,7 +532,7 @@ namespace SWFReader
                 }
             }
 
-            return ehh;
+            return ok;
         }
     }
 
@@ -555,7 +555,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
             ShapeId = _br.ReadUInt16();
             ShapeBounds = new SWFRect();
             ShapeBounds.Parse(_br);
@@ -564,7 +564,7 @@ namespace SWFReader
             Shape = new SWFShapeWithStyle();
             Shape.Parse(_br, Type);
 
-            return ehh;
+            return ok;
         }
 
         protected bool ParseHeader(BitwiseBinaryReader _br)
@@ -602,7 +602,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = ParseHeader(_br);
+            bool ok = ParseHeader(_br);
             ShapeId = _br.ReadUInt16();
             ShapeBounds = new SWFRect();
             ShapeBounds.Parse(_br);
@@ -619,7 +619,7 @@ namespace SWFReader
             Shape = new SWFShapeWithStyle();
             Shape.Parse(_br, Type);
 
-            return ehh;
+            return ok;
         }
     }
 
@@ -713,7 +713,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
             CharacterID = _br.ReadUInt16();
             TextBounds = new SWFRect();
             TextBounds.Parse(_br);
@@ -731,7 +731,7 @@ namespace SWFReader
             }
             _br.ReadByte(); // Eat end marker
 
-            return ehh;
+            return ok;
         }
     }
 
@@ -752,9 +752,9 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
 
-            if (ehh)
+            if (ok)
             {
                 System.IO.MemoryStream mem = new System.IO.MemoryStream(BoundedLength(_br, Size));
                 byte bc;
@@ -775,7 +775,7 @@ namespace SWFReader
                 ActionCode = mem.ToArray();
             }
 
-            return ehh;
+            return ok;
         }
 
         protected bool ParseHeader(BitwiseBinaryReader _br)
@@ -877,11 +877,11 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
 
             Name = _br.ReadUTF8String();
 
-            return ehh;
+            return ok;
         }
     }
 
@@ -895,9 +895,9 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
             JPEGData = _br.ReadBytes(BoundedLength(_br, Size));
-            return ehh;
+            return ok;
         }
 
         private static int BoundedLength(BitwiseBinaryReader _br, long _length)
@@ -929,7 +929,7 @@ namespace SWFReader
 
         public override bool Parse(BitwiseBinaryReader _br)
         {
-            bool ehh = base.Parse(_br);
+            bool ok = base.Parse(_br);
 
             long endpos = _br.BaseStream.Position;
 
@@ -942,14 +942,14 @@ namespace SWFReader
             if (((long)_br.BaseStream.Position - endpos) >= Size)
             {
                 HasColourTransform = false;
-                return ehh;
+                return ok;
             }
 
             ColourTransform = new SWFColourTransform();
             ColourTransform.Parse(_br);
             HasColourTransform = true;
 
-            return ehh;
+            return ok;
         }
 
         protected bool ParseHeader(BitwiseBinaryReader _br)
