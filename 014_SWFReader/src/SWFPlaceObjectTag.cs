@@ -116,7 +116,7 @@ namespace SWFReader {
             this.FlagMove = _br.ReadBooleanBit();
 
             // One reserved bit skipped so the seven flags after it line up.
-            uint tmpReservedByte1 = _br.ReadUInt(1);
+            uint reservedBit = _br.ReadUInt(1);
             this.FlagOpaqueBackground = _br.ReadBooleanBit();
             this.HasVisible = _br.ReadBooleanBit();
 
