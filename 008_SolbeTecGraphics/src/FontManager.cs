@@ -869,14 +869,14 @@ namespace SolbeTec.Graphics
                         // others are disposed straight away.
                         for (int i = 1; i < _protoFamily.FaceCount; ++i)
                         {
-                            var _testface = new Face(m_library, firstpath, i);
-                            if (_testface.FamilyName == _font)
+                            var _face = new Face(m_library, firstpath, i);
+                            if (_face.FamilyName == _font)
                             {
-                                _fontfamily.Add(_testface);
+                                _fontfamily.Add(_face);
                             }
                             else
                             {
-                                _testface.Dispose();
+                                _face.Dispose();
                             }
                         }
                     }
