@@ -73,7 +73,7 @@ namespace SolbeTec.Graphics
         /// The key is the integer of the unicode value, rather than a string representation
         /// of said unicode character.
         /// </summary>
-        private static Dictionary<uint, Face> m_replacementfont;
+        private static Dictionary<uint, Face> m_replacementFaces;
 
         /// <summary>
         /// Lookups for the file path directly, based on font family name,
@@ -182,7 +182,7 @@ namespace SolbeTec.Graphics
             m_fontfamilies = new Dictionary<string, List<Face>>();
             m_fontinstances = new Dictionary<Face, List<FontTTF>>();
             m_loadedFontFiles = new Dictionary<string, Face>();
-            m_replacementfont = new Dictionary<uint, SharpFont.Face>();
+            m_replacementFaces = new Dictionary<uint, SharpFont.Face>();
 			m_fontFiles = new Dictionary<string, List<string>> ();
 			Language.OnChange += (_language) => {
                 switch (global::Core.CoreOS.System.Platform.OSType) {
@@ -232,7 +232,7 @@ namespace SolbeTec.Graphics
             // then there is no folder to rescan.
             var old_dirs = m_fontDirectories?.ToArray() ?? new string[0];
             // gather the old replacements
-            var old_repls = m_replacementfont.ToList();
+            var old_repls = m_replacementFaces.ToList();
 
             // reset the loaded font file dictionary
             m_loadedFontFiles = new Dictionary<string, Face>();
@@ -324,7 +324,7 @@ namespace SolbeTec.Graphics
                         {
                             if (repl.Value == _old)
                             {
-                                m_replacementfont[repl.Key] = _new;
+                                m_replacementFaces[repl.Key] = _new;
                             }
                         }
                         foreach (var afont in pair.Value)
@@ -1036,7 +1036,7 @@ namespace SolbeTec.Graphics
         private static Face GetReplacementTypeFace(Face _replacing, uint _unicode)
         {
             Face _fallback;
-            if (m_replacementfont.TryGetValue(_unicode, out _fallback))
+            if (m_replacementFaces.TryGetValue(_unicode, out _fallback))
             {
                 return _fallback;
             }
@@ -1050,7 +1050,7 @@ namespace SolbeTec.Graphics
                     // means this face can draw the character.
                     if (_replacement.GetCharIndex(_unicode) != 0)
                     {
-                        m_replacementfont[_unicode] = _replacement;
+                        m_replacementFaces[_unicode] = _replacement;
                         return _replacement;
                     }
                 }
@@ -1138,7 +1138,7 @@ namespace SolbeTec.Graphics
                             }
                             // Add cannot collide, because the lookup at the top of the method
                             // returned early for any cached code point.
-                            m_replacementfont.Add(_unicode, _replacement);
+                            m_replacementFaces.Add(_unicode, _replacement);
                             if (m_replacementsByFace == null)
                             {
                                 m_replacementsByFace = new Dictionary<Face, IList<Face>>();
