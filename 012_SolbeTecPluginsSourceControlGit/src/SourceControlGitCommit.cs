@@ -85,14 +85,14 @@ namespace SolbeTec.Plugins.SourceControlGit
                                       m_window.FindGadget<Button>("commit_cancel", true).OnButtonClick  += Cancel_OnClick;
             
             Button unstageAllButton   = m_window.FindGadget<Button>("unstage_all", true);
-            Button unstageSeltButton  = m_window.FindGadget<Button>("unstage_selected", true);
+            Button unstageSelectedButton = m_window.FindGadget<Button>("unstage_selected", true);
             Button stageAllButton     = m_window.FindGadget<Button>("stage_all", true);
-            Button stageSeltButton    = m_window.FindGadget<Button>("stage_selected", true);
+            Button stageSelectedButton = m_window.FindGadget<Button>("stage_selected", true);
 
             if (null != unstageAllButton)  { unstageAllButton.OnButtonClick  += OnUnstageAll; }
-            if (null != unstageSeltButton) { unstageSeltButton.OnButtonClick += OnUnstageSelected; }
+            if (null != unstageSelectedButton) { unstageSelectedButton.OnButtonClick += OnUnstageSelected; }
             if (null != stageAllButton)    { stageAllButton.OnButtonClick    += OnStageAll; }
-            if (null != stageSeltButton)   { stageSeltButton.OnButtonClick   += OnStageSelected; }
+            if (null != stageSelectedButton)   { stageSelectedButton.OnButtonClick   += OnStageSelected; }
 
 
 
