@@ -22,7 +22,7 @@ namespace SWFReader {
             // Type 0x00 is a solid fill, 0x10, 0x12 and 0x13 are gradients, and 0x40 to 0x43 are
             // bitmaps. Any other type reads nothing beyond the type byte.
             if (this.Type == 0x00) {
-                if (_shapeType == 2 || _shapeType == 22) {
+                if (_shapeType == SWFTagTypes.Stag_DefineShape || _shapeType == SWFTagTypes.Stag_DefineShape2) {
                     this.Colour = new SWFRGB();
                 } else {
                     this.Colour = new SWFRGBA();
@@ -56,7 +56,7 @@ namespace SWFReader {
             _br.Align();
             this.Ratio = _br.ReadByte();
             // Gradient stop colours follow the same RGB or RGBA rule as solid fills.
-            if (_shapeType == 2 || _shapeType == 22) {
+            if (_shapeType == SWFTagTypes.Stag_DefineShape || _shapeType == SWFTagTypes.Stag_DefineShape2) {
                 this.Colour = new SWFRGB();
             } else {
                 this.Colour = new SWFRGBA();
@@ -107,7 +107,7 @@ namespace SWFReader {
             _br.Align();
             // 0xFF escapes to a 16-bit count for every shape type except 2.
             uint Count = _br.ReadByte();
-            if (Count == 0xFF && _shapeType != 2) {
+            if (Count == 0xFF && _shapeType != SWFTagTypes.Stag_DefineShape) {
                 Count = _br.ReadUInt16();
             }
             if (Count > 0) {

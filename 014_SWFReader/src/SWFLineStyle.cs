@@ -25,8 +25,8 @@ namespace SWFReader {
         public bool Parse(BitwiseBinaryReader _br, int _shapeType) {
             _br.Align();
             this.Width = _br.ReadUInt16();
-            if (_shapeType == 2 || _shapeType == 22 || _shapeType == 32) {
-                if (_shapeType == 2 || _shapeType == 22) {
+            if (_shapeType == SWFTagTypes.Stag_DefineShape || _shapeType == SWFTagTypes.Stag_DefineShape2 || _shapeType == SWFTagTypes.Stag_DefineShape3) {
+                if (_shapeType == SWFTagTypes.Stag_DefineShape || _shapeType == SWFTagTypes.Stag_DefineShape2) {
                     this.Colour = new SWFRGB();
                 } else {
                     this.Colour = new SWFRGBA();

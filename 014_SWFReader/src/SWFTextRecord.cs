@@ -40,7 +40,7 @@ namespace SWFReader
 			if (HasColour == true)
 			{
 				// Tag 33 carries RGBA colours; any other text tag carries RGB.
-				if (_textType == 33)
+				if (_textType == SWFTagTypes.Stag_DefineText2)
 				{//DefineText2
 					TextColour = new SWFRGBA ();
 				}
