@@ -1,4 +1,4 @@
-// Example for issue 8: starts the 2-D drawing layer the way a host does (SystemPlatform, Scene,
+// Example: starts the 2-D drawing layer the way a host does (SystemPlatform, Scene,
 // DesktopManager.Add, then frames of DoUpdate / BeginFrame / EndFrame) and runs its four jobs:
 // drawing (vertices and clip rectangles as the renderer stand-in receives them), fonts, textures,
 // and mouse/key input sent through SDL's event queue. Prints one line per check; exit code 1 if

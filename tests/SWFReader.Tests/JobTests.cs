@@ -36,7 +36,7 @@ namespace SWFReaderTests
             return frames;
         }
 
-        // Job 1: what Program does before the window: load, progress bar, warnings; then the frame ShapeView paints.
+        // What Program does before the window: load, progress bar, warnings; then the frame ShapeView paints.
         [Fact]
         public void LoadReportsAndFrameDrawsWithShapeDrawer()
         {
@@ -67,7 +67,7 @@ namespace SWFReaderTests
             }
         }
 
-        // Job 2: the YYS byte image and the PNG writers.
+        // The YYS byte image and the PNG writers.
         [Fact]
         public void GetSWFDataAndImageWriters()
         {
@@ -98,7 +98,7 @@ namespace SWFReaderTests
             finally { Directory.Delete(dir, true); }
         }
 
-        // Job 3: a file cut short, or one that is no SWF, takes the code's own path.
+        // A file cut short, or one that is no SWF, takes the code's own path.
         [Fact]
         public void TruncatedFilesThrowBeforeAnyWindow()
         {
