@@ -540,7 +540,7 @@ namespace GMWebServer
 
                 Byte[] file = File.ReadAllBytes(FullName);
                 bytes = file.Length;
-                long BAR = Program.MessageManager.AddToQueue(eThreadCMD.AddToLogWindow, _ip, _filename, bytes, 1.0f);
+                long ID = Program.MessageManager.AddToQueue(eThreadCMD.AddToLogWindow, _ip, _filename, bytes, 1.0f);
                 string ext = GetMimeType(_filename);
                 string header = "HTTP/1.0 200 OK" + 
                     "\nServer: GameMaker:Studio" +
@@ -557,7 +557,7 @@ namespace GMWebServer
 
                 _stream.Write(byte_header, 0, byte_header.Length);
                 _stream.Flush();
-                Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, 1.0, BAR);
+                Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, 1.0, ID);
 			}
             catch
             {
