@@ -292,19 +292,19 @@ namespace SolbeTec.Plugins.SourceControlGit
         {
             if (null == m_staged) { return; }
 
-            List<string> selctions = new List<string>();
+            List<string> selections = new List<string>();
             foreach (var header in m_staged.GadgetSelections)
             {
                 // Backslashes become forward slashes before the paths go to the stage command. A
                 // selection with no rows returns before any button is locked.
-                selctions.Add((header.Tag as string).Replace("\\","/"));
+                selections.Add((header.Tag as string).Replace("\\","/"));
             }
 
-            if (0 == selctions.Count) { return; }
+            if (0 == selections.Count) { return; }
 
             LockAllButtons();
             SourceControlAction removeFromRepo = new SourceControlAction("SourceControlAction:UnStage", null);
-            removeFromRepo.RemoveFromRepository(selctions);
+            removeFromRepo.RemoveFromRepository(selections);
             removeFromRepo.OnCompleted += (string _res, object _uD) =>
                                            {
                                                StatusAll();
@@ -334,18 +334,18 @@ namespace SolbeTec.Plugins.SourceControlGit
         {
             if (null == m_unstaged) { return; }
 
-            List<string> selctions = new List<string>();
+            List<string> selections = new List<string>();
             foreach (var header in m_unstaged.GadgetSelections)
             {
                 // Same normalisation as unstaging. An empty selection does nothing.
-                selctions.Add((header.Tag as string).Replace("\\","/"));
+                selections.Add((header.Tag as string).Replace("\\","/"));
             }
 
-            if (0 == selctions.Count) { return; }
+            if (0 == selections.Count) { return; }
 
             LockAllButtons();
             SourceControlAction removeFromRepo = new SourceControlAction("SourceControlAction:StageSelected", null);
-            removeFromRepo.AddToRepository(selctions);
+            removeFromRepo.AddToRepository(selections);
             removeFromRepo.OnCompleted += (string _res, object _uD) =>
                                           {
                                               StatusAll();
