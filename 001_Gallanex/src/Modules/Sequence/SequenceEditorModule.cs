@@ -1798,7 +1798,7 @@ namespace Gallanex.Modules.Sequence
 
       if (m_btnFastForward != null)
       {
-        m_btnFastForward.OnButtonClick += FastfowardSequence;
+        m_btnFastForward.OnButtonClick += FastForwardSequence;
       }
 
       if (m_btnPlay != null)
@@ -2065,7 +2065,7 @@ namespace Gallanex.Modules.Sequence
       m_canvas.Rewind();
     }
 
-    void FastfowardSequence()
+    void FastForwardSequence()
     {
       StopSequence();
 
