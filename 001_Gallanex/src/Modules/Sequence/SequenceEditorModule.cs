@@ -2305,10 +2305,10 @@ namespace Gallanex.Modules.Sequence
       // value is restored so an outer block stays in force.
       if (_model != null)
       {
-        bool orignSelState  = m_ignoreSelection;
+        bool origSelState   = m_ignoreSelection;
         m_ignoreSelection   = true;
         SelectTrackHierarchy(_model as SequenceTrackModel, true);
-        m_ignoreSelection   = orignSelState;
+        m_ignoreSelection   = origSelState;
       }
     }
 
