@@ -484,24 +484,24 @@ namespace GMWebServer
 
                 //	Send the data slowly please :)
                 int timesPerSecond = 10;
-                int transfered = 0;
+                int transferred = 0;
                 double completed = 0.0;
-                while (transfered < bytes)
+                while (transferred < bytes)
                 {
                     int thisSend = (int)(BytesPerSecond / timesPerSecond);
-                    if ( thisSend > bytes - transfered )
+                    if ( thisSend > bytes - transferred )
                     {
-                        thisSend = bytes - transfered;
+                        thisSend = bytes - transferred;
                     }
                     double completeSend = (double)thisSend / (double)bytes;
 
-                    _stream.Write(file, transfered, thisSend);
+                    _stream.Write(file, transferred, thisSend);
                     _stream.Flush();
 
                     completed += completeSend;
                     Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, completed, ID);
                     Thread.Sleep(1000 / timesPerSecond);
-                    transfered += thisSend;
+                    transferred += thisSend;
                 }
                 Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, 1, ID);
             }
