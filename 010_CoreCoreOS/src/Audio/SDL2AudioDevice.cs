@@ -84,7 +84,7 @@ namespace Core.CoreOS.Audio
         {
             lock (padLock)
             {
-                AquireDeviceIfRequired();
+                AcquireDeviceIfRequired();
                 if (deviceId == 0)
                     return false;
                 streams.Add(stream);
@@ -141,7 +141,7 @@ namespace Core.CoreOS.Audio
         /// <summary>
         /// Will aquire and open audio device if not already opened
         /// </summary>
-        private void AquireDeviceIfRequired()
+        private void AcquireDeviceIfRequired()
         {
             // Zero means no open device. SDL also returns zero when opening fails, so the next
             // attach tries again.
