@@ -85,14 +85,14 @@ namespace SolbeTec.Plugins.SourceControlGit
                                       m_window.FindGadget<Button>("commit_cancel", true).OnButtonClick  += Cancel_OnClick;
             
             Button unstageAllButton   = m_window.FindGadget<Button>("unstage_all", true);
-            Button unstageSeltButton  = m_window.FindGadget<Button>("unstage_selected", true);
+            Button unstageSelectedButton = m_window.FindGadget<Button>("unstage_selected", true);
             Button stageAllButton     = m_window.FindGadget<Button>("stage_all", true);
-            Button stageSeltButton    = m_window.FindGadget<Button>("stage_selected", true);
+            Button stageSelectedButton = m_window.FindGadget<Button>("stage_selected", true);
 
             if (null != unstageAllButton)  { unstageAllButton.OnButtonClick  += OnUnstageAll; }
-            if (null != unstageSeltButton) { unstageSeltButton.OnButtonClick += OnUnstageSelected; }
+            if (null != unstageSelectedButton) { unstageSelectedButton.OnButtonClick += OnUnstageSelected; }
             if (null != stageAllButton)    { stageAllButton.OnButtonClick    += OnStageAll; }
-            if (null != stageSeltButton)   { stageSeltButton.OnButtonClick   += OnStageSelected; }
+            if (null != stageSelectedButton)   { stageSelectedButton.OnButtonClick   += OnStageSelected; }
 
 
 
@@ -292,19 +292,19 @@ namespace SolbeTec.Plugins.SourceControlGit
         {
             if (null == m_staged) { return; }
 
-            List<string> selctions = new List<string>();
+            List<string> selections = new List<string>();
             foreach (var header in m_staged.GadgetSelections)
             {
                 // Backslashes become forward slashes before the paths go to the stage command. A
                 // selection with no rows returns before any button is locked.
-                selctions.Add((header.Tag as string).Replace("\\","/"));
+                selections.Add((header.Tag as string).Replace("\\","/"));
             }
 
-            if (0 == selctions.Count) { return; }
+            if (0 == selections.Count) { return; }
 
             LockAllButtons();
             SourceControlAction removeFromRepo = new SourceControlAction("SourceControlAction:UnStage", null);
-            removeFromRepo.RemoveFromRepository(selctions);
+            removeFromRepo.RemoveFromRepository(selections);
             removeFromRepo.OnCompleted += (string _res, object _uD) =>
                                            {
                                                StatusAll();
@@ -334,18 +334,18 @@ namespace SolbeTec.Plugins.SourceControlGit
         {
             if (null == m_unstaged) { return; }
 
-            List<string> selctions = new List<string>();
+            List<string> selections = new List<string>();
             foreach (var header in m_unstaged.GadgetSelections)
             {
                 // Same normalisation as unstaging. An empty selection does nothing.
-                selctions.Add((header.Tag as string).Replace("\\","/"));
+                selections.Add((header.Tag as string).Replace("\\","/"));
             }
 
-            if (0 == selctions.Count) { return; }
+            if (0 == selections.Count) { return; }
 
             LockAllButtons();
             SourceControlAction removeFromRepo = new SourceControlAction("SourceControlAction:StageSelected", null);
-            removeFromRepo.AddToRepository(selctions);
+            removeFromRepo.AddToRepository(selections);
             removeFromRepo.OnCompleted += (string _res, object _uD) =>
                                           {
                                               StatusAll();

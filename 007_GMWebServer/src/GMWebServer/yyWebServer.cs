@@ -241,20 +241,20 @@ namespace GMWebServer
 
         public void GenerateCIDRList(string _CIDR_List, bool allowDNS)
         {
-            string[] ciders = _CIDR_List.Split(',', ';', '\n');
-            for (int i = 0; i < ciders.Length; i++)
+            string[] cidrs = _CIDR_List.Split(',', ';', '\n');
+            for (int i = 0; i < cidrs.Length; i++)
             {
-                ciders[i] = ciders[i].Trim();
+                cidrs[i] = cidrs[i].Trim();
             }
             mutex.AcquireWriterLock(-1);
             try
             {
                 List<KeyValuePair<uint, uint>> _new = new List<KeyValuePair<uint, uint>>();
-                for (int i = 0; i < ciders.Length; i++)
+                for (int i = 0; i < cidrs.Length; i++)
                 {
-                    if (ciders[i] != "")
+                    if (cidrs[i] != "")
                     {
-                        DecodeCIDR(ciders[i], allowDNS, out uint ip, out uint mask);
+                        DecodeCIDR(cidrs[i], allowDNS, out uint ip, out uint mask);
                         ip &= mask;
                         KeyValuePair<uint, uint> add = new KeyValuePair<uint, uint>(ip, mask);
                         _new.Add(add);
@@ -484,24 +484,24 @@ namespace GMWebServer
 
                 //	Send the data slowly please :)
                 int timesPerSecond = 10;
-                int transfered = 0;
+                int transferred = 0;
                 double completed = 0.0;
-                while (transfered < bytes)
+                while (transferred < bytes)
                 {
                     int thisSend = (int)(BytesPerSecond / timesPerSecond);
-                    if ( thisSend > bytes - transfered )
+                    if ( thisSend > bytes - transferred )
                     {
-                        thisSend = bytes - transfered;
+                        thisSend = bytes - transferred;
                     }
                     double completeSend = (double)thisSend / (double)bytes;
 
-                    _stream.Write(file, transfered, thisSend);
+                    _stream.Write(file, transferred, thisSend);
                     _stream.Flush();
 
                     completed += completeSend;
                     Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, completed, ID);
                     Thread.Sleep(1000 / timesPerSecond);
-                    transfered += thisSend;
+                    transferred += thisSend;
                 }
                 Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, 1, ID);
             }
@@ -540,7 +540,7 @@ namespace GMWebServer
 
                 Byte[] file = File.ReadAllBytes(FullName);
                 bytes = file.Length;
-                long BAR = Program.MessageManager.AddToQueue(eThreadCMD.AddToLogWindow, _ip, _filename, bytes, 1.0f);
+                long ID = Program.MessageManager.AddToQueue(eThreadCMD.AddToLogWindow, _ip, _filename, bytes, 1.0f);
                 string ext = GetMimeType(_filename);
                 string header = "HTTP/1.0 200 OK" + 
                     "\nServer: GameMaker:Studio" +
@@ -557,7 +557,7 @@ namespace GMWebServer
 
                 _stream.Write(byte_header, 0, byte_header.Length);
                 _stream.Flush();
-                Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, 1.0, BAR);
+                Program.MessageManager.AddToQueue(eThreadCMD.ProgressUpdate, null, null, bytes, 1.0, ID);
 			}
             catch
             {

@@ -1798,7 +1798,7 @@ namespace Gallanex.Modules.Sequence
 
       if (m_btnFastForward != null)
       {
-        m_btnFastForward.OnButtonClick += FastfowardSequence;
+        m_btnFastForward.OnButtonClick += FastForwardSequence;
       }
 
       if (m_btnPlay != null)
@@ -2065,7 +2065,7 @@ namespace Gallanex.Modules.Sequence
       m_canvas.Rewind();
     }
 
-    void FastfowardSequence()
+    void FastForwardSequence()
     {
       StopSequence();
 
@@ -2305,10 +2305,10 @@ namespace Gallanex.Modules.Sequence
       // value is restored so an outer block stays in force.
       if (_model != null)
       {
-        bool orignSelState  = m_ignoreSelection;
+        bool origSelState   = m_ignoreSelection;
         m_ignoreSelection   = true;
         SelectTrackHierarchy(_model as SequenceTrackModel, true);
-        m_ignoreSelection   = orignSelState;
+        m_ignoreSelection   = origSelState;
       }
     }
 
