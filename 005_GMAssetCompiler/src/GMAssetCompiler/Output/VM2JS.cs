@@ -686,27 +686,27 @@ namespace GMAssetCompiler.Output {
             var left = VMStack.Pop();
             var stringBuilder = new StringBuilder();
             switch ((CompareKind)compareKind) {
-                case CompareKind.const_1: {
+                case CompareKind.Less: {
                     stringBuilder.AppendFormat("({0} < {1})", (object)left, (object)right);
                     break;
                 }
-                case CompareKind.const_2: {
+                case CompareKind.LessEqual: {
                     stringBuilder.AppendFormat("({0} <= {1})", (object)left, (object)right);
                     break;
                 }
-                case CompareKind.const_3: {
+                case CompareKind.Equal: {
                     stringBuilder.AppendFormat("({0} == {1})", (object)left, (object)right);
                     break;
                 }
-                case CompareKind.const_4: {
+                case CompareKind.NotEqual: {
                     stringBuilder.AppendFormat("({0} != {1})", (object)left, (object)right);
                     break;
                 }
-                case CompareKind.const_5: {
+                case CompareKind.GreaterEqual: {
                     stringBuilder.AppendFormat("({0} >= {1})", (object)left, (object)right);
                     break;
                 }
-                case CompareKind.const_6: {
+                case CompareKind.Greater: {
                     stringBuilder.AppendFormat("({0} > {1})", (object)left, (object)right);
                     break;
                 }

@@ -54,8 +54,6 @@ namespace GMAssetCompiler
     public enum CompareKind
     {
         None = 0, Less = 1, LessEqual = 2, Equal = 3, NotEqual = 4, GreaterEqual = 5, Greater = 6,
-        const_1 = Less, const_2 = LessEqual, const_3 = Equal, const_4 = NotEqual, const_5 = GreaterEqual,
-        const_6 = Greater,
     }
 
     /// <summary>Source language of a piece of code.</summary>
