@@ -360,7 +360,7 @@ namespace GMAssetCompiler
 			{
 				// Creation code is read from a file beside the room only when the instance does
 				// not inherit it; the extension follows the default script kind.
-				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.const_1) ? ".js" : ".gml");
+				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.JavaScript) ? ".js" : ".gml");
 				string text = Path.Combine(_roomDirectory, path);
 				if (Program.smethod_54(text))
 				{
@@ -419,7 +419,7 @@ namespace GMAssetCompiler
 			}
 			if (!this.InheritCode)
 			{
-				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.const_1) ? ".js" : ".gml");
+				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.JavaScript) ? ".js" : ".gml");
 				string text = Path.Combine(_roomDirectory, path);
 				if (File.Exists(text))
 				{

@@ -962,7 +962,7 @@ namespace GMAssetCompiler
 					GMScript gmscript = new GMScript(decoratedName)
 					{
 						CompiledIndex = this.Code.CodeIndex + this.Code.SubFunctions.Count,
-						Kind = eScriptKind.const_0,
+						Kind = eScriptKind.GML,
 						Code = null
 					};
 					gameAssets.Scripts.Add(new KeyValuePair<string, GMScript>(decoratedName, gmscript));

@@ -354,7 +354,7 @@ namespace App.Json
 			SubFunctions = new List<KeyValuePair<string, SubFunctionInfo>>();
 			switch (Kind)
 			{
-			case eScriptKind.const_1:
+			case eScriptKind.JavaScript:
 				if (!skipConstants)
 				{
 					foreach (KeyValuePair<string, string> constant in assets.Options.Constants)
@@ -385,7 +385,7 @@ namespace App.Json
 					Program.ExitCode = errorCode;
 				}
 				break;
-			case eScriptKind.const_0:
+			case eScriptKind.GML:
 				GMLCompile.smethod_117();
 				if (localNames != null)
 				{

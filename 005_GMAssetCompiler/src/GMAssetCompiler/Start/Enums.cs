@@ -60,7 +60,6 @@ namespace GMAssetCompiler
     public enum eScriptKind
     {
         GML = 0, JavaScript = 1, Function = 2,
-        const_0 = GML, const_1 = JavaScript,
     }
 
     /// <summary>What a compiled code entry belongs to.</summary>
