@@ -1003,28 +1003,28 @@ namespace App.Ini
 				break;
 			}
 			case GMAssetCompiler.eToken.eAssignPlus:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_25, isBitwise: false);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.Add, isBitwise: false);
 				break;
 			case GMAssetCompiler.eToken.eAssignMinus:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_26, isBitwise: false);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.Subtract, isBitwise: false);
 				break;
 			case GMAssetCompiler.eToken.eAssignTimes:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_21, isBitwise: false);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.Multiply, isBitwise: false);
 				break;
 			case GMAssetCompiler.eToken.eAssignDivide:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_22, isBitwise: false);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.Divide, isBitwise: false);
 				break;
 			case GMAssetCompiler.eToken.eAssignOr:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_28, isBitwise: true);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.Or, isBitwise: true);
 				break;
 			case GMAssetCompiler.eToken.eAssignAnd:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_27, isBitwise: true);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.And, isBitwise: true);
 				break;
 			case GMAssetCompiler.eToken.eAssignXor:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_29, isBitwise: true);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.Xor, isBitwise: true);
 				break;
 			case GMAssetCompiler.eToken.eAssignMod:
-				CheckCompoundAssign(token, FileTransfer.AssignOperator.const_24, isBitwise: false);
+				CheckCompoundAssign(token, FileTransfer.AssignOperator.Modulo, isBitwise: false);
 				break;
 			}
 		}

@@ -910,143 +910,143 @@ namespace GMAssetCompiler.Output {
             var position = VMB.Buffer.Position;
             VMB.Buffer.Position = (long)operandOffset;
             switch ((AssignOperator)opcode) {
-                case AssignOperator.const_0: {
+                case AssignOperator.None: {
                     IgnoreInstruction(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_11: {
+                case AssignOperator.Push: {
                     EmitPush(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_13: {
+                case AssignOperator.PushLocal: {
                     EmitPushLocal(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_14: {
+                case AssignOperator.PushGlobal: {
                     EmitPushGlobal(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_15: {
+                case AssignOperator.PushBuiltin: {
                     EmitPushBuiltin(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_16: {
+                case AssignOperator.PushImmediate: {
                     EmitPushImmediate(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_17: {
+                case AssignOperator.Pop: {
                     EmitPop(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_18: {
+                case AssignOperator.PopVariable: {
                     IgnoreStackOperation(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_19: {
+                case AssignOperator.Dup: {
                     EmitDuplicate(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_20: {
+                case AssignOperator.Convert: {
                     IgnoreConversion(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_21: {
+                case AssignOperator.Multiply: {
                     EmitMultiply(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_22: {
+                case AssignOperator.Divide: {
                     EmitDivide(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_23: {
+                case AssignOperator.Remainder: {
                     EmitQuotient(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_24: {
+                case AssignOperator.Modulo: {
                     EmitModulo(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_25: {
+                case AssignOperator.Add: {
                     EmitAdd(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_26: {
+                case AssignOperator.Subtract: {
                     EmitSubtract(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_27: {
+                case AssignOperator.And: {
                     EmitAnd(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_28: {
+                case AssignOperator.Or: {
                     EmitOr(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_29: {
+                case AssignOperator.Xor: {
                     EmitXor(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_30: {
+                case AssignOperator.Negate: {
                     EmitNegate(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_31: {
+                case AssignOperator.Not: {
                     EmitNot(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_32: {
+                case AssignOperator.ShiftLeft: {
                     EmitShiftLeft(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_33: {
+                case AssignOperator.ShiftRight: {
                     EmitShiftRight(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_34: {
+                case AssignOperator.Compare: {
                     EmitCompare(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_35: {
+                case AssignOperator.Branch: {
                     EmitBranch(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_36: {
+                case AssignOperator.BranchTrue: {
                     EmitNegatedCondition(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_37: {
+                case AssignOperator.BranchFalse: {
                     EmitCondition(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_38: {
+                case AssignOperator.Call: {
                     EmitCall(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_39: {
+                case AssignOperator.Return: {
                     EmitReturn(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_40: {
+                case AssignOperator.CallVariable: {
                     EmitCallVariable(VMB, opcode, instruction, operandType, output);
                     break;
                 }
-                case AssignOperator.const_41: {
+                case AssignOperator.PushEnv: {
                     IgnoreScopeInstruction(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_42: {
+                case AssignOperator.PopEnv: {
                     IgnoreScopeEndInstruction(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_43: {
+                case AssignOperator.Exit: {
                     EmitExit(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_44: {
+                case AssignOperator.PopDiscard: {
                     EmitDiscard(VMB, opcode, operandType, output);
                     break;
                 }
-                case AssignOperator.const_45: {
+                case AssignOperator.Break: {
                     IgnoreTrailingInstruction(VMB, opcode, instruction, operandType, output);
                     break;
                 }
@@ -1075,9 +1075,9 @@ namespace GMAssetCompiler.Output {
             var position = buffer.Buffer.Position;
             buffer.Buffer.Position = (long)operandOffset;
             switch ((AssignOperator)opcode) {
-                case AssignOperator.const_35:
-                case AssignOperator.const_36:
-                case AssignOperator.const_37: {
+                case AssignOperator.Branch:
+                case AssignOperator.BranchTrue:
+                case AssignOperator.BranchFalse: {
                     int targetOffset = instructionOffset + ByteBuffer.DecodeBranchOffset(instruction);
                     jumps.Add(new JumpInstruction((AssignOperator)opcode, instructionOffset, targetOffset));
                     break;
@@ -1096,7 +1096,7 @@ namespace GMAssetCompiler.Output {
             var opcode = ByteBuffer.ExtractHighByte(buffer.ReadInt32((int)offset));
 
             switch ((AssignOperator)opcode) {
-                case AssignOperator.const_35:
+                case AssignOperator.Branch:
                     flag = true;
                     break;
             }
@@ -1109,10 +1109,10 @@ namespace GMAssetCompiler.Output {
             var opcode = ByteBuffer.ExtractHighByte(buffer.ReadInt32((int)offset));
 
             switch ((AssignOperator)opcode) {
-                case AssignOperator.const_35:
+                case AssignOperator.Branch:
                     break;
-                case AssignOperator.const_36:
-                case AssignOperator.const_37:
+                case AssignOperator.BranchTrue:
+                case AssignOperator.BranchFalse:
                     flag = true;
                     break;
             }

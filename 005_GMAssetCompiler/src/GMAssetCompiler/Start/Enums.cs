@@ -112,12 +112,11 @@ namespace FileTransfer
 {
     /// <summary>
     /// VM opcodes (the high byte of an instruction word). Opcodes with bit 64 carry an operand
-    /// word; GML2VM writes dup as 134, call as 217, break as 255 and pushi as 132. The const_N
-    /// names are the ones VM2JS decodes with.
+    /// word; GML2VM writes dup as 134, call as 217, break as 255 and pushi as 132.
     /// </summary>
     public enum AssignOperator
     {
-        const_0 = 0,
+        None = 0,
         Convert = 0x07, Multiply = 0x08, Divide = 0x09, Remainder = 0x0A, Modulo = 0x0B, Add = 0x0C,
         Subtract = 0x0D, And = 0x0E, Or = 0x0F, Xor = 0x10, Negate = 0x11, Not = 0x12, ShiftLeft = 0x13,
         ShiftRight = 0x14, Compare = 0x15, Pop = 0x45, PopVariable = 0x46, PushImmediate = 0x84,
@@ -125,14 +124,6 @@ namespace FileTransfer
         BranchTrue = 0xB7, BranchFalse = 0xB8, PushEnv = 0xBA, PopEnv = 0xBB, Push = 0xC0,
         PushLocal = 0xC1, PushGlobal = 0xC2, PushBuiltin = 0xC3, PushVariable = 0xC4, Call = 0xD9,
         Break = 0xFF,
-        const_11 = Push, const_13 = PushLocal, const_14 = PushGlobal, const_15 = PushBuiltin,
-        const_16 = PushImmediate, const_17 = Pop, const_18 = PopVariable, const_19 = Dup,
-        const_20 = Convert, const_21 = Multiply, const_22 = Divide, const_23 = Remainder,
-        const_24 = Modulo, const_25 = Add, const_26 = Subtract, const_27 = And, const_28 = Or,
-        const_29 = Xor, const_30 = Negate, const_31 = Not, const_32 = ShiftLeft, const_33 = ShiftRight,
-        const_34 = Compare, const_35 = Branch, const_36 = BranchTrue, const_37 = BranchFalse,
-        const_38 = Call, const_39 = Return, const_40 = CallVariable, const_41 = PushEnv,
-        const_42 = PopEnv, const_43 = Exit, const_44 = PopDiscard, const_45 = Break,
     }
 }
 
