@@ -321,7 +321,7 @@ namespace GMAssetCompiler
             foreach (KeyValuePair<string, string> constant in new List<KeyValuePair<string, string>>(assets.Options.Constants))
             {
                 smethod_117();
-                CompiledScript macro = new CompiledScript(assets, constant.Key, constant.Value, eScriptKind.GML, CodeOwnerKind.const_6, true, null);
+                CompiledScript macro = new CompiledScript(assets, constant.Key, constant.Value, eScriptKind.GML, CodeOwnerKind.Macro, true, null);
                 if (assets.Options.ConstantsSourceFiles.TryGetValue(constant.Key, out string source))
                     macro.SourceFileName = source;
                 Macros[constant.Key] = macro;

@@ -364,7 +364,7 @@ namespace App.Json
 						Code = Code.Replace(constant.Key, constant.Value);
 					}
 				}
-				pJavaScript = JsCompilerNative.EvdaRenJS_Parse(Code, scriptName, Type != CodeOwnerKind.const_0 ? Name : "");
+				pJavaScript = JsCompilerNative.EvdaRenJS_Parse(Code, scriptName, Type != CodeOwnerKind.None ? Name : "");
 				FileDependencies = new List<string>();
 				LocalVars = new Dictionary<string, string>();
 				StaticVars = new Dictionary<string, string>();
@@ -397,7 +397,7 @@ namespace App.Json
 				ParentScriptName = parentName;
 				GMLCompile.ParentScriptName = parentName;
 				GMLCompile.ParentLineNumber = parentLine;
-				Token = GMLCompile.smethod_119(assets, Name, Code, out list, Type == CodeOwnerKind.const_6, skipConstants);
+				Token = GMLCompile.smethod_119(assets, Name, Code, out list, Type == CodeOwnerKind.Macro, skipConstants);
 				TokenSubFunctions = GMLCompile.pendingTokens;
 				FileDependencies = new List<string>(GMLCompile.ExtensionFilesToBundle);
 				LocalVars = GMLCompile.LocalVariableNames;

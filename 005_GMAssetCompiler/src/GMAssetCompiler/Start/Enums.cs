@@ -65,7 +65,7 @@ namespace GMAssetCompiler
     /// <summary>What a compiled code entry belongs to.</summary>
     public enum CodeOwnerKind
     {
-        const_0 = 0, Script, Function, ObjectEvent, RoomCreationCode, InstanceCreationCode, const_6,
+        None = 0, Script, Function, ObjectEvent, RoomCreationCode, InstanceCreationCode, Macro,
         TriggerCheckCode,
     }
 
