@@ -34,7 +34,7 @@ namespace GMAssetCompiler
                             EmitSlotRef(sb, store, bound, false);
                     sb.AppendFormat("{0} = {1};", load.Assignment.Name, load.Assignment.Expression).AppendLine();
                 }
-                else if (load.Kind == LoadKind.const_2)
+                else if (load.Kind == LoadKind.String)
                     sb.Append(load.String).AppendLine();
                 else if (load.Kind == LoadKind.Variable)
                     EmitSlotRef(sb, load.Load, bound, true);

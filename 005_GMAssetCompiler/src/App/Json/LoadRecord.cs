@@ -78,12 +78,12 @@ namespace App.Json
 		}
 
 		/// <summary>
-		/// String-only records always get const_2 and leave Assignment and Load null, so readers
+		/// String-only records always get String and leave Assignment and Load null, so readers
 		/// should check Kind first.
 		/// </summary>
 		public LoadRecord(string value)
 		{
-			this.Kind = LoadKind.const_2;
+			this.Kind = LoadKind.String;
 			this.String = value;
 		}
 	}

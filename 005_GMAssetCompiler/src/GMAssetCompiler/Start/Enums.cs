@@ -72,7 +72,7 @@ namespace GMAssetCompiler
     /// <summary>How a GML2CPP load record refers to its value.</summary>
     public enum LoadKind
     {
-        Variable, Constant, const_2,
+        Variable, Constant, String,
     }
 
     /// <summary>Room layer kinds (the number written for each layer).</summary>
