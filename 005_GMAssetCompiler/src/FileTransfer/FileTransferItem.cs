@@ -18,7 +18,7 @@ namespace FileTransfer
 			// The destination name starts equal to the source name. The constructors chain, so
 			// each overload sets one more field on top of these defaults.
 			this.DestFileName = fileName;
-			this.Type = AssetKind.const_0;
+			this.Type = AssetKind.File;
 		}
 
 		public FileTransferItem(string fileName, AssetKind kind) : this(fileName)

@@ -259,9 +259,9 @@ namespace GMAssetCompiler
 							// Assumes each source file lies under OutputDir; the +1 drops the path
 							// separator.
 							string relativeName = item.SourceFileName.Substring(Program.OutputDir.Length + 1);
-							if (item.Type == AssetKind.const_0)
+							if (item.Type == AssetKind.File)
 							{
-								// Files of type const_0 have their entry names lower-cased with
+								// Files of type File have their entry names lower-cased with
 								// spaces replaced by underscores. Their permissions lookup below
 								// still uses the original path.
 								relativeName = relativeName.ToLower().Replace(' ', '_');

@@ -26,7 +26,6 @@ namespace FileTransfer
     public enum AssetKind
     {
         File = 0, Folder = 1,
-        const_0 = File,
     }
 }
 
