@@ -283,35 +283,35 @@ namespace GMAssetCompiler.Output {
         private string GetScopeName(int scopeId) {
             string str;
             switch ((ReservedScope)scopeId) {
-                case ReservedScope.const_6: {
+                case ReservedScope.Local: {
                     str = "";
                     break;
                 }
-                case ReservedScope.const_5: {
+                case ReservedScope.Unspecified: {
                     str = "not_specified";
                     break;
                 }
-                case ReservedScope.const_4: {
+                case ReservedScope.Global: {
                     str = "global";
                     break;
                 }
-                case ReservedScope.const_3: {
+                case ReservedScope.Noone: {
                     str = "noone";
                     break;
                 }
-                case ReservedScope.const_2: {
+                case ReservedScope.All: {
                     str = "all";
                     break;
                 }
-                case ReservedScope.const_1: {
+                case ReservedScope.Other: {
                     str = "pOther";
                     break;
                 }
-                case ReservedScope.const_0: {
+                case ReservedScope.Self: {
                     str = "pSelf";
                     break;
                 }
-                case ReservedScope.const_7: {
+                case ReservedScope.StackTop: {
                     str = "stacktop";
                     break;
                 }
