@@ -461,18 +461,18 @@ namespace GMAssetCompiler
 			this.Ignore = false;
 			this.CompiledIndex = -1;
 			this.CompiledPreCreateIndex = -1;
-			this.X = BinaryIO.smethod_1(_stream);
-			this.Y = BinaryIO.smethod_1(_stream);
-			this.Index = BinaryIO.smethod_1(_stream);
-			this.Id = BinaryIO.smethod_1(_stream);
-			this.Code = BinaryIO.smethod_4(_stream);
+			this.X = BinaryIO.ReadInt32(_stream);
+			this.Y = BinaryIO.ReadInt32(_stream);
+			this.Index = BinaryIO.ReadInt32(_stream);
+			this.Id = BinaryIO.ReadInt32(_stream);
+			this.Code = BinaryIO.ReadString(_stream);
 			// Format 810 added scale and colour, and 811 added rotation; older data gets scale 1,
 			// colour 0xFFFFFFFF and rotation 0.
 			if (_version >= 810)
 			{
-				this.ScaleX = BinaryIO.smethod_12(_stream);
-				this.ScaleY = BinaryIO.smethod_12(_stream);
-				this.Colour = (uint)BinaryIO.smethod_1(_stream);
+				this.ScaleX = BinaryIO.ReadDouble(_stream);
+				this.ScaleY = BinaryIO.ReadDouble(_stream);
+				this.Colour = (uint)BinaryIO.ReadInt32(_stream);
 			}
 			else
 			{
@@ -482,7 +482,7 @@ namespace GMAssetCompiler
 			}
 			if (_version >= 811)
 			{
-				this.Rotation = BinaryIO.smethod_12(_stream);
+				this.Rotation = BinaryIO.ReadDouble(_stream);
 				return;
 			}
 			this.Rotation = 0.0;
@@ -491,14 +491,14 @@ namespace GMAssetCompiler
 		public GMInstance(Stream _stream, bool _gmk)
 		{
 			this.Ignore = false;
-			this.X = BinaryIO.smethod_1(_stream);
-			this.Y = BinaryIO.smethod_1(_stream);
-			this.Index = BinaryIO.smethod_1(_stream);
-			this.Id = BinaryIO.smethod_1(_stream);
-			this.Code = BinaryIO.smethod_4(_stream);
+			this.X = BinaryIO.ReadInt32(_stream);
+			this.Y = BinaryIO.ReadInt32(_stream);
+			this.Index = BinaryIO.ReadInt32(_stream);
+			this.Id = BinaryIO.ReadInt32(_stream);
+			this.Code = BinaryIO.ReadString(_stream);
 			// The value read here is discarded; the call still has to run so the stream moves past
 			// it.
-			BinaryIO.smethod_3(_stream);
+			BinaryIO.ReadBool(_stream);
 			this.ScaleX = 1.0;
 			this.ScaleY = 1.0;
 			this.Colour = uint.MaxValue;

@@ -22,11 +22,6 @@ namespace Nintendo3DSAndUapTargets
         public static void WriteSize(this Stream stream, long placeholder) => stream.WriteRelativeOffset(placeholder);
         public static void WriteUInt32Position(this Stream stream, long site) => stream.WriteAbsoluteOffset(site);
         public static bool ReadBoolean(this Stream stream) => stream.ReadBool();
-        public static int smethod_1(this Stream stream) => stream.ReadInt32();
-        public static bool smethod_3(this Stream stream) => stream.ReadBool();
-        public static string smethod_4(this Stream stream) => stream.ReadString();
-        public static double smethod_12(this Stream stream) => stream.ReadDouble();
-        public static void smethod_13(this Stream stream, int value) => stream.WriteInt32(value);
         public static byte[] ReadZlibCompressed(this Stream stream) => stream.ReadCompressedBytes();
 
         /// <summary>QOI-packed images of the binary project format: not supported.</summary>

@@ -129,7 +129,7 @@ namespace App.ProjectFiles
 			{
 				// Values are appended at the stream's current position, unlike the offset-based
 				// writes that overwrite in place.
-				Nintendo3DSAndUapTargets.BinaryIO.smethod_13(this.Buffer, value);
+				Nintendo3DSAndUapTargets.BinaryIO.WriteInt32(this.Buffer, value);
 			}
 		}
 
