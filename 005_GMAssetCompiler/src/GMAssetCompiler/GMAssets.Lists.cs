@@ -79,8 +79,6 @@ namespace GMAssetCompiler
             GMSequenceGraphic.AssignMissingSequenceIndexes(this);
         }
 
-        public void method_1() => PrepareForWriting();
-
         /// <summary>
         /// Drops the drag-and-drop events, which this compiler cannot turn into code: every
         /// object event whose first action is not a code action is removed.

@@ -54,8 +54,6 @@ namespace GMAssetCompiler
             return -1;
         }
 
-        public static int smethod_2<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
-        public static int smethod_3(ResourceBase resource, IList<KeyValuePair<IdReference, GMObject>> list) => FindIndexByIdRef(resource, list);
         public static int FindIndexByRef<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
         public static int GetItemIndex<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);
         public static int IDGetIndexFromList<T>(ResourceBase resource, IList<KeyValuePair<IdReference, T>> list) => FindIndexByIdRef(resource, list);

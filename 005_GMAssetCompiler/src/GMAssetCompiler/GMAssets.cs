@@ -53,10 +53,6 @@ namespace GMAssetCompiler
             return Path.GetFullPath(PrependDir(path));
         }
 
-        public string method_3(string path) => GetFullPath(path);
-
-        public string method_5(string path) => PrependDir(path);
-
         public string ResolvePath(string path)
         {
             return GetFullPath(path);
@@ -112,7 +108,6 @@ namespace GMAssetCompiler
         public static bool ConvertToBool(string text) => ParseBool(text);
         public static bool IsTrue(string text) => ParseBool(text);
         public static bool ReadBool(string text) => ParseBool(text);
-        public static bool smethod_5(string text) => ParseBool(text);
 
         /// <summary>A colour as written in a project file: a number or a #RRGGBB / $BBGGRR string.</summary>
         public static uint TryConvertToUInt32(object value)
@@ -131,7 +126,6 @@ namespace GMAssetCompiler
             return unchecked((uint)Convert.ToInt64(value, CultureInfo.InvariantCulture));
         }
 
-        public static uint smethod_13(object value) => TryConvertToUInt32(value);
         #endregion
 
         #region Lookups
@@ -146,8 +140,6 @@ namespace GMAssetCompiler
             return -1;
         }
 
-        public static int smethod_1<T>(string name, IList<KeyValuePair<string, T>> list) => FindIndexByName(name, list);
-
         /// <summary>Position of the entry with this id, or -1.</summary>
         public static int FindIndexByGuid<T>(Guid id, IList<KeyValuePair<Guid, T>> list)
         {
@@ -159,7 +151,6 @@ namespace GMAssetCompiler
             return -1;
         }
 
-        public static int smethod_4<T>(Guid id, IList<KeyValuePair<Guid, T>> list) => FindIndexByGuid(id, list);
         public static int GetItemIndex<T>(Guid id, IList<KeyValuePair<Guid, T>> list) => FindIndexByGuid(id, list);
         public static int IDGetIndexFromList<T>(Guid id, IList<KeyValuePair<Guid, T>> list) => FindIndexByGuid(id, list);
         #endregion
@@ -212,8 +203,6 @@ namespace GMAssetCompiler
                     list.Add(item.Value);
             }
         }
-
-        public void method_31(Dictionary<string, object> values, IList list, object owner) => BuildIListFromArray(values, list, owner);
 
         /// <summary>Data stored in a hidden form by old project files: not supported.</summary>
         public static void DeobfuscateData(int key, byte[] data, long offset)

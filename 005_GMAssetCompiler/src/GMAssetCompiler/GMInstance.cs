@@ -315,7 +315,7 @@ namespace GMAssetCompiler
 		{
 			this.Ignore = false;
 			this.Id = _id;
-			this.Index = GMAssets.smethod_1<GMObject>(_n.Attributes["objName"].Value, _a.Objects);
+			this.Index = GMAssets.FindIndexByName<GMObject>(_n.Attributes["objName"].Value, _a.Objects);
 			this.X = Convert.ToInt32(_n.Attributes["x"].Value);
 			this.Y = Convert.ToInt32(_n.Attributes["y"].Value);
 			this.ScaleX = Convert.ToDouble(_n.Attributes["scaleX"].Value, NumberFormatInfo.InvariantInfo);
@@ -340,7 +340,7 @@ namespace GMAssetCompiler
 			this.IdRef = _instance.id;
 			this.ObjectId = GMAssets.RefOf(_instance.objectId);
 			this.RoomOwner = _room;
-			this.Index = GMAssets.smethod_3(_instance.objectId, _a.ObjectsByIdRef);
+			this.Index = GMAssets.FindIndexByIdRef(_instance.objectId, _a.ObjectsByIdRef);
 			this.X = (int)_instance.x;
 			this.Y = (int)_instance.y;
 			this.ScaleX = _instance.scaleX;
@@ -396,13 +396,13 @@ namespace GMAssetCompiler
 		{
 			this.Id = _id;
 			this.GUID = new Guid(Convert.ToString(_instance["id"]));
-			this.Index = GMAssets.smethod_4<GMObject>(new Guid(Convert.ToString(_instance["objId"])), _a.ObjectsById);
+			this.Index = GMAssets.FindIndexByGuid<GMObject>(new Guid(Convert.ToString(_instance["objId"])), _a.ObjectsById);
 			this.X = Convert.ToInt32(_instance["x"]);
 			this.Y = Convert.ToInt32(_instance["y"]);
 			this.ScaleX = Convert.ToDouble(_instance["scaleX"], NumberFormatInfo.InvariantInfo);
 			this.ScaleY = Convert.ToDouble(_instance["scaleY"], NumberFormatInfo.InvariantInfo);
 			this.Rotation = Convert.ToDouble(_instance["rotation"], NumberFormatInfo.InvariantInfo);
-			this.Colour = GMAssets.smethod_13(_instance["colour"]);
+			this.Colour = GMAssets.TryConvertToUInt32(_instance["colour"]);
 			// Same byte swap as the resource path, applied after the raw value has been parsed.
 			this.Colour = ((this.Colour & 4278255360u) | ((this.Colour & 16711680u) >> 16) | ((this.Colour & 255u) << 16));
 			this.Name = Convert.ToString(_instance["name"]);

@@ -208,7 +208,7 @@ namespace GMAssetCompiler
 
         /// <summary>
         /// The "layers" value is either a JSON array or a single object. A single object is handed
-        /// to GMAssets.method_31 along with this list, and the method returns without reading it as
+        /// to GMAssets.BuildIListFromArray along with this list, and the method returns without reading it as
         /// an array.
         /// </summary>
         private void ReadSubLayersFromJSON(Dictionary<string, object> jsLayer, GMAssets assets)
@@ -218,7 +218,7 @@ namespace GMAssetCompiler
             {
                 if (!(obj is List<object>))
                 {
-                    assets.method_31(obj as Dictionary<string, object>, this.SubLayers, this);
+                    assets.BuildIListFromArray(obj as Dictionary<string, object>, this.SubLayers, this);
                     return;
                 }
                 // Every array element must be a dictionary, or the foreach cast throws
@@ -426,7 +426,7 @@ namespace GMAssetCompiler
 
                     var instancesStore = new List<GMInstance>(this.Instances);
 
-                    _a.method_31(_jslayer["instances"] as Dictionary<string, object>, this.Instances, _room);
+                    _a.BuildIListFromArray(_jslayer["instances"] as Dictionary<string, object>, this.Instances, _room);
 
                     // Remove instances that don't belong here
 
@@ -522,12 +522,12 @@ namespace GMAssetCompiler
             base.ReadFromJSON(_jslayer, _a);
             if (_jslayer.ContainsKey("assets"))
             {
-                // A single object in place of an array goes to method_31 with the Tiles list.
+                // A single object in place of an array goes to BuildIListFromArray with the Tiles list.
                 // Sprites and sequences are not read on that path.
                 List<object> objectList = _jslayer["assets"] as List<object>;
                 if (objectList == null)
                 {
-                    _a.method_31(_jslayer["assets"] as Dictionary<string, object>, this.Tiles, this);
+                    _a.BuildIListFromArray(_jslayer["assets"] as Dictionary<string, object>, this.Tiles, this);
                     return;
                 }
                 foreach (Dictionary<string, object> dictionary in objectList)

@@ -131,31 +131,31 @@ namespace GMAssetCompiler
                         Height = Convert.ToInt32(node.InnerText);
                         break;
                     case "showGrid":
-                        // Booleans in the XML form go through GMAssets.smethod_5, not
+                        // Booleans in the XML form go through GMAssets.ParseBool, not
                         // Convert.ToBoolean, so the accepted text forms are whatever that helper
                         // accepts.
-                        ShowGrid = GMAssets.smethod_5(node.InnerText);
+                        ShowGrid = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "showObjects":
-                        ShowObjects = GMAssets.smethod_5(node.InnerText);
+                        ShowObjects = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "showTiles":
-                        ShowTiles = GMAssets.smethod_5(node.InnerText);
+                        ShowTiles = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "showBackgrounds":
-                        ShowBackgrounds = GMAssets.smethod_5(node.InnerText);
+                        ShowBackgrounds = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "showForegrounds":
-                        ShowForegrounds = GMAssets.smethod_5(node.InnerText);
+                        ShowForegrounds = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "showViews":
-                        ShowViews = GMAssets.smethod_5(node.InnerText);
+                        ShowViews = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "deleteUnderlyingObj":
-                        DeleteUnderlyingObj = GMAssets.smethod_5(node.InnerText);
+                        DeleteUnderlyingObj = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "deleteUnderlyingTiles":
-                        DeleteUnderlingTiles = GMAssets.smethod_5(node.InnerText);
+                        DeleteUnderlingTiles = GMAssets.ParseBool(node.InnerText);
                         break;
                     case "page":
                         Page = Convert.ToInt32(node.InnerText);
@@ -170,7 +170,7 @@ namespace GMAssetCompiler
                     // "isset" in lower case. Renaming either key silently drops the value, because
                     // the mismatch falls to the default branch.
                     case "isSet":
-                        IsSet = GMAssets.smethod_5(node.InnerText);
+                        IsSet = GMAssets.ParseBool(node.InnerText);
                         break;
                     default:
                         Program.Out.WriteLine("GMRoomMakerSettings - Unable to parse node - {0} - text - {1}", node.Name, node.InnerText);

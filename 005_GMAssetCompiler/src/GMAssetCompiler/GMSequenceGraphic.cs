@@ -51,7 +51,7 @@ namespace GMAssetCompiler
 							// resolved, so indexes already set are kept and re-running this
 							// changes nothing.
 							if (gmsequenceGraphic.Sequence != null && gmsequenceGraphic.Index == -1)
-								gmsequenceGraphic.Index = GMAssets.smethod_2<GMSequence>(gmsequenceGraphic.Sequence.sequenceId, assets.SequencesByIdRef);
+								gmsequenceGraphic.Index = GMAssets.FindIndexByIdRef<GMSequence>(gmsequenceGraphic.Sequence.sequenceId, assets.SequencesByIdRef);
 						}
 					}
 				}
@@ -61,14 +61,14 @@ namespace GMAssetCompiler
 		public GMSequenceGraphic(GMAssets _a, Dictionary<string, object> _sprite)
 		{
 			this.Name = (_sprite["name"] as string);
-			this.Index = GMAssets.smethod_4<GMSequence>(new Guid(Convert.ToString(_sprite["sequenceId"])), _a.SequencesById);
+			this.Index = GMAssets.FindIndexByGuid<GMSequence>(new Guid(Convert.ToString(_sprite["sequenceId"])), _a.SequencesById);
 			this.X = Convert.ToInt32(_sprite["x"]);
 			this.Y = Convert.ToInt32(_sprite["y"]);
 			// Scales and other fractional fields are parsed with the invariant culture, so a value
 			// such as "1.5" reads the same under any system locale.
 			this.XScale = Convert.ToSingle(_sprite["scaleX"], CultureInfo.InvariantCulture.NumberFormat);
 			this.YScale = Convert.ToSingle(_sprite["scaleY"], CultureInfo.InvariantCulture.NumberFormat);
-			uint num = GMAssets.smethod_13(_sprite["colour"]);
+			uint num = GMAssets.TryConvertToUInt32(_sprite["colour"]);
 			// The colour packs alpha in the top byte and the blend colour in the low 24 bits;
 			// 0x80FF0000 gives Blend 0xFF0000 and Alpha 128/255, about 0.502.
 			this.Blend = (int)(num & 16777215U);
@@ -87,7 +87,7 @@ namespace GMAssetCompiler
 			// null and are skipped when missing indexes are assigned.
 			this.Sequence = (_item as GMRSequenceGraphic);
 			this.Name = this.Sequence.name;
-			this.Index = GMAssets.smethod_2<GMSequence>(this.Sequence.sequenceId, _a.SequencesByIdRef);
+			this.Index = GMAssets.FindIndexByIdRef<GMSequence>(this.Sequence.sequenceId, _a.SequencesByIdRef);
 			// Fractional positions are truncated toward zero, so 12.9 becomes 12 and -3.7 becomes
 			// -3.
 			this.X = (int)this.Sequence.x;

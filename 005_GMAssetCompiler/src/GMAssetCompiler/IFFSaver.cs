@@ -174,7 +174,7 @@ namespace GMAssetCompiler
 			{
 				return;
 			}
-			assets.method_1();
+			assets.PrepareForWriting();
 			if (!this.CompileAssets(assets))
 			{
 				return;
@@ -238,11 +238,11 @@ namespace GMAssetCompiler
 						Dictionary<string, string> configDictionary = assets.Options.ConfigDictionary;
 						if (Program.ZeusProject)
 						{
-							splashFile = assets.method_3(configDictionary["option_mac_splash_png"]);
+							splashFile = assets.GetFullPath(configDictionary["option_mac_splash_png"]);
 						}
 						else
 						{
-							splashFile = Path.Combine(assets.method_5(""), configDictionary["option_mac_splash_png"]);
+							splashFile = Path.Combine(assets.PrependDir(""), configDictionary["option_mac_splash_png"]);
 						}
 						if (File.Exists(splashFile))
 						{
