@@ -362,7 +362,7 @@ namespace GMAssetCompiler
 				// not inherit it; the extension follows the default script kind.
 				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.JavaScript) ? ".js" : ".gml");
 				string text = Path.Combine(_roomDirectory, path);
-				if (Program.smethod_54(text))
+				if (File.Exists(text))
 				{
 					this.Code = File.ReadAllText(text);
 					// The compile name embeds the sanitised instance name and object index, so
@@ -698,7 +698,7 @@ namespace GMAssetCompiler
 								{
 									foreach (string arg in GMObject.GetUndefinedVariables(assets, owningObject, null, text))
 									{
-										Program.smethod_24("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
+										Program.InternalError("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
 										{
 											arg,
 											instance.Name,
@@ -730,7 +730,7 @@ namespace GMAssetCompiler
 							{
 								foreach (string arg in GMObject.GetUndefinedVariables(assets, owningObject, null, text))
 								{
-									Program.smethod_24("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
+									Program.InternalError("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
 									{
 										arg,
 										instance.Name,

@@ -36,7 +36,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 		ArgumentNames.Add("argument", "argument");
 		try
 		{
-            FileName = Path.Combine(CppWadBuilder.CPPDir, $"{Program.smethod_30(script.Name)}.gml.cpp");
+            FileName = Path.Combine(CppWadBuilder.CPPDir, $"{Program.SafeFileName(script.Name)}.gml.cpp");
 			// The number comes from the script text plus output path and is bumped until unused,
 			// so two scripts never share one in AllUniqueNumbers even when their hashes collide.
 			UniqueNumber = (script.Code + FileName).GetHashCode();
@@ -392,7 +392,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
         // The file is rewritten only when the cache check fails for the source file plus the given
         // dependencies; the directory is created first so the write does not fail on a fresh
         // output tree.
-        if (!Program.smethod_55(Program.IgnoreCache, FileName, list))
+        if (!Program.IsCacheUpToDate(Program.IgnoreCache, FileName, list))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             File.WriteAllText(FileName, CompiledCode.ToString());

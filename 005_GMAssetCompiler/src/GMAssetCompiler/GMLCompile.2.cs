@@ -182,7 +182,7 @@ internal sealed partial class GMLCompile
                         // can be detected. Anything other than a plain name token counts as a
                         // reserved word.
                         GMLToken nameToken = ReadNameOrKeyword(name, ref nameIndex);
-                        if (!Program.smethod_0() && Program.bool_53 && nameToken.Token != eToken.eName)
+                        if (!Program.IsSyntaxCheckOnly() && Program.ReadingMacros && nameToken.Token != eToken.eName)
                         {
                             // The error is reported against a token built at the body position, so
                             // the message points at the macro line.
@@ -194,7 +194,7 @@ internal sealed partial class GMLCompile
                         // Line lookup for the body start. The script name is passed by ref, so the
                         // name written into the "#line" marker can differ from the one on top of
                         // the stack.
-                        int lineNumber = Program.smethod_23(source, bodyStart, ref scriptName);
+                        int lineNumber = Program.GetLineNumber(source, bodyStart, ref scriptName);
                         StringBuilder definition = new StringBuilder();
                         // The stored text is a leading newline, then a "#line" marker with script
                         // name and line, then the trimmed value. The marker lets errors inside an
@@ -223,7 +223,7 @@ internal sealed partial class GMLCompile
 
                         // The duplicate check only covers the same configuration group, so "A:FOO"
                         // and an unprefixed "FOO" never clash with each other.
-                        if (config == Program.Config && Program.bool_53 && macros.ContainsKey(name))
+                        if (config == Program.Config && Program.ReadingMacros && macros.ContainsKey(name))
                         {
                             GMLToken token = new GMLToken(eToken.eEOF, directiveStart, string.Empty);
                             ReportError(string.Format("macro {0} is already defined", name), token);
@@ -231,7 +231,7 @@ internal sealed partial class GMLCompile
 
                         // A redefinition is reported above but still replaces the earlier value,
                         // so the last definition wins.
-                        if (config == Program.Config && Program.bool_53)
+                        if (config == Program.Config && Program.ReadingMacros)
                         {
                             macros[name] = definition.ToString();
                             // The macro is also stored as a project constant, together with the
@@ -249,7 +249,7 @@ internal sealed partial class GMLCompile
 
                 // Index goes past source.Length only when a string literal inside the macro ran to
                 // the end of the source, as noted above.
-                if (!Program.smethod_0() && Program.bool_53 && index > source.Length)
+                if (!Program.IsSyntaxCheckOnly() && Program.ReadingMacros && index > source.Length)
                 {
                     GMLToken token = new GMLToken(eToken.eEOF, directiveStart, string.Empty);
                     ReportError("end of script found while parsing macro", token);
@@ -587,7 +587,7 @@ internal sealed partial class GMLCompile
                 // Unknown characters are only reported when the flag checked here is off. In every
                 // case an error token is returned and index does not move, so a caller must not
                 // loop on eError.
-                if (!Program.bool_53 && !Program.smethod_0())
+                if (!Program.ReadingMacros && !Program.IsSyntaxCheckOnly())
                 {
                     ReportError($"invalid token {ch}", token2);
                 }
@@ -712,7 +712,7 @@ internal sealed partial class GMLCompile
             }
             else
             {
-                line = Program.smethod_23(token.Script, token.Index, ref scriptName);
+                line = Program.GetLineNumber(token.Script, token.Index, ref scriptName);
             }
 
             Program.Out.WriteLine();
@@ -770,7 +770,7 @@ internal sealed partial class GMLCompile
         if (!Program.InhibitErrorOutput && token != null)
         {
             string scriptName = token.ScriptName;
-            int line = Program.smethod_23(token.Script, token.Index, ref scriptName);
+            int line = Program.GetLineNumber(token.Script, token.Index, ref scriptName);
             Program.Out.WriteLine();
             Program.Out.WriteLine("Warning : {0}({1}) : {2}", scriptName, line, message);
         }
@@ -806,7 +806,7 @@ internal sealed partial class GMLCompile
         }
         catch (Exception ex)
         {
-            Program.smethod_24(name + " " + ex.Message);
+            Program.InternalError(name + " " + ex.Message);
         }
     }
 

@@ -287,8 +287,8 @@ namespace GMAssetCompiler
         {
             if (string.IsNullOrEmpty(code))
                 return;
-            bool saved = Program.bool_53;
-            Program.bool_53 = true;
+            bool saved = Program.ReadingMacros;
+            Program.ReadingMacros = true;
             GMLToken.scriptStack.Push(code);
             GMLToken.scriptNameStack.Push(name);
             GMLToken.tokenStack.Push(fileName ?? name);
@@ -301,7 +301,7 @@ namespace GMAssetCompiler
                 GMLToken.scriptStack.Pop();
                 GMLToken.scriptNameStack.Pop();
                 GMLToken.tokenStack.Pop();
-                Program.bool_53 = saved;
+                Program.ReadingMacros = saved;
             }
         }
 

@@ -105,7 +105,7 @@ namespace GMAssetCompiler
                     // With the "nullish" option on, an empty argument slot such as f(a,,b) becomes
                     // an "undefined" variable node with fixed Id and value. The separator itself
                     // is consumed just below, so each empty slot adds exactly one child.
-                    if (result < tokens.Count && Program.smethod_47("nullish") && tokens[result].Token == eToken.eSepArgument)
+                    if (result < tokens.Count && Program.IsFeatureEnabled("nullish") && tokens[result].Token == eToken.eSepArgument)
                     {
                         GMLToken undefinedArg = new GMLToken(eToken.eVariable, tokens[result].Index, "undefined");
                         undefinedArg.Id = 2419;
@@ -474,7 +474,7 @@ namespace GMAssetCompiler
                     // it lies within AssignCopyTokenId..AssignCopyTokenId+4 or
                     // CharStateC..CharStateC+3. Below the base, the subtraction wraps to a large
                     // unsigned value and fails the check. ??= counts only when "nullish" is on.
-                    if ((uint)((int)token - AssignCopyTokenId) > 4u && (uint)((int)token - CharStateC) > 3u && (token != eToken.eNullCoalesceAssign || !Program.smethod_47("nullish")))
+                    if ((uint)((int)token - AssignCopyTokenId) > 4u && (uint)((int)token - CharStateC) > 3u && (token != eToken.eNullCoalesceAssign || !Program.IsFeatureEnabled("nullish")))
                     {
                         if (!isCall && !list.Any((GMLToken item) => item.Token == eToken.eArrayRef))
                         {
@@ -525,7 +525,7 @@ namespace GMAssetCompiler
         private static int ParseConditional(List<GMLToken> output, List<GMLToken> tokens, int index)
         {
             int num = index;
-            if (Program.smethod_47("nullish"))
+            if (Program.IsFeatureEnabled("nullish"))
             {
                 num = ParseNullCoalesce(output, tokens, index);
             }

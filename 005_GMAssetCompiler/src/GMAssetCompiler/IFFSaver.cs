@@ -179,10 +179,10 @@ namespace GMAssetCompiler
 			{
 				return;
 			}
-			// Bit 40 of FunctionClassifications triggers smethod_18 for Zeus projects.
+			// Bit 40 of FunctionClassifications triggers CheckDataWin_Write for Zeus projects.
 			if (Program.ZeusProject && (assets.FunctionClassifications & 1099511627776L) != 0L)
 			{
-				Program.smethod_18();
+				Program.CheckDataWin_Write();
 			}
 			if (Program.ExperimentalVM2JS)
 			{
@@ -382,7 +382,7 @@ namespace GMAssetCompiler
 			List<string> list = new List<string>();
 			List<FileTransferItem> list2 = new List<FileTransferItem>(files);
 			list.Add(Path.GetDirectoryName(fileName) + "\\Game\\arch.mm");
-			this.iosBuilder.imethod_9(Program.smethod_30(Program.GameName), Program.OutputDir, list, list2, assets);
+			this.iosBuilder.imethod_9(Program.SafeFileName(Program.GameName), Program.OutputDir, list, list2, assets);
 			this.iosBuilder.vmethod_3(assets);
 		}
 
@@ -398,7 +398,7 @@ namespace GMAssetCompiler
 			List<FileTransferItem> list2 = new List<FileTransferItem>(files);
 			list2.Add(new FileTransferItem(Path.GetDirectoryName(fileName) + "\\assets\\game.ios"));
 			list.Add(Path.GetDirectoryName(fileName) + "\\Game\\arch.mm");
-			this.macBuilder.imethod_9(Program.smethod_30(Program.GameName), Program.OutputDir, list, list2, assets);
+			this.macBuilder.imethod_9(Program.SafeFileName(Program.GameName), Program.OutputDir, list, list2, assets);
 		}
 
 		public void BuildTvOsOutput(GMAssets assets)
@@ -412,7 +412,7 @@ namespace GMAssetCompiler
 			List<string> list = new List<string>();
 			List<FileTransferItem> list2 = new List<FileTransferItem>(files);
 			list.Add(Path.GetDirectoryName(fileName) + "\\Game\\arch.mm");
-			this.tvOsBuilder.imethod_9(Program.smethod_30(Program.GameName), Program.OutputDir, list, list2, assets);
+			this.tvOsBuilder.imethod_9(Program.SafeFileName(Program.GameName), Program.OutputDir, list, list2, assets);
 			this.tvOsBuilder.vmethod_3(assets);
 		}
 

@@ -450,7 +450,7 @@ namespace App.Json
 						{
 							string globalCode = pragma.Children[1].Text;
 							string globalScript = pragma.Children[1].ScriptName;
-							int globalLine = Program.smethod_23(pragma.Children[1].Script, pragma.Children[1].Index, ref globalScript);
+							int globalLine = Program.GetLineNumber(pragma.Children[1].Script, pragma.Children[1].Index, ref globalScript);
 							globalPragmas.Add(new Tuple<string, string, int>(globalCode, globalScript, globalLine));
 						}
 						else
@@ -463,7 +463,7 @@ namespace App.Json
 						{
 							string endCode = pragma.Children[1].Text;
 							string endScript = pragma.Children[1].ScriptName;
-							int endLine = Program.smethod_23(pragma.Children[1].Script, pragma.Children[1].Index, ref endScript);
+							int endLine = Program.GetLineNumber(pragma.Children[1].Script, pragma.Children[1].Index, ref endScript);
 							globalScriptPragmas.Add(new Tuple<string, string, int>(endCode, endScript, endLine));
 						}
 						else

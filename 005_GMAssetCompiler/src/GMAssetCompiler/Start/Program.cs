@@ -69,7 +69,7 @@ namespace GMAssetCompiler
         /// True while the macro pass reads scripts: macros are then checked and stored, and stray
         /// characters are not reported (the scripts are read again when they compile).
         /// </summary>
-        public static bool bool_53;
+        public static bool ReadingMacros;
 
         /// <summary>Set when a compile asks for the output data file to be checked first.</summary>
         public static bool DataFileChecked;
@@ -255,7 +255,6 @@ namespace GMAssetCompiler
             ExitCode = 1;
         }
 
-        public static void smethod_24(string format, params object[] args) => InternalError(format, args);
         #endregion
 
         #region Helpers
@@ -263,7 +262,7 @@ namespace GMAssetCompiler
         /// The line of a position in a script. Macro text carries "#line name line" markers,
         /// which reset the script name and the count.
         /// </summary>
-        public static int smethod_23(string source, int index, ref string scriptName)
+        public static int GetLineNumber(string source, int index, ref string scriptName)
         {
             int line = 1;
             if (source == null)
@@ -291,15 +290,11 @@ namespace GMAssetCompiler
         }
 
         /// <summary>True when syntax is only being checked (no compile run): never, for this start.</summary>
-        public static bool smethod_0() => false;
+        public static bool IsSyntaxCheckOnly() => false;
 
         public static bool IsExportMode() => ExportMode;
 
         public static bool IsFeatureEnabled(string feature) => Features.Contains(feature);
-
-        public static bool smethod_47(string feature) => IsFeatureEnabled(feature);
-
-        public static bool smethod_54(string path) => File.Exists(path);
 
         /// <summary>A file name without characters that are not letters, digits, '_' or '-'.</summary>
         public static string SafeFileName(string name)
@@ -309,8 +304,6 @@ namespace GMAssetCompiler
                 builder.Append(char.IsLetterOrDigit(ch) || ch == '_' || ch == '-' ? ch : '_');
             return builder.ToString();
         }
-
-        public static string smethod_30(string name) => SafeFileName(name);
 
         public static string CombineStrings(string[] parts) => string.Concat(parts);
 
@@ -350,7 +343,7 @@ namespace GMAssetCompiler
         }
 
         /// <summary>True when the output is there, not ignored, and newer than every input.</summary>
-        public static bool smethod_55(bool ignoreCache, string outputFile, List<string> inputs)
+        public static bool IsCacheUpToDate(bool ignoreCache, string outputFile, List<string> inputs)
         {
             foreach (string input in inputs)
             {
@@ -376,7 +369,6 @@ namespace GMAssetCompiler
             }
         }
 
-        public static void smethod_18() => CheckDataWin_Write();
         #endregion
     }
 }
