@@ -713,7 +713,7 @@ namespace GMAssetCompiler
 				if (metadata.NumOptionalArgs > 0)
 				{
 					this.RewriteToken(token.Children[metadata.OptionalIndex]);
-					GMLToken optionalToken = GMLCompile.smethod_114(token.Children[metadata.OptionalIndex]);
+					GMLToken optionalToken = GMLCompile.RewriteTree(token.Children[metadata.OptionalIndex]);
 					StringBuilder optionalCode = this.method_89(optionalToken);
 					prelude.Append(optionalCode);
 					VarTracker tracker = this.VarTracking.Peek();
@@ -741,7 +741,7 @@ namespace GMAssetCompiler
 						this.ReportError(string.Format("Unable to find inherited function {0}", token.Children[childIndex].Text), token.Children[childIndex]);
 					}
 					this.RewriteToken(token.Children[childIndex]);
-					GMLToken callToken = GMLCompile.smethod_114(token.Children[childIndex]);
+					GMLToken callToken = GMLCompile.RewriteTree(token.Children[childIndex]);
 					StringBuilder inheritCall = this.BuildFunctionCall(callToken, false, null, null);
 					VarTracker tracker = this.VarTracking.Peek();
 					this.method_87(prelude, this.GetLoadRefs(), true, tracker);
@@ -799,7 +799,7 @@ namespace GMAssetCompiler
 				this.Code.ParentScriptName = string.Format("{0}_{1}", functionName, (parentScriptName != null) ? parentScriptName : token.ScriptName);
 				this.Code.Constructor = metadata.Constructor;
 				this.RewriteToken(token.Children[childIndex]);
-				GMLCompile.smethod_114(token.Children[childIndex]);
+				GMLCompile.RewriteTree(token.Children[childIndex]);
 				GMLTypeChecker.CheckScript(token);
 				this.Code.CollectNames(token);
 

@@ -54,7 +54,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 				Console.WriteLine("-----\nRewriteTree\n-----");
 				Console.WriteLine(script.Token);
 			}
-			script.Token = GMLCompile.smethod_114(script.Token);
+			script.Token = GMLCompile.RewriteTree(script.Token);
 			if (Program.CompileVerbose)
 			{
 				Console.WriteLine("-----\nOptimizeTree\n-----");

@@ -150,7 +150,7 @@ namespace GMAssetCompiler
 
         #region Per-script entry
         /// <summary>Clears the per-script state before a script is read.</summary>
-        public static void smethod_117()
+        public static void ResetScriptState()
         {
             LocalVariableNames = new Dictionary<string, string>();
             DeclaredNames = new Dictionary<string, string>();
@@ -172,7 +172,7 @@ namespace GMAssetCompiler
         /// Reads one script: its tokens, then names resolved to variables, functions and
         /// constants, then (unless tokensOnly, for a macro's text) its statements as a block.
         /// </summary>
-        public static GMLToken smethod_119(GMAssets assets, string name, string code, out List<CompileError> errors, bool tokensOnly, bool skipConstants)
+        public static GMLToken ReadScript(GMAssets assets, string name, string code, out List<CompileError> errors, bool tokensOnly, bool skipConstants)
         {
             CurrentAssets = assets;
             code = code ?? "";
@@ -305,8 +305,6 @@ namespace GMAssetCompiler
             }
         }
 
-        public static void smethod_116(string code, string name, string fileName) => AddZeusScriptCode(code, name, fileName);
-
         public static void Compile_count_locals(string code, string name, string fileName) => AddZeusScriptCode(code, name, fileName);
         #endregion
 
@@ -320,7 +318,7 @@ namespace GMAssetCompiler
             CurrentAssets = assets;
             foreach (KeyValuePair<string, string> constant in new List<KeyValuePair<string, string>>(assets.Options.Constants))
             {
-                smethod_117();
+                ResetScriptState();
                 CompiledScript macro = new CompiledScript(assets, constant.Key, constant.Value, eScriptKind.GML, CodeOwnerKind.Macro, true, null);
                 if (assets.Options.ConstantsSourceFiles.TryGetValue(constant.Key, out string source))
                     macro.SourceFileName = source;
@@ -395,8 +393,6 @@ namespace GMAssetCompiler
             constant.Text = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             return constant;
         }
-
-        public static GMLToken smethod_114(GMLToken token) => RewriteTree(token);
 
         /// <summary>
         /// An assignment node holds its target, one operator and one value; extra operators

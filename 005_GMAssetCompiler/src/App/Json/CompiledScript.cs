@@ -386,7 +386,7 @@ namespace App.Json
 				}
 				break;
 			case eScriptKind.GML:
-				GMLCompile.smethod_117();
+				GMLCompile.ResetScriptState();
 				if (localNames != null)
 				{
 					foreach (string item in localNames)
@@ -397,7 +397,7 @@ namespace App.Json
 				ParentScriptName = parentName;
 				GMLCompile.ParentScriptName = parentName;
 				GMLCompile.ParentLineNumber = parentLine;
-				Token = GMLCompile.smethod_119(assets, Name, Code, out list, Type == CodeOwnerKind.Macro, skipConstants);
+				Token = GMLCompile.ReadScript(assets, Name, Code, out list, Type == CodeOwnerKind.Macro, skipConstants);
 				TokenSubFunctions = GMLCompile.pendingTokens;
 				FileDependencies = new List<string>(GMLCompile.ExtensionFilesToBundle);
 				LocalVars = GMLCompile.LocalVariableNames;
