@@ -367,7 +367,7 @@ namespace GMAssetCompiler
 					this.Code = File.ReadAllText(text);
 					// The compile name embeds the sanitised instance name and object index, so
 					// both must be set before this call.
-					GMLCompile.AddZeusScriptCode(this.Code, "gml_RoomCC_" + HTML5Saver.smethod_0(this.Name) + "_" + this.Index.ToString() + "_Create", text);
+					GMLCompile.AddZeusScriptCode(this.Code, "gml_RoomCC_" + HTML5Saver.CleanCodeName(this.Name) + "_" + this.Index.ToString() + "_Create", text);
 				}
 			}
 			this.PropertyOverrides = new List<GMOverriddenProperty>();
@@ -424,7 +424,7 @@ namespace GMAssetCompiler
 				if (File.Exists(text))
 				{
 					this.Code = File.ReadAllText(text);
-					GMLCompile.AddZeusScriptCode(this.Code, "gml_RoomCC_" + HTML5Saver.smethod_0(this.Name) + "_" + this.Index.ToString() + "_Create", text);
+					GMLCompile.AddZeusScriptCode(this.Code, "gml_RoomCC_" + HTML5Saver.CleanCodeName(this.Name) + "_" + this.Index.ToString() + "_Create", text);
 				}
 			}
 			if (_instance.ContainsKey("properties"))

@@ -25,8 +25,6 @@ namespace GMAssetCompiler
             return builder.ToString();
         }
 
-        public static string smethod_0(string name) => CleanCodeName(name);
-
         public static string EventName(int eventType)
         {
             return eventType >= 0 && eventType < EventNames.Length ? EventNames[eventType] : "Event" + eventType;
@@ -44,7 +42,7 @@ namespace GMAssetCompiler
         /// Writes the game's description as a JavaScript object: its name, the scripts with
         /// their code entry, the objects with their events and the rooms with their instances.
         /// </summary>
-        public static void smethod_79(GMAssets assets, TextWriter writer)
+        public static void WriteGameDescription(GMAssets assets, TextWriter writer)
         {
             writer.WriteLine("var JSON_game = {");
             writer.WriteLine("    Name: \"{0}\",", JsString(Program.GameName));

@@ -124,7 +124,7 @@ namespace GMAssetCompiler
 			StringBuilder stringBuilder = new StringBuilder();
 			using (StringWriter stringWriter = new StringWriter(stringBuilder))
 			{
-				HTML5Saver.smethod_79(assets, stringWriter);
+				HTML5Saver.WriteGameDescription(assets, stringWriter);
 				stringWriter.Flush();
 			}
 			foreach (GML2VM gml2VM in CompiledCodes)
