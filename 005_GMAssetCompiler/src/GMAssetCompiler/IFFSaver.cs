@@ -220,11 +220,11 @@ namespace GMAssetCompiler
 				{
 					ZipOutputStream zipOutputStream = new ZipOutputStream(fileStream);
 					zipOutputStream.PutNextEntry(string.Format("assets\\game{0}", Program.MachineType.Extension));
-					this.method_12(assets, zipOutputStream, files, attributes);
+					this.WriteDataFile(assets, zipOutputStream, files, attributes);
 					if (Program.CompileToVM && Program.BuildType != "exe")
 					{
 						zipOutputStream.PutNextEntry("assets\\game.yydebug");
-						this.method_4(assets, zipOutputStream);
+						this.WriteDebugFile(assets, zipOutputStream);
 					}
 					if (!string.IsNullOrEmpty(Program.OptionsIniFileName) && File.Exists(Program.OptionsIniFileName))
 					{
@@ -251,7 +251,7 @@ namespace GMAssetCompiler
 							zipOutputStream.Write(splashBytes, 0, splashBytes.Length);
 						}
 					}
-					this.method_5(assets, files);
+					this.CopyIncludedFiles(assets, files);
 					foreach (FileTransferItem item in files)
 					{
 						if (File.Exists(item.SourceFileName))
@@ -299,7 +299,7 @@ namespace GMAssetCompiler
 					Program.YYDebugFile = Path.ChangeExtension(fileName, ".yydebug");
 					using (FileStream debugStream = File.Create(Program.YYDebugFile))
 					{
-						this.method_4(assets, debugStream);
+						this.WriteDebugFile(assets, debugStream);
 					}
 				}
 				// Runs after the zip stream is closed so the central directory exists on disk.
@@ -313,28 +313,28 @@ namespace GMAssetCompiler
 				}
 				using (FileStream fileStream = File.Create(fileName))
 				{
-					this.method_12(assets, fileStream, files, attributes);
+					this.WriteDataFile(assets, fileStream, files, attributes);
 				}
 				if (Program.CompileToVM && Program.BuildType != "exe")
 				{
 					using (FileStream debugStream = File.Create(Path.ChangeExtension(fileName, ".yydebug")))
 					{
-						this.method_4(assets, debugStream);
+						this.WriteDebugFile(assets, debugStream);
 					}
 					if (Program.BigEndian)
 					{
 						// Writes a second debug file with BigEndian cleared, then restores the
-						// flag. Later output keeps the original byte order only if method_4 does
+						// flag. Later output keeps the original byte order only if WriteDebugFile does
 						// not throw.
 						Program.BigEndian = false;
 						using (FileStream swappedStream = File.Create(Path.ChangeExtension(fileName, ".edyybug")))
 						{
-							this.method_4(assets, swappedStream);
+							this.WriteDebugFile(assets, swappedStream);
 						}
 						Program.BigEndian = true;
 					}
 				}
-				this.method_5(assets, files);
+				this.CopyIncludedFiles(assets, files);
 			}
 			string platform = Program.MachineType.Name;
 			if (platform != "Mac" && platform != "iOS" && platform != "tvOS")
@@ -493,7 +493,7 @@ namespace GMAssetCompiler
 			// The first entry callback writes every code buffer in one block, then pads to a
 			// 4-byte boundary. Offsets recorded in the earlier loop are relative to the start of
 			// that block.
-			this.method_14<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
+			this.WriteListChunk<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
 			{
 				if (rawStart == -1L)
 				{
@@ -795,7 +795,7 @@ namespace GMAssetCompiler
 			list = list2;
 			int marker = 1;
 			stream.WriteInt32(marker);
-			this.method_14<SubFunctionInfo>(list, stream, iff, delegate(SubFunctionInfo subFunction, Stream output, IFF target, long alignment)
+			this.WriteListChunk<SubFunctionInfo>(list, stream, iff, delegate(SubFunctionInfo subFunction, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				output.WriteInt32(subFunction.CompiledIndex);
@@ -826,7 +826,7 @@ namespace GMAssetCompiler
 		{
 			// Also depends on CodeEntries from WriteCodeEntries. Sub-function entries repeat their
 			// parent's code text.
-			this.method_14<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
+			this.WriteListChunk<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				target.WriteString(output, codeEntry.Code.Code.Code);
@@ -835,7 +835,7 @@ namespace GMAssetCompiler
 
 		public override void WriteLocalVariables(IList<GML2VM> codes, Stream stream, IFF iff)
 		{
-			this.method_14<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
+			this.WriteListChunk<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				long position = output.Position;
@@ -872,7 +872,7 @@ namespace GMAssetCompiler
 				int vmindex = entry.Code.Code.VMIndex;
 				stream.WriteInt32(vmindex);
 			}
-			this.method_14<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
+			this.WriteListChunk<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				output.WriteInt32(code.DebugInfo.Count);
@@ -891,7 +891,7 @@ namespace GMAssetCompiler
 
 		public override void WriteStrings(IList<string> strings, Stream stream, IFF iff)
 		{
-			this.method_14<string>(strings, stream, iff, delegate(string text, Stream output, IFF target, long alignment)
+			this.WriteListChunk<string>(strings, stream, iff, delegate(string text, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				target.WriteString(output, text);

@@ -778,7 +778,7 @@ namespace GMAssetCompiler
                 Program.Out.WriteLine("finished.");
 
                 // A failure here discards bStatus and returns false.
-                if (!method_3()) return false;
+                if (!CompiledWithoutErrors()) return false;
 
             } // end of RemoveDND
 

@@ -80,7 +80,7 @@ namespace GMAssetCompiler
         /// A list chunk body: the count, a table of item offsets, then each item (aligned to 4)
         /// with its offset patched into the table.
         /// </summary>
-        protected void method_14<T>(IList<T> items, Stream stream, IFF iff, ListItemWriter<T> writer)
+        protected void WriteListChunk<T>(IList<T> items, Stream stream, IFF iff, ListItemWriter<T> writer)
         {
             stream.WriteInt32(items.Count);
             long table = stream.Position;
@@ -98,7 +98,7 @@ namespace GMAssetCompiler
         }
 
         /// <summary>True when the compile reported no error.</summary>
-        protected bool method_3()
+        protected bool CompiledWithoutErrors()
         {
             return Program.ExitCode == 0;
         }
@@ -107,7 +107,7 @@ namespace GMAssetCompiler
         /// Writes the data file: GEN8 (name, config, target, counts), SCPT (script names and
         /// code indexes), GLOB (global script code), then the code chunks and the strings.
         /// </summary>
-        protected void method_12(GMAssets assets, Stream stream, List<FileTransferItem> files, Dictionary<string, uint> attributes)
+        protected void WriteDataFile(GMAssets assets, Stream stream, List<FileTransferItem> files, Dictionary<string, uint> attributes)
         {
             IFF iff = new IFF();
             iff.AddChunk<GMAssets>("GEN8", WriteGeneral, assets, IFFChunkType.Linear);
@@ -130,7 +130,7 @@ namespace GMAssetCompiler
         /// </summary>
         protected void SaveOutToMemoryStream(GMAssets assets, MemoryStream stream, List<FileTransferItem> files, Dictionary<string, uint> assetOffsets)
         {
-            method_12(assets, stream, files, new Dictionary<string, uint>());
+            WriteDataFile(assets, stream, files, new Dictionary<string, uint>());
             stream.Position = 8;
             while (stream.Position + 8 <= stream.Length)
             {
@@ -193,7 +193,7 @@ namespace GMAssetCompiler
 
         private void WriteScripts(GMAssets assets, Stream stream, IFF iff)
         {
-            method_14(assets.Scripts, stream, iff, delegate (KeyValuePair<string, GMScript> script, Stream output, IFF target, long alignment)
+            WriteListChunk(assets.Scripts, stream, iff, delegate (KeyValuePair<string, GMScript> script, Stream output, IFF target, long alignment)
             {
                 target.WriteString(output, script.Key);
                 output.WriteInt32(script.Value != null ? script.Value.CompiledIndex : -1);
@@ -208,7 +208,7 @@ namespace GMAssetCompiler
         }
 
         /// <summary>The debug file: per code entry its line table and local names.</summary>
-        protected void method_4(GMAssets assets, Stream stream)
+        protected void WriteDebugFile(GMAssets assets, Stream stream)
         {
             IFF iff = new IFF();
             iff.AddChunk<List<TCode>>("DBGI", WriteDebugInfo, CompiledCodes, IFFChunkType.Linear);
@@ -223,7 +223,7 @@ namespace GMAssetCompiler
         }
 
         /// <summary>Copies the project's included files to the output folder and lists them.</summary>
-        protected void method_5(GMAssets assets, List<FileTransferItem> files)
+        protected void CopyIncludedFiles(GMAssets assets, List<FileTransferItem> files)
         {
             foreach (KeyValuePair<string, GMDataFile> dataFile in assets.DataFiles)
             {
