@@ -714,11 +714,11 @@ namespace GMAssetCompiler
 				{
 					this.RewriteToken(token.Children[metadata.OptionalIndex]);
 					GMLToken optionalToken = GMLCompile.RewriteTree(token.Children[metadata.OptionalIndex]);
-					StringBuilder optionalCode = this.method_89(optionalToken);
+					StringBuilder optionalCode = this.BuildBlock(optionalToken);
 					prelude.Append(optionalCode);
 					VarTracker tracker = this.VarTracking.Peek();
-					this.method_87(prelude, this.GetLoadRefs(), true, tracker);
-					this.method_85(prelude, this.GetStoreRefs(), true);
+					this.EmitLoadRefs(prelude, this.GetLoadRefs(), true, tracker);
+					this.EmitStoreRefs(prelude, this.GetStoreRefs(), true);
 				}
 
 				#region Inheritance block
@@ -744,7 +744,7 @@ namespace GMAssetCompiler
 					GMLToken callToken = GMLCompile.RewriteTree(token.Children[childIndex]);
 					StringBuilder inheritCall = this.BuildFunctionCall(callToken, false, null, null);
 					VarTracker tracker = this.VarTracking.Peek();
-					this.method_87(prelude, this.GetLoadRefs(), true, tracker);
+					this.EmitLoadRefs(prelude, this.GetLoadRefs(), true, tracker);
 					this.TypeStack.Pop();
 					this.MaxArgsThisFunc = this.ArgsCount;
 					prelude.Append(inheritCall);
@@ -773,7 +773,7 @@ namespace GMAssetCompiler
 							}
 						}
 					}
-					this.method_85(prelude, this.GetStoreRefs(), true);
+					this.EmitStoreRefs(prelude, this.GetStoreRefs(), true);
 					childIndex++;
 				}
 				#endregion
@@ -803,7 +803,7 @@ namespace GMAssetCompiler
 				GMLTypeChecker.CheckScript(token);
 				this.Code.CollectNames(token);
 
-				StringBuilder body = this.method_89(token.Children[childIndex]);
+				StringBuilder body = this.BuildBlock(token.Children[childIndex]);
 				StringBuilder functionBody = new StringBuilder();
 				functionBody.AppendFormat("YY_STACKTRACE_FUNC_ENTRY( \"{0}\", 0 );", decoratedName);
 				functionBody.AppendLine();
@@ -839,11 +839,11 @@ namespace GMAssetCompiler
 					CPPLocalVar value = keyValuePair.Value;
 					if (!value.VarRef.SelfOrOther)
 					{
-						functionBody.AppendFormat("{0} {1};", smethod_3(value.Type), smethod_6(value));
+						functionBody.AppendFormat("{0} {1};", GetLocalCppType(value.Type), value.Name);
 						functionBody.AppendLine();
 					}
 					else
-						functionBody.AppendFormat("YYRValue* {0} = NULL;", smethod_6(value)).AppendLine();
+						functionBody.AppendFormat("YYRValue* {0} = NULL;", value.Name).AppendLine();
 				}
 				if (this.UsesConcat)
 				{

@@ -480,7 +480,7 @@ namespace GMAssetCompiler
                             args.Add(string.Format("{0}", lastChildIdx));
                             break;
                         default:
-                            protoType = smethod_5(protoArg.Value);
+                            protoType = GetCppType(protoArg.Value);
                             break;
                     }
                     argProtos.Add(protoType);
@@ -513,7 +513,7 @@ namespace GMAssetCompiler
                                 break;
                             }
                         default:
-                            protoType = smethod_5(protoArg.Value);
+                            protoType = GetCppType(protoArg.Value);
                             break;
                     }
                     argProtos.Add(protoType);

@@ -45,7 +45,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 				UniqueNumber++;
 			}
 			AllUniqueNumbers.Add(UniqueNumber, FileName);
-			method_91(script);
+			BeginScript(script);
 			IsScript = (Code.Name.StartsWith("gml_Script_") || Code.Name.StartsWith("gml_GlobalScript_"));
 			ReturnLabel = NewLocalVarName("__f{0}__");
 			RewriteToken(script.Token);
@@ -71,7 +71,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 			// The body is generated before any header is written, because generating it fills
 			// UsedStrings, ScriptsUsed, CPPStrings, the constants and the local variable tables
 			// emitted above it.
-			StringBuilder body = method_90(script.Token);
+			StringBuilder body = BuildBlock(script.Token);
 			UsedStrings.Add(string.Format("g_Script_{0}", Code.Name));
 			foreach (FunctionSignature item in ScriptsUsed)
 			{
@@ -312,11 +312,11 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 				// is declared here.
 				if (!localVar.VarRef.SelfOrOther)
 				{
-					stringBuilder.AppendFormat("{0} {1};", smethod_3(localVar.Type), smethod_6(localVar));
+					stringBuilder.AppendFormat("{0} {1};", GetLocalCppType(localVar.Type), localVar.Name);
 					stringBuilder.AppendLine();
 				}
 				else
-					stringBuilder.AppendFormat("YYRValue* {0} = NULL;", smethod_6(localVar)).AppendLine();
+					stringBuilder.AppendFormat("YYRValue* {0} = NULL;", localVar.Name).AppendLine();
 			}
 			if (UsesConcat)
 			{

@@ -63,7 +63,6 @@ namespace GMAssetCompiler
         void AppendLoadRefs(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker) => EmitLoadRefs(sb, loads, clear, tracker);
         void AppendTrackedLoads(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker) => EmitLoadRefs(sb, loads, clear, tracker);
         void OutputEffectRefs(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker) => EmitLoadRefs(sb, loads, clear, tracker);
-        void method_87(StringBuilder sb, List<LoadRecord> loads, bool clear, VarTracker tracker) => EmitLoadRefs(sb, loads, clear, tracker);
 
         /// <summary>
         /// Ends the statement's stores: a global's copy is written back to the global instance
@@ -79,7 +78,6 @@ namespace GMAssetCompiler
         }
 
         void AppendStoreRefs(StringBuilder sb, List<CPPVarRef> stores, bool clear) => EmitStoreRefs(sb, stores, clear);
-        void method_85(StringBuilder sb, List<CPPVarRef> stores, bool clear) => EmitStoreRefs(sb, stores, clear);
 
         /// <summary>The statements of a block (a block opens no variable scope in GML).</summary>
         StringBuilder BuildBlock(GMLToken token)
@@ -92,11 +90,8 @@ namespace GMAssetCompiler
             return sb;
         }
 
-        StringBuilder method_89(GMLToken token) => BuildBlock(token);
-        StringBuilder method_90(GMLToken token) => BuildBlock(token);
-
         /// <summary>Starts a script's translation: its tracked variables and bound slots are new.</summary>
-        void method_91(CompiledScript script)
+        void BeginScript(CompiledScript script)
         {
             CPPVars = new Dictionary<string, CPPLocalVar>();
             VarTracking = new Stack<VarTracker>();
@@ -106,13 +101,7 @@ namespace GMAssetCompiler
         }
 
         /// <summary>The C++ type of a declared local (a variant unless its type is known).</summary>
-        static string smethod_3(eVM_Type type) => type == eVM_Type.eVMT_Error ? "YYRValue" : GetCppType(type);
-
-        /// <summary>The C++ name of a declared local.</summary>
-        static string smethod_6(CPPLocalVar local) => local.Name;
-
-        /// <summary>The C++ type of a prototype argument.</summary>
-        static string smethod_5(eVM_Type type) => GetCppType(type);
+        static string GetLocalCppType(eVM_Type type) => type == eVM_Type.eVMT_Error ? "YYRValue" : GetCppType(type);
 
         /// <summary>
         /// Writes gmlids.h: a kVARID_ number for every global and instance variable the scripts
