@@ -367,7 +367,7 @@ namespace GMAssetCompiler
         {
             base.ReadFromJSON(_jslayer, _a);
             this.Background = new GMBack(true);
-            this.Background.method_0(_jslayer, _a);
+            this.Background.ReadFromJSON(_jslayer, _a);
         }
 
         public override void ReadFromResource(GMRLayer _layer, GMAssets _a)
@@ -382,7 +382,7 @@ namespace GMAssetCompiler
             this.vspeed = backgroundLayer.vspeed;
             this.visible = backgroundLayer.visible;
             this.Background = new GMBack(true);
-            this.Background.method_1(backgroundLayer, _a);
+            this.Background.ReadFromResource(backgroundLayer, _a);
         }
     }
 

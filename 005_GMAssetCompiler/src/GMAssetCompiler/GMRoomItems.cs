@@ -98,7 +98,7 @@ namespace GMAssetCompiler
         }
 
         /// <summary>From the JSON project form of the layer.</summary>
-        public void method_0(Dictionary<string, object> _layer, GMAssets _a)
+        public void ReadFromJSON(Dictionary<string, object> _layer, GMAssets _a)
         {
             if (_layer.TryGetValue("htiled", out object h)) HTiled = Convert.ToBoolean(h);
             if (_layer.TryGetValue("vtiled", out object v)) VTiled = Convert.ToBoolean(v);
@@ -109,7 +109,7 @@ namespace GMAssetCompiler
         }
 
         /// <summary>From a project (003) background layer.</summary>
-        public void method_1(GMRBackgroundLayer _layer, GMAssets _a)
+        public void ReadFromResource(GMRBackgroundLayer _layer, GMAssets _a)
         {
             HTiled = _layer.htiled;
             VTiled = _layer.vtiled;
