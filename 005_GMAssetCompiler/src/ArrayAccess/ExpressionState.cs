@@ -64,7 +64,7 @@ namespace ArrayAccess
 				this.builder = value;
 				// Return-value placeholders are stripped first, so two expressions differing only
 				// in __retN__ numbering get the same Crc.
-				this.Crc = Loader.smethod_12(ExpressionState.StripReturnPlaceholders(value.ToString()));
+				this.Crc = Crc32.Compute(ExpressionState.StripReturnPlaceholders(value.ToString()));
 			}
 		}
 
@@ -129,7 +129,7 @@ namespace ArrayAccess
 			{
 				stringBuilder.Append(stringBuilder2);
 			}
-			this.Crc = Loader.smethod_12(stringBuilder.ToString());
+			this.Crc = Crc32.Compute(stringBuilder.ToString());
 		}
 
 		private static string StripReturnPlaceholders(string text)

@@ -3,11 +3,11 @@ using System.Text;
 namespace ArrayAccess
 {
 	/// <summary>The checksum ExpressionState keys its expressions by (CRC-32 of the UTF-8 text).</summary>
-	internal static class Loader
+	internal static class Crc32
 	{
 		private static uint[] table;
 
-		public static uint smethod_12(string text)
+		public static uint Compute(string text)
 		{
 			if (table == null)
 			{
