@@ -8,44 +8,44 @@ namespace GMAssetCompiler
         /// Registers a built-in variable with no accessor functions in FixedVariables. A name
         /// already present is skipped, so the first registration's flags win and no id is consumed.
         /// </summary>
-        private static void AddPlainProperty(string string_2, bool bool_3, bool bool_4, bool bool_5)
+        private static void AddPlainProperty(string name, bool get, bool set, bool isPro)
         {
-            bool flag = !GMLCompile.FixedVariables.ContainsKey(string_2);
+            bool flag = !GMLCompile.FixedVariables.ContainsKey(name);
             if (flag)
             {
                 BuiltinVariable @class = new BuiltinVariable();
-                @class.Name = string_2;
+                @class.Name = name;
                 // Ids come from the shared FunctionIdBase counter, so ids are unique across all
                 // four tables, and the registration order decides each value. For example, if
                 // FunctionIdBase is 500, this entry gets 500 and the next registration gets 501.
                 @class.Id = GMLCompile.FunctionIdBase++;
-                @class.Get = bool_3;
-                @class.Set = bool_4;
-                @class.IsPro = bool_5;
+                @class.Get = get;
+                @class.Set = set;
+                @class.IsPro = isPro;
                 @class.setFunction = null;
                 @class.getFunction = null;
-                GMLCompile.FixedVariables.Add(string_2, @class);
+                GMLCompile.FixedVariables.Add(name, @class);
             }
         }
 
         /// <summary>
         /// Same duplicate rule, keyed on AccessorPropertyTable only. Note the argument order:
-        /// string_3 is stored as the setter and string_4 as the getter.
+        /// the setter comes before the getter.
         /// </summary>
-        private static void AddAccessorProperty(string string_2, bool bool_3, bool bool_4, bool bool_5, string string_3, string string_4)
+        private static void AddAccessorProperty(string name, bool get, bool set, bool isPro, string setter, string getter)
         {
-            bool flag = !GMLCompile.AccessorPropertyTable.ContainsKey(string_2);
+            bool flag = !GMLCompile.AccessorPropertyTable.ContainsKey(name);
             if (flag)
             {
                 BuiltinVariable @class = new BuiltinVariable();
-                @class.Name = string_2;
+                @class.Name = name;
                 @class.Id = GMLCompile.FunctionIdBase++;
-                @class.Get = bool_3;
-                @class.Set = bool_4;
-                @class.IsPro = bool_5;
-                @class.setFunction = string_3;
-                @class.getFunction = string_4;
-                GMLCompile.AccessorPropertyTable.Add(string_2, @class);
+                @class.Get = get;
+                @class.Set = set;
+                @class.IsPro = isPro;
+                @class.setFunction = setter;
+                @class.getFunction = getter;
+                GMLCompile.AccessorPropertyTable.Add(name, @class);
             }
         }
 
@@ -53,40 +53,40 @@ namespace GMAssetCompiler
         /// Same as AddAccessorProperty, but fills AccessorFieldTable. A name may exist in several
         /// tables, and each table gives it its own id.
         /// </summary>
-        private static void AddAccessorField(string string_2, bool bool_3, bool bool_4, bool bool_5, string string_3, string string_4)
+        private static void AddAccessorField(string name, bool get, bool set, bool isPro, string setter, string getter)
         {
-            bool flag = !GMLCompile.AccessorFieldTable.ContainsKey(string_2);
+            bool flag = !GMLCompile.AccessorFieldTable.ContainsKey(name);
             if (flag)
             {
                 BuiltinVariable @class = new BuiltinVariable();
-                @class.Name = string_2;
+                @class.Name = name;
                 @class.Id = GMLCompile.FunctionIdBase++;
-                @class.Get = bool_3;
-                @class.Set = bool_4;
-                @class.IsPro = bool_5;
-                @class.setFunction = string_3;
-                @class.getFunction = string_4;
-                GMLCompile.AccessorFieldTable.Add(string_2, @class);
+                @class.Get = get;
+                @class.Set = set;
+                @class.IsPro = isPro;
+                @class.setFunction = setter;
+                @class.getFunction = getter;
+                GMLCompile.AccessorFieldTable.Add(name, @class);
             }
         }
 
         /// <summary>
         /// Plain entry for ImplicitVariables, with both accessors left null.
         /// </summary>
-        private static void AddPlainField(string string_2, bool bool_3, bool bool_4, bool bool_5)
+        private static void AddPlainField(string name, bool get, bool set, bool isPro)
         {
-            bool flag = !GMLCompile.ImplicitVariables.ContainsKey(string_2);
+            bool flag = !GMLCompile.ImplicitVariables.ContainsKey(name);
             if (flag)
             {
                 BuiltinVariable @class = new BuiltinVariable();
-                @class.Name = string_2;
+                @class.Name = name;
                 @class.Id = GMLCompile.FunctionIdBase++;
-                @class.Get = bool_3;
-                @class.Set = bool_4;
-                @class.IsPro = bool_5;
+                @class.Get = get;
+                @class.Set = set;
+                @class.IsPro = isPro;
                 @class.setFunction = null;
                 @class.getFunction = null;
-                GMLCompile.ImplicitVariables.Add(string_2, @class);
+                GMLCompile.ImplicitVariables.Add(name, @class);
             }
         }
     }
