@@ -10,8 +10,7 @@ namespace GMAssetCompiler
         /// </summary>
         private static void AddPlainProperty(string name, bool get, bool set, bool isPro)
         {
-            bool flag = !GMLCompile.FixedVariables.ContainsKey(name);
-            if (flag)
+            if (!GMLCompile.FixedVariables.ContainsKey(name))
             {
                 BuiltinVariable @class = new BuiltinVariable();
                 @class.Name = name;
@@ -34,8 +33,7 @@ namespace GMAssetCompiler
         /// </summary>
         private static void AddAccessorProperty(string name, bool get, bool set, bool isPro, string setter, string getter)
         {
-            bool flag = !GMLCompile.AccessorPropertyTable.ContainsKey(name);
-            if (flag)
+            if (!GMLCompile.AccessorPropertyTable.ContainsKey(name))
             {
                 BuiltinVariable @class = new BuiltinVariable();
                 @class.Name = name;
@@ -55,8 +53,7 @@ namespace GMAssetCompiler
         /// </summary>
         private static void AddAccessorField(string name, bool get, bool set, bool isPro, string setter, string getter)
         {
-            bool flag = !GMLCompile.AccessorFieldTable.ContainsKey(name);
-            if (flag)
+            if (!GMLCompile.AccessorFieldTable.ContainsKey(name))
             {
                 BuiltinVariable @class = new BuiltinVariable();
                 @class.Name = name;
@@ -75,8 +72,7 @@ namespace GMAssetCompiler
         /// </summary>
         private static void AddPlainField(string name, bool get, bool set, bool isPro)
         {
-            bool flag = !GMLCompile.ImplicitVariables.ContainsKey(name);
-            if (flag)
+            if (!GMLCompile.ImplicitVariables.ContainsKey(name))
             {
                 BuiltinVariable @class = new BuiltinVariable();
                 @class.Name = name;
