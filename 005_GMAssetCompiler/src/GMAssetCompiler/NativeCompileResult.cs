@@ -25,9 +25,6 @@ namespace GMAssetCompiler
         public int FunctionPatchCount;
         public IntPtr Functions;
         public int FunctionCount;
-
-        public int int_1 => ErrorCount;
-        public IntPtr intptr_4 => Errors;
     }
 
     /// <summary>A patch site in native bytecode: the name's index, its kind and the offset.</summary>

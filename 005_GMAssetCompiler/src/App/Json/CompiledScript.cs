@@ -375,11 +375,11 @@ namespace App.Json
 				{
 					NativeCompileResult result = (NativeCompileResult)Marshal.PtrToStructure(pJavaScript, typeof(NativeCompileResult));
 					UTF8Marshaler marshaler = new UTF8Marshaler();
-					for (int i = 0; i < result.int_1; i++)
+					for (int i = 0; i < result.ErrorCount; i++)
 					{
-						// intptr_4 points at an array of int_1 native string pointers, one pointer
+						// Errors points at an array of ErrorCount native string pointers, one pointer
 						// width apart.
-						IntPtr messagePtr = Marshal.ReadIntPtr(new IntPtr(result.intptr_4.ToInt64() + i * IntPtr.Size));
+						IntPtr messagePtr = Marshal.ReadIntPtr(new IntPtr(result.Errors.ToInt64() + i * IntPtr.Size));
 						Program.Error.WriteLine(marshaler.MarshalNativeToManaged(messagePtr));
 					}
 					Program.ExitCode = errorCode;
