@@ -10,7 +10,5 @@ namespace GMAssetCompiler
     internal static class BuiltinNames
     {
         public static Dictionary<string, BuiltinVariable> GlobalNames => GMLCompile.BuiltinVariables;
-
-        public static Dictionary<string, BuiltinVariable> dictionary_0 => GMLCompile.BuiltinVariables;
     }
 }

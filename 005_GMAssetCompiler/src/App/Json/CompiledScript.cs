@@ -619,7 +619,7 @@ namespace App.Json
 			globalList.Add(new KeyValuePair<CompiledScript, GMLToken>(this, token));
 			// Builtin names get ids from the fixed counter and other unknown names get ids from
 			// the dynamic counter. A name keeps the first id it gets.
-			if (BuiltinNames.dictionary_0.ContainsKey(token.Text))
+			if (BuiltinNames.GlobalNames.ContainsKey(token.Text))
 			{
 				if (!fixedNameIds.ContainsKey(token.Text))
 				{
