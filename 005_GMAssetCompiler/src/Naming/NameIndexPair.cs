@@ -9,7 +9,7 @@ namespace Naming
 	[StructLayout(LayoutKind.Sequential)]
 	public struct NameIndexPair
 	{
-		public int int_0;
-		public int int_1;
+		public int DecoratedIndex;
+		public int UndecoratedIndex;
 	}
 }

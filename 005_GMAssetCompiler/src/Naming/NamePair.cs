@@ -41,8 +41,8 @@ namespace Naming
 		/// </summary>
 		public NamePair(NameIndexPair pair, List<string> strings)
 		{
-			Decorated = strings[pair.int_0];
-			Undecorated = strings[pair.int_1];
+			Decorated = strings[pair.DecoratedIndex];
+			Undecorated = strings[pair.UndecoratedIndex];
 		}
 	}
 }
