@@ -13,12 +13,12 @@ namespace Nintendo3DSAndUapTargets
         /// Every multi-byte integer here follows Program.BigEndian, which is read on each call.
         /// Data must be read back under the same setting it was written with.
         /// </summary>
-        public static short ReadInt16(this Stream stream_0)
+        public static short ReadInt16(this Stream stream)
         {
             // At end of stream ReadByte returns -1, which sets every bit from that byte's position
             // upward.
-            int num = stream_0.ReadByte();
-            int num2 = stream_0.ReadByte();
+            int num = stream.ReadByte();
+            int num2 = stream.ReadByte();
             bool bigEndian = Program.BigEndian;
             short result;
             if (bigEndian)
@@ -32,12 +32,12 @@ namespace Nintendo3DSAndUapTargets
             return result;
         }
 
-        public static int ReadInt32(this Stream stream_0)
+        public static int ReadInt32(this Stream stream)
         {
-            int num = stream_0.ReadByte();
-            int num2 = stream_0.ReadByte();
-            int num3 = stream_0.ReadByte();
-            int num4 = stream_0.ReadByte();
+            int num = stream.ReadByte();
+            int num2 = stream.ReadByte();
+            int num3 = stream.ReadByte();
+            int num4 = stream.ReadByte();
             bool bigEndian = Program.BigEndian;
             int result;
             if (bigEndian)
@@ -57,10 +57,10 @@ namespace Nintendo3DSAndUapTargets
         /// Built from two ReadInt32 calls, with the high word first only when big-endian, as
         /// WriteInt64 writes it.
         /// </summary>
-        public static long ReadInt64(this Stream stream_0)
+        public static long ReadInt64(this Stream stream)
         {
-            long num = (long)(uint)stream_0.ReadInt32();
-            long num2 = (long)(uint)stream_0.ReadInt32();
+            long num = (long)(uint)stream.ReadInt32();
+            long num2 = (long)(uint)stream.ReadInt32();
             bool bigEndian = Program.BigEndian;
             long result;
             if (bigEndian)
@@ -74,18 +74,18 @@ namespace Nintendo3DSAndUapTargets
             return result;
         }
 
-        public static bool ReadBool(this Stream stream_0)
+        public static bool ReadBool(this Stream stream)
         {
             // Stored as a full 4-byte integer. Any nonzero value reads as true, while WriteBool
             // writes only 1 or 0.
-            return stream_0.ReadInt32() != 0;
+            return stream.ReadInt32() != 0;
         }
 
-        public static string ReadString(this Stream stream_0)
+        public static string ReadString(this Stream stream)
         {
             // A negative length yields an empty string. Otherwise exactly the counted bytes are
             // consumed and nothing after them.
-            int num = stream_0.ReadInt32();
+            int num = stream.ReadInt32();
             string result;
             if (num >= 0)
             {
@@ -93,7 +93,7 @@ namespace Nintendo3DSAndUapTargets
                 int num2 = 0;
                 while (num > 0)
                 {
-                    array[num2] = (byte)stream_0.ReadByte();
+                    array[num2] = (byte)stream.ReadByte();
                     num--;
                     num2++;
                 }
@@ -106,14 +106,14 @@ namespace Nintendo3DSAndUapTargets
             return result;
         }
 
-        public static GMAssetCompiler.TelvoTia ReadImage(this Stream stream_0)
+        public static GMAssetCompiler.TelvoTia ReadImage(this Stream stream)
         {
             // Null when the presence flag is false or the compressed block fails to decompress.
             GMAssetCompiler.TelvoTia result = null;
-            bool flag = stream_0.ReadBool();
+            bool flag = stream.ReadBool();
             if (flag)
             {
-                byte[] array = stream_0.ReadCompressedBytes();
+                byte[] array = stream.ReadCompressedBytes();
                 bool flag2 = array != null;
                 if (flag2)
                 {
@@ -123,27 +123,27 @@ namespace Nintendo3DSAndUapTargets
             return result;
         }
 
-        public static Guid ReadGuid(this Stream stream_0)
+        public static Guid ReadGuid(this Stream stream)
         {
             // A Guid is 16 bytes. Their order is the one used by Guid(byte[]) and ToByteArray,
             // independent of Program.BigEndian.
             int num = Marshal.SizeOf(typeof(Guid));
             byte[] array = new byte[num];
-            stream_0.Read(array, 0, num);
+            stream.Read(array, 0, num);
             return new Guid(array);
         }
 
-        public static byte[] ReadCompressedBytes(this Stream stream_0)
+        public static byte[] ReadCompressedBytes(this Stream stream)
         {
             // A negative length returns null. On a decompression failure the error is printed,
             // ExitCode becomes -1 and null is returned.
-            int num = stream_0.ReadInt32();
+            int num = stream.ReadInt32();
             byte[] result = null;
             bool flag = num >= 0;
             if (flag)
             {
                 byte[] array = new byte[num];
-                stream_0.Read(array, 0, num);
+                stream.Read(array, 0, num);
                 try
                 {
                     result = Ionic.Zlib.ZlibStream.UncompressBuffer(array);
@@ -157,28 +157,28 @@ namespace Nintendo3DSAndUapTargets
             return result;
         }
 
-        public static Stream ReadCompressedStream(this Stream stream_0)
+        public static Stream ReadCompressedStream(this Stream stream)
         {
-            return new MemoryStream(stream_0.ReadCompressedBytes());
+            return new MemoryStream(stream.ReadCompressedBytes());
         }
 
         /// <summary>
         /// Layout: two counts, then the first count of ignored ints, a 256-byte table, the second
         /// count of ignored ints, a length and the data. The data is undone in two backward passes.
         /// </summary>
-        public static Stream ReadPermutedStream(this Stream stream_0)
+        public static Stream ReadPermutedStream(this Stream stream)
         {
-            int num = stream_0.ReadInt32();
-            int num2 = stream_0.ReadInt32();
+            int num = stream.ReadInt32();
+            int num2 = stream.ReadInt32();
             for (int i = 1; i <= num; i++)
             {
-                stream_0.ReadInt32();
+                stream.ReadInt32();
             }
             byte[] array = new byte[256];
-            stream_0.Read(array, 0, 256);
+            stream.Read(array, 0, 256);
             for (int i = 1; i <= num2; i++)
             {
-                stream_0.ReadInt32();
+                stream.ReadInt32();
             }
             byte[] array2 = new byte[256];
             // Inverse of the table: array2[array[i]] = i. If the table repeats a value, the later
@@ -187,9 +187,9 @@ namespace Nintendo3DSAndUapTargets
             {
                 array2[(int)array[i]] = (byte)i;
             }
-            int num5 = stream_0.ReadInt32();
+            int num5 = stream.ReadInt32();
             byte[] array3 = new byte[num5];
-            stream_0.Read(array3, 0, num5);
+            stream.Read(array3, 0, num5);
             // Runs from the end so array3[i - 1] still holds its stored byte, not an already
             // rewritten one. Index 0 keeps its stored byte in this pass.
             for (int i = num5 - 1; i >= 1; i--)
@@ -215,136 +215,136 @@ namespace Nintendo3DSAndUapTargets
             return new MemoryStream(array3);
         }
 
-        public static byte[] ReadByteArray(this Stream stream_0)
+        public static byte[] ReadByteArray(this Stream stream)
         {
             // Zero or a negative length returns null, not an empty array.
-            int num = stream_0.ReadInt32();
+            int num = stream.ReadInt32();
             byte[] array = null;
             bool flag = num > 0;
             if (flag)
             {
                 array = new byte[num];
-                stream_0.Read(array, 0, num);
+                stream.Read(array, 0, num);
             }
             return array;
         }
 
-        public static float ReadSingle(this Stream stream_0)
+        public static float ReadSingle(this Stream stream)
         {
             // Bytes reach BitConverter in stream order, so they are taken in the machine's byte
             // order. Program.BigEndian is not consulted here.
             return BitConverter.ToSingle(new byte[]
             {
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte()
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte()
             }, 0);
         }
 
-        public static double ReadDouble(this Stream stream_0)
+        public static double ReadDouble(this Stream stream)
         {
             return BitConverter.ToDouble(new byte[]
             {
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte(),
-                (byte)stream_0.ReadByte()
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte(),
+                (byte)stream.ReadByte()
             }, 0);
         }
 
-        public static void WriteInt32(this Stream stream_0, int int_0)
+        public static void WriteInt32(this Stream stream, int value)
         {
             bool bigEndian = Program.BigEndian;
             if (bigEndian)
             {
-                stream_0.WriteByte((byte)(int_0 >> 24 & 255));
-                stream_0.WriteByte((byte)(int_0 >> 16 & 255));
-                stream_0.WriteByte((byte)(int_0 >> 8 & 255));
-                stream_0.WriteByte((byte)(int_0 & 255));
+                stream.WriteByte((byte)(value >> 24 & 255));
+                stream.WriteByte((byte)(value >> 16 & 255));
+                stream.WriteByte((byte)(value >> 8 & 255));
+                stream.WriteByte((byte)(value & 255));
             }
             else
             {
-                stream_0.WriteByte((byte)(int_0 & 255));
-                stream_0.WriteByte((byte)(int_0 >> 8 & 255));
-                stream_0.WriteByte((byte)(int_0 >> 16 & 255));
-                stream_0.WriteByte((byte)(int_0 >> 24 & 255));
+                stream.WriteByte((byte)(value & 255));
+                stream.WriteByte((byte)(value >> 8 & 255));
+                stream.WriteByte((byte)(value >> 16 & 255));
+                stream.WriteByte((byte)(value >> 24 & 255));
             }
         }
 
-        public static void WriteInt16(this Stream stream_0, short short_0)
+        public static void WriteInt16(this Stream stream, short value)
         {
             bool bigEndian = Program.BigEndian;
             if (bigEndian)
             {
-                stream_0.WriteByte((byte)(short_0 >> 8 & 255));
-                stream_0.WriteByte((byte)(short_0 & 255));
+                stream.WriteByte((byte)(value >> 8 & 255));
+                stream.WriteByte((byte)(value & 255));
             }
             else
             {
-                stream_0.WriteByte((byte)(short_0 & 255));
-                stream_0.WriteByte((byte)(short_0 >> 8 & 255));
+                stream.WriteByte((byte)(value & 255));
+                stream.WriteByte((byte)(value >> 8 & 255));
             }
         }
 
-        public static void WriteGuid(this Stream stream_0, Guid guid_0)
+        public static void WriteGuid(this Stream stream, Guid guid)
         {
-            foreach (byte value in guid_0.ToByteArray())
+            foreach (byte value in guid.ToByteArray())
             {
-                stream_0.WriteByte((byte)value);
+                stream.WriteByte((byte)value);
             }
         }
 
-        public static void WriteInt64(this Stream stream_0, long long_0)
+        public static void WriteInt64(this Stream stream, long value)
         {
             // The mask keeps the low 32 bits. The high half comes first only when big-endian, as
             // ReadInt64 expects.
             bool bigEndian = Program.BigEndian;
             if (bigEndian)
             {
-                stream_0.WriteInt32((int)(long_0 >> 32));
-                stream_0.WriteInt32((int)(long_0 & 4294967295L));
+                stream.WriteInt32((int)(value >> 32));
+                stream.WriteInt32((int)(value & 4294967295L));
             }
             else
             {
-                stream_0.WriteInt32((int)(long_0 & 4294967295L));
-                stream_0.WriteInt32((int)(long_0 >> 32));
+                stream.WriteInt32((int)(value & 4294967295L));
+                stream.WriteInt32((int)(value >> 32));
             }
         }
 
-        public static void WriteBool(this Stream stream_0, bool bool_0)
+        public static void WriteBool(this Stream stream, bool value)
         {
-            stream_0.WriteInt32(bool_0 ? 1 : 0);
+            stream.WriteInt32(value ? 1 : 0);
         }
 
-        public static void WriteFourCC(this Stream stream_0, string string_0)
+        public static void WriteFourCC(this Stream stream, string fourCC)
         {
             // Missing characters are padded with a space (32), and each char keeps only its low 8
             // bits. Big-endian writes the four bytes reversed, so reading them as one Int32 in the
             // same order gives the same number. For example, "AB" is 'A','B',' ',' ' little-endian
             // and ' ',' ','B','A' big-endian.
-            byte b = (byte)((string_0.Length > 0) ? ((int)string_0[0]) : 32);
-            byte b2 = (byte)((string_0.Length > 1) ? ((int)string_0[1]) : 32);
-            byte b3 = (byte)((string_0.Length > 2) ? ((int)string_0[2]) : 32);
-            byte b4 = (byte)((string_0.Length > 3) ? ((int)string_0[3]) : 32);
+            byte b = (byte)((fourCC.Length > 0) ? ((int)fourCC[0]) : 32);
+            byte b2 = (byte)((fourCC.Length > 1) ? ((int)fourCC[1]) : 32);
+            byte b3 = (byte)((fourCC.Length > 2) ? ((int)fourCC[2]) : 32);
+            byte b4 = (byte)((fourCC.Length > 3) ? ((int)fourCC[3]) : 32);
             bool bigEndian = Program.BigEndian;
             if (bigEndian)
             {
-                stream_0.WriteByte(b4);
-                stream_0.WriteByte(b3);
-                stream_0.WriteByte(b2);
-                stream_0.WriteByte(b);
+                stream.WriteByte(b4);
+                stream.WriteByte(b3);
+                stream.WriteByte(b2);
+                stream.WriteByte(b);
             }
             else
             {
-                stream_0.WriteByte(b);
-                stream_0.WriteByte(b2);
-                stream_0.WriteByte(b3);
-                stream_0.WriteByte(b4);
+                stream.WriteByte(b);
+                stream.WriteByte(b2);
+                stream.WriteByte(b3);
+                stream.WriteByte(b4);
             }
         }
 
@@ -352,10 +352,10 @@ namespace Nintendo3DSAndUapTargets
         /// Returns where the zero was written, for WriteRelativeOffset or WriteAbsoluteOffset to
         /// patch later. The stream must be seekable.
         /// </summary>
-        public static long WritePlaceholder(this Stream stream_0)
+        public static long WritePlaceholder(this Stream stream)
         {
-            long position = stream_0.Position;
-            stream_0.WriteInt32(0);
+            long position = stream.Position;
+            stream.WriteInt32(0);
             return position;
         }
 
@@ -364,89 +364,89 @@ namespace Nintendo3DSAndUapTargets
         /// placeholder at 100 with the stream now at 140 stores 36. The position is restored
         /// afterwards.
         /// </summary>
-        public static void WriteRelativeOffset(this Stream stream_0, long long_0)
+        public static void WriteRelativeOffset(this Stream stream, long placeholder)
         {
-            long position = stream_0.Position;
-            stream_0.Seek(long_0, SeekOrigin.Begin);
-            stream_0.WriteInt32((int)(position - long_0 - 4L));
-            stream_0.Seek(position, SeekOrigin.Begin);
+            long position = stream.Position;
+            stream.Seek(placeholder, SeekOrigin.Begin);
+            stream.WriteInt32((int)(position - placeholder - 4L));
+            stream.Seek(position, SeekOrigin.Begin);
         }
 
         /// <summary>
         /// Stores the current absolute position, cast to int, then returns to it.
         /// </summary>
-        public static void WriteAbsoluteOffset(this Stream stream_0, long long_0)
+        public static void WriteAbsoluteOffset(this Stream stream, long site)
         {
-            long position = stream_0.Position;
-            stream_0.Seek(long_0, SeekOrigin.Begin);
-            stream_0.WriteInt32((int)position);
-            stream_0.Seek(position, SeekOrigin.Begin);
+            long position = stream.Position;
+            stream.Seek(site, SeekOrigin.Begin);
+            stream.WriteInt32((int)position);
+            stream.Seek(position, SeekOrigin.Begin);
         }
 
-        public static void WriteUtf8String(this Stream stream_0, string string_0)
+        public static void WriteUtf8String(this Stream stream, string text)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(string_0);
-            stream_0.WriteInt32(bytes.Length);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            stream.WriteInt32(bytes.Length);
             byte[] array = bytes;
             for (int i = 0; i < array.Length; i++)
             {
                 byte value = array[i];
-                stream_0.WriteByte((byte)value);
+                stream.WriteByte((byte)value);
             }
             // The zero terminator follows the counted bytes and is not part of the length.
-            stream_0.WriteByte(0);
+            stream.WriteByte(0);
         }
 
-        public static void WriteLatin1String(this Stream stream_0, string string_0)
+        public static void WriteLatin1String(this Stream stream, string text)
         {
             // Here the length counts the terminator: "abc" is written as 4, then three bytes and a
             // zero.
-            stream_0.WriteInt32(string_0.Length + 1);
-            for (int i = 0; i < string_0.Length; i++)
+            stream.WriteInt32(text.Length + 1);
+            for (int i = 0; i < text.Length; i++)
             {
                 // 'ÿ' is U+00FF, so only the low 8 bits of each char are kept.
-                stream_0.WriteByte((byte)(string_0[i] & 'ÿ'));
+                stream.WriteByte((byte)(text[i] & 'ÿ'));
             }
-            stream_0.WriteByte(0);
+            stream.WriteByte(0);
         }
 
-        public static void WriteDouble(this Stream stream_0, double double_0)
+        public static void WriteDouble(this Stream stream, double value)
         {
             // The bit pattern goes through WriteInt64, so it follows Program.BigEndian.
-            long int_ = BitConverter.DoubleToInt64Bits(double_0);
-            stream_0.WriteInt64(int_);
+            long bits = BitConverter.DoubleToInt64Bits(value);
+            stream.WriteInt64(bits);
         }
 
-        public static void WriteSingle(this Stream stream_0, float float_0)
+        public static void WriteSingle(this Stream stream, float value)
         {
             // GetBytes yields the machine's byte order, and the big-endian branch writes those
             // bytes reversed.
-            byte[] bytes = BitConverter.GetBytes(float_0);
+            byte[] bytes = BitConverter.GetBytes(value);
             bool bigEndian = Program.BigEndian;
             if (bigEndian)
             {
                 for (int i = bytes.Length - 1; i >= 0; i--)
                 {
-                    stream_0.WriteByte(bytes[i]);
+                    stream.WriteByte(bytes[i]);
                 }
             }
             else
             {
-                stream_0.Write(bytes, 0, bytes.Length);
+                stream.Write(bytes, 0, bytes.Length);
             }
         }
 
         /// <summary>
-        /// int_0 must be a power of two, since only then is Position &amp; (int_0 - 1) the
+        /// alignment must be a power of two, since only then is Position &amp; (alignment - 1) the
         /// remainder. Aligning to 4 at position 13 writes 3 zeros to reach 16, and aligning to 1
         /// writes nothing.
         /// </summary>
-        public static void AlignStream(this Stream stream_0, int int_0)
+        public static void AlignStream(this Stream stream, int alignment)
         {
-            int num = int_0 - 1;
-            while ((stream_0.Position & num) != 0L)
+            int num = alignment - 1;
+            while ((stream.Position & num) != 0L)
             {
-                stream_0.WriteByte(0);
+                stream.WriteByte(0);
             }
         }
     }
