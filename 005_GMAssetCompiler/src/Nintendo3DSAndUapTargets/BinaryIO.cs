@@ -19,9 +19,8 @@ namespace Nintendo3DSAndUapTargets
             // upward.
             int num = stream.ReadByte();
             int num2 = stream.ReadByte();
-            bool bigEndian = Program.BigEndian;
             short result;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 result = (short)(num << 8 | num2);
             }
@@ -38,9 +37,8 @@ namespace Nintendo3DSAndUapTargets
             int num2 = stream.ReadByte();
             int num3 = stream.ReadByte();
             int num4 = stream.ReadByte();
-            bool bigEndian = Program.BigEndian;
             int result;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 // Bytes 01 02 03 04 give 0x01020304 here and 0x04030201 in the little-endian
                 // branch.
@@ -61,9 +59,8 @@ namespace Nintendo3DSAndUapTargets
         {
             long num = (long)(uint)stream.ReadInt32();
             long num2 = (long)(uint)stream.ReadInt32();
-            bool bigEndian = Program.BigEndian;
             long result;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 result = num << 32 | num2;
             }
@@ -259,8 +256,7 @@ namespace Nintendo3DSAndUapTargets
 
         public static void WriteInt32(this Stream stream, int value)
         {
-            bool bigEndian = Program.BigEndian;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 stream.WriteByte((byte)(value >> 24 & 255));
                 stream.WriteByte((byte)(value >> 16 & 255));
@@ -278,8 +274,7 @@ namespace Nintendo3DSAndUapTargets
 
         public static void WriteInt16(this Stream stream, short value)
         {
-            bool bigEndian = Program.BigEndian;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 stream.WriteByte((byte)(value >> 8 & 255));
                 stream.WriteByte((byte)(value & 255));
@@ -303,8 +298,7 @@ namespace Nintendo3DSAndUapTargets
         {
             // The mask keeps the low 32 bits. The high half comes first only when big-endian, as
             // ReadInt64 expects.
-            bool bigEndian = Program.BigEndian;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 stream.WriteInt32((int)(value >> 32));
                 stream.WriteInt32((int)(value & 4294967295L));
@@ -331,8 +325,7 @@ namespace Nintendo3DSAndUapTargets
             byte b2 = (byte)((fourCC.Length > 1) ? ((int)fourCC[1]) : 32);
             byte b3 = (byte)((fourCC.Length > 2) ? ((int)fourCC[2]) : 32);
             byte b4 = (byte)((fourCC.Length > 3) ? ((int)fourCC[3]) : 32);
-            bool bigEndian = Program.BigEndian;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 stream.WriteByte(b4);
                 stream.WriteByte(b3);
@@ -422,8 +415,7 @@ namespace Nintendo3DSAndUapTargets
             // GetBytes yields the machine's byte order, and the big-endian branch writes those
             // bytes reversed.
             byte[] bytes = BitConverter.GetBytes(value);
-            bool bigEndian = Program.BigEndian;
-            if (bigEndian)
+            if (Program.BigEndian)
             {
                 for (int i = bytes.Length - 1; i >= 0; i--)
                 {
