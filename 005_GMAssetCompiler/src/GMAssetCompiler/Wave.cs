@@ -36,8 +36,7 @@ namespace GMAssetCompiler
 			Valid = false;
 			if (_wave != null)
 			{
-				bool flag = bOggData;
-				if (flag)
+				if (bOggData)
 				{
 					Valid = true;
 				}
@@ -46,8 +45,7 @@ namespace GMAssetCompiler
 					Valid = ParseHeader();
 				}
 			}
-			bool flag2 = !Valid;
-			if (flag2)
+			if (!Valid)
 			{
 				Data = new byte[128];
 			}
