@@ -859,26 +859,25 @@ namespace GMAssetCompiler
                 ReportError("malformed switch statement", token);
                 return new StringBuilder();
             }
-            bool flag;
+            bool tryJumpTable;
             // A jump table is only tried when the switch value is integral, bool or variable
             // typed, and not the literal undefined.
             if (token.Children[0].Type != eVM_Type.eVMT_Variable && token.Children[0].Type != eVM_Type.eVMT_UnsignedInt && token.Children[0].Type != eVM_Type.eVMT_Int && token.Children[0].Type != eVM_Type.eVMT_Long && token.Children[0].Type != eVM_Type.eVMT_Bool)
             {
-                flag = false;
+                tryJumpTable = false;
             }
             else
             {
-                flag = (token.Children[0].Text != "undefined"); 
+                tryJumpTable = (token.Children[0].Text != "undefined"); 
             }
-            bool flag2 = flag;
             int num = 1;
-            while (flag2 && num < token.Children.Count)
+            while (tryJumpTable && num < token.Children.Count)
             {
                 if (token.Children[num].Token == eToken.eCase)
                 {
                     if (token.Children[num].Children.Count > 0 && (token.Children[num].Children[0].Token != eToken.eConstant && token.Children[num].Children[0].Token != eToken.eVariable && token.Children[num].Children[0].Token != eToken.eVariableSimple))
                     {
-                        flag2 = false;
+                        tryJumpTable = false;
                     }
                     // Any case label that is not a constant fitting in an int clears the flag. The
                     // flag is computed but not passed to GenerateSwitchTable.
@@ -886,7 +885,7 @@ namespace GMAssetCompiler
                         || ((token.Children[num].Children[0].Value.Kind != eKind.eNumber && token.Children[num].Children[0].Value.Kind != eKind.eConstant) || token.Children[num].Children[0].Value.ValueI != (int)token.Children[num].Children[0].Value.ValueI)
                         && ((token.Children[num].Children[0].Value.Kind != eKind.eInt64 && token.Children[num].Children[0].Value.Kind != eKind.eConstant) || token.Children[num].Children[0].Value.ValueL != token.Children[num].Children[0].Value.ValueL))
                     {
-                        flag2 = false;
+                        tryJumpTable = false;
                     }
                 }
                 num++;
