@@ -54,16 +54,14 @@ namespace GMAssetCompiler
 			List<yyRect> result;
 			if (x < Right && x + width > X && y < Bottom && y + height > Y)
 			{
-				bool flag2 = X >= x && Right <= x + width && Y >= y && Bottom <= y + height;
-				if (flag2)
+				if (X >= x && Right <= x + width && Y >= y && Bottom <= y + height)
 				{
 					covered = true;
 					result = null;
 				}
 				else
 				{
-					bool flag3 = x == X && y == Y && width == Width && height == Height;
-					if (flag3)
+					if (x == X && y == Y && width == Width && height == Height)
 					{
 						covered = true;
 						result = null;
@@ -71,27 +69,23 @@ namespace GMAssetCompiler
 					else
 					{
 						List<yyRect> list = new List<yyRect>();
-						bool flag4 = x > X;
-						if (flag4)
+						if (x > X)
 						{
 							int leftWidth = x - X;
 							list.Add(new yyRect(X, Y, leftWidth, Height));
 						}
 						int right = x + width;
-						bool flag5 = right < Right;
-						if (flag5)
+						if (right < Right)
 						{
 							list.Add(new yyRect(right, Y, Right - right, Height));
 						}
-						bool flag6 = y > Y;
-						if (flag6)
+						if (y > Y)
 						{
 							int topHeight = y - Y;
 							list.Add(new yyRect(X, Y, Width, topHeight));
 						}
 						int bottom = y + height;
-						bool flag7 = bottom < Bottom;
-						if (flag7)
+						if (bottom < Bottom)
 						{
 							list.Add(new yyRect(X, bottom, Width, Bottom - bottom));
 						}
@@ -108,9 +102,8 @@ namespace GMAssetCompiler
 		public yyRect FindBestFit(int width, int height)
 		{
 			this.Score = 0;
-			bool flag = this.FreeRects.Count == 0;
 			yyRect result;
-			if (flag)
+			if (this.FreeRects.Count == 0)
 			{
 				result = null;
 			}
@@ -121,33 +114,28 @@ namespace GMAssetCompiler
 				foreach (yyRect candidate in this.FreeRects)
 				{
 					bool covered = false;
-					bool flag3 = candidate.Area >= area && (int)candidate.Width >= width && (int)candidate.Height >= height;
-					if (flag3)
+					if (candidate.Area >= area && (int)candidate.Width >= width && (int)candidate.Height >= height)
 					{
 						foreach (yyRect position in this.FreeRects)
 						{
-							bool flag4 = position.Area >= area && (int)position.Width >= width && (int)position.Height >= height;
-							if (flag4)
+							if (position.Area >= area && (int)position.Width >= width && (int)position.Height >= height)
 							{
 								List<yyRect> list = candidate.Split((int)position.X, (int)position.Y, width, height, out covered);
-								bool flag5 = list == null & covered;
-								if (flag5)
+								if (list == null & covered)
 								{
 									this.Score = candidate.Score;
 									best = position;
 								}
 								else
 								{
-									bool flag6 = list != null && list.Count > 0;
-									if (flag6)
+									if (list != null && list.Count > 0)
 									{
 										using (List<yyRect>.Enumerator enumerator = list.GetEnumerator())
 										{
 											while (enumerator.MoveNext())
 											{
 												yyRect piece = enumerator.Current;
-												bool flag7 = piece != null && this.Score < piece.Score;
-												if (flag7)
+												if (piece != null && this.Score < piece.Score)
 												{
 													this.Score = piece.Score;
 													best = position;
@@ -156,8 +144,7 @@ namespace GMAssetCompiler
 											continue;
 										}
 									}
-									bool flag8 = this.Score < candidate.Score;
-									if (flag8)
+									if (this.Score < candidate.Score)
 									{
 										this.Score = candidate.Score;
 										best = position;
@@ -175,9 +162,8 @@ namespace GMAssetCompiler
 		{
 			covered = false;
 			List<yyRect> list = this.Split((int)this.X, (int)this.Y, width, height, out covered);
-			bool flag = list != null && list.Count > 0;
 			List<yyRect> result;
-			if (flag)
+			if (list != null && list.Count > 0)
 			{
 				result = list;
 			}
@@ -191,19 +177,17 @@ namespace GMAssetCompiler
 		{
 			foreach (yyRect current in rects)
 			{
-				bool flag = false;
+				bool found = false;
 				int count = this.FreeRects.Count;
 				for (int i = 0; i < count; i++)
 				{
-					bool flag2 = this.FreeRects[i].PackedKey == current.PackedKey;
-					if (flag2)
+					if (this.FreeRects[i].PackedKey == current.PackedKey)
 					{
-						flag = true;
+						found = true;
 						break;
 					}
 				}
-				bool flag3 = !flag;
-				if (flag3)
+				if (!found)
 				{
 					this.FreeRects.Add(current);
 				}
@@ -216,22 +200,18 @@ namespace GMAssetCompiler
 			for (int i = 0; i < count; i++)
 			{
 				yyRect outer = rects[i];
-				bool flag = outer != null;
-				if (flag)
+				if (outer != null)
 				{
 					for (int j = i + 1; j < count; j++)
 					{
 						yyRect inner = rects[j];
-						bool flag2 = inner != null;
-						if (flag2)
+						if (inner != null)
 						{
-							bool flag3 = (int)inner.X >= (int)outer.X && (int)inner.Y >= (int)outer.Y && (int)inner.Right <= (int)outer.Right && (int)inner.Bottom <= (int)outer.Bottom;
-							if (flag3)
+							if ((int)inner.X >= (int)outer.X && (int)inner.Y >= (int)outer.Y && (int)inner.Right <= (int)outer.Right && (int)inner.Bottom <= (int)outer.Bottom)
 							{
 								this.FreeRects[j] = null;
 							}
-							bool flag4 = (int)outer.X >= (int)inner.X && (int)outer.Y >= (int)inner.Y && (int)outer.Right <= (int)inner.Right && (int)outer.Bottom <= (int)inner.Bottom;
-							if (flag4)
+							if ((int)outer.X >= (int)inner.X && (int)outer.Y >= (int)inner.Y && (int)outer.Right <= (int)inner.Right && (int)outer.Bottom <= (int)inner.Bottom)
 							{
 								this.FreeRects[i] = null;
 							}
@@ -254,19 +234,15 @@ namespace GMAssetCompiler
 				List<yyRect> list = target.SplitAtOrigin(width, height, out covered);
 				int x = (int)target.X;
 				int y = (int)target.Y;
-				bool flag2 = covered || (list != null && list.Count > 0);
-				if (flag2)
+				if (covered || (list != null && list.Count > 0))
 				{
-					bool flag3 = target != this;
-					if (flag3)
+					if (target != this)
 					{
 						this.FreeRects.Remove(target);
 					}
-					bool flag4 = list != null && list.Count > 0;
-					if (flag4)
+					if (list != null && list.Count > 0)
 					{
-						bool flag5 = this.FreeRects == null;
-						if (flag5)
+						if (this.FreeRects == null)
 						{
 							this.FreeRects = new List<yyRect>(64);
 						}
@@ -280,12 +256,10 @@ namespace GMAssetCompiler
 				{
 					covered = false;
 					list = current.Split(x, y, width, height, out covered);
-					bool flag6 = covered || (list != null && list.Count > 0);
-					if (flag6)
+					if (covered || (list != null && list.Count > 0))
 					{
 						removed.Add(index);
-						bool flag7 = list != null && list.Count > 0;
-						if (flag7)
+						if (list != null && list.Count > 0)
 						{
 							added.AddRange(list);
 						}
@@ -297,8 +271,7 @@ namespace GMAssetCompiler
 					this.FreeRects[current2] = null;
 				}
 				this.FreeRects = this.FreeRects.FindAll((yyRect rect) => rect != null);
-				bool flag8 = added.Count > 0;
-				if (flag8)
+				if (added.Count > 0)
 				{
 					this.AddFreeRects(added);
 				}
