@@ -51,8 +51,7 @@ namespace App.Models
 					}
 					uint totalSamples = sourceSize * 8u / (bitsPerSample & 4294967295u);
 					uint requiredSize = (totalSamples + 28u - 1u) / 28u * 16u + 16u;
-					bool flag = destination == null;
-					if (flag)
+					if (destination == null)
 					{
 						outputFormat = 0u;
 						outputSize = requiredSize;
@@ -71,8 +70,7 @@ namespace App.Models
 							this.FindPredictor(input, this.predictedSamples, out this.predictIndex, out this.shiftFactor, 1u);
 							this.Quantize(this.predictedSamples, this.packedSamples, this.predictIndex, this.shiftFactor);
 							*output = (byte)(this.predictIndex << 4 | this.shiftFactor);
-							bool flag2 = remainder == 0u && blockCount == 1u && this.loopMode == 0;
-							if (flag2)
+							if (remainder == 0u && blockCount == 1u && this.loopMode == 0)
 							{
 								blockFlags = 3;
 							}
@@ -96,8 +94,7 @@ namespace App.Models
 							output += BytesPerBlock;
 							encodedSamples += 28u;
 						}
-						bool flag3 = remainder != 0u;
-						if (flag3)
+						if (remainder != 0u)
 						{
 							short[] padded = new short[28];
 							fixed (short* paddedPtr = &padded[0])
@@ -110,8 +107,7 @@ namespace App.Models
 								this.Quantize(this.predictedSamples, this.packedSamples, this.predictIndex, this.shiftFactor);
 							}
 							*output = (byte)(this.predictIndex << 4 | this.shiftFactor);
-							bool flag4 = this.loopMode == 0;
-							if (flag4)
+							if (this.loopMode == 0)
 							{
 								output[1] = 3;
 							}
@@ -154,40 +150,34 @@ namespace App.Models
 				for (int j = 0; j < 28; j++)
 				{
 					double sample = (double)(*(short*)((byte*)samples + (long)j * (long)stride * 2L));
-					bool flag = sample > 30719.0;
-					if (flag)
+					if (sample > 30719.0)
 					{
 						sample = 30719.0;
 					}
-					bool flag2 = sample < -30720.0;
-					if (flag2)
+					if (sample < -30720.0)
 					{
 						sample = -30720.0;
 					}
 					double predicted = sample + previous1 * AdpcmEncoder.coefficientsA[i] + previous2 * AdpcmEncoder.coefficientsB[i];
 					predictions[j + i * 28] = predicted;
 					double magnitude = predicted;
-					bool flag3 = magnitude < 0.0;
-					if (flag3)
+					if (magnitude < 0.0)
 					{
 						magnitude = -magnitude;
 					}
-					bool flag4 = magnitude > peaks[i];
-					if (flag4)
+					if (magnitude > peaks[i])
 					{
 						peaks[i] = magnitude;
 					}
 					previous2 = previous1;
 					previous1 = sample;
 				}
-				bool flag5 = peaks[i] < minPeak;
-				if (flag5)
+				if (peaks[i] < minPeak)
 				{
 					minPeak = peaks[i];
 					predictor = i;
 				}
-				bool flag6 = minPeak <= 7.0;
-				if (flag6)
+				if (minPeak <= 7.0)
 				{
 					predictor = 0;
 					break;
@@ -203,8 +193,7 @@ namespace App.Models
 			int mask = 16384;
 			for (shift = 0; shift < 12; shift++)
 			{
-				bool flag7 = (mask & peak + (mask >> 3)) != 0;
-				if (flag7)
+				if ((mask & peak + (mask >> 3)) != 0)
 				{
 					break;
 				}
@@ -217,13 +206,11 @@ namespace App.Models
 			{
 				double value = input[i] + this.error1 * AdpcmEncoder.coefficientsA[predictor] + this.error2 * AdpcmEncoder.coefficientsB[predictor];
 				int quantized = (int)(value * (double)(1 << shift)) + 2048 & -4096;
-				bool flag = quantized > 32767;
-				if (flag)
+				if (quantized > 32767)
 				{
 					quantized = 32767;
 				}
-				bool flag2 = quantized < -32768;
-				if (flag2)
+				if (quantized < -32768)
 				{
 					quantized = -32768;
 				}
