@@ -49,7 +49,7 @@ namespace App.Models
 					{
 						blockFlags = 6;
 					}
-					uint totalSamples = sourceSize * 8u / (bitsPerSample & 4294967295u);
+					uint totalSamples = sourceSize * 8u / bitsPerSample;
 					uint requiredSize = (totalSamples + 28u - 1u) / 28u * 16u + 16u;
 					if (destination == null)
 					{
@@ -126,7 +126,7 @@ namespace App.Models
 							}
 							output += BytesPerBlock;
 						}
-						outputFormat = (bitsPerSample & 4294967295u | 0u);
+						outputFormat = bitsPerSample;
 						outputSize = destinationSize;
 						result = 0;
 					}
