@@ -747,11 +747,11 @@ namespace GMAssetCompiler
             LoadRecord ri = new LoadRecord(ret.ToString());
             GetLoadRefs().Add(ri);
 
-            StringBuilder además = new StringBuilder();
-            además.Append(varname);
+            StringBuilder result = new StringBuilder();
+            result.Append(varname);
 
             TypeStack.Push(eVM_Type.eVMT_Bool);
-            return además;
+            return result;
         }
     }
 }
