@@ -230,10 +230,10 @@ namespace GMAssetCompiler
                             TrackVarUsage(objCPPRef.Name, objCPPRef, curObjString);
                             objName_l = objCPPRef.Name;
 
-                            string dss = objName.ToString();
+                            string objText = objName.ToString();
                             // Object id -5 maps to the global instance, matching
                             // GetInstanceExpression.
-                            if (dss == "-5")
+                            if (objText == "-5")
                             {
                                 Self = "(CInstance*)g_pGlobal";
                             }
@@ -242,17 +242,17 @@ namespace GMAssetCompiler
                                 int resulti = 0;
                                 // A numeric object name is a literal instance or object id,
                                 // resolved at runtime against self and other.
-                                if (int.TryParse(dss, out resulti))
+                                if (int.TryParse(objText, out resulti))
                                 {
                                     Self = string.Format("((CInstance*)YYGML_GetObject({0}, {1}, {2}))",
-                                        "pSelf", "pOther", dss);
+                                        "pSelf", "pOther", objText);
                                 }
-                                else if (dss.StartsWith("YYGML_CallMethod(") && ReturnStack.Count > 0)
+                                else if (objText.StartsWith("YYGML_CallMethod(") && ReturnStack.Count > 0)
                                 {
                                     // Strips the 17-character "YYGML_CallMethod(" prefix and the
                                     // trailing ")", leaving only the argument list. The scan below
                                     // relies on that outer call being the whole string.
-                                    string dss2 = dss.Substring(17, dss.Length - 18);
+                                    string callArgs = objText.Substring(17, objText.Length - 18);
 
                                     int argsParsed = 0;
                                     int scopeLevel = 0;
@@ -265,7 +265,7 @@ namespace GMAssetCompiler
                                     // ignored. Only characters after the second top-level comma
                                     // and before the third are collected, so the third argument of
                                     // the nested call becomes the self expression.
-                                    foreach (char c in dss2)
+                                    foreach (char c in callArgs)
                                     {
                                         switch (c)
                                         {
@@ -302,8 +302,8 @@ namespace GMAssetCompiler
                                     }
                                     Self = string.Format("{0}.asObject()", selfExp.ToString());
                                 }
-                                else if (!dss.Contains("++") && !dss.Contains("--"))
-                                    Self = string.Format("{0}.asObject()", dss);
+                                else if (!objText.Contains("++") && !objText.Contains("--"))
+                                    Self = string.Format("{0}.asObject()", objText);
                                 else
                                 {
                                     // The object expression is stored once in a fresh local, and
@@ -318,7 +318,7 @@ namespace GMAssetCompiler
 
                                     AssignmentInfo sg = new AssignmentInfo();
                                     sg.Name = "local_" + globalSelf;
-                                    sg.Expression = dss;
+                                    sg.Expression = objText;
                                     sg.LocalRef = true;
 
                                     // AddConstLoadRef appends the new load after the one recorded
@@ -427,7 +427,7 @@ namespace GMAssetCompiler
             // last.
             bool varArgs = ((legacyUsedFunc != null) ? legacyUsedFunc.VarArgs : false);
             List<string> varArgRefs = new List<string>();
-            int iiii = 0;
+            int argIndex = 0;
             if (varArgs && legacyUsedFunc != null)
             {
                 for (numArgs = 0; numArgs < (((legacyUsedFunc != null) ? legacyUsedFunc.Args.Count : 0) - 1); numArgs++)
@@ -488,11 +488,11 @@ namespace GMAssetCompiler
             }
             else if (legacyUsedFunc != null)
             {
-                for (iiii = 0; iiii < (((legacyUsedFunc != null) ? legacyUsedFunc.Args.Count : 0)); iiii++)
+                for (argIndex = 0; argIndex < (((legacyUsedFunc != null) ? legacyUsedFunc.Args.Count : 0)); argIndex++)
                 {
-                    KeyValuePair<string, eVM_Type> protoArg = (legacyUsedFunc != null) ? legacyUsedFunc.Args[iiii] : new KeyValuePair<string, eVM_Type>();
+                    KeyValuePair<string, eVM_Type> protoArg = (legacyUsedFunc != null) ? legacyUsedFunc.Args[argIndex] : new KeyValuePair<string, eVM_Type>();
                     string protoType = "";
-                    switch (legacyUsedFunc.Args[iiii].Key)
+                    switch (legacyUsedFunc.Args[argIndex].Key)
                     {
                         case "self":
                             {
@@ -525,22 +525,22 @@ namespace GMAssetCompiler
             int returnDepth = ReturnStack.Count(); // Mark depth of return stack
 
 
-            iiii = 0;
-            while (iiii < lastChildIdx)
+            argIndex = 0;
+            while (argIndex < lastChildIdx)
             {
                 GMLToken arg = null;
                 eVM_Type argType = eVM_Type.eVMT_Error;
                 eVM_Type protoType = eVM_Type.eVMT_Error;
 
-                if ((isConstantFunction) && (iiii == 0))
+                if ((isConstantFunction) && (argIndex == 0))
                     protoType = eVM_Type.eVMT_Int;
 
                 StringBuilder argResult = null;
                 StringBuilder argBuilder = new StringBuilder();
-                if (iiii < gmlToken.Children.Count)
+                if (argIndex < gmlToken.Children.Count)
                 {
                     ReturnStack.Push(ReturnValueUsed.Count);
-                    arg = gmlToken.Children[iiii];
+                    arg = gmlToken.Children[argIndex];
                     bool wasArgumentExpression = this.IsArgumentExpression;
                     this.IsArgumentExpression = true;
                     argResult = BuildExpression(arg);
@@ -569,7 +569,7 @@ namespace GMAssetCompiler
 
                             if (argType == eVM_Type.eVMT_Variable)
                             {
-                                if ((!isConstantFunction) || (iiii != 0))
+                                if ((!isConstantFunction) || (argIndex != 0))
                                 {
                                     // ".asReal()" is not appended twice when the argument
                                     // expression already ends with it.
@@ -596,7 +596,7 @@ namespace GMAssetCompiler
 
                     if (varArgs)
                     {
-                        if ((isConstantFunction) && (iiii == 0))
+                        if ((isConstantFunction) && (argIndex == 0))
                             args.Add(argBuilder.ToString());
                         else
                         {
@@ -647,7 +647,7 @@ namespace GMAssetCompiler
                             args.Add(argBuilder.ToString());
                     }
                 }
-                iiii++;
+                argIndex++;
             }
 
             if (varArgs)
