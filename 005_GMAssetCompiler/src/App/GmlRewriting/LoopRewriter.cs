@@ -194,79 +194,79 @@ namespace App.GmlRewriting
         {
             // A function body starts with an empty unwind stack and no enclosing loop. Finally
             // blocks and loops of the outer code must not leak into it.
-            Stack<GMLToken> temp1 = tstack;
-            bool tscope = InStackScope;
-            int twrap = WrapDepth;
+            Stack<GMLToken> savedStack = tstack;
+            bool savedInStackScope = InStackScope;
+            int savedWrapDepth = WrapDepth;
             InStackScope = false;
             WrapDepth = 0;
             
             tstack = new Stack<GMLToken>();
-            int tlevel = LoopDepth;
+            int savedLoopDepth = LoopDepth;
             LoopDepth = 0;
 
             token = base.RewriteFunctionDecl(token);
 
-            LoopDepth = tlevel;
-            tstack = temp1;
-            WrapDepth = twrap;
-            InStackScope = tscope;
+            LoopDepth = savedLoopDepth;
+            tstack = savedStack;
+            WrapDepth = savedWrapDepth;
+            InStackScope = savedInStackScope;
 
             return token;
         }
 
         protected override GMLToken RewriteWhile(GMLToken token)
         {
-            int temp1 = ControlDepth;
+            int savedControlDepth = ControlDepth;
             ControlDepth = 0;
             LoopDepth++;
             token = base.RewriteWhile(token);
             LoopDepth--;
-            ControlDepth = temp1;
+            ControlDepth = savedControlDepth;
             return token;
         }
 
         protected override GMLToken RewriteDo(GMLToken token)
         {
-            int temp1 = ControlDepth;
+            int savedControlDepth = ControlDepth;
             ControlDepth = 0;
             LoopDepth++;
             token = base.RewriteDo(token);
             LoopDepth--;
-            ControlDepth = temp1;
+            ControlDepth = savedControlDepth;
             return token;
 
         }
 
         protected override GMLToken RewriteFor(GMLToken token)
         {
-            int temp1 = ControlDepth;
+            int savedControlDepth = ControlDepth;
             ControlDepth = 0;
             LoopDepth++;
             token = base.RewriteFor(token);
             LoopDepth--;
-            ControlDepth = temp1;
+            ControlDepth = savedControlDepth;
             return token;
         }
 
         protected override GMLToken RewriteRepeat(GMLToken token)
         {
-            int temp1 = ControlDepth;
+            int savedControlDepth = ControlDepth;
             ControlDepth = 0;
             LoopDepth++;
             token = base.RewriteRepeat(token);
             LoopDepth--;
-            ControlDepth = temp1;
+            ControlDepth = savedControlDepth;
             return token;
         }
 
         protected override GMLToken RewriteWith(GMLToken token)
         {
-            int temp1 = ControlDepth;
+            int savedControlDepth = ControlDepth;
             ControlDepth = 0;
             LoopDepth++;
             token = base.RewriteWith(token);
             LoopDepth--;
-            ControlDepth = temp1;
+            ControlDepth = savedControlDepth;
             return token;
         }
 
@@ -277,17 +277,17 @@ namespace App.GmlRewriting
         /// </summary>
         protected override GMLToken RewriteTry(GMLToken token)
         {
-            string o1 = BreakLabel;
-            string o2 = ContinueLabel;
+            string savedBreakLabel = BreakLabel;
+            string savedContinueLabel = ContinueLabel;
             BreakLabel = string.Format("__yy_breakEx{0}", breaks);
             ContinueLabel = string.Format("__yy_continueEx{0}", breaks);
             breaks++;
-            bool o3 = HasWrapper;
+            bool savedHasWrapper = HasWrapper;
             HasWrapper = false;
 
             CompileOptions c = token.Object as CompileOptions;
-            bool beep = InStackScope;
-            InStackScope = beep || c.Flag4;
+            bool savedInStackScope = InStackScope;
+            InStackScope = savedInStackScope || c.Flag4;
             if (c.Flag4)
                 tstack.Push(token.Children[2].Children[0]);
             if (c.Flag1 || (c.Flag4 && c.Flag6 && !c.Flag5))
@@ -305,7 +305,7 @@ namespace App.GmlRewriting
                 else
                     token.Children[2].Children[0] = base.RewriteStatement(token.Children[2].Children[0]);
             }
-            InStackScope = beep;
+            InStackScope = savedInStackScope;
 
             GMLToken block = token;
             if (HasWrapper)
@@ -358,9 +358,9 @@ namespace App.GmlRewriting
 
                 }
             }
-            BreakLabel = o1;
-            HasWrapper = o3;
-            ContinueLabel = o2;
+            BreakLabel = savedBreakLabel;
+            HasWrapper = savedHasWrapper;
+            ContinueLabel = savedContinueLabel;
 
             if (c.Flag4)
                 tstack.Pop();
@@ -375,14 +375,14 @@ namespace App.GmlRewriting
         /// </summary>
         private GMLToken Evaluate(GMLToken token)
         {
-            bool temp1 = NeedsBlock;
+            bool savedNeedsBlock = NeedsBlock;
             NeedsBlock = false;
-            int level1 = ControlDepth;
+            int savedControlDepth = ControlDepth;
             ControlDepth = 0;
             WrapDepth++;
             GMLToken block = RewriteStatement(token);
             WrapDepth--;
-            ControlDepth = level1;
+            ControlDepth = savedControlDepth;
             if (NeedsBlock)
             {
                 // Set up the return block
@@ -414,7 +414,7 @@ namespace App.GmlRewriting
                 lblock.Children.Add(breakL);
                 block = fblock;
             }
-            NeedsBlock = temp1;
+            NeedsBlock = savedNeedsBlock;
             return block;
         }
     }
