@@ -583,7 +583,7 @@ namespace ArrayAccess
 					// Same selection as in RewriteArrayRef: 110 means the default array accessor,
 					// otherwise the table lookup, whose result is dereferenced without a null
 					// check.
-					accessor = ((arrayRef.Children[i].ArrayToken == 110) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
+					accessor = ((arrayRef.Children[i].ArrayToken == (int)eToken.eArrayOpen) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
 					GMLToken call = new GMLToken(token)
 					{
 						Token = eToken.eFunction,
@@ -1036,7 +1036,7 @@ namespace ArrayAccess
 			{
 				// An ArrayToken of 110 forces the plain one-dimensional array accessor; any other
 				// value goes through GetAccessor, whose result is used without a null check.
-				accessor = ((arrayRef.Children[i].ArrayToken == 110) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
+				accessor = ((arrayRef.Children[i].ArrayToken == (int)eToken.eArrayOpen) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
 				GMLToken call = new GMLToken(token)
 				{
 					Token = eToken.eFunction,
@@ -1324,7 +1324,7 @@ namespace ArrayAccess
 				AccessorInfo accessor = null;
 				for (int i = 1; i < arrayRef.Children.Count; i = i + accessor.NumDimensions)
 				{
-					accessor = ((arrayRef.Children[i].ArrayToken == 110) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
+					accessor = ((arrayRef.Children[i].ArrayToken == (int)eToken.eArrayOpen) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
 					GMLToken call = new GMLToken(token)
 					{
 						Token = eToken.eFunction,
@@ -1618,7 +1618,7 @@ namespace ArrayAccess
 				AccessorInfo accessor = null;
 				for (int i = 1; i < arrayRef.Children.Count; i = i + accessor.NumDimensions)
 				{
-					accessor = ((arrayRef.Children[i].ArrayToken == 110) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
+					accessor = ((arrayRef.Children[i].ArrayToken == (int)eToken.eArrayOpen) ? defaultArrayAccessor : GetAccessor(arrayRef.Children[i], i));
 					GMLToken call = new GMLToken(token)
 					{
 						Token = eToken.eFunction,

@@ -9,7 +9,7 @@ namespace GMArrayOwnership {
     internal sealed class ArrayOwnerRewriter : GMLTreeRewriter {
         /// <summary>
         /// Searches stop at function calls and declarations, because arrays used only inside them
-        /// do not belong to the enclosing write. The value 110 is compared as it is.
+        /// do not belong to the enclosing write.
         /// </summary>
         private bool HasArrayIndex(GMLToken token) {
             bool result = false;
@@ -19,7 +19,7 @@ namespace GMArrayOwnership {
                     return result;
             }
 
-            result = token.ArrayToken == 110;
+            result = token.ArrayToken == (int)eToken.eArrayOpen;
             if (result)
                 return result;
             foreach (GMLToken child in token.Children) {
