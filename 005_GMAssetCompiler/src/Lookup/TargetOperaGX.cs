@@ -40,7 +40,7 @@ internal class OperaGxTarget : IPlatformTarget {
     public bool LowerCaseFileNames => true;
     public bool RemoveSpacesExternalFilenames => true;
 
-    public bool IsCompatible(string FULLPATH)
+    public bool IsCompatible(string fullPath)
     {
         return true;
     }

@@ -42,7 +42,7 @@ namespace Platforms.Consoles {
         public bool LowerCaseFileNames => false;
         public bool RemoveSpacesExternalFilenames => false;
 
-        public bool IsCompatible(string FULLPATH)
+        public bool IsCompatible(string fullPath)
         {
             return true;
         }

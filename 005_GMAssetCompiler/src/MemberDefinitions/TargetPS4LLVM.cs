@@ -46,7 +46,7 @@ namespace Platforms.Consoles
         public bool LowerCaseFileNames => false;
         public bool RemoveSpacesExternalFilenames => true;
 
-        public bool IsCompatible(string FULLPATH)
+        public bool IsCompatible(string fullPath)
         {
             return true;
         }

@@ -44,8 +44,8 @@ internal class WindowsTarget : IPlatformTarget {
     /// <summary>
     /// Compatible only when the executable's bitness matches Program.Is64BitGame.
     /// </summary>
-    public virtual bool IsCompatible(string FULLPATH) {
-        return Is64BitMachine(FULLPATH);
+    public virtual bool IsCompatible(string fullPath) {
+        return Is64BitMachine(fullPath);
     }
 
     private static bool Is64BitMachine(string FullPathToExe) {

@@ -34,7 +34,7 @@ internal class Ps3Target : IPlatformTarget {
     public bool LowerCaseFileNames => true;
     public bool RemoveSpacesExternalFilenames => true;
 
-    public bool IsCompatible(string FULLPATH)
+    public bool IsCompatible(string fullPath)
     {
         return true;
     }

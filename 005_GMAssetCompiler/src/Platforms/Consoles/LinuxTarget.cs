@@ -33,7 +33,7 @@ internal class LinuxTarget : IPlatformTarget {
     public bool LowerCaseFileNames => true;
     public bool RemoveSpacesExternalFilenames => true;
 
-    public bool IsCompatible(string FULLPATH) {
+    public bool IsCompatible(string fullPath) {
         return true;
     }
 

@@ -48,7 +48,7 @@ namespace Platforms.Ps5
 
         public bool RemoveSpacesExternalFilenames => true;
 
-        public bool IsCompatible(string FULLPATH)
+        public bool IsCompatible(string fullPath)
         {
             return true;
         }

@@ -23,7 +23,7 @@ namespace App.GmlRewriting {
         /// <summary>
         /// Replaces the WindowsTarget PE-header check, so the file at the path is never opened.
         /// </summary>
-        public override bool IsCompatible(string FULLPATH) {
+        public override bool IsCompatible(string fullPath) {
             return true; // 64 bit is only option for XBone
         }
     }

@@ -48,7 +48,7 @@ namespace App.CopyGroups
 
         public bool RemoveSpacesExternalFilenames => true;
 
-        public bool IsCompatible(string FULLPATH)
+        public bool IsCompatible(string fullPath)
         {
             return true;
         }

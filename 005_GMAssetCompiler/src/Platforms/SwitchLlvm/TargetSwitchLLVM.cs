@@ -43,7 +43,7 @@ namespace GMArrayOwnership {
         public bool LowerCaseFileNames => false;
         public bool RemoveSpacesExternalFilenames => false;
 
-        public bool IsCompatible(string FULLPATH)
+        public bool IsCompatible(string fullPath)
         {
             return true;
         }

@@ -43,7 +43,7 @@ namespace Chunks {
         public bool LowerCaseFileNames => true;
         public bool RemoveSpacesExternalFilenames => true;
 
-        public bool IsCompatible(string FULLPATH) {
+        public bool IsCompatible(string fullPath) {
             return true;
         }
 
