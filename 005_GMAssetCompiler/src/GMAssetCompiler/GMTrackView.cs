@@ -40,7 +40,6 @@ namespace GMAssetCompiler
 		public GMTrackView(GMAssets _a, string _filename, Dictionary<string, object> _timeline)
 		{
 			ResourceTreePath = "trackviews";
-			string directoryName = Path.GetDirectoryName(_filename);
 			SourceFileName = _filename;
 			SetFromJson(_a, _timeline);
 		}
