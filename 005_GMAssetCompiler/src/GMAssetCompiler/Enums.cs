@@ -54,28 +54,25 @@ namespace GMAssetCompiler
     public enum CompareKind
     {
         None = 0, Less = 1, LessEqual = 2, Equal = 3, NotEqual = 4, GreaterEqual = 5, Greater = 6,
-        const_1 = Less, const_2 = LessEqual, const_3 = Equal, const_4 = NotEqual, const_5 = GreaterEqual,
-        const_6 = Greater,
     }
 
     /// <summary>Source language of a piece of code.</summary>
     public enum eScriptKind
     {
         GML = 0, JavaScript = 1, Function = 2,
-        const_0 = GML, const_1 = JavaScript,
     }
 
     /// <summary>What a compiled code entry belongs to.</summary>
     public enum CodeOwnerKind
     {
-        const_0 = 0, Script, Function, ObjectEvent, RoomCreationCode, InstanceCreationCode, const_6,
+        None = 0, Script, Function, ObjectEvent, RoomCreationCode, InstanceCreationCode, Macro,
         TriggerCheckCode,
     }
 
     /// <summary>How a GML2CPP load record refers to its value.</summary>
     public enum LoadKind
     {
-        Variable, Constant, const_2,
+        Variable, Constant, String,
     }
 
     /// <summary>Room layer kinds (the number written for each layer).</summary>
@@ -115,12 +112,11 @@ namespace FileTransfer
 {
     /// <summary>
     /// VM opcodes (the high byte of an instruction word). Opcodes with bit 64 carry an operand
-    /// word; GML2VM writes dup as 134, call as 217, break as 255 and pushi as 132. The const_N
-    /// names are the ones VM2JS decodes with.
+    /// word; GML2VM writes dup as 134, call as 217, break as 255 and pushi as 132.
     /// </summary>
     public enum AssignOperator
     {
-        const_0 = 0,
+        None = 0,
         Convert = 0x07, Multiply = 0x08, Divide = 0x09, Remainder = 0x0A, Modulo = 0x0B, Add = 0x0C,
         Subtract = 0x0D, And = 0x0E, Or = 0x0F, Xor = 0x10, Negate = 0x11, Not = 0x12, ShiftLeft = 0x13,
         ShiftRight = 0x14, Compare = 0x15, Pop = 0x45, PopVariable = 0x46, PushImmediate = 0x84,
@@ -128,14 +124,6 @@ namespace FileTransfer
         BranchTrue = 0xB7, BranchFalse = 0xB8, PushEnv = 0xBA, PopEnv = 0xBB, Push = 0xC0,
         PushLocal = 0xC1, PushGlobal = 0xC2, PushBuiltin = 0xC3, PushVariable = 0xC4, Call = 0xD9,
         Break = 0xFF,
-        const_11 = Push, const_13 = PushLocal, const_14 = PushGlobal, const_15 = PushBuiltin,
-        const_16 = PushImmediate, const_17 = Pop, const_18 = PopVariable, const_19 = Dup,
-        const_20 = Convert, const_21 = Multiply, const_22 = Divide, const_23 = Remainder,
-        const_24 = Modulo, const_25 = Add, const_26 = Subtract, const_27 = And, const_28 = Or,
-        const_29 = Xor, const_30 = Negate, const_31 = Not, const_32 = ShiftLeft, const_33 = ShiftRight,
-        const_34 = Compare, const_35 = Branch, const_36 = BranchTrue, const_37 = BranchFalse,
-        const_38 = Call, const_39 = Return, const_40 = CallVariable, const_41 = PushEnv,
-        const_42 = PopEnv, const_43 = Exit, const_44 = PopDiscard, const_45 = Break,
     }
 }
 

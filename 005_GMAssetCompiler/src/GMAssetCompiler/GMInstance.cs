@@ -315,7 +315,7 @@ namespace GMAssetCompiler
 		{
 			this.Ignore = false;
 			this.Id = _id;
-			this.Index = GMAssets.smethod_1<GMObject>(_n.Attributes["objName"].Value, _a.Objects);
+			this.Index = GMAssets.FindIndexByName<GMObject>(_n.Attributes["objName"].Value, _a.Objects);
 			this.X = Convert.ToInt32(_n.Attributes["x"].Value);
 			this.Y = Convert.ToInt32(_n.Attributes["y"].Value);
 			this.ScaleX = Convert.ToDouble(_n.Attributes["scaleX"].Value, NumberFormatInfo.InvariantInfo);
@@ -340,7 +340,7 @@ namespace GMAssetCompiler
 			this.IdRef = _instance.id;
 			this.ObjectId = GMAssets.RefOf(_instance.objectId);
 			this.RoomOwner = _room;
-			this.Index = GMAssets.smethod_3(_instance.objectId, _a.ObjectsByIdRef);
+			this.Index = GMAssets.FindIndexByIdRef(_instance.objectId, _a.ObjectsByIdRef);
 			this.X = (int)_instance.x;
 			this.Y = (int)_instance.y;
 			this.ScaleX = _instance.scaleX;
@@ -360,14 +360,14 @@ namespace GMAssetCompiler
 			{
 				// Creation code is read from a file beside the room only when the instance does
 				// not inherit it; the extension follows the default script kind.
-				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.const_1) ? ".js" : ".gml");
+				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.JavaScript) ? ".js" : ".gml");
 				string text = Path.Combine(_roomDirectory, path);
-				if (Program.smethod_54(text))
+				if (File.Exists(text))
 				{
 					this.Code = File.ReadAllText(text);
 					// The compile name embeds the sanitised instance name and object index, so
 					// both must be set before this call.
-					GMLCompile.smethod_116(this.Code, "gml_RoomCC_" + HTML5Saver.smethod_0(this.Name) + "_" + this.Index.ToString() + "_Create", text);
+					GMLCompile.AddZeusScriptCode(this.Code, "gml_RoomCC_" + HTML5Saver.CleanCodeName(this.Name) + "_" + this.Index.ToString() + "_Create", text);
 				}
 			}
 			this.PropertyOverrides = new List<GMOverriddenProperty>();
@@ -396,13 +396,13 @@ namespace GMAssetCompiler
 		{
 			this.Id = _id;
 			this.GUID = new Guid(Convert.ToString(_instance["id"]));
-			this.Index = GMAssets.smethod_4<GMObject>(new Guid(Convert.ToString(_instance["objId"])), _a.ObjectsById);
+			this.Index = GMAssets.FindIndexByGuid<GMObject>(new Guid(Convert.ToString(_instance["objId"])), _a.ObjectsById);
 			this.X = Convert.ToInt32(_instance["x"]);
 			this.Y = Convert.ToInt32(_instance["y"]);
 			this.ScaleX = Convert.ToDouble(_instance["scaleX"], NumberFormatInfo.InvariantInfo);
 			this.ScaleY = Convert.ToDouble(_instance["scaleY"], NumberFormatInfo.InvariantInfo);
 			this.Rotation = Convert.ToDouble(_instance["rotation"], NumberFormatInfo.InvariantInfo);
-			this.Colour = GMAssets.smethod_13(_instance["colour"]);
+			this.Colour = GMAssets.TryConvertToUInt32(_instance["colour"]);
 			// Same byte swap as the resource path, applied after the raw value has been parsed.
 			this.Colour = ((this.Colour & 4278255360u) | ((this.Colour & 16711680u) >> 16) | ((this.Colour & 255u) << 16));
 			this.Name = Convert.ToString(_instance["name"]);
@@ -419,12 +419,12 @@ namespace GMAssetCompiler
 			}
 			if (!this.InheritCode)
 			{
-				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.const_1) ? ".js" : ".gml");
+				string path = "InstanceCreationCode_" + this.Name + ((Program.DefaultCodeKind == eScriptKind.JavaScript) ? ".js" : ".gml");
 				string text = Path.Combine(_roomDirectory, path);
 				if (File.Exists(text))
 				{
 					this.Code = File.ReadAllText(text);
-					GMLCompile.smethod_116(this.Code, "gml_RoomCC_" + HTML5Saver.smethod_0(this.Name) + "_" + this.Index.ToString() + "_Create", text);
+					GMLCompile.AddZeusScriptCode(this.Code, "gml_RoomCC_" + HTML5Saver.CleanCodeName(this.Name) + "_" + this.Index.ToString() + "_Create", text);
 				}
 			}
 			if (_instance.ContainsKey("properties"))
@@ -461,18 +461,18 @@ namespace GMAssetCompiler
 			this.Ignore = false;
 			this.CompiledIndex = -1;
 			this.CompiledPreCreateIndex = -1;
-			this.X = BinaryIO.smethod_1(_stream);
-			this.Y = BinaryIO.smethod_1(_stream);
-			this.Index = BinaryIO.smethod_1(_stream);
-			this.Id = BinaryIO.smethod_1(_stream);
-			this.Code = BinaryIO.smethod_4(_stream);
+			this.X = BinaryIO.ReadInt32(_stream);
+			this.Y = BinaryIO.ReadInt32(_stream);
+			this.Index = BinaryIO.ReadInt32(_stream);
+			this.Id = BinaryIO.ReadInt32(_stream);
+			this.Code = BinaryIO.ReadString(_stream);
 			// Format 810 added scale and colour, and 811 added rotation; older data gets scale 1,
 			// colour 0xFFFFFFFF and rotation 0.
 			if (_version >= 810)
 			{
-				this.ScaleX = BinaryIO.smethod_12(_stream);
-				this.ScaleY = BinaryIO.smethod_12(_stream);
-				this.Colour = (uint)BinaryIO.smethod_1(_stream);
+				this.ScaleX = BinaryIO.ReadDouble(_stream);
+				this.ScaleY = BinaryIO.ReadDouble(_stream);
+				this.Colour = (uint)BinaryIO.ReadInt32(_stream);
 			}
 			else
 			{
@@ -482,7 +482,7 @@ namespace GMAssetCompiler
 			}
 			if (_version >= 811)
 			{
-				this.Rotation = BinaryIO.smethod_12(_stream);
+				this.Rotation = BinaryIO.ReadDouble(_stream);
 				return;
 			}
 			this.Rotation = 0.0;
@@ -491,14 +491,14 @@ namespace GMAssetCompiler
 		public GMInstance(Stream _stream, bool _gmk)
 		{
 			this.Ignore = false;
-			this.X = BinaryIO.smethod_1(_stream);
-			this.Y = BinaryIO.smethod_1(_stream);
-			this.Index = BinaryIO.smethod_1(_stream);
-			this.Id = BinaryIO.smethod_1(_stream);
-			this.Code = BinaryIO.smethod_4(_stream);
+			this.X = BinaryIO.ReadInt32(_stream);
+			this.Y = BinaryIO.ReadInt32(_stream);
+			this.Index = BinaryIO.ReadInt32(_stream);
+			this.Id = BinaryIO.ReadInt32(_stream);
+			this.Code = BinaryIO.ReadString(_stream);
 			// The value read here is discarded; the call still has to run so the stream moves past
 			// it.
-			BinaryIO.smethod_3(_stream);
+			BinaryIO.ReadBool(_stream);
 			this.ScaleX = 1.0;
 			this.ScaleY = 1.0;
 			this.Colour = uint.MaxValue;
@@ -698,7 +698,7 @@ namespace GMAssetCompiler
 								{
 									foreach (string arg in GMObject.GetUndefinedVariables(assets, owningObject, null, text))
 									{
-										Program.smethod_24("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
+										Program.InternalError("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
 										{
 											arg,
 											instance.Name,
@@ -730,7 +730,7 @@ namespace GMAssetCompiler
 							{
 								foreach (string arg in GMObject.GetUndefinedVariables(assets, owningObject, null, text))
 								{
-									Program.smethod_24("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
+									Program.InternalError("Undefined variable '{0}' referenced in room {2} in instance {1}'s variable '{3}'", new object[]
 									{
 										arg,
 										instance.Name,

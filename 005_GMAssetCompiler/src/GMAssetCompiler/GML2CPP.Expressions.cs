@@ -713,12 +713,12 @@ namespace GMAssetCompiler
 				if (metadata.NumOptionalArgs > 0)
 				{
 					this.RewriteToken(token.Children[metadata.OptionalIndex]);
-					GMLToken optionalToken = GMLCompile.smethod_114(token.Children[metadata.OptionalIndex]);
-					StringBuilder optionalCode = this.method_89(optionalToken);
+					GMLToken optionalToken = GMLCompile.RewriteTree(token.Children[metadata.OptionalIndex]);
+					StringBuilder optionalCode = this.BuildBlock(optionalToken);
 					prelude.Append(optionalCode);
 					VarTracker tracker = this.VarTracking.Peek();
-					this.method_87(prelude, this.GetLoadRefs(), true, tracker);
-					this.method_85(prelude, this.GetStoreRefs(), true);
+					this.EmitLoadRefs(prelude, this.GetLoadRefs(), true, tracker);
+					this.EmitStoreRefs(prelude, this.GetStoreRefs(), true);
 				}
 
 				#region Inheritance block
@@ -741,10 +741,10 @@ namespace GMAssetCompiler
 						this.ReportError(string.Format("Unable to find inherited function {0}", token.Children[childIndex].Text), token.Children[childIndex]);
 					}
 					this.RewriteToken(token.Children[childIndex]);
-					GMLToken callToken = GMLCompile.smethod_114(token.Children[childIndex]);
+					GMLToken callToken = GMLCompile.RewriteTree(token.Children[childIndex]);
 					StringBuilder inheritCall = this.BuildFunctionCall(callToken, false, null, null);
 					VarTracker tracker = this.VarTracking.Peek();
-					this.method_87(prelude, this.GetLoadRefs(), true, tracker);
+					this.EmitLoadRefs(prelude, this.GetLoadRefs(), true, tracker);
 					this.TypeStack.Pop();
 					this.MaxArgsThisFunc = this.ArgsCount;
 					prelude.Append(inheritCall);
@@ -773,7 +773,7 @@ namespace GMAssetCompiler
 							}
 						}
 					}
-					this.method_85(prelude, this.GetStoreRefs(), true);
+					this.EmitStoreRefs(prelude, this.GetStoreRefs(), true);
 					childIndex++;
 				}
 				#endregion
@@ -799,11 +799,11 @@ namespace GMAssetCompiler
 				this.Code.ParentScriptName = string.Format("{0}_{1}", functionName, (parentScriptName != null) ? parentScriptName : token.ScriptName);
 				this.Code.Constructor = metadata.Constructor;
 				this.RewriteToken(token.Children[childIndex]);
-				GMLCompile.smethod_114(token.Children[childIndex]);
+				GMLCompile.RewriteTree(token.Children[childIndex]);
 				GMLTypeChecker.CheckScript(token);
 				this.Code.CollectNames(token);
 
-				StringBuilder body = this.method_89(token.Children[childIndex]);
+				StringBuilder body = this.BuildBlock(token.Children[childIndex]);
 				StringBuilder functionBody = new StringBuilder();
 				functionBody.AppendFormat("YY_STACKTRACE_FUNC_ENTRY( \"{0}\", 0 );", decoratedName);
 				functionBody.AppendLine();
@@ -839,11 +839,11 @@ namespace GMAssetCompiler
 					CPPLocalVar value = keyValuePair.Value;
 					if (!value.VarRef.SelfOrOther)
 					{
-						functionBody.AppendFormat("{0} {1};", smethod_3(value.Type), smethod_6(value));
+						functionBody.AppendFormat("{0} {1};", GetLocalCppType(value.Type), value.Name);
 						functionBody.AppendLine();
 					}
 					else
-						functionBody.AppendFormat("YYRValue* {0} = NULL;", smethod_6(value)).AppendLine();
+						functionBody.AppendFormat("YYRValue* {0} = NULL;", value.Name).AppendLine();
 				}
 				if (this.UsesConcat)
 				{
@@ -962,7 +962,7 @@ namespace GMAssetCompiler
 					GMScript gmscript = new GMScript(decoratedName)
 					{
 						CompiledIndex = this.Code.CodeIndex + this.Code.SubFunctions.Count,
-						Kind = eScriptKind.const_0,
+						Kind = eScriptKind.GML,
 						Code = null
 					};
 					gameAssets.Scripts.Add(new KeyValuePair<string, GMScript>(decoratedName, gmscript));

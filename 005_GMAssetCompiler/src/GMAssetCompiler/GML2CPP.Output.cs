@@ -36,7 +36,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 		ArgumentNames.Add("argument", "argument");
 		try
 		{
-            FileName = Path.Combine(CppWadBuilder.CPPDir, $"{Program.smethod_30(script.Name)}.gml.cpp");
+            FileName = Path.Combine(CppWadBuilder.CPPDir, $"{Program.SafeFileName(script.Name)}.gml.cpp");
 			// The number comes from the script text plus output path and is bumped until unused,
 			// so two scripts never share one in AllUniqueNumbers even when their hashes collide.
 			UniqueNumber = (script.Code + FileName).GetHashCode();
@@ -45,7 +45,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 				UniqueNumber++;
 			}
 			AllUniqueNumbers.Add(UniqueNumber, FileName);
-			method_91(script);
+			BeginScript(script);
 			IsScript = (Code.Name.StartsWith("gml_Script_") || Code.Name.StartsWith("gml_GlobalScript_"));
 			ReturnLabel = NewLocalVarName("__f{0}__");
 			RewriteToken(script.Token);
@@ -54,7 +54,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 				Console.WriteLine("-----\nRewriteTree\n-----");
 				Console.WriteLine(script.Token);
 			}
-			script.Token = GMLCompile.smethod_114(script.Token);
+			script.Token = GMLCompile.RewriteTree(script.Token);
 			if (Program.CompileVerbose)
 			{
 				Console.WriteLine("-----\nOptimizeTree\n-----");
@@ -71,7 +71,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 			// The body is generated before any header is written, because generating it fills
 			// UsedStrings, ScriptsUsed, CPPStrings, the constants and the local variable tables
 			// emitted above it.
-			StringBuilder body = method_90(script.Token);
+			StringBuilder body = BuildBlock(script.Token);
 			UsedStrings.Add(string.Format("g_Script_{0}", Code.Name));
 			foreach (FunctionSignature item in ScriptsUsed)
 			{
@@ -312,11 +312,11 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
 				// is declared here.
 				if (!localVar.VarRef.SelfOrOther)
 				{
-					stringBuilder.AppendFormat("{0} {1};", smethod_3(localVar.Type), smethod_6(localVar));
+					stringBuilder.AppendFormat("{0} {1};", GetLocalCppType(localVar.Type), localVar.Name);
 					stringBuilder.AppendLine();
 				}
 				else
-					stringBuilder.AppendFormat("YYRValue* {0} = NULL;", smethod_6(localVar)).AppendLine();
+					stringBuilder.AppendFormat("YYRValue* {0} = NULL;", localVar.Name).AppendLine();
 			}
 			if (UsesConcat)
 			{
@@ -392,7 +392,7 @@ internal sealed partial class GML2CPP : GmlTokenRewriter
         // The file is rewritten only when the cache check fails for the source file plus the given
         // dependencies; the directory is created first so the write does not fail on a fresh
         // output tree.
-        if (!Program.smethod_55(Program.IgnoreCache, FileName, list))
+        if (!Program.IsCacheUpToDate(Program.IgnoreCache, FileName, list))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             File.WriteAllText(FileName, CompiledCode.ToString());

@@ -124,7 +124,7 @@ namespace GMAssetCompiler
 			StringBuilder stringBuilder = new StringBuilder();
 			using (StringWriter stringWriter = new StringWriter(stringBuilder))
 			{
-				HTML5Saver.smethod_79(assets, stringWriter);
+				HTML5Saver.WriteGameDescription(assets, stringWriter);
 				stringWriter.Flush();
 			}
 			foreach (GML2VM gml2VM in CompiledCodes)
@@ -174,15 +174,15 @@ namespace GMAssetCompiler
 			{
 				return;
 			}
-			assets.method_1();
+			assets.PrepareForWriting();
 			if (!this.CompileAssets(assets))
 			{
 				return;
 			}
-			// Bit 40 of FunctionClassifications triggers smethod_18 for Zeus projects.
+			// Bit 40 of FunctionClassifications triggers CheckDataWin_Write for Zeus projects.
 			if (Program.ZeusProject && (assets.FunctionClassifications & 1099511627776L) != 0L)
 			{
-				Program.smethod_18();
+				Program.CheckDataWin_Write();
 			}
 			if (Program.ExperimentalVM2JS)
 			{
@@ -220,11 +220,11 @@ namespace GMAssetCompiler
 				{
 					ZipOutputStream zipOutputStream = new ZipOutputStream(fileStream);
 					zipOutputStream.PutNextEntry(string.Format("assets\\game{0}", Program.MachineType.Extension));
-					this.method_12(assets, zipOutputStream, files, attributes);
+					this.WriteDataFile(assets, zipOutputStream, files, attributes);
 					if (Program.CompileToVM && Program.BuildType != "exe")
 					{
 						zipOutputStream.PutNextEntry("assets\\game.yydebug");
-						this.method_4(assets, zipOutputStream);
+						this.WriteDebugFile(assets, zipOutputStream);
 					}
 					if (!string.IsNullOrEmpty(Program.OptionsIniFileName) && File.Exists(Program.OptionsIniFileName))
 					{
@@ -238,11 +238,11 @@ namespace GMAssetCompiler
 						Dictionary<string, string> configDictionary = assets.Options.ConfigDictionary;
 						if (Program.ZeusProject)
 						{
-							splashFile = assets.method_3(configDictionary["option_mac_splash_png"]);
+							splashFile = assets.GetFullPath(configDictionary["option_mac_splash_png"]);
 						}
 						else
 						{
-							splashFile = Path.Combine(assets.method_5(""), configDictionary["option_mac_splash_png"]);
+							splashFile = Path.Combine(assets.PrependDir(""), configDictionary["option_mac_splash_png"]);
 						}
 						if (File.Exists(splashFile))
 						{
@@ -251,7 +251,7 @@ namespace GMAssetCompiler
 							zipOutputStream.Write(splashBytes, 0, splashBytes.Length);
 						}
 					}
-					this.method_5(assets, files);
+					this.CopyIncludedFiles(assets, files);
 					foreach (FileTransferItem item in files)
 					{
 						if (File.Exists(item.SourceFileName))
@@ -259,9 +259,9 @@ namespace GMAssetCompiler
 							// Assumes each source file lies under OutputDir; the +1 drops the path
 							// separator.
 							string relativeName = item.SourceFileName.Substring(Program.OutputDir.Length + 1);
-							if (item.Type == AssetKind.const_0)
+							if (item.Type == AssetKind.File)
 							{
-								// Files of type const_0 have their entry names lower-cased with
+								// Files of type File have their entry names lower-cased with
 								// spaces replaced by underscores. Their permissions lookup below
 								// still uses the original path.
 								relativeName = relativeName.ToLower().Replace(' ', '_');
@@ -299,7 +299,7 @@ namespace GMAssetCompiler
 					Program.YYDebugFile = Path.ChangeExtension(fileName, ".yydebug");
 					using (FileStream debugStream = File.Create(Program.YYDebugFile))
 					{
-						this.method_4(assets, debugStream);
+						this.WriteDebugFile(assets, debugStream);
 					}
 				}
 				// Runs after the zip stream is closed so the central directory exists on disk.
@@ -313,28 +313,28 @@ namespace GMAssetCompiler
 				}
 				using (FileStream fileStream = File.Create(fileName))
 				{
-					this.method_12(assets, fileStream, files, attributes);
+					this.WriteDataFile(assets, fileStream, files, attributes);
 				}
 				if (Program.CompileToVM && Program.BuildType != "exe")
 				{
 					using (FileStream debugStream = File.Create(Path.ChangeExtension(fileName, ".yydebug")))
 					{
-						this.method_4(assets, debugStream);
+						this.WriteDebugFile(assets, debugStream);
 					}
 					if (Program.BigEndian)
 					{
 						// Writes a second debug file with BigEndian cleared, then restores the
-						// flag. Later output keeps the original byte order only if method_4 does
+						// flag. Later output keeps the original byte order only if WriteDebugFile does
 						// not throw.
 						Program.BigEndian = false;
 						using (FileStream swappedStream = File.Create(Path.ChangeExtension(fileName, ".edyybug")))
 						{
-							this.method_4(assets, swappedStream);
+							this.WriteDebugFile(assets, swappedStream);
 						}
 						Program.BigEndian = true;
 					}
 				}
-				this.method_5(assets, files);
+				this.CopyIncludedFiles(assets, files);
 			}
 			string platform = Program.MachineType.Name;
 			if (platform != "Mac" && platform != "iOS" && platform != "tvOS")
@@ -382,7 +382,7 @@ namespace GMAssetCompiler
 			List<string> list = new List<string>();
 			List<FileTransferItem> list2 = new List<FileTransferItem>(files);
 			list.Add(Path.GetDirectoryName(fileName) + "\\Game\\arch.mm");
-			this.iosBuilder.imethod_9(Program.smethod_30(Program.GameName), Program.OutputDir, list, list2, assets);
+			this.iosBuilder.imethod_9(Program.SafeFileName(Program.GameName), Program.OutputDir, list, list2, assets);
 			this.iosBuilder.vmethod_3(assets);
 		}
 
@@ -398,7 +398,7 @@ namespace GMAssetCompiler
 			List<FileTransferItem> list2 = new List<FileTransferItem>(files);
 			list2.Add(new FileTransferItem(Path.GetDirectoryName(fileName) + "\\assets\\game.ios"));
 			list.Add(Path.GetDirectoryName(fileName) + "\\Game\\arch.mm");
-			this.macBuilder.imethod_9(Program.smethod_30(Program.GameName), Program.OutputDir, list, list2, assets);
+			this.macBuilder.imethod_9(Program.SafeFileName(Program.GameName), Program.OutputDir, list, list2, assets);
 		}
 
 		public void BuildTvOsOutput(GMAssets assets)
@@ -412,7 +412,7 @@ namespace GMAssetCompiler
 			List<string> list = new List<string>();
 			List<FileTransferItem> list2 = new List<FileTransferItem>(files);
 			list.Add(Path.GetDirectoryName(fileName) + "\\Game\\arch.mm");
-			this.tvOsBuilder.imethod_9(Program.smethod_30(Program.GameName), Program.OutputDir, list, list2, assets);
+			this.tvOsBuilder.imethod_9(Program.SafeFileName(Program.GameName), Program.OutputDir, list, list2, assets);
 			this.tvOsBuilder.vmethod_3(assets);
 		}
 
@@ -493,7 +493,7 @@ namespace GMAssetCompiler
 			// The first entry callback writes every code buffer in one block, then pads to a
 			// 4-byte boundary. Offsets recorded in the earlier loop are relative to the start of
 			// that block.
-			this.method_14<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
+			this.WriteListChunk<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
 			{
 				if (rawStart == -1L)
 				{
@@ -795,7 +795,7 @@ namespace GMAssetCompiler
 			list = list2;
 			int marker = 1;
 			stream.WriteInt32(marker);
-			this.method_14<SubFunctionInfo>(list, stream, iff, delegate(SubFunctionInfo subFunction, Stream output, IFF target, long alignment)
+			this.WriteListChunk<SubFunctionInfo>(list, stream, iff, delegate(SubFunctionInfo subFunction, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				output.WriteInt32(subFunction.CompiledIndex);
@@ -826,7 +826,7 @@ namespace GMAssetCompiler
 		{
 			// Also depends on CodeEntries from WriteCodeEntries. Sub-function entries repeat their
 			// parent's code text.
-			this.method_14<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
+			this.WriteListChunk<IFFSaver.CodeEntry>(this.CodeEntries, stream, iff, delegate(IFFSaver.CodeEntry codeEntry, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				target.WriteString(output, codeEntry.Code.Code.Code);
@@ -835,7 +835,7 @@ namespace GMAssetCompiler
 
 		public override void WriteLocalVariables(IList<GML2VM> codes, Stream stream, IFF iff)
 		{
-			this.method_14<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
+			this.WriteListChunk<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				long position = output.Position;
@@ -872,7 +872,7 @@ namespace GMAssetCompiler
 				int vmindex = entry.Code.Code.VMIndex;
 				stream.WriteInt32(vmindex);
 			}
-			this.method_14<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
+			this.WriteListChunk<GML2VM>(codes, stream, iff, delegate(GML2VM code, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				output.WriteInt32(code.DebugInfo.Count);
@@ -891,7 +891,7 @@ namespace GMAssetCompiler
 
 		public override void WriteStrings(IList<string> strings, Stream stream, IFF iff)
 		{
-			this.method_14<string>(strings, stream, iff, delegate(string text, Stream output, IFF target, long alignment)
+			this.WriteListChunk<string>(strings, stream, iff, delegate(string text, Stream output, IFF target, long alignment)
 			{
 				output.Align(alignment);
 				target.WriteString(output, text);

@@ -354,7 +354,7 @@ namespace App.Json
 			SubFunctions = new List<KeyValuePair<string, SubFunctionInfo>>();
 			switch (Kind)
 			{
-			case eScriptKind.const_1:
+			case eScriptKind.JavaScript:
 				if (!skipConstants)
 				{
 					foreach (KeyValuePair<string, string> constant in assets.Options.Constants)
@@ -364,7 +364,7 @@ namespace App.Json
 						Code = Code.Replace(constant.Key, constant.Value);
 					}
 				}
-				pJavaScript = JsCompilerNative.EvdaRenJS_Parse(Code, scriptName, Type != CodeOwnerKind.const_0 ? Name : "");
+				pJavaScript = JsCompilerNative.EvdaRenJS_Parse(Code, scriptName, Type != CodeOwnerKind.None ? Name : "");
 				FileDependencies = new List<string>();
 				LocalVars = new Dictionary<string, string>();
 				StaticVars = new Dictionary<string, string>();
@@ -375,18 +375,18 @@ namespace App.Json
 				{
 					NativeCompileResult result = (NativeCompileResult)Marshal.PtrToStructure(pJavaScript, typeof(NativeCompileResult));
 					UTF8Marshaler marshaler = new UTF8Marshaler();
-					for (int i = 0; i < result.int_1; i++)
+					for (int i = 0; i < result.ErrorCount; i++)
 					{
-						// intptr_4 points at an array of int_1 native string pointers, one pointer
+						// Errors points at an array of ErrorCount native string pointers, one pointer
 						// width apart.
-						IntPtr messagePtr = Marshal.ReadIntPtr(new IntPtr(result.intptr_4.ToInt64() + i * IntPtr.Size));
+						IntPtr messagePtr = Marshal.ReadIntPtr(new IntPtr(result.Errors.ToInt64() + i * IntPtr.Size));
 						Program.Error.WriteLine(marshaler.MarshalNativeToManaged(messagePtr));
 					}
 					Program.ExitCode = errorCode;
 				}
 				break;
-			case eScriptKind.const_0:
-				GMLCompile.smethod_117();
+			case eScriptKind.GML:
+				GMLCompile.ResetScriptState();
 				if (localNames != null)
 				{
 					foreach (string item in localNames)
@@ -397,7 +397,7 @@ namespace App.Json
 				ParentScriptName = parentName;
 				GMLCompile.ParentScriptName = parentName;
 				GMLCompile.ParentLineNumber = parentLine;
-				Token = GMLCompile.smethod_119(assets, Name, Code, out list, Type == CodeOwnerKind.const_6, skipConstants);
+				Token = GMLCompile.ReadScript(assets, Name, Code, out list, Type == CodeOwnerKind.Macro, skipConstants);
 				TokenSubFunctions = GMLCompile.pendingTokens;
 				FileDependencies = new List<string>(GMLCompile.ExtensionFilesToBundle);
 				LocalVars = GMLCompile.LocalVariableNames;
@@ -450,7 +450,7 @@ namespace App.Json
 						{
 							string globalCode = pragma.Children[1].Text;
 							string globalScript = pragma.Children[1].ScriptName;
-							int globalLine = Program.smethod_23(pragma.Children[1].Script, pragma.Children[1].Index, ref globalScript);
+							int globalLine = Program.GetLineNumber(pragma.Children[1].Script, pragma.Children[1].Index, ref globalScript);
 							globalPragmas.Add(new Tuple<string, string, int>(globalCode, globalScript, globalLine));
 						}
 						else
@@ -463,7 +463,7 @@ namespace App.Json
 						{
 							string endCode = pragma.Children[1].Text;
 							string endScript = pragma.Children[1].ScriptName;
-							int endLine = Program.smethod_23(pragma.Children[1].Script, pragma.Children[1].Index, ref endScript);
+							int endLine = Program.GetLineNumber(pragma.Children[1].Script, pragma.Children[1].Index, ref endScript);
 							globalScriptPragmas.Add(new Tuple<string, string, int>(endCode, endScript, endLine));
 						}
 						else
@@ -619,7 +619,7 @@ namespace App.Json
 			globalList.Add(new KeyValuePair<CompiledScript, GMLToken>(this, token));
 			// Builtin names get ids from the fixed counter and other unknown names get ids from
 			// the dynamic counter. A name keeps the first id it gets.
-			if (BuiltinNames.dictionary_0.ContainsKey(token.Text))
+			if (BuiltinNames.GlobalNames.ContainsKey(token.Text))
 			{
 				if (!fixedNameIds.ContainsKey(token.Text))
 				{
