@@ -210,13 +210,13 @@ namespace GMAssetCompiler
 			// 0x2800 | 4.
 			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(134, (int)type) | 32768 | (offset & 15) << 11 | size & 2047 });
 		}
-		private void EmitInstruction_Convert(AssignOperator op, eVM_Type eVM_Type_0, eVM_Type eVM_Type_1)
+		private void EmitInstruction_Convert(AssignOperator op, eVM_Type fromType, eVM_Type toType)
 		{
-			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes((int)op, ByteBuffer.PackNibblePair((int)eVM_Type_0, (int)eVM_Type_1)) });
+			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes((int)op, ByteBuffer.PackNibblePair((int)fromType, (int)toType)) });
 		}
-		private void EmitInstruction_Convert(AssignOperator op, eVM_Type eVM_Type_0, eVM_Type eVM_Type_1, CompareKind compareKind)
+		private void EmitInstruction_Convert(AssignOperator op, eVM_Type fromType, eVM_Type toType, CompareKind compareKind)
 		{
-			VMB.WriteBytes(new int[] { ByteBuffer.PackThreeBytes((int)op, ByteBuffer.PackNibblePair((int)eVM_Type_0, (int)eVM_Type_1), (int)compareKind) });
+			VMB.WriteBytes(new int[] { ByteBuffer.PackThreeBytes((int)op, ByteBuffer.PackNibblePair((int)fromType, (int)toType), (int)compareKind) });
 		}
 		private void EmitInstruction_Double(AssignOperator op, double doub)
 		{
@@ -254,14 +254,14 @@ namespace GMAssetCompiler
 			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes((int)op, 5) });
 			BinaryIO.WriteInt32(VMB.Buffer, val);
 		}
-		private void EmitInstruction_VariableMask(AssignOperator op, int val, eVM_Type eVM_Type_0)
+		private void EmitInstruction_VariableMask(AssignOperator op, int val, eVM_Type valueType)
 		{
-			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes((int)op, ByteBuffer.PackNibblePair(5, (int)eVM_Type_0)) });
+			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes((int)op, ByteBuffer.PackNibblePair(5, (int)valueType)) });
 			BinaryIO.WriteInt32(VMB.Buffer, val);
 		}
-		private void EmitInstruction_VariableMask(AssignOperator op, int val, eVM_Type eVM_Type_0, eVM_Type eVM_Type_1)
+		private void EmitInstruction_VariableMask(AssignOperator op, int val, eVM_Type valueType, eVM_Type targetType)
 		{
-			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes((int)op, ByteBuffer.PackNibblePair((int)eVM_Type_1, (int)eVM_Type_0)) });
+			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes((int)op, ByteBuffer.PackNibblePair((int)targetType, (int)valueType)) });
 			BinaryIO.WriteInt32(VMB.Buffer, val);
 		}
 		private void EmitInstruction_Function(string str, int argCount)
@@ -303,12 +303,12 @@ namespace GMAssetCompiler
 		//
 		// Emit instructions 
 		//
-		private void CompileConstant(GMLToken gmltoken_0)
+		private void CompileConstant(GMLToken token)
 		{
-			switch (gmltoken_0.Value.Kind)
+			switch (token.Value.Kind)
 			{
 				case eKind.eNone:
-					ReportError("None constant token", gmltoken_0);
+					ReportError("None constant token", token);
 					TypeStack.Push(eVM_Type.eVMT_Error);
 					break;
 
@@ -316,10 +316,10 @@ namespace GMAssetCompiler
 					// The double-to-long-to-double round trip detects whole numbers. For example,
 					// 3.0 stays 3.0 and is emitted as an integer, while 3.5 becomes 3.0, fails the
 					// equality test and is pushed as a double.
-					double num = (double)((long)gmltoken_0.Value.ValueI);
-					if (!gmltoken_0.Value.IsBool && !(gmltoken_0.Text == "true") && !(gmltoken_0.Text == "false"))
+					double num = (double)((long)token.Value.ValueI);
+					if (!token.Value.IsBool && !(token.Text == "true") && !(token.Text == "false"))
 					{
-						if (num == gmltoken_0.Value.ValueI)
+						if (num == token.Value.ValueI)
 						{
 							long l = (long)num;
 							if (l <= 2147483647L && l >= -2147483648L)
@@ -341,7 +341,7 @@ namespace GMAssetCompiler
 							TypeStack.Push(eVM_Type.eVMT_Long);
 							break;
 						}
-						EmitInstruction_Double(AssignOperator.Push, gmltoken_0.Value.ValueI);
+						EmitInstruction_Double(AssignOperator.Push, token.Value.ValueI);
 						TypeStack.Push(eVM_Type.eVMT_Double);
 						break;
 					}
@@ -351,23 +351,23 @@ namespace GMAssetCompiler
 					TypeStack.Push(eVM_Type.eVMT_Bool);
 					break;
 				case eKind.eString:
-					EmitInstruction_String(AssignOperator.Push, gmltoken_0.Value.ValueS);
+					EmitInstruction_String(AssignOperator.Push, token.Value.ValueS);
 					TypeStack.Push(eVM_Type.eVMT_String);
 					break;
 				case eKind.eConstant:
-					ReportError("invalid constant", gmltoken_0);
+					ReportError("invalid constant", token);
 					TypeStack.Push(eVM_Type.eVMT_Error);
 					break;
 				case eKind.eInt64:
 					{
-						long val2 = gmltoken_0.Value.ValueL;
+						long val2 = token.Value.ValueL;
 						EmitInstruction_Int64(AssignOperator.Push, val2);
 						TypeStack.Push(eVM_Type.eVMT_Long);
 						break;
 					}
 				case eKind.eScript:
 					{
-						int num2 = AddFuncPatch(gmltoken_0.Value.ValueS, 4);
+						int num2 = AddFuncPatch(token.Value.ValueS, 4);
 						EmitInstruction_Int32(AssignOperator.Push, num2);
 						TypeStack.Push(eVM_Type.eVMT_Int);
 						break;
@@ -380,10 +380,10 @@ namespace GMAssetCompiler
 		/// apply to the value already on the stack. Division is promoted to double so that integer
 		/// division does not truncate, and bitwise operations need Int or Long.
 		/// </summary>
-		private void CompileExpressionPart2(GMLToken gmltoken_0, int index)
+		private void CompileExpressionPart2(GMLToken token, int index)
 		{
 			eVM_Type top = TypeStack.Peek();
-			switch (gmltoken_0.Children[index].Token)
+			switch (token.Children[index].Token)
 			{
 				case eToken.eDivide:
 					if (top == eVM_Type.eVMT_Double || top == eVM_Type.eVMT_Variable)
@@ -443,10 +443,10 @@ namespace GMAssetCompiler
 		/// These are the byte sizes used when choosing a binary operation's result type. Variable
 		/// is given 12 so that it outranks every primitive.
 		/// </summary>
-		private int TypeStackGet(eVM_Type eVM_Type_0)
+		private int TypeStackGet(eVM_Type type)
 		{
 			int result = 0;
-			switch (eVM_Type_0)
+			switch (type)
 			{
 				case eVM_Type.eVMT_Double:
 					result = 8;
@@ -472,18 +472,18 @@ namespace GMAssetCompiler
 			}
 			return result;
 		}
-		private void CompileBinary(GMLToken gmltoken_0)
+		private void CompileBinary(GMLToken token)
 		{
-			CompileExpression(gmltoken_0.Children[0]);
-			CompileExpressionPart2(gmltoken_0, 1);
+			CompileExpression(token.Children[0]);
+			CompileExpressionPart2(token, 1);
 			bool short_Circuit = Program.ShortCircuit;
 			bool xored_And = false;
 			bool xored_Or = false;
 			// Short-circuit code is used only when every operator in the chain is && or ||. A
 			// single other operator turns the flag off and falls back to eager evaluation.
-			for (int j = 1; short_Circuit && j < gmltoken_0.Children.Count; j += 2)
+			for (int j = 1; short_Circuit && j < token.Children.Count; j += 2)
 			{
-				eToken op = gmltoken_0.Children[j].Token;
+				eToken op = token.Children[j].Token;
 				short_Circuit = op == eToken.eAnd || op == eToken.eOr;
 				xored_And |= op == eToken.eAnd;
 				xored_Or |= op == eToken.eOr;
@@ -494,22 +494,22 @@ namespace GMAssetCompiler
 				JumpLabel label2 = new JumpLabel("False", VMB);
 				JumpLabel label3 = new JumpLabel("True", VMB);
 
-				for (int iX = 1; iX < gmltoken_0.Children.Count; iX += 2)
+				for (int iX = 1; iX < token.Children.Count; iX += 2)
 				{
-					eVM_Type eVM_Type_ = TypeStack.Pop();
-					if (eVM_Type_ != eVM_Type.eVMT_Bool)
-						EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Bool);
+					eVM_Type operandType = TypeStack.Pop();
+					if (operandType != eVM_Type.eVMT_Bool)
+						EmitInstruction_Convert(AssignOperator.Convert, operandType, eVM_Type.eVMT_Bool);
 
-					if (gmltoken_0.Children[iX].Token == eToken.eAnd)
+					if (token.Children[iX].Token == eToken.eAnd)
 						Emit_InstrWithLabel(AssignOperator.BranchFalse, label2);
 					else
 						Emit_InstrWithLabel(AssignOperator.BranchTrue, label3);
 
-					CompileExpression(gmltoken_0.Children[iX + 1]);
+					CompileExpression(token.Children[iX + 1]);
 				}
-				eVM_Type eVM_Type_2 = TypeStack.Pop();
-				if (eVM_Type_2 != eVM_Type.eVMT_Bool)
-					EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_2, eVM_Type.eVMT_Bool);
+				eVM_Type lastType = TypeStack.Pop();
+				if (lastType != eVM_Type.eVMT_Bool)
+					EmitInstruction_Convert(AssignOperator.Convert, lastType, eVM_Type.eVMT_Bool);
 
 				TypeStack.Push(eVM_Type.eVMT_Bool);
 				// The False and True landing pads each push a constant (0 or 1), and both are
@@ -530,10 +530,10 @@ namespace GMAssetCompiler
 				label.Mark(VMB.Buffer.Position);
 				return;
 			}
-			for (int num = 1; num < gmltoken_0.Children.Count; num += 2)
+			for (int num = 1; num < token.Children.Count; num += 2)
 			{
-				CompileExpression(gmltoken_0.Children[num + 1]);
-				CompileExpressionPart2(gmltoken_0, num);
+				CompileExpression(token.Children[num + 1]);
+				CompileExpressionPart2(token, num);
 				eVM_Type right = TypeStack.Pop();
 				eVM_Type left = TypeStack.Pop();
 				int right_Num = TypeStackGet(right);
@@ -545,7 +545,7 @@ namespace GMAssetCompiler
 				if (right_Num == left_Num)
 					resultType = (eVM_Type)Math.Min((int)right, (int)left);
 
-				switch (gmltoken_0.Children[num].Token)
+				switch (token.Children[num].Token)
 				{
 					case eToken.eLess:
 						EmitInstruction_Convert(AssignOperator.Compare, right, left, CompareKind.Less);
@@ -639,24 +639,24 @@ namespace GMAssetCompiler
 						TypeStack.Push(eVM_Type.eVMT_Bool);
 						break;
 					default:
-						ReportError(string.Format("unknown operator {0}", gmltoken_0.Children[num].Text), gmltoken_0.Children[num]);
+						ReportError(string.Format("unknown operator {0}", token.Children[num].Text), token.Children[num]);
 						TypeStack.Push(resultType);
 						break;
 				}
 				// The inferred type is stored back on the first child after each operator in the
 				// chain.
-				gmltoken_0.Children[0].Type = TypeStack.Peek();
+				token.Children[0].Type = TypeStack.Peek();
 			}
 		}
-		private void CompileUnary(GMLToken gmltoken_0)
+		private void CompileUnary(GMLToken token)
 		{
-			CompileExpression(gmltoken_0.Children[0]);
+			CompileExpression(token.Children[0]);
 			eVM_Type top = TypeStack.Peek();
-			switch ((eToken)gmltoken_0.Id)
+			switch ((eToken)token.Id)
 			{
 				case eToken.eNot:
 					if (top == eVM_Type.eVMT_String || top == eVM_Type.eVMT_Error)
-						ReportWarning("Unable to Not a string", gmltoken_0);
+						ReportWarning("Unable to Not a string", token);
 					if (top != eVM_Type.eVMT_Bool)
 					{
 						TypeStack.Pop();
@@ -676,7 +676,7 @@ namespace GMAssetCompiler
 					}
 					else if (top == eVM_Type.eVMT_String || top == eVM_Type.eVMT_Error)
 					{
-						ReportError("Unable to Negate a string", gmltoken_0);
+						ReportError("Unable to Negate a string", token);
 					}
 					EmitInstruction(AssignOperator.Not, top);
 					return;
@@ -690,13 +690,13 @@ namespace GMAssetCompiler
 					}
 					else if (top == eVM_Type.eVMT_String || top == eVM_Type.eVMT_Error)
 					{
-						ReportError("Unable to Negate a string", gmltoken_0);
+						ReportError("Unable to Negate a string", token);
 					}
 					EmitInstruction(AssignOperator.Negate, top);
 					return;
 			}
 		}
-		private void CompileTryProtect(GMLToken gmltoken_0)
+		private void CompileTryProtect(GMLToken token)
 		{
 			JumpLabel label_V = new JumpLabel("VeryEnd", VMB);
 			JumpLabel label = new JumpLabel("End", VMB);
@@ -722,9 +722,9 @@ namespace GMAssetCompiler
 			// statements can nest.
 			FuncCallBeforeReturn = "@@try_unhook@@";
 
-			CompileStatement(gmltoken_0.Children[0]);
+			CompileStatement(token.Children[0]);
 			FuncCallBeforeReturn = before;
-			if (gmltoken_0.Children[1].Token == eToken.eCatch)
+			if (token.Children[1].Token == eToken.eCatch)
 			{
 				Emit_InstrWithLabel(AssignOperator.Branch, label_Finally);
 				label_C.Mark(VMB.Buffer.Position);
@@ -732,7 +732,7 @@ namespace GMAssetCompiler
 				// address. The +4 skips the instruction word and lands on the Int32 operand that
 				// EmitInstruction_Int32 wrote.
 				VMB.WriteInt32((int)positionTryFinally + 4, (int)label_C.Address);
-				CompileLValue(gmltoken_0.Children[1].Children[0], eVM_Type.eVMT_Variable);
+				CompileLValue(token.Children[1].Children[0], eVM_Type.eVMT_Variable);
 				EmitInstruction_Function("@@try_unhook@@", 0);
 				EmitInstruction(AssignOperator.PopDiscard, eVM_Type.eVMT_Variable);
 				before = FuncCallBeforeReturn;
@@ -740,7 +740,7 @@ namespace GMAssetCompiler
 				// the unhook call.
 				FuncCallBeforeReturn = "@@finish_catch@@";
 
-				CompileStatement(gmltoken_0.Children[1].Children[1]);
+				CompileStatement(token.Children[1].Children[1]);
 				FuncCallBeforeReturn = before;
 				label_F.Mark(VMB.Buffer.Position);
 				EmitInstruction_Function("@@finish_catch@@", 0);
@@ -751,9 +751,9 @@ namespace GMAssetCompiler
 			EmitInstruction_Function("@@try_unhook@@", 0);
 			EmitInstruction(AssignOperator.PopDiscard, eVM_Type.eVMT_Variable);
 			label.Mark(VMB.Buffer.Position);
-			if (gmltoken_0.Children[2].Token == eToken.eFinally)
+			if (token.Children[2].Token == eToken.eFinally)
 			{
-				CompileStatement(gmltoken_0.Children[2].Children[0]);
+				CompileStatement(token.Children[2].Children[0]);
 				label_FF.Mark(VMB.Buffer.Position);
 				EmitInstruction_Function("@@finish_finally@@", 0);
 				EmitInstruction(AssignOperator.PopDiscard, eVM_Type.eVMT_Variable);
@@ -764,26 +764,26 @@ namespace GMAssetCompiler
 			// only after the try and catch bodies have been emitted.
 			VMB.WriteInt32((int)positionTryHook + 4, (int)label_Finally.Address);
 		}
-		private void CompileThrow(GMLToken gmltoken_0)
+		private void CompileThrow(GMLToken token)
 		{
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Variable)
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Variable);
+			CompileExpression(token.Children[0]);
+			eVM_Type type = TypeStack.Pop();
+			if (type != eVM_Type.eVMT_Variable)
+				EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Variable);
 
 			EmitInstruction_Function("@@throw@@", 1);
 		}
-		private void CompileNew(GMLToken gmltoken_0)
+		private void CompileNew(GMLToken token)
 		{
 			// The parser puts the call under the eNew node: its arguments, then its name. Here the
 			// name comes first, then the arguments.
-			GMLToken call = gmltoken_0.Children[0];
+			GMLToken call = token.Children[0];
 			if (call.Token == eToken.eFunction)
 			{
-				gmltoken_0.Children = new List<GMLToken> { call.Children[call.Children.Count - 1] };
-				gmltoken_0.Children.AddRange(call.Children);
+				token.Children = new List<GMLToken> { call.Children[call.Children.Count - 1] };
+				token.Children.AddRange(call.Children);
 			}
-			GMLToken gmltoken = gmltoken_0.Children[0];
+			GMLToken gmltoken = token.Children[0];
 			int id = (gmltoken.Token == eToken.eVariableSimple) ? (int)gmltoken.Value.ValueI : gmltoken.Id;
 			string s = gmltoken.Text;
 			if ((id == -7 || id == -15) && ArgumentNames.ContainsKey(s))
@@ -792,7 +792,7 @@ namespace GMAssetCompiler
 				s = ArgumentNames[s];
 			}
 			SubFunctionInfo subFunctionInfo = this.FindSubFunction<GML2VM>(s);
-			int num = gmltoken_0.Children.Count - 2;
+			int num = token.Children.Count - 2;
 			if (subFunctionInfo != null)
 			{
 				s = subFunctionInfo.Decorated;
@@ -803,8 +803,8 @@ namespace GMAssetCompiler
 			}
 			for (int k = num; k >= 0; k--)
 			{
-				GMLToken gmltoken2 = gmltoken_0.Children[k];
-				if (k == 0 && (subFunctionInfo != null || (gmltoken_0.Id > 0 && gmltoken.Text != "(")))
+				GMLToken gmltoken2 = token.Children[k];
+				if (k == 0 && (subFunctionInfo != null || (token.Id > 0 && gmltoken.Text != "(")))
 				{
 					int val = AddFuncPatch(s, 4);
 					EmitInstruction(AssignOperator.Push, eVM_Type.eVMT_Int);
@@ -820,17 +820,17 @@ namespace GMAssetCompiler
 				{
 					CompileExpression(gmltoken2);
 				}
-				eVM_Type eVM_Type_ = TypeStack.Pop();
-				if (eVM_Type_ != eVM_Type.eVMT_Variable)
+				eVM_Type type = TypeStack.Pop();
+				if (type != eVM_Type.eVMT_Variable)
 				{
-					EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Variable);
+					EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Variable);
 				}
 			}
 			EmitInstruction_Function("@@NewGMLObject@@", num + 1);
 			TypeStack.Push(eVM_Type.eVMT_Variable);
 		}
 
-		private void CompileDelete(GMLToken gmltoken_0)
+		private void CompileDelete(GMLToken token)
 		{
 		}
 		private void CompileFunctionDeclaration(GMLToken token)
@@ -911,32 +911,32 @@ namespace GMAssetCompiler
 			return result;
 		}
 
-		private void CompileFunction(GMLToken gmltoken_0)
+		private void CompileFunction(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count >= 3)
+			if (token.Children.Count >= 3)
 			{
 				string text = "";
 				string text2 = "";
 				bool savedStaticStatement = IsStatic;
-				if (gmltoken_0.Children[0].Text != "undefined")
+				if (token.Children[0].Text != "undefined")
 				{
-					text2 = gmltoken_0.Children[0].Text;
-					IsStatic = (gmltoken_0.Children[0].Id == -16 || IsStatic);
-					gmltoken_0.Children[0] = RewriteToken(gmltoken_0.Children[0]);
+					text2 = token.Children[0].Text;
+					IsStatic = (token.Children[0].Id == -16 || IsStatic);
+					token.Children[0] = RewriteToken(token.Children[0]);
 				}
 				else if (Code.ParentScriptName != null)
 				{
-					text2 = string.Format("anon_{0}_{1}", Code.ParentScriptName, gmltoken_0.Index);
+					text2 = string.Format("anon_{0}_{1}", Code.ParentScriptName, token.Index);
 				}
 				else
 				{
-					text2 = string.Format("anon_{0:X8}_{1}", gmltoken_0.Script.GetHashCode(), gmltoken_0.Index);
+					text2 = string.Format("anon_{0:X8}_{1}", token.Script.GetHashCode(), token.Index);
 				}
 				if (string.IsNullOrEmpty(Code.ParentScriptName))
 				{
 					text = string.Format("gml_Script_{0}", text2);
 					if (GMLCompile.BuiltinVariables.ContainsKey(text2) || GMLCompile.FixedVariables.ContainsKey(text2))
-						ReportError(string.Format("function cannot be the same name as a builtin variable {0}", text2), gmltoken_0);
+						ReportError(string.Format("function cannot be the same name as a builtin variable {0}", text2), token);
 				}
 				else
 				{
@@ -945,7 +945,7 @@ namespace GMAssetCompiler
 				Dictionary<string, string> subArgNames = new Dictionary<string, string>();
 				List<string> args = new List<string>();
 				int j = 0;
-				foreach (GMLToken gmltoken2 in gmltoken_0.Children[1].Children)
+				foreach (GMLToken gmltoken2 in token.Children[1].Children)
 				{
 					subArgNames.Add(gmltoken2.Text, string.Format("argument{0}", j));
 					args.Add(gmltoken2.Text);
@@ -959,7 +959,7 @@ namespace GMAssetCompiler
 					subArgNames.Add("argument", "argument");
 					num = 1;
 				}
-				AddDebugInfo(gmltoken_0.Index);
+				AddDebugInfo(token.Index);
 				JumpLabel exit = new JumpLabel("End", VMB);
 				// The body of a nested function is emitted inline, and this branch makes the
 				// enclosing code jump over it. posFuncDeclEmit is the function's entry point.
@@ -985,7 +985,7 @@ namespace GMAssetCompiler
 				bool StaticSituation = IsStatic;
 				IsStatic = false;
 				ArgumentNames = subArgNames;
-				FunctionMetadata functionMetadata = gmltoken_0.Object as FunctionMetadata;
+				FunctionMetadata functionMetadata = token.Object as FunctionMetadata;
 				GMLCompile.variablesByName[text] = functionMetadata;
 				LocalNames = functionMetadata.LocalVars;
 				string save_ParentScriptName = Code.ParentScriptName;
@@ -994,16 +994,16 @@ namespace GMAssetCompiler
 				int indexStart = 2;
 				if (functionMetadata.NumOptionalArgs > 0)
 				{
-					RewriteToken(gmltoken_0.Children[functionMetadata.OptionalIndex]);
-					GMLToken gmltoken4 = GMLCompile.RewriteTree(gmltoken_0.Children[functionMetadata.OptionalIndex]);
+					RewriteToken(token.Children[functionMetadata.OptionalIndex]);
+					GMLToken gmltoken4 = GMLCompile.RewriteTree(token.Children[functionMetadata.OptionalIndex]);
 					CompileBlock(gmltoken4);
 				}
 				// A label child at indexStart is the inheritance call of a constructor. Its
 				// arguments may use only constants, arguments and known variables, because they
 				// are evaluated when the static chain is copied.
-				if (gmltoken_0.Children[indexStart].Token == eToken.eLabel)
+				if (token.Children[indexStart].Token == eToken.eLabel)
 				{
-					GMLToken gmltoken5 = gmltoken_0.Children[indexStart];
+					GMLToken gmltoken5 = token.Children[indexStart];
 					for (int k = 0; k < gmltoken5.Children.Count - 1; k++)
 					{
 						if (!RequiresManualVisit(gmltoken5.Children[k], subArgNames))
@@ -1011,10 +1011,10 @@ namespace GMAssetCompiler
 							ReportError(string.Format("argument {0} in inheritance call is not constant or use arguments passed to function", k), gmltoken5.Children[k]);
 						}
 					}
-					RewriteToken(gmltoken_0.Children[indexStart]);
-					GMLToken gmltoken6 = GMLCompile.RewriteTree(gmltoken_0.Children[indexStart]);
+					RewriteToken(token.Children[indexStart]);
+					GMLToken gmltoken6 = GMLCompile.RewriteTree(token.Children[indexStart]);
 					CompileFunctionCall(gmltoken6, false);
-					string text3 = gmltoken_0.Children[indexStart].Text;
+					string text3 = token.Children[indexStart].Text;
 					indexStart++;
 					SubFunctionInfo subFunctionInfo = this.FindSubFunction<GML2VM>(text3);
 					string name = (subFunctionInfo != null) ? subFunctionInfo.Decorated : string.Format("gml_Script_{0}", text3);
@@ -1030,9 +1030,9 @@ namespace GMAssetCompiler
 				}
 				// ParentScriptName is extended with the function name, so that functions nested
 				// inside get names like gml_Script_inner_outer_parent.
-				Code.ParentScriptName = string.Format("{0}_{1}", text2, ((save_ParentScriptName != null) ? save_ParentScriptName : gmltoken_0.ScriptName));
-				RewriteToken(gmltoken_0.Children[indexStart]);
-				GMLToken prerewrite = GMLCompile.RewriteTree(gmltoken_0.Children[indexStart]);
+				Code.ParentScriptName = string.Format("{0}_{1}", text2, ((save_ParentScriptName != null) ? save_ParentScriptName : token.ScriptName));
+				RewriteToken(token.Children[indexStart]);
+				GMLToken prerewrite = GMLCompile.RewriteTree(token.Children[indexStart]);
 				if (Program.CompileVerbose)
 				{
 					Console.WriteLine("-----\nPre-FunctionDecl Compile RewriteTree\n-----");
@@ -1079,7 +1079,7 @@ namespace GMAssetCompiler
 				newScriptObj.Code = null;
 				Assets.Scripts.Add(new KeyValuePair<string, GMScript>(text, newScriptObj));
 				item.CompiledIndex = newScriptObj.CompiledIndex;
-				AddDebugInfo(gmltoken_0.Index);
+				AddDebugInfo(token.Index);
 				int num4 = AddFuncPatch(text, 4);
 				EmitInstruction_Int32(AssignOperator.Push, num4);
 				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type.eVMT_Int, eVM_Type.eVMT_Variable);
@@ -1102,74 +1102,74 @@ namespace GMAssetCompiler
 				int num6 = AddFuncPatch("method", 4);
 				VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(217, 2) | 2 });
 				BinaryIO.WriteInt32(VMB.Buffer, num6);
-				if (gmltoken_0.Children[0].Text != "undefined")
+				if (token.Children[0].Text != "undefined")
 				{
 					EmitInstruction(AssignOperator.Dup, eVM_Type.eVMT_Variable);
-					CompileLValue(gmltoken_0.Children[0], eVM_Type.eVMT_Variable);
+					CompileLValue(token.Children[0], eVM_Type.eVMT_Variable);
 				}
 				IsStatic = savedStaticStatement;
 				TypeStack.Push(eVM_Type.eVMT_Variable);
 				return;
 			}
-			ReportError("Malformed function declaration", gmltoken_0);
+			ReportError("Malformed function declaration", token);
 		}
 
-		private bool IsIdentityOrEmpty(GMLToken gmltoken_0)
+		private bool IsIdentityOrEmpty(GMLToken token)
 		{
 			bool result = true;
-			switch (gmltoken_0.Token)
+			switch (token.Token)
 			{
 				case eToken.eVariable:
-					result = (gmltoken_0.Children.Count == 0);
+					result = (token.Children.Count == 0);
 					break;
 				case eToken.eDot:
 					// obj.name counts as a plain identity when the owner constant and the member
 					// have the same text.
-					result = (gmltoken_0.Children[0].Token == eToken.eConstant && gmltoken_0.Children[1].Token == eToken.eVariable && gmltoken_0.Children[0].Text == gmltoken_0.Children[1].Text);
+					result = (token.Children[0].Token == eToken.eConstant && token.Children[1].Token == eToken.eVariable && token.Children[0].Text == token.Children[1].Text);
 					break;
 			}
 			return result;
 		}
 
-		private GMLToken PushSubTokenHead(GMLToken gmltoken_0)
+		private GMLToken PushSubTokenHead(GMLToken token)
 		{
-			switch (gmltoken_0.Token)
+			switch (token.Token)
 			{
 				case eToken.eVariable:
-					if (gmltoken_0.Children.Count > 0)
+					if (token.Children.Count > 0)
 					{
-						if (gmltoken_0.Children[gmltoken_0.Children.Count - 1].Children.Count <= 0)
+						if (token.Children[token.Children.Count - 1].Children.Count <= 0)
 						{
 							// The Dup wrapper makes the owner instance available both as the
 							// target of the member read and as self for the following call.
 							GMLToken gmltoken2 = new GMLToken(eToken.eDup, 0, "");
-							gmltoken2.Children.Add(gmltoken_0.Children[gmltoken_0.Children.Count - 1]);
-							gmltoken_0.Children[gmltoken_0.Children.Count - 1] = gmltoken2;
+							gmltoken2.Children.Add(token.Children[token.Children.Count - 1]);
+							token.Children[token.Children.Count - 1] = gmltoken2;
 						}
 						else
 						{
-							gmltoken_0 = new GMLToken(eToken.eDup, 0, "")
+							token = new GMLToken(eToken.eDup, 0, "")
 							{
 								Children =
 								{
-									gmltoken_0
+									token
 								}
 							};
 						}
 					}
 					break;
 				case eToken.eDot:
-					if (gmltoken_0.Children[1].Children.Count <= 0)
+					if (token.Children[1].Children.Count <= 0)
 					{
 						GMLToken gmltoken = new GMLToken(eToken.eDup, 0, "");
-						gmltoken.Children.Add(gmltoken_0.Children[1]);
-						gmltoken_0.Children[1] = gmltoken;
+						gmltoken.Children.Add(token.Children[1]);
+						token.Children[1] = gmltoken;
 					}
 					else
 					{
 						GMLToken gmltoken3 = new GMLToken(eToken.eDup, 0, "");
-						gmltoken3.Children.Add(gmltoken_0);
-						GMLToken gmltoken4 = gmltoken_0.Children[1];
+						gmltoken3.Children.Add(token);
+						GMLToken gmltoken4 = token.Children[1];
 						if (gmltoken4.Children[0].Token == eToken.eFunction)
 						{
 							GMLToken gmltoken5 = gmltoken4.Children[0];
@@ -1180,39 +1180,39 @@ namespace GMAssetCompiler
 								gmltoken5.Children[gmltoken4.Children.Count - 1] = PushSubTokenHead(gmltoken5.Children[gmltoken4.Children.Count - 1]);
 							}
 						}
-						gmltoken_0 = gmltoken3;
+						token = gmltoken3;
 					}
 					break;
 			}
-			return gmltoken_0;
+			return token;
 		}
 
-		private void CompileFunctionCall(GMLToken gmltoken_0, bool bool_3 = false)
+		private void CompileFunctionCall(GMLToken token, bool instanceCall = false)
 		{
-			eVM_Type eVM_Type_;
-			if (gmltoken_0.Text == "@@array_set_owner@@")
+			eVM_Type type;
+			if (token.Text == "@@array_set_owner@@")
 			{
-				CompileExpression(gmltoken_0.Children[0]);
-				eVM_Type_ = TypeStack.Pop();
-				if (eVM_Type_ != eVM_Type.eVMT_Int)
+				CompileExpression(token.Children[0]);
+				type = TypeStack.Pop();
+				if (type != eVM_Type.eVMT_Int)
 				{
-					EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Int);
+					EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Int);
 				}
 				EmitInstruction_Break(65531);
 				return;
 			}
 			bool flag = false;
 			BuiltinFunction builtinFunction = null;
-			string text2 = gmltoken_0.Text;
-			int num = gmltoken_0.Children.Count - 1;
-			GMLToken gmltoken2 = (num >= 0) ? gmltoken_0.Children[num] : gmltoken_0;
+			string text2 = token.Text;
+			int num = token.Children.Count - 1;
+			GMLToken gmltoken2 = (num >= 0) ? token.Children[num] : token;
 			// A name that shadows an argument is rewritten to its argumentN name with id -15
 			// before lookup, so that calls through an argument variable resolve as argument reads.
-			if (!bool_3 && IsIdentityOrEmpty(gmltoken2))
+			if (!instanceCall && IsIdentityOrEmpty(gmltoken2))
 			{
 				if (ArgumentNames.ContainsKey(text2))
 				{
-					GMLToken gmltoken3 = gmltoken_0.Children[gmltoken_0.Children.Count - 1];
+					GMLToken gmltoken3 = token.Children[token.Children.Count - 1];
 					if (gmltoken3.Token == eToken.eVariableSimple)
 					{
 						text2 = ArgumentNames[text2];
@@ -1223,7 +1223,7 @@ namespace GMAssetCompiler
 				}
 				// Ids from 0 to 99999 are looked up as built-in functions first, and only then as
 				// nested functions.
-				if (gmltoken_0.Id >= 0 && gmltoken_0.Id < 100000)
+				if (token.Id >= 0 && token.Id < 100000)
 				{
 					if (!GMLCompile.BuiltinFunctions.TryGetValue(text2, out builtinFunction))
 					{
@@ -1234,12 +1234,12 @@ namespace GMAssetCompiler
 							text2 = subFunctionInfo.Decorated;
 							if (!subFunctionInfo.VarArgs && subFunctionInfo.NumArguments >= 0 && subFunctionInfo.NumArguments != num)
 							{
-								ReportError(string.Format("function \"{0}\" expects {1} arguments, {2} provided", gmltoken_0.Text, subFunctionInfo.NumArguments, num), gmltoken_0);
+								ReportError(string.Format("function \"{0}\" expects {1} arguments, {2} provided", token.Text, subFunctionInfo.NumArguments, num), token);
 							}
 						}
 					}
 				}
-				else if (gmltoken_0.Id >= 0 || gmltoken_0.Id == gmltoken2.Id)
+				else if (token.Id >= 0 || token.Id == gmltoken2.Id)
 				{
 					SubFunctionInfo subFunctionInfo2 = this.FindSubFunction<GML2VM>(text2);
 					if (subFunctionInfo2 != null)
@@ -1248,7 +1248,7 @@ namespace GMAssetCompiler
 						text2 = subFunctionInfo2.Decorated;
 						if (!subFunctionInfo2.VarArgs && subFunctionInfo2.NumArguments >= 0 && subFunctionInfo2.NumArguments != num)
 						{
-							ReportError(string.Format("function \"{0}\" expects {1} arguments, {2} provided", gmltoken_0.Text, subFunctionInfo2.NumArguments, num), gmltoken_0);
+							ReportError(string.Format("function \"{0}\" expects {1} arguments, {2} provided", token.Text, subFunctionInfo2.NumArguments, num), token);
 						}
 					}
 				}
@@ -1257,24 +1257,24 @@ namespace GMAssetCompiler
 			// stack.
 			for (int i = num - 1; i >= 0; i--)
 			{
-				GMLToken gmltoken4 = gmltoken_0.Children[i];
+				GMLToken gmltoken4 = token.Children[i];
 				CompileExpression(gmltoken4);
-				eVM_Type eVM_Type_2 = TypeStack.Pop();
-				if (eVM_Type_2 != eVM_Type.eVMT_Variable)
+				eVM_Type argType = TypeStack.Pop();
+				if (argType != eVM_Type.eVMT_Variable)
 				{
-					EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_2, eVM_Type.eVMT_Variable);
+					EmitInstruction_Convert(AssignOperator.Convert, argType, eVM_Type.eVMT_Variable);
 				}
 			}
-			if (builtinFunction == null && !flag && (gmltoken_0.Id <= 0 || text2 == "("))
+			if (builtinFunction == null && !flag && (token.Id <= 0 || text2 == "("))
 			{
-				if (bool_3)
+				if (instanceCall)
 				{
 					int num2 = num;
 					// The DupSwap size field holds 11 bits (size & 2047), so more arguments would
 					// be silently truncated.
 					if (num2 > 2047)
 					{
-						ReportError("number of arguments cannot be over 2048", gmltoken_0);
+						ReportError("number of arguments cannot be over 2048", token);
 					}
 					EmitDupSwap(eVM_Type.eVMT_Variable, num2, 1);
 					EmitDup(eVM_Type.eVMT_Variable, 1);
@@ -1332,7 +1332,7 @@ namespace GMAssetCompiler
 				int s2 = AddFuncPatch(text2, 4);
 				if (num > 65535)
 				{
-					ReportError("number of arguments cannot be over 65535", gmltoken_0);
+					ReportError("number of arguments cannot be over 65535", token);
 				}
 				VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(217, 2) | num & 65535 });
 				BinaryIO.WriteInt32(VMB.Buffer, s2);
@@ -1340,10 +1340,10 @@ namespace GMAssetCompiler
 			TypeStack.Push(eVM_Type.eVMT_Variable);
 		}
 
-		private void PushArrayIndices(GMLToken gmltoken_0)
+		private void PushArrayIndices(GMLToken token)
 		{
 			int index = 0;
-			foreach (GMLToken gmltoken in gmltoken_0.Children)
+			foreach (GMLToken gmltoken in token.Children)
 			{
 				if (index != 0)
 				{
@@ -1356,7 +1356,7 @@ namespace GMAssetCompiler
 					}
 					// For reads, the final index uses "pushaf", and intermediate ones use
 					// "pushac".
-					if (index == gmltoken_0.Children.Count - 1)
+					if (index == token.Children.Count - 1)
 						EmitInstruction_Break(65534);
 					else
 						EmitInstruction_Break(65532);
@@ -1366,43 +1366,43 @@ namespace GMAssetCompiler
 			}
 		}
 
-		private void CompileArrayReference(GMLToken gmltoken_0)
+		private void CompileArrayReference(GMLToken token)
 		{
-			bool isSimple = gmltoken_0.Token == eToken.eVariableSimple ||
-				(gmltoken_0.Token == eToken.eVariable && gmltoken_0.Children.Count == 0);
+			bool isSimple = token.Token == eToken.eVariableSimple ||
+				(token.Token == eToken.eVariable && token.Children.Count == 0);
 			if (!isSimple)
 			{
-				if (gmltoken_0.Token != eToken.eVariable && gmltoken_0.Token != eToken.eDot)
+				if (token.Token != eToken.eVariable && token.Token != eToken.eDot)
 				{
-					ReportError("Unsure where these come from", gmltoken_0);
+					ReportError("Unsure where these come from", token);
 					return;
 				}
-				if (gmltoken_0.Children.Count < 2)
+				if (token.Children.Count < 2)
 				{
-					ReportError("Malformed variable reference", gmltoken_0);
+					ReportError("Malformed variable reference", token);
 					return;
 				}
 				int flags = 0;
-				if (gmltoken_0.Children[0].Value.Kind == eKind.eNumber &&
-					gmltoken_0.Children[0].Value.ValueI == -7.0 &&
-					ArgumentNames.ContainsKey(gmltoken_0.Children[0].Text))
+				if (token.Children[0].Value.Kind == eKind.eNumber &&
+					token.Children[0].Value.ValueI == -7.0 &&
+					ArgumentNames.ContainsKey(token.Children[0].Text))
 				{
-					string value = ArgumentNames[gmltoken_0.Children[0].Text];
+					string value = ArgumentNames[token.Children[0].Text];
 					_ = GMLCompile.BuiltinVariables[value];
-					gmltoken_0.Children[0].Text = value;
-					gmltoken_0.Children[0].Value.ValueI = -15.0;
+					token.Children[0].Text = value;
+					token.Children[0].Value.ValueI = -15.0;
 				}
-				else if (gmltoken_0.Children[0].Token == eToken.eConstant &&
-							gmltoken_0.Children[0].Text == gmltoken_0.Children[1].Text &&
-							ArgumentNames.ContainsKey(gmltoken_0.Children[0].Text))
+				else if (token.Children[0].Token == eToken.eConstant &&
+							token.Children[0].Text == token.Children[1].Text &&
+							ArgumentNames.ContainsKey(token.Children[0].Text))
 				{
-					string value2 = ArgumentNames[gmltoken_0.Children[0].Text];
+					string value2 = ArgumentNames[token.Children[0].Text];
 					_ = GMLCompile.BuiltinVariables[value2];
-					gmltoken_0.Children[1].Text = value2;
-					gmltoken_0.Children[0].Value.ValueI = -15.0;
+					token.Children[1].Text = value2;
+					token.Children[0].Value.ValueI = -15.0;
 				}
-				CompileExpression(gmltoken_0.Children[0]);
-				GMLToken member = gmltoken_0.Children[1];
+				CompileExpression(token.Children[0]);
+				GMLToken member = token.Children[1];
 				if (member.Token == eToken.eFunction)
 				{
 					eVM_Type ownerType = TypeStack.Pop();
@@ -1413,7 +1413,7 @@ namespace GMAssetCompiler
 					}
 					CompileFunctionCall(member, true);
 					// A call on a member goes through the instance-call path in
-					// CompileFunctionCall (bool_3 true). Non-Variable owners are first turned into
+					// CompileFunctionCall (instanceCall true). Non-Variable owners are first turned into
 					// an instance by @@GetInstance@@.
 					return;
 				}
@@ -1468,8 +1468,8 @@ namespace GMAssetCompiler
 				}
 				return;
 			}
-			int original_id = gmltoken_0.Id;
-			string original_name = gmltoken_0.Text;
+			int original_id = token.Id;
+			string original_name = token.Text;
 			if ((original_id == -7 || original_id == -15) && ArgumentNames.ContainsKey(original_name))
 			{
 				original_id = -15;
@@ -1480,14 +1480,14 @@ namespace GMAssetCompiler
 			// Id -5 with a numeric value inside the built-in function range marks a built-in
 			// function referenced by name. It is pushed as a function index, not read as a
 			// variable.
-			if (original_id == -5 && gmltoken_0.Value.Kind == eKind.eNumber &&
-				gmltoken_0.Value.ValueI >= 0.0 && gmltoken_0.Value.ValueI < GMLCompile.BuiltinFunctions.Count)
+			if (original_id == -5 && token.Value.Kind == eKind.eNumber &&
+				token.Value.ValueI >= 0.0 && token.Value.ValueI < GMLCompile.BuiltinFunctions.Count)
 			{
 				text = original_name;
 				FunctionFlag = true;
 			}
-			else if (original_id == -1 && gmltoken_0.Value.Kind == eKind.eNumber &&
-				(gmltoken_0.Value.ValueI >= 100000.0 || gmltoken_0.Value.ValueI == -6.0))
+			else if (original_id == -1 && token.Value.Kind == eKind.eNumber &&
+				(token.Value.ValueI >= 100000.0 || token.Value.ValueI == -6.0))
 			{
 				SubFunctionInfo subFunctionInfo = this.FindSubFunction<GML2VM>(original_name);
 				if (subFunctionInfo != null)
@@ -1552,7 +1552,7 @@ namespace GMAssetCompiler
 				original_id -= 100000;
 				num |= 1073741824;
 			}
-			int var_push = AddVarPatch(original_name, GetInstanceType(original_id, gmltoken_0, false));
+			int var_push = AddVarPatch(original_name, GetInstanceType(original_id, token, false));
 			if (original_id == -7)
 			{
 				VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(193, 5) | original_id & 65535 });
@@ -1578,22 +1578,22 @@ namespace GMAssetCompiler
 			BinaryIO.WriteInt32(VMB.Buffer, var_push | num);
 			TypeStack.Push(eVM_Type.eVMT_Variable);
 		}
-		private void CompileInlineIf(GMLToken gmltoken_0)
+		private void CompileInlineIf(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 3)
+			if (token.Children.Count != 3)
 			{
-				ReportError("Malformed Conditional operator", gmltoken_0);
+				ReportError("Malformed Conditional operator", token);
 			}
 			JumpLabel exit = new JumpLabel("End", VMB);
 			JumpLabel label_Else = new JumpLabel("Else", VMB);
-			CompileExpression(gmltoken_0.Children[0]);
+			CompileExpression(token.Children[0]);
 			eVM_Type conditionType = TypeStack.Pop();
 			if (conditionType != eVM_Type.eVMT_Bool)
 			{
 				EmitInstruction_Convert(AssignOperator.Convert, conditionType, eVM_Type.eVMT_Bool);
 			}
 			Emit_InstrWithLabel(AssignOperator.BranchFalse, label_Else);
-			CompileExpression(gmltoken_0.Children[1]);
+			CompileExpression(token.Children[1]);
 			eVM_Type trueType = TypeStack.Pop();
 			if (trueType != eVM_Type.eVMT_Variable)
 			{
@@ -1601,7 +1601,7 @@ namespace GMAssetCompiler
 			}
 			Emit_InstrWithLabel(AssignOperator.Branch, exit);
 			label_Else.Mark(VMB.Buffer.Position);
-			CompileExpression(gmltoken_0.Children[2]);
+			CompileExpression(token.Children[2]);
 			eVM_Type falseType = TypeStack.Pop();
 			if (falseType != eVM_Type.eVMT_Variable)
 			{
@@ -1610,32 +1610,32 @@ namespace GMAssetCompiler
 			exit.Mark(VMB.Buffer.Position);
 			TypeStack.Push(eVM_Type.eVMT_Variable);
 		}
-		private void CompileNullCoalesceAssign(GMLToken gmltoken_0)
+		private void CompileNullCoalesceAssign(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 3)
+			if (token.Children.Count != 3)
 			{
-				ReportError("Malformed Nullish assign", gmltoken_0);
+				ReportError("Malformed Nullish assign", token);
 			}
 			JumpLabel exit = new JumpLabel("End", VMB);
 			JumpLabel notEnd = new JumpLabel("NotEnd", VMB);
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Variable)
+			CompileExpression(token.Children[0]);
+			eVM_Type leftType = TypeStack.Pop();
+			if (leftType != eVM_Type.eVMT_Variable)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Variable);
+				EmitInstruction_Convert(AssignOperator.Convert, leftType, eVM_Type.eVMT_Variable);
 			}
 			EmitInstruction_Break(65526);
 			// The nullish check leaves the value on the stack. The branch is taken when the value
 			// is not nullish, and otherwise the value is discarded and replaced.
 			Emit_InstrWithLabel(AssignOperator.BranchFalse, notEnd);
 			EmitInstruction(AssignOperator.PopDiscard, eVM_Type.eVMT_Variable);
-			CompileExpression(gmltoken_0.Children[2]);
-			eVM_Type eVM_Type_2 = TypeStack.Pop();
-			if (eVM_Type_2 != eVM_Type.eVMT_Variable)
+			CompileExpression(token.Children[2]);
+			eVM_Type rightType = TypeStack.Pop();
+			if (rightType != eVM_Type.eVMT_Variable)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_2, eVM_Type.eVMT_Variable);
+				EmitInstruction_Convert(AssignOperator.Convert, rightType, eVM_Type.eVMT_Variable);
 			}
-			CompileLValue(gmltoken_0.Children[0], eVM_Type.eVMT_Variable);
+			CompileLValue(token.Children[0], eVM_Type.eVMT_Variable);
 			Emit_InstrWithLabel(AssignOperator.Branch, exit);
 			notEnd.Mark(VMB.Buffer.Position);
 			// The assign form reaches notEnd with the original value still on the stack, and
@@ -1644,180 +1644,180 @@ namespace GMAssetCompiler
 			EmitInstruction(AssignOperator.PopDiscard, eVM_Type.eVMT_Variable);
 			exit.Mark(VMB.Buffer.Position);
 		}
-		private void CompileNullCoalesce(GMLToken gmltoken_0)
+		private void CompileNullCoalesce(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 2)
+			if (token.Children.Count != 2)
 			{
-				ReportError("Malformed Nullish operator", gmltoken_0);
+				ReportError("Malformed Nullish operator", token);
 			}
 			JumpLabel exit = new JumpLabel("End", VMB);
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Variable)
+			CompileExpression(token.Children[0]);
+			eVM_Type leftType = TypeStack.Pop();
+			if (leftType != eVM_Type.eVMT_Variable)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Variable);
+				EmitInstruction_Convert(AssignOperator.Convert, leftType, eVM_Type.eVMT_Variable);
 			}
 			// The break code 65526 is not named by BytecodeName. Here it is used to produce the
 			// bool tested by the following branch, while leaving the operand beneath it.
 			EmitInstruction_Break(65526);
 			Emit_InstrWithLabel(AssignOperator.BranchFalse, exit);
 			EmitInstruction(AssignOperator.PopDiscard, eVM_Type.eVMT_Variable);
-			CompileExpression(gmltoken_0.Children[1]);
-			eVM_Type eVM_Type_2 = TypeStack.Pop();
-			if (eVM_Type_2 != eVM_Type.eVMT_Variable)
+			CompileExpression(token.Children[1]);
+			eVM_Type rightType = TypeStack.Pop();
+			if (rightType != eVM_Type.eVMT_Variable)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_2, eVM_Type.eVMT_Variable);
+				EmitInstruction_Convert(AssignOperator.Convert, rightType, eVM_Type.eVMT_Variable);
 			}
 			exit.Mark(VMB.Buffer.Position);
 			TypeStack.Push(eVM_Type.eVMT_Variable);
 		}
-		private void CompileExpressions(GMLToken gmltoken_0, bool bool_3 = false)
+		private void CompileExpressions(GMLToken token, bool asStatement = false)
 		{
-			for (int i = 0; i < gmltoken_0.Children.Count; i++)
+			for (int i = 0; i < token.Children.Count; i++)
 			{
 				int num = TypeStack.Count;
-				CompileExpression(gmltoken_0.Children[i]);
+				CompileExpression(token.Children[i]);
 				// Results of every element except the last are discarded, and when compiled as a
 				// statement the last one is discarded too. The count check skips expressions that
 				// pushed nothing.
-				if (bool_3 || i != gmltoken_0.Children.Count - 1)
+				if (asStatement || i != token.Children.Count - 1)
 				{
 					if (TypeStack.Count > num)
 					{
-						eVM_Type eVM_Type_ = TypeStack.Pop();
-						EmitInstruction(AssignOperator.PopDiscard, eVM_Type_);
+						eVM_Type type = TypeStack.Pop();
+						EmitInstruction(AssignOperator.PopDiscard, type);
 					}
 				}
 			}
 		}
-		private void CompileExpression(GMLToken gmltoken_0)
+		private void CompileExpression(GMLToken token)
 		{
-			AddDebugInfo(gmltoken_0.Index);
-			switch (gmltoken_0.Token)
+			AddDebugInfo(token.Index);
+			switch (token.Token)
 			{
 				case eToken.eVariable:
 				case eToken.eVariableSimple:
 				case eToken.eDot:
-					CompileArrayReference(gmltoken_0);
+					CompileArrayReference(token);
 					return;
 				case eToken.eNew:
-					CompileNew(gmltoken_0);
+					CompileNew(token);
 					return;
 				case eToken.eConstant:
-					CompileConstant(gmltoken_0);
+					CompileConstant(token);
 					return;
 				case eToken.eFunction:
-					CompileFunctionCall(gmltoken_0, false);
+					CompileFunctionCall(token, false);
 					return;
 				case eToken.eDelete:
-					CompileDelete(gmltoken_0);
+					CompileDelete(token);
 					return;
 				case eToken.eFunctionDecl:
-					CompileFunction(gmltoken_0);
+					CompileFunction(token);
 					return;
 				case eToken.eConditional:
-					CompileInlineIf(gmltoken_0);
+					CompileInlineIf(token);
 					return;
 				case eToken.eCommaOperator:
-					CompileExpressions(gmltoken_0, false);
+					CompileExpressions(token, false);
 					return;
 				case eToken.eDup:
-					CompileExpression(gmltoken_0.Children[0]);
-					eVM_Type eVM_Type_3 = TypeStack.Pop();
-					if (eVM_Type_3 != eVM_Type.eVMT_Variable)
-						EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_3, eVM_Type.eVMT_Variable);
+					CompileExpression(token.Children[0]);
+					eVM_Type type = TypeStack.Pop();
+					if (type != eVM_Type.eVMT_Variable)
+						EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Variable);
 
 					EmitDup(eVM_Type.eVMT_Variable, 1);
 					TypeStack.Push(eVM_Type.eVMT_Variable);
 					return;
 				case eToken.eNullCoalesce:
-					CompileNullCoalesce(gmltoken_0);
+					CompileNullCoalesce(token);
 					return;
 				case eToken.eUnary:
-					CompileUnary(gmltoken_0);
+					CompileUnary(token);
 					return;
 				case eToken.eBinary:
-					CompileBinary(gmltoken_0);
+					CompileBinary(token);
 					return;
 				case eToken.ePre:
-					CompilePre(gmltoken_0, true);
+					CompilePre(token, true);
 					return;
 				case eToken.ePost:
-					CompilePost(gmltoken_0, true);
+					CompilePost(token, true);
 					return;
 			}
-			ReportError(string.Format("Unknown token {0:G} in CompileExpression", gmltoken_0.Token), gmltoken_0);
+			ReportError(string.Format("Unknown token {0:G} in CompileExpression", token.Token), token);
 		}
 
-		private void CompileIf(GMLToken gmltoken_0)
+		private void CompileIf(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 3 && gmltoken_0.Children.Count != 2)
+			if (token.Children.Count != 3 && token.Children.Count != 2)
 			{
-				ReportError("malformed if statement", gmltoken_0);
+				ReportError("malformed if statement", token);
 				return;
 			}
 			JumpLabel label = new JumpLabel("End", VMB);
 			JumpLabel label_Else = new JumpLabel("Else", VMB);
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Bool)
+			CompileExpression(token.Children[0]);
+			eVM_Type type = TypeStack.Pop();
+			if (type != eVM_Type.eVMT_Bool)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Bool);
+				EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Bool);
 			}
 			Emit_InstrWithLabel(AssignOperator.BranchFalse, label_Else);
-			CompileStatement(gmltoken_0.Children[1]);
-			if (gmltoken_0.Children.Count > 2)
+			CompileStatement(token.Children[1]);
+			if (token.Children.Count > 2)
 			{
 				Emit_InstrWithLabel(AssignOperator.Branch, label);
 			}
 			label_Else.Mark(VMB.Buffer.Position);
-			if (gmltoken_0.Children.Count > 2)
+			if (token.Children.Count > 2)
 			{
-				CompileStatement(gmltoken_0.Children[2]);
+				CompileStatement(token.Children[2]);
 			}
 			label.Mark(VMB.Buffer.Position);
 		}
-		private void CompileGlobalVars(GMLToken gmltoken_0)
+		private void CompileGlobalVars(GMLToken token)
 		{
 		}
-		private void CompileBlock(GMLToken gmltoken_0)
+		private void CompileBlock(GMLToken token)
 		{
-			foreach (GMLToken child in gmltoken_0.Children)
+			foreach (GMLToken child in token.Children)
 			{
 				CompileStatement(child);
 			}
 		}
 		/// <summary>
-		/// The bool_3 flag marks member access. In that case a -7 id is not treated as local, and
+		/// The memberAccess flag marks member access. In that case a -7 id is not treated as local, and
 		/// any other unmatched id falls through to instance.
 		/// </summary>
-		private EVariableType GetInstanceType(int int_6, GMLToken gmltoken_0, bool bool_3 = false)
+		private EVariableType GetInstanceType(int id, GMLToken token, bool memberAccess = false)
 		{
-			if (int_6 == -5)
+			if (id == -5)
 				return EVariableType.EGLOBAL;
 
-			if (int_6 == -16)
+			if (id == -16)
 				return EVariableType.ESTATIC;
 
-			if (!bool_3 && int_6 == -7)
+			if (!memberAccess && id == -7)
 				return EVariableType.ELOCAL;
 
 			// Object ids of 0 and above and the self, other and builtin ids are all patched as
 			// instance variables.
-			if (int_6 == -6 || int_6 == -1 || int_6 == -2 || int_6 >= 0 || bool_3)
+			if (id == -6 || id == -1 || id == -2 || id >= 0 || memberAccess)
 				return EVariableType.EINSTANCE;
 
-			if (int_6 == -15)
+			if (id == -15)
 				return EVariableType.EARGUMENT;
 
-			ReportError(string.Format("invalid object id ({0}) used", int_6), gmltoken_0);
+			ReportError(string.Format("invalid object id ({0}) used", id), token);
 			return EVariableType.EUNKNOWN;
 		}
-		private void ArrayIndices(GMLToken gmltoken_0)
+		private void ArrayIndices(GMLToken token)
 		{
-			int num = gmltoken_0.Children.Count - 1;
+			int num = token.Children.Count - 1;
 			int num2 = num;
-			foreach (GMLToken gmltoken in gmltoken_0.Children)
+			foreach (GMLToken gmltoken in token.Children)
 			{
 				if (num != num2)
 				{
@@ -1841,7 +1841,7 @@ namespace GMAssetCompiler
 				num--;
 			}
 		}
-		private void CompileLValue(GMLToken gmltoken_Var, eVM_Type eVM_Type_0)
+		private void CompileLValue(GMLToken gmltoken_Var, eVM_Type valueType)
 		{
 			switch (gmltoken_Var.Token)
 			{
@@ -1865,7 +1865,7 @@ namespace GMAssetCompiler
 							flags |= 1073741824;
 						}
 						int varIndex = AddVarPatch(name, GetInstanceType(id, gmltoken_Var, false));
-						VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(69, ByteBuffer.PackNibblePair(5, (int)eVM_Type_0)) | id & 65535 });
+						VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(69, ByteBuffer.PackNibblePair(5, (int)valueType)) | id & 65535 });
 						BinaryIO.WriteInt32(VMB.Buffer, varIndex | flags);
 						return;
 					}
@@ -1883,10 +1883,10 @@ namespace GMAssetCompiler
 			}
 			// Array stores need a Variable value, so the value already on the stack is converted
 			// before the target reference is compiled.
-			if (gmltoken_Var.Children[1].Children.Count > 0 && eVM_Type_0 != eVM_Type.eVMT_Variable)
+			if (gmltoken_Var.Children[1].Children.Count > 0 && valueType != eVM_Type.eVMT_Variable)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_0, eVM_Type.eVMT_Variable);
-				eVM_Type_0 = eVM_Type.eVMT_Variable;
+				EmitInstruction_Convert(AssignOperator.Convert, valueType, eVM_Type.eVMT_Variable);
+				valueType = eVM_Type.eVMT_Variable;
 			}
 			if (gmltoken_Var.Children[0].Value.Kind == eKind.eNumber &&
 				gmltoken_Var.Children[0].Value.ValueI == -7.0 &&
@@ -1949,21 +1949,21 @@ namespace GMAssetCompiler
 			}
 			// Single-index and plain stores pop directly. Multi-index stores push the container
 			// and then finish through ArrayIndices, which ends with "popaf" on the last index.
-			EmitInstruction_VariableMask(AssignOperator.Pop, num2 | num, eVM_Type_0);
+			EmitInstruction_VariableMask(AssignOperator.Pop, num2 | num, valueType);
 		}
-		private void ArrayNoNegative(GMLToken gmltoken_0)
+		private void ArrayNoNegative(GMLToken token)
 		{
-			if (gmltoken_0.Token == eToken.eConstant &&
-				(gmltoken_0.Value.Kind == eKind.eNumber && gmltoken_0.Value.ValueI < 0.0 ||
-				gmltoken_0.Value.Kind == eKind.eInt64 && gmltoken_0.Value.ValueL < 0L))
+			if (token.Token == eToken.eConstant &&
+				(token.Value.Kind == eKind.eNumber && token.Value.ValueI < 0.0 ||
+				token.Value.Kind == eKind.eInt64 && token.Value.ValueL < 0L))
 			{
-				ReportError("array index should not be negative", gmltoken_0);
+				ReportError("array index should not be negative", token);
 			}
 		}
-		private void CompileArrayPart2(GMLToken gmltoken_0, AssignOperator op, bool bool_3)
+		private void CompileArrayPart2(GMLToken token, AssignOperator op, bool bitwise)
 		{
-			GMLToken target = gmltoken_0.Children[0];
-			eVM_Type eVM_Type_;
+			GMLToken target = token.Children[0];
+			eVM_Type type;
 			switch (target.Token)
 			{
 				case eToken.eVariableSimple:
@@ -1984,25 +1984,25 @@ namespace GMAssetCompiler
 						int varIndex = AddVarPatch(name, GetInstanceType(id, target, false));
 						VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(192, 5) | id & 65535 });
 						BinaryIO.WriteInt32(VMB.Buffer, varIndex | flags);
-						CompileExpression(gmltoken_0.Children[2]);
-						eVM_Type_ = TypeStack.Pop();
-						if (bool_3)
+						CompileExpression(token.Children[2]);
+						type = TypeStack.Pop();
+						if (bitwise)
 						{
-							if (eVM_Type_ != eVM_Type.eVMT_Long)
+							if (type != eVM_Type.eVMT_Long)
 							{
-								EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Long);
-								eVM_Type_ = eVM_Type.eVMT_Long;
+								EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Long);
+								type = eVM_Type.eVMT_Long;
 							}
 						}
-						else if (eVM_Type_ == eVM_Type.eVMT_Bool)
+						else if (type == eVM_Type.eVMT_Bool)
 						{
-							EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Int);
-							eVM_Type_ = eVM_Type.eVMT_Int;
+							EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Int);
+							type = eVM_Type.eVMT_Int;
 						}
 						// The first type argument is the right-hand operand and the second is the
 						// Variable current value. Bitwise compound assignments force Long, and
 						// bools are widened to Int so that arithmetic does not stay in bool.
-						EmitInstruction_Convert(op, eVM_Type_, eVM_Type.eVMT_Variable);
+						EmitInstruction_Convert(op, type, eVM_Type.eVMT_Variable);
 						varIndex = AddVarPatch(name, GetInstanceType(id, target, false));
 						VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(69, ByteBuffer.PackNibblePair(5, 5)) | id & 65535 });
 						BinaryIO.WriteInt32(VMB.Buffer, varIndex | flags);
@@ -2119,22 +2119,22 @@ namespace GMAssetCompiler
 					num2--;
 				}
 			}
-			CompileExpression(gmltoken_0.Children[2]);
-			eVM_Type_ = TypeStack.Pop();
-			if (bool_3)
+			CompileExpression(token.Children[2]);
+			type = TypeStack.Pop();
+			if (bitwise)
 			{
-				if (eVM_Type_ != eVM_Type.eVMT_Long)
+				if (type != eVM_Type.eVMT_Long)
 				{
-					EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Long);
-					eVM_Type_ = eVM_Type.eVMT_Long;
+					EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Long);
+					type = eVM_Type.eVMT_Long;
 				}
 			}
-			else if (eVM_Type_ == eVM_Type.eVMT_Bool)
+			else if (type == eVM_Type.eVMT_Bool)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Int);
-				eVM_Type_ = eVM_Type.eVMT_Int;
+				EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Int);
+				type = eVM_Type.eVMT_Int;
 			}
-			EmitInstruction_Convert(op, eVM_Type_, eVM_Type.eVMT_Variable);
+			EmitInstruction_Convert(op, type, eVM_Type.eVMT_Variable);
 
 			if (target.Children[1].Children.Count > 1)
 			{
@@ -2149,63 +2149,63 @@ namespace GMAssetCompiler
 				GetInstanceType((int)target.Children[1].Value.ValueI, target, false));
 			EmitInstruction_VariableMask(AssignOperator.Pop, val | num, eVM_Type.eVMT_Variable, eVM_Type.eVMT_Int);
 		}
-		private void CompileArrayEqual(GMLToken gmltoken_0)
+		private void CompileArrayEqual(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 3)
+			if (token.Children.Count != 3)
 			{
-				ReportError("malformed assignment statement", gmltoken_0);
+				ReportError("malformed assignment statement", token);
 				return;
 			}
-			switch (gmltoken_0.Children[1].Token)
+			switch (token.Children[1].Token)
 			{
 				case eToken.eNullCoalesceAssign:
-					CompileNullCoalesceAssign(gmltoken_0);
+					CompileNullCoalesceAssign(token);
 					break;
 				case eToken.eAssign:
-					CompileExpression(gmltoken_0.Children[2]);
-					CompileLValue(gmltoken_0.Children[0], TypeStack.Pop());
+					CompileExpression(token.Children[2]);
+					CompileLValue(token.Children[0], TypeStack.Pop());
 					break;
 				case eToken.eAssignPlus:
-					CompileArrayPart2(gmltoken_0, AssignOperator.Add, false);
+					CompileArrayPart2(token, AssignOperator.Add, false);
 					break;
 				case eToken.eAssignMinus:
-					CompileArrayPart2(gmltoken_0, AssignOperator.Subtract, false);
+					CompileArrayPart2(token, AssignOperator.Subtract, false);
 					break;
 				case eToken.eAssignTimes:
-					CompileArrayPart2(gmltoken_0, AssignOperator.Multiply, false);
+					CompileArrayPart2(token, AssignOperator.Multiply, false);
 					break;
 				case eToken.eAssignDivide:
-					CompileArrayPart2(gmltoken_0, AssignOperator.Divide, false);
+					CompileArrayPart2(token, AssignOperator.Divide, false);
 					break;
 				case eToken.eAssignOr:
-					CompileArrayPart2(gmltoken_0, AssignOperator.Or, true);
+					CompileArrayPart2(token, AssignOperator.Or, true);
 					break;
 				case eToken.eAssignAnd:
-					CompileArrayPart2(gmltoken_0, AssignOperator.And, true);
+					CompileArrayPart2(token, AssignOperator.And, true);
 					break;
 				case eToken.eAssignXor:
-					CompileArrayPart2(gmltoken_0, AssignOperator.Xor, true);
+					CompileArrayPart2(token, AssignOperator.Xor, true);
 					break;
 				case eToken.eAssignMod:
-					CompileArrayPart2(gmltoken_0, AssignOperator.Modulo, false);
+					CompileArrayPart2(token, AssignOperator.Modulo, false);
 					break;
 			}
 		}
-		private void CompileRepeat(GMLToken gmltoken_0)
+		private void CompileRepeat(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 2)
+			if (token.Children.Count != 2)
 			{
-				ReportError("malformed repeat statement", gmltoken_0);
+				ReportError("malformed repeat statement", token);
 				return;
 			}
 			JumpLabel end = new JumpLabel("End", VMB);
 			JumpLabel label_Repeat = new JumpLabel("Repeat", VMB);
 			JumpLabel start = new JumpLabel("Start", VMB);
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Int)
+			CompileExpression(token.Children[0]);
+			eVM_Type type = TypeStack.Pop();
+			if (type != eVM_Type.eVMT_Int)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Int);
+				EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Int);
 			}
 			// The repeat counter stays on the VM stack for the whole loop. That is why an 'R'
 			// entry is pushed onto charStack: an exit or return from inside the loop must pop it.
@@ -2220,7 +2220,7 @@ namespace GMAssetCompiler
 			tempCounter++;
 			charStack.Push('R');
 			start.Mark(VMB.Buffer.Position);
-			CompileStatement(gmltoken_0.Children[1]);
+			CompileStatement(token.Children[1]);
 			// continue jumps to label_Repeat, which is the decrement, not start, so continue still
 			// counts an iteration.
 			label_Repeat.Mark(VMB.Buffer.Position);
@@ -2238,11 +2238,11 @@ namespace GMAssetCompiler
 			LoopEnv.Pop();
 			LoopEndEnv.Pop();
 		}
-		private void CompileWhile(GMLToken gmltoken_0)
+		private void CompileWhile(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 2)
+			if (token.Children.Count != 2)
 			{
-				ReportError("malformed while statement", gmltoken_0);
+				ReportError("malformed while statement", token);
 				return;
 			}
 			JumpLabel end = new JumpLabel("End", VMB);
@@ -2250,24 +2250,24 @@ namespace GMAssetCompiler
 			LoopEnv.Push(label_Repeat);
 			LoopEndEnv.Push(end);
 			label_Repeat.Mark(VMB.Buffer.Position);
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Bool)
+			CompileExpression(token.Children[0]);
+			eVM_Type type = TypeStack.Pop();
+			if (type != eVM_Type.eVMT_Bool)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Bool);
+				EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Bool);
 			}
 			Emit_InstrWithLabel(AssignOperator.BranchFalse, end);
-			CompileStatement(gmltoken_0.Children[1]);
+			CompileStatement(token.Children[1]);
 			Emit_InstrWithLabel(AssignOperator.Branch, label_Repeat);
 			end.Mark(VMB.Buffer.Position);
 			LoopEnv.Pop();
 			LoopEndEnv.Pop();
 		}
-		private void CompileDo(GMLToken gmltoken_0)
+		private void CompileDo(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 2)
+			if (token.Children.Count != 2)
 			{
-				ReportError("malformed do statement", gmltoken_0);
+				ReportError("malformed do statement", token);
 				return;
 			}
 			JumpLabel end = new JumpLabel("End", VMB);
@@ -2276,68 +2276,68 @@ namespace GMAssetCompiler
 			LoopEnv.Push(label_Repeat);
 			LoopEndEnv.Push(end);
 			start.Mark(VMB.Buffer.Position);
-			CompileStatement(gmltoken_0.Children[0]);
+			CompileStatement(token.Children[0]);
 			label_Repeat.Mark(VMB.Buffer.Position);
-			CompileExpression(gmltoken_0.Children[1]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Bool)
+			CompileExpression(token.Children[1]);
+			eVM_Type type = TypeStack.Pop();
+			if (type != eVM_Type.eVMT_Bool)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Bool);
+				EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Bool);
 			}
 			Emit_InstrWithLabel(AssignOperator.BranchFalse, start);
 			end.Mark(VMB.Buffer.Position);
 			LoopEnv.Pop();
 			LoopEndEnv.Pop();
 		}
-		private void CompileFor(GMLToken gmltoken_0)
+		private void CompileFor(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 4)
+			if (token.Children.Count != 4)
 			{
-				ReportError("malformed for statement", gmltoken_0);
+				ReportError("malformed for statement", token);
 				return;
 			}
 			JumpLabel end = new JumpLabel("End", VMB);
 			JumpLabel label_Repeat = new JumpLabel("Repeat", VMB);
 			JumpLabel start = new JumpLabel("Start", VMB);
-			CompileStatement(gmltoken_0.Children[0]);
+			CompileStatement(token.Children[0]);
 			LoopEnv.Push(label_Repeat);
 			LoopEndEnv.Push(end);
 			start.Mark(VMB.Buffer.Position);
-			CompileExpression(gmltoken_0.Children[1]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Bool)
+			CompileExpression(token.Children[1]);
+			eVM_Type type = TypeStack.Pop();
+			if (type != eVM_Type.eVMT_Bool)
 			{
-				EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Bool);
+				EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Bool);
 			}
 			Emit_InstrWithLabel(AssignOperator.BranchFalse, end);
-			CompileStatement(gmltoken_0.Children[3]);
+			CompileStatement(token.Children[3]);
 			// For loops send continue to the step statement, not to the condition. The step
 			// statement is compiled with ContinueIllegal set, so a continue inside it is reported.
 			label_Repeat.Mark(VMB.Buffer.Position);
 			bool saveContinueIllegal = ContinueIllegal;
 			ContinueIllegal = true;
-			CompileStatement(gmltoken_0.Children[2]);
+			CompileStatement(token.Children[2]);
 			ContinueIllegal = saveContinueIllegal;
 			Emit_InstrWithLabel(AssignOperator.Branch, start);
 			end.Mark(VMB.Buffer.Position);
 			LoopEnv.Pop();
 			LoopEndEnv.Pop();
 		}
-		private void CompileWith(GMLToken gmltoken_0)
+		private void CompileWith(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 2)
+			if (token.Children.Count != 2)
 			{
-				ReportError("malformed with statement", gmltoken_0);
+				ReportError("malformed with statement", token);
 				return;
 			}
 			JumpLabel end = new JumpLabel("End", VMB);
 			JumpLabel label_PopEnv = new JumpLabel("PopEnv", VMB);
 			JumpLabel start = new JumpLabel("Start", VMB);
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
-			if (eVM_Type_ != eVM_Type.eVMT_Int)
+			CompileExpression(token.Children[0]);
+			eVM_Type type = TypeStack.Pop();
+			if (type != eVM_Type.eVMT_Int)
 			{
-				if (eVM_Type_ == eVM_Type.eVMT_Variable)
+				if (type == eVM_Type.eVMT_Variable)
 				{
 					// A Variable-typed target is reduced to an int with the instruction that the
 					// disassembler names "restorearef". The same pattern is used before every
@@ -2346,7 +2346,7 @@ namespace GMAssetCompiler
 				}
 				else
 				{
-					EmitInstruction_Convert(AssignOperator.Convert, eVM_Type_, eVM_Type.eVMT_Int);
+					EmitInstruction_Convert(AssignOperator.Convert, type, eVM_Type.eVMT_Int);
 				}
 			}
 			LoopEnv.Push(label_PopEnv);
@@ -2357,7 +2357,7 @@ namespace GMAssetCompiler
 			// there is nothing to iterate. PopEnv branches back to start for the next instance.
 			Emit_InstrWithLabel(AssignOperator.PushEnv, label_PopEnv);
 			start.Mark(VMB.Buffer.Position);
-			CompileStatement(gmltoken_0.Children[1]);
+			CompileStatement(token.Children[1]);
 			label_PopEnv.Mark(VMB.Buffer.Position);
 			Emit_InstrWithLabel(AssignOperator.PopEnv, start);
 			// break inside with jumps to end, past the PopEnv loop, so the environment must still
@@ -2424,11 +2424,11 @@ namespace GMAssetCompiler
 			}
 			return true;
 		}
-		private void CompileSwitch(GMLToken gmltoken_0)
+		private void CompileSwitch(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count <= 1)
+			if (token.Children.Count <= 1)
 			{
-				ReportError("malformed switch statement", gmltoken_0);
+				ReportError("malformed switch statement", token);
 				return;
 			}
 			// pendingCount is compared after the body to find out whether a continue was compiled
@@ -2437,11 +2437,11 @@ namespace GMAssetCompiler
 			JumpLabel end = new JumpLabel("End", VMB);
 			JumpLabel label_ContinueEnd = new JumpLabel("ContinueEnd", VMB);
 			JumpLabel label_Repeat = (LoopEnv.Count > 0) ? LoopEnv.Peek() : null;
-			CompileExpression(gmltoken_0.Children[0]);
-			eVM_Type eVM_Type_ = TypeStack.Pop();
+			CompileExpression(token.Children[0]);
+			eVM_Type type = TypeStack.Pop();
 			// The switch value stays on the VM stack across all the case bodies. Its type is
 			// recorded here so that break, return and exit can pop it with the right type.
-			typeStack.Push(eVM_Type_);
+			typeStack.Push(type);
 			charStack.Push('S');
 			LoopEndEnv.Push(end);
 			bool flag2 = false;
@@ -2453,49 +2453,49 @@ namespace GMAssetCompiler
 				LoopEnv.Push(label_ContinueEnd);
 				flag2 = true;
 			}
-			List<JumpLabel> list_labels = new List<JumpLabel>(gmltoken_0.Children.Count - 1);
+			List<JumpLabel> list_labels = new List<JumpLabel>(token.Children.Count - 1);
 			int num2 = 0;
 			int num3 = -1;
 			List<GMLToken> byteCodeOrder = new List<GMLToken>();
 			GMLToken gmltoken = null;
-			for (int j = 1; j < gmltoken_0.Children.Count; j++)
+			for (int j = 1; j < token.Children.Count; j++)
 			{
 				eVM_Type caseType;
-				switch (gmltoken_0.Children[j].Token)
+				switch (token.Children[j].Token)
 				{
 					case eToken.eCase:
-						AddDebugInfo(gmltoken_0.Children[j].Index);
-						byteCodeOrder.Add(gmltoken_0.Children[j]);
-						if (gmltoken_0.Children[j].Children.Count > 0 &&
-							gmltoken_0.Children[j].Children[0].Token != eToken.eConstant &&
-							gmltoken_0.Children[j].Children[0].Token != eToken.eVariable &&
-							gmltoken_0.Children[j].Children[0].Token != eToken.eDot &&
-							gmltoken_0.Children[j].Children[0].Token != eToken.eVariableSimple)
+						AddDebugInfo(token.Children[j].Index);
+						byteCodeOrder.Add(token.Children[j]);
+						if (token.Children[j].Children.Count > 0 &&
+							token.Children[j].Children[0].Token != eToken.eConstant &&
+							token.Children[j].Children[0].Token != eToken.eVariable &&
+							token.Children[j].Children[0].Token != eToken.eDot &&
+							token.Children[j].Children[0].Token != eToken.eVariableSimple)
 						{
-							ReportError("Case argument should be a constant", gmltoken_0.Children[j]);
+							ReportError("Case argument should be a constant", token.Children[j]);
 						}
 						// Each case compares against a duplicate, which keeps the original value
 						// on the stack for the next case.
-						EmitInstruction(AssignOperator.Dup, eVM_Type_);
-						CompileExpression(gmltoken_0.Children[j].Children[0]);
+						EmitInstruction(AssignOperator.Dup, type);
+						CompileExpression(token.Children[j].Children[0]);
 						caseType = TypeStack.Pop();
-						EmitInstruction_Convert(AssignOperator.Compare, caseType, eVM_Type_, CompareKind.Equal);
+						EmitInstruction_Convert(AssignOperator.Compare, caseType, type, CompareKind.Equal);
 						list_labels.Add(new JumpLabel("Switch clause", VMB));
 						Emit_InstrWithLabel(AssignOperator.BranchTrue, list_labels[num2]);
 						num2++;
 						break;
 					case eToken.eDefault:
-						gmltoken = gmltoken_0.Children[j];
+						gmltoken = token.Children[j];
 						list_labels.Add(new JumpLabel("Switch default", VMB));
 						num3 = num2;
 						num2++;
 						break;
 					case eToken.eCaseConstant:
-						AddDebugInfo(gmltoken_0.Children[j].Index);
-						EmitInstruction(AssignOperator.Dup, eVM_Type_);
-						CompileConstant(gmltoken_0.Children[j].Children[0]);
+						AddDebugInfo(token.Children[j].Index);
+						EmitInstruction(AssignOperator.Dup, type);
+						CompileConstant(token.Children[j].Children[0]);
 						caseType = TypeStack.Pop();
-						EmitInstruction_Convert(AssignOperator.Compare, caseType, eVM_Type_, CompareKind.Equal);
+						EmitInstruction_Convert(AssignOperator.Compare, caseType, type, CompareKind.Equal);
 						list_labels.Add(new JumpLabel("Switch clause", VMB));
 						Emit_InstrWithLabel(AssignOperator.BranchTrue, list_labels[num2]);
 						num2++;
@@ -2550,9 +2550,9 @@ namespace GMAssetCompiler
 			int num4 = 0;
 			int num5 = 0;
 			bool flag3 = false;
-			for (int j = 1; j < gmltoken_0.Children.Count; j++)
+			for (int j = 1; j < token.Children.Count; j++)
 			{
-				switch (gmltoken_0.Children[j].Token)
+				switch (token.Children[j].Token)
 				{
 					case eToken.eCase:
 					case eToken.eDefault:
@@ -2565,7 +2565,7 @@ namespace GMAssetCompiler
 					default:
 						if (!flag3)
 						{
-							ReportError("statement in a switch MUST appear after case or default", gmltoken_0.Children[j]);
+							ReportError("statement in a switch MUST appear after case or default", token.Children[j]);
 						}
 						else
 						{
@@ -2580,7 +2580,7 @@ namespace GMAssetCompiler
 								}
 							}
 							num5 = num4;
-							CompileStatement(gmltoken_0.Children[j]);
+							CompileStatement(token.Children[j]);
 						}
 						break;
 				}
@@ -2597,13 +2597,13 @@ namespace GMAssetCompiler
 			{
 				Emit_InstrWithLabel(AssignOperator.Branch, end);
 				label_ContinueEnd.Mark(VMB.Buffer.Position);
-				EmitInstruction(AssignOperator.PopDiscard, eVM_Type_);
+				EmitInstruction(AssignOperator.PopDiscard, type);
 				Emit_InstrWithLabel(AssignOperator.Branch, label_Repeat);
 			}
 			end.Mark(VMB.Buffer.Position);
 			// end is reached both by break and by normal fall-off, and in both cases the switch
 			// value is still on the stack.
-			EmitInstruction(AssignOperator.PopDiscard, eVM_Type_);
+			EmitInstruction(AssignOperator.PopDiscard, type);
 			charStack.Pop();
 			typeStack.Pop();
 			LoopEndEnv.Pop();
@@ -2612,11 +2612,11 @@ namespace GMAssetCompiler
 				LoopEnv.Pop();
 			}
 		}
-		private void CompileBreak(GMLToken gmltoken_0)
+		private void CompileBreak(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 0)
+			if (token.Children.Count != 0)
 			{
-				ReportError("malformed break statement", gmltoken_0);
+				ReportError("malformed break statement", token);
 				return;
 			}
 
@@ -2627,7 +2627,7 @@ namespace GMAssetCompiler
 				return;
 			}
 
-			ReportError("Break used without context", gmltoken_0);
+			ReportError("Break used without context", token);
 		}
 		private void CompileContinue(GMLToken token)
 		{
@@ -2663,8 +2663,8 @@ namespace GMAssetCompiler
 						break;
 					case 'S':
 						{
-							eVM_Type eVM_Type_ = stack.Pop();
-							EmitInstruction(AssignOperator.PopDiscard, eVM_Type_);
+							eVM_Type type = stack.Pop();
+							EmitInstruction(AssignOperator.PopDiscard, type);
 							break;
 						}
 					case 'R':
@@ -2677,22 +2677,22 @@ namespace GMAssetCompiler
 			// unbalanced.
 			EmitInstruction(AssignOperator.Exit, eVM_Type.eVMT_Int);
 		}
-		private void CompileExit(GMLToken gmltoken_0)
+		private void CompileExit(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count != 0)
+			if (token.Children.Count != 0)
 			{
-				ReportError("malformed exit statement", gmltoken_0);
+				ReportError("malformed exit statement", token);
 				return;
 			}
 			if (!string.IsNullOrEmpty(FuncCallBeforeReturn))
 				EmitInstruction_Function(FuncCallBeforeReturn, 0);
 			HandleStackForFunctions();
 		}
-		private void CompileReturn(GMLToken gmltoken_0)
+		private void CompileReturn(GMLToken token)
 		{
-			if (gmltoken_0.Children.Count == 1)
+			if (token.Children.Count == 1)
 			{
-				CompileExpression(gmltoken_0.Children[0]);
+				CompileExpression(token.Children[0]);
 				eVM_Type left = TypeStack.Pop();
 				if (left != eVM_Type.eVMT_Variable)
 				{
@@ -2712,9 +2712,9 @@ namespace GMAssetCompiler
 						Code.LocalVars[name] = name;
 						GMLCompile.GetOrCreateVariableId(name, out bool created);
 					}
-					int var_0 = AddVarPatch(name, GetInstanceType(num, gmltoken_0, false));
+					int varIndex = AddVarPatch(name, GetInstanceType(num, token, false));
 					VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(69, ByteBuffer.PackNibblePair(5, 5)) | num & 65535 });
-					BinaryIO.WriteInt32(VMB.Buffer, var_0 | -1610612736);
+					BinaryIO.WriteInt32(VMB.Buffer, varIndex | -1610612736);
 					flag = true;
 				}
 				//
@@ -2730,8 +2730,8 @@ namespace GMAssetCompiler
 							break;
 						case 'S':
 							{
-								eVM_Type eVM_Type_ = stack.Pop();
-								EmitInstruction(AssignOperator.PopDiscard, eVM_Type_);
+								eVM_Type type = stack.Pop();
+								EmitInstruction(AssignOperator.PopDiscard, type);
 								break;
 							}
 						case 'R':
@@ -2744,24 +2744,24 @@ namespace GMAssetCompiler
 					if (!string.IsNullOrEmpty(FuncCallBeforeReturn))
 						EmitInstruction_Function(FuncCallBeforeReturn, 0);
 
-					int num2 = AddVarPatch(name, GetInstanceType(num, gmltoken_0, false));
+					int num2 = AddVarPatch(name, GetInstanceType(num, token, false));
 					VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(192, 5) | num & 65535 });
 					BinaryIO.WriteInt32(VMB.Buffer, num2 | -1610612736);
 				}
 				EmitInstruction(AssignOperator.Return, eVM_Type.eVMT_Variable);
 				return;
 			}
-			CompileExit(gmltoken_0);
+			CompileExit(token);
 		}
 
-		private void CompilePre(GMLToken gmltoken_0, bool bool_3)
+		private void CompilePre(GMLToken token, bool asExpression)
 		{
-			if (gmltoken_0.Children.Count != 1)
+			if (token.Children.Count != 1)
 			{
-				ReportError("malformed pre inc or dec statement", gmltoken_0);
+				ReportError("malformed pre inc or dec statement", token);
 				return;
 			}
-			GMLToken gmltoken = gmltoken_0.Children[0];
+			GMLToken gmltoken = token.Children[0];
 			switch (gmltoken.Token)
 			{
 				case eToken.eVariableSimple:
@@ -2789,7 +2789,7 @@ namespace GMAssetCompiler
 						// The 16-bit immediate form used here pushes the constant 1 used by the
 						// increment or decrement. Id 224 selects subtract and 223 selects add.
 						VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(192, 15) | 1 });
-						switch (gmltoken_0.Id)
+						switch (token.Id)
 						{
 							case 224:
 								EmitInstruction_Convert(AssignOperator.Subtract, eVM_Type.eVMT_Int, eVM_Type.eVMT_Variable);
@@ -2800,7 +2800,7 @@ namespace GMAssetCompiler
 						}
 						// For the prefix form, the value is duplicated after the update, so the
 						// expression yields the new value.
-						if (bool_3)
+						if (asExpression)
 						{
 							EmitInstruction(AssignOperator.Dup, eVM_Type.eVMT_Variable);
 							TypeStack.Push(eVM_Type.eVMT_Variable);
@@ -2900,7 +2900,7 @@ namespace GMAssetCompiler
 				}
 			}
 			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(192, 15) | 1 });
-			switch (gmltoken_0.Id)
+			switch (token.Id)
 			{
 				case 224:
 					EmitInstruction_Convert(AssignOperator.Subtract, eVM_Type.eVMT_Int, eVM_Type.eVMT_Variable);
@@ -2909,7 +2909,7 @@ namespace GMAssetCompiler
 					EmitInstruction_Convert(AssignOperator.Add, eVM_Type.eVMT_Int, eVM_Type.eVMT_Variable);
 					break;
 			}
-			if (bool_3)
+			if (asExpression)
 			{
 				// This keeps a copy of the result and sinks it under the saved instance and index
 				// words. The offset 5, 6, 9 or 10 depends on how many words the reference left:
@@ -2936,14 +2936,14 @@ namespace GMAssetCompiler
 			EmitInstruction_VariableMask(AssignOperator.Pop, val2 | num, eVM_Type.eVMT_Variable, eVM_Type.eVMT_Int);
 		}
 
-		private void CompilePost(GMLToken gmltoken_0, bool bool_3)
+		private void CompilePost(GMLToken token, bool asExpression)
 		{
-			if (gmltoken_0.Children.Count != 1)
+			if (token.Children.Count != 1)
 			{
-				ReportError("malformed post inc or dec statement", gmltoken_0);
+				ReportError("malformed post inc or dec statement", token);
 				return;
 			}
-			GMLToken gmltoken = gmltoken_0.Children[0];
+			GMLToken gmltoken = token.Children[0];
 			switch (gmltoken.Token)
 			{
 				case eToken.eVariableSimple:
@@ -2970,13 +2970,13 @@ namespace GMAssetCompiler
 						BinaryIO.WriteInt32(VMB.Buffer, varIndex | flags);
 						// For the postfix form, the value is duplicated before the update, so the
 						// expression yields the old value.
-						if (bool_3)
+						if (asExpression)
 						{
 							EmitInstruction(AssignOperator.Dup, eVM_Type.eVMT_Variable);
 							TypeStack.Push(eVM_Type.eVMT_Variable);
 						}
 						VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(192, 15) | 1 });
-						switch (gmltoken_0.Id)
+						switch (token.Id)
 						{
 							case 224:
 								EmitInstruction_Convert(AssignOperator.Subtract, eVM_Type.eVMT_Int, eVM_Type.eVMT_Variable);
@@ -3079,7 +3079,7 @@ namespace GMAssetCompiler
 					num2--;
 				}
 			}
-			if (bool_3)
+			if (asExpression)
 			{
 				EmitDup(eVM_Type.eVMT_Variable, 1);
 				if (gmltoken.Children[1].Children.Count > 1)
@@ -3092,7 +3092,7 @@ namespace GMAssetCompiler
 				TypeStack.Push(eVM_Type.eVMT_Variable);
 			}
 			VMB.WriteBytes(new int[] { ByteBuffer.PackHighBytes(192, 15) | 1 });
-			switch (gmltoken_0.Id)
+			switch (token.Id)
 			{
 				case 224:
 					EmitInstruction_Convert(AssignOperator.Subtract, eVM_Type.eVMT_Int, eVM_Type.eVMT_Variable);
@@ -3110,9 +3110,9 @@ namespace GMAssetCompiler
 			int val2 = AddVarPatch(gmltoken.Children[1].Text, GetInstanceType((int)gmltoken.Children[0].Value.ValueI, gmltoken, false));
 			EmitInstruction_VariableMask(AssignOperator.Pop, val2 | num, eVM_Type.eVMT_Variable, eVM_Type.eVMT_Int);
 		}
-		private void GetLocalVars(GMLToken gmltoken_0)
+		private void GetLocalVars(GMLToken token)
 		{
-			foreach (GMLToken gmltoken in gmltoken_0.Children)
+			foreach (GMLToken gmltoken in token.Children)
 			{
 				LocalNames[gmltoken.Text] = gmltoken.Text;
 				if (gmltoken.Children.Count > 0)
@@ -3132,105 +3132,105 @@ namespace GMAssetCompiler
 				}
 			}
 		}
-		private void CompileStatement(GMLToken gmltoken_0)
+		private void CompileStatement(GMLToken token)
 		{
-			if (gmltoken_0.Token != eToken.eBegin && gmltoken_0.Token != eToken.eBlock
-				&& gmltoken_0.Token != eToken.eEnd)
-				AddDebugInfo(gmltoken_0.Index);
+			if (token.Token != eToken.eBegin && token.Token != eToken.eBlock
+				&& token.Token != eToken.eEnd)
+				AddDebugInfo(token.Index);
 
-			switch (gmltoken_0.Token)
+			switch (token.Token)
 			{
 				case eToken.eDot:
 				{
 					int num0 = TypeStack.Count;
-					CompileArrayReference(gmltoken_0);
+					CompileArrayReference(token);
 					if (TypeStack.Count > num0)
 					{
-						eVM_Type eVM_Type_0 = TypeStack.Pop();
-						EmitInstruction(AssignOperator.PopDiscard, eVM_Type_0);
+						eVM_Type type = TypeStack.Pop();
+						EmitInstruction(AssignOperator.PopDiscard, type);
 					}
 					return;
 				}
 				case eToken.eAssign:
-					CompileArrayEqual(gmltoken_0);
+					CompileArrayEqual(token);
 					return;
 				case eToken.eConstant:
-					ReportWarning("Constant token has no effect, ignoring.", gmltoken_0);
+					ReportWarning("Constant token has no effect, ignoring.", token);
 					return;
 				case eToken.eFunction:
 				{
 					int num = TypeStack.Count;
-					CompileFunctionCall(gmltoken_0, false);
+					CompileFunctionCall(token, false);
 					if (TypeStack.Count > num)
 					{
-						eVM_Type eVM_Type_ = TypeStack.Pop();
-						EmitInstruction(AssignOperator.PopDiscard, eVM_Type_);
+						eVM_Type type = TypeStack.Pop();
+						EmitInstruction(AssignOperator.PopDiscard, type);
 					}
 					return;
 				}
 				case eToken.eBegin:
-					CompileBlock(gmltoken_0);
-					AddDebugInfo((int)gmltoken_0.Value.ValueI);
+					CompileBlock(token);
+					AddDebugInfo((int)token.Value.ValueI);
 					return;
 				case eToken.eIf:
-					CompileIf(gmltoken_0);
+					CompileIf(token);
 					return;
 				case eToken.eWhile:
-					CompileWhile(gmltoken_0);
+					CompileWhile(token);
 					return;
 				case eToken.eDo:
-					CompileDo(gmltoken_0);
+					CompileDo(token);
 					return;
 				case eToken.eFor:
-					CompileFor(gmltoken_0);
+					CompileFor(token);
 					return;
 				case eToken.eRepeat:
-					CompileRepeat(gmltoken_0);
+					CompileRepeat(token);
 					return;
 				case eToken.eExit:
-					CompileExit(gmltoken_0);
+					CompileExit(token);
 					return;
 				case eToken.eBreak:
-					CompileBreak(gmltoken_0);
+					CompileBreak(token);
 					return;
 				case eToken.eContinue:
-					CompileContinue(gmltoken_0);
+					CompileContinue(token);
 					return;
 				case eToken.eWith:
-					CompileWith(gmltoken_0);
+					CompileWith(token);
 					return;
 				case eToken.eReturn:
-					CompileReturn(gmltoken_0);
+					CompileReturn(token);
 					return;
 				case eToken.eSwitch:
-					CompileSwitch(gmltoken_0);
+					CompileSwitch(token);
 					return;
 				case eToken.eVar:
-					GetLocalVars(gmltoken_0);
+					GetLocalVars(token);
 					return;
 				case eToken.eGlobalVar:
-					CompileGlobalVars(gmltoken_0);
+					CompileGlobalVars(token);
 					return;
 				case eToken.eTry:
-					CompileTryProtect(gmltoken_0);
+					CompileTryProtect(token);
 					return;
 				case eToken.eThrow:
-					CompileThrow(gmltoken_0);
+					CompileThrow(token);
 					return;
 				case eToken.eStatic:
-					CompileFunctionDeclaration(gmltoken_0);
+					CompileFunctionDeclaration(token);
 					return;
 				case eToken.eBlock:
-					CompileBlock(gmltoken_0);
+					CompileBlock(token);
 					return;
 				case eToken.eFunctionDecl:
 				{
 					int num2 = TypeStack.Count;
-					CompileFunction(gmltoken_0);
+					CompileFunction(token);
 					if (TypeStack.Count > num2)
 					{
-						eVM_Type eVM_Type_2 = TypeStack.Pop();
-						EmitInstruction(AssignOperator.PopDiscard, eVM_Type_2);
+						eVM_Type type = TypeStack.Pop();
+						EmitInstruction(AssignOperator.PopDiscard, type);
 					}
 					return;
 				}
@@ -3238,25 +3238,25 @@ namespace GMAssetCompiler
 				case eToken.ePost:
 					// Pre and post statements both go through CompilePre with no result, because
 					// without a pushed result the two forms emit the same update.
-					CompilePre(gmltoken_0, false);
+					CompilePre(token, false);
 					return;
 				case eToken.eCommaOperator:
-					CompileExpressions(gmltoken_0, true);
+					CompileExpressions(token, true);
 					return;
 			}
-			ReportError("malformed statement", gmltoken_0);
+			ReportError("malformed statement", token);
 		}
-		private void CompileProgram(GMLToken gmltoken_0)
+		private void CompileProgram(GMLToken token)
 		{
-			switch (gmltoken_0.Token)
+			switch (token.Token)
 			{
 				case eToken.eEOF:
 					return;
 				case eToken.eBlock:
-					CompileBlock(gmltoken_0);
+					CompileBlock(token);
 					return;
 			}
-			ReportError("No program to compile", gmltoken_0);
+			ReportError("No program to compile", token);
 		}
 
 		/// <summary>
@@ -3264,10 +3264,10 @@ namespace GMAssetCompiler
 		/// byte is set. Variable operands take 4 bytes here, because they are a patched index and
 		/// not a value.
 		/// </summary>
-		private static int TypeStackGet(int int_6)
+		private static int TypeStackGet(int types)
 		{
 			int result = 0;
-			switch ((eVM_Type)(int_6 & 15))
+			switch ((eVM_Type)(types & 15))
 			{
 				case eVM_Type.eVMT_Double:
 					result = 8;
@@ -3285,10 +3285,10 @@ namespace GMAssetCompiler
 			}
 			return result;
 		}
-		private static string BytecodeName(int int_6, int int_7)
+		private static string BytecodeName(int opcode, int instruction)
 		{
 			string result = "unknown";
-			switch ((AssignOperator)int_6)
+			switch ((AssignOperator)opcode)
 			{
 				case AssignOperator.Pop:
 					result = "pop";
@@ -3363,7 +3363,7 @@ namespace GMAssetCompiler
 					result = "dup";
 					break;
 				case AssignOperator.Break:
-					switch (int_7 & 65535)
+					switch (instruction & 65535)
 					{
 						case 65527:
 							result = "restorearef";
@@ -3465,7 +3465,7 @@ namespace GMAssetCompiler
 			}
 			return str;
 		}
-		public static int DisassembleInstruction(ByteBuffer BufferObject, int Offset, TextWriter textWriter_0)
+		public static int DisassembleInstruction(ByteBuffer BufferObject, int Offset, TextWriter writer)
 		{
 			int startOffset = Offset;
 			int tempWord = BufferObject.ReadInt32(Offset);
@@ -3480,41 +3480,41 @@ namespace GMAssetCompiler
 				Offset += TypeStackGet(num3);
 			}
 			int num5 = 11;
-			textWriter_0.Write("{0:x8} : ", startOffset);
+			writer.Write("{0:x8} : ", startOffset);
 			for (int j = startOffset; j < Offset; j++, num5 += 2)
 			{
-				textWriter_0.Write("{0:x2}", BufferObject.Buffer.GetBuffer()[j]);
+				writer.Write("{0:x2}", BufferObject.Buffer.GetBuffer()[j]);
 			}
 			for (; num5 < 36; num5++)
 			{
-				textWriter_0.Write(" ");
+				writer.Write(" ");
 			}
 			string bytecodeName = BytecodeName(num2, tempWord);
-			textWriter_0.Write(bytecodeName);
+			writer.Write(bytecodeName);
 			num5 += bytecodeName.Length;
 			// 0x80 with 0x20 clear means one type suffix, and both bits clear means a pair of
 			// types packed into two nibbles.
 			if ((num2 & 160) == 128)
 			{
-				textWriter_0.Write(GetTypeName(num3));
+				writer.Write(GetTypeName(num3));
 				num5 += 2;
 			}
 			else if ((num2 & 160) == 0)
 			{
-				textWriter_0.Write(GetTypeName(num3 & 15));
-				textWriter_0.Write(GetTypeName(num3 >> 4));
+				writer.Write(GetTypeName(num3 & 15));
+				writer.Write(GetTypeName(num3 >> 4));
 				num5 += 4;
 			}
 			for (; num5 < 46; num5++)
 			{
-				textWriter_0.Write(" ");
+				writer.Write(" ");
 			}
 			if (num2 == 132)
 			{
 				// For opcode byte 132 the immediate lives in the low 16 bits of the instruction
 				// word. Shifting left 16 and then arithmetically right 16 sign-extends it, so
 				// 0xFFFF prints as -1.
-				textWriter_0.Write("{0}", tempWord << 16 >> 16);
+				writer.Write("{0}", tempWord << 16 >> 16);
 			}
 			else if ((num2 & 64) != 0)
 			{
@@ -3525,37 +3525,37 @@ namespace GMAssetCompiler
 				switch ((eVM_Type)(num3 & 15))
 				{
 					case eVM_Type.eVMT_Error:
-						textWriter_0.Write("{0}", tempWord << 16 >> 16);
+						writer.Write("{0}", tempWord << 16 >> 16);
 						break;
 					case eVM_Type.eVMT_Double:
-						textWriter_0.Write("{0}", BinaryIO.ReadDouble(BufferObject.Buffer));
+						writer.Write("{0}", BinaryIO.ReadDouble(BufferObject.Buffer));
 						break;
 					case eVM_Type.eVMT_Float:
-						textWriter_0.Write("{0}", BinaryIO.ReadSingle(BufferObject.Buffer));
+						writer.Write("{0}", BinaryIO.ReadSingle(BufferObject.Buffer));
 						break;
 					case eVM_Type.eVMT_Int:
 						if (num2 != 217)
 						{
-							textWriter_0.Write("{0}", BinaryIO.ReadInt32(BufferObject.Buffer));
+							writer.Write("{0}", BinaryIO.ReadInt32(BufferObject.Buffer));
 						}
 						else
 						{
 							int index = BinaryIO.ReadInt32(BufferObject.Buffer);
 							if (index >= 0 && index < Strings.Count)
 							{
-								textWriter_0.Write("${0}$", Strings[index]);
+								writer.Write("${0}$", Strings[index]);
 							}
 							else
 							{
-								textWriter_0.Write("$unknown_function$");
+								writer.Write("$unknown_function$");
 							}
 						}
 						break;
 					case eVM_Type.eVMT_Long:
-						textWriter_0.Write("{0}", BinaryIO.ReadInt64(BufferObject.Buffer));
+						writer.Write("{0}", BinaryIO.ReadInt64(BufferObject.Buffer));
 						break;
 					case eVM_Type.eVMT_Bool:
-						textWriter_0.Write("{0}", BinaryIO.ReadInt32(BufferObject.Buffer) != 0);
+						writer.Write("{0}", BinaryIO.ReadInt32(BufferObject.Buffer) != 0);
 						break;
 					case eVM_Type.eVMT_Variable:
 						if (num2 != 217)
@@ -3565,11 +3565,11 @@ namespace GMAssetCompiler
 							int num6 = BinaryIO.ReadInt32(BufferObject.Buffer) & 134217727;
 							if (num6 >= 0 && num6 < Strings.Count)
 							{
-								textWriter_0.Write("${0}$", Strings[num6]);
+								writer.Write("${0}$", Strings[num6]);
 							}
 							else
 							{
-								textWriter_0.Write("$null$");
+								writer.Write("$null$");
 							}
 						}
 						break;
@@ -3578,11 +3578,11 @@ namespace GMAssetCompiler
 							int index2 = BinaryIO.ReadInt32(BufferObject.Buffer);
 							if (index2 >= 0 && index2 < Strings.Count)
 							{
-								textWriter_0.Write("\"{0}\"", Strings[index2]);
+								writer.Write("\"{0}\"", Strings[index2]);
 							}
 							else
 							{
-								textWriter_0.Write("null");
+								writer.Write("null");
 							}
 							break;
 						}
@@ -3592,15 +3592,15 @@ namespace GMAssetCompiler
 			else if ((num2 & 32) != 0)
 			{
 				int num7 = startOffset + ByteBuffer.DecodeBranchOffset(tempWord);
-				textWriter_0.WriteLine("0x{0:x8}", num7);
+				writer.WriteLine("0x{0:x8}", num7);
 			}
-			textWriter_0.WriteLine("");
+			writer.WriteLine("");
 			return Offset;
 		}
 
-		public void Disassemble(TextWriter textWriter_0)
+		public void Disassemble(TextWriter writer)
 		{
-			for (int i = 0; i < VMB.Buffer.Position; i = DisassembleInstruction(VMB, i, textWriter_0))
+			for (int i = 0; i < VMB.Buffer.Position; i = DisassembleInstruction(VMB, i, writer))
 			{
 			}
 		}
