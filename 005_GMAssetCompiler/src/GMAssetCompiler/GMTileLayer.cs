@@ -57,14 +57,14 @@ namespace GMAssetCompiler
                     TileVSep = tileset.TileVSep;
                     TileColumns = tileset.Columns;
                     Tiles = new List < uint > ();
-                    for (int type = 0; type < data.Count; type++)
+                    for (int i = 0; i < data.Count; i++)
                     {
-                        var tiledata_2 = data[type];
+                        var tileData = data[i];
                         // Only the 19 index bits are checked. An out-of-range index zeroes the
                         // whole word, so its flip, mirror, rotate and colour bits are dropped too.
                         // With TileCount 100, index 100 or more becomes 0.
-                        if ((tiledata_2 & RnTileBitMask_TileIndex) >= tileset.TileCount) tiledata_2 = 0;
-                        Tiles.Add(tiledata_2);
+                        if ((tileData & RnTileBitMask_TileIndex) >= tileset.TileCount) tileData = 0;
+                        Tiles.Add(tileData);
                     }
                 }
             }
@@ -97,9 +97,9 @@ namespace GMAssetCompiler
                 TileColumns = tileset.Columns;
                 for (int i = 0; i < tileTemp.Count; i++)
                 {
-                    var tiledata_2 = tileTemp[i];
-                    if ((tiledata_2 & RnTileBitMask_TileIndex) >= tileset.TileCount) tiledata_2 = 0;
-                    Tiles.Add(tiledata_2);
+                    var tileData = tileTemp[i];
+                    if ((tileData & RnTileBitMask_TileIndex) >= tileset.TileCount) tileData = 0;
+                    Tiles.Add(tileData);
                 }
             }
         }

@@ -19,13 +19,13 @@ namespace App.GmlRewriting
         /// Both lists start empty. Entries must be filled before LoadXml, which only matches
         /// against entries already present.
         /// </summary>
-        public TexturePageGroup(string string_1)
+        public TexturePageGroup(string name)
         {
-            this.Name = string_1;
+            this.Name = name;
             this.Textures = new List<GMAssetCompiler.Texture>();
             this.Entries = new List<GMAssetCompiler.TexturePageEntry>();
         }
-        public bool LoadXml(string string_1)
+        public bool LoadXml(string fileName)
         {
             bool result = true;
 
@@ -36,7 +36,7 @@ namespace App.GmlRewriting
             XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
 
-            using (FileStream fileStream = new FileStream(string_1, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (XmlReader reader = XmlReader.Create(fileStream, readerSettings))
             {
                 document.Load(reader);
@@ -102,7 +102,7 @@ namespace App.GmlRewriting
                 {
                     string text = xmlNode.InnerText;
                     // Image paths are resolved relative to the XML file's directory.
-                    byte[] bitmapData = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(string_1), text));
+                    byte[] bitmapData = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(fileName), text));
                     int scale = Convert.ToInt32(xmlNode.Attributes["scale"].Value);
                     // mipsToGenerate is optional and defaults to 0. SaveXml writes it only for
                     // ZeusProject.
