@@ -9,9 +9,6 @@ namespace GMAssetCompiler
         public GMExtensionInclude Include { get; private set; }
         public ExtensionFunction Function { get; private set; }
 
-        public GMExtension gmextension_0 => Extension;
-        public GMExtensionInclude gmextensionInclude_0 => Include;
-
         public ExtensionFunctionRef(GMExtension extension, GMExtensionInclude include, ExtensionFunction function)
         {
             Extension = extension;

@@ -622,7 +622,7 @@ namespace GMAssetCompiler
                         // Entries are grouped by runs of the same extension and include. An
                         // include is loaded when its run ends, and PreprocessedFiles keeps a file
                         // from loading twice across runs or passes.
-                        if ((eftu.gmextension_0 != lastExtension) || (eftu.gmextensionInclude_0 != lastInclude))
+                        if ((eftu.Extension != lastExtension) || (eftu.Include != lastInclude))
                         {
                             if ((lastExtension != null) && (lastInclude != null))
                             {
@@ -634,8 +634,8 @@ namespace GMAssetCompiler
                                     LoadExtensionInclude(lastExtension, lastInclude);
                                 }
                             }
-                            lastExtension = eftu.gmextension_0;
-                            lastInclude = eftu.gmextensionInclude_0;
+                            lastExtension = eftu.Extension;
+                            lastInclude = eftu.Include;
                         }
                     }
                     // The last run has no following entry to close it, so it is loaded here.
