@@ -9,15 +9,12 @@ namespace GMAssetCompiler
     [StructLayout(LayoutKind.Sequential)]
     public struct NativeFunctionRecord
     {
-        public int int_0;
-        public int int_1;
-        public long long_0;
-        public int int_2;
-        public int int_3;
-        public int int_4;
-        public int int_5;
-
-        /// <summary>The decorated name's index (int_0).</summary>
-        public int NameIndex => int_0;
+        public int NameIndex;
+        public int UndecoratedNameIndex;
+        public long Offset;
+        public int NumArguments;
+        public int NumLocals;
+        public int NumStatics;
+        public int Flags;
     }
 }

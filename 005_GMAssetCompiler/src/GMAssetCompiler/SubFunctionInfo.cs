@@ -242,16 +242,16 @@ namespace GMAssetCompiler
 		/// </summary>
 		public SubFunctionInfo(NativeFunctionRecord _script, List<string> _strings)
 		{
-			Decorated = _strings[_script.int_0];
-			Undecorated = _strings[_script.int_1];
-			Offset = _script.long_0;
+			Decorated = _strings[_script.NameIndex];
+			Undecorated = _strings[_script.UndecoratedNameIndex];
+			Offset = _script.Offset;
 			Args = new List<string>();
 			Locals = new List<NamePair>();
 			InstanceVars = new List<NamePair>();
-			NumArguments = _script.int_2;
-			NumLocals = _script.int_3;
+			NumArguments = _script.NumArguments;
+			NumLocals = _script.NumLocals;
 			NumStatics = 0;
-			Flags = _script.int_5;
+			Flags = _script.Flags;
 			Body = null;
 		}
 
