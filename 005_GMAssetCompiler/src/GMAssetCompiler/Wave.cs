@@ -70,8 +70,7 @@ namespace GMAssetCompiler
 				while (position + 8L <= (long)length)
 				{
 					chunk = (Wave.ChunkHeader*)(start + position);
-					bool flag = (*chunk).ChunkId != 1635017060u;
-					if (!flag)
+					if ((*chunk).ChunkId == 1635017060u)
 					{
 						offset = (int)position + 8;
 						long available = (long)length - (long)offset;
@@ -89,16 +88,14 @@ namespace GMAssetCompiler
 			uint waveId = BitConverter.ToUInt32(Data, 8);
 			riffId = SwapEndian(riffId);
 			waveId = SwapEndian(waveId);
-			bool flag = riffId != 1380533830u;
 			bool result;
-			if (flag)
+			if (riffId != 1380533830u)
 			{
 				result = false;
 			}
 			else
 			{
-				bool flag2 = waveId != 1463899717u;
-				if (flag2)
+				if (waveId != 1463899717u)
 				{
 					result = false;
 				}

@@ -107,12 +107,10 @@ namespace Nintendo3DSAndUapTargets
         {
             // Null when the presence flag is false or the compressed block fails to decompress.
             GMAssetCompiler.TelvoTia result = null;
-            bool flag = stream.ReadBool();
-            if (flag)
+            if (stream.ReadBool())
             {
                 byte[] array = stream.ReadCompressedBytes();
-                bool flag2 = array != null;
-                if (flag2)
+                if (array != null)
                 {
                     result = GMAssetCompiler.TelvoTia.FromStream(new MemoryStream(array));
                 }
@@ -136,8 +134,7 @@ namespace Nintendo3DSAndUapTargets
             // ExitCode becomes -1 and null is returned.
             int num = stream.ReadInt32();
             byte[] result = null;
-            bool flag = num >= 0;
-            if (flag)
+            if (num >= 0)
             {
                 byte[] array = new byte[num];
                 stream.Read(array, 0, num);
@@ -194,8 +191,7 @@ namespace Nintendo3DSAndUapTargets
                 // C# % keeps the sign of the left side, so this lies in -255..255. For example, 3
                 // - 10 - 1 = -8 becomes 248 below. (byte)i makes the index term wrap every 256.
                 int num6 = (int)(array2[(int)array3[i]] - array3[i - 1] - (byte)i) % 256;
-                bool flag = num6 < 0;
-                if (flag)
+                if (num6 < 0)
                 {
                     num6 += 256;
                 }
@@ -217,8 +213,7 @@ namespace Nintendo3DSAndUapTargets
             // Zero or a negative length returns null, not an empty array.
             int num = stream.ReadInt32();
             byte[] array = null;
-            bool flag = num > 0;
-            if (flag)
+            if (num > 0)
             {
                 array = new byte[num];
                 stream.Read(array, 0, num);
