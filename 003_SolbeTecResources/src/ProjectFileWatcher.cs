@@ -602,19 +602,19 @@ public class ProjectFileWatcher
 
         // As file watch event processing can take a while, we mark resources to be unignored and
         // then remove them at the next Tick boundary so we arne't chasing down reinstanciated Resources in memory
-        lock ( ElapsedIgnoredResources )
+        lock ( IgnoredResources )
         {
-            lock ( IgnoredResources )
+            lock ( ElapsedIgnoredResources )
             {
-                // Both locks are held, elapsed then ignored, matching the order used in
+                // Both locks are held, ignored then elapsed, matching the order used in
                 // IgnoreResource to keep the two lists consistent.
                 foreach ( var res in ElapsedIgnoredResources )
                 {
                     IgnoredResources.Remove( res );
                 }
-            }
 
-            ElapsedIgnoredResources.Clear();
+                ElapsedIgnoredResources.Clear();
+            }
         }
     }
 }
