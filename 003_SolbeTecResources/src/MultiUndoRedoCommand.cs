@@ -28,12 +28,12 @@ namespace SolbeTec.Resources
         }
     
         /// <summary>
-        /// Commands are undone in the same order as redone, not in reverse, so this only fits
-        /// commands that do not depend on each other's order.
+        /// Commands are undone in reverse order, so later commands that depend on earlier ones are
+        /// reverted first.
         /// </summary>
         public object Undo()
         {
-            foreach (var command in Commands)
+            foreach (var command in Commands.Reverse())
             {
                 command.Undo();
             }

@@ -88,5 +88,26 @@ namespace SolbeTecResources.Tests
 			Assert.True(script.IsActive);
 			Assert.False(script.EventsSuppressed);
 		}
+
+		class RecordingCommand : IUndoRedoCommand
+		{
+			public string Name; public System.Collections.Generic.List<string> Log;
+			public object Undo() { Log.Add(Name); return null; }
+			public object Redo() { Log.Add(Name); return null; }
+			public ResourceLocator PropertyLocator => null;
+			public string Description => Name;
+			public ResourceBase Context => null;
+		}
+
+		[Fact]
+		public void MultiUndo_UndoesInReverseOrder()
+		{
+			var log = new System.Collections.Generic.List<string>();
+			var group = new MultiUndoRedoCommand(new IUndoRedoCommand[] { new RecordingCommand { Name = "create", Log = log }, new RecordingCommand { Name = "move", Log = log } }, "g");
+
+			group.Undo();
+
+			Assert.Equal(new[] { "move", "create" }, log);
+		}
 	}
 }
