@@ -637,9 +637,12 @@ namespace SolbeTec.Resources
 
 		public IKeyframeData Clone()
 		{
-			// This returns a MessageEventKeyframe whose Events is a plain List copied from this
-			// ResourceList.
-			return new MessageEventKeyframe { Events = this.Events == null ? null : new List<string>( this.Events ) };
+			// Copies the list so the clone and the source don't share one collection, and routes the
+			// copy's changes through the clone. A null list stays null.
+			var clone = new MomentsEventKeyframe { Events = this.Events == null ? null : new ResourceList<string>( this.Events ) };
+			if ( clone.Events != null )
+				clone.Events.Owner = clone;
+			return clone;
 		}
 
 		/// <summary>

@@ -109,5 +109,18 @@ namespace SolbeTecResources.Tests
 
 			Assert.Equal(new[] { "move", "create" }, log);
 		}
+
+		[Fact]
+		public void MomentsKeyframe_ClonesAsMomentsKeyframe()
+		{
+			var source = new MomentsEventKeyframe { Events = new ResourceList<string> { "a", "b" } };
+
+			var clone = Assert.IsType<MomentsEventKeyframe>(source.Clone());
+
+			Assert.Equal(new[] { "a", "b" }, clone.Events);
+			Assert.NotSame(source.Events, clone.Events);
+			Assert.Same(clone, clone.Events.Owner);
+			Assert.IsType<MomentsEventKeyframe>(new ChannelValueCollection<MomentsEventKeyframe>(0, source).Clone()[0]);
+		}
 	}
 }
