@@ -122,5 +122,22 @@ namespace SolbeTecResources.Tests
 			Assert.Same(clone, clone.Events.Owner);
 			Assert.IsType<MomentsEventKeyframe>(new ChannelValueCollection<MomentsEventKeyframe>(0, source).Clone()[0]);
 		}
+
+		[Fact]
+		public void ExtendedParsers_EachStartWhereTheRecordStarts()
+		{
+			long seen = -1;
+			SerialisationCompiledCode.ExtensionsForReader.ExtendedParserFunction declines = (h, r, t) => { r.ParseValue(); return null; };
+			SerialisationCompiledCode.ExtensionsForReader.ExtendedParserFunction takes = (h, r, t) => { seen = r.Position; return "taken"; };
+			var parsers = SerialisationCompiledCode.ExtensionsForReader.ExtendedParserFunctions;
+			parsers.Add(declines); parsers.Add(takes);
+			try
+			{
+				var rdr = new GMSCJsonReader("t", Utf8("{\"a\":1}"), null, "t");
+				Assert.Equal("taken", SerialisationCompiledCode.ExtensionsForReader.ExtendedParseBodyFields(null, new GMSCLibrary.RecordHeader("X", 0, 0), rdr, typeof(object)));
+				Assert.Equal(0, seen);
+			}
+			finally { parsers.Remove(declines); parsers.Remove(takes); }
+		}
 	}
 }

@@ -226,12 +226,12 @@ public static class ExtensionsForReader
         {
             var oldPosition = rdr.Position;
             ExtendedParserFunction parser = ExtendedParserFunctions[i];
-            // A parser that returns null hands over to the next one. The reader is not rewound
-            // between attempts, so a parser that reads and then declines leaves the position
-            // moved.
+            // A parser that returns null hands over to the next one. The reader is rewound
+            // between attempts, so each parser starts at the same position.
             object instance = parser(header, rdr, baseClassType);
             if(instance is not null)
                 return instance;
+            rdr.Position = oldPosition;
         }
         // Null means no parser took the record; an empty list always gives null.
         return null;
