@@ -156,8 +156,8 @@ namespace SolbeTec.Resources
         }
 
         /// <summary>
-        /// Runs synchronously and always ends in the Loaded state. On a load failure the entries in
-        /// memory are kept, and a later Save will write them over the .content file.
+        /// Runs synchronously. If an existing .content file cannot be read, the chat is left
+        /// Unloaded, so Save does not write the entries in memory over that file.
         /// </summary>
         public void LoadContentThenDo(Action _onComplete)
         {
@@ -176,9 +176,16 @@ namespace SolbeTec.Resources
                 catch (Exception ex)
                 {
                     MessageIO.ShowDebugInfo(string.Format("Exception loading aichat content file:'{0}' :{1}", chatContentPath, ex.Message));
+                    if (FileIO.CheckFileExists(chatContentPath))
+                    {
+                        LoadState = eContentLoadState.Unloaded;
+                    }
                 }
             }
-            LoadState = eContentLoadState.Loaded;
+            if (LoadState == eContentLoadState.Loading)
+            {
+                LoadState = eContentLoadState.Loaded;
+            }
 
             if (_onComplete != null)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using SolbeTec.Resources;
 using SolbeTecResources.Example;
 using Xunit;
@@ -44,6 +45,30 @@ namespace SolbeTecResources.Tests
 			finally
 			{
 				CultureInfo.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
+		public void ChatWhoseContentFileCannotBeRead_DoesNotSaveOverIt()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			try
+			{
+				var chat = GMAIChat.CreateNew(DateTime.Now);
+				chat.displayName = "hello";
+				chat.ConsiderMakingChatFilePath(folder);
+				chat.Save();
+				File.WriteAllText(chat.ChatContentFilePath, "history");
+
+				var reopened = GMAIChat.CreateFromFile(chat.ChatFilePath);
+				reopened.LoadContentThenDo(null);
+				reopened.Save();
+
+				Assert.Equal("history", File.ReadAllText(chat.ChatContentFilePath));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
 			}
 		}
 
