@@ -286,10 +286,11 @@ namespace SolbeTec.Resources
                                         }
                                         else
                                         {
-                                            // An unusable key breaks into the debugger, logs to
-                                            // the console and leaves the target unchanged. Every
-                                            // failed lookup below behaves the same way.
-                                            System.Diagnostics.Debugger.Break();
+                                            // An unusable key breaks into an attached debugger,
+                                            // logs to the console and leaves the target unchanged.
+                                            // Every failed lookup below behaves the same way.
+                                            if( System.Diagnostics.Debugger.IsAttached )
+                                                System.Diagnostics.Debugger.Break();
                                             System.Console.WriteLine( "add array index invalid in patch data: " + _childKey );
                                             break;
                                         }
@@ -316,7 +317,8 @@ namespace SolbeTec.Resources
                                     JToken child = _parent[ _childKey ];
                                     if( null == child )
                                     {
-                                        System.Diagnostics.Debugger.Break();
+                                        if( System.Diagnostics.Debugger.IsAttached )
+                                            System.Diagnostics.Debugger.Break();
                                         System.Console.WriteLine( "remove key not on parent: " + _childKey );
                                         break;
                                     }
@@ -331,14 +333,16 @@ namespace SolbeTec.Resources
                                     JToken[] array = _parent.Children().ToArray();
                                     if( false == int.TryParse( _childKey, out index ) )
                                     {
-                                        System.Diagnostics.Debugger.Break();
+                                        if( System.Diagnostics.Debugger.IsAttached )
+                                            System.Diagnostics.Debugger.Break();
                                         System.Console.WriteLine( "remove array index invalid in patch data: " + _childKey );
                                         break;
                                     }
 
                                     if( index >= array.Length )
                                     {
-                                        System.Diagnostics.Debugger.Break();
+                                        if( System.Diagnostics.Debugger.IsAttached )
+                                            System.Diagnostics.Debugger.Break();
                                         System.Console.WriteLine( "remove index greater than child count: " + _childKey );
                                         break;
                                     }
@@ -360,7 +364,8 @@ namespace SolbeTec.Resources
                                     JToken child = _parent[ _childKey ];
                                     if( null == child )
                                     {
-                                        System.Diagnostics.Debugger.Break();
+                                        if( System.Diagnostics.Debugger.IsAttached )
+                                            System.Diagnostics.Debugger.Break();
                                         System.Console.WriteLine( "replace key not on parent: " + _childKey );
                                         break;
                                     }
@@ -373,14 +378,16 @@ namespace SolbeTec.Resources
                                     JToken[] array = _parent.Children().ToArray();
                                     if( false == int.TryParse( _childKey, out index ) )
                                     {
-                                        System.Diagnostics.Debugger.Break();
+                                        if( System.Diagnostics.Debugger.IsAttached )
+                                            System.Diagnostics.Debugger.Break();
                                         System.Console.WriteLine( "replace array index invalid in patch data: " + _childKey );
                                         break;
                                     }
 
                                     if( index >= array.Length )
                                     {
-                                        System.Diagnostics.Debugger.Break();
+                                        if( System.Diagnostics.Debugger.IsAttached )
+                                            System.Diagnostics.Debugger.Break();
                                         System.Console.WriteLine( "replace index greater than child count: " + _childKey );
                                         break;
                                     }
@@ -424,14 +431,16 @@ namespace SolbeTec.Resources
                         JToken[] array = parent.Children().ToArray();
                         if( false == int.TryParse( lastParentKey, out index ) )
                         {
-                            System.Diagnostics.Debugger.Break();
+                            if( System.Diagnostics.Debugger.IsAttached )
+                                System.Diagnostics.Debugger.Break();
                             System.Console.WriteLine( "test array index invalid in patch data: " + lastParentKey );
                             break;
                         }
 
                         if( index >= array.Length )
                         {
-                            System.Diagnostics.Debugger.Break();
+                            if( System.Diagnostics.Debugger.IsAttached )
+                                System.Diagnostics.Debugger.Break();
                             System.Console.WriteLine( "test index greater than child count: " + lastParentKey );
                             break;
                         }
