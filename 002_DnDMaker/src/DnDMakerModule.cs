@@ -311,6 +311,12 @@ namespace DnDMaker
             // save.
             LayoutDocument = LayoutManager.CreateLayoutDocument();
 
+            // The previous library's translation entries go with it; a load adds the new one's.
+            MenuBarEntry translations = m_makerWindow.FindGadget<MenuBarEntry>("menu_translations");
+            if (translations != null)
+                foreach (GUIBase entry in translations.ContextMenu.ChildGadgets.ToList())
+                    entry.RemoveFromParent();
+
             m_layoutPanel.Deselect();
             m_propertiesPanel.Deselect();
             m_layoutGroups.SetAction(null);

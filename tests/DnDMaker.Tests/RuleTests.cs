@@ -137,6 +137,29 @@ namespace DnDMaker.Tests
         }
 
         [Fact]
+        public void Load_OfASecondLibrary_ListsOnlyItsTranslations()
+        {
+            Maker.StartDirectly();
+            try
+            {
+                string source = Path.Combine(Studio.Root, "two.csv");
+                File.WriteAllText(source, "DnD_Walk_Story,\"Walk\",\"\",,story\n");
+                foreach (string library in new[] { "First", "Second" })
+                {
+                    Maker.MakeLibrary(library, "Move", "Walk");
+                    Maker.Save();
+                    Maker.AddLanguage(library, library == "First" ? "english" : "french", source);
+                    Maker.Load(Path.Combine(Maker.LibraryFolder(library), library + ".json"));
+                }
+                Assert.Equal(new[] { "french" }, Maker.Find<MenuBarEntry>("menu_translations").ContextMenu.ChildGadgets.Select(g => g.Name));
+            }
+            finally
+            {
+                Maker.Close();
+            }
+        }
+
+        [Fact]
         public void Load_AnsweringYesSavesAndOpensTheLibrary()
         {
             Maker.StartDirectly();
