@@ -1,4 +1,7 @@
 using System.Linq;
+using System.Runtime.CompilerServices;
+using SolbeTec.GUI.Gadgets.Sequences;
+using SolbeTec.GUI.Gadgets.Sequences.Canvas;
 using SolbeTec.GUI.Input;
 using SolbeTec.Plugins;
 using SolbeTec.Resources;
@@ -30,6 +33,22 @@ namespace Gallanex.Tests
                 Keyboard.Press("CTRL+V");
                 Assert.Equal(2, sequence.tracks.Count);
                 Assert.All(sequence.tracks, t => Assert.Equal("spr_player", Assert.IsType<GMGroupTrack>(t).tracks.Single().name));
+            }
+            finally { m_studio.CloseSequenceEditors(); }
+        }
+
+        [Fact]
+        public void ACanvasItemWithoutATrack_LeavesTheSelectionSyncOn()
+        {
+            var (sequence, tab, dopesheet) = m_studio.OpenNewSequence("seq_trackless");
+            try
+            {
+                StudioFixture.DropSprite(tab);
+                SequenceCanvas canvas = tab.FindGadget<SequenceCanvas>("sequence_canvas");
+                dopesheet.ClickTrack(sequence.tracks.Single());
+                canvas.OnCanvasItemSelected.Throw((CanvasItem)RuntimeHelpers.GetUninitializedObject(typeof(CanvasItem)), true);
+                canvas.ClickItem(null);
+                Assert.Empty(dopesheet.SelectedTracks);
             }
             finally { m_studio.CloseSequenceEditors(); }
         }

@@ -2461,10 +2461,10 @@ namespace Gallanex.Modules.Sequence
     {
       if (m_ignoreSelection)
         return;
-      m_ignoreSelection = true;
 
       if (!(_item.Track is GMBaseTrack track))
         return;
+      m_ignoreSelection = true;
 
       var resId   = track.id;
       // Guid.Empty stands for an item that shows no particular keyframe.
