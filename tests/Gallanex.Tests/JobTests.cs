@@ -205,15 +205,20 @@ namespace Gallanex.Tests
             m_studio.OpenNewSequence("seq_layout");
             GMProject project = ProjectInfo.Current;
             project.AddResourceToProject(new GMAnimCurve { name = "crv_layout" }, project);
+            project.AddResourceToProject(new GMAudioEmitter { name = "emt_layout" }, project);
             try
             {
                 Command.execute("open_curve_editor", new List<IdReference> { Host.Resource<GMAnimCurve>("crv_layout").id });
+                Command.execute("open_audio_emitter_editor", new List<IdReference> { Host.Resource<GMAudioEmitter>("emt_layout").id });
+                Command.execute("yy_open_shape_viewer", new List<IdReference> { Host.Resource<GMSprite>("spr_shape").id });
                 Studio.SaveProject();
                 Studio.CloseProject();
                 Studio.OpenProject(m_studio.Yyp);
                 Assert.Same(Host.Resource<GMSequence>("seq_layout"), PluginManager.FindModule<SequenceEditorModule>().SequenceResource);
                 Assert.Equal("seq_layout", SolbeTec.GUI.Panels.DesktopTabs.Tabs.Last().Label);
                 Assert.Same(Host.Resource<GMAnimCurve>("crv_layout"), Host.FindWindow("AnimCurveEditor").Model);
+                Assert.Contains(WindowManager.Main.Windows, w => w.Name == "AudioEmitterEditor" && w.Model == Host.Resource<GMAudioEmitter>("emt_layout"));
+                Assert.Contains(WindowManager.Main.Windows, w => w.Name == "ShapeViewerEditor" && w.Model == Host.Resource<GMSprite>("spr_shape"));
             }
             finally { m_studio.CloseSequenceEditors(); }
         }
