@@ -109,6 +109,14 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void Json_DatesUseMonthAnd24HourClock()
+        {
+            string error;
+            Assert.Equal("\"2024-03-05 14:07:09\"", SolbeTec.Core.Utils.FileAPI.JsonHelper.Serialize(new DateTime(2024, 3, 5, 14, 7, 9)));
+            Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9), SolbeTec.Core.Utils.FileAPI.JsonHelper.Deserialize<DateTime>("\"2024-03-05 14:07:09\"", out error));
+        }
+
+        [Fact]
         public void NetworkProxy_BackslashLoginReadsBack_AndABrokenFileIsKept()
         {
             string file = Path.Combine(Host.SystemDir, "proxy_settings.json");

@@ -117,7 +117,7 @@ namespace SolbeTec.Core.Utils.FileAPI
             // In .NET custom format strings, "mm" means minutes and "MM" means month. Every
             // serializer created here shares this setting, so changing it changes both what is
             // read and what is written.
-            settings.DateTimeFormat = new System.Runtime.Serialization.DateTimeFormat("yyyy-mm-dd hh:MM:ss");
+            settings.DateTimeFormat = new System.Runtime.Serialization.DateTimeFormat("yyyy-MM-dd HH:mm:ss");
 
             return settings;
         }
