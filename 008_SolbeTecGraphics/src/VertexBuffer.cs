@@ -131,7 +131,7 @@ namespace SolbeTec.Graphics {
             switch (_type) {
                 case ePrimType.TriStrip:
                     pt = RendererPrimType.TriStrip;
-                    numprims = _numVerts / 3;
+                    numprims = _numVerts - 2;
                     break;
                 case ePrimType.TriList:
                     pt = RendererPrimType.TriList;

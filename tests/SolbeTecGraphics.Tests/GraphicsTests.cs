@@ -69,6 +69,19 @@ public class GraphicsTests
         Assert.Equal(70f, (1 - ndc.Y) * 240, 2);
     }
 
+    [Theory]
+    [InlineData(ePrimType.TriStrip, 3)]
+    public void StripsDrawEveryPrimitive(ePrimType _prim, int _expected)
+    {
+        VertexManager.Flush();
+        int before = host.Device.PrimitivesDrawn;
+        var builder = new PrimitiveBuilder(_prim, null, VertexFormat.Standard2D_NoTexture, 5, "strip");
+        for (int i = 0; i < 5; i++) { builder.Position(i * 10, i % 2 * 10); builder.Colour(new Colour(255, 0, 0, 255)); }
+        builder.End(true);
+        VertexManager.Flush();
+        Assert.Equal(_expected, host.Device.PrimitivesDrawn - before);
+    }
+
     [Fact]
     public void FontMeasuresTextAndFallsBack()
     {
