@@ -143,7 +143,7 @@ namespace SolbeTec.Graphics {
                     break;
                 case ePrimType.LineStrip:
                     pt = RendererPrimType.LineStrip;
-                    numprims = _numVerts / 2;
+                    numprims = _numVerts - 1;
                     break;
                 case ePrimType.PointList:
                     pt = RendererPrimType.PointList;

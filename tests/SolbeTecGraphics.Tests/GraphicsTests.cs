@@ -71,6 +71,7 @@ public class GraphicsTests
 
     [Theory]
     [InlineData(ePrimType.TriStrip, 3)]
+    [InlineData(ePrimType.LineStrip, 4)]
     public void StripsDrawEveryPrimitive(ePrimType _prim, int _expected)
     {
         VertexManager.Flush();
