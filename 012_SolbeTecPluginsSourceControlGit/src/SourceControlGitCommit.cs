@@ -371,7 +371,10 @@ namespace SolbeTec.Plugins.SourceControlGit
 
 
             // Rows come back only when Tick rebuilds them after StatusUpdate or a page change sets
-            // the change flags.
+            // the change flags. Once the window has closed the lists are null and nothing is
+            // cleared.
+            if (null == m_unstaged || null == m_staged) { return; }
+
             lock (m_unstaged)
             {
                 m_unstaged.RemoveAllListItems();

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using SolbeTec.Core.Utils;
 using SolbeTec.Core.Utils.SourceControl;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
@@ -70,6 +71,29 @@ namespace SourceControlGit.Tests
             Host.FramesUntil(() => !File.Exists(scratch), "the file to be deleted");
             window.Close();
             Host.Frames(2);
+        }
+
+        /// <summary>The user reverts a file and closes the commit window before the revert completes.</summary>
+        [Fact]
+        public void Commit_window_closed_before_a_revert_completes_refreshes_without_an_exception()
+        {
+            string repo = Program.MakeRepository("revert-close"), changed = Path.Combine(repo, Program.ProjectFile(repo));
+            string original = File.ReadAllText(changed);
+            File.AppendAllText(changed, "\n// changed\n");
+            Host.OpenProject(repo);
+
+            Host.Command("source_control_commit");
+            Window window = Host.FindWindow("SourceControlGitCommit");
+            TableListBox unstaged = window.FindGadget<TableListBox>("unstaged_files");
+            Host.FramesUntil(() => unstaged.Rows.Count == 1, "the changed file listed");
+            unstaged.Select(0);
+            ContextMenu.Of(unstaged.Rows[0]).RetrieveEntry("menu_revert").Click();
+            int logged = Log.GetLog().Length;
+            window.Close();
+            Host.FramesUntil(() => File.Exists(changed) && File.ReadAllText(changed) == original, "the revert");
+            int done = PluginManager.Executed.Count(e => e.Key == "source_control_status_complete");
+            Host.FramesUntil(() => PluginManager.Executed.Count(e => e.Key == "source_control_status_complete") > done, "the status after the revert");
+            Assert.DoesNotContain("Exception in", Log.GetLog().Substring(logged));
         }
 
         /// <summary>
