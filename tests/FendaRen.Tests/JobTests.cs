@@ -90,6 +90,14 @@ public class JobTests
     }
 
     [Fact]
+    public void ADocumentWithNoFileYetOpensWithNoStoredFolds()
+    {
+        Driver d = Open(Source, "scripts/saved.gml");
+        d.View = new DocumentView(new Document(null, Source, d.Client, d.Editor, new ExampleSettings(), new ExampleCodeDef()), new ExampleViewer());
+        Assert.Equal("0,1,2,3,4,5,6", Rows(d));
+    }
+
+    [Fact]
     public void CommentSnippetCompletionAndReadOnlyLines()
     {
         Driver d = Open("a\n  b");

@@ -90,9 +90,9 @@ namespace FendaRen.CodeFolding {
 
 		public static DocumentRegionStates GetFoldState(string _docFilePath) {
 			DocumentRegionStates state = null;
-			string docFilePath = FileReferencePath(_docFilePath);
 
 			if (ms_regionStates != null && !String.IsNullOrEmpty(_docFilePath)) {
+				string docFilePath = FileReferencePath(_docFilePath);
 				ms_regionStates.TryGetValue(docFilePath, out state);
 			}
 
