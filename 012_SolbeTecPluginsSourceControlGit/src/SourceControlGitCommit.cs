@@ -521,7 +521,7 @@ namespace SolbeTec.Plugins.SourceControlGit
             commitAction.OnCompleted += (string _res, object _uD) =>
                                         {
                                             StatusAll();
-                                            m_window.Close();
+                                            m_window?.Close();
                                         };
             commitAction.End();
         }

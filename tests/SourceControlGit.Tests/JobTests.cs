@@ -73,9 +73,9 @@ namespace SourceControlGit.Tests
             Host.Frames(2);
         }
 
-        /// <summary>The user reverts a file and closes the commit window before the revert completes.</summary>
+        /// <summary>The user reverts, then commits, and closes the commit window before each completes.</summary>
         [Fact]
-        public void Commit_window_closed_before_a_revert_completes_refreshes_without_an_exception()
+        public void Commit_window_closed_before_a_revert_or_commit_completes_refreshes_without_an_exception()
         {
             string repo = Program.MakeRepository("revert-close"), changed = Path.Combine(repo, Program.ProjectFile(repo));
             string original = File.ReadAllText(changed);
@@ -93,6 +93,18 @@ namespace SourceControlGit.Tests
             Host.FramesUntil(() => File.Exists(changed) && File.ReadAllText(changed) == original, "the revert");
             int done = PluginManager.Executed.Count(e => e.Key == "source_control_status_complete");
             Host.FramesUntil(() => PluginManager.Executed.Count(e => e.Key == "source_control_status_complete") > done, "the status after the revert");
+
+            File.AppendAllText(changed, "\n// changed again\n");
+            Host.Git(repo, "add", "-A");
+            Host.Command("source_control_commit");
+            window = Host.FindWindow("SourceControlGitCommit");
+            Host.FramesUntil(() => window.FindGadget<TableListBox>("staged_files").Rows.Count == 1, "the staged file listed");
+            window.FindGadget<MultiLineTextBox>("commit_message").Text = "Change again";
+            window.FindGadget<Button>("commit_commit").Click();
+            window.Close();
+            Host.FramesUntil(() => Host.Git(repo, "status", "--porcelain").Trim().Length == 0, "the commit");
+            done = PluginManager.Executed.Count(e => e.Key == "source_control_status_complete");
+            Host.FramesUntil(() => PluginManager.Executed.Count(e => e.Key == "source_control_status_complete") > done, "the status after the commit");
             Assert.DoesNotContain("Exception in", Log.GetLog().Substring(logged));
         }
 
