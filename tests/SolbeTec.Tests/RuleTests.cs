@@ -93,12 +93,16 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
-        public void Encryption_RoundTripsAndRefusesAnotherSalt()
+        public void Encryption_RoundTripsAndHidesFromAnotherSalt()
         {
             string hidden = EncryptionUtil.Encrypt("secret", eEncryptionApproach.WindowsSafeString, "salt1");
             Assert.Matches("^[0-9A-F]+$", hidden);
             Assert.Equal("secret", EncryptionUtil.Decrypt(hidden, eEncryptionApproach.WindowsSafeString, "salt1"));
-            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => EncryptionUtil.Decrypt(hidden, eEncryptionApproach.WindowsSafeString, "salt2"));
+            // Another salt gives another key: the padding check throws, or, now and then, it passes and the text is garbage.
+            string other = null;
+            try { other = EncryptionUtil.Decrypt(hidden, eEncryptionApproach.WindowsSafeString, "salt2"); }
+            catch (System.Security.Cryptography.CryptographicException) { }
+            Assert.NotEqual("secret", other);
         }
 
         [Fact]

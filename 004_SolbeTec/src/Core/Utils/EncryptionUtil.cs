@@ -39,8 +39,9 @@ namespace SolbeTec.Core.Utils
         }
 
         /// <summary>
-        /// Throws FormatException or CryptographicException when the text was not made by Encrypt
-        /// with the same approach and salt.
+        /// Throws FormatException when the text is not in the approach's form, CryptographicException
+        /// when it is too short. With another salt it mostly throws CryptographicException (bad
+        /// padding); else it returns garbage.
         /// </summary>
         public static string Decrypt(string _cipherText, eEncryptionApproach _approach, string _salt)
         {
